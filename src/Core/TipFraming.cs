@@ -1,0 +1,10 @@
+/*
+ * Tooltip group kinds, and a four-step show cycle running from Wait to Hide.
+ */
+using UnityEngine;
+
+namespace VikingColonies.Core
+{
+    public enum TipGroup { Colony, NextStep, ActNow, Explain }
+    public enum TooltipStep { Wait, Show, Keep, Hide }
+}
