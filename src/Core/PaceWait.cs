@@ -1,0 +1,11 @@
+namespace VikingColonies.Core
+{
+    /// <summary>Why the pace of the tips waits.</summary>
+    public enum PaceWait
+    {
+        None,
+        Pause,
+        PlayerAway,
+        OurLineWithHugin
+    }
+}
