@@ -7,6 +7,7 @@ namespace VikingColonies.Core
     {
         Need,
         Unhappy,
-        Talk
+        Talk,
+        Npc
     }
 }

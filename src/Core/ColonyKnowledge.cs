@@ -83,7 +83,7 @@ namespace VikingColonies.Core
                 "Mistlands | defeated_goblinking | 4 | 6\n" +
                 "AshLands | defeated_queen | 5 | 7\n" +
                 "DeepNorth | defeated_fader | 5 | 8\n",
-                4);
+                4, null);
             var kinds = new List<string>();
             // Row i counts when row i+1's opening key (column 1) is down, so the last row never
             // counts. Each pair is tested on its own, so a gap in the keys does not stop later

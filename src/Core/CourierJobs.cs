@@ -11,8 +11,8 @@ namespace VikingColonies.Core
         /// Values are stored as numbers in the wire form, so reordering these changes what saved
         /// tasks decode to.
         /// </summary>
-        From, Into,
-        FetchNeeds
+        Deliver, UrgentPickup, DropOff,
+        Pickup, Sort, Clear
     }
 
     /// <summary>

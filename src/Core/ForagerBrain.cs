@@ -46,6 +46,13 @@ namespace VikingColonies.Core
         {
             return growsBack && !planted && wanted && ready;
         }
+
+        /// <summary>
+        /// Whether a pickable may be taken: it grows back, is wanted, is ready, and is
+        /// not a crop planted on a field.
+        /// </summary>
+        public static bool IsHis(bool growsBack, bool wanted, bool ready, bool planted, bool onField)
+            => growsBack && wanted && ready && !(planted && onField);
     }
 
     // What a man could do with a free evening.

@@ -25,8 +25,16 @@ namespace VikingColonies.Core
         /// of area.
         /// </summary>
         public float Fill { get; }
+        /// <summary>
+        /// The sample points the plan read, with the fill each needed and the area each stands
+        /// for, so Leftover can tell later how much is still missing.
+        /// </summary>
+        public IReadOnlyList<Vec3> Samples { get; }
+        public IReadOnlyList<float> SampleFills { get; }
+        public float SampleArea { get; }
 
-        public GroundOp(Vec3 position, float radius, bool dig, bool raise, float fill, bool deepDig = false)
+        public GroundOp(Vec3 position, float radius, bool dig, bool raise, float fill, bool deepDig = false,
+                        IReadOnlyList<Vec3> samples = null, IReadOnlyList<float> sampleFills = null, float sampleArea = 0f)
         {
             Position = position;
             Radius = radius;
@@ -34,6 +42,9 @@ namespace VikingColonies.Core
             Raise = raise;
             Fill = fill;
             DeepDig = deepDig;
+            Samples = samples ?? new List<Vec3>();
+            SampleFills = sampleFills ?? new List<float>();
+            SampleArea = sampleArea;
         }
     }
 }

@@ -28,7 +28,7 @@ namespace VikingColonies.Core
         public string Encode() => RecordCodec.Encode(
             new KeyValuePair<string, string>("w", Who ?? ""),
             new KeyValuePair<string, string>("p", Prefab ?? ""),
-            new KeyValuePair<string, string>("at", RecordCodec.FormatFloats(Position.X, Position.Y, Position.Z)),
+            new KeyValuePair<string, string>("at", RecordCodec.FormatFloats(new[] { Position.X, Position.Y, Position.Z })),
             new KeyValuePair<string, string>("r", RecordCodec.FormatInt((int)Result)),
             new KeyValuePair<string, string>("t", Text ?? ""));
 

@@ -21,7 +21,7 @@ namespace VikingColonies.Core
             List<HutDoorSpot> spots = new List<HutDoorSpot>();
             if (record == null || record.Shape == null) return spots;
 
-            RoomOutline outline = new RoomOutline(record.Shape);
+            RoomOutline outline = new RoomOutline(record.Shape, 0f);
             foreach (bool outside in new[] { true, false })
             {
                 AddDoors(record, outline, outside, spots);
@@ -37,7 +37,7 @@ namespace VikingColonies.Core
             List<Footprint> landings = new List<Footprint>();
             if (record == null || record.Shape == null) return landings;
 
-            RoomOutline outline = new RoomOutline(record.Shape);
+            RoomOutline outline = new RoomOutline(record.Shape, 0f);
             foreach (HutDoorSpot spot in Spots(record))
             {
                 if (!spot.LeadsOut) continue;

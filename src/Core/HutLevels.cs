@@ -56,7 +56,7 @@ namespace VikingColonies.Core
 
         /// <summary>Whether a build site at a level may be worked by a builder from this hut: up
         /// to the builder's hut's own level, or one above it for the hut's own site.</summary>
-        public static bool MayBuild(int builderHutLevel, int targetLevel, bool ownHut)
+        public static bool MayBuild(int builderHutLevel, int targetLevel, bool ownHut = false)
         {
             // Example: from a level 2 builder's hut, other huts' sites up to level 2 and the hut's
             // own site up to 3.
