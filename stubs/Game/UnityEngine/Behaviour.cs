@@ -3,6 +3,21 @@ namespace UnityEngine
 {
     public class Behaviour : Component
     {
-        public bool enabled { get; set; } = true;
+        private bool isEnabled = true;
+
+        public bool enabled
+        {
+            get => isEnabled;
+            set
+            {
+                if (isEnabled == value) return;
+                isEnabled = value;
+                (this as MonoBehaviour)?.EnabledChanged();
+            }
+        }
+
+        internal void SetEnabledRaw(bool value) => isEnabled = value;
+
+        public bool isActiveAndEnabled => isEnabled && gameObject != null && gameObject.activeInHierarchy && !destroyed;
     }
 }

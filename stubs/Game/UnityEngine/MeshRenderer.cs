@@ -1,0 +1,7 @@
+// Stand-in for UnityEngine.MeshRenderer: draws nothing.
+namespace UnityEngine
+{
+    public class MeshRenderer : Renderer
+    {
+    }
+}
