@@ -1,0 +1,11 @@
+namespace VikingColonies.Core
+{
+    /// <summary>How the roster is sorted.</summary>
+    public enum RosterOrder
+    {
+        Name,
+        Job,
+        Mood,
+        NeedsYou
+    }
+}
