@@ -40,7 +40,7 @@ namespace VikingColonies.Core
         }
 
         /// <summary>How long he has been here: the count of days where at least one has passed, otherwise that he came today.</summary>
-        public static string Days(int days, Func<string, string> text, Counter count)
+        public static string Days(int days, Func<string, string> text, CampTakeDown.Counter count)
         {
             // Zero or negative days give the came-today text.
             return days > 0 ? count("$vc_here_days", days) : text("$vc_came_today");

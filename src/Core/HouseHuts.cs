@@ -96,7 +96,7 @@ namespace VikingColonies.Core
 
         // The card line for a room: its area and its door and doorway counts. A missing room reads as
         // damaged.
-        public static string RoomLine(HouseRecord house, Func<string, string> text, Counter count)
+        public static string RoomLine(HouseRecord house, Func<string, string> text, CampTakeDown.Counter count)
         {
             // Without a text lookup, keys are shown as they are.
             if (text == null) text = delegate(string t) { return t; };

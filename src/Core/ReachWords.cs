@@ -47,7 +47,7 @@ namespace VikingColonies.Core
         /// Uses the token's text when there is one, otherwise the day-count text with days.
         /// </summary>
         public static string When(double now, double readyAt, double dayLength,
-                                  Func<string, string> text, Counter count)
+                                  Func<string, string> text, CampTakeDown.Counter count)
         {
             var token = WhenToken(now, readyAt, dayLength, out int days);
             return token != null ? text(token) : count("$vc_when_days", days);
