@@ -6,6 +6,7 @@
  */
 using System.Globalization;
 
+using System.Collections.Generic;
 namespace VikingColonies.Core;
 
 /// <summary>Which pastimes a settler did of late, kept as a string list of "name@day" entries: how

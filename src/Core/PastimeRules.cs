@@ -6,6 +6,8 @@
  * helpers build StandAsk requests and test toast spots and held seats. StepBack and DoSeconds time
  * a settler's stay at a spot.
  */
+using System;
+using System.Collections.Generic;
 namespace VikingColonies.Core;
 
 /// <summary>What settlers do for fun: which prop each pastime uses, how many take part, how often

@@ -6,6 +6,8 @@
  */
 using System.Globalization;
 
+using System.Collections.Generic;
+using System.Linq;
 namespace VikingColonies.Core;
 
 /// <summary>A plan, as text. Each piece is one line of eight fields split on ';': prefab, position

@@ -4,6 +4,7 @@
  * named line supplies the seed until a line with a positive amount replaces it. That line also
  * sets the count, and later positive lines only count toward MoreItems.
  */
+using System.Collections.Generic;
 namespace VikingColonies.Core;
 
 /// <summary>What planting a tree costs, read from its recipe — the seed it works from and how

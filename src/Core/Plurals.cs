@@ -4,6 +4,7 @@
  * that category as a suffix only when the language writes a form for it and the language file has
  * the key. Otherwise it uses the base singular key.
  */
+using System;
 namespace VikingColonies.Core;
 
 /// <summary>Plural agreement for a number a line counts. Base keys are the singular; a counted form

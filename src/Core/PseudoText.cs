@@ -7,6 +7,8 @@
  */
 using System.Text.RegularExpressions;
 
+using System;
+using System.Collections.Generic;
 namespace VikingColonies.Core;
 
 /// <summary>Makes a stand-in for English in the shape another script goes: pseudolocalization,

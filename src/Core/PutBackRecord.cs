@@ -7,6 +7,8 @@
  */
 using System.Globalization;
 
+using System;
+using System.Collections.Generic;
 namespace VikingColonies.Core;
 
 /// <summary>One piece of the mod's own work that was taken down and not yet put back: what and

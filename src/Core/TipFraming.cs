@@ -6,5 +6,4 @@ using UnityEngine;
 namespace VikingColonies.Core
 {
     public enum TipGroup { Colony, NextStep, ActNow, Explain }
-    public enum TooltipStep { Wait, Show, Keep, Hide }
 }

@@ -7,8 +7,6 @@ using UnityEngine.UI;
 
 namespace VikingColonies.Core
 {
-    public enum SiteColour { Green, Yellow, Red }
-    public enum UpgradeGate { Camp, NoBuilderHut, BuilderHut }
     /// <summary>
     /// None is zero, so an unset lock reads as None rather than as a reason.
     /// </summary>
