@@ -5,7 +5,7 @@
 namespace VikingColonies.Core
 {
     /// <summary>The colours: Blue, Green, Red, Yellow.</summary>
-    public enum Dye { Blue, Green, Red, Yellow }
+    public enum Dye { None, Default, Rags, Rust, Ochre, Leather, Woad, Undyed }
 
     /// <summary>One clothing piece a settler is wearing: what it is and in which colour.</summary>
     public sealed class OutfitPiece

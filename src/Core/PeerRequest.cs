@@ -6,6 +6,7 @@
  */
 using System.Globalization;
 
+using System;
 namespace VikingColonies.Core;
 
 /// <summary>A parsed <c>vc_peer</c> console command: join a named peer at an offset, leave it, or

@@ -7,6 +7,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Text;
 
+using System;
 namespace VikingColonies.Core;
 
 /// <summary>A plan's text packed for travelling: GZip over UTF-8, unpacked with a ceiling on its

@@ -9,6 +9,7 @@ using System.Globalization;
 
 using System;
 using System.Collections.Generic;
+using System.Linq;
 namespace VikingColonies.Core;
 
 /// <summary>One piece of the mod's own work that was taken down and not yet put back: what and

@@ -4,6 +4,7 @@
  * reads: eye turn, ground dug, ground raised, and whether it faces the camp. Both are read-only
  * after construction, and neither checks its values.
  */
+using System;
 namespace VikingColonies.Core;
 
 /// <summary>A place a quick build could go, as its offsets from the settler.</summary>

@@ -19,6 +19,8 @@ namespace VikingColonies.Core
         /// <summary>
         /// Null values are written as empty strings.
         /// </summary>
+        public static string Encode(params KeyValuePair<string, string>[] fields) => Encode((IEnumerable<KeyValuePair<string, string>>)fields);
+
         public static string Encode(IEnumerable<KeyValuePair<string, string>> fields)
         {
             var pairs = new List<string>();
@@ -71,7 +73,7 @@ namespace VikingColonies.Core
         /// <summary>
         /// The "R" format writes floats so they parse back to the same value.
         /// </summary>
-        public static string FormatFloats(float[] values)
+        public static string FormatFloats(params float[] values)
             => values == null ? "" : string.Join(",",
                 values.Select(v => v.ToString("R", CultureInfo.InvariantCulture)));
 

@@ -67,8 +67,8 @@ namespace VikingColonies.Core
             // otherwise the full ring.
             preview.Case = !preview.Now.HasValue ? TowerAdds.NoneFits
                 : !preview.NewLandNow ? TowerAdds.NoNewLand
-                : preview.Now.Value.Radius < GuardLevels.Radius(level) - 0.01f ? TowerAdds.FullRingBlocked
-                : TowerAdds.FullRing;
+                : preview.Now.Value.Radius < GuardLevels.Radius(level) - 0.01f ? TowerAdds.Cut
+                : TowerAdds.Full;
             return preview;
         }
 

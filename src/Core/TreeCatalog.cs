@@ -12,6 +12,40 @@ using System.Linq;
 
 namespace VikingColonies.Core
 {
+    // The sapling a tree is planted back with, and the seed it grows from.
+    public sealed class ReplantInfo
+    {
+        public ReplantInfo(string sapling, string seed)
+        {
+            Sapling = sapling;
+            Seed = seed;
+        }
+        public string Sapling { get; }
+        public string Seed { get; }
+    }
+
+    // One sapling the catalogue knows: its seed, its display name, the highest tool
+    // tier among the trees it grows into, the biomes it grows in, and whether it is
+    // planted from its seed alone.
+    public sealed class SaplingInfo
+    {
+        public SaplingInfo(string sapling, string seed, string name, int treeTier, int biomes, bool seedOnly)
+        {
+            Sapling = sapling;
+            Seed = seed;
+            Name = name;
+            TreeTier = treeTier;
+            Biomes = biomes;
+            SeedOnly = seedOnly;
+        }
+        public string Sapling { get; }
+        public string Seed { get; }
+        public string Name { get; }
+        public int TreeTier { get; }
+        public int Biomes { get; }
+        public bool SeedOnly { get; }
+    }
+
     // The trees, logs and stumps the colony can fell, with the tool tier each needs;
     // the stumps standing trees leave; the saplings that grow into each tree and the
     // seed each takes to plant; and the items worth picking up. Game-free in itself.
