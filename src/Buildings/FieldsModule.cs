@@ -3,7 +3,6 @@ using System.Linq;
 using VikingColonies.Colony;
 using VikingColonies.Citizens;
 using VikingColonies.Core;
-using VikingColonies.Farming;
 using VikingColonies.Jobs;
 using UnityEngine;
 

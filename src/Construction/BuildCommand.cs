@@ -18,7 +18,6 @@ using VikingColonies.Buildings;
 using VikingColonies.Colony;
 using VikingColonies.Core;
 using VikingColonies.DevTools;
-using VikingColonies.Gui.Windows;
 
 namespace VikingColonies.Construction
 {

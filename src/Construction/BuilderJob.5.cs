@@ -11,7 +11,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Ai;
 using UnityEngine;
 using VikingColonies.Buildings;
 using VikingColonies.Config;

@@ -291,7 +291,6 @@ namespace VikingColonies.Construction
         /// Done lets the next pass be planned, LookAgain makes the caller wait and settle again,
         /// and NeverRose ends the passes.
         /// </summary>
-        enum RaiseSettle { Done, LookAgain, NeverRose }
 
         // The spots raised in the last pass: where the ground didn't rise, the stone comes
         // back - after one more look. If none of it rose, the site is built as it stands

@@ -14,7 +14,6 @@ using VikingColonies.AI;
 using VikingColonies.Buildings;
 using VikingColonies.Citizens;
 using VikingColonies.Core;
-using VikingColonies.Net;
 using UnityEngine;
 using Footprint = VikingColonies.Core.Footprint;
 using Words = VikingColonies.Config.Words;

@@ -7,10 +7,8 @@ using BepInEx;
 using HarmonyLib;
 using UnityEngine;
 using VikingColonies.Buildings;
-using VikingColonies.Content;
 using VikingColonies.Core;
 using VikingColonies.Jobs;
-using VikingColonies.Registry;
 
 // The name of a player by id: from the player when loaded, otherwise from the player list. Empty when unknown.
 internal static class HouseNames

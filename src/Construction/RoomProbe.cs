@@ -246,6 +246,27 @@ namespace VikingColonies.Construction
                 WideSweep, WideReach, StepRadius));
         }
 
+        // What lies across the edge from one cell to its neighbour: a door when the crossing
+        // passes a doorway (door is its index, else -1), a wall when structure stands in it or
+        // the floor rises more than StepRise, else open floor. Same answer from either side.
+        public RoomStep Step(int x, int z, int dx, int dz, out int door)
+        {
+            Heights(x, z, dx, dz, out float fromY, out float toY);
+            door = DoorOver(x, z, dx, dz, FloorAt(x, z), FloorAt(x + dx, z + dz));
+            if (door >= 0) return RoomStep.Door;
+            if (Mathf.Abs(toY - fromY) > StepRise) return RoomStep.Blocked;
+            return Meets(Centre(x, z), Centre(x + dx, z + dz), fromY, toY, null) ? RoomStep.Blocked : RoomStep.Open;
+        }
+
+        // The structural pieces standing across the edge from one cell to its neighbour. The
+        // list is shared and refilled by the next call.
+        public List<Piece> Blockers(int x, int z, int dx, int dz)
+        {
+            Heights(x, z, dx, dz, out float fromY, out float toY);
+            s_met.Clear();
+            return Meets(Centre(x, z), Centre(x + dx, z + dz), fromY, toY, s_met) ? s_met : s_none;
+        }
+
         // The floor heights on both sides of a crossing; a side without floor takes the
         // other side's, or the chest's where neither has one.
         private void Heights(int x, int z, int dx, int dz, out float fromY, out float toY)
