@@ -269,8 +269,8 @@ namespace VikingColonies.Construction
         bool CanPlace(PlannedPiece piece)
         {
             var prefab = PiecePlacer.Prefab(piece.Prefab);
-            if (prefab == null) { _site.ReportPiece(piece.Index, PieceProblem.NoModel); return false; }
-            if (PiecePlacer.FindStanding(piece, SitePieces()) != null) { _site.ReportPiece(piece.Index, PieceProblem.Standing); return false; }   // Double placement is worse than a missing block.
+            if (prefab == null) { _site.ReportPiece(piece.Index, ConstructionModule.PieceFailed); return false; }
+            if (PiecePlacer.FindStanding(piece, SitePieces()) != null) { _site.ReportPiece(piece.Index, ConstructionModule.PieceDone); return false; }   // Double placement is worse than a missing block.
 
             // A piece that would be in the ground needs the ground levelled first: placing it sinks it into the mound (the mound
             // never moves), and the half-sunk piece then blocks every other placement that reaches it.
@@ -279,7 +279,7 @@ namespace VikingColonies.Construction
             PiecePlacer.TopAndGround(prefab, position, rot, out float top, out float ground);
             // Buried is judged from the top and ground heights that TopAndGround worked out for
             // this prefab, position and rotation.
-            if (BuildStance.Buried(top, ground)) { _site.ReportPiece(piece.Index, PieceProblem.Buried); return false; }
+            if (BuildStance.Buried(top, ground)) { _site.ReportPiece(piece.Index, ConstructionModule.PieceUnderground); return false; }
 
             // Sites with no old pieces to take away go straight to the general blocker test.
             if (_takeAway.Count > 0)
@@ -410,7 +410,7 @@ namespace VikingColonies.Construction
                 if (PiecePlacer.FindStanding(plan[index], SitePieces()) == null)
                 {
                     Log.Info(Citizen.CitizenName + ": " + plan[index].Prefab + " #" + index + " of " + _site.Building.TypeId + " is gone; it goes back on the list");
-                    _site.ReportPiece(index, PieceProblem.Fallen);
+                    _site.ReportPiece(index, ConstructionModule.PieceGone);
                 }
             }
         }

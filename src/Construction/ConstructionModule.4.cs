@@ -221,15 +221,15 @@ namespace VikingColonies.Construction
                 // Built marks the piece done. Fell is logged only when MarkFailed returns true,
                 // which its log text ties to a third fall. Gone is ignored once the order is Done,
                 // and Underground applies only to a piece that is still open.
-                if (outcome == (int)PieceOutcome.Built) order.MarkDone(index);
-                else if (outcome == (int)PieceOutcome.Fell
+                if (outcome == PieceDone) order.MarkDone(index);
+                else if (outcome == PieceFailed
                     && order.MarkFailed(index))
                 {
                     Log.Info($"{_building.TypeId} {_building.Id}: piece {index} is skipped after falling 3 times");
                 }
-                else if (outcome == (int)PieceOutcome.Gone && order.State != BuildState.Done)
+                else if (outcome == PieceGone && order.State != BuildState.Done)
                     order.MarkGone(index);
-                else if (outcome == (int)PieceOutcome.Underground && order.IsOpen(index))
+                else if (outcome == PieceUnderground && order.IsOpen(index))
                 {
                     order.MarkSkipped(index); // would land in the ground
                     Log.Info($"{_building.TypeId} {_building.Id}: piece {index} would be underground here; left out");
