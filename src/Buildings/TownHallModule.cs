@@ -34,6 +34,9 @@ public class TownHallModule : MonoBehaviour
     private const string RpcRaise = "vc_RaiseHall";
     private const string RpcRaiseResult = "vc_RaiseHallResult";
     private const string RpcCreativeHall = "vc_CreativeHall";
+    private const string RpcRaiseAll = "vc_RaiseAll";
+    private const string RaiseAllKey = "vc_raise_all";
+    private const string RaiseWaitKey = "vc_raise_wait";
 
     private ColonyBuilding _building;
     private ZNetView _nview;
@@ -219,6 +222,7 @@ public class TownHallModule : MonoBehaviour
             _nview.Register<int>(RpcRaise, RPC_Raise);
             _nview.Register<string, string>(RpcRaiseResult, RPC_RaiseResult);
             _nview.Register<int, int>(RpcCreativeHall, RPC_CreativeHall);
+            _nview.Register<bool>(RpcRaiseAll, RPC_RaiseAll);
             _nview.Register<string>(RpcFallen, RPC_Fallen);
 
             var wear = GetComponent<WearNTear>();
@@ -408,6 +412,102 @@ public class TownHallModule : MonoBehaviour
         ApplyLevel();
         GetComponent<ConstructionModule>()?.CampSoon();
         Answer(sender, "$vc_hall_raised_you", next.ToString());
+    }
+
+    private float _raiseAllTimer;
+
+    /// <summary>The colony's huts a raise-every-hut run may raise: every loaded site of the colony but the camp.</summary>
+    public static List<ConstructionModule> RaiseSitesOf(string colonyId) =>
+        ConstructionModule.All.Where(s => s != null && s.IsValid && s.Building != null && !string.IsNullOrEmpty(colonyId)
+            && s.Building.ColonyId == colonyId && !s.IsCamp).ToList();
+
+    /// <summary>The running raise-every-hut list, null while none runs.</summary>
+    public RaiseList RaiseListNow => _nview != null && _nview.IsValid() ? RaiseList.Decode(_nview.GetZDO().GetString(RaiseAllKey, "")) : null;
+
+    /// <summary>Why the run waits now (a text token), empty while it doesn't.</summary>
+    public string RaiseWaitReason => _nview != null && _nview.IsValid() ? _nview.GetZDO().GetString(RaiseWaitKey, "") : "";
+
+    /// <summary>Starts or stops raising every hut of the colony to the level the hall allows (the owner runs it).</summary>
+    public void RequestRaiseAll(bool start)
+    {
+        if (_nview != null && _nview.IsValid() && _building != null) _nview.InvokeRPC(RpcRaiseAll, start);
+    }
+
+    private void RPC_RaiseAll(long sender, bool start)       // the hall's owner, the one copy that writes
+    {
+        if (_nview == null || !_nview.IsValid() || _building == null || !_nview.IsOwner()) return;
+        if (!ColonyPermissions.SenderMayManage(_building, sender)) { Answer(sender, "$vc_hall_raise_not_yours"); return; }
+        var zdo = _nview.GetZDO();
+        zdo.Set(RaiseWaitKey, "");
+        if (!start)
+        {
+            zdo.Set(RaiseAllKey, "");
+            Log.Info($"Colony {_building.ColonyId}: raising every hut stopped by {sender}");
+            Answer(sender, "$vc_raiseall_stopped");
+            return;
+        }
+        var level = HallRules.PerksOf(_building.ColonyId).HutCap;
+        var list = RaiseAll.Make(level, RaiseSitesOf(_building.ColonyId).Where(s => s.IsBuilt).Select(RaiseHutOf));
+        zdo.Set(RaiseAllKey, list.Encode());
+        _raiseAllTimer = 0f;
+        Log.Info($"Colony {_building.ColonyId}: raising every hut to level {level}: {list.Encode()}");
+        Answer(sender, "$vc_raiseall_started", level.ToString());
+    }
+
+    /// <summary>A site as the raise-every-hut rules see it.</summary>
+    private RaiseHut RaiseHutOf(ConstructionModule site) => new RaiseHut
+    {
+        Id = site.Building.Id,
+        IsBuilderHut = site.Building.TypeId == "builder_hut",
+        Level = site.Building.Level,
+        Distance = Vector3.Distance(site.transform.position, transform.position),
+        OpenOrder = site.Order != null && site.Order.State != BuildState.Done,
+        CanGoUp = site.HasNextDesign && site.UpgradeCheck() == UpgradeLock.None,
+        Gone = site.IsTakingDown,
+        Took = site.RaiseOrdersTaken,
+    };
+
+    /// <summary>One pass of a running raise-every-hut list: drops the huts done with, orders the next one whose
+    /// site isn't red, and notes why it waits.</summary>
+    private void RaiseAllPass()
+    {
+        var zdo = _nview.GetZDO();
+        var list = RaiseList.Decode(zdo.GetString(RaiseAllKey, ""));
+        if (list == null) return;
+        var sites = RaiseSitesOf(_building.ColonyId).GroupBy(s => s.Building.Id).ToDictionary(g => g.Key, g => g.First());
+        var huts = new Dictionary<string, RaiseHut>();
+        RaiseHut Hut(string id)
+        {
+            if (huts.TryGetValue(id, out var known)) return known;
+            return huts[id] = sites.TryGetValue(id, out var site) ? RaiseHutOf(site) : null;
+        }
+        list = RaiseAll.Update(list, Hut);
+        if (list.Huts.Count == 0)
+        {
+            zdo.Set(RaiseAllKey, "");
+            zdo.Set(RaiseWaitKey, "");
+            Log.Info($"Colony {_building.ColonyId}: every hut is raised to level {list.Level}");
+            return;
+        }
+        // Only one order at a time: the next waits while one the list gave is still open.
+        var wait = "";
+        var next = list.Huts.Any(h => h.Asked > 0 && Hut(h.Id) != null && Hut(h.Id).OpenOrder) ? "" : RaiseAll.Next(list, Hut, id =>
+        {
+            var preview = sites[id].PreviewUpgrade();
+            if (preview == null || preview.Site.Colour != SiteColour.Red) return false;
+            if (wait.Length == 0) wait = SiteText.RedToken(preview.Site.Red);
+            return true;
+        });
+        if (next.Length > 0)
+        {
+            var site = sites[next];
+            var target = site.Building.Level + 1;
+            RaiseAll.Asked(list, next, target, site.RaiseOrdersTaken);
+            site.RequestRaiseAllOrder(target);
+            Log.Info($"Colony {_building.ColonyId}: raising every hut: {site.Building.TypeId} {next} to level {target}");
+        }
+        zdo.Set(RaiseWaitKey, wait);
+        zdo.Set(RaiseAllKey, list.Encode());
     }
 
     /// <summary>One creative change to the hall (the owner applies it).</summary>
@@ -634,6 +734,12 @@ public class TownHallModule : MonoBehaviour
         _timer -= Time.deltaTime;
         // A dirty roster skips the wait, so a spawn, hire, fire or bring-back shows in the roster
         // on the next frame and not up to three seconds later.
+        _raiseAllTimer -= Time.deltaTime;
+        if (_raiseAllTimer <= 0f)
+        {
+            _raiseAllTimer = RaiseAll.PassSeconds;
+            RaiseAllPass();
+        }
         if (_timer > 0f && !_rosterDirty) return;
         _timer = TickSeconds;
         _ticksSinceLoad++;
