@@ -35,6 +35,7 @@ public class TownHallModule : MonoBehaviour
     private const string RpcRaiseResult = "vc_RaiseHallResult";
     private const string RpcCreativeHall = "vc_CreativeHall";
     private const string RpcRaiseAll = "vc_RaiseAll";
+    private const string RpcRaiseAllResult = "vc_RaiseAllResult";
     private const string RaiseAllKey = "vc_raise_all";
     private const string RaiseWaitKey = "vc_raise_wait";
 
@@ -223,6 +224,7 @@ public class TownHallModule : MonoBehaviour
             _nview.Register<string, string>(RpcRaiseResult, RPC_RaiseResult);
             _nview.Register<int, int>(RpcCreativeHall, RPC_CreativeHall);
             _nview.Register<bool>(RpcRaiseAll, RPC_RaiseAll);
+            _nview.Register<string, string>(RpcRaiseAllResult, RPC_RaiseResult);
             _nview.Register<string>(RpcFallen, RPC_Fallen);
 
             var wear = GetComponent<WearNTear>();
@@ -436,14 +438,20 @@ public class TownHallModule : MonoBehaviour
     private void RPC_RaiseAll(long sender, bool start)       // the hall's owner, the one copy that writes
     {
         if (_nview == null || !_nview.IsValid() || _building == null || !_nview.IsOwner()) return;
-        if (!ColonyPermissions.SenderMayManage(_building, sender)) { Answer(sender, "$vc_hall_raise_not_yours"); return; }
+        // The answer goes back to the one who asked, the way a raise's does.
+        void Tell(string token, string arg = "")
+        {
+            if (sender == ZNet.GetUID() || sender == 0) RPC_RaiseResult(sender, token, arg);
+            else _nview.InvokeRPC(sender, RpcRaiseAllResult, token, arg);
+        }
+        if (!ColonyPermissions.SenderMayManage(_building, sender)) { Tell("$vc_raiseall_not_yours"); return; }
         var zdo = _nview.GetZDO();
         zdo.Set(RaiseWaitKey, "");
         if (!start)
         {
             zdo.Set(RaiseAllKey, "");
             Log.Info($"Colony {_building.ColonyId}: raising every hut stopped by {sender}");
-            Answer(sender, "$vc_raiseall_stopped");
+            Tell("$vc_raiseall_stopped");
             return;
         }
         var level = HallRules.PerksOf(_building.ColonyId).HutCap;
@@ -451,7 +459,7 @@ public class TownHallModule : MonoBehaviour
         zdo.Set(RaiseAllKey, list.Encode());
         _raiseAllTimer = 0f;
         Log.Info($"Colony {_building.ColonyId}: raising every hut to level {level}: {list.Encode()}");
-        Answer(sender, "$vc_raiseall_started", level.ToString());
+        Tell("$vc_raiseall_started", level.ToString());
     }
 
     /// <summary>A site as the raise-every-hut rules see it.</summary>
