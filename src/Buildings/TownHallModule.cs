@@ -390,7 +390,7 @@ public class TownHallModule : MonoBehaviour
         var storage = _building.Storage;
         // Claiming the hall's storage first keeps the materials from being spent by another taker
         // while they are checked and taken.
-        if (storage == null || storage.Claim() != StorageModule.Claimed.Yes) { Answer(sender, "$vc_hall_raise_busy", ""); return; }
+        if (storage == null || storage.Claim() != StorageModule.Access.Ready) { Answer(sender, "$vc_hall_raise_busy", ""); return; }
         var level = _building.Level;
         var next = level + 1;
         var places = TrophyPlaces();
@@ -996,7 +996,7 @@ public class TownHallModule : MonoBehaviour
             return;
         }
         // Needs are read again after the claim, because the food in storage may have changed.
-        if (_building.Storage.Claim() != StorageModule.Claimed.Yes) return; // busy; try next tick
+        if (_building.Storage.Claim() != StorageModule.Access.Ready) return; // busy; try next tick
 
         var needs = Needs();
         var arriving = Newcomers.HowMany(needs, NewcomerRules);

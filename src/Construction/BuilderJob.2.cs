@@ -470,7 +470,7 @@ namespace VikingColonies.Construction
             if (!Reach(store.transform)) { if (Trace) WhyForTest += "; walking to it (" + Utils.DistanceXZ(Citizen.transform.position, store.transform.position).ToString("0.0") + " m, door " + (Ai.UsingDoor ? 1 : 0) + ")"; return; }
             Ai.Idle();
             // Claimed like every other colony job, so a second builder waits its turn at a busy store rather than opening it.
-            if (store.Claim() != StorageModule.ClaimResult.Granted) { if (Trace) WhyForTest += "; its chest busy"; return; }
+            if (store.Claim() != StorageModule.Access.Ready) { if (Trace) WhyForTest += "; its chest busy"; return; }
             int got = 0;
             while (got < step.Amount && store.TryTakeItem(step.Item, Citizen.Carry, store == OwnStore, true, store == SiteStore)) got++;
             // The carry is saved and progress noted only when something came.

@@ -608,7 +608,7 @@ namespace VikingColonies.Construction
             if (!Reach(store.transform)) return true;
             Ai.Idle();           // takes at the store, not on the way
             // Taking waits until the store's claim is granted.
-            if (store.Claim() != StorageModule.ClaimResult.Taken) return true;
+            if (store.Claim() != StorageModule.Access.Ready) return true;
             var got = 0;
             // Items are taken one at a time, up to the step's amount, stopping at the first
             // failure. The hut's own store passes mine as true.

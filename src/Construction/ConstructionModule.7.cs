@@ -143,7 +143,7 @@ namespace VikingColonies.Construction
                 // The checks short-circuit in order: no chest, then not enough spare stock, then a
                 // claim that isn't Free, then a failed TakeAll. A claim is only tried once the
                 // stock suffices.
-                if (chest == null || !cost.All(item => have.TryGetValue(item.Key, out var n) && n >= item.Value) || chest.Claim() != ClaimResult.Free || !chest.TakeAll(cost))
+                if (chest == null || !cost.All(item => have.TryGetValue(item.Key, out var n) && n >= item.Value) || chest.Claim() != StorageModule.Access.Ready || !chest.TakeAll(cost))
                 {
                     var gone = new Dictionary<string, int>();
                     foreach (var item in cost)

@@ -48,7 +48,7 @@ namespace VikingColonies.Construction
                 return L("$vc_handover_none_in_bag");
 
             // Nothing has left the bag when this refuses.
-            if (chest.Claim() != ContainerClaim.Result.Claimed)
+            if (chest.Claim() != StorageModule.Access.Ready)
                 return L("$vc_handover_busy");
 
             // The hand records the counts actually taken, which can be lower than asked when
