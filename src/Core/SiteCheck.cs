@@ -66,17 +66,9 @@ namespace VikingColonies.Core
         /// <summary>
         /// The order matters: SortedSet lists Red by enum order, and Judge reports the first one.
         /// </summary>
-        Scanning, Water, TooSteep, TooHigh, Unbreakable, Ward, Grave, NoBuild, CantFloat,
+        Resource, Built,
 
-        Blocked, BlockedByHouse, HouseInTheWay, OtherBuilding, OtherSite, OwnPiece,
-
-        OutsideColony, NotYourColony, NeedsBuilderHut, SmeltersHutNeedsCamp2,
-
-        OnlyOneStorehouse, OnlyOneMeadHall, OnlyOneMinerHut, OnlyOneSmeltersHut,
-
-        NoRoomHere, RoomTooBig, Unsheltered, FloorTileRoof, ChestFacesWall, NoWayIn, RoomTaken,
-
-        RoomStacked, TooManyDoors, PartOfHut, NotYourHouse, NoBed, NoCauldronOrTable, NoOtherChest,
+        Slope, Unbuildable, Reach,
     }
 
     // Judge()'s reading of a site: one colour, and the clearing and tools it

@@ -7,6 +7,7 @@ using UnityEngine.UI;
 
 namespace VikingColonies.Core
 {
+    public enum SiteColour { Green, Yellow, Red }
     /// <summary>
     /// None is zero, so an unset lock reads as None rather than as a reason.
     /// </summary>

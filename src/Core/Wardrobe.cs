@@ -34,6 +34,22 @@ namespace VikingColonies.Core
             return jobId != null && s_byJob.TryGetValue(jobId, out w) ? w : s_rags;
         }
 
+        // The job's gear in every slot the settler's own armour leaves free,
+        // then the own armour.
+        public static string[] Merge(IEnumerable<KeyValuePair<string, string>> tradeBySlot,
+            IReadOnlyDictionary<string, string> armour)
+        {
+            var items = new List<string>();
+            // Slots the armour already fills drop the job's item. A null trade list leaves only
+            // the armour.
+            foreach (var taken in tradeBySlot ?? System.Linq.Enumerable.Empty<KeyValuePair<string, string>>())
+                if (armour == null || !armour.ContainsKey(taken.Key))
+                    items.Add(taken.Value);
+            if (armour != null)
+                items.AddRange(armour.Values);
+            return items.ToArray();
+        }
+
         // Every piece any of them wears.
         public static IEnumerable<string> AllItems
         {
