@@ -1,0 +1,109 @@
+using VikingColonies.Core;
+using Xunit;
+
+namespace VikingColonies.Tests
+{
+    /// <summary>Rules of Core L-Z that the lumberjack's and the builder's work rests on.</summary>
+    public class CoreRulesTests
+    {
+        // The lumberjack's catalog: what a prefab is, whether his axe can take it, and what
+        // he plants back where a tree stood.
+        private static TreeCatalog Meadows()
+        {
+            var catalog = new TreeCatalog();
+            catalog.AddTree("Beech1", 0, "Beech_Stub");
+            catalog.AddTree("FirTree", 0, "FirTree_Stub");
+            catalog.AddTree("Oak1", 2, "OakStub");
+            catalog.AddLog("BeechLog", 0);
+            catalog.AddStump("Beech_Stub", 0);
+            catalog.AddSapling("Beech_Sapling", "BeechSeeds", new[] { "Beech1" });
+            catalog.AddSapling("Oak_Sapling", "Acorn", new[] { "Oak1", "Beech1" }, seedOnly: false);
+            return catalog;
+        }
+
+        [Fact]
+        public void TreeCatalogTellsWhatATargetIsAndWhichToolTakesIt()
+        {
+            TreeCatalog catalog = Meadows();
+
+            Assert.Equal(ChopKind.Tree, catalog.KindOf("Beech1"));
+            Assert.Equal(ChopKind.Log, catalog.KindOf("BeechLog"));
+            Assert.Equal(ChopKind.Stump, catalog.KindOf("Beech_Stub"));
+            Assert.Equal(ChopKind.None, catalog.KindOf("Rock"));
+            Assert.Equal(ChopKind.None, catalog.KindOf(null));
+
+            Assert.True(catalog.CanChop("Beech1", 0));
+            Assert.False(catalog.CanChop("Oak1", 1));
+            Assert.True(catalog.CanChop("Oak1", 2));
+            Assert.False(catalog.CanChop("Rock", 9));
+            Assert.True(catalog.HasStump("Oak1"));
+        }
+
+        [Fact]
+        public void TreeCatalogFindsTheReplantForATreeOrItsStump()
+        {
+            TreeCatalog catalog = Meadows();
+
+            // The first sapling listed for a tree is the one planted back.
+            Assert.True(catalog.TryGetReplantForStump("Beech_Stub", out ReplantInfo beech));
+            Assert.Equal("Beech_Sapling", beech.Sapling);
+            Assert.Equal("BeechSeeds", beech.Seed);
+            Assert.False(catalog.TryGetReplantForStump("FirTree_Stub", out _));
+            Assert.True(catalog.IsCollectible("Acorn"));
+
+            // A sapling's tier is the highest of the trees it grows into; seed-only is kept.
+            SaplingInfo oak = catalog.Saplings[1];
+            Assert.Equal(2, oak.TreeTier);
+            Assert.False(oak.SeedOnly);
+            Assert.True(catalog.Saplings[0].SeedOnly);
+        }
+
+        [Fact]
+        public void SwingTrackerTurnsDirectDamageOnAfterFourEmptySwingsOnAnOwnTarget()
+        {
+            var swings = new SwingTracker();
+            SwingOutcome outcome = default;
+            for (int i = 0; i < SwingTracker.SwingsBeforeDirectDamage; i++)
+                outcome = swings.OnSwingFinished(targetDamaged: false, targetIsMine: true, directDamageOn: false);
+
+            Assert.True(outcome.EnableDirectDamage);
+            Assert.True(outcome.ApplyDirectHit);
+            Assert.False(outcome.GiveUp);
+
+            // Not on a target that isn't his.
+            var other = new SwingTracker();
+            for (int i = 0; i < SwingTracker.SwingsBeforeDirectDamage; i++)
+                outcome = other.OnSwingFinished(false, targetIsMine: false, directDamageOn: false);
+            Assert.False(outcome.EnableDirectDamage);
+        }
+
+        [Fact]
+        public void SwingTrackerGivesUpAfterTwelveSwingsWithoutDamageAndStartsOverOnDamage()
+        {
+            var swings = new SwingTracker();
+            SwingOutcome outcome = default;
+            // Swings that hit something else count toward giving up, not toward direct damage.
+            for (int i = 0; i < SwingTracker.SwingsBeforeGivingUp - 1; i++)
+            {
+                outcome = swings.OnSwingFinished(false, true, false, hitSomethingElse: true);
+                Assert.False(outcome.EnableDirectDamage);
+            }
+            Assert.False(outcome.GiveUp);
+            Assert.True(swings.OnSwingFinished(false, true, false, true).GiveUp);
+
+            // A swing that damages the target starts the count over.
+            outcome = swings.OnSwingFinished(targetDamaged: true, targetIsMine: true, directDamageOn: false);
+            Assert.False(outcome.GiveUp);
+            Assert.Equal(0, swings.SwingsWithoutDamage);
+        }
+
+        [Fact]
+        public void TriggerHitIsAddedOnlyWhenTheTargetWasMissed()
+        {
+            Assert.True(SwingTracker.ShouldHitAtTrigger(directDamageOn: true, hitTarget: false));
+            Assert.True(SwingTracker.ShouldHitAtTrigger(false, false, hitOther: true));
+            Assert.False(SwingTracker.ShouldHitAtTrigger(true, hitTarget: true));
+            Assert.False(SwingTracker.ShouldHitAtTrigger(false, false));
+        }
+    }
+}
