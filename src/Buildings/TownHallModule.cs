@@ -518,6 +518,63 @@ public class TownHallModule : MonoBehaviour
         zdo.Set(RaiseAllKey, list.Encode());
     }
 
+    private const string VictoryKey = "vc_victory";
+    private const string YuleKey = "vc_yule";
+
+    /// <summary>The date a test world keeps Yule by (set by vc_yule); a test world without one has no Yule.</summary>
+    internal static System.DateTime? YuleTestDate;
+
+    /// <summary>Raised to have every hall decide its Yule again now, not only when the day changes.</summary>
+    internal static int YuleDecideAgain;
+    private int _yuleDecidedFor = -1;
+    private int _yuleDecidedDay = -1;
+
+    /// <summary>The world's clock in seconds.</summary>
+    public static double WorldNow => Now;
+
+    /// <summary>The colony's boss victory as this hall keeps it, null before the hall has one.</summary>
+    public VictoryState VictoryNow => _nview != null && _nview.IsValid() ? VictoryState.Decode(_nview.GetZDO().GetString(VictoryKey, "")) : null;
+
+    /// <summary>The colony's Yule as this hall keeps it, null while there is none.</summary>
+    public YuleState YuleNow => _nview != null && _nview.IsValid() ? YuleState.Decode(_nview.GetZDO().GetString(YuleKey, "")) : null;
+
+    public static VictoryState VictoryOf(string colonyId) => HallOf(colonyId)?.VictoryNow;
+
+    public static YuleState YuleOf(string colonyId) => HallOf(colonyId)?.YuleNow;
+
+    private static TownHallModule HallOf(string colonyId)
+    {
+        var hall = string.IsNullOrEmpty(colonyId) ? null : ColonyBuilding.FindTownHall(colonyId);
+        return hall != null ? hall.GetComponent<TownHallModule>() : null;
+    }
+
+    /// <summary>The player a victory's homecoming names, while he is in the world.</summary>
+    public static Player HeroOf(VictoryState victory)
+    {
+        if (victory == null || victory.Name.Length == 0) return null;
+        return Player.GetAllPlayers().FirstOrDefault(p => p != null && VictoryState.Clean(p.GetPlayerName()) == victory.Name);
+    }
+
+    /// <summary>The owner's daily look at the colony's feasts: the victory's wait and feast day move on, and the
+    /// Yule's nights are decided once a day (or again when asked).</summary>
+    private void DecideFeasts()
+    {
+        if (EnvMan.instance == null || ZNet.instance == null) return;
+        var zdo = _nview.GetZDO();
+        var day = EnvMan.instance.GetDay(Now);
+        double fraction = EnvMan.instance.GetDayFraction();
+        var victory = VictoryNow;
+        var next = victory == null ? Victory.FirstTick() : Victory.Tick(victory, day, fraction);
+        if (next != null && (victory == null || next.Encode() != victory.Encode())) zdo.Set(VictoryKey, next.Encode());
+        if (day == _yuleDecidedDay && _yuleDecidedFor == YuleDecideAgain) return;
+        _yuleDecidedDay = day;
+        _yuleDecidedFor = YuleDecideAgain;
+        var yule = YuleNow;
+        var decided = Yule.Decide(yule, day, System.DateTime.Now, TestWorlds.IsTestWorld(ZNet.instance.GetWorldName()), YuleTestDate, true, fraction);
+        var text = decided != null ? decided.Encode() : "";
+        if (text != zdo.GetString(YuleKey, "")) zdo.Set(YuleKey, text);
+    }
+
     /// <summary>One creative change to the hall (the owner applies it).</summary>
     public void RequestCreative(HallCreativeAction action, int value)
     {
@@ -760,6 +817,7 @@ public class TownHallModule : MonoBehaviour
         if (Founded) TrackRaid();
         if (Founded) TrackBoss();
         if (Founded) CheckFallen();
+        if (Founded) DecideFeasts();
         // The roster is refreshed even before founding, so it always reflects the citizens loaded
         // now.
         RefreshRoster();
