@@ -391,10 +391,10 @@ namespace VikingColonies.Buildings
                            : ReachLoaded();
                 }
                 var gone = Tracker(_areaGone, postId).Observe(post != null
-                    ? Presence.Held
-                    : (loaded ? Presence.Missing : Presence.Unknown));
+                    ? Presence.Present
+                    : (loaded ? Presence.Gone : Presence.Unknown));
                 var notNamed = Tracker(_areaNotNamed, postId).Observe(post == null ? Presence.Unknown
-                    : (post.HutId == mine ? Presence.Held : Presence.Missing));
+                    : (post.HutId == mine ? Presence.Present : Presence.Gone));
                 if (!AreaKeeping.HutKeeps(post != null, post != null ? post.HutId : "", mine, loaded, gone, notNamed))
                     DropArea(postId, post != null ? "it names '" + post.HutId + "' now" : "its first post is gone");
             }

@@ -70,7 +70,7 @@ namespace VikingColonies.Construction
                 // Candidates are laid out beside the piece along that outward direction at 2. The
                 // colony's fires and the doors are passed in, and the way is checked from the
                 // citizen; centre is also passed to the pick.
-                return Stand.Pick(new StandAsk
+                return Ai.Stand.Pick(new StandAsk
                 {
                     Anchor = new Vec3(piece.x, ZoneSystem.instance.GetGroundHeight(piece), piece.z),
                     Candidates = StandCandidates.BesidePiece(piece.V(), d.V(), 2f),

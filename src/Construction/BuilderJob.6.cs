@@ -402,7 +402,7 @@ namespace VikingColonies.Construction
                         out carried, out levelWanted);
                     // A missing or weak tool adds a need and moves on to the next thing. Only a
                     // need for a higher hut level passes its level along; the others pass 0.
-                    if (need != ToolNeed.Good)
+                    if (need != ToolNeed.Ready)
                     {
                         needs.Add(NeedText(need, kind.Value, thing.Tier, levelWanted, ThingName(thing)),
                             need == ToolNeed.HutLevel ? levelWanted : 0);

@@ -524,11 +524,11 @@ namespace VikingColonies.Construction
                 }
 
                 // From the tools in the stores, ForLevel tells whether the hut level or the item
-                // itself is what's lacking; any answer but None becomes a request, with
+                // itself is what's lacking; any answer but Ready becomes a request, with
                 // neededLevel used in the hut-level text.
                 ToolNeed choice = ToolChoice.ForLevel(BuilderTools.AtHand(ColonyStores()), kind, tier, Level,
                     out ToolInfo skipped, out int neededLevel);
-                if (choice != ToolNeed.None)
+                if (choice != ToolNeed.Ready)
                 {
                     PutToolAway();
                     SayNeeds(NeedText(choice, kind, tier, neededLevel));
