@@ -97,6 +97,20 @@ public class ColonyBuilding : MonoBehaviour
     /// <summary>True for a storehouse.</summary>
     public bool IsStorehouse => TypeId == "storehouse";
 
+    /// <summary>True for a mead hall.</summary>
+    public bool IsMeadHall => TypeId == BuildingTypes.MeadHallId;
+
+    /// <summary>The level the hut works as: its built level, or less while a house's rooms fall short of it
+    /// (ConstructionModule.LookAtHouse keeps that in "vc_house_works", 0 while the built level holds).</summary>
+    public int WorkLevel
+    {
+        get
+        {
+            int works = Zdo?.GetInt("vc_house_works", 0) ?? 0;
+            return works > 0 ? System.Math.Min(works, Level) : Level;
+        }
+    }
+
     /// <summary>This structure's storage module, or null for one that holds nothing itself.</summary>
     public StorageModule Storage { get; private set; }
 
