@@ -34,6 +34,10 @@ public class TownHallModule : MonoBehaviour
     private const string RpcRaise = "vc_RaiseHall";
     private const string RpcRaiseResult = "vc_RaiseHallResult";
     private const string RpcCreativeHall = "vc_CreativeHall";
+    private const string RpcRaiseAll = "vc_RaiseAll";
+    private const string RpcRaiseAllResult = "vc_RaiseAllResult";
+    private const string RaiseAllKey = "vc_raise_all";
+    private const string RaiseWaitKey = "vc_raise_wait";
 
     private ColonyBuilding _building;
     private ZNetView _nview;
@@ -219,6 +223,8 @@ public class TownHallModule : MonoBehaviour
             _nview.Register<int>(RpcRaise, RPC_Raise);
             _nview.Register<string, string>(RpcRaiseResult, RPC_RaiseResult);
             _nview.Register<int, int>(RpcCreativeHall, RPC_CreativeHall);
+            _nview.Register<bool>(RpcRaiseAll, RPC_RaiseAll);
+            _nview.Register<string, string>(RpcRaiseAllResult, RPC_RaiseResult);
             _nview.Register<string>(RpcFallen, RPC_Fallen);
 
             var wear = GetComponent<WearNTear>();
@@ -384,7 +390,7 @@ public class TownHallModule : MonoBehaviour
         var storage = _building.Storage;
         // Claiming the hall's storage first keeps the materials from being spent by another taker
         // while they are checked and taken.
-        if (storage == null || storage.Claim() != StorageModule.Claimed.Yes) { Answer(sender, "$vc_hall_raise_busy", ""); return; }
+        if (storage == null || storage.Claim() != StorageModule.Access.Ready) { Answer(sender, "$vc_hall_raise_busy", ""); return; }
         var level = _building.Level;
         var next = level + 1;
         var places = TrophyPlaces();
@@ -408,6 +414,165 @@ public class TownHallModule : MonoBehaviour
         ApplyLevel();
         GetComponent<ConstructionModule>()?.CampSoon();
         Answer(sender, "$vc_hall_raised_you", next.ToString());
+    }
+
+    private float _raiseAllTimer;
+
+    /// <summary>The colony's huts a raise-every-hut run may raise: every loaded site of the colony but the camp.</summary>
+    public static List<ConstructionModule> RaiseSitesOf(string colonyId) =>
+        ConstructionModule.All.Where(s => s != null && s.IsValid && s.Building != null && !string.IsNullOrEmpty(colonyId)
+            && s.Building.ColonyId == colonyId && !s.IsCamp).ToList();
+
+    /// <summary>The running raise-every-hut list, null while none runs.</summary>
+    public RaiseList RaiseListNow => _nview != null && _nview.IsValid() ? RaiseList.Decode(_nview.GetZDO().GetString(RaiseAllKey, "")) : null;
+
+    /// <summary>Why the run waits now (a text token), empty while it doesn't.</summary>
+    public string RaiseWaitReason => _nview != null && _nview.IsValid() ? _nview.GetZDO().GetString(RaiseWaitKey, "") : "";
+
+    /// <summary>Starts or stops raising every hut of the colony to the level the hall allows (the owner runs it).</summary>
+    public void RequestRaiseAll(bool start)
+    {
+        if (_nview != null && _nview.IsValid() && _building != null) _nview.InvokeRPC(RpcRaiseAll, start);
+    }
+
+    private void RPC_RaiseAll(long sender, bool start)       // the hall's owner, the one copy that writes
+    {
+        if (_nview == null || !_nview.IsValid() || _building == null || !_nview.IsOwner()) return;
+        // The answer goes back to the one who asked, the way a raise's does.
+        void Tell(string token, string arg = "")
+        {
+            if (sender == ZNet.GetUID() || sender == 0) RPC_RaiseResult(sender, token, arg);
+            else _nview.InvokeRPC(sender, RpcRaiseAllResult, token, arg);
+        }
+        if (!ColonyPermissions.SenderMayManage(_building, sender)) { Tell("$vc_raiseall_not_yours"); return; }
+        var zdo = _nview.GetZDO();
+        zdo.Set(RaiseWaitKey, "");
+        if (!start)
+        {
+            zdo.Set(RaiseAllKey, "");
+            Log.Info($"Colony {_building.ColonyId}: raising every hut stopped by {sender}");
+            Tell("$vc_raiseall_stopped");
+            return;
+        }
+        var level = HallRules.PerksOf(_building.ColonyId).HutCap;
+        var list = RaiseAll.Make(level, RaiseSitesOf(_building.ColonyId).Where(s => s.IsBuilt).Select(RaiseHutOf));
+        zdo.Set(RaiseAllKey, list.Encode());
+        _raiseAllTimer = 0f;
+        Log.Info($"Colony {_building.ColonyId}: raising every hut to level {level}: {list.Encode()}");
+        Tell("$vc_raiseall_started", level.ToString());
+    }
+
+    /// <summary>A site as the raise-every-hut rules see it.</summary>
+    private RaiseHut RaiseHutOf(ConstructionModule site) => new RaiseHut
+    {
+        Id = site.Building.Id,
+        IsBuilderHut = site.Building.TypeId == "builder_hut",
+        Level = site.Building.Level,
+        Distance = Vector3.Distance(site.transform.position, transform.position),
+        OpenOrder = site.Order != null && site.Order.State != BuildState.Done,
+        CanGoUp = site.HasNextDesign && site.UpgradeCheck() == UpgradeLock.None,
+        Gone = site.IsTakingDown,
+        Took = site.RaiseOrdersTaken,
+    };
+
+    /// <summary>One pass of a running raise-every-hut list: drops the huts done with, orders the next one whose
+    /// site isn't red, and notes why it waits.</summary>
+    private void RaiseAllPass()
+    {
+        var zdo = _nview.GetZDO();
+        var list = RaiseList.Decode(zdo.GetString(RaiseAllKey, ""));
+        if (list == null) return;
+        var sites = RaiseSitesOf(_building.ColonyId).GroupBy(s => s.Building.Id).ToDictionary(g => g.Key, g => g.First());
+        var huts = new Dictionary<string, RaiseHut>();
+        RaiseHut Hut(string id)
+        {
+            if (huts.TryGetValue(id, out var known)) return known;
+            return huts[id] = sites.TryGetValue(id, out var site) ? RaiseHutOf(site) : null;
+        }
+        list = RaiseAll.Update(list, Hut);
+        if (list.Huts.Count == 0)
+        {
+            zdo.Set(RaiseAllKey, "");
+            zdo.Set(RaiseWaitKey, "");
+            Log.Info($"Colony {_building.ColonyId}: every hut is raised to level {list.Level}");
+            return;
+        }
+        // Only one order at a time: the next waits while one the list gave is still open.
+        var wait = "";
+        var next = list.Huts.Any(h => h.Asked > 0 && Hut(h.Id) != null && Hut(h.Id).OpenOrder) ? "" : RaiseAll.Next(list, Hut, id =>
+        {
+            var preview = sites[id].PreviewUpgrade();
+            if (preview == null || preview.Site.Colour != SiteColour.Red) return false;
+            if (wait.Length == 0) wait = SiteText.RedToken(preview.Site.Red);
+            return true;
+        });
+        if (next.Length > 0)
+        {
+            var site = sites[next];
+            var target = site.Building.Level + 1;
+            RaiseAll.Asked(list, next, target, site.RaiseOrdersTaken);
+            site.RequestRaiseAllOrder(target);
+            Log.Info($"Colony {_building.ColonyId}: raising every hut: {site.Building.TypeId} {next} to level {target}");
+        }
+        zdo.Set(RaiseWaitKey, wait);
+        zdo.Set(RaiseAllKey, list.Encode());
+    }
+
+    private const string VictoryKey = "vc_victory";
+    private const string YuleKey = "vc_yule";
+
+    /// <summary>The date a test world keeps Yule by (set by vc_yule); a test world without one has no Yule.</summary>
+    internal static System.DateTime? YuleTestDate;
+
+    /// <summary>Raised to have every hall decide its Yule again now, not only when the day changes.</summary>
+    internal static int YuleDecideAgain;
+    private int _yuleDecidedFor = -1;
+    private int _yuleDecidedDay = -1;
+
+    /// <summary>The world's clock in seconds.</summary>
+    public static double WorldNow => Now;
+
+    /// <summary>The colony's boss victory as this hall keeps it, null before the hall has one.</summary>
+    public VictoryState VictoryNow => _nview != null && _nview.IsValid() ? VictoryState.Decode(_nview.GetZDO().GetString(VictoryKey, "")) : null;
+
+    /// <summary>The colony's Yule as this hall keeps it, null while there is none.</summary>
+    public YuleState YuleNow => _nview != null && _nview.IsValid() ? YuleState.Decode(_nview.GetZDO().GetString(YuleKey, "")) : null;
+
+    public static VictoryState VictoryOf(string colonyId) => HallOf(colonyId)?.VictoryNow;
+
+    public static YuleState YuleOf(string colonyId) => HallOf(colonyId)?.YuleNow;
+
+    private static TownHallModule HallOf(string colonyId)
+    {
+        var hall = string.IsNullOrEmpty(colonyId) ? null : ColonyBuilding.FindTownHall(colonyId);
+        return hall != null ? hall.GetComponent<TownHallModule>() : null;
+    }
+
+    /// <summary>The player a victory's homecoming names, while he is in the world.</summary>
+    public static Player HeroOf(VictoryState victory)
+    {
+        if (victory == null || victory.Name.Length == 0) return null;
+        return Player.GetAllPlayers().FirstOrDefault(p => p != null && VictoryState.Clean(p.GetPlayerName()) == victory.Name);
+    }
+
+    /// <summary>The owner's daily look at the colony's feasts: the victory's wait and feast day move on, and the
+    /// Yule's nights are decided once a day (or again when asked).</summary>
+    private void DecideFeasts()
+    {
+        if (EnvMan.instance == null || ZNet.instance == null) return;
+        var zdo = _nview.GetZDO();
+        var day = EnvMan.instance.GetDay(Now);
+        double fraction = EnvMan.instance.GetDayFraction();
+        var victory = VictoryNow;
+        var next = victory == null ? Victory.FirstTick() : Victory.Tick(victory, day, fraction);
+        if (next != null && (victory == null || next.Encode() != victory.Encode())) zdo.Set(VictoryKey, next.Encode());
+        if (day == _yuleDecidedDay && _yuleDecidedFor == YuleDecideAgain) return;
+        _yuleDecidedDay = day;
+        _yuleDecidedFor = YuleDecideAgain;
+        var yule = YuleNow;
+        var decided = Yule.Decide(yule, day, System.DateTime.Now, TestWorlds.IsTestWorld(ZNet.instance.GetWorldName()), YuleTestDate, true, fraction);
+        var text = decided != null ? decided.Encode() : "";
+        if (text != zdo.GetString(YuleKey, "")) zdo.Set(YuleKey, text);
     }
 
     /// <summary>One creative change to the hall (the owner applies it).</summary>
@@ -634,6 +799,12 @@ public class TownHallModule : MonoBehaviour
         _timer -= Time.deltaTime;
         // A dirty roster skips the wait, so a spawn, hire, fire or bring-back shows in the roster
         // on the next frame and not up to three seconds later.
+        _raiseAllTimer -= Time.deltaTime;
+        if (_raiseAllTimer <= 0f)
+        {
+            _raiseAllTimer = RaiseAll.PassSeconds;
+            RaiseAllPass();
+        }
         if (_timer > 0f && !_rosterDirty) return;
         _timer = TickSeconds;
         _ticksSinceLoad++;
@@ -646,6 +817,7 @@ public class TownHallModule : MonoBehaviour
         if (Founded) TrackRaid();
         if (Founded) TrackBoss();
         if (Founded) CheckFallen();
+        if (Founded) DecideFeasts();
         // The roster is refreshed even before founding, so it always reflects the citizens loaded
         // now.
         RefreshRoster();
@@ -882,7 +1054,7 @@ public class TownHallModule : MonoBehaviour
             return;
         }
         // Needs are read again after the claim, because the food in storage may have changed.
-        if (_building.Storage.Claim() != StorageModule.Claimed.Yes) return; // busy; try next tick
+        if (_building.Storage.Claim() != StorageModule.Access.Ready) return; // busy; try next tick
 
         var needs = Needs();
         var arriving = Newcomers.HowMany(needs, NewcomerRules);

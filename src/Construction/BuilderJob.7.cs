@@ -291,7 +291,6 @@ namespace VikingColonies.Construction
         /// Done lets the next pass be planned, LookAgain makes the caller wait and settle again,
         /// and NeverRose ends the passes.
         /// </summary>
-        enum RaiseSettle { Done, LookAgain, NeverRose }
 
         // The spots raised in the last pass: where the ground didn't rise, the stone comes
         // back - after one more look. If none of it rose, the site is built as it stands
@@ -525,11 +524,11 @@ namespace VikingColonies.Construction
                 }
 
                 // From the tools in the stores, ForLevel tells whether the hut level or the item
-                // itself is what's lacking; any answer but None becomes a request, with
+                // itself is what's lacking; any answer but Ready becomes a request, with
                 // neededLevel used in the hut-level text.
                 ToolNeed choice = ToolChoice.ForLevel(BuilderTools.AtHand(ColonyStores()), kind, tier, Level,
                     out ToolInfo skipped, out int neededLevel);
-                if (choice != ToolNeed.None)
+                if (choice != ToolNeed.Ready)
                 {
                     PutToolAway();
                     SayNeeds(NeedText(choice, kind, tier, neededLevel));
