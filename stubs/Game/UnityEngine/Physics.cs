@@ -295,12 +295,12 @@ namespace UnityEngine
                     }
                     return false;
                 }
-                case BoxCollider box:
+                case Collider box when box.AsBox(out var boxCenter, out var boxSize):
                 {
                     var t = box.transform;
                     var s = t.lossyScale;
-                    var boxHalf = Vector3.Scale(box.size * 0.5f, new Vector3(MathF.Abs(s.x), MathF.Abs(s.y), MathF.Abs(s.z)));
-                    return BoxesOverlap(center, halfExtents, orientation, t.TransformPoint(box.center), boxHalf, t.rotation);
+                    var boxHalf = Vector3.Scale(boxSize * 0.5f, new Vector3(MathF.Abs(s.x), MathF.Abs(s.y), MathF.Abs(s.z)));
+                    return BoxesOverlap(center, halfExtents, orientation, t.TransformPoint(boxCenter), boxHalf, t.rotation);
                 }
                 case GroundCollider ground:
                 {
