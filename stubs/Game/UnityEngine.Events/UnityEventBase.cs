@@ -8,6 +8,13 @@ namespace UnityEngine.Events
     {
         internal readonly List<Delegate> listeners = new List<Delegate>();
 
+        /// <summary>
+        /// The component the event was made for. A copy of the component (Instantiate) first
+        /// shares its original's event; seeing another owner, it makes its own, as listeners
+        /// added at run time are not copied.
+        /// </summary>
+        internal object owner;
+
         public void RemoveAllListeners() => listeners.Clear();
 
         public int GetPersistentEventCount() => 0;

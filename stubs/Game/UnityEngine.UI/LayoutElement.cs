@@ -1,0 +1,22 @@
+// Stand-in for UnityEngine.UI.LayoutElement: a control's wishes to a layout group; layout does nothing.
+using UnityEngine.EventSystems;
+
+namespace UnityEngine.UI
+{
+    public class LayoutElement : UIBehaviour
+    {
+        public bool ignoreLayout { get; set; }
+
+        public float minWidth { get; set; } = -1f;
+
+        public float minHeight { get; set; } = -1f;
+
+        public float preferredWidth { get; set; } = -1f;
+
+        public float preferredHeight { get; set; } = -1f;
+
+        public float flexibleWidth { get; set; } = -1f;
+
+        public float flexibleHeight { get; set; } = -1f;
+    }
+}
