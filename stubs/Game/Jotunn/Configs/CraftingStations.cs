@@ -1,0 +1,10 @@
+// Stand-in for Jotunn.Configs.CraftingStations: the prefab names of the game's crafting stations.
+namespace Jotunn.Configs
+{
+    public static class CraftingStations
+    {
+        public const string None = "";
+        public const string Workbench = "piece_workbench";
+        public const string Forge = "forge";
+    }
+}

@@ -1,0 +1,11 @@
+// Stand-in for Jotunn.Configs.PieceCategories: the names of the build menu's tabs.
+namespace Jotunn.Configs
+{
+    public static class PieceCategories
+    {
+        public const string Misc = "Misc";
+        public const string Crafting = "Crafting";
+        public const string Building = "Building";
+        public const string Furniture = "Furniture";
+    }
+}

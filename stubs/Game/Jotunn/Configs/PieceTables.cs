@@ -1,0 +1,10 @@
+// Stand-in for Jotunn.Configs.PieceTables: the names of the game's build tools' piece tables.
+namespace Jotunn.Configs
+{
+    public static class PieceTables
+    {
+        public const string Hammer = "Hammer";
+        public const string Cultivator = "Cultivator";
+        public const string Hoe = "Hoe";
+    }
+}
