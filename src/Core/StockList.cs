@@ -1,4 +1,6 @@
+using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 
 namespace VikingColonies.Core;
 
@@ -221,6 +223,108 @@ public sealed class StockList
         int by = wholeStack ? System.Math.Max(1, stackSize) : StepBy;
         // Stepping down from 5 by 5 lands on 1, not 0, so a line never goes away by stepping.
         return Clamp(up ? amount + by : amount - by);
+    }
+
+    /// <summary>One row's tick: on keeps it at amount, off drops the row. Nothing to drop is a no-op.</summary>
+    public bool Tick(string item, bool on, int amount, int max)
+    {
+        if (on)
+        {
+            // Ticking on a row that is already listed returns false and leaves its amount as
+            // it was.
+            return Add(item, amount, max);
+        }
+        if (Kept(item) == 0)
+        {
+            return false;
+        }
+        Remove(item);
+        return true;
+    }
+
+    /// <summary>A tick can be clicked only when the building may be managed, and the list is not full or its row is already there.</summary>
+    public static bool TickUsable(bool kept, bool full, bool mayManage)
+    {
+        // A ticked row can always be unticked when managing is allowed; an unticked row can be
+        // ticked only while the list has space.
+        return mayManage && (kept || !full);
+    }
+
+    /// <summary>What the + offers: the colony's items in order, then the carried items that stack, then those already shown.</summary>
+    public static IEnumerable<string> AddChoices(IEnumerable<string> colony, IEnumerable<BagItem> bag, IEnumerable<string> shown = null)
+    {
+        // One set spans all three sources, so a name appears once, at its first place; the
+        // method yields lazily, so nothing is read until the caller enumerates it.
+        var seen = new HashSet<string>();
+        foreach (var c in colony ?? Enumerable.Empty<string>())
+        {
+            if (!string.IsNullOrEmpty(c) && seen.Add(c))
+            {
+                yield return c;
+            }
+        }
+        foreach (var b in bag ?? Enumerable.Empty<BagItem>())
+        {
+            // Carried items with MaxStack 1 are left out, since only stacking items may be
+            // carried.
+            if (b.MaxStack > 1 && !string.IsNullOrEmpty(b.Name) && seen.Add(b.Name))
+            {
+                yield return b.Name;
+            }
+        }
+        // Names already shown are added last, so a listed row stays choosable even when
+        // nothing in the colony or the bag holds it now.
+        foreach (var s in shown ?? Enumerable.Empty<string>())
+        {
+            if (!string.IsNullOrEmpty(s) && seen.Add(s))
+            {
+                yield return s;
+            }
+        }
+    }
+
+    /// <summary>An entry belongs to the owner only when it is marked with the owner's id; an unmarked entry belongs to no one.</summary>
+    public static bool ByEntry(long markedBy, long owner)
+    {
+        // An id of 0 means unmarked, so it never matches, even an owner id of 0.
+        return markedBy != 0 && markedBy == owner;
+    }
+
+    /// <summary>Sets a row from a typed amount: zero or less drops it, and onlyIfNew leaves existing rows alone.</summary>
+    public bool SetEntry(string item, int amount, int max, bool onlyIfNew = false)
+    {
+        if (string.IsNullOrEmpty(item))
+        {
+            return false;
+        }
+        var had = Kept(item);
+        // onlyIfNew guards only against changing an existing row's amount; an amount of zero
+        // or less still drops the row.
+        if (onlyIfNew && amount > 0 && had > 0)
+        {
+            return false;
+        }
+        if (amount <= 0)
+        {
+            if (had == 0)
+            {
+                return false;
+            }
+            Remove(item);
+            return true;
+        }
+        if (had == 0)
+        {
+            return Add(item, amount, max);
+        }
+        // Comparing with the clamped amount means typing 1200 into a row already at 999
+        // reports no change.
+        if (had == Clamp(amount))
+        {
+            return false;
+        }
+        SetAmount(item, amount);
+        return true;
     }
 
     private static int Clamp(int amount)
