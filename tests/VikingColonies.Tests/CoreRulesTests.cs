@@ -6,6 +6,44 @@ namespace VikingColonies.Tests
     /// <summary>Rules of Core L-Z that the lumberjack's and the builder's work rests on.</summary>
     public class CoreRulesTests
     {
+        [Fact]
+        public void LumberjackChopsCarriesHomeAndWaits()
+        {
+            var working = new LumberjackSituation { HasHall = true, CarryCapacity = 20, HasChopTarget = true };
+            Assert.Equal(LumberjackAction.Chop, LumberjackBrain.Decide(working));
+
+            // A full load goes home; seeds kept for a planting spot are not counted as load.
+            working.CarryTotal = 20;
+            Assert.Equal(LumberjackAction.Deposit, LumberjackBrain.Decide(working));
+            working.ReservedSeeds = 5;
+            Assert.Equal(LumberjackAction.Chop, LumberjackBrain.Decide(working));
+
+            // A full store stops him only while he carries wood; the night sends him home.
+            working.StorageFull = true;
+            Assert.Equal(LumberjackAction.WaitStorageFull, LumberjackBrain.Decide(working));
+            working.StorageFull = false;
+            working.IsNight = true;
+            Assert.Equal(LumberjackAction.Deposit, LumberjackBrain.Decide(working));
+
+            Assert.Equal(LumberjackAction.Unemployed, LumberjackBrain.Decide(new LumberjackSituation { HasChopTarget = true }));
+            Assert.Equal(LumberjackAction.WaitNoTrees, LumberjackBrain.Decide(new LumberjackSituation { HasHall = true, CarryCapacity = 20 }));
+        }
+
+        [Fact]
+        public void LumberjackWithEnoughWoodOnlyPlantsAndTidiesLeftovers()
+        {
+            var s = new LumberjackSituation
+            {
+                HasHall = true, CarryCapacity = 20, EnoughWood = true, HasChopTarget = true,
+                PlantSpotPending = true, HasSeedForPlantSpot = true,
+            };
+            Assert.Equal(LumberjackAction.Plant, LumberjackBrain.Decide(s));
+            s.ReplantBlocked = true;
+            Assert.Equal(LumberjackAction.WaitEnoughWood, LumberjackBrain.Decide(s));
+            s.ChopTargetIsLeftover = true;
+            Assert.Equal(LumberjackAction.Chop, LumberjackBrain.Decide(s));
+        }
+
         // The lumberjack's catalog: what a prefab is, whether his axe can take it, and what
         // he plants back where a tree stood.
         private static TreeCatalog Meadows()
