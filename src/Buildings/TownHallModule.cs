@@ -1022,6 +1022,10 @@ public class TownHallModule : MonoBehaviour
         if (!TownHallLevels.BossNews(heard, fell)) return;
         zdo.Set("vc_boss_heard", fell);
         Record("bossfell", fell);
+        // The colony waits for the one who beat it to come home; a hall that has no victory yet
+        // (a new camp) starts no party for a boss beaten before it.
+        var waiting = Victory.News(VictoryNow, fell, EnvMan.instance != null ? EnvMan.instance.GetDay(Now) : 0);
+        if (waiting != null) zdo.Set(VictoryKey, waiting.Encode());
         Log.Event($"Colony {_building.ColonyId}: word came that {fell} has fallen");
     }
 
