@@ -26,7 +26,7 @@ namespace VikingColonies.Core
         /// Cells are unit squares centred on integer points, so the box runs from x0-0.5 to x1+0.5:
         /// cells -2 to 1 give half 2 and centre -0.5.
         /// </summary>
-        public RoomOutline(RoomShape shape, float margin = 0f, IReadOnlyList<Vec3> waysOut = null)
+        public RoomOutline(RoomShape shape, float margin, IReadOnlyList<Vec3> waysOut = null)
             : base(BoxMiddle(shape), Quat.Yaw(shape.Yaw), BoxHalf(shape, true) + Math.Max(0f, margin), BoxHalf(shape, false) + Math.Max(0f, margin))
         {
             Shape = shape;
