@@ -14,6 +14,18 @@ namespace UnityEngine
 
         public bool isSupported => true;
 
+        /// <summary>A placeholder shader declares no properties unless some are added to it.</summary>
+        internal readonly List<(string name, UnityEngine.Rendering.ShaderPropertyType type)> properties =
+            new List<(string, UnityEngine.Rendering.ShaderPropertyType)>();
+
+        public int GetPropertyCount() => properties.Count;
+
+        public string GetPropertyName(int propertyIndex) => properties[propertyIndex].name;
+
+        public UnityEngine.Rendering.ShaderPropertyType GetPropertyType(int propertyIndex) => properties[propertyIndex].type;
+
+        public int FindPropertyIndex(string propertyName) => properties.FindIndex(p => p.name == propertyName);
+
         /// <summary>Any shader name is answered with a placeholder of that name.</summary>
         public static Shader Find(string name)
         {
