@@ -27,6 +27,8 @@ namespace UnityEngine.UI
             set
             {
                 m_ScaleFactor = Mathf.Max(0.01f, value);
+                var canvas = GetComponent<Canvas>();
+                if (canvas != null) canvas.scaleFactor = m_ScaleFactor;
             }
         }
     }

@@ -35,6 +35,8 @@ namespace UnityEngine.UI
 
         public RectTransform rectTransform => transform as RectTransform;
 
+        public Canvas canvas => GetComponentInParent<Canvas>();
+
         public int depth => -1;
 
         public virtual void SetAllDirty() { }
