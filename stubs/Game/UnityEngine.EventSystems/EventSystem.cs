@@ -20,9 +20,20 @@ namespace UnityEngine.EventSystems
 
         private int m_LastStickY;
 
+        /// <summary>
+        /// The scene's event system. The game's scene always holds one; when nothing has made one
+        /// yet, the first ask makes it.
+        /// </summary>
         public static EventSystem current
         {
-            get => s_current != null ? s_current : null;
+            get
+            {
+                if (s_current == null && s_systems.Count == 0)
+                {
+                    new GameObject("EventSystem").AddComponent<EventSystem>();
+                }
+                return s_current != null ? s_current : null;
+            }
             set
             {
                 s_current = value;
