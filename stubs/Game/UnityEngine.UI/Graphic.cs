@@ -9,6 +9,8 @@ namespace UnityEngine.UI
         /// <summary>Every graphic made, in order, for the event system's raycasts.</summary>
         private static readonly List<Graphic> s_made = new List<Graphic>();
 
+        private CanvasRenderer m_CanvasRenderer;
+
         protected Graphic()
         {
             s_made.Add(this);
@@ -36,6 +38,18 @@ namespace UnityEngine.UI
         public RectTransform rectTransform => transform as RectTransform;
 
         public Canvas canvas => GetComponentInParent<Canvas>();
+
+        public CanvasRenderer canvasRenderer
+        {
+            get
+            {
+                if (m_CanvasRenderer == null)
+                {
+                    m_CanvasRenderer = GetComponent<CanvasRenderer>() ?? gameObject.AddComponent<CanvasRenderer>();
+                }
+                return m_CanvasRenderer;
+            }
+        }
 
         public int depth => -1;
 
