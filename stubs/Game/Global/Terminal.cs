@@ -57,7 +57,7 @@ public class Terminal : MonoBehaviour
         System.Console.WriteLine(text);
     }
 
-    /// <summary>Runs the line's command; an unknown command is reported as such.</summary>
+    /// <summary>Runs the line's command (the game's, else one added through Jotunn); an unknown one is reported.</summary>
     public void TryRunCommand(string text, bool silentFail = false, bool skipAllowedCheck = false)
     {
         if (string.IsNullOrWhiteSpace(text)) return;
@@ -67,6 +67,7 @@ public class Terminal : MonoBehaviour
             command.RunAction(args);
             return;
         }
+        if (Jotunn.Managers.CommandManager.Instance.TryRun(text.Trim())) return;
         if (!silentFail) AddString("Unknown command " + args[0]);
     }
 }

@@ -36,7 +36,7 @@ public class UITooltip : MonoBehaviour
         m_hovered = null;
     }
 
-    public void Set(string topic, string text)
+    public void Set(string topic, string text, RectTransform anchor = null, Vector2 fixedPosition = default)
     {
         m_topic = topic;
         m_text = text;
