@@ -1,15 +1,21 @@
 // The start: does BepInEx's and the game's part for the mod, then runs console lines.
 using System;
+using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using BepInEx;
+using Jotunn.Managers;
 using UnityEngine;
 
 namespace Host
 {
     public static class Program
     {
+        /// <summary>Frames run after the start, so every Start has run before the first console line.</summary>
+        private const int StartFrames = 2;
+
         public static int Main(string[] args)
         {
             var world = "VCTestFlat";
@@ -19,30 +25,108 @@ namespace Host
                 if (args[i] == "--world" && i + 1 < args.Length) world = args[++i];
                 else commandFile = args[i];
             }
-            Directory.CreateDirectory(Path.Combine(Directory.GetCurrentDirectory(), "BepInEx", "config"));
+            if (commandFile != null && !File.Exists(commandFile))
+            {
+                Console.WriteLine("No such command file: " + commandFile);
+                return 1;
+            }
 
-            var mod = Assembly.Load("VikingColonies");
-            var plugins = mod.GetTypes()
-                .Where(t => typeof(BaseUnityPlugin).IsAssignableFrom(t) && t.GetCustomAttribute<BepInPlugin>() != null)
+            // BepInEx's folders, under the folder the program runs in.
+            Directory.CreateDirectory(Paths.ConfigPath);
+            Directory.CreateDirectory(Paths.PluginPath);
+
+            // BepInEx: one GameObject a plug-in class, the class added to it (its Awake runs).
+            var loaded = LoadPlugins(Assembly.Load("VikingColonies"));
+
+            // The game: the world, and Jotunn's events telling the mod the game is ready.
+            GameStart.LoadWorld(world);
+            Console.WriteLine("World: " + world);
+
+            HostLoop.Run(StartFrames * HostLoop.FrameStep);
+
+            using (var input = commandFile != null ? new StreamReader(commandFile) : Console.In)
+            {
+                string line;
+                while (!HostLoop.QuitRequested && (line = input.ReadLine()) != null)
+                {
+                    line = line.Trim();
+                    if (line.Length == 0 || line.StartsWith("#")) continue;
+                    Console.WriteLine("> " + line);
+                    RunLine(line);
+                }
+            }
+
+            // The end: OnApplicationQuit and OnDestroy on every object, the plug-ins' included.
+            foreach (var plugin in loaded)
+                if (plugin) UnityEngine.Object.Destroy(plugin);
+            HostLoop.Shutdown();
+            return 0;
+        }
+
+        /// <summary>Finds the BaseUnityPlugin classes carrying BepInPlugin and adds each to a GameObject of its own.</summary>
+        private static List<GameObject> LoadPlugins(Assembly mod)
+        {
+            Type[] types;
+            try
+            {
+                types = mod.GetTypes();
+            }
+            catch (ReflectionTypeLoadException e)
+            {
+                types = e.Types.Where(t => t != null).ToArray();
+            }
+            var plugins = types
+                .Where(t => !t.IsAbstract && typeof(BaseUnityPlugin).IsAssignableFrom(t) && t.GetCustomAttribute<BepInPlugin>() != null)
                 .ToList();
+            var loaded = new List<GameObject>();
             if (plugins.Count == 0) Console.WriteLine("No plug-in found in " + mod.GetName().Name);
             foreach (var type in plugins)
             {
                 var info = type.GetCustomAttribute<BepInPlugin>();
                 Console.WriteLine("Loading [" + info.Name + " " + info.Version + "]");
-                new GameObject(info.GUID).AddComponent(type);
+                var go = new GameObject(info.GUID);
+                UnityEngine.Object.DontDestroyOnLoad(go);
+                try
+                {
+                    go.AddComponent(type);
+                }
+                catch (Exception e)
+                {
+                    Console.WriteLine("Plug-in " + info.Name + " failed to start: " + (e.InnerException ?? e));
+                }
+                loaded.Add(go);
             }
-            Console.WriteLine("World: " + world);
+            return loaded;
+        }
 
-            var input = commandFile != null ? new StreamReader(commandFile) : Console.In;
-            string line;
-            while ((line = input.ReadLine()) != null)
+        /// <summary>
+        /// One console line: "wait N" lets N seconds of game time pass; any other line runs as the game console
+        /// would, the first word naming the command and the rest its arguments.
+        /// </summary>
+        private static void RunLine(string line)
+        {
+            var words = line.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
+            if (words[0] == "wait")
             {
-                line = line.Trim();
-                if (line.Length == 0) continue;
-                Console.WriteLine("> " + line);
+                if (words.Length != 2 || !float.TryParse(words[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var seconds) || seconds < 0f)
+                {
+                    Console.WriteLine("wait: say how many seconds, e.g. 'wait 10'");
+                    return;
+                }
+                HostLoop.Run(seconds);
+                return;
             }
-            return 0;
+            try
+            {
+                if (!CommandManager.Instance.TryRun(line) && !GameStart.RunGameCommand(line))
+                    Console.WriteLine("Unknown command " + words[0]);
+            }
+            catch (Exception e)
+            {
+                Console.WriteLine("Command " + words[0] + " failed: " + e);
+            }
+            // The frame the command was typed in ends.
+            HostLoop.Frame();
         }
     }
 }

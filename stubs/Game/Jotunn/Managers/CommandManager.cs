@@ -31,6 +31,8 @@ namespace Jotunn.Managers
                 return;
             }
             _commands.Add(cmd);
+            // The game console (Terminal) runs it too, the words after the name as its arguments.
+            new Terminal.ConsoleCommand(cmd.Name, cmd.Help, args => cmd.Run(args.Args.Skip(1).ToArray()), cmd.IsCheat);
         }
 
         // ---- The host's part: the game console hands a typed line over. ----

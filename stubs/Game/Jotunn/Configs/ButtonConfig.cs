@@ -1,0 +1,30 @@
+// Stand-in for Jotunn.Configs.ButtonConfig: a mod's key, named for the game's input, read from a key setting.
+using BepInEx.Configuration;
+using UnityEngine;
+
+namespace Jotunn.Configs
+{
+    public class ButtonConfig
+    {
+        /// <summary>The button's name, as the game's input (ZInput) knows it.</summary>
+        public string Name { get; set; }
+
+        /// <summary>The key setting the button's key comes from.</summary>
+        public ConfigEntry<KeyCode> Config { get; set; }
+
+        private KeyCode _key = KeyCode.None;
+
+        /// <summary>The key: the setting's value when there is a setting.</summary>
+        public KeyCode Key
+        {
+            get => Config != null ? Config.Value : _key;
+            set => _key = value;
+        }
+
+        /// <summary>The "$token" of the text the key hint shows for the button.</summary>
+        public string HintToken { get; set; }
+
+        public bool ActiveInGUI { get; set; }
+        public bool ActiveInCustomGUI { get; set; }
+    }
+}
