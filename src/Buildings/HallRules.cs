@@ -26,7 +26,7 @@ namespace VikingColonies.Buildings
             // The settings are read again on each call and are not cached; nothing here keeps them
             // between calls.
             return new HallSettings(
-                levels: ColonyConfig.HallLevels.Value,
+                enabled: ColonyConfig.HallLevels.Value,
                 baseRadius: ColonyConfig.ColonyRadius.Value,
                 radiusPerLevel: ColonyConfig.HallRadiusPerLevel.Value,
                 settlersAtLevel1: ColonyConfig.SettlersAtLevel1.Value,

@@ -162,9 +162,9 @@ public class StorageModule : MonoBehaviour
         ConstructionModule construction = building.GetComponent<ConstructionModule>();
         if (construction == null || !construction.IsValid || construction.Order == null || construction.Order.Paused)
             return _orderHold;
-        // A house being upgraded is passed as its own case to WorkingStock.HoldsOrder.
+        // A house being upgraded holds its order whatever WorkingStock.HoldsOrder says of its kind.
         bool houseUpgrade = construction.IsHouse && construction.Order.Kind == OrderKind.Upgrade;
-        if (!WorkingStock.HoldsOrder(building.IsTownHall, building.IsStorehouse, houseUpgrade)) return _orderHold;
+        if (!houseUpgrade && !WorkingStock.HoldsOrder(building.IsTownHall, building.IsStorehouse)) return _orderHold;
         // Replaces the empty dictionary with what the construction still needs.
         _orderHold = construction.RemainingNeeds();
         return _orderHold;

@@ -121,16 +121,16 @@ namespace VikingColonies.Construction
             switch (action)
             {
                 case "done":
-                    // Passes instant: false, so the hut is counted as built without the instant
-                    // path.
-                    site.RequestMarkBuilt(instant: false);
+                    // Passes allPiecesPlaced: false, so the hut is counted as built without looking
+                    // at which pieces stand.
+                    site.RequestMarkBuilt(allPiecesPlaced: false);
                     Print("vc_build: " + site.Building.TypeId + " counts as built.");
                     break;
                 case "clear":
                     // The pieces are removed first and the hut is then counted as built, so the
                     // printed count is only what RemoveBuilderPieces took up.
                     int taken = site.RemoveBuilderPieces();
-                    site.RequestMarkBuilt(instant: false);
+                    site.RequestMarkBuilt(allPiecesPlaced: false);
                     Print($"vc_build: removed {taken} pieces the builder put up for this {site.Building.TypeId}; it counts as built.");
                     break;
                 case "leftovers":

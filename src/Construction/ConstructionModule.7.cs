@@ -141,9 +141,9 @@ namespace VikingColonies.Construction
                 var chest = _building.Storage;
                 var have = chest != null ? chest.SpareContents(false, true) : new Dictionary<string, int>();
                 // The checks short-circuit in order: no chest, then not enough spare stock, then a
-                // claim that isn't Free, then a failed TakeAll. A claim is only tried once the
+                // claim that isn't Ready, then a failed TakeAll. A claim is only tried once the
                 // stock suffices.
-                if (chest == null || !cost.All(item => have.TryGetValue(item.Key, out var n) && n >= item.Value) || chest.Claim() != StorageModule.Access.Ready || !chest.TakeAll(cost))
+                if (chest == null || !cost.All(item => have.TryGetValue(item.Key, out var n) && n >= item.Value) || chest.Claim() != Buildings.StorageModule.Access.Ready || !chest.TakeAll(cost))
                 {
                     var gone = new Dictionary<string, int>();
                     foreach (var item in cost)

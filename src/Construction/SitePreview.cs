@@ -121,7 +121,7 @@ namespace VikingColonies.Construction
             {
                 // Rebuilt every call, even between surveys, so a changed offset or camera turn
                 // shows without waiting for the timer.
-                Text = SiteText.Describe(Verdict, offset, builtBeside: true) + GrowLine(type, QuarterTurns(rotation))
+                Text = SiteText.Describe(Verdict, offset, lead: true) + GrowLine(type, QuarterTurns(rotation))
                      + TowerLine(type, position);
                 // When the site is red and the spot is not a room, say why.
                 if (Verdict.Colour == SiteColour.Red && HousePlacing.NotARoom.Length > 0)

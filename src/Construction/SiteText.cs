@@ -28,7 +28,7 @@ namespace VikingColonies.Construction
 		// What the scan found, as the words under the site: yellow with what's in the way and
 		// what clearing it needs, red with its reason, green when there's nothing to clear; the
 		// height offset goes above it when there is one.
-		public static string Describe(SiteVerdict verdict, float offset, bool lead = false)
+		public static string Describe(SiteVerdict verdict, float offset = 0f, bool lead = false)
 		{
 			string text;
 			switch (verdict.Colour)
