@@ -1,5 +1,6 @@
 // The engine stand-in's own helper (no Unity type): the copying behind Object.Instantiate - a new hierarchy with the
-// same components, field values copied and references inside the copied hierarchy pointing to the copies.
+// same components, field values copied (all fields of the stand-ins' classes, the public ones of the mod's) and
+// references inside the copied hierarchy pointing to the copies.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -79,10 +80,14 @@ namespace UnityEngine
             list = new List<FieldInfo>();
             for (var t = type; t != null && t != typeof(MonoBehaviour) && t != typeof(Behaviour) && t != typeof(Component) && t != typeof(Transform) && t != typeof(Object); t = t.BaseType)
             {
+                // The stand-ins' own classes copy every field (their Awake sets up the running state again); the
+                // mod's classes copy what the engine serializes: public fields, not [NonSerialized], not readonly.
+                var standIn = t.Assembly == typeof(Object).Assembly;
                 foreach (var f in t.GetFields(Flags))
                 {
                     if (f.IsLiteral || f.IsInitOnly && f.FieldType.IsValueType) continue;
                     if (typeof(Delegate).IsAssignableFrom(f.FieldType)) continue;
+                    if (!standIn && (!f.IsPublic || f.IsNotSerialized || f.IsInitOnly)) continue;
                     list.Add(f);
                 }
             }
