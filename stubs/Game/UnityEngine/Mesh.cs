@@ -11,6 +11,14 @@ namespace UnityEngine
 
         public Mesh() { name = ""; }
 
+        internal override Object CloneAsset()
+        {
+            var copy = new Mesh { verts = verts, normals = normals, uv = uv, colors = colors, colors32 = colors32, bounds = bounds };
+            copy.submeshes.Clear();
+            copy.submeshes.AddRange(submeshes);
+            return copy;
+        }
+
         public bool isReadable => true;
 
         public Vector3[] vertices

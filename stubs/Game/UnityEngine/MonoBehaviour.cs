@@ -174,7 +174,7 @@ namespace UnityEngine
                 {
                     invokes.Remove(pending);
                 }
-                if (isActiveAndEnabled || pending.repeatRate <= 0f) ScriptMessages.Call(this, pending.methodName);
+                ScriptMessages.Call(this, pending.methodName);
             }
         }
 

@@ -118,7 +118,7 @@ namespace UnityEngine
                 t.position = position.Value;
                 t.rotation = rotation.Value;
             }
-            else if (parent != null && worldPositionStays)
+            else if (parent == null || worldPositionStays)
             {
                 t.SetParentRaw(parent);
                 t.position = st.position;
@@ -196,7 +196,7 @@ namespace UnityEngine
             var result = new List<Object>();
             foreach (var go in GameObject.LiveObjects())
             {
-                if (!includeInactive && !go.activeInHierarchy) continue;
+                if (go.building || (!includeInactive && !go.activeInHierarchy)) continue;
                 if (type.IsInstanceOfType(go)) result.Add(go);
                 foreach (var c in go.components)
                     if (!c.destroyed && type.IsInstanceOfType(c)) result.Add(c);
