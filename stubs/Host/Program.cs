@@ -25,22 +25,22 @@ namespace Host
             var plugins = mod.GetTypes()
                 .Where(t => typeof(BaseUnityPlugin).IsAssignableFrom(t) && t.GetCustomAttribute<BepInPlugin>() != null)
                 .ToList();
-            if (plugins.Count == 0) Console.WriteLine("No plug-in found in " + mod.GetName().Name);
+            if (plugins.Count == 0) System.Console.WriteLine("No plug-in found in " + mod.GetName().Name);
             foreach (var type in plugins)
             {
                 var info = type.GetCustomAttribute<BepInPlugin>();
-                Console.WriteLine("Loading [" + info.Name + " " + info.Version + "]");
+                System.Console.WriteLine("Loading [" + info.Name + " " + info.Version + "]");
                 new GameObject(info.GUID).AddComponent(type);
             }
-            Console.WriteLine("World: " + world);
+            System.Console.WriteLine("World: " + world);
 
-            var input = commandFile != null ? new StreamReader(commandFile) : Console.In;
+            var input = commandFile != null ? new StreamReader(commandFile) : System.Console.In;
             string line;
             while ((line = input.ReadLine()) != null)
             {
                 line = line.Trim();
                 if (line.Length == 0) continue;
-                Console.WriteLine("> " + line);
+                System.Console.WriteLine("> " + line);
             }
             return 0;
         }

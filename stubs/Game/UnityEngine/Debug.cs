@@ -10,7 +10,7 @@ namespace UnityEngine
         private static void Write(string level, object message, Object context)
         {
             var text = message == null ? "Null" : message.ToString();
-            Console.WriteLine(level == null ? text : "[" + level + "] " + text);
+            System.Console.WriteLine(level == null ? text : "[" + level + "] " + text);
         }
 
         public static void Log(object message) => Write(null, message, null);

@@ -14,7 +14,7 @@ namespace BepInEx.Logging
 
         public void Log(LogLevel level, object data)
         {
-            Console.WriteLine("[" + level + ": " + SourceName + "] " + data);
+            System.Console.WriteLine("[" + level + ": " + SourceName + "] " + data);
         }
 
         public void LogFatal(object data) => Log(LogLevel.Fatal, data);

@@ -1,0 +1,100 @@
+// Stand-in for the game's Attack: a weapon's attack, its kind, reach and the melee blow that hits what stands in front.
+using System.Collections.Generic;
+using UnityEngine;
+
+[System.Serializable]
+public class Attack
+{
+    public enum AttackType
+    {
+        Horizontal,
+        Vertical,
+        Projectile,
+        None,
+        Area,
+        TriggerProjectile
+    }
+
+    public AttackType m_attackType;
+    public string m_attackAnimation = "";
+    public int m_attackRandomAnimations;
+    public int m_attackChainLevels;
+    public string m_drawAnimationState = "";
+    public float m_drawDurationMin;
+    public bool m_requiresReload;
+    public float m_reloadTime = 2f;
+    public float m_speedFactor = 0.2f;
+    public float m_speedFactorRotation = 0.2f;
+    public float m_recoilPushback;
+    public float m_attackRange = 1.5f;
+    public float m_attackHeight = 0.6f;
+    public float m_attackOffset;
+    public float m_attackRayWidth;
+    public float m_attackAngle = 90f;
+    public string m_attackOriginJoint = "";
+    public GameObject m_attackProjectile;
+    public float m_damageMultiplier = 1f;
+    public float m_forceMultiplier = 1f;
+    public bool m_hitTerrain = true;
+    public bool m_lowerDamagePerHit = true;
+
+    public Humanoid m_character;
+    public ItemDrop.ItemData m_weapon;
+    public Character m_target;
+
+    public Attack Clone()
+    {
+        return (Attack)MemberwiseClone();
+    }
+
+    public bool Start(Humanoid character, ItemDrop.ItemData weapon, Character target = null)
+    {
+        if (character == null) return false;
+        m_character = character;
+        m_weapon = weapon;
+        m_target = target;
+        return true;
+    }
+
+    public void Stop()
+    {
+    }
+
+    public void OnAttackTrigger()
+    {
+        if (m_attackType == AttackType.Projectile || m_attackType == AttackType.TriggerProjectile || m_attackType == AttackType.None) return;
+        DoMeleeAttack();
+    }
+
+    // Hits what stands within reach in front of the attacker: each thing that takes damage once, with the weapon's damage.
+    public void DoMeleeAttack()
+    {
+        if (m_character == null) return;
+        Transform body = m_character.transform;
+        Vector3 center = body.position + Vector3.up * m_attackHeight + body.forward * (m_attackRange * 0.5f) + body.right * m_attackOffset;
+        float radius = m_attackRange * 0.5f + Mathf.Max(m_attackRayWidth, 0.3f);
+        var struck = new HashSet<IDestructible>();
+        foreach (Collider collider in Physics.OverlapSphere(center, radius))
+        {
+            if (collider == null) continue;
+            IDestructible destructible = collider.GetComponentInParent<IDestructible>();
+            if (destructible == null || destructible == (IDestructible)m_character || !struck.Add(destructible)) continue;
+            if (destructible is Character other && !BaseAI.IsEnemy(m_character, other)) continue;
+            Vector3 point = collider.ClosestPoint(center);
+            HitData hit = new HitData();
+            hit.m_damage = m_weapon != null ? m_weapon.GetDamage() : default(HitData.DamageTypes);
+            hit.m_damage.Modify(m_damageMultiplier);
+            hit.m_toolTier = (short)(m_weapon != null ? m_weapon.m_shared.m_toolTier : 0);
+            hit.m_pushForce = m_weapon != null ? m_weapon.m_shared.m_attackForce * m_forceMultiplier : 0f;
+            hit.m_point = point;
+            hit.m_dir = (point - body.position).normalized;
+            hit.m_hitCollider = collider;
+            hit.m_blockable = true;
+            hit.m_dodgeable = true;
+            hit.m_skill = m_weapon != null ? m_weapon.m_shared.m_skillType : Skills.SkillType.None;
+            hit.m_hitType = m_character.IsPlayer() ? HitData.HitType.PlayerHit : HitData.HitType.EnemyHit;
+            hit.SetAttacker(m_character);
+            destructible.Damage(hit);
+        }
+    }
+}
