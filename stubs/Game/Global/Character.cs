@@ -102,7 +102,9 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
                 : m_walk ? m_walkSpeed
                 : m_speed;
             Vector3 step = dir.normalized * Mathf.Min(dir.magnitude, 1f) * speed;
-            transform.position += step * dt;
+            Vector3 next = transform.position + step * dt;
+            if (!IsFlying()) next.y = StandingHeight(next);
+            transform.position = next;
             m_currentVel = step;
             Vector3 flat = new Vector3(dir.x, 0f, dir.z);
             if (flat.sqrMagnitude > 0.0001f)
@@ -119,6 +121,20 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
 
         if (m_staggerTimer > 0f) m_staggerTimer -= dt;
         CheckDeath();
+    }
+
+    // The height to stand at: the highest ground or floor under the point, up to a step's height above the feet.
+    private float StandingHeight(Vector3 at)
+    {
+        float height = ZoneSystem.instance != null ? ZoneSystem.instance.GetGroundHeight(at) : 0f;
+        const float step = 0.6f;
+        Vector3 from = new Vector3(at.x, transform.position.y + step, at.z);
+        foreach (RaycastHit hit in Physics.RaycastAll(from, Vector3.down, step + 3f))
+        {
+            if (hit.collider == null || hit.collider.isTrigger || hit.collider.GetComponentInParent<Character>() != null) continue;
+            if (hit.point.y > height) height = hit.point.y;
+        }
+        return height;
     }
 
     public static List<Character> GetAllCharacters()
