@@ -40,6 +40,6 @@ namespace UnityEngine
         }
 
         /// <summary>No browser here: the address is printed.</summary>
-        public static void OpenURL(string url) => Console.WriteLine("[OpenURL] " + url);
+        public static void OpenURL(string url) => System.Console.WriteLine("[OpenURL] " + url);
     }
 }

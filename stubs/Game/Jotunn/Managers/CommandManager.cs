@@ -46,7 +46,7 @@ namespace Jotunn.Managers
             if (words[0] == "help")
             {
                 foreach (var cmd in _commands.Where(c => !c.IsSecret).OrderBy(c => c.Name, StringComparer.Ordinal))
-                    Console.WriteLine(cmd.Name + " - " + cmd.Help);
+                    System.Console.WriteLine(cmd.Name + " - " + cmd.Help);
                 return true;
             }
             var command = _commands.FirstOrDefault(c => string.Equals(c.Name, words[0], StringComparison.OrdinalIgnoreCase));

@@ -1,0 +1,71 @@
+// The host's part (not a stand-in for a game class): loads a world the way the game's start does - the network on one
+// machine that is the server (ZNet, ZDOMan, ZRoutedRpc), ZNetScene, ObjectDB, ZoneSystem, EnvMan and the other
+// managers, the world generator for the world's name, the start location, and the local player at the spawn point.
+using UnityEngine;
+
+public static class WorldLoader
+{
+    /// <summary>The object holding the managers of the loaded world.</summary>
+    public static GameObject Root { get; private set; }
+
+    /// <summary>
+    /// Loads the world of that name (names starting "VCTest" are the mod's test worlds) and spawns the local player
+    /// called playerName at its start. Prefabs for ZNetScene and items for ObjectDB are added by the caller (or by
+    /// Jotunn's managers) to <see cref="ZNetScene.m_prefabs"/> and <see cref="ObjectDB.m_items"/>.
+    /// </summary>
+    public static Player Load(string worldName, string playerName = "Player")
+    {
+        if (Root != null) Unload();
+        Root = new GameObject("_GameMain");
+        ZNet net = Root.AddComponent<ZNet>();
+        World world = World.GetCreateWorld(worldName, FileHelpers.FileSource.Local);
+        net.World = world;
+        WorldGenerator.Initialize(world);
+
+        Root.AddComponent<ObjectDB>();
+        Root.AddComponent<ZNetScene>();
+        Root.AddComponent<Pathfinding>();
+        Root.AddComponent<RandEventSystem>();
+        Root.AddComponent<Game>();
+        Root.AddComponent<EnvMan>();
+        Root.AddComponent<MessageHud>();
+        Root.AddComponent<Minimap>();
+        Root.AddComponent<TextInput>();
+        Root.AddComponent<TextViewer>();
+        Root.AddComponent<Tutorial>();
+
+        ZoneSystem zones = Root.AddComponent<ZoneSystem>();
+        string start = Game.instance != null && !string.IsNullOrEmpty(Game.instance.m_StartLocation) ? Game.instance.m_StartLocation : "StartTemple";
+        zones.m_locations.Add(new ZoneSystem.ZoneLocation { m_prefabName = start, m_iconAlways = true });
+        zones.GenerateLocationsIfNeeded();
+
+        if (!zones.GetLocationIcon(start, out Vector3 spawn)) spawn = Vector3.zero;
+        spawn.y = zones.GetGroundHeight(spawn);
+        return SpawnPlayer(spawn, playerName);
+    }
+
+    /// <summary>Puts the local player (a new object named "Player") at that point and marks it spawned.</summary>
+    public static Player SpawnPlayer(Vector3 at, string playerName)
+    {
+        var go = new GameObject("Player");
+        go.transform.position = at;
+        go.AddComponent<ZNetView>().m_persistent = true;
+        Player player = go.AddComponent<Player>();
+        player.SetLocalPlayer(playerName);
+        player.OnSpawned();
+
+        var hugin = new GameObject("Hugin");
+        hugin.transform.position = at + Vector3.forward * 4f;
+        hugin.AddComponent<Raven>();
+        return player;
+    }
+
+    /// <summary>Destroys the loaded world's objects (the local player and the managers).</summary>
+    public static void Unload()
+    {
+        if (Player.m_localPlayer != null) Object.Destroy(Player.m_localPlayer.gameObject);
+        if (Root != null) Object.Destroy(Root);
+        Root = null;
+        WorldGenerator.Deitialize();
+    }
+}

@@ -1,0 +1,108 @@
+// Stand-in for the game's ZNetScene: the networked prefabs by name and hash, and the live object of each ZDO.
+using System.Collections.Generic;
+using UnityEngine;
+
+public class ZNetScene : MonoBehaviour
+{
+    public static ZNetScene instance;
+
+    public List<GameObject> m_prefabs = new List<GameObject>();
+    public List<GameObject> m_nonNetViewPrefabs = new List<GameObject>();
+
+    private readonly Dictionary<int, GameObject> m_namedPrefabs = new Dictionary<int, GameObject>();
+    private readonly Dictionary<ZDO, ZNetView> m_instances = new Dictionary<ZDO, ZNetView>();
+
+    /// <summary>How far round a point (in zones) objects are kept live: all of them, on one machine.</summary>
+    private const float ActiveDistance = 64f * 5f;
+
+    private void Awake()
+    {
+        instance = this;
+        foreach (GameObject prefab in m_prefabs) Name(prefab);
+        foreach (GameObject prefab in m_nonNetViewPrefabs) Name(prefab);
+    }
+
+    private void OnDestroy()
+    {
+        if (instance == this) instance = null;
+    }
+
+    private void Name(GameObject prefab)
+    {
+        if (prefab != null) m_namedPrefabs[prefab.name.GetStableHashCode()] = prefab;
+    }
+
+    public GameObject GetPrefab(string name) => GetPrefab(name.GetStableHashCode());
+
+    public GameObject GetPrefab(int hash)
+    {
+        if (m_namedPrefabs.TryGetValue(hash, out GameObject prefab) && prefab != null) return prefab;
+        // Prefabs added to the lists after Awake are found (and named) here.
+        foreach (GameObject p in m_prefabs)
+        {
+            if (p != null && p.name.GetStableHashCode() == hash)
+            {
+                Name(p);
+                return p;
+            }
+        }
+        foreach (GameObject p in m_nonNetViewPrefabs)
+        {
+            if (p != null && p.name.GetStableHashCode() == hash)
+            {
+                Name(p);
+                return p;
+            }
+        }
+        return null;
+    }
+
+    public int GetPrefabHash(GameObject prefab) => prefab.name.GetStableHashCode();
+
+    internal void AddInstance(ZDO zdo, ZNetView view) => m_instances[zdo] = view;
+
+    internal void RemoveInstance(ZDO zdo)
+    {
+        if (zdo != null) m_instances.Remove(zdo);
+    }
+
+    public ZNetView FindInstance(ZDO zdo)
+    {
+        if (zdo == null) return null;
+        return m_instances.TryGetValue(zdo, out ZNetView view) && view ? view : null;
+    }
+
+    public GameObject FindInstance(ZDOID id)
+    {
+        ZDO zdo = ZDOMan.instance?.GetZDO(id);
+        ZNetView view = FindInstance(zdo);
+        return view != null ? view.gameObject : null;
+    }
+
+    /// <summary>Destroys the object and, where this machine owns it, its ZDO.</summary>
+    public void Destroy(GameObject go)
+    {
+        if (go == null) return;
+        ZNetView view = go.GetComponent<ZNetView>();
+        if (view != null && view.GetZDO() != null)
+        {
+            ZDO zdo = view.GetZDO();
+            view.ResetZDO();
+            m_instances.Remove(zdo);
+            if (zdo.IsOwner()) ZDOMan.instance?.DestroyZDO(zdo);
+        }
+        Object.Destroy(go);
+    }
+
+    /// <summary>Every zone is loaded on one machine.</summary>
+    public bool IsAreaReady(Vector3 point) => true;
+
+    public bool OutsideActiveArea(Vector3 point) => !InActiveArea(point, Player.m_localPlayer != null ? Player.m_localPlayer.transform.position : Vector3.zero);
+
+    public static bool InActiveArea(Vector3 point, Vector3 refPoint)
+    {
+        return Mathf.Abs(point.x - refPoint.x) <= ActiveDistance && Mathf.Abs(point.z - refPoint.z) <= ActiveDistance;
+    }
+
+    internal IEnumerable<ZNetView> Instances => m_instances.Values;
+}
