@@ -21,7 +21,7 @@ public class ZDO
     private int m_prefab;
     private bool m_persistent = true;
     private bool m_distant;
-    private int m_type;
+    private ObjectType m_type;
 
     private readonly Dictionary<int, float> m_floats = new Dictionary<int, float>();
     private readonly Dictionary<int, int> m_ints = new Dictionary<int, int>();
@@ -83,7 +83,7 @@ public class ZDO
         Changed();
     }
 
-    public void SetType(int type) => m_type = type;
+    public void SetType(ObjectType type) => m_type = type;
 
     public void SetDistant(bool distant) => m_distant = distant;
 
