@@ -1,4 +1,5 @@
 // Stand-in for the game's Attack: a weapon's attack, its kind, reach and the melee blow that hits what stands in front.
+using System.Runtime.CompilerServices;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -67,6 +68,7 @@ public class Attack
     }
 
     // Hits what stands within reach in front of the attacker: each thing that takes damage once, with the weapon's damage.
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void DoMeleeAttack()
     {
         if (m_character == null) return;

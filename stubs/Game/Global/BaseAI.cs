@@ -1,4 +1,5 @@
 // Stand-in for the game's BaseAI: a creature's brain that finds enemies and walks its character straight along a found path to where it goes.
+using System.Runtime.CompilerServices;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -97,6 +98,7 @@ public class BaseAI : MonoBehaviour
         return m_alerted;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetAlerted(bool alert)
     {
         m_alerted = alert;
@@ -151,6 +153,7 @@ public class BaseAI : MonoBehaviour
     }
 
     // Finds a way to the target (again only when the target moved or a second has gone by); false when there is none.
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool FindPath(Vector3 target)
     {
         if (Vector3.Distance(target, m_lastFindPathTarget) < 1f && Time.time - m_lastFindPathTime < 1f && m_path.Count > 0)
@@ -210,6 +213,7 @@ public class BaseAI : MonoBehaviour
     }
 
     // The sides: monsters fight players, their creatures and animals; animals and players fight monsters; the Dverger fight only monsters unless angered.
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public static bool IsEnemy(Character a, Character b)
     {
         if (a == null || b == null || a == b) return false;
@@ -253,6 +257,7 @@ public class BaseAI : MonoBehaviour
     }
 
     // The nearest creature this one hears (within hearRange) or sees (within viewRange and viewAngle, any angle once alerted).
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public static Character FindClosestCreature(Transform me, Vector3 eyePoint, float hearRange, float viewRange, float viewAngle,
         bool alerted, bool mistVision, bool passiveAggresive, bool includePlayers = true, bool includeTamed = true,
         bool includeEnemies = true, List<Character> onlyTargets = null)

@@ -1,4 +1,5 @@
 // Stand-in for the game's Bed: a bed a player claims as their spawn point (owner kept in its ZDO).
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public class Bed : MonoBehaviour, Hoverable, Interactable
@@ -54,6 +55,7 @@ public class Bed : MonoBehaviour, Hoverable, Interactable
         return false;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetHoverText()
     {
         string owner = GetOwnerName();

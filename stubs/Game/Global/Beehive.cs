@@ -1,4 +1,5 @@
 // Stand-in for the game's Beehive: a hive in its biome that makes one honey every m_secPerUnit seconds of game time, up to m_maxHoney (kept in its ZDO).
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public class Beehive : MonoBehaviour, Hoverable, Interactable
@@ -25,12 +26,14 @@ public class Beehive : MonoBehaviour, Hoverable, Interactable
         return ZNet.instance != null ? ZNet.instance.GetTimeSeconds() : Time.time;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool CheckBiome()
     {
         return (Heightmap.FindBiome(transform.position) & m_biome) != 0;
     }
 
     // Bees need open air: no more cover over the hive than m_maxCover.
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool HaveFreeSpace()
     {
         if (m_maxCover <= 0f) return true;
@@ -38,6 +41,7 @@ public class Beehive : MonoBehaviour, Hoverable, Interactable
         return cover < m_maxCover;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public int GetHoneyLevel()
     {
         return m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetInt(ZDOVars.s_level, 0) : 0;

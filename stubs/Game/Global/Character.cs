@@ -1,4 +1,5 @@
 // Stand-in for the game's Character: a living creature with health, faction and level that moves straight where it is sent, takes damage and dies.
+using System.Runtime.CompilerServices;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -263,12 +264,14 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     }
 
     // A hit on this character: it is dealt with at once, this machine being the owner.
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual void Damage(HitData hit)
     {
         if (hit == null || IsDead()) return;
         RPC_Damage(0L, hit);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_Damage(long sender, HitData hit)
     {
         if (hit == null || IsDead()) return;
@@ -284,6 +287,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         if (m_baseAI != null && hit.HaveAttacker()) m_baseAI.OnDamaged(hit.GetTotalDamage(), hit.GetAttacker());
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void ApplyDamage(HitData hit, bool showDamageText, bool triggerEffects, HitData.DamageModifier mod = HitData.DamageModifier.Normal)
     {
         if (hit == null || IsDead()) return;
@@ -294,11 +298,13 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         CheckDeath();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void CheckDeath()
     {
         if (!IsDead() && GetHealth() <= 0f) OnDeath();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual void OnDeath()
     {
         if (m_dead) return;
@@ -328,6 +334,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         return false;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual bool IsAttached()
     {
         return false;
@@ -415,6 +422,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         UpdateEyeRotation();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateEyeRotation()
     {
         Vector3 flat = new Vector3(m_lookDir.x, 0f, m_lookDir.z);
@@ -448,6 +456,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     }
 
     // Movement that animations would add: none here, the character moves in FixedUpdate.
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void AddRootMotion()
     {
     }
@@ -457,17 +466,20 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         return 0f;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public float GetRandomSkillFactor(Skills.SkillType skill)
     {
         float factor = GetSkillFactor(skill);
         return Mathf.Lerp(0.5f + factor * 0.5f, 1f, Random.value * (1f - factor * 0.5f) + factor * 0.5f);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual string GetHoverText()
     {
         return "";
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual string GetHoverName()
     {
         return Localization.instance != null ? Localization.instance.Localize(m_name) : m_name;

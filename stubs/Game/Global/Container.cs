@@ -1,4 +1,5 @@
 // Stand-in for the game's Container: a chest holding an inventory that it saves into and loads from its ZDO.
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public class Container : MonoBehaviour, Hoverable, Interactable
@@ -66,6 +67,7 @@ public class Container : MonoBehaviour, Hoverable, Interactable
     }
 
     // Reads the items from the ZDO; false when there is nothing to read.
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Load()
     {
         if (m_nview == null || !m_nview.IsValid()) return false;
@@ -107,6 +109,7 @@ public class Container : MonoBehaviour, Hoverable, Interactable
         return m_piece == null || m_piece.GetCreator() == 0L || m_piece.GetCreator() == playerID;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetHoverText()
     {
         string name = GetHoverName();
@@ -121,6 +124,7 @@ public class Container : MonoBehaviour, Hoverable, Interactable
     }
 
     // Opens the chest in the inventory window for the local player.
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Interact(Humanoid character, bool hold, bool alt)
     {
         if (hold) return false;

@@ -1,4 +1,5 @@
 // Stand-in for the game's CookingStation: slots (kept in its ZDO) where raw items cook into their cooked item with game time over a fire or on its own fuel, and burn when left on.
+using System.Runtime.CompilerServices;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -77,6 +78,7 @@ public class CookingStation : MonoBehaviour, Interactable, Hoverable
         else if (value is int i) m_nview.GetZDO().Set(key, i);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void GetSlot(int slot, out string itemName, out float cookedTime, out Status status, out int quality)
     {
         itemName = GetString("slot" + slot);
@@ -85,6 +87,7 @@ public class CookingStation : MonoBehaviour, Interactable, Hoverable
         quality = 1;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetSlot(int slot, string itemName, float cookedTime, Status status)
     {
         Set("slot" + slot, itemName ?? "");
@@ -152,6 +155,7 @@ public class CookingStation : MonoBehaviour, Interactable, Hoverable
     }
 
     // Cooks what is on the slots by the game time gone by: cooked once past its cook time, burnt when left on twice as long.
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateCooking()
     {
         if (HasZDO && !m_nview.IsOwner()) return;

@@ -1,4 +1,5 @@
 // Stand-in for the game's CraftingStation: a workbench or forge with a level, a build range and the fire and roof it may need.
+using System.Runtime.CompilerServices;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -93,6 +94,7 @@ public class CraftingStation : MonoBehaviour, Hoverable, Interactable
         return !m_craftRequireFire || m_haveFire || EffectArea.IsPointInsideArea(transform.position, EffectArea.Type.Burning | EffectArea.Type.Heat, 2f) != null;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Interact(Humanoid user, bool repeat, bool alt)
     {
         if (repeat) return false;
@@ -100,17 +102,20 @@ public class CraftingStation : MonoBehaviour, Hoverable, Interactable
         return player != null && CheckUsable(player, true);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool UseItem(Humanoid user, ItemDrop.ItemData item)
     {
         return false;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetHoverText()
     {
         string text = GetHoverName() + "\n[<color=yellow><b>$KEY_Use</b></color>] $piece_use";
         return Localization.instance != null ? Localization.instance.Localize(text) : text;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetHoverName()
     {
         return Localization.instance != null ? Localization.instance.Localize(m_name) : m_name;

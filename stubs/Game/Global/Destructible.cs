@@ -1,4 +1,5 @@
 // Stand-in for the game's Destructible: a thing with health kept in its ZDO (stumps, rocks, bushes) that takes hits and breaks, leaving its drops.
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public class Destructible : MonoBehaviour, IDestructible
@@ -37,6 +38,7 @@ public class Destructible : MonoBehaviour, IDestructible
         if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_health, health);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Damage(HitData hit)
     {
         if (hit == null || m_destroyed) return;

@@ -1,4 +1,5 @@
 // Stand-in for the game's Fireplace: a fire whose fuel, kept in its ZDO, burns down with game time; fuel is added by hand or by item.
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public class Fireplace : MonoBehaviour, Hoverable, Interactable
@@ -98,6 +99,7 @@ public class Fireplace : MonoBehaviour, Hoverable, Interactable
         return true;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetHoverText()
     {
         string text = GetHoverName() + (m_infiniteFuel ? "" : " ( $piece_fire_fuel " + Mathf.Ceil(GetFuel()) + "/" + (int)m_maxFuel + " )");

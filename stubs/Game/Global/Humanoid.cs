@@ -1,4 +1,5 @@
 // Stand-in for the game's Humanoid: a character with an inventory, the items it has equipped, its default gear and its attacks.
+using System.Runtime.CompilerServices;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -74,6 +75,7 @@ public class Humanoid : Character
     }
 
     // Gives the default items and one of each random choice, and equips them.
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetupEquipment()
     {
         m_defaultItemsGiven = true;
@@ -204,6 +206,7 @@ public class Humanoid : Character
     }
 
     // The status effects of worn gear: none are kept here, the pass only reads the slots.
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateEquipmentStatusEffects()
     {
     }
@@ -224,6 +227,7 @@ public class Humanoid : Character
     }
 
     // ... and takes them out again.
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void ShowHandItems(bool onlyRightHand = false, bool animation = true)
     {
         if (m_hiddenRightItem != null && m_rightItem == null)
@@ -292,6 +296,7 @@ public class Humanoid : Character
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnAttackTrigger()
     {
         if (m_currentAttack != null) m_currentAttack.OnAttackTrigger();
@@ -312,6 +317,7 @@ public class Humanoid : Character
         return duration > 0f ? Mathf.Clamp01(m_attackDrawTime / duration) : 1f;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool IsWeaponLoaded()
     {
         ItemDrop.ItemData weapon = GetCurrentWeapon();
@@ -319,6 +325,7 @@ public class Humanoid : Character
     }
 
     // A raised shield takes the hit: true when the hit was blocked.
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool BlockAttack(HitData hit, Character attacker)
     {
         if (hit == null || !m_blocking || !hit.m_blockable) return false;
@@ -331,6 +338,7 @@ public class Humanoid : Character
         return false;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnRagdollCreated(Ragdoll ragdoll)
     {
     }
