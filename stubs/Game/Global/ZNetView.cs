@@ -28,6 +28,14 @@ public class ZNetView : MonoBehaviour
         ZNetScene.instance?.AddInstance(m_zdo, this);
     }
 
+    /// <summary>The owner keeps the ZDO where the object is (what the game's transform sync does for moving objects).</summary>
+    private void LateUpdate()
+    {
+        if (m_zdo == null || !m_zdo.IsValid() || !m_zdo.IsOwner()) return;
+        m_zdo.SetPosition(transform.position);
+        if (m_zdo.GetRotation() != transform.rotation) m_zdo.SetRotation(transform.rotation);
+    }
+
     private void OnDestroy()
     {
         if (m_zdo != null) ZNetScene.instance?.RemoveInstance(m_zdo);
