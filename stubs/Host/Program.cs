@@ -78,22 +78,6 @@ namespace Host
             var plugins = types
                 .Where(t => !t.IsAbstract && typeof(BaseUnityPlugin).IsAssignableFrom(t) && t.GetCustomAttribute<BepInPlugin>() != null)
                 .ToList();
-            if (plugins.Count == 0) System.Console.WriteLine("No plug-in found in " + mod.GetName().Name);
-            foreach (var type in plugins)
-            {
-                var info = type.GetCustomAttribute<BepInPlugin>();
-                System.Console.WriteLine("Loading [" + info.Name + " " + info.Version + "]");
-                new GameObject(info.GUID).AddComponent(type);
-            }
-            System.Console.WriteLine("World: " + world);
-
-            var input = commandFile != null ? new StreamReader(commandFile) : System.Console.In;
-            string line;
-            while ((line = input.ReadLine()) != null)
-            {
-                line = line.Trim();
-                if (line.Length == 0) continue;
-                System.Console.WriteLine("> " + line);
             var loaded = new List<GameObject>();
             if (plugins.Count == 0) Console.WriteLine("No plug-in found in " + mod.GetName().Name);
             foreach (var type in plugins)
@@ -131,6 +115,22 @@ namespace Host
                 }
                 HostLoop.Run(seconds);
                 return;
+            if (plugins.Count == 0) System.Console.WriteLine("No plug-in found in " + mod.GetName().Name);
+            foreach (var type in plugins)
+            {
+                var info = type.GetCustomAttribute<BepInPlugin>();
+                System.Console.WriteLine("Loading [" + info.Name + " " + info.Version + "]");
+                new GameObject(info.GUID).AddComponent(type);
+            }
+            System.Console.WriteLine("World: " + world);
+
+            var input = commandFile != null ? new StreamReader(commandFile) : System.Console.In;
+            string line;
+            while ((line = input.ReadLine()) != null)
+            {
+                line = line.Trim();
+                if (line.Length == 0) continue;
+                System.Console.WriteLine("> " + line);
             }
             try
             {
