@@ -39,7 +39,7 @@ namespace VikingColonies.Construction
             // and not put aside. The second calls CanPlace, which can set `_clear` or record a
             // blocker as it refuses, so a -1 here can still leave the builder with a take-down to
             // do.
-            var next = _cursor.Next(i => order.IsOpen(i) && !IsWatched(i) && !PutAside(i), i => CanPlace(plan[i]));
+            var next = _cursor.Next(i => order.IsOpen(i) && !IsWatched(i) && !PutAside(i), i => CanPlace(plan[i]), ProbesPerTick);
             if (next >= 0)
             {
                 // A try succeeding is progress: whatever was going wrong before is fixed. `_inTheWay` is what the report
@@ -70,7 +70,7 @@ namespace VikingColonies.Construction
                 // apart.
                 bool blocked = _inTheWay.TryGetValue(_cursor.LastTried, out string what);
                 // The flag passed is true only when no blocker is named for the last piece tried.
-                WaitOnPlayer(needsTakingDown: !blocked);
+                WaitOnPlayer(hopeless: !blocked);
                 if (blocked)
                 {
                     Citizen.Status = "$vc_status_in_the_way " + what;

@@ -45,7 +45,7 @@ namespace VikingColonies.Construction
                 // knows whether a round spot exists; the spot is stored only when GoRound is
                 // chosen.
                 bool open = OpenSideOf(chest, out Vector3 side);
-                if (_chestRound.FirstGoal(key, open) == ChestStep.GoRound)
+                if (_chestRound.FirstGoal(key, open) == ChestGoal.OpenSide)
                 {
                     _roundSpots[key] = side;
                     Log.Info($"{Citizen.CitizenName} goes to the chest at {chest.position} by its open side, {side}");

@@ -233,17 +233,12 @@ namespace VikingColonies.Construction
                 var loaded = site.HousePutBacks;
                 // A site is skipped when none of its records is open or its room is not loaded.
                 if (!loaded.Any(r => r.Open) || !HouseGather.RoomLoaded(site.House.Shape)) continue;
-                // Each put-back's box and ground point in the house's frame, for
-                // picking the next one.
+                // Each put-back's box in the house's frame, for picking the next one.
                 var origin = ((Component)site).transform.position;
                 var turn = ((Component)site).transform.rotation;
                 // One probe per record, in the same order as loaded, so the index HouseBreaks.Next
                 // returns points into loaded; a negative index means nothing to pick there.
-                var probes = loaded.Select(r => new PieceBox
-                {
-                    Prefab = r.Prefab, Half = r.Half, At = r.Position,
-                    GroundAt = site.GroundPoint(r, origin, turn)
-                }).ToList();
+                var probes = loaded.Select(r => PiecePlacer.BoxIn(new PlannedPiece(0, r.Prefab, r.Position, r.Rotation), origin, turn)).ToList();
                 var ri = HouseBreaks.Next(loaded, probes, Citizen.Id, now);
                 if (ri < 0) continue;
                 var putBack = loaded[ri];
@@ -484,7 +479,7 @@ namespace VikingColonies.Construction
         /// into this sequence): the hut's own store counts whole, the rest only what
         /// they can spare.</summary>
         private List<IReadOnlyDictionary<string, int>> HouseBackStocks(List<StorageModule> stores) =>
-            stores.Select(s => s == OwnStore ? s.Contents() : s.SpareContents(false)).ToList();
+            stores.Select(s => (IReadOnlyDictionary<string, int>)(s == OwnStore ? s.Contents() : s.SpareContents(false))).ToList();
 
         /// <summary>The dropped items near a put-back's spot that its cost asks for,
         /// what they amount to, and the nearest of a kind still lacking — all in one

@@ -87,6 +87,15 @@ namespace VikingColonies.Construction
         }
 
         /// <summary>
+        /// Whether the ring's last check found this mend spot taken (a fire, a door, someone standing there).
+        /// </summary>
+        private bool SpotIsBlocked(Vec3 spot)
+        {
+            int index = _mendSpots.IndexOf(spot);
+            return _mendRing != null && index >= 0 && index < _mendRing.Spots.Count && !_mendRing.Good(index);
+        }
+
+        /// <summary>
         /// A spot of the ring they can walk to within reach of the piece, an unblocked one first and
         /// the tools' reach before the plain reach; else the nearest of them.
         /// </summary>
