@@ -100,6 +100,12 @@ public class ColonyBuilding : MonoBehaviour
     /// <summary>True for a mead hall.</summary>
     public bool IsMeadHall => TypeId == BuildingTypes.MeadHallId;
 
+    /// <summary>True for a miner's hut.</summary>
+    public bool IsMinerHut => TypeId == BuildingTypes.MinerHutId;
+
+    /// <summary>True for a smelter's hut.</summary>
+    public bool IsSmelterHut => TypeId == BuildingTypes.SmelterHutId;
+
     /// <summary>The level the hut works as: its built level, or less while a house's rooms fall short of it
     /// (ConstructionModule.LookAtHouse keeps that in "vc_house_works", 0 while the built level holds).</summary>
     public int WorkLevel

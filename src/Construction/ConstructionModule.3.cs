@@ -632,7 +632,7 @@ namespace VikingColonies.Construction
             // A finished house shows only its room line and nothing else, not even skipped pieces.
             if (IsHouse && order.State == BuildState.Done)
             {
-                return HouseHuts.RoomLine(House, L, Words.Count);
+                return HouseHuts.RoomLine(House, L, (token, n, more) => Words.Count(token, n, more));
             }
             var lines = new List<string>();
             if (order.State == BuildState.Done)

@@ -388,7 +388,7 @@ namespace VikingColonies.Construction
 
         /// <summary>The settlers (characters carrying a <see cref="CitizenAI"/>) standing where a piece would go,
         /// excluding <c>ignore</c>.</summary>
-        public static List<CitizenAI> SettlersAt(GameObject prefab, Vector3 position, Quaternion rotation, Character ignore)
+        public static List<CitizenAI> SettlersAt(GameObject prefab, Vector3 position, Quaternion rotation, Character ignore = null)
         {
             // Characters without a CitizenAI, such as players and creatures, are dropped, so the
             // result can be empty while Occupied is true.

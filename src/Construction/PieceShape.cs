@@ -52,6 +52,20 @@ namespace VikingColonies.Construction
             }
         }
 
+        /// <summary>
+        /// Whether the piece is one box and nothing else; then its centre, half size and turn in
+        /// the prefab's own frame.
+        /// </summary>
+        public bool OneBox(out Vector3 offset, out Vector3 size, out Quaternion toLocal)
+        {
+            bool one = _wholeBoxes.Count == 1 && _wholeOtherCorners.Count == 0;
+            LocalBox part = one ? _wholeBoxes[0] : default;
+            offset = part.Center;
+            size = part.Size * 0.5f;
+            toLocal = one ? part.Rotation : Quaternion.identity;
+            return one;
+        }
+
         public static PieceShape Of(GameObject prefab)
         {
             // Keyed by name, so two prefabs sharing a name share the first one's shape.

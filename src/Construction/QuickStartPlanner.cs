@@ -352,7 +352,7 @@ namespace VikingColonies.Construction
 
             var findings = SiteSurvey.Look(plan,
                 at, rotation,
-                null, null, p => false, GroundShaper.StonePerCubicMetre, new List<SiteThing>(), new List<Piece>(), liveSaplings: false, type: type);
+                null, null, p => false, GroundShaper.StonePerCubicMetre, new List<SiteThing>(), new List<Piece>(), upgrade: false, type: type);
             // Ground the local player may not build on turns the verdict red.
             if (!ColonyPermissions.LocalMayBuildAt(SiteScanner.ColonyFor(at), at))
                 findings.AddRed(RedReason.NotYourColony);

@@ -247,7 +247,7 @@ namespace VikingColonies.Construction
     /// being seen. So a scan holds the root and asks again.
     internal sealed class SiteThing
     {
-        public SiteThing(GameObject root, ClearKind kind, int tier, Collider area, Piece piece)
+        public SiteThing(GameObject root, ClearKind kind, int tier, Collider area = null, Piece piece = null)
         {
             Root = root;
             Kind = kind;
