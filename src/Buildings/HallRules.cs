@@ -31,7 +31,7 @@ namespace VikingColonies.Buildings
                 radiusPerLevel: ColonyConfig.HallRadiusPerLevel.Value,
                 settlersAtLevel1: ColonyConfig.SettlersAtLevel1.Value,
                 settlersPerLevel: ColonyConfig.SettlersPerLevel.Value,
-                settlerCap: ColonyConfig.MaxSettlers.Value);
+                maxSettlers: ColonyConfig.MaxSettlers.Value);
         }
 
         /// <summary>What a hall of this level is worth.</summary>
