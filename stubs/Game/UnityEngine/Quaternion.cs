@@ -120,7 +120,7 @@ namespace UnityEngine
             degrees %= 360f;
             if (degrees < 0f) degrees += 360f;
             if (degrees >= 360f) degrees -= 360f;
-            return degrees;
+            return degrees == 0f ? 0f : degrees;
         }
 
         public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);
