@@ -6,7 +6,8 @@ namespace UnityEngine
 {
     public static class Application
     {
-        public static string persistentDataPath => Path.Combine(Directory.GetCurrentDirectory(), "persistent");
+        /// <summary>./persistent, made when first asked for (the engine makes it before the game starts).</summary>
+        public static string persistentDataPath => Directory.CreateDirectory(Path.Combine(Directory.GetCurrentDirectory(), "persistent")).FullName;
         public static string dataPath => Path.Combine(Directory.GetCurrentDirectory(), "data");
         public static string streamingAssetsPath => Path.Combine(dataPath, "StreamingAssets");
         public static string temporaryCachePath => Path.Combine(Path.GetTempPath(), "game");

@@ -13,6 +13,23 @@ namespace UnityEngine
 
         internal bool destroyed;
 
+        /// <summary>Loaded objects that are neither GameObjects nor components (meshes, materials, textures...).</summary>
+        private static readonly List<WeakReference<Object>> assets = new List<WeakReference<Object>>();
+
+        public Object()
+        {
+            if (!(this is GameObject) && !(this is Component)) assets.Add(new WeakReference<Object>(this));
+        }
+
+        internal static List<Object> LiveAssets()
+        {
+            var result = new List<Object>();
+            assets.RemoveAll(w => !w.TryGetTarget(out var o) || o.destroyed);
+            foreach (var w in assets)
+                if (w.TryGetTarget(out var o)) result.Add(o);
+            return result;
+        }
+
         public virtual string name
         {
             get => objectName;
@@ -139,6 +156,7 @@ namespace UnityEngine
             var copy = (Object)MemberwiseClone();
             typeof(Object).GetField("instanceId", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
                 .SetValue(copy, --nextInstanceId);
+            assets.Add(new WeakReference<Object>(copy));
             return copy;
         }
 
