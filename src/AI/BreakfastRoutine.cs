@@ -147,7 +147,7 @@ namespace VikingColonies.AI
         public void Interrupt()
         {
             ReleasePlace();
-            if (_pose != null && _pose.Current != PoseKind.Standing) _pose.Stand();
+            if (_pose != null && _pose.Current != SettlerPose.Kind.None) _pose.Stand();
             if (_seat != null) FreeTimeClaims.Release(_seat.Id, _citizen.Id);
             _seat = null;
             // An empty plate ends the meal. With food in hand, a settler still walking to a seat
@@ -265,7 +265,7 @@ namespace VikingColonies.AI
                     // Checked is read by index, so it must line up one to one with tilesIn.
                     StandCheck check = judged.Checked[i];
                     Vector3 tile = CoreVectors.U(check.At);
-                    if (check.Why != StandRule.Okay) { refused.Checked.Add(check); continue; }
+                    if (check.Why != StandBlock.None) { refused.Checked.Add(check); continue; }
                     // A tile the stand rule accepts is still left out when this settler's way does
                     // not end within PlaceReached of it; that result depends on who asked, yet it
                     // is cached for everyone.

@@ -220,7 +220,7 @@ namespace VikingColonies.AI
                     var chased = Ground(_shelterTarget);
                     // Prefers a free spot on the far side of the shelter from the threat, then any
                     // free spot nearby, then the target itself.
-                    _shelterSpot = FreeSpotNear(_shelterTarget, butNear: true, behind: s => !FleeTracker.BehindShelter(Ground(s), chased, threat), insideOnly: false, havens: false) ?? FreeSpotNear(_shelterTarget, butNear: true) ?? _shelterTarget;
+                    _shelterSpot = FreeSpotNear(_shelterTarget, anyway: true, skip: s => !FleeTracker.BehindShelter(Ground(s), chased, threat), walk: false, notHere: false) ?? FreeSpotNear(_shelterTarget, anyway: true) ?? _shelterTarget;
                 }
                 else
                 {
@@ -234,7 +234,7 @@ namespace VikingColonies.AI
                         var chased = Ground(_shelterTarget);
                         // If no ranked spot exists and the target lies within a fire ring, the
                         // same behind-the-shelter search as for huts picks the spot.
-                        _shelterSpot = FreeSpotNear(_shelterTarget, butNear: true, behind: s => !FleeTracker.BehindShelter(Ground(s), chased, threat), insideOnly: false, havens: false) ?? FreeSpotNear(_shelterTarget, butNear: true) ?? _shelterTarget;
+                        _shelterSpot = FreeSpotNear(_shelterTarget, anyway: true, skip: s => !FleeTracker.BehindShelter(Ground(s), chased, threat), walk: false, notHere: false) ?? FreeSpotNear(_shelterTarget, anyway: true) ?? _shelterTarget;
                     }
                 }
                 _haveShelter = true;
@@ -246,7 +246,7 @@ namespace VikingColonies.AI
                 RescueSpot.ClearOfFires(onTheWay.x, onTheWay.z, FireRings()), Utils.DistanceXZ(onTheWay, _shelterSpot)))
                 Idle();
             else
-                GoTo(_shelterSpot, 1f, run: true);
+                GoTo(_shelterSpot, 1f, hurry: true);
         }
 
         /// <summary>
@@ -420,7 +420,7 @@ namespace VikingColonies.AI
                     var day = Today();
                     var check = NightBed.WhileLying(hasBed, isMine, hasBed && BedFree(_bed),
                         pose != null && pose.Held, _letGoes.On(day));
-                    if (check != BedCheck.Holding)
+                    if (check != BedCheck.Stay)
                     {
                         // A verdict that does not look again tonight marks the day as bedless.
                         // Otherwise a let-go is recorded for the day and a retry time is set.
@@ -447,7 +447,7 @@ namespace VikingColonies.AI
             // GoTo is only called while the refuge is not settled. Arrival also needs the citizen
             // inside or with no wall to the chest, and the refuge must have a spot.
             var reached = !_refuge.Settled
-                && GoTo(_refugeSpot, IndoorStopDistance, run: _indoors != IndoorReason.Night)
+                && GoTo(_refugeSpot, IndoorStopDistance, hurry: _indoors != IndoorReason.Night)
                 && (_inside || !WallToChest(RefugeSite(), transform.position, _refugeChest))
                 && !_refugeNoSpot;
             // The walls check runs only when not reached.

@@ -18,7 +18,6 @@ using VikingColonies.Config;
 using VikingColonies.Construction;
 using VikingColonies.Core;
 using VikingColonies.Jobs;
-using VikingColonies.World;
 using Object = UnityEngine.Object;
 
 namespace VikingColonies.AI

@@ -18,7 +18,6 @@ using VikingColonies.Citizens;
 using VikingColonies.Colony;
 using VikingColonies.Construction;
 using VikingColonies.Core;
-using VikingColonies.Denizens;
 using VikingColonies.Jobs;
 using Color = UnityEngine.Color;
 
@@ -406,7 +405,7 @@ public partial class CitizenAI : BaseAI
         Idle();
         SettlerPose pose = _citizen.GetComponent<SettlerPose>();
         // It sits only from the Free pose, so a pose held for something else is left alone.
-        if (pose != null && pose.Current == SettlerPose.Kind.Free) pose.SitGround();
+        if (pose != null && pose.Current == SettlerPose.Kind.None) pose.SitGround();
         return true;
     }
 

@@ -219,7 +219,7 @@ namespace VikingColonies.AI
             double after = TownHallModule.WorldNow - mine.HomeTime - Victory.CheerDelay(_citizen.Id);
             if (after < 0.0 || after > 5.0) return false;
             SettlerPose pose = _citizen.GetComponent<SettlerPose>();
-            if (pose == null || pose.Current != SettlerPose.Kind.Standing || Fighting) return false;
+            if (pose == null || pose.Current != SettlerPose.Kind.None || Fighting) return false;
             Player hero = TownHallModule.HeroOf(mine);
             // The hero must be within LegReach of the settler.
             if (hero == null || Vector3.Distance(hero.transform.position, _citizen.transform.position) > LegReach)

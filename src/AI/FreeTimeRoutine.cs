@@ -3684,7 +3684,7 @@ namespace VikingColonies.AI
                     if (_stock.Count(_run.Item) >= _run.Amount) break;
                     if (store.Spare(_run.Item) <= 0) continue;
                     // A store another holds is passed over and remembered.
-                    if (store.Claim() != StorageModule.ClaimResult.Yours) { held = true; continue; }
+                    if (store.Claim() != StorageModule.Access.Ready) { held = true; continue; }
                     while (_stock.Count(_run.Item) < _run.Amount && store.TryTakeItem(_run.Item, _stock)) { }
                 }
                 // Nothing taken yet while a store was busy: try again next frame.

@@ -21,6 +21,7 @@ namespace VikingColonies.Config
         public static ConfigEntry<float> WindowScale;
         public static ConfigEntry<bool> SmallTalk;
         public static ConfigEntry<bool> FreeTime;
+        public static ConfigEntry<bool> Pastimes;
         public static ConfigEntry<bool> EveningGathering;
         public static ConfigEntry<bool> SleepInBeds;
         public static ConfigEntry<bool> TendFires;
@@ -67,6 +68,8 @@ namespace VikingColonies.Config
         public static ConfigEntry<int> FieldWoodCost;
         public static ConfigEntry<int> MemorialStoneCost;
         public static ConfigEntry<int> FarmerCarryCapacity;
+        public static ConfigEntry<int> CookCarryCapacity;
+        public static ConfigEntry<int> CookReserveDays;
         public static ConfigEntry<float> ForagerWorkRadius;
         public static ConfigEntry<float> ForagerRadiusPerLevel;
         public static ConfigEntry<int> ForagerCarryCapacity;
@@ -211,6 +214,8 @@ namespace VikingColonies.Config
                 acceptableValues: new AcceptableValueRange<int>(0, 50));
             FreeTime = config.BindConfig("Colony", "FreeTime", true,
                 "Settlers with nothing to do sit on benches and chairs, sit by burning fires, chat and stroll near their hut or the camp (off: they wait standing, as before 0.14).", synced: true);
+            Pastimes = config.BindConfig("Colony", "Pastimes", true,
+                "In their free time settlers also take up pastimes: board games, stories, toasts, sparring, archery, dancing, petting tame animals (off: they only sit, chat and stroll).", synced: true);
             EveningGathering = config.BindConfig("Colony", "EveningGathering", true,
                 "In the evening, before night, settlers stop work and gather round the colony's fire (the burning campfire or hearth nearest the camp; the camp with none), then go indoors at night.", synced: true);
             SleepInBeds = config.BindConfig("Colony", "SleepInBeds", true,
@@ -264,6 +269,8 @@ namespace VikingColonies.Config
                 acceptableValues: new AcceptableValueRange<int>(0, 30));
 
             FarmerCarryCapacity = config.BindConfig("Farmer", "CarryCapacity", 20, "How many items the farmer carries before walking back to deliver.", synced: true, acceptableValues: new AcceptableValueRange<int>(1, 200));
+            CookCarryCapacity = config.BindConfig("Cook", "CarryCapacity", 20, "How many items the cook carries to and from the Mead Hall's stations at a time.", synced: true, acceptableValues: new AcceptableValueRange<int>(1, 200));
+            CookReserveDays = config.BindConfig("Cook", "ReserveDays", 2, "Days of meals for every settler the cook keeps in the Mead Hall's stock (0 = none).", synced: true, acceptableValues: new AcceptableValueRange<int>(0, 10));
             ForagerHutWoodCost = config.BindConfig("Forager Hut", "WoodCost", 20, "Wood needed to place a Forager's Hut (on a server, the server's); the builder then puts up its building.", synced: true, acceptableValues: new AcceptableValueRange<int>(0, 500));
             ForagerWorkRadius = config.BindConfig("Forager", "WorkRadius", 40f, "How far from their hut (metres) the forager picks wild berries and mushrooms.", synced: true, acceptableValues: new AcceptableValueRange<float>(10f, 100f));
             ForagerRadiusPerLevel = config.BindConfig("Forager", "RadiusPerLevel", 10f, "Metres added to the forager's work area for each level of their hut above 1.", synced: true, acceptableValues: new AcceptableValueRange<float>(0f, 50f));

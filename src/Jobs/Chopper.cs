@@ -23,7 +23,7 @@ namespace VikingColonies.Jobs
         private readonly Action _onHit;
         private readonly bool _alwaysDirect;
 
-        private readonly StuckDetector _stuck = new StuckDetector(stuckDistance: 0.5f, stuckSeconds: 10.0);
+        private readonly StuckDetector _stuck = new StuckDetector(minProgressMeters: 0.5f, timeoutSeconds: 10.0);
         private readonly SwingTracker _swings = new SwingTracker();
 
         private GameObject _target;
@@ -127,7 +127,9 @@ namespace VikingColonies.Jobs
                 _ai.GoTo(_standSpot, 0.8f);
                 // Walking is reported until the stuck detector sees less than 0.5 m of progress
                 // toward the stand spot for 10 s. Then the target is reported unreachable.
-                return _stuck.Update(gap, Time.time) ? ChopStep.Unreachable : ChopStep.Walking;
+                if (!_stuck.Update(gap, Time.time)) return ChopStep.Walking;
+                _unreachableWhy = $"no nearer than {gap:0.0} m to the spot to swing from in 10 s";
+                return ChopStep.Unreachable;
             }
             // In place: the stuck timer restarts, so time spent swinging never counts toward being
             // stuck later.
@@ -441,6 +443,109 @@ namespace VikingColonies.Jobs
             var netView = go.GetComponent<ZNetView>();
             return netView != null && netView.IsValid() && netView.IsOwner();
         }
+
+        /// <summary>
+        /// Where a tree should fall, clear of the pieces that must be missed (as boxes on the
+        /// ground), the settlement's buildings, unfinished sites and the footprints in
+        /// <paramref name="keepClear"/>; in the settler's own wood the clearance from a piece
+        /// widens along the trunk, and with <paramref name="spareTrees"/> the trees still standing
+        /// are missed where a way allows. Null when every direction is blocked.
+        /// </summary>
+        public static Vector3? PlanFall(
+            GameObject tree,
+            Vector3 preferred,
+            GameObject ignore,
+            ICollection<GameObject> comingDown,
+            bool inWood,
+            IReadOnlyList<Footprint> keepClear,
+            bool spareTrees)
+        {
+            var stopwatch = Perf.Start();
+            try
+            {
+                Vector3 pos = tree.transform.position;
+                List<GroundPoint> standing = null;
+                if (spareTrees)
+                {
+                    standing = WorldScan.Choppables()
+                        .Where(t => t != null && t != tree && t.GetComponent<TreeBase>() != null
+                            && Utils.DistanceXZ(t.transform.position, pos) <= FallLength + FallPlanner.TreeClearance)
+                        .Select(t => new GroundPoint(t.transform.position.x, t.transform.position.z))
+                        .ToList();
+                }
+                GroundPoint? plan = FallPlanner.ChooseDirection(new GroundPoint(pos.x, pos.z),
+                    FallBoxes(pos, ignore, comingDown), keepClear ?? new List<Footprint>(),
+                    new GroundPoint(preferred.x, preferred.z), FallLength, FallClearance, standing, inWood);
+                return plan == null ? (Vector3?)null : new Vector3(plan.Value.X, 0f, plan.Value.Z);
+            }
+            finally { Perf.Stop("planning a tree's fall", stopwatch); }
+        }
+
+        /// <summary>
+        /// Whether a tree grown at <paramref name="ground"/> could later be felled clear of
+        /// what stands around it and of the footprints to keep clear.
+        /// </summary>
+        public static bool HasClearFallAt(Vector3 ground, Vector3 preferred, IReadOnlyList<Footprint> keepClear)
+        {
+            return FallPlanner.ChooseDirection(new GroundPoint(ground.x, ground.z), FallBoxes(ground, null, null),
+                keepClear ?? new List<Footprint>(), new GroundPoint(preferred.x, preferred.z),
+                FallLength, FallClearance).HasValue;
+        }
+
+        /// <summary>
+        /// What stands in the way of a fall from <paramref name="at"/>: the nearest piece a
+        /// player placed or colony building within a fall's reach, with its distance.
+        /// </summary>
+        public static string WhatBlocks(Vector3 at)
+        {
+            s_pieces.Clear();
+            Piece.GetAllPiecesInRadius(at, FallLength + FallClearance, s_pieces);
+            var near = s_pieces.Where(p => p != null && p.IsPlacedByPlayer()).Select(p => p.gameObject)
+                .Concat(ColonyBuilding.All.Where(c => c != null
+                    && Vector3.Distance(c.transform.position, at) <= FallLength + FallClearance).Select(c => c.gameObject))
+                .OrderBy(g => Utils.DistanceXZ(g.transform.position, at))
+                .FirstOrDefault();
+            return near == null ? "nothing near"
+                : $"{Utils.GetPrefabName(near)} {Utils.DistanceXZ(near.transform.position, at):0.0} m away";
+        }
+
+        /// <summary>A piece's ground box: its solid colliders' bounds seen from above, or its position alone.</summary>
+        public static GroundBox GroundBoxOf(Piece piece)
+        {
+            Vector3 at = piece.transform.position;
+            bool any = false;
+            Bounds bounds = default;
+            foreach (Collider col in piece.GetComponentsInChildren<Collider>())
+            {
+                if (col == null || col.isTrigger || !col.enabled) continue;
+                if (!any) { bounds = col.bounds; any = true; }
+                else bounds.Encapsulate(col.bounds);
+            }
+            return any
+                ? new GroundBox(bounds.min.x, bounds.min.z, bounds.max.x, bounds.max.z)
+                : GroundBox.At(new GroundPoint(at.x, at.z));
+        }
+
+        /// <summary>The pieces to miss as boxes, the buildings and the unfinished sites' grids as points.</summary>
+        private static List<GroundBox> FallBoxes(Vector3 pos, GameObject ignore, ICollection<GameObject> comingDown)
+        {
+            s_pieces.Clear();
+            Piece.GetAllPiecesInRadius(pos, FallLength + FallClearance, s_pieces);
+            return s_pieces
+                .Where(p => p != null
+                    && p.gameObject != ignore
+                    && FallPlanner.MustMiss(p.IsPlacedByPlayer(), comingDown != null && comingDown.Contains(p.gameObject)))
+                .Select(GroundBoxOf)
+                .Concat(ColonyBuilding.All
+                    .Where(c => c != null && c.gameObject != ignore && Vector3.Distance(c.transform.position, pos) <= FallLength + FallClearance)
+                    .Select(c => GroundBox.At(new GroundPoint(c.transform.position.x, c.transform.position.z))))
+                .Concat(UnfinishedSites(pos, ignore).Select(GroundBox.At))
+                .ToList();
+        }
+
+        /// <summary>Why the last target was given up as out of reach, for the log.</summary>
+        public string UnreachableWhy => _unreachableWhy;
+        private string _unreachableWhy = "";
 
         // Reused across plannings to avoid allocating a list per call.
         private static readonly List<Piece> s_pieces = new List<Piece>();

@@ -562,11 +562,11 @@ namespace VikingColonies.Jobs
                         ? Citizen.Gear.StopStatus(GearKind.Cultivator, broken)
                         : "$vc_status_needs_cultivator_farm";
                     // Waits near the Farm until a Cultivator turns up.
-                    WaitNear(hut.transform.position);
+                    WaitNear(hut.transform.position, 4f);
                     break;
                 case FarmerAction.WaitNeedsSeeds:
                     Citizen.Status = "$vc_status_needs $vc_seeds";
-                    WaitNear(hut.transform.position);
+                    WaitNear(hut.transform.position, 4f);
                     break;
                 case FarmerAction.WaitGrowing:
                     Citizen.Status = "$vc_status_crops_growing";

@@ -321,7 +321,7 @@ namespace VikingColonies.Jobs
             // A hut without a WorkerModule skips the area rules and counts as Open.
             AreaWork outcome = hw != null
                 ? AreasOnly.For(hut.Id, AreaUse.Garden, hw.AreasOnly, hw.GivenAreas, areas, _gardens)
-                : AreaWork.Open;
+                : AreaWork.Round;
             if (outcome != _areaWork)
             {
                 Log.Info($"{Citizen.CitizenName}: the gardens {_areaWork} -> {outcome} ({_gardens.Count} worked)");

@@ -8,7 +8,6 @@ using VikingColonies.Citizens;
 using VikingColonies.Colony;
 using VikingColonies.Config;
 using VikingColonies.Core;
-using VikingColonies.UI;
 
 namespace VikingColonies.Jobs
 {

@@ -1290,7 +1290,7 @@ namespace VikingColonies.Jobs
             if (_weapon != null && !body.IsItemEquiped(_weapon)) body.EquipItem(_weapon, false);
             // A shield goes with a melee weapon.
             if (_shield != null && _weapon != null && !_ranged && !body.IsItemEquiped(_shield) &&
-                WeaponKinds.Of(_weapon.m_shared.m_itemType.ToString(), _weapon.m_shared.m_skillType.ToString(), "") == WeaponKind.Melee)
+                WeaponKinds.Of(_weapon.m_shared.m_itemType.ToString(), _weapon.m_shared.m_skillType.ToString(), "") == WeaponKind.OneHanded)
                 body.EquipItem(_shield, false);
         }
 
@@ -1357,7 +1357,7 @@ namespace VikingColonies.Jobs
                     // it.
                     AlarmAnswer on = ColonyAlarm.Answers(fromPoint, fromCentre,
                         facts.AttackingColony, Inside(c, point, ourColony, facts.AttackingColony), helpRadius);
-                    if (on == AlarmAnswer.Nothing) continue;
+                    if (on == AlarmAnswer.None) continue;
                     // watch, drivingOff, candidates and hits stay index-aligned. Each accepted
                     // character adds exactly one entry to each, so the chosen index is valid in
                     // all four.

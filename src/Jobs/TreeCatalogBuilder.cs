@@ -47,7 +47,7 @@ namespace VikingColonies.Jobs
                 string seen = Utils.GetPrefabName(tree.gameObject);
                 // KindOf returning None marks a tree prefab the catalogue has not seen, so it is
                 // added before it is yielded.
-                if (catalog.KindOf(seen) == FoodKind.None) { AddTree(catalog, seen, tree); }
+                if (catalog.KindOf(seen) == ChopKind.None) { AddTree(catalog, seen, tree); }
                 yield return tree.gameObject;
             }
             foreach (TreeLog log in UnityEngine.Object.FindObjectsByType<TreeLog>(FindObjectsSortMode.None))
@@ -69,7 +69,7 @@ namespace VikingColonies.Jobs
         public static void Learn(TreeCatalog catalog, GameObject go, TreeBase tree)
         {
             string prefab = Utils.GetPrefabName(go);
-            if (catalog.KindOf(prefab) == FoodKind.None) { AddTree(catalog, prefab, tree); }
+            if (catalog.KindOf(prefab) == ChopKind.None) { AddTree(catalog, prefab, tree); }
         }
 
         private static TreeCatalog Build()

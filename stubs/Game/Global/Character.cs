@@ -461,4 +461,19 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     {
         return DestructibleType.Character;
     }
+
+    public float m_jumpForce = 8f;
+
+    // Feet below the water's surface.
+    public bool InWater()
+    {
+        return ZoneSystem.instance != null && transform.position.y < ZoneSystem.instance.m_waterLevel;
+    }
+
+    // A jump gives an upward push to the current velocity while standing on the ground.
+    public void Jump(bool force = false)
+    {
+        if (!force && !IsOnGround()) return;
+        m_currentVel.y = m_jumpForce;
+    }
 }

@@ -208,19 +208,23 @@ public class Humanoid : Character
     {
     }
 
-    // Puts the hand items away (kept as hidden items) ...
-    public void HideHandItems(bool onlyRightHand = false, bool animation = true)
+    // Puts the hand items away (kept as hidden items) and tells whether anything was put away ...
+    public bool HideHandItems(bool onlyRightHand = false, bool animation = true)
     {
+        bool hid = false;
         if (m_rightItem != null)
         {
             m_hiddenRightItem = m_rightItem;
             m_rightItem = null;
+            hid = true;
         }
         if (!onlyRightHand && m_leftItem != null)
         {
             m_hiddenLeftItem = m_leftItem;
             m_leftItem = null;
+            hid = true;
         }
+        return hid;
     }
 
     // ... and takes them out again.
