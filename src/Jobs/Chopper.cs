@@ -376,7 +376,7 @@ namespace VikingColonies.Jobs
             ItemDrop.ItemData weapon = _citizen.Body.GetCurrentWeapon();
             if (damageable == null || weapon == null) return;
             var hit = new HitData();
-            hit.m_damage.m_chop = weapon.m_shared.m_damages.m_chop
+            hit.m_damage.m_chop = DirectChop(weapon)
                 * SettlerSkill.DamageFactor(_citizen.Record.Woodcutting, UnityEngine.Random.value);
             hit.m_toolTier = (short)weapon.m_shared.m_toolTier;
             hit.m_point = target.transform.position + Vector3.up;
@@ -391,6 +391,9 @@ namespace VikingColonies.Jobs
             try { damageable.Damage(hit); }
             finally { SwingLog.DirectHit = false; }
         }
+
+        /// <summary>The chop of a direct hit with this tool before the settler's skill: its damage at its quality.</summary>
+        public static float DirectChop(ItemDrop.ItemData tool) => tool.GetDamage().m_chop;
 
         private void FinishSwingLog(bool targetBroke)
         {
