@@ -1,4 +1,5 @@
 // Stand-in for the game's Character: a living creature with health, faction and level that moves straight where it is sent, takes damage and dies.
+using System.Runtime.CompilerServices;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -102,7 +103,9 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
                 : m_walk ? m_walkSpeed
                 : m_speed;
             Vector3 step = dir.normalized * Mathf.Min(dir.magnitude, 1f) * speed;
-            transform.position += step * dt;
+            Vector3 next = transform.position + step * dt;
+            if (!IsFlying()) next.y = StandingHeight(next);
+            transform.position = next;
             m_currentVel = step;
             Vector3 flat = new Vector3(dir.x, 0f, dir.z);
             if (flat.sqrMagnitude > 0.0001f)
@@ -119,6 +122,20 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
 
         if (m_staggerTimer > 0f) m_staggerTimer -= dt;
         CheckDeath();
+    }
+
+    // The height to stand at: the highest ground or floor under the point, up to a step's height above the feet.
+    private float StandingHeight(Vector3 at)
+    {
+        float height = ZoneSystem.instance != null ? ZoneSystem.instance.GetGroundHeight(at) : 0f;
+        const float step = 0.6f;
+        Vector3 from = new Vector3(at.x, transform.position.y + step, at.z);
+        foreach (RaycastHit hit in Physics.RaycastAll(from, Vector3.down, step + 3f))
+        {
+            if (hit.collider == null || hit.collider.isTrigger || hit.collider.GetComponentInParent<Character>() != null) continue;
+            if (hit.point.y > height) height = hit.point.y;
+        }
+        return height;
     }
 
     public static List<Character> GetAllCharacters()
@@ -247,12 +264,14 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     }
 
     // A hit on this character: it is dealt with at once, this machine being the owner.
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual void Damage(HitData hit)
     {
         if (hit == null || IsDead()) return;
         RPC_Damage(0L, hit);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_Damage(long sender, HitData hit)
     {
         if (hit == null || IsDead()) return;
@@ -268,6 +287,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         if (m_baseAI != null && hit.HaveAttacker()) m_baseAI.OnDamaged(hit.GetTotalDamage(), hit.GetAttacker());
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void ApplyDamage(HitData hit, bool showDamageText, bool triggerEffects, HitData.DamageModifier mod = HitData.DamageModifier.Normal)
     {
         if (hit == null || IsDead()) return;
@@ -278,11 +298,13 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         CheckDeath();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void CheckDeath()
     {
         if (!IsDead() && GetHealth() <= 0f) OnDeath();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual void OnDeath()
     {
         if (m_dead) return;
@@ -312,6 +334,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         return false;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual bool IsAttached()
     {
         return false;
@@ -399,6 +422,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         UpdateEyeRotation();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateEyeRotation()
     {
         Vector3 flat = new Vector3(m_lookDir.x, 0f, m_lookDir.z);
@@ -432,6 +456,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     }
 
     // Movement that animations would add: none here, the character moves in FixedUpdate.
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void AddRootMotion()
     {
     }
@@ -441,17 +466,20 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         return 0f;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public float GetRandomSkillFactor(Skills.SkillType skill)
     {
         float factor = GetSkillFactor(skill);
         return Mathf.Lerp(0.5f + factor * 0.5f, 1f, Random.value * (1f - factor * 0.5f) + factor * 0.5f);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual string GetHoverText()
     {
         return "";
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual string GetHoverName()
     {
         return Localization.instance != null ? Localization.instance.Localize(m_name) : m_name;
