@@ -25,7 +25,7 @@ namespace VikingColonies.Tests
             Assert.Equal("watchtower", JobDefinitions.Get("guard").BuildingTypeId);
             Assert.Equal("storehouse", JobDefinitions.Get("courier").BuildingTypeId);
             Assert.Equal("meadhall", JobDefinitions.Get("cook").BuildingTypeId);
-            Assert.Equal(new[] { "lumberjack", "builder", "forager", "farmer", "guard", "courier", "cook" }, JobDefinitions.Ids);
+            Assert.Equal<string>(new[] { "lumberjack", "builder", "forager", "farmer", "guard", "courier", "cook" }, JobDefinitions.Ids);
         }
 
         [Fact]
