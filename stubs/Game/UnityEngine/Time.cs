@@ -39,8 +39,19 @@ namespace UnityEngine
             set => scale = value < 0f ? 0f : value;
         }
 
-        /// <summary>The host's unscaled time plus the real time spent inside the current frame.</summary>
-        public static double realtimeSinceStartupAsDouble => unscaledTimeValue + frameClock.Elapsed.TotalSeconds;
+        private static double lastRealtime;
+
+        /// <summary>The host's unscaled time plus the real time spent inside the current frame, never going back.</summary>
+        public static double realtimeSinceStartupAsDouble
+        {
+            get
+            {
+                var now = unscaledTimeValue + frameClock.Elapsed.TotalSeconds;
+                if (now < lastRealtime) now = lastRealtime;
+                lastRealtime = now;
+                return now;
+            }
+        }
         public static float realtimeSinceStartup => (float)realtimeSinceStartupAsDouble;
 
         internal static void BeginFrame(float step)
