@@ -43,7 +43,8 @@ namespace UnityEngine
             }
             else
             {
-                // March along the ray, then bisect the step that crosses the ground.
+                // March along the ray (up to 2 km), then bisect the step that crosses the ground.
+                limit = MathF.Min(limit, 2000f);
                 var step = 0.5f;
                 var prev = 0f;
                 hitT = -1f;
