@@ -4,7 +4,7 @@ using System;
 
 namespace UnityEngine
 {
-    public sealed class GroundCollider : Collider
+    internal sealed class GroundCollider : Collider
     {
         internal static float HeightAt(float x, float z) => Physics.GroundHeight != null ? Physics.GroundHeight(x, z) : 0f;
 
