@@ -28,7 +28,7 @@ namespace VikingColonies.Core
         /// </summary>
         public bool Stuck { get; private set; }
 
-        public int Next(Func<int, bool> isOpen, Func<int, bool> canPlace, int maxTries)
+        public int Next(Func<int, bool> isOpen, Func<int, bool> canPlace, int maxTries = int.MaxValue)
         {
             int open = _order.Count(isOpen);
             if (open == 0)

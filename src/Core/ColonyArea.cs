@@ -109,7 +109,7 @@ namespace VikingColonies.Core
         public static bool TowerStands(BuildOrderRecord order)
         {
             // Only a tower order that is not yet Done makes the tower not stand.
-            return order == null || order.Kind != BuildKind.Tower
+            return order == null || order.Kind != OrderKind.Build
                 || order.State == BuildState.Done;
         }
 
@@ -301,6 +301,15 @@ namespace VikingColonies.Core
         {
             return !chosenWithWay;
         }
+
+        /// <summary>
+        /// An alarm spot is open on the ground or the alarm's own floor, out of water, within 3 m of
+        /// height, with room to stand and clear of fires.
+        /// </summary>
+        public static bool AlarmSpotOpen(bool onGround, bool onAlarmsFloor, bool inWater, float heightOff,
+                                         bool roomToStand, bool clearOfFires) =>
+            (onGround || onAlarmsFloor) && !inWater && Math.Abs(heightOff) <= 3f
+            && roomToStand && clearOfFires;
 
         /// <summary>the first open spot that can be walked to, else the first open one</summary>
         public static int ChooseAlarmSpot(int count, Func<int, bool> open, Func<int, bool> walkable, out bool reached)

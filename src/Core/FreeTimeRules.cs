@@ -7,6 +7,7 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace VikingColonies.Core
 {
@@ -58,6 +59,14 @@ namespace VikingColonies.Core
         /// </summary>
         public static bool Tends(bool tendFires, bool freeTime, bool infiniteFuel, float fromNearestHome)
             => tendFires && freeTime && !infiniteFuel && fromNearestHome <= FireReach;
+
+        /// How close to a fire a spot may be before it is too near.
+        public const float FireClearance = 1.6f;
+
+        /// True when the spot is closer to any fire than the clearance.
+        public static bool TooNearAFire(GroundPoint spot, IEnumerable<GroundPoint> fires) =>
+            fires != null && fires.Any(f =>
+                Math.Sqrt((f.X - spot.X) * (f.X - spot.X) + (f.Z - spot.Z) * (f.Z - spot.Z)) < FireClearance);
 
         public static IEnumerable<float> SeatSpotSteps() => s_seatSpotSteps;
 

@@ -117,7 +117,7 @@ namespace VikingColonies.Core
                 Id = RecordCodec.Get(map, "id"),
                 Prefab = prefab,
                 Quality = RecordCodec.ParseInt(RecordCodec.Get(map, "q"), 1),
-                Durability = RecordCodec.TryParseFinite(RecordCodec.Get(map, "d"), out var d) ? d : GearItem.Full,
+                Durability = RecordCodec.TryParseFinite(RecordCodec.Get(map, "d"), out float d) ? d : GearItem.Full,
                 Variant = RecordCodec.ParseInt(RecordCodec.Get(map, "v"), 0),
                 CrafterId = long.TryParse(RecordCodec.Get(map, "cid"), NumberStyles.Integer, CultureInfo.InvariantCulture, out var cid) ? cid : 0L,
                 CrafterName = RecordCodec.Get(map, "cn"),

@@ -159,9 +159,9 @@ namespace VikingColonies.Core
                 PutBackRecord? putBack = PutBackRecord.Decode(RecordCodec.Get(fields, "r"));
                 if (putBack == null) continue;
                 putBack.ClaimBy = RecordCodec.Get(fields, "cb");
-                putBack.ClaimAt = RecordCodec.TryParseFinite(RecordCodec.Get(fields, "ca"), out var claimAt) ? claimAt : 0.0;
+                putBack.ClaimAt = RecordCodec.TryParseFinite(RecordCodec.Get(fields, "ca"), out double claimAt) ? claimAt : 0.0;
                 putBack.WaitsFor = RecordCodec.Get(fields, "nd");
-                putBack.StateAt = RecordCodec.TryParseFinite(RecordCodec.Get(fields, "sa"), out var stateAt) ? stateAt : 0.0;
+                putBack.StateAt = RecordCodec.TryParseFinite(RecordCodec.Get(fields, "sa"), out double stateAt) ? stateAt : 0.0;
                 putBack.InHoleAtBreak = UnpackPlaces(RecordCodec.Get(fields, "ih"));
                 result.Add(putBack);
             }
