@@ -26,12 +26,12 @@ namespace VikingColonies.Buildings
             // The settings are read again on each call and are not cached; nothing here keeps them
             // between calls.
             return new HallSettings(
-                levels: ColonyConfig.HallLevels.Value,
+                enabled: ColonyConfig.HallLevels.Value,
                 baseRadius: ColonyConfig.ColonyRadius.Value,
                 radiusPerLevel: ColonyConfig.HallRadiusPerLevel.Value,
                 settlersAtLevel1: ColonyConfig.SettlersAtLevel1.Value,
                 settlersPerLevel: ColonyConfig.SettlersPerLevel.Value,
-                settlerCap: ColonyConfig.MaxSettlers.Value);
+                maxSettlers: ColonyConfig.MaxSettlers.Value);
         }
 
         /// <summary>What a hall of this level is worth.</summary>
