@@ -1,6 +1,6 @@
 // Stand-in for the game's Attack: a weapon's attack, its kind, reach and the melee blow that hits what stands in front.
-using System.Runtime.CompilerServices;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 [System.Serializable]

@@ -1,6 +1,6 @@
 // Stand-in for the game's BaseAI: a creature's brain that finds enemies and walks its character straight along a found path to where it goes.
-using System.Runtime.CompilerServices;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public class BaseAI : MonoBehaviour

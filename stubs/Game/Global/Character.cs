@@ -1,6 +1,6 @@
 // Stand-in for the game's Character: a living creature with health, faction and level that moves straight where it is sent, takes damage and dies.
-using System.Runtime.CompilerServices;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public class Character : MonoBehaviour, IDestructible, Hoverable
@@ -469,8 +469,9 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     [MethodImpl(MethodImplOptions.NoInlining)]
     public float GetRandomSkillFactor(Skills.SkillType skill)
     {
-        float factor = GetSkillFactor(skill);
-        return Mathf.Lerp(0.5f + factor * 0.5f, 1f, Random.value * (1f - factor * 0.5f) + factor * 0.5f);
+        // A roll from a low end that rises with the skill, up to 1.
+        float low = Mathf.Lerp(0.5f, 1f, Mathf.Clamp01(GetSkillFactor(skill)));
+        return Random.Range(low, 1f);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -1,6 +1,6 @@
 // Stand-in for the game's CookingStation: slots (kept in its ZDO) where raw items cook into their cooked item with game time over a fire or on its own fuel, and burn when left on.
-using System.Runtime.CompilerServices;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public class CookingStation : MonoBehaviour, Interactable, Hoverable

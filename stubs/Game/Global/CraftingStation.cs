@@ -1,6 +1,6 @@
 // Stand-in for the game's CraftingStation: a workbench or forge with a level, a build range and the fire and roof it may need.
-using System.Runtime.CompilerServices;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public class CraftingStation : MonoBehaviour, Hoverable, Interactable

@@ -1,6 +1,6 @@
 // Stand-in for the game's FejdStartup: the main menu: the character profiles, the worlds to pick from and starting the picked world.
-using System.Collections;
 using System.Collections.Generic;
+using System.Collections;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 

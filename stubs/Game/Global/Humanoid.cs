@@ -1,6 +1,6 @@
 // Stand-in for the game's Humanoid: a character with an inventory, the items it has equipped, its default gear and its attacks.
-using System.Runtime.CompilerServices;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public class Humanoid : Character
