@@ -1,7 +1,7 @@
 // Stand-in for the game's Terminal: the console's lines (printed to standard output) and its commands.
+using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
-using System;
 using UnityEngine;
 
 public class Terminal : MonoBehaviour
