@@ -31,6 +31,8 @@ namespace Jotunn.Managers
                 return;
             }
             _commands.Add(cmd);
+            // The game console (Terminal) runs it too, the words after the name as its arguments.
+            new Terminal.ConsoleCommand(cmd.Name, cmd.Help, args => cmd.Run(args.Args.Skip(1).ToArray()), cmd.IsCheat);
         }
 
         // ---- The host's part: the game console hands a typed line over. ----
@@ -46,7 +48,7 @@ namespace Jotunn.Managers
             if (words[0] == "help")
             {
                 foreach (var cmd in _commands.Where(c => !c.IsSecret).OrderBy(c => c.Name, StringComparer.Ordinal))
-                    Console.WriteLine(cmd.Name + " - " + cmd.Help);
+                    System.Console.WriteLine(cmd.Name + " - " + cmd.Help);
                 return true;
             }
             var command = _commands.FirstOrDefault(c => string.Equals(c.Name, words[0], StringComparison.OrdinalIgnoreCase));
