@@ -1,5 +1,4 @@
-// The host's part of the game's start: texts, the game's prefabs, the world, and the game's own console commands.
-using System.Linq;
+// The host's part of the game's start: the world, the game's prefabs, Jotunn's events, and the game's own console commands.
 using Jotunn.Managers;
 using UnityEngine;
 
@@ -7,10 +6,18 @@ namespace Host
 {
     public static class GameStart
     {
-        /// <summary>Loads the world of that name, then tells the mod through Jotunn's events that the game is ready.</summary>
+        /// <summary>
+        /// Loads the world of that name with the game's prefabs, then raises Jotunn's events in the order the game gets
+        /// there: the game's prefabs, the items, the pieces, the texts of the game's language, the locations.
+        /// </summary>
         public static void LoadWorld(string world)
         {
+            WorldLoader.Load(world);
+            VanillaPrefabs.AddTo(ZNetScene.instance, ObjectDB.instance);
+            PrefabManager.RaiseVanillaPrefabsAvailable();
             ItemManager.RaiseItemsRegistered();
+            PieceManager.RaisePiecesRegistered();
+            LocalizationManager.RaiseLocalizationAdded();
             ZoneManager.RaiseVanillaLocationsAvailable();
         }
 

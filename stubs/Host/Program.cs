@@ -27,7 +27,7 @@ namespace Host
             }
             if (commandFile != null && !File.Exists(commandFile))
             {
-                Console.WriteLine("No such command file: " + commandFile);
+                System.Console.WriteLine("No such command file: " + commandFile);
                 return 1;
             }
 
@@ -40,18 +40,18 @@ namespace Host
 
             // The game: the world, and Jotunn's events telling the mod the game is ready.
             GameStart.LoadWorld(world);
-            Console.WriteLine("World: " + world);
+            System.Console.WriteLine("World: " + world);
 
             HostLoop.Run(StartFrames * HostLoop.FrameStep);
 
-            using (var input = commandFile != null ? new StreamReader(commandFile) : Console.In)
+            using (var input = commandFile != null ? new StreamReader(commandFile) : System.Console.In)
             {
                 string line;
                 while (!HostLoop.QuitRequested && (line = input.ReadLine()) != null)
                 {
                     line = line.Trim();
                     if (line.Length == 0 || line.StartsWith("#")) continue;
-                    Console.WriteLine("> " + line);
+                    System.Console.WriteLine("> " + line);
                     RunLine(line);
                 }
             }
@@ -79,11 +79,11 @@ namespace Host
                 .Where(t => !t.IsAbstract && typeof(BaseUnityPlugin).IsAssignableFrom(t) && t.GetCustomAttribute<BepInPlugin>() != null)
                 .ToList();
             var loaded = new List<GameObject>();
-            if (plugins.Count == 0) Console.WriteLine("No plug-in found in " + mod.GetName().Name);
+            if (plugins.Count == 0) System.Console.WriteLine("No plug-in found in " + mod.GetName().Name);
             foreach (var type in plugins)
             {
                 var info = type.GetCustomAttribute<BepInPlugin>();
-                Console.WriteLine("Loading [" + info.Name + " " + info.Version + "]");
+                System.Console.WriteLine("Loading [" + info.Name + " " + info.Version + "]");
                 var go = new GameObject(info.GUID);
                 UnityEngine.Object.DontDestroyOnLoad(go);
                 try
@@ -92,7 +92,7 @@ namespace Host
                 }
                 catch (Exception e)
                 {
-                    Console.WriteLine("Plug-in " + info.Name + " failed to start: " + (e.InnerException ?? e));
+                    System.Console.WriteLine("Plug-in " + info.Name + " failed to start: " + (e.InnerException ?? e));
                 }
                 loaded.Add(go);
             }
@@ -110,36 +110,20 @@ namespace Host
             {
                 if (words.Length != 2 || !float.TryParse(words[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var seconds) || seconds < 0f)
                 {
-                    Console.WriteLine("wait: say how many seconds, e.g. 'wait 10'");
+                    System.Console.WriteLine("wait: say how many seconds, e.g. 'wait 10'");
                     return;
                 }
                 HostLoop.Run(seconds);
                 return;
-            if (plugins.Count == 0) System.Console.WriteLine("No plug-in found in " + mod.GetName().Name);
-            foreach (var type in plugins)
-            {
-                var info = type.GetCustomAttribute<BepInPlugin>();
-                System.Console.WriteLine("Loading [" + info.Name + " " + info.Version + "]");
-                new GameObject(info.GUID).AddComponent(type);
-            }
-            System.Console.WriteLine("World: " + world);
-
-            var input = commandFile != null ? new StreamReader(commandFile) : System.Console.In;
-            string line;
-            while ((line = input.ReadLine()) != null)
-            {
-                line = line.Trim();
-                if (line.Length == 0) continue;
-                System.Console.WriteLine("> " + line);
             }
             try
             {
                 if (!CommandManager.Instance.TryRun(line) && !GameStart.RunGameCommand(line))
-                    Console.WriteLine("Unknown command " + words[0]);
+                    System.Console.WriteLine("Unknown command " + words[0]);
             }
             catch (Exception e)
             {
-                Console.WriteLine("Command " + words[0] + " failed: " + e);
+                System.Console.WriteLine("Command " + words[0] + " failed: " + e);
             }
             // The frame the command was typed in ends.
             HostLoop.Frame();

@@ -1,0 +1,207 @@
+// The host's part of the game's start: the game's own prefabs the mod reads, clones and builds with, as plain objects
+// carrying the components the mod reads (no art), put into ZNetScene and ObjectDB.
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace Host
+{
+    public static class VanillaPrefabs
+    {
+        private static GameObject s_container;
+        private static ZNetScene s_scene;
+        private static ObjectDB s_db;
+
+        /// <summary>Makes the game's prefabs and adds them to the loaded world's ZNetScene and ObjectDB.</summary>
+        public static void AddTo(ZNetScene scene, ObjectDB db)
+        {
+            s_scene = scene;
+            s_db = db;
+            if (s_container == null)
+            {
+                s_container = new GameObject("VanillaPrefabs");
+                s_container.SetActive(false);
+                Object.DontDestroyOnLoad(s_container);
+            }
+
+            // Items, by type.
+            foreach (var name in new[] { "Wood", "Stone", "Resin", "Flint", "LeatherScraps", "Iron", "Bronze", "BeechSeeds", "CarrotSeeds" })
+                Item(name, ItemDrop.ItemData.ItemType.Material, 50);
+            foreach (var name in new[] { "CookedMeat", "RawMeat", "Raspberry", "Mushroom" })
+                Item(name, ItemDrop.ItemData.ItemType.Consumable, 20);
+            foreach (var name in new[] { "TrophyEikthyr", "TrophyBonemass", "TrophyBoar" })
+                Item(name, ItemDrop.ItemData.ItemType.Trophy, 20);
+            foreach (var name in new[] { "ArrowWood", "BoltBone" })
+                Item(name, ItemDrop.ItemData.ItemType.Ammo, 100);
+            Item("Club", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1);
+            Item("AxeFlint", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1).m_itemData.m_shared.m_toolTier = 1;
+            Item("AxeStone", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1);
+            Item("PickaxeAntler", ItemDrop.ItemData.ItemType.TwoHandedWeapon, 1);
+            Item("Bow", ItemDrop.ItemData.ItemType.Bow, 1);
+            Item("CrossbowArbalest", ItemDrop.ItemData.ItemType.Bow, 1);
+            Item("ShieldWood", ItemDrop.ItemData.ItemType.Shield, 1);
+            Item("HelmetBronze", ItemDrop.ItemData.ItemType.Helmet, 1);
+            foreach (var name in new[] { "ArmorBronzeChest", "ArmorTunic7", "ArmorTrollLeatherChest" })
+                Item(name, ItemDrop.ItemData.ItemType.Chest, 1);
+            Item("CapeFeather", ItemDrop.ItemData.ItemType.Shoulder, 1);
+
+            // The build tools and their piece tables.
+            var hammer = Tool("Hammer");
+            var cultivator = Tool("Cultivator");
+            Tool("Hoe");
+
+            // Stations and pieces the hammer builds.
+            var workbench = BuildPiece("piece_workbench", "$piece_workbench", hammer, new Vector3(2f, 1f, 1f), Piece.PieceCategory.Crafting, ("Wood", 10));
+            workbench.gameObject.AddComponent<CraftingStation>().m_name = "$piece_workbench";
+            Chest("piece_chest", "$piece_chest", hammer, 6, 4, workbench, ("Wood", 10), ("Bronze", 1));
+            Chest("piece_chest_wood", "$piece_chestwood", hammer, 5, 2, workbench, ("Wood", 10));
+            var sign = BuildPiece("sign", "$piece_sign", hammer, new Vector3(1f, 0.5f, 0.1f), Piece.PieceCategory.Furniture, ("Wood", 1));
+            sign.m_craftingStation = workbench.GetComponent<CraftingStation>();
+            sign.gameObject.AddComponent<Sign>();
+            BuildPiece("woodwall", "$piece_woodwall", hammer, new Vector3(2f, 2f, 0.2f), Piece.PieceCategory.BuildingWorkbench, ("Wood", 2));
+            BuildPiece("wood_floor", "$piece_woodfloor", hammer, new Vector3(2f, 0.2f, 2f), Piece.PieceCategory.BuildingWorkbench, ("Wood", 2));
+            BuildPiece("wood_pole2", "$piece_woodpole", hammer, new Vector3(0.2f, 2f, 0.2f), Piece.PieceCategory.BuildingWorkbench, ("Wood", 1));
+            BuildPiece("wood_pole_log_4", "$piece_woodpole", hammer, new Vector3(0.4f, 4f, 0.4f), Piece.PieceCategory.BuildingWorkbench, ("Wood", 2));
+            BuildPiece("stone_floor_2x2", "$piece_stonefloor", hammer, new Vector3(2f, 0.2f, 2f), Piece.PieceCategory.BuildingStonecutter, ("Stone", 6));
+            BuildPiece("stone_pillar", "$piece_stonepillar", hammer, new Vector3(1f, 2f, 1f), Piece.PieceCategory.BuildingStonecutter, ("Stone", 5));
+            BuildPiece("Piece_grausten_pillarbase_tapered", "$piece_grausten_pillarbase", hammer, new Vector3(1f, 1f, 1f), Piece.PieceCategory.BuildingStonecutter, ("Stone", 4));
+            BuildPiece("guard_stone", "$piece_guardstone", hammer, new Vector3(1f, 2f, 1f), Piece.PieceCategory.Misc, ("Stone", 5))
+                .gameObject.AddComponent<PrivateArea>();
+            var fire = BuildPiece("fire_pit", "$piece_firepit", hammer, new Vector3(1.5f, 0.5f, 1.5f), Piece.PieceCategory.Misc, ("Stone", 5), ("Wood", 2))
+                .gameObject.AddComponent<Fireplace>();
+            fire.m_name = "$piece_firepit";
+            fire.m_fuelItem = s_db.GetItemPrefab("Wood")?.GetComponent<ItemDrop>();
+            var torch = BuildPiece("piece_walltorch", "$piece_walltorch", hammer, new Vector3(0.3f, 0.6f, 0.3f), Piece.PieceCategory.Furniture, ("Wood", 1), ("Resin", 1))
+                .gameObject.AddComponent<Fireplace>();
+            torch.m_name = "$piece_walltorch";
+            torch.m_fuelItem = s_db.GetItemPrefab("Resin")?.GetComponent<ItemDrop>();
+            BuildPiece("piece_turret", "$piece_turret", hammer, new Vector3(2f, 2f, 2f), Piece.PieceCategory.Misc, ("Wood", 10))
+                .gameObject.AddComponent<Turret>();
+            BuildPiece("piece_beehive", "$piece_beehive", hammer, new Vector3(1f, 1f, 1f), Piece.PieceCategory.Misc, ("Wood", 10))
+                .gameObject.AddComponent<Beehive>();
+
+            // Plants the cultivator places.
+            BuildPiece("sapling_carrot", "$piece_sapling_carrot", cultivator, new Vector3(0.5f, 0.5f, 0.5f), Piece.PieceCategory.Misc, ("CarrotSeeds", 1))
+                .gameObject.AddComponent<Plant>();
+
+            // The wild: trees, logs and pickables.
+            var logHalf = Networked("beech_log_half", new Vector3(0.5f, 0.5f, 2f));
+            var logHalfTree = logHalf.AddComponent<TreeLog>();
+            logHalfTree.m_dropWhenDestroyed = Drops("Wood", 5);
+            var log = Networked("beech_log", new Vector3(0.5f, 0.5f, 4f));
+            var logTree = log.AddComponent<TreeLog>();
+            logTree.m_subLogPrefab = logHalf;
+            logTree.m_dropWhenDestroyed = Drops("Wood", 10);
+            var beech = Networked("Beech1", new Vector3(0.6f, 8f, 0.6f)).AddComponent<TreeBase>();
+            beech.m_logPrefab = log;
+            beech.m_dropWhenDestroyed = Drops("BeechSeeds", 1);
+            var dandelion = Networked("Pickable_Dandelion", new Vector3(0.3f, 0.3f, 0.3f)).AddComponent<Pickable>();
+            dandelion.m_itemPrefab = s_db.GetItemPrefab("Raspberry");
+            dandelion.m_respawnTimeMinutes = 240f;
+
+            // Creatures and the player's body.
+            Creature("Greydwarf", "$enemy_greydwarf", Character.Faction.ForestMonsters, 40f);
+            Creature("Boar", "$enemy_boar", Character.Faction.AnimalsVeg, 10f);
+            var player = Networked("Player", Vector3.zero);
+            player.layer = LayerMask.NameToLayer("character");
+            player.AddComponent<CapsuleCollider>();
+            player.AddComponent<Rigidbody>();
+            player.AddComponent<ZSyncAnimation>();
+            player.AddComponent<VisEquipment>();
+            var body = player.AddComponent<Player>();
+            body.m_name = "Human";
+            body.m_faction = Character.Faction.Players;
+            body.m_health = 25f;
+
+            // An effect without a network view.
+            var effect = new GameObject("fx_GP_Activation");
+            effect.transform.SetParent(s_container.transform, false);
+            s_scene.m_nonNetViewPrefabs.Add(effect);
+        }
+
+        private static GameObject Networked(string name, Vector3 size)
+        {
+            var go = new GameObject(name);
+            go.transform.SetParent(s_container.transform, false);
+            go.AddComponent<ZNetView>().m_persistent = true;
+            if (size != Vector3.zero) go.AddComponent<BoxCollider>().size = size;
+            s_scene.m_prefabs.Add(go);
+            return go;
+        }
+
+        private static ItemDrop Item(string name, ItemDrop.ItemData.ItemType type, int maxStack)
+        {
+            var go = Networked(name, new Vector3(0.3f, 0.3f, 0.3f));
+            var drop = go.AddComponent<ItemDrop>();
+            drop.m_itemData.m_shared.m_name = "$item_" + name.ToLowerInvariant();
+            drop.m_itemData.m_shared.m_itemType = type;
+            drop.m_itemData.m_shared.m_maxStackSize = maxStack;
+            drop.m_itemData.m_dropPrefab = go;
+            s_db.m_items.Add(go);
+            return drop;
+        }
+
+        private static PieceTable Tool(string name)
+        {
+            var table = new GameObject("_" + name + "PieceTable");
+            table.transform.SetParent(s_container.transform, false);
+            var pieces = table.AddComponent<PieceTable>();
+            s_scene.m_nonNetViewPrefabs.Add(table);
+            var tool = Item(name, ItemDrop.ItemData.ItemType.Tool, 1);
+            tool.m_itemData.m_shared.m_buildPieces = pieces;
+            return pieces;
+        }
+
+        private static Piece BuildPiece(string name, string displayName, PieceTable table, Vector3 size, Piece.PieceCategory category,
+            params (string item, int amount)[] costs)
+        {
+            var go = Networked(name, size);
+            go.layer = LayerMask.NameToLayer("piece");
+            var piece = go.AddComponent<Piece>();
+            piece.m_name = displayName;
+            piece.m_category = category;
+            var resources = new List<Piece.Requirement>();
+            foreach (var (item, amount) in costs)
+            {
+                var drop = s_db.GetItemPrefab(item)?.GetComponent<ItemDrop>();
+                if (drop != null) resources.Add(new Piece.Requirement { m_resItem = drop, m_amount = amount, m_recover = true });
+            }
+            piece.m_resources = resources.ToArray();
+            go.AddComponent<WearNTear>();
+            table.m_pieces.Add(go);
+            return piece;
+        }
+
+        private static void Chest(string name, string displayName, PieceTable table, int width, int height, Piece station,
+            params (string item, int amount)[] costs)
+        {
+            var piece = BuildPiece(name, displayName, table, new Vector3(1.5f, 1f, 1f), Piece.PieceCategory.Furniture, costs);
+            piece.m_craftingStation = station.GetComponent<CraftingStation>();
+            var container = piece.gameObject.AddComponent<Container>();
+            container.m_name = displayName;
+            container.m_width = width;
+            container.m_height = height;
+        }
+
+        private static void Creature(string name, string displayName, Character.Faction faction, float health)
+        {
+            var go = Networked(name, Vector3.zero);
+            go.layer = LayerMask.NameToLayer("character");
+            go.AddComponent<CapsuleCollider>();
+            go.AddComponent<Rigidbody>();
+            go.AddComponent<ZSyncAnimation>();
+            var character = go.AddComponent<Humanoid>();
+            character.m_name = displayName;
+            character.m_faction = faction;
+            character.m_health = health;
+            go.AddComponent<MonsterAI>();
+        }
+
+        private static DropTable Drops(string item, int amount)
+        {
+            var table = new DropTable();
+            var prefab = s_db.GetItemPrefab(item);
+            for (var i = 0; i < amount && prefab != null; i++) table.m_drops.Add(new DropTable.DropData { m_item = prefab });
+            return table;
+        }
+    }
+}
