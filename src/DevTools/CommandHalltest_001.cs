@@ -10,6 +10,7 @@
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using Jotunn.Entities;
 using UnityEngine;
 using VikingColonies.Buildings;
 using VikingColonies.Citizens;

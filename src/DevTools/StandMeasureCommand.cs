@@ -9,6 +9,7 @@
  */
 using System.Collections.Generic;
 using System.Linq;
+using Jotunn.Entities;
 using UnityEngine;
 using VikingColonies.AI;
 using VikingColonies.Buildings;

@@ -4,6 +4,7 @@
  * and returns at once, so the checks run over later frames. Off a test world it prints a refusal
  * and starts nothing.
  */
+using Jotunn.Entities;
 using UnityEngine;
 using VikingColonies.Buildings;
 using VikingColonies.Colony;
