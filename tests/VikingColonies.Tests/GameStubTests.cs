@@ -1,6 +1,10 @@
 using UnityEngine;
 using Xunit;
 
+// The game's and the engine's stand-ins keep their world in static state (the clock, the frame loop, the game's
+// instances), so the tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace VikingColonies.Tests
 {
     /// <summary>
@@ -74,6 +78,35 @@ namespace VikingColonies.Tests
                 Object.DestroyImmediate(env);
                 Object.DestroyImmediate(net);
             }
+        }
+
+        [Fact]
+        public void BrainWalksItsCharacterStraightToThePointAtItsSpeed()
+        {
+            var go = new GameObject("walker");
+            var body = go.AddComponent<Character>();
+            body.m_speed = 4f;
+            var brain = go.AddComponent<BaseAI>();
+            var target = new Vector3(0f, 0f, 20f);
+
+            // 20 m at 4 m/s: on the way after 3 s, there after 6 s.
+            bool there = false;
+            for (float t = 0f; t < 3f; t += HostLoop.FrameStep)
+            {
+                there = brain.MoveTo(HostLoop.FrameStep, target, 0.5f, false);
+                HostLoop.Frame();
+            }
+            Assert.False(there);
+            Assert.InRange(go.transform.position.z, 11f, 13f);
+            Assert.Equal(0f, go.transform.position.x, 3);
+            for (float t = 0f; t < 3f && !there; t += HostLoop.FrameStep)
+            {
+                there = brain.MoveTo(HostLoop.FrameStep, target, 0.5f, false);
+                HostLoop.Frame();
+            }
+            Assert.True(there);
+            Assert.True(Vector3.Distance(go.transform.position, target) <= 0.6f);
+            Object.DestroyImmediate(go);
         }
 
         [Fact]

@@ -47,6 +47,10 @@ public class Humanoid : Character
     public bool m_currentAttackIsSecondary;
     public bool m_weaponLoaded = true;
 
+    // A swing: its blow lands this long after it starts, and it is over after AttackDuration.
+    private const float AttackTriggerDelay = 0.4f;
+    private const float AttackDuration = 0.8f;
+
     // When the running attack's blow lands and when it is over (game time).
     private float m_attackTriggerAt = -1f;
     private float m_attackEndAt = -1f;
@@ -259,7 +263,7 @@ public class Humanoid : Character
         return m_leftItem;
     }
 
-    // Starts the current weapon's attack: its blow lands after a short swing, and nothing else starts until it is over.
+    // Starts the current weapon's attack: its blow lands after AttackTriggerDelay, and nothing else starts until it is over.
     public bool StartAttack(Character target, bool secondaryAttack)
     {
         if (IsDead() || InAttack()) return false;
@@ -274,9 +278,8 @@ public class Humanoid : Character
             m_currentAttack = null;
             return false;
         }
-        float speed = m_currentAttack.m_speedFactor > 0f ? m_currentAttack.m_speedFactor : 1f;
-        m_attackTriggerAt = Time.time + 0.4f / speed;
-        m_attackEndAt = Time.time + 0.8f / speed;
+        m_attackTriggerAt = Time.time + AttackTriggerDelay;
+        m_attackEndAt = Time.time + AttackDuration;
         return true;
     }
 
