@@ -1,4 +1,4 @@
-// Stand-in for the game's ItemStand: a stand an item hangs on; the item's prefab hash is kept in its ZDO.
+// Stand-in for the game's ItemStand: a stand an item hangs on; the hung item's prefab name is kept in its ZDO.
 using UnityEngine;
 
 public class ItemStand : MonoBehaviour, Hoverable, Interactable
