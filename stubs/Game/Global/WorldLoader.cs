@@ -8,6 +8,9 @@ public static class WorldLoader
     /// <summary>The object holding the managers of the loaded world.</summary>
     public static GameObject Root { get; private set; }
 
+    /// <summary>The player prefab (inactive, registered with ZNetScene as "Player"); the local player is a copy.</summary>
+    public static GameObject PlayerPrefab { get; private set; }
+
     /// <summary>
     /// Loads the world of that name (names starting "VCTest" are the mod's test worlds) and spawns the local player
     /// called playerName at its start. Prefabs for ZNetScene and items for ObjectDB are added by the caller (or by
@@ -39,18 +42,34 @@ public static class WorldLoader
         zones.m_locations.Add(new ZoneSystem.ZoneLocation { m_prefabName = start, m_iconAlways = true });
         zones.GenerateLocationsIfNeeded();
 
+        PlayerPrefab = MakePlayerPrefab();
+        ZNetScene.instance.m_prefabs.Add(PlayerPrefab);
+
         if (!zones.GetLocationIcon(start, out Vector3 spawn)) spawn = Vector3.zero;
         spawn.y = zones.GetGroundHeight(spawn);
         return SpawnPlayer(spawn, playerName);
     }
 
-    /// <summary>Puts the local player (a new object named "Player") at that point and marks it spawned.</summary>
+    /// <summary>The player prefab: kept inactive, so it wakes (and gets its ZDO) only in its copies.</summary>
+    private static GameObject MakePlayerPrefab()
+    {
+        var prefab = new GameObject("Player");
+        prefab.SetActive(false);
+        prefab.AddComponent<ZNetView>().m_persistent = true;
+        prefab.AddComponent<Player>();
+        prefab.AddComponent<VisEquipment>().m_isPlayer = true;
+        prefab.AddComponent<ZSyncAnimation>();
+        prefab.AddComponent<Skills>();
+        return prefab;
+    }
+
+    /// <summary>Puts the local player (a copy of the player prefab) at that point and marks it spawned.</summary>
     public static Player SpawnPlayer(Vector3 at, string playerName)
     {
-        var go = new GameObject("Player");
-        go.transform.position = at;
-        go.AddComponent<ZNetView>().m_persistent = true;
-        Player player = go.AddComponent<Player>();
+        if (PlayerPrefab == null) PlayerPrefab = MakePlayerPrefab();
+        GameObject go = Object.Instantiate(PlayerPrefab, at, Quaternion.identity);
+        go.SetActive(true);
+        Player player = go.GetComponent<Player>();
         player.SetLocalPlayer(playerName);
         player.OnSpawned();
 
@@ -65,7 +84,9 @@ public static class WorldLoader
     {
         if (Player.m_localPlayer != null) Object.Destroy(Player.m_localPlayer.gameObject);
         if (Root != null) Object.Destroy(Root);
+        if (PlayerPrefab != null) Object.Destroy(PlayerPrefab);
         Root = null;
+        PlayerPrefab = null;
         WorldGenerator.Deitialize();
     }
 }
