@@ -96,7 +96,15 @@ public class ZRoutedRpc
         data.m_parameters.SetPos(0);
         if (targetPeerID == m_id || targetPeerID == Everybody)
         {
-            HandleRoutedRPC(data);
+            // As when the call comes in over the network, a failing handler is logged, not thrown at the caller.
+            try
+            {
+                HandleRoutedRPC(data);
+            }
+            catch (System.Reflection.TargetInvocationException e)
+            {
+                Debug.LogError("Routed call " + methodName + " failed: " + e.InnerException);
+            }
             data.m_parameters.SetPos(0);
         }
         if (targetPeerID != m_id) RouteRPC(data);
