@@ -38,11 +38,12 @@ namespace Jotunn.Managers
         /// </summary>
         public static void RaiseLocalizationAdded()
         {
-            Instance.AddTextsToGame();
+            Instance.LoadAndSetupModLanguages();
             EventRaiser.Raise(OnLocalizationAdded, nameof(OnLocalizationAdded));
         }
 
-        private void AddTextsToGame()
+        /// <summary>Puts the added English texts, then those of the game's language, into the game's localization.</summary>
+        private void LoadAndSetupModLanguages()
         {
             var game = Localization.instance;
             if (game == null) return;
