@@ -37,7 +37,7 @@ namespace BepInEx.Configuration
             }
             catch (Exception e) when (e is FormatException || e is ArgumentException || e is InvalidCastException || e is OverflowException)
             {
-                System.Console.WriteLine("[Warning:   BepInEx] Config value of setting \"" + Definition + "\" could not be parsed and will be ignored. Reason: " + e.Message + "; Value: " + value);
+                System.Console.WriteLine("[Warning: BepInEx] Config value of setting \"" + Definition + "\" could not be parsed and will be ignored. Reason: " + e.Message + "; Value: " + value);
                 return;
             }
             BoxedValue = parsed;
