@@ -298,10 +298,10 @@ namespace VikingColonies.Construction
                     bool loose = container.GetComponent<Vagon>() != null
                               || container.GetComponentInParent<Ship>() != null;
                     if (StorehouseRules.Joins(
-                            storehouse: true, senior: true,
-                            chargedToAColony: container.GetComponent<ColonyBuilding>() != null,
-                            open: container.m_privacy == Container.PrivacySetting.Private,
-                            willsAll: loose, aboveFloor: aboveFloor))
+                            insideRoom: true, isPiece: true,
+                            isColonyBuilding: container.GetComponent<ColonyBuilding>() != null,
+                            isPersonal: container.m_privacy == Container.PrivacySetting.Private,
+                            onVehicle: loose, aboveFloor: aboveFloor))
                     {
                         chests++;
                     }
@@ -449,10 +449,10 @@ namespace VikingColonies.Construction
                     // The height above the floor is measured from whatever FloorUnder found under
                     // this piece, not from the room floor.
                     if (StorehouseRules.Joins(
-                            storehouse: true, senior: true,
-                            chargedToAColony: container.GetComponent<ColonyBuilding>() != null,
-                            open: container.m_privacy == Container.PrivacySetting.Private,
-                            willsAll: loose,
+                            insideRoom: true, isPiece: true,
+                            isColonyBuilding: container.GetComponent<ColonyBuilding>() != null,
+                            isPersonal: container.m_privacy == Container.PrivacySetting.Private,
+                            onVehicle: loose,
                             aboveFloor: piece.transform.position.y - pieceFloorY))
                     {
                         facts.Chests++;
