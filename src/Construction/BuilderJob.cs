@@ -543,9 +543,8 @@ namespace VikingColonies.Construction
             IReadOnlyList<PlannedPiece> plan = site.Plan;
             _sitePlan = plan;
             Vec3 centre = CoreVectors.V(site.transform.position);
-            // The piece order depends on the plan, the site centre and the bottoms of the planned
-            // pieces.
-            _order = BuildSequence.Order(plan, centre, SiteSurvey.Bottoms(plan));
+            // The piece order depends on the plan and the site centre.
+            _order = BuildSequence.Order(plan, centre);
             _cursor = new BuildCursor(_order);
             // The footprint wraps the plan outline, turned with the site rotation and widened by
             // 0.3.
