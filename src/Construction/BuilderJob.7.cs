@@ -442,13 +442,17 @@ namespace VikingColonies.Construction
         static ToolKind ToolKindOf(GearKind kind) => kind == GearKind.Hoe
             ? ToolKind.Hoe : kind == GearKind.Pickaxe ? ToolKind.Pickaxe : ToolKind.Axe;
 
+        /// <summary>The gear kind a tool kind is kept as.</summary>
+        static GearKind GearKindOf(ToolKind kind) => kind == ToolKind.Hoe
+            ? GearKind.Hoe : kind == ToolKind.Pickaxe ? GearKind.Pickaxe : GearKind.Axe;
+
         // Has a tool of this kind - their own, or one in the colony's stores. false if there's none
         bool HasTool(ToolKind kind)
         {
             // The tool already in hand answers at once when it is of this kind.
             if (_tool != null && _toolKind == kind)
                 return true;
-            GearKind gear = GearRules.KindOf(kind);
+            GearKind gear = GearKindOf(kind);
             if (Citizen.Gear.Held(gear) != null)
                 return true;  // their own
             // A mendable broken tool of their own stops the search and asks for a repair; the
@@ -486,7 +490,7 @@ namespace VikingColonies.Construction
             _toolCheck.Start(Time.time);
 
             SettlerGear gear = Citizen.Gear;
-            GearKind kindOf = GearRules.KindOf(kind);
+            GearKind kindOf = GearKindOf(kind);
             int cap = ToolCap(kind);
             // levelled is true only when the level has risen since the last call for this kind,
             // such as a first try at level 1 and now level 2; the very first call gives false.
