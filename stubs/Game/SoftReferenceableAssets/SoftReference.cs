@@ -2,7 +2,7 @@
 // (here the asset is held directly, so loading only counts).
 namespace SoftReferenceableAssets
 {
-    public struct SoftReference<T> where T : UnityEngine.Object
+    public class SoftReference<T> where T : UnityEngine.Object
     {
         private readonly T m_asset;
         private int m_loads;
