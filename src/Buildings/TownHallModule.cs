@@ -548,6 +548,14 @@ public class TownHallModule : MonoBehaviour
         return hall != null ? hall.GetComponent<TownHallModule>() : null;
     }
 
+    /// <summary>The name a fallen one named at the Yule goes by; empty when the hall no longer lists the key.</summary>
+    public static string YuleLabel(string colonyId, string key)
+    {
+        var hall = HallOf(colonyId);
+        var line = hall != null ? hall.Fallen.Lines.FirstOrDefault(l => YuleState.CleanKey(l.Key) == key) : null;
+        return line != null ? line.Name : "";
+    }
+
     /// <summary>The player a victory's homecoming names, while he is in the world.</summary>
     public static Player HeroOf(VictoryState victory)
     {
