@@ -548,6 +548,13 @@ public class TownHallModule : MonoBehaviour
         return hall != null ? hall.GetComponent<TownHallModule>() : null;
     }
 
+    /// <summary>Who is on the way to each camp, as the host last answered for the Town Hall page (null: a camp
+    /// the host doesn't know).</summary>
+    private static readonly Dictionary<ZDOID, List<string>> s_coming = new();
+
+    /// <summary>The host's answer to who is on the way to a camp.</summary>
+    public static void ComingAnswered(ZDOID camp, List<string> names) => s_coming[camp] = names;
+
     /// <summary>The name a fallen one named at the Yule goes by; empty when the hall no longer lists the key.</summary>
     public static string YuleLabel(string colonyId, string key)
     {
