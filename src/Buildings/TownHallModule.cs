@@ -915,6 +915,9 @@ public class TownHallModule : MonoBehaviour
     /// seen while its last area is loaded is marked missing; long-missing entries are pruned.
     /// The roster is written when it changed, and re-checked at least every RosterRewriteSeconds.
     /// </summary>
+    /// <summary>Tests: the roster counted again now.</summary>
+    internal void RefreshRosterForTest() => RefreshRoster();
+
     private void RefreshRoster()
     {
         var zdo = _nview.GetZDO();
@@ -1148,6 +1151,12 @@ public class TownHallModule : MonoBehaviour
     /// Town Hall. A spot must be loaded, dry and have a path towards the hall; one no player sees is taken at once.
     /// Otherwise the best spot over both rings is taken even if seen; null when there is none, or the world isn't ready.
     /// </summary>
+    /// <summary>Tests: the edge spot the hall would use for its next newcomer.</summary>
+    internal Vector3? EdgeSpotForTest() => EdgeSpot(false);
+
+    /// <summary>Tests: a spot set on the walkable ground, as a newcomer's is.</summary>
+    internal static Vector3 OnTheWalkableGroundForTest(Vector3 spot) => OnTheWalkableGround(spot);
+
     private Vector3? EdgeSpot(bool founding)
     {
         if (ZoneSystem.instance == null || Pathfinding.instance == null || ZNetScene.instance == null) return null;
