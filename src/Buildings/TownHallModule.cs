@@ -1446,6 +1446,14 @@ public class TownHallModule : MonoBehaviour
         Log.Event($"Colony {_building.ColonyId}: {line2.Name} is remembered among the fallen (day {line2.Day}" + (line2.Record.Length > 0 ? ", to return" : "") + ")");
     }
 
+    /// <summary>Tests: a fallen line kept on the owner's copy as it is, without the check against a known death.</summary>
+    internal void FallenForTest(FallenLine line)
+    {
+        if (_nview == null || !_nview.IsValid() || !_nview.IsOwner() || line == null) return;
+        var list = FallenOrSaga();
+        if (list.Add(line)) SaveFallen(list);
+    }
+
     /// <summary>The saved list of the fallen, or, before one is saved, the list drawn from the saga.</summary>
     private FallenList FallenOrSaga() => FallenList.IsSaved(_nview.GetZDO().GetString("vc_fallen", "")) ? Fallen : VikingColonies.Core.FallenList.FromSaga(Saga);
 
