@@ -833,6 +833,7 @@ public class TownHallModule : MonoBehaviour
         if (Founded) TrackBoss();
         if (Founded) CheckFallen();
         if (Founded) DecideFeasts();
+        if (Founded) WatchFirstDays();
         // The roster is refreshed even before founding, so it always reflects the citizens loaded
         // now.
         RefreshRoster();
@@ -1151,6 +1152,28 @@ public class TownHallModule : MonoBehaviour
     /// Town Hall. A spot must be loaded, dry and have a path towards the hall; one no player sees is taken at once.
     /// Otherwise the best spot over both rings is taken even if seen; null when there is none, or the world isn't ready.
     /// </summary>
+    private const string FirstDaysOverKey = "vc_first_days_over";
+
+    /// <summary>The colony's first days end for good once a built longhouse of it is seen (KnockOutHooks reads the
+    /// key: until then a settler's fall knocks him out).</summary>
+    private void WatchFirstDays()
+    {
+        var over = _nview.GetZDO().GetLong(FirstDaysOverKey, 0L) > 0L;
+        if (over) return;
+        var longhouse = ColonyBuilding.All.Any(b => b != null && b.IsValid && b.ColonyId == _building.ColonyId
+            && b.TypeId == BuildingTypes.LonghouseId && (b.GetComponent<ConstructionModule>()?.IsBuilt ?? true));
+        if (FirstDays.EndsNow(over, longhouse)) EndFirstDays("a built longhouse");
+    }
+
+    /// <summary>Ends the colony's first days now: from here a settler's fall is a death.</summary>
+    public void EndFirstDays(string why)
+    {
+        if (_nview == null || !_nview.IsValid() || !_nview.IsOwner() || _building == null) return;
+        if (_nview.GetZDO().GetLong(FirstDaysOverKey, 0L) > 0L) return;
+        _nview.GetZDO().Set(FirstDaysOverKey, System.Math.Max(1L, (long)Now));
+        Log.Event($"Colony {_building.ColonyId}: its first days are over ({why})");
+    }
+
     /// <summary>Tests: the edge spot the hall would use for its next newcomer.</summary>
     internal Vector3? EdgeSpotForTest() => EdgeSpot(false);
 
