@@ -3,7 +3,6 @@ using UnityEngine;
 using Xunit;
 
 // The engine stand-in is one world per process (live objects, scripts, time), so test classes must not run at once.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace VikingColonies.Tests
 {

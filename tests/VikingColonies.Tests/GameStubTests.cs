@@ -1,9 +1,6 @@
 using UnityEngine;
 using Xunit;
 
-// The game's and the engine's stand-ins keep their world in static state (the clock, the frame loop, the game's
-// instances), so the tests run one at a time.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace VikingColonies.Tests
 {
