@@ -14,7 +14,7 @@ using VikingColonies.Core;
 using VikingColonies.Citizens;
 using VikingColonies.Config;
 using VikingColonies.Gui;
-using VikingColonies.Gui.Windows;
+using VikingColonies.Gui;
 
 namespace VikingColonies.Colony;
 

@@ -16,7 +16,7 @@ using VikingColonies.Construction;
 using VikingColonies.Core;
 using VikingColonies.DevTools.Peers;
 using VikingColonies.Gui;
-using VikingColonies.Gui.Windows;
+using VikingColonies.Gui;
 
 namespace VikingColonies.DevTools
 {

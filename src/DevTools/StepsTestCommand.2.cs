@@ -9,7 +9,7 @@ using VikingColonies.Construction;
 using VikingColonies.Content;
 using VikingColonies.Core;
 using VikingColonies.Gui;
-using VikingColonies.Gui.Windows;
+using VikingColonies.Gui;
 
 namespace VikingColonies.DevTools;
 

@@ -14,7 +14,7 @@ using UnityEngine;
 using VikingColonies.Buildings;
 using VikingColonies.Construction;
 using VikingColonies.Gui;
-using VikingColonies.Gui.Windows;
+using VikingColonies.Gui;
 
 namespace VikingColonies.DevTools
 {
