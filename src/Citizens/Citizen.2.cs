@@ -8,7 +8,7 @@ using VikingColonies.Buildings;
 using VikingColonies.Config;
 using VikingColonies.Core;
 using VikingColonies.Gui;
-using VikingColonies.Gui;
+using static VikingColonies.Gui.Windows;
 using VikingColonies.Jobs;
 using VikingColonies.Colony;
 

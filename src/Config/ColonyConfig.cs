@@ -93,6 +93,15 @@ namespace VikingColonies.Config
         public static ConfigEntry<bool> SkipIntro;
         public static ConfigEntry<string> AutoStartCharacter;
         public static ConfigEntry<string> AutoStartWorld;
+        public static ConfigEntry<bool> Pastimes;
+        public static ConfigEntry<int> GearWear;
+        public static ConfigEntry<string> Language;
+        public static ConfigEntry<int> MeadHallWoodCost;
+        public static ConfigEntry<int> CookCarryCapacity;
+        public static ConfigEntry<int> CookReserveDays;
+        public static ConfigEntry<int> AreaWoodCost;
+        public static ConfigEntry<int> AreaMaxSide;
+        public static ConfigEntry<float> AreaMaxDistance;
 
         /// <summary>What raising the camp to a level costs, from its chest (empty: none).</summary>
         public static string HallLevelCost(int level)
@@ -252,6 +261,24 @@ namespace VikingColonies.Config
             // the defaults, a level-3 storehouse gives 50 + 2×25 = 100 items per trip.
             CourierCarry = config.BindConfig("Courier", "Carry", 50, "How many items a courier carries a trip at a level-1 storehouse (on a server, the server's).", synced: true, acceptableValues: new AcceptableValueRange<int>(1, 500));
             CourierCarryPerLevel = config.BindConfig("Courier", "CarryPerLevel", 25, "How many more a courier carries for each storehouse level above 1 (on a server, the server's).", synced: true, acceptableValues: new AcceptableValueRange<int>(0, 500));
+            Pastimes = config.BindConfig("Colony", "Pastimes", true,
+                "In their free time settlers also take up pastimes of their own (off: they only sit, chat and stroll).", synced: true);
+            // A percentage: 100 wears settlers' gear as a player's, 0 never wears it.
+            GearWear = config.BindConfig("Colony", "GearWear", 100,
+                "How fast settlers' tools and gear wear, in percent of a player's (0 = never).", synced: true,
+                acceptableValues: new AcceptableValueRange<int>(0, 200));
+            // "Game" (or empty) follows the game's language; LanguageSetting.Shown reads it.
+            Language = config.BindConfig("Messages", "Language", LanguageSetting.Game,
+                "The language of the mod's words: Game (the game's own) or a language name. Each player's own.", synced: false);
+            MeadHallWoodCost = config.BindConfig("Mead Hall", "WoodCost", 20, "Wood needed to place a Mead Hall (on a server, the server's); the builder then puts up its building.", synced: true, acceptableValues: new AcceptableValueRange<int>(0, 500));
+            CookCarryCapacity = config.BindConfig("Cook", "CarryCapacity", 20, "How many items the cook carries to and from the stations a trip.", synced: true, acceptableValues: new AcceptableValueRange<int>(1, 200));
+            CookReserveDays = config.BindConfig("Cook", "ReserveDays", 1,
+                "Days of the colony's meals the cook leaves uncooked in its chests (0 = cooks everything).", synced: true,
+                acceptableValues: new AcceptableValueRange<int>(0, 10));
+            AreaWoodCost = config.BindConfig("Area", "WoodCost", 4, "Wood needed to place an area post (on a server, the server's).", synced: true, acceptableValues: new AcceptableValueRange<int>(0, 500));
+            // AreaSizes.Cap keeps the side within 16..96 whatever is set here.
+            AreaMaxSide = config.BindConfig("Area", "MaxSide", 48, "The longest side (metres) of an area marked out with posts.", synced: true, acceptableValues: new AcceptableValueRange<int>(16, 96));
+            AreaMaxDistance = config.BindConfig("Area", "MaxDistance", 10f, "How far (metres) past its hut's work radius an area may lie and still be the hut's.", synced: true, acceptableValues: new AcceptableValueRange<float>(0f, 50f));
             FieldWoodCost = config.BindConfig("Field", "WoodCost", 4, "Wood needed to place a field marker (on a server, the server's).", synced: true, acceptableValues: new AcceptableValueRange<int>(0, 500));
             MemorialStoneCost = config.BindConfig("Memorial", "StoneCost", 20,
                 "Stone needed to raise a memorial stone, where a colony remembers its fallen (on a server, the server's).", synced: true, acceptableValues: new AcceptableValueRange<int>(0, 500));

@@ -5,7 +5,7 @@ using Jotunn.Entities;
 using VikingColonies.Buildings;
 using VikingColonies.Core;
 using VikingColonies.DevTools;
-using VikingColonies.Gui;
+using static VikingColonies.Gui.Windows;
 using VikingColonies.Jobs;
 using UnityEngine;
 using Object = UnityEngine.Object;

@@ -16,7 +16,7 @@ using VikingColonies.Citizens;
 using VikingColonies.Config;
 using VikingColonies.Construction;
 using VikingColonies.Core;
-using VikingColonies.Gui;
+using static VikingColonies.Gui.Windows;
 using static VikingColonies.DevTools.DevHelpers;
 
 namespace VikingColonies.DevTools

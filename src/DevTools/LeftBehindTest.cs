@@ -17,7 +17,7 @@ using VikingColonies.Citizens;
 using VikingColonies.Colony;
 using VikingColonies.Config;
 using VikingColonies.Core;
-using VikingColonies.Gui;
+using static VikingColonies.Gui.Windows;
 
 namespace VikingColonies.DevTools
 {

@@ -19,7 +19,7 @@ using VikingColonies.Citizens;
 using VikingColonies.Construction;
 using VikingColonies.Core;
 using VikingColonies.Gui;
-using VikingColonies.Gui;
+using static VikingColonies.Gui.Windows;
 using VikingColonies.Jobs;
 using Cfg = VikingColonies.Config.ColonyConfig;
 

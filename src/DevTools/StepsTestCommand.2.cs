@@ -9,7 +9,7 @@ using VikingColonies.Construction;
 using VikingColonies.Content;
 using VikingColonies.Core;
 using VikingColonies.Gui;
-using VikingColonies.Gui;
+using static VikingColonies.Gui.Windows;
 
 namespace VikingColonies.DevTools;
 

@@ -14,7 +14,7 @@ using UnityEngine;
 using VikingColonies.Buildings;
 using VikingColonies.Construction;
 using VikingColonies.Gui;
-using VikingColonies.Gui;
+using static VikingColonies.Gui.Windows;
 
 namespace VikingColonies.DevTools
 {

@@ -18,7 +18,7 @@ using VikingColonies.Config;
 using VikingColonies.Construction;
 using VikingColonies.Core;
 using VikingColonies.Gui;
-using VikingColonies.Gui;
+using static VikingColonies.Gui.Windows;
 using VikingColonies.Jobs;
 
 # nullable disable

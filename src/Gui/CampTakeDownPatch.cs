@@ -97,7 +97,7 @@ internal static class CampTakeDownPatch
             living,
             graceDays,
             Config.Words.L,
-            Config.Words.Count);
+            (token, n, args) => Config.Words.Count(token, n, args));
         Log.Event($"Camp take-down: asked first ({living} settlers, {graceDays} grace days): {said}");
         return false;
     }

@@ -142,7 +142,7 @@ internal sealed class FeedbackWindow : WindowBase
         else
         {
             // GitHub's link carries the mod's version and the game's version string.
-            string link = discord ? FeedbackLinks.Discord : FeedbackLinks.GitHub(ColonyMod.Version, Version.GetVersionString());
+            string link = discord ? FeedbackLinks.Discord : FeedbackLinks.GitHub(Plugin.PluginVersion, Version.GetVersionString());
             reply = L(discord ? "$vc_feedback_discord_opened" : "$vc_feedback_github_opened");
             if (test && ZNet.instance != null && TestWorlds.IsTestWorld(ZNet.instance.GetWorldName()))
                 Log.Event($"Feedback (test): {(discord ? "Discord" : "GitHub")} would open {link}");

@@ -86,9 +86,9 @@ namespace VikingColonies.Gui
         /// </summary>
         private static IEnumerable<string> StepLines()
         {
-            // Walks the enum from BuilderHut up to Workers inclusive, so this relies on those
-            // steps being declared in that order.
-            for (var s = StartStep.BuilderHut; s <= StartStep.Workers; s++)
+            // Walks the enum from BuilderHut up to CampLevel2, the last step, inclusive, so this
+            // relies on those steps being declared in that order.
+            for (var s = StartStep.BuilderHut; s <= StartStep.CampLevel2; s++)
             {
                 // Drops the first character of each step token, the same stripping CheckFirstSteps
                 // uses, so both places produce the same key.

@@ -48,7 +48,7 @@ namespace VikingColonies.Gui
         /// <summary>
         /// Recomputed on each access from the current Width and HintHeight.
         /// </summary>
-        private TickListBoxes At => TickListLayout.For(Width, HintHeight, PerPage);
+        private TickListBoxes At => TickListLayout.For(Width, HintHeight, PerPage, 1);
 
         protected override float Height => At.Height;
 
@@ -75,7 +75,7 @@ namespace VikingColonies.Gui
                 // The y offset centres a 28-high tick box in its row, e.g. a row height of 40
                 // places it 6 below the row top.
                 _ticks[row] = UiKit.Toggle(root,
-                    Width / 2f + TickListLayout.TickLeft(at),
+                    Width / 2f + TickListLayout.TickLeft(at, 0),
                     place.Top - (place.Height - 28f) / 2f,
                     on => OnTick(row, on));
             }

@@ -234,11 +234,11 @@ namespace VikingColonies.Gui
             // Its owner reads the Town Hall this window is showing, so replacing
             // the Town Hall puts the next hall's stock on screen.
             _stock = new StockTab(() => Building, hall => { Close(); Windows.StockAdd.Open(hall); });
-            _stock.Build(root, Width, Height, CampPartTop);
+            _stock.Build(root, CampWindowLayout.Camp().Keep, true);
 
             // Its own levels, costs and upgrade, on a page of its own.
             _hall = new HallTab(() => Building);
-            _hall.Build(root, Width, CampPartTop);
+            _hall.Build(root, CampWindowLayout.Camp());
 
             // The two parts of the Camp tab: its own levels and upgrades, or
             // everything the colony keeps.
@@ -334,6 +334,9 @@ namespace VikingColonies.Gui
             _stock?.ShowMessage(text);
             _hall?.ShowMessage(text);
         }
+
+        /// <summary>A stock reply: on the Camp tab's stock part only.</summary>
+        internal void ShowStockMessage(string text) => _stock?.ShowMessage(text);
 
         private void Show(Tab tab)
         {

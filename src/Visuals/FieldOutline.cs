@@ -11,7 +11,7 @@ using System.Collections.Generic;
 using System.Reflection;
 using HarmonyLib;
 using UnityEngine;
-using VikingColonies.Gui;
+using static VikingColonies.Gui.Windows;
 using VikingColonies.Buildings;
 using VikingColonies.Colony;
 using VikingColonies.Construction;
