@@ -21,6 +21,7 @@ namespace VikingColonies.Config
         public static ConfigEntry<float> WindowScale;
         public static ConfigEntry<bool> SmallTalk;
         public static ConfigEntry<bool> FreeTime;
+        public static ConfigEntry<bool> Pastimes;
         public static ConfigEntry<bool> EveningGathering;
         public static ConfigEntry<bool> SleepInBeds;
         public static ConfigEntry<bool> TendFires;
@@ -67,6 +68,8 @@ namespace VikingColonies.Config
         public static ConfigEntry<int> FieldWoodCost;
         public static ConfigEntry<int> MemorialStoneCost;
         public static ConfigEntry<int> FarmerCarryCapacity;
+        public static ConfigEntry<int> CookCarryCapacity;
+        public static ConfigEntry<int> CookReserveDays;
         public static ConfigEntry<float> ForagerWorkRadius;
         public static ConfigEntry<float> ForagerRadiusPerLevel;
         public static ConfigEntry<int> ForagerCarryCapacity;
@@ -93,12 +96,9 @@ namespace VikingColonies.Config
         public static ConfigEntry<bool> SkipIntro;
         public static ConfigEntry<string> AutoStartCharacter;
         public static ConfigEntry<string> AutoStartWorld;
-        public static ConfigEntry<bool> Pastimes;
         public static ConfigEntry<int> GearWear;
         public static ConfigEntry<string> Language;
         public static ConfigEntry<int> MeadHallWoodCost;
-        public static ConfigEntry<int> CookCarryCapacity;
-        public static ConfigEntry<int> CookReserveDays;
         public static ConfigEntry<int> AreaWoodCost;
         public static ConfigEntry<int> AreaMaxSide;
         public static ConfigEntry<float> AreaMaxDistance;
@@ -220,6 +220,8 @@ namespace VikingColonies.Config
                 acceptableValues: new AcceptableValueRange<int>(0, 50));
             FreeTime = config.BindConfig("Colony", "FreeTime", true,
                 "Settlers with nothing to do sit on benches and chairs, sit by burning fires, chat and stroll near their hut or the camp (off: they wait standing, as before 0.14).", synced: true);
+            Pastimes = config.BindConfig("Colony", "Pastimes", true,
+                "In their free time settlers also take up pastimes: board games, stories, toasts, sparring, archery, dancing, petting tame animals (off: they only sit, chat and stroll).", synced: true);
             EveningGathering = config.BindConfig("Colony", "EveningGathering", true,
                 "In the evening, before night, settlers stop work and gather round the colony's fire (the burning campfire or hearth nearest the camp; the camp with none), then go indoors at night.", synced: true);
             SleepInBeds = config.BindConfig("Colony", "SleepInBeds", true,
@@ -261,8 +263,6 @@ namespace VikingColonies.Config
             // the defaults, a level-3 storehouse gives 50 + 2×25 = 100 items per trip.
             CourierCarry = config.BindConfig("Courier", "Carry", 50, "How many items a courier carries a trip at a level-1 storehouse (on a server, the server's).", synced: true, acceptableValues: new AcceptableValueRange<int>(1, 500));
             CourierCarryPerLevel = config.BindConfig("Courier", "CarryPerLevel", 25, "How many more a courier carries for each storehouse level above 1 (on a server, the server's).", synced: true, acceptableValues: new AcceptableValueRange<int>(0, 500));
-            Pastimes = config.BindConfig("Colony", "Pastimes", true,
-                "In their free time settlers also take up pastimes of their own (off: they only sit, chat and stroll).", synced: true);
             // A percentage: 100 wears settlers' gear as a player's, 0 never wears it.
             GearWear = config.BindConfig("Colony", "GearWear", 100,
                 "How fast settlers' tools and gear wear, in percent of a player's (0 = never).", synced: true,
@@ -271,10 +271,6 @@ namespace VikingColonies.Config
             Language = config.BindConfig("Messages", "Language", LanguageSetting.Game,
                 "The language of the mod's words: Game (the game's own) or a language name. Each player's own.", synced: false);
             MeadHallWoodCost = config.BindConfig("Mead Hall", "WoodCost", 20, "Wood needed to place a Mead Hall (on a server, the server's); the builder then puts up its building.", synced: true, acceptableValues: new AcceptableValueRange<int>(0, 500));
-            CookCarryCapacity = config.BindConfig("Cook", "CarryCapacity", 20, "How many items the cook carries to and from the stations a trip.", synced: true, acceptableValues: new AcceptableValueRange<int>(1, 200));
-            CookReserveDays = config.BindConfig("Cook", "ReserveDays", 1,
-                "Days of the colony's meals the cook leaves uncooked in its chests (0 = cooks everything).", synced: true,
-                acceptableValues: new AcceptableValueRange<int>(0, 10));
             AreaWoodCost = config.BindConfig("Area", "WoodCost", 4, "Wood needed to place an area post (on a server, the server's).", synced: true, acceptableValues: new AcceptableValueRange<int>(0, 500));
             // AreaSizes.Cap keeps the side within 16..96 whatever is set here.
             AreaMaxSide = config.BindConfig("Area", "MaxSide", 48, "The longest side (metres) of an area marked out with posts.", synced: true, acceptableValues: new AcceptableValueRange<int>(16, 96));
@@ -291,6 +287,8 @@ namespace VikingColonies.Config
                 acceptableValues: new AcceptableValueRange<int>(0, 30));
 
             FarmerCarryCapacity = config.BindConfig("Farmer", "CarryCapacity", 20, "How many items the farmer carries before walking back to deliver.", synced: true, acceptableValues: new AcceptableValueRange<int>(1, 200));
+            CookCarryCapacity = config.BindConfig("Cook", "CarryCapacity", 20, "How many items the cook carries to and from the Mead Hall's stations at a time.", synced: true, acceptableValues: new AcceptableValueRange<int>(1, 200));
+            CookReserveDays = config.BindConfig("Cook", "ReserveDays", 2, "Days of meals for every settler the cook keeps in the Mead Hall's stock (0 = none).", synced: true, acceptableValues: new AcceptableValueRange<int>(0, 10));
             ForagerHutWoodCost = config.BindConfig("Forager Hut", "WoodCost", 20, "Wood needed to place a Forager's Hut (on a server, the server's); the builder then puts up its building.", synced: true, acceptableValues: new AcceptableValueRange<int>(0, 500));
             ForagerWorkRadius = config.BindConfig("Forager", "WorkRadius", 40f, "How far from their hut (metres) the forager picks wild berries and mushrooms.", synced: true, acceptableValues: new AcceptableValueRange<float>(10f, 100f));
             ForagerRadiusPerLevel = config.BindConfig("Forager", "RadiusPerLevel", 10f, "Metres added to the forager's work area for each level of their hut above 1.", synced: true, acceptableValues: new AcceptableValueRange<float>(0f, 50f));
