@@ -8,7 +8,7 @@ namespace BepInEx
     {
         public string GUID { get; }
         public string Name { get; }
-        public Version Version { get; }
+        public System.Version Version { get; }
 
         public BepInPlugin(string GUID, string Name, string Version)
         {
