@@ -15,7 +15,7 @@ using UnityEngine;
 using VikingColonies.Buildings;
 using VikingColonies.Construction;
 using VikingColonies.Gui;
-using VikingColonies.Gui.Windows;
+using static VikingColonies.Gui.Windows;
 
 namespace VikingColonies.DevTools
 {
