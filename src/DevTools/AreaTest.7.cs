@@ -19,7 +19,7 @@ using VikingColonies.Construction;
 using VikingColonies.Config;
 using VikingColonies.Core;
 using VikingColonies.Gui;
-using VikingColonies.Gui.Windows;
+using static VikingColonies.Gui.Windows;
 using VikingColonies.Jobs;
 using VikingColonies.Visuals;
 using Object = UnityEngine.Object;

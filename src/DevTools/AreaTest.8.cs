@@ -18,8 +18,6 @@ using VikingColonies.Buildings;
 using VikingColonies.Citizens;
 using VikingColonies.Colony;
 using VikingColonies.Config;
-using VikingColonies.Population;
-using VikingColonies.Work;
 
 namespace VikingColonies.DevTools;
 

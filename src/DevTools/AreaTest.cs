@@ -21,7 +21,7 @@ using VikingColonies.Colony;
 using VikingColonies.Config;
 using VikingColonies.Construction;
 using VikingColonies.Core;
-using VikingColonies.Gui.Windows;
+using static VikingColonies.Gui.Windows;
 using VikingColonies.Jobs;
 
 namespace VikingColonies.DevTools

@@ -20,7 +20,6 @@ using VikingColonies.Construction;
 using VikingColonies.Core;
 using static VikingColonies.Construction.BuildCommand;
 using static VikingColonies.DevTools.DevHelpers;
-using static VikingColonies.DevTools.TestKit;
 
 namespace VikingColonies.DevTools
 {

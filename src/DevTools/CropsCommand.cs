@@ -6,6 +6,7 @@
  */
 using System;
 using System.Linq;
+using Jotunn.Entities;
 using UnityEngine;
 using VikingColonies.Construction;
 using VikingColonies.Core;

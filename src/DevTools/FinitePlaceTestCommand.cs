@@ -17,9 +17,7 @@ using VikingColonies.Buildings;
 using VikingColonies.Colony;
 using VikingColonies.Construction;
 using VikingColonies.Core;
-using VikingColonies.Creatures;
 using VikingColonies.DevTools.Peers;
-using VikingColonies.Government;
 using VikingColonies.Jobs;
 
 namespace VikingColonies.DevTools

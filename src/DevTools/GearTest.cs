@@ -10,9 +10,7 @@ using VikingColonies.Buildings;
 using VikingColonies.Construction;
 using VikingColonies.Core;
 using VikingColonies.Colony;
-using VikingColonies.Data;
 using VikingColonies.Jobs;
-using VikingColonies.Materials;
 
 namespace VikingColonies.DevTools
 {

@@ -9,7 +9,7 @@ using VikingColonies.Citizens;
 using VikingColonies.Config;
 using VikingColonies.Construction;
 using VikingColonies.Core;
-using VikingColonies.Gui.Windows;
+using static VikingColonies.Gui.Windows;
 using Random = UnityEngine.Random;
 
 namespace VikingColonies.DevTools

@@ -3,6 +3,7 @@
  * HiveTest.Run as a coroutine on the plugin, with a flag for the two-player variant.
  */
 using System.Linq;
+using Jotunn.Entities;
 using UnityEngine;
 using VikingColonies.Buildings;
 using VikingColonies.Config;

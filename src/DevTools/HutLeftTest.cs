@@ -16,7 +16,7 @@ using VikingColonies.Construction;
 using VikingColonies.Core;
 using VikingColonies.DevTools.Peers;
 using VikingColonies.Gui;
-using VikingColonies.Gui.Windows;
+using static VikingColonies.Gui.Windows;
 
 namespace VikingColonies.DevTools
 {

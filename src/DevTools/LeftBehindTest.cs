@@ -17,7 +17,7 @@ using VikingColonies.Citizens;
 using VikingColonies.Colony;
 using VikingColonies.Config;
 using VikingColonies.Core;
-using VikingColonies.Gui.Windows;
+using static VikingColonies.Gui.Windows;
 
 namespace VikingColonies.DevTools
 {
