@@ -11,7 +11,6 @@ using VikingColonies;
 using VikingColonies.Buildings;
 using VikingColonies.Construction;
 using VikingColonies.Core;
-using VikingColonies.Core.Resources;
 
 namespace VikingColonies.DevTools
 {

@@ -20,7 +20,6 @@ using VikingColonies.Citizens;
 using VikingColonies.Colony;
 using VikingColonies.Construction;
 using VikingColonies.Core;
-using VikingColonies.Items;
 
 namespace VikingColonies.DevTools
 {

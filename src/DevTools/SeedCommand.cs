@@ -10,7 +10,6 @@ using Jotunn.Managers;
 using VikingColonies.Citizens;
 using VikingColonies.Construction;
 using VikingColonies.Core;
-using VikingColonies.Society;
 using System;
 using System.Linq;
 using BepInEx;

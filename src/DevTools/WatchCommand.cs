@@ -21,7 +21,6 @@ using VikingColonies.Buildings;
 using VikingColonies.Citizens;
 using VikingColonies.Construction;
 using VikingColonies.Core;
-using VikingColonies.Society;
 
 namespace VikingColonies.DevTools
 {

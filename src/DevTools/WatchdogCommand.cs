@@ -12,7 +12,6 @@ using Jotunn.Managers;
 using VikingColonies.Citizens;
 using VikingColonies.Construction;
 using VikingColonies.Core;
-using VikingColonies.Society;
 using System;
 using System.Collections.Generic;
 using System.Linq;
