@@ -153,8 +153,8 @@ namespace VikingColonies.DevTools
             // where[i] lines up with mine[i] only while all five stand; the check just after makes
             // sure of that before any index is used.
             List<Vector3> where = mine.Where(x => x != null).Select(x => x.transform.position).ToList();
-            foreach (GameObject planted in trees.Concat(outside).Concat(new[] { neighbour, atWallEnd, next, atEnd }))
-            { if (planted != null) made.Add(planted); }
+            foreach (GameObject tree in trees.Concat(outside).Concat(new[] { neighbour, atWallEnd, next, atEnd }))
+            { if (tree != null) made.Add(tree); }
             yield return new WaitForSeconds(1.5f);
             // Any tree or wall missing after 1.5 s fails the setup and stops the run.
             if (mine.Any(x => x == null) || atWallEnd == null || next == null || outside.Any(x => x == null))

@@ -244,7 +244,7 @@ internal static class BuildRun
                 at++;
 
                 ColonyBuilding? building = Place(type.PrefabName, position, facing, me,
-                    PlacementOffset.StartFor(type.PrefabName));
+                    SiteSurvey.StartRaise(type));
                 if (building == null)
                     continue;
 
@@ -361,7 +361,7 @@ internal static class BuildRun
         if (building)
         {
             // The camp's clock starts again while its level is not yet claimed by anyone.
-            if (subject.Name == "camp" && order!.State == BuildState.Marked
+            if (subject.Name == "camp" && order!.State == BuildState.Waiting
                 && !order.HasLiveClaim(ConstructionModule.Now()))
             {
                 subject.StartedGame = GameNow;

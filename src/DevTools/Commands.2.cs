@@ -543,7 +543,7 @@ namespace VikingColonies.DevTools
             // Each sway is applied on top of this 30-degree yaw, so the log tips about its own
             // lying axis rather than turning away.
             var lying = Quaternion.Euler(0f, 30f, 0f);
-            var log = UnityEngine.Object.Instantiate(prefab, at, lying).Planted();
+            var log = DevHelpers.Planted(UnityEngine.Object.Instantiate(prefab, at, lying));
             // The finally block removes the log even when rocking throws.
             try
             {

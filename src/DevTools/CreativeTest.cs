@@ -827,7 +827,7 @@ internal static class CreativeTest
         yield return new WaitForSeconds(1f);
         // The 110 m radius reaches every spot used. The farthest, the second row of open orders at
         // 82 m forward and 36 m to the left, is about 90 m from the start.
-        int wiped = DevHelpers.WipeColonies(origin, 110f);
+        string wiped = DevHelpers.WipeColonies(origin, 110f);
         Log.Event($"vc_creativetest: removed what it made: {wiped}");
         // The summary shows the totals from Check for this run only.
         Log.Event($"vc_creativetest: done — {s_pass} passed, {s_fail} failed");

@@ -451,7 +451,7 @@ namespace VikingColonies.DevTools
         }
 
         /// <summary>Takes down the orphan pieces within a circle and says how many there were.</summary>
-        public static int RemoveOrphanPieces(Vector3 centre, float radius)
+        public static int RemoveOrphanPieces(Vector3 centre, float radius = 60f)
         {
             var near = new List<Piece>();
             Piece.GetAllPiecesInRadius(centre, radius, near);
@@ -526,7 +526,7 @@ namespace VikingColonies.DevTools
         }
 
         /// <summary>Removes the felled trees' logs within a circle.</summary>
-        public static int ClearLogs(Vector3 centre, float radius)
+        public static int ClearLogs(Vector3 centre, float radius = 60f)
         {
             int logs = 0;
             // Every TreeLog in the scene is checked, and the log's position, not its colliders, is
@@ -575,7 +575,7 @@ namespace VikingColonies.DevTools
         }
 
         /// <summary>Removes the creatures within a circle that are no player, tame or settler; animals only when asked.</summary>
-        public static int ClearMonsters(Vector3 centre, float radius, bool animalsToo = false)
+        public static int ClearMonsters(Vector3 centre, float radius = 60f, bool animalsToo = false)
         {
             int monsters = 0;
             // The character list is copied first, so the walk doesn't run over the live list while

@@ -48,8 +48,8 @@ namespace VikingColonies.DevTools
                 for (float px = v[0] - v[2]; px <= v[0] + v[2]; px++)
                     for (float pz = v[1] - v[3]; pz <= v[1] + v[3]; pz++)
                     {
-                        var at = new Vector3(px, 0f, pz); at.y = ZoneSystem.instance.GetGroundHeight(at);
-                        Construction.GroundShaper.Earth(at); done++;
+                        var spot = new Vector3(px, 0f, pz); spot.y = ZoneSystem.instance.GetGroundHeight(spot);
+                        Construction.GroundShaper.Earth(spot); done++;
                     }
                 Construction.BuildCommand.Print($"vc_dress: bare earth painted at {done} spots round ({v[0]:0.#}, {v[1]:0.#})");
                 return;

@@ -79,12 +79,12 @@ namespace VikingColonies.DevTools
             try
             {
                 ColonyConfig.NewcomersWalkIn.Value = false;
-                DevHelpers.ClearMonsters(origin, 80f, onlyCloseToPlayers: true);
+                DevHelpers.ClearMonsters(origin, 80f);
 
                 // The hall stands 14 m toward -z from the player, and the hut is later placed 10 m
                 // toward +z.
                 ColonyBuilding hall = DevHelpers.Place(BuildingTypes.TownHall.PrefabName,
-                    origin + Vector3.back * 14f, flat, me, crops: false);
+                    origin + Vector3.back * 14f, flat, me);
                 TownHallModule townHall = hall != null ? hall.GetComponent<TownHallModule>() : null;
                 // Polls every half second, for at most 20 s (40 polls), until the hall reports
                 // Founded. A hall that is missing or unfounded ends the test with one failed
@@ -115,7 +115,7 @@ namespace VikingColonies.DevTools
 
                 Vector3 hutSpot = OwnPieceTest.OnGround(origin + Vector3.forward * 10f);
                 ColonyBuilding hut = DevHelpers.Place(BuildingTypes.BuilderHut.PrefabName,
-                    hutSpot, flat, me, crops: false);
+                    hutSpot, flat, me);
                 // Waits up to 15 s for the new hut to take on the hall's colony id.
                 for (float w = 0f; hut != null && hut.ColonyId != hall.ColonyId && w < 15f;
                      w += 0.5f)

@@ -66,7 +66,7 @@ namespace VikingColonies.DevTools
             {
                 // The camp: a Town Hall ten metres out, a forager's hut to the left and a
                 // Farm to the right.
-                DevHelpers.ClearMonsters(origin, 60f, announce: true);
+                DevHelpers.ClearMonsters(origin, 60f);
                 var townHall = DevHelpers.Place(BuildingTypes.TownHall.PrefabName,
                     origin + forward * 10f, facing, player.GetPlayerID());
                 if (townHall != null) made.Add(townHall.gameObject);

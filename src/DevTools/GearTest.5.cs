@@ -154,7 +154,7 @@ namespace VikingColonies.DevTools
         /// ground and the item drops lying in it.
         /// </summary>
         private static void Tidy(Vector3 centre, float radius,
-            IEnumerable<GameObject> trees)
+            IEnumerable<GameObject> trees = null)
         {
             // The trees are put into a list before any removal, so the caller's sequence is
             // enumerated only once.
@@ -195,7 +195,7 @@ namespace VikingColonies.DevTools
         }
 
         /// <summary>Puts a tool, worn down to a share of its durability, into a chest.</summary>
-        internal static bool Put(Inventory chest, string prefab, float share)
+        internal static bool Put(Inventory chest, string prefab, float share = 1f)
         {
             // A missing prefab or chest returns false without touching the chest.
             GameObject prefabObject = ObjectDB.instance.GetItemPrefab(prefab);

@@ -101,8 +101,8 @@ namespace VikingColonies.DevTools
                 Vector3 hut = th.transform.position;
 
                 // The two huts stand 16 m behind the Town Hall and 9 m to either side of it.
-                var hut1 = DevHelpers.Place(BuildingTypes.LumberjackHut.PrefabName, OnGround(hut - forward * 16 - right * 9), rot, player.GetPlayerID(), pickup: true);
-                var hut2 = DevHelpers.Place(BuildingTypes.LumberjackHut.PrefabName, OnGround(hut - forward * 16 + right * 9), rot, player.GetPlayerID(), pickup: true);
+                var hut1 = DevHelpers.Place(BuildingTypes.LumberjackHut.PrefabName, OnGround(hut - forward * 16 - right * 9), rot, player.GetPlayerID());
+                var hut2 = DevHelpers.Place(BuildingTypes.LumberjackHut.PrefabName, OnGround(hut - forward * 16 + right * 9), rot, player.GetPlayerID());
                 if (hut1 != null) spawned.Add(hut1.gameObject);
                 if (hut2 != null) spawned.Add(hut2.gameObject);
                 // Axes are cleared after the huts are placed, again after they are finished and

@@ -103,7 +103,7 @@ namespace VikingColonies.DevTools
             try
             {
                 ColonyConfig.NewcomersWalkIn.Value = false;
-                DevHelpers.ClearMonsters(origin, 90f, keepCitizens: true);
+                DevHelpers.ClearMonsters(origin, 90f);
 
                 // The Town Hall goes 8 m ahead, facing the player's flattened direction, and is
                 // owned by the player.
@@ -176,7 +176,7 @@ namespace VikingColonies.DevTools
                 Vector3 outside = at - tower.transform.position; outside.y = 0f;
                 outside = outside.sqrMagnitude > 0.25f ? outside.normalized : tower.transform.forward;
                 // Clear the spot of monsters first, keeping the citizens.
-                DevHelpers.ClearMonsters(tower.transform.position, 60f, keepCitizens: true);
+                DevHelpers.ClearMonsters(tower.transform.position, 60f);
                 Vector3 over = at + outside * 6f;
                 // The height is 1.5 m above the ground at that spot, not above the guard's height.
                 over.y = ZoneSystem.instance.GetGroundHeight(over) + 1.5f;

@@ -186,7 +186,7 @@ namespace VikingColonies.DevTools
                 wait = 0f;
                 // Waits up to 5 s for the chest contents to register. After that the raise is
                 // requested anyway, and the level check decides.
-                while (townHall.RaiseCheck() != UpgradeLock.None && wait < 5f)
+                while (townHall.RaiseCheck() != RaiseLock.None && wait < 5f)
                 {
                     yield return new WaitForSeconds(0.5f);
                     wait += 0.5f;

@@ -608,7 +608,7 @@ internal sealed class HoeCommand : ConsoleCommand
         {
             // Removes only this instance's patches, and clearing the field lets the next Patch
             // call patch again.
-            s_harmony?.UnpatchSelf();
+            s_harmony?.UnpatchAll(s_harmony.Id);
             s_harmony = null;
         }
 

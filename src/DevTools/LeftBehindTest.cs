@@ -644,7 +644,7 @@ namespace VikingColonies.DevTools
         /// </summary>
         private static IEnumerator Found(Player player, Vector3 at, long builder, Action<ColonyBuilding> got, Quaternion? turn = null)
         {
-            DevHelpers.ClearMonsters(at, 60, quiet: true);
+            DevHelpers.ClearMonsters(at, 60);
             Quaternion rot = turn ?? Quaternion.LookRotation(-Forward(player));
             ColonyBuilding camp = DevHelpers.Place(BuildingTypes.TownHall.PrefabName, at, rot, builder);
             if (camp != null) DevHelpers.KeepNothing(camp);

@@ -346,4 +346,15 @@ public class Humanoid : Character
     public void OnRagdollCreated(Ragdoll ragdoll)
     {
     }
+
+    // The armour of the worn pieces (chest, legs, helmet, shoulders) added up.
+    public float GetBodyArmor()
+    {
+        float armor = 0f;
+        if (m_chestItem != null) armor += m_chestItem.GetArmor();
+        if (m_legItem != null) armor += m_legItem.GetArmor();
+        if (m_helmetItem != null) armor += m_helmetItem.GetArmor();
+        if (m_shoulderItem != null) armor += m_shoulderItem.GetArmor();
+        return armor;
+    }
 }

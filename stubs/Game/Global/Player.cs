@@ -123,7 +123,8 @@ public class Player : Humanoid
 
     public Piece GetSelectedPiece() => m_selectedPiece;
 
-    public void SetSelectedPiece(Piece piece) => m_selectedPiece = piece;
+    // True when the piece is now the one chosen.
+    public bool SetSelectedPiece(Piece piece) { m_selectedPiece = piece; return piece != null; }
 
     /// <summary>Shows a line on the message hud (printed to standard output).</summary>
     public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null, bool useLocalization = true)

@@ -4,4 +4,5 @@ using UnityEngine;
 
 public class RuneStone : MonoBehaviour
 {
+    public string m_name = "";
 }

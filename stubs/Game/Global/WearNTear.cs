@@ -41,9 +41,9 @@ public class WearNTear : MonoBehaviour, IDestructible
     public GameObject m_worn;
     public GameObject m_broken;
     public GameObject m_wet;
-    public GameObject m_snow;
-    public GameObject m_snowWorn;
-    public GameObject m_snowBroken;
+    public Renderer m_snow;
+    public Renderer m_snowWorn;
+    public Renderer m_snowBroken;
     public GameObject[] m_fragmentRoots;
     public Renderer[] m_nonSolidRenderers;
     public EffectList m_destroyedEffect = new EffectList();
