@@ -20,7 +20,7 @@ namespace BepInEx
             var metadata = GetType().GetCustomAttribute<BepInPlugin>();
             if (metadata == null)
                 throw new InvalidOperationException("Plug-in class " + GetType().FullName + " has no BepInPlugin attribute");
-            Info = new PluginInfo { Metadata = metadata, Instance = this, Location = GetType().Assembly.Location };
+            Info = new PluginInfo { Metadata = metadata };
             Chainloader.PluginInfos[metadata.GUID] = Info;
             Logger = new ManualLogSource(metadata.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), false, metadata);

@@ -8,10 +8,8 @@ namespace Jotunn
     {
         private static readonly ManualLogSource s_source = new ManualLogSource(Main.ModName);
 
-        public static void LogFatal(object data) => s_source.Log(LogLevel.Fatal, data);
         public static void LogError(object data) => s_source.Log(LogLevel.Error, data);
         public static void LogWarning(object data) => s_source.Log(LogLevel.Warning, data);
-        public static void LogMessage(object data) => s_source.Log(LogLevel.Message, data);
         public static void LogInfo(object data) => s_source.Log(LogLevel.Info, data);
         public static void LogDebug(object data) => s_source.Log(LogLevel.Debug, data);
     }

@@ -5,6 +5,5 @@ namespace Jotunn
     {
         public const string ModGuid = "com.jotunn.jotunn";
         public const string ModName = "Jotunn";
-        public const string Version = "2.0.0";
     }
 }

@@ -15,8 +15,6 @@ namespace BepInEx.Configuration
         /// <summary>The value itself when accepted, else the nearest accepted value.</summary>
         public abstract object Clamp(object value);
 
-        public abstract bool IsValid(object value);
-
         /// <summary>The "# Acceptable ..." comment line written above the setting in its file.</summary>
         public abstract string ToDescriptionString();
     }

@@ -25,7 +25,7 @@ namespace BepInEx.Configuration
                 if (EqualityComparer<T>.Default.Equals(_typedValue, value)) return;
                 _typedValue = value;
                 SettingChanged?.Invoke(this, EventArgs.Empty);
-                OnSettingChanged(this);
+                OnSettingChanged();
             }
         }
 

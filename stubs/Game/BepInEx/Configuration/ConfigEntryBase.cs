@@ -47,10 +47,10 @@ namespace BepInEx.Configuration
         protected object ClampValue(object value) =>
             Description.AcceptableValues != null ? Description.AcceptableValues.Clamp(value) : value;
 
-        /// <summary>Tells the setting's and the file's listeners, and writes the file when it saves on set.</summary>
-        protected void OnSettingChanged(object sender)
+        /// <summary>Writes the file when it saves on set.</summary>
+        protected void OnSettingChanged()
         {
-            ConfigFile.OnSettingChanged(sender, this);
+            ConfigFile.OnSettingChanged();
         }
 
         /// <summary>The lines this setting takes in the settings file.</summary>

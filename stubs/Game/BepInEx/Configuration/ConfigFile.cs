@@ -22,9 +22,6 @@ namespace BepInEx.Configuration
         /// <summary>When on, every change of a setting's value writes the whole file.</summary>
         public bool SaveOnConfigSet { get; set; } = true;
 
-        public event EventHandler<SettingChangedEventArgs> SettingChanged;
-        public event EventHandler ConfigReloaded;
-
         public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null) { }
 
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
@@ -42,8 +39,6 @@ namespace BepInEx.Configuration
 
         public ConfigEntryBase this[ConfigDefinition key] { get { lock (_ioLock) return _entries[key]; } }
 
-        public ConfigEntryBase this[string section, string key] => this[new ConfigDefinition(section, key)];
-
         public bool ContainsKey(ConfigDefinition key) { lock (_ioLock) return _entries.ContainsKey(key); }
 
         public bool TryGetEntry<T>(ConfigDefinition configDefinition, out ConfigEntry<T> entry)
@@ -59,9 +54,6 @@ namespace BepInEx.Configuration
                 return false;
             }
         }
-
-        public bool TryGetEntry<T>(string section, string key, out ConfigEntry<T> entry) =>
-            TryGetEntry(new ConfigDefinition(section, key), out entry);
 
         public ConfigEntry<T> Bind<T>(ConfigDefinition configDefinition, T defaultValue, ConfigDescription configDescription = null)
         {
@@ -123,7 +115,6 @@ namespace BepInEx.Configuration
                     _reloading = false;
                 }
             }
-            ConfigReloaded?.Invoke(this, EventArgs.Empty);
         }
 
         /// <summary>Writes every setting, and every orphaned value, by section to the file.</summary>
@@ -156,9 +147,9 @@ namespace BepInEx.Configuration
             }
         }
 
-        internal void OnSettingChanged(object sender, ConfigEntryBase changedEntry)
+        /// <summary>A setting's value changed: the file is written when it saves on set.</summary>
+        internal void OnSettingChanged()
         {
-            SettingChanged?.Invoke(sender, new SettingChangedEventArgs(changedEntry));
             if (SaveOnConfigSet && !_reloading) Save();
         }
 

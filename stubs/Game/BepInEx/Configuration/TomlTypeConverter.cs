@@ -25,8 +25,6 @@ namespace BepInEx.Configuration
             return Convert.ChangeType(value.Trim(), valueType, CultureInfo.InvariantCulture);
         }
 
-        public static T ConvertToValue<T>(string value) => (T)ConvertToValue(value, typeof(T));
-
         public static bool CanConvert(Type type) =>
             type == typeof(string) || type.IsEnum || type.IsPrimitive || type == typeof(decimal);
 

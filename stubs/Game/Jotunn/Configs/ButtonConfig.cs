@@ -12,19 +12,7 @@ namespace Jotunn.Configs
         /// <summary>The key setting the button's key comes from.</summary>
         public ConfigEntry<KeyCode> Config { get; set; }
 
-        private KeyCode _key = KeyCode.None;
-
-        /// <summary>The key: the setting's value when there is a setting.</summary>
-        public KeyCode Key
-        {
-            get => Config != null ? Config.Value : _key;
-            set => _key = value;
-        }
-
         /// <summary>The "$token" of the text the key hint shows for the button.</summary>
         public string HintToken { get; set; }
-
-        public bool ActiveInGUI { get; set; }
-        public bool ActiveInCustomGUI { get; set; }
     }
 }

@@ -3,8 +3,6 @@ namespace Jotunn.Configs
 {
     public static class CraftingStations
     {
-        public const string None = "";
         public const string Workbench = "piece_workbench";
-        public const string Forge = "forge";
     }
 }

@@ -4,8 +4,5 @@ namespace Jotunn.Configs
     public static class PieceCategories
     {
         public const string Misc = "Misc";
-        public const string Crafting = "Crafting";
-        public const string Building = "Building";
-        public const string Furniture = "Furniture";
     }
 }

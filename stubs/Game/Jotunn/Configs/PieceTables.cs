@@ -4,7 +4,5 @@ namespace Jotunn.Configs
     public static class PieceTables
     {
         public const string Hammer = "Hammer";
-        public const string Cultivator = "Cultivator";
-        public const string Hoe = "Hoe";
     }
 }

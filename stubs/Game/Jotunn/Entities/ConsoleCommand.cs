@@ -12,10 +12,6 @@ namespace Jotunn.Entities
         /// <summary>Whether the command is only allowed with cheats (devcommands) on.</summary>
         public virtual bool IsCheat => false;
 
-        public virtual bool IsNetwork => false;
-
-        public virtual bool IsSecret => false;
-
         public abstract void Run(string[] args);
 
         /// <summary>The words the console offers after the command's name; null offers none.</summary>

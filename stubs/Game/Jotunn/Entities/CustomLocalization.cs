@@ -27,7 +27,5 @@ namespace Jotunn.Entities
 
         public IReadOnlyDictionary<string, string> GetTranslations(string language) =>
             language != null && _texts.TryGetValue(language, out var table) ? table : new Dictionary<string, string>();
-
-        public IEnumerable<string> GetLanguages() => _texts.Keys;
     }
 }

@@ -11,8 +11,6 @@ namespace Jotunn.Entities
         public Piece Piece { get; set; }
         /// <summary>The piece table (build tool) the piece is offered in.</summary>
         public string PieceTable { get; set; }
-        /// <summary>The build menu tab the piece is in.</summary>
-        public string Category { get; set; }
 
         /// <summary>
         /// Clones the game's piece <paramref name="baseName"/> as <paramref name="name"/> and sets it up from the config;
@@ -24,16 +22,9 @@ namespace Jotunn.Entities
             Setup(pieceConfig);
         }
 
-        public CustomPiece(GameObject piecePrefab, bool fixReference, PieceConfig pieceConfig)
-        {
-            PiecePrefab = piecePrefab;
-            Setup(pieceConfig);
-        }
-
         private void Setup(PieceConfig pieceConfig)
         {
             PieceTable = pieceConfig?.PieceTable;
-            Category = pieceConfig?.Category;
             if (PiecePrefab == null) return;
             Piece = PiecePrefab.GetComponent<Piece>();
             if (Piece == null)

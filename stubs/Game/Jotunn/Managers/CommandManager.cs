@@ -14,9 +14,6 @@ namespace Jotunn.Managers
 
         private readonly List<ConsoleCommand> _commands = new List<ConsoleCommand>();
 
-        /// <summary>The commands added so far, in the order they were added.</summary>
-        public IReadOnlyList<ConsoleCommand> CustomCommands => _commands.AsReadOnly();
-
         public void AddConsoleCommand(ConsoleCommand cmd)
         {
             if (cmd == null) throw new ArgumentNullException(nameof(cmd));
@@ -47,7 +44,7 @@ namespace Jotunn.Managers
             if (words.Length == 0) return false;
             if (words[0] == "help")
             {
-                foreach (var cmd in _commands.Where(c => !c.IsSecret).OrderBy(c => c.Name, StringComparer.Ordinal))
+                foreach (var cmd in _commands.OrderBy(c => c.Name, StringComparer.Ordinal))
                     System.Console.WriteLine(cmd.Name + " - " + cmd.Help);
                 return true;
             }

@@ -12,7 +12,6 @@ namespace Jotunn.Managers
         public static InputManager Instance => s_instance ??= new InputManager();
 
         private readonly Dictionary<string, ButtonConfig> _buttons = new Dictionary<string, ButtonConfig>();
-        private readonly Dictionary<string, string> _owners = new Dictionary<string, string>();
 
         /// <summary>The buttons added, by name.</summary>
         public IReadOnlyDictionary<string, ButtonConfig> Buttons => _buttons;
@@ -31,10 +30,6 @@ namespace Jotunn.Managers
                 return;
             }
             _buttons.Add(button.Name, button);
-            _owners.Add(button.Name, modGuid);
         }
-
-        /// <summary>The GUID of the mod that added the button; null for an unknown button.</summary>
-        public string GetOwner(string buttonName) => buttonName != null && _owners.TryGetValue(buttonName, out var owner) ? owner : null;
     }
 }

@@ -5,10 +5,6 @@ namespace Jotunn.Managers
 {
     public class ItemManager
     {
-        private static ItemManager s_instance;
-
-        public static ItemManager Instance => s_instance ??= new ItemManager();
-
         /// <summary>Raised once the game's item database holds the vanilla and the added items.</summary>
         public static event Action OnItemsRegistered;
 

@@ -17,9 +17,6 @@ namespace Jotunn.Managers
 
         private readonly List<CustomPiece> _pieces = new List<CustomPiece>();
 
-        /// <summary>The pieces added, in the order they were added.</summary>
-        public IReadOnlyList<CustomPiece> Pieces => _pieces.AsReadOnly();
-
         /// <summary>Adds a piece: its prefab becomes one the game knows, and it is offered in its piece table.</summary>
         public bool AddPiece(CustomPiece customPiece)
         {

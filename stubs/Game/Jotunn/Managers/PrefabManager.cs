@@ -37,9 +37,6 @@ namespace Jotunn.Managers
             }
         }
 
-        /// <summary>The prefabs the mods added, by name.</summary>
-        public IReadOnlyDictionary<string, GameObject> Prefabs => _prefabs;
-
         /// <summary>A mod's prefab or a game prefab of that name; null when there is none.</summary>
         public GameObject GetPrefab(string name)
         {
@@ -113,7 +110,7 @@ namespace Jotunn.Managers
             /// <summary>The object named <paramref name="name"/>: a prefab, or a component of type <typeparamref name="T"/> on a prefab.</summary>
             public static T GetPrefab<T>(string name) where T : Object => (T)GetPrefab(typeof(T), name);
 
-            public static Object GetPrefab(Type type, string name)
+            private static Object GetPrefab(Type type, string name)
             {
                 if (string.IsNullOrEmpty(name)) return null;
                 foreach (var prefab in Candidates(name))
@@ -124,19 +121,6 @@ namespace Jotunn.Managers
                     if (component != null) return component;
                 }
                 return null;
-            }
-
-            /// <summary>Every prefab of a type, by name (the first of each name).</summary>
-            public static Dictionary<string, Object> GetPrefabs(Type type)
-            {
-                var found = new Dictionary<string, Object>();
-                foreach (var prefab in All())
-                {
-                    if (prefab == null || found.ContainsKey(prefab.name)) continue;
-                    Object item = type.IsAssignableFrom(typeof(GameObject)) ? prefab : prefab.GetComponent(type);
-                    if (item != null) found.Add(prefab.name, item);
-                }
-                return found;
             }
 
             internal static void Add(GameObject prefab)

@@ -5,10 +5,6 @@ namespace Jotunn.Managers
 {
     public class SynchronizationManager
     {
-        private static SynchronizationManager s_instance;
-
-        public static SynchronizationManager Instance => s_instance ??= new SynchronizationManager();
-
         /// <summary>Raised when synced settings arrive from the server; on the one machine the host runs, the server, they never do.</summary>
         public static event EventHandler<ConfigurationSynchronizationEventArgs> OnConfigurationSynchronized;
     }

@@ -5,10 +5,6 @@ namespace Jotunn.Managers
 {
     public class ZoneManager
     {
-        private static ZoneManager s_instance;
-
-        public static ZoneManager Instance => s_instance ??= new ZoneManager();
-
         /// <summary>Raised once the world's zone system holds the game's locations.</summary>
         public static event Action OnVanillaLocationsAvailable;
 
