@@ -548,6 +548,21 @@ public class TownHallModule : MonoBehaviour
         return hall != null ? hall.GetComponent<TownHallModule>() : null;
     }
 
+    /// <summary>Who is on the way to each camp, as the host last answered for the Town Hall page (null: a camp
+    /// the host doesn't know).</summary>
+    private static readonly Dictionary<ZDOID, List<string>> s_coming = new();
+
+    /// <summary>The host's answer to who is on the way to a camp.</summary>
+    public static void ComingAnswered(ZDOID camp, List<string> names) => s_coming[camp] = names;
+
+    /// <summary>The name a fallen one named at the Yule goes by; empty when the hall no longer lists the key.</summary>
+    public static string YuleLabel(string colonyId, string key)
+    {
+        var hall = HallOf(colonyId);
+        var line = hall != null ? hall.Fallen.Lines.FirstOrDefault(l => YuleState.CleanKey(l.Key) == key) : null;
+        return line != null ? line.Name : "";
+    }
+
     /// <summary>The player a victory's homecoming names, while he is in the world.</summary>
     public static Player HeroOf(VictoryState victory)
     {
@@ -818,6 +833,7 @@ public class TownHallModule : MonoBehaviour
         if (Founded) TrackBoss();
         if (Founded) CheckFallen();
         if (Founded) DecideFeasts();
+        if (Founded) WatchFirstDays();
         // The roster is refreshed even before founding, so it always reflects the citizens loaded
         // now.
         RefreshRoster();
@@ -900,6 +916,9 @@ public class TownHallModule : MonoBehaviour
     /// seen while its last area is loaded is marked missing; long-missing entries are pruned.
     /// The roster is written when it changed, and re-checked at least every RosterRewriteSeconds.
     /// </summary>
+    /// <summary>Tests: the roster counted again now.</summary>
+    internal void RefreshRosterForTest() => RefreshRoster();
+
     private void RefreshRoster()
     {
         var zdo = _nview.GetZDO();
@@ -1133,6 +1152,34 @@ public class TownHallModule : MonoBehaviour
     /// Town Hall. A spot must be loaded, dry and have a path towards the hall; one no player sees is taken at once.
     /// Otherwise the best spot over both rings is taken even if seen; null when there is none, or the world isn't ready.
     /// </summary>
+    private const string FirstDaysOverKey = "vc_first_days_over";
+
+    /// <summary>The colony's first days end for good once a built longhouse of it is seen (KnockOutHooks reads the
+    /// key: until then a settler's fall knocks him out).</summary>
+    private void WatchFirstDays()
+    {
+        var over = _nview.GetZDO().GetLong(FirstDaysOverKey, 0L) > 0L;
+        if (over) return;
+        var longhouse = ColonyBuilding.All.Any(b => b != null && b.IsValid && b.ColonyId == _building.ColonyId
+            && b.TypeId == BuildingTypes.LonghouseId && (b.GetComponent<ConstructionModule>()?.IsBuilt ?? true));
+        if (FirstDays.EndsNow(over, longhouse)) EndFirstDays("a built longhouse");
+    }
+
+    /// <summary>Ends the colony's first days now: from here a settler's fall is a death.</summary>
+    public void EndFirstDays(string why)
+    {
+        if (_nview == null || !_nview.IsValid() || !_nview.IsOwner() || _building == null) return;
+        if (_nview.GetZDO().GetLong(FirstDaysOverKey, 0L) > 0L) return;
+        _nview.GetZDO().Set(FirstDaysOverKey, System.Math.Max(1L, (long)Now));
+        Log.Event($"Colony {_building.ColonyId}: its first days are over ({why})");
+    }
+
+    /// <summary>Tests: the edge spot the hall would use for its next newcomer.</summary>
+    internal Vector3? EdgeSpotForTest() => EdgeSpot(false);
+
+    /// <summary>Tests: a spot set on the walkable ground, as a newcomer's is.</summary>
+    internal static Vector3 OnTheWalkableGroundForTest(Vector3 spot) => OnTheWalkableGround(spot);
+
     private Vector3? EdgeSpot(bool founding)
     {
         if (ZoneSystem.instance == null || Pathfinding.instance == null || ZNetScene.instance == null) return null;
@@ -1420,6 +1467,14 @@ public class TownHallModule : MonoBehaviour
         if (!list.Add(line2)) return;
         SaveFallen(list);
         Log.Event($"Colony {_building.ColonyId}: {line2.Name} is remembered among the fallen (day {line2.Day}" + (line2.Record.Length > 0 ? ", to return" : "") + ")");
+    }
+
+    /// <summary>Tests: a fallen line kept on the owner's copy as it is, without the check against a known death.</summary>
+    internal void FallenForTest(FallenLine line)
+    {
+        if (_nview == null || !_nview.IsValid() || !_nview.IsOwner() || line == null) return;
+        var list = FallenOrSaga();
+        if (list.Add(line)) SaveFallen(list);
     }
 
     /// <summary>The saved list of the fallen, or, before one is saved, the list drawn from the saga.</summary>
