@@ -28,11 +28,9 @@ namespace Jotunn.Managers
                 return;
             }
             _commands.Add(cmd);
-            // The game console (Terminal) runs it too, the words after the name as its arguments.
-            new Terminal.ConsoleCommand(cmd.Name, cmd.Help, args => cmd.Run(args.Args.Skip(1).ToArray()), cmd.IsCheat);
         }
 
-        // ---- The host's part: the game console hands a typed line over. ----
+        // ---- The host's part, and the game console's (Terminal.TryRunCommand): a typed line is handed over. ----
 
         /// <summary>
         /// Runs a typed console line as the game console would: the first word names the command, the
