@@ -70,7 +70,7 @@ namespace VikingColonies.DevTools
 			// Words.Join.
 			sent = NearTells.ToPlayersNear(near, 60f, null, "", MessageHud.MessageType.Center, "",
 				TellWords.Count("$vc_founders_coming", 2, "Astrid", "Ulf").Joined());
-			shown = Words.Count("$vc_founders_coming", 2, Words.Join("Astrid", "Ulf"));
+			shown = Words.Count("$vc_founders_coming", 2, Words.Join(new[] { "Astrid", "Ulf" }));
 			bool founders = sent == 1 && NearTells.LastShown == shown;
 			// Kept here because the next call overwrites LastShown.
 			string shownHere = NearTells.LastShown;

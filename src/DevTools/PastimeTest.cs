@@ -598,8 +598,8 @@ namespace VikingColonies.DevTools
                     var kneel = kneeler.GetComponent<SettlerPose>();
                     // The walker is stood up first and given up to 5 s, so a kneeling pose doesn't
                     // stop it from walking.
-                    if (kneel != null && kneel.Current != SettlerPose.Kind.Stand) kneel.Stand();
-                    for (float waited = 0f; waited < 5f && kneel != null && kneel.Current != SettlerPose.Kind.Stand; waited += 0.25f)
+                    if (kneel != null && kneel.Current != SettlerPose.Kind.None) kneel.Stand();
+                    for (float waited = 0f; waited < 5f && kneel != null && kneel.Current != SettlerPose.Kind.None; waited += 0.25f)
                         yield return new WaitForSeconds(0.25f);
                     // The walk starts 1.2 m on the far side, so the first leg crosses the spot.
                     walker.PlaceForTest(OnGround(blowSpot - across * 1.2f));
@@ -610,7 +610,7 @@ namespace VikingColonies.DevTools
                     float closest = float.MaxValue;
                     int crossings = 0;
                     bool onSpot = false;
-                    walker.TestWalk(walkTo, 4f, willRun: false);
+                    walker.TestWalk(walkTo, 4f, hurry: false);
                     bool there = false, stillPracticing = true;
                     float started = Time.time;
                     // Polls once per frame for up to 30 s. It ends when settler 1 arrives or stops
@@ -639,11 +639,11 @@ namespace VikingColonies.DevTools
                         {
                             outward = !outward;
                             turned = Time.time;
-                            walker.TestWalk(outward ? walkTo : walkFrom, 4f, willRun: false);
+                            walker.TestWalk(outward ? walkTo : walkFrom, 4f, hurry: false);
                         }
                     }
                     // The walker is sent to where it stands, which ends the back-and-forth.
-                    walker.TestWalk(kneeler.transform.position, 0f, willRun: false);
+                    walker.TestWalk(kneeler.transform.position, 0f, hurry: false);
                     Check(9, "One walking across a pastime's spot doesn't stop a settler on the way to it ("
                         + kneeler.CitizenName + " came " + $"{closest:0.00} m from {rough.CitizenName}'s spot by the dummy, {crossings} times over it, walking {travelled:0.0} m, pose "
                         + $"{(kneel != null ? kneel.Current.ToString() : "none")}, while they walked there; there {there}, "

@@ -92,12 +92,12 @@ namespace VikingColonies.DevTools
                 waited = 0f;
                 // Berries arriving in his chest are the pass signal, so this polls for up to 90 s
                 // rather than waiting a fixed time.
-                while (ForagedBerries() == 0 && waited < 90f) { yield return new WaitForSeconds(0.5f); waited += 0.5f; }
+                while (Raspberries() == 0 && waited < 90f) { yield return new WaitForSeconds(0.5f); waited += 0.5f; }
                 Pickable bushPick = bush != null ? bush.GetComponent<Pickable>() : null;
                 Pickable plantedPick = planted != null ? planted.GetComponent<Pickable>() : null;
                 Check($"The forager picks a wild raspberry bush by his hut and brings the berries home " +
-                    $"({ForagedBerries()} in his chest; bush picked: {bushPick != null && bushPick.GetPicked()}, '{Localization.instance.Localize(forager.Status)}')",
-                    ForagedBerries() > 0);
+                    $"({Raspberries()} in his chest; bush picked: {bushPick != null && bushPick.GetPicked()}, '{Localization.instance.Localize(forager.Status)}')",
+                    Raspberries() > 0);
                 // Meat is counted both in his carry and in the hut's storage; TryGetValue falls
                 // back to 0 when the chest holds none, and the check passes only at 0.
                 int hands = forager.Carry.Count("CookedMeat")
@@ -125,10 +125,10 @@ namespace VikingColonies.DevTools
                 GameObject dandelion = DevHelpers.Spawn("Pickable_Dandelion", dandelionAt);
 
                 waited = 0f;
-                while (ForagedDandelions() == 0 && waited < 90f) { yield return new WaitForSeconds(0.5f); waited += 0.5f; }
-                Check($"The forager picks a dandelion too and brings it home ({ForagedDandelions()} in his chest; his list: " +
+                while (Dandelions() == 0 && waited < 90f) { yield return new WaitForSeconds(0.5f); waited += 0.5f; }
+                Check($"The forager picks a dandelion too and brings it home ({Dandelions()} in his chest; his list: " +
                     $"{string.Join(", ", ForageList.Kinds.Select(k => k.Item))})",
-                    ForagedDandelions() > 0);
+                    Dandelions() > 0);
 
                 // Flint starts unticked on his list and can be ticked on.
                 ForageLine flintLine = ForageList.For(foragerHut).FirstOrDefault(l => l.Kind.Item == "Flint");

@@ -268,7 +268,7 @@ internal sealed partial class SelfTest
                 delivered && heWasIn && closedForWork && !IndoorRules.IsNightStatus(rehired.Status));
 
             // And when something attacks him, he shelters in his hut and comes out once it's calm.
-            DevHelpers.ClearMonsters(origin, 60f, deep: true);
+            DevHelpers.ClearMonsters(origin, 60f);
             rehired.NoteMonsterHitForTest();
             // The loop waits until he is sheltering and inside, up to WalkingMapSeconds, since he
             // may have to walk back to the hut first.
@@ -279,14 +279,14 @@ internal sealed partial class SelfTest
             {
                 // Steps are exact halves, so Mathf.Repeat hits zero at 0, 5, 10 seconds and so on,
                 // clearing monsters every five seconds while he waits for calm.
-                if (Mathf.Repeat(passed, 5f) < 0.01f) DevHelpers.ClearMonsters(origin, 60f, deep: true);
+                if (Mathf.Repeat(passed, 5f) < 0.01f) DevHelpers.ClearMonsters(origin, 60f);
                 yield return new WaitForSeconds(0.5f);
             }
             Check($"When attacked he shelters in his hut and comes out once it's calm (sheltered: {sheltered}, after: '{Localization.instance.Localize(rehired.Status)}')",
                 sheltered && !StatusIs("$vc_status_sheltering"));
 
             // and the same during a raid
-            DevHelpers.ClearMonsters(origin, 60f, deep: true);
+            DevHelpers.ClearMonsters(origin, 60f);
             // The raid flag is kept on only until he is sheltering inside; clearing it is what
             // should end the shelter.
             CitizenAI.RaidForTest = true;
@@ -296,7 +296,7 @@ internal sealed partial class SelfTest
             CitizenAI.RaidForTest = false;
             for (float passed = 0; StatusIs("$vc_status_sheltering") && passed < 50f; passed += 0.5f)
             {
-                if (Mathf.Repeat(passed, 5f) < 0.01f) DevHelpers.ClearMonsters(origin, 60f, deep: true);
+                if (Mathf.Repeat(passed, 5f) < 0.01f) DevHelpers.ClearMonsters(origin, 60f);
                 yield return new WaitForSeconds(0.5f);
             }
             Check($"During a raid he shelters in his hut and comes out when it ends (sheltered: {atWork}, after: '{Localization.instance.Localize(rehired.Status)}')",

@@ -98,7 +98,7 @@ namespace VikingColonies.DevTools
             Core.ColonyNeeds held = hallModule.Needs();
             // The count is taken before a 12 s wait, and the check passes only if it is unchanged
             // afterwards.
-            int kept = SettlerCount();
+            int kept = Colonists();
             yield return new WaitForSeconds(12f);
             // WaitsFor is asked with fresh Needs after the wait, while the free-bed figure in the
             // check comes from the snapshot held before it.
@@ -110,8 +110,8 @@ namespace VikingColonies.DevTools
             string waitsForFood = string.Format(Localization.instance.Localize("$vc_newcomer_needs_food"), ColonyConfig.NewcomerFood.Value);
             Check("With free beds but no food in the Town Hall nobody comes, and the Town Hall says so (" +
                   $"{held.FreeBeds} free beds of {held.Beds}, " +
-                  $"{kept} -> {SettlerCount()} settlers, waits for {waiting}; window: '{window.Replace('\n', ' ')}')",
-                held.FreeBeds >= 2 && SettlerCount() == kept && waiting == Core.NewcomerWait.Food && window.Contains(waitsForFood));
+                  $"{kept} -> {Colonists()} settlers, waits for {waiting}; window: '{window.Replace('\n', ' ')}')",
+                held.FreeBeds >= 2 && Colonists() == kept && waiting == Core.NewcomerWait.Food && window.Contains(waitsForFood));
 
             // What the Town Hall keeps back for newcomers is in its summary. With none
             // set aside, it doesn't show at all.
@@ -169,14 +169,14 @@ namespace VikingColonies.DevTools
                 // Food goes in only once the colony is unhappy, so after the 12 s wait mood is the
                 // only thing that can be holding the newcomer back.
                 larder.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Raspberry"), food);
-                int keptMood = SettlerCount();
+                int keptMood = Colonists();
                 yield return new WaitForSeconds(12f);
                 Core.ColonyNeeds heldMood = hallModule.Needs();
                 Core.NewcomerWait waitingMood = Newcomers.WaitsFor(heldMood, hallModule.NewcomerRules);
                 string windowMood = TownHallWindow.Summary(hallModule);
-                Check($"An unhappy colony gets no newcomer, and the Town Hall says why ({keptMood} -> {SettlerCount()} settlers, colony {heldMood.Mood}, " +
+                Check($"An unhappy colony gets no newcomer, and the Town Hall says why ({keptMood} -> {Colonists()} settlers, colony {heldMood.Mood}, " +
                       $"waits for {waitingMood}; window: '{windowMood.Replace('\n', ' ')}')",
-                    SettlerCount() == keptMood && heldMood.Mood == Core.MoodLevel.Unhappy &&
+                    Colonists() == keptMood && heldMood.Mood == Core.MoodLevel.Unhappy &&
                     waitingMood == Core.NewcomerWait.Mood && windowMood.Contains(Localization.instance.Localize("$vc_newcomer_unhappy")));
 
                 // They get back to the settlers once the colony is content again, so the
@@ -440,15 +440,15 @@ namespace VikingColonies.DevTools
             larder.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Raspberry"), food);
             // Food and a free bed are ready again, so only the one-a-day rule can keep the count
             // unchanged after 12 s.
-            int settlersBefore = SettlerCount();
+            int settlersBefore = Colonists();
             yield return new WaitForSeconds(12f);
             Core.NewcomerWait next = Newcomers.WaitsFor(hallModule.Needs(), hallModule.NewcomerRules);
             // If the day rolled over during the wait, a new arrival is allowed and the check
             // passes on that alone.
             bool newDay = EnvMan.instance.GetDay() != dayArrival;
-            Check($"One newcomer a day ({settlersBefore} -> {SettlerCount()} settlers with food and a free bed, waits for {next}" +
+            Check($"One newcomer a day ({settlersBefore} -> {Colonists()} settlers with food and a free bed, waits for {next}" +
                   (newDay ? "; a new day began meanwhile" : "") + ")",
-                newDay || SettlerCount() == settlersBefore && next == Core.NewcomerWait.Tomorrow);
+                newDay || Colonists() == settlersBefore && next == Core.NewcomerWait.Tomorrow);
 
             // Take the leftovers back out.
             Inventory inventory = larder.GetInventory();

@@ -36,7 +36,7 @@ namespace VikingColonies.DevTools
             if (farmSite != null && farmSite.IsBuilt && builder != null)
             {
                 var state = new ayk();
-                DevHelpers.ClearMonsters(farm.transform.position, 40f, silent: false);
+                DevHelpers.ClearMonsters(farm.transform.position, 40f);
                 bool settlersEat = ColonyConfig.SettlersEat.Value;
                 // The original value, saved just above, is written back only if the coroutine runs
                 // through to its final steps.
@@ -94,10 +94,10 @@ namespace VikingColonies.DevTools
                 var worn = Enumerable.Take(Enumerable.Where(farmPieces, state.nyr), 10).ToList();
                 var hutPieces = new List<Piece>(); Piece.GetAllPiecesInRadius(builderHut.transform.position, 15f, hutPieces);
                 var hutPiece = Enumerable.FirstOrDefault(Enumerable.Select(Enumerable.Where(hutPieces, p => p != null && PiecePlacer.SiteOf(p.gameObject) == builderHut.Id), p => p.GetComponent<WearNTear>()), w => w != null);
-                // Farm pieces get cen with 0.2 and one hut piece with 0.7. The builder was just
+                // Farm pieces get SetHealthShare with 0.2 and one hut piece with 0.7. The builder was just
                 // recalled to its hut, so the hut piece is the nearer one.
-                foreach (var dig in worn) cen(dig, 0.2f);
-                if (hutPiece != null) cen(hutPiece, 0.7f);
+                foreach (var dig in worn) SetHealthShare(dig, 0.2f);
+                if (hutPiece != null) SetHealthShare(hutPiece, 0.7f);
                 yield return new WaitForSeconds(1f);
 
                 var first = ""; float repairWait = 0f;
@@ -112,18 +112,18 @@ namespace VikingColonies.DevTools
                     repairWait += 1f;
                 }
                 var left = Enumerable.Count(worn, w => w != null && w.GetHealthPercentage() < 0.99f);
-                // Polls cep for up to 15 seconds, then reads it once more for the result.
-                float sagaWait = 0f; while (sagaWait < 15f && !cep())
+                // Polls BuilderMendedInSaga for up to 15 seconds, then reads it once more for the result.
+                float sagaWait = 0f; while (sagaWait < 15f && !BuilderMendedInSaga())
                 {
                     yield return new WaitForSeconds(1f);
                     sagaWait += 1f;
                 }
-                var inSaga = cep();
+                var inSaga = BuilderMendedInSaga();
                 Check($"The builder mends the worst-damaged building first, though another is nearer, and a big repair goes in the Saga (first {first}; " +
                       $"{worn.Count} of the Farm's at 20%, {left} left; in the Saga {inSaga}: {SagaLines(hall)})",
                     hutPiece != null && worn.Count == 10 && first == "the Farm" && left == 0 && inSaga);
 
-                var clearRadius = 40f; DevHelpers.ClearMonsters(farm.transform.position, clearRadius, silent: false);
+                var clearRadius = 40f; DevHelpers.ClearMonsters(farm.transform.position, clearRadius);
                 // Takes the last piece passing state.nys; because farmPieces is sorted by height,
                 // this is the highest such piece.
                 var top = Enumerable.LastOrDefault(farmPieces, state.nys);
@@ -152,7 +152,7 @@ namespace VikingColonies.DevTools
                 // every fifth second.
                 float putBackWait = 0f; while ((!state.nyt() || farmSite.Order?.State != BuildState.Done) && putBackWait < 120f)
                 {
-                    if (UnityEngine.Mathf.Repeat(putBackWait, 5f) < 0.01f) DevHelpers.ClearMonsters(farm.transform.position, clearRadius, silent: false);
+                    if (UnityEngine.Mathf.Repeat(putBackWait, 5f) < 0.01f) DevHelpers.ClearMonsters(farm.transform.position, clearRadius);
                     yield return new WaitForSeconds(1f);
                     putBackWait += 1f;
                 }
@@ -166,7 +166,7 @@ namespace VikingColonies.DevTools
                 var removed = piece != null; if (removed) piece.Remove();
                 yield return new WaitForSeconds(2f);
 
-                DevHelpers.ClearMonsters(farm.transform.position, clearRadius, silent: false);
+                DevHelpers.ClearMonsters(farm.transform.position, clearRadius);
                 farmSite.CheckForRepair();
                 Check($"A piece taken away with a hammer is left out, not put back ({state.topPrefab}; order {farmSite.Order?.State}, {farmSite.Order?.SkippedCount} left out)", removed && farmSite.Order?.State == BuildState.Done && farmSite.Order.SkippedCount >= 1);
 
@@ -177,7 +177,7 @@ namespace VikingColonies.DevTools
         }
 
         /// <summary>
-        /// Compares the sign of cds for the walker's position with toSide. Each move from the
+        /// Compares the sign of Beyond for the walker's position with toSide. Each move from the
         /// opposite side onto the target side stores the sideways offset in Along, and Through is
         /// set if any such crossing lies within DoorwayHalfWidth of the door centre.
         /// </summary>
@@ -193,7 +193,7 @@ namespace VikingColonies.DevTools
             // Mathf.Sign returns 1 for zero, so a target exactly on the plane counts as the
             // outward side.
             var toSide = Mathf.Sign(Vector3.Dot(to - line.middle, line.outward));
-            var lastSide = cds(walker.transform.position, ref line);
+            var lastSide = Beyond(walker.transform.position, line.middle, line.outward);
             walker.TestWalk(to, 65f, false);
             // Allows at most 60 seconds of frame time. If the walker is destroyed, the coroutine
             // ends without setting Arrived.
@@ -202,7 +202,7 @@ namespace VikingColonies.DevTools
                 yield return null;
                 if (walker == null) yield break;
                 var at = walker.transform.position;
-                var side = cds(at, ref line);
+                var side = Beyond(at, line.middle, line.outward);
                 // Counts a crossing when the previous value was strictly on the far side and the
                 // current one is on or past the target side. For example, with toSide 1, lastSide
                 // −0.3 and side 0.1, the products are −0.3 < 0 and 0.1 ≥ 0.
@@ -223,7 +223,7 @@ namespace VikingColonies.DevTools
         }
 
         /// <summary>
-        /// Holds the door centre and the flattened outward direction passed by ref to cds.
+        /// Holds the door centre and the flattened outward direction passed to Beyond.
         /// </summary>
         private struct axv
         {
@@ -240,6 +240,34 @@ namespace VikingColonies.DevTools
         private struct aye
         {
             public Vector3 chest;
+        }
+
+        /// <summary>
+        /// The farm piece Repair damages and waits to see mended, shared with the filter that
+        /// picks the pieces worn down after it.
+        /// </summary>
+        private sealed class ayk
+        {
+            public WearNTear hurt;
+            /// <summary>The prefab and spot of the top piece knocked out, to know it when it is back.</summary>
+            public string topPrefab;
+            public Vector3 topAt;
+
+            // The pieces worn down next are the farm's others, never the one already mended.
+            public bool nyr(WearNTear w) => w != hurt;
+
+            // The piece knocked out is one of the same others.
+            public bool nys(WearNTear w) => w != hurt;
+
+            // Whether a piece of the knocked-out prefab stands again where it was.
+            public bool nyt()
+            {
+                var near = new List<Piece>(); Piece.GetAllPiecesInRadius(topAt, 0.5f, near);
+                return near.Any(nyv);
+            }
+
+            // A piece of the knocked-out prefab.
+            public bool nyv(Piece p) => p != null && Utils.GetPrefabName(p.gameObject) == topPrefab;
         }
     }
 

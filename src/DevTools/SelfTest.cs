@@ -113,6 +113,25 @@ namespace VikingColonies.DevTools
         }
 
         /// <summary>
+        /// The steps in order, each run to its end before the next; once a step cannot go on
+        /// (_stopped) the rest are skipped, and Closing always runs last.
+        /// </summary>
+        private IEnumerator All()
+        {
+            IEnumerator[] steps =
+            {
+                Opening(), FoundTheColony(), BuilderOrders(), LumberjackHut(), LevelsAndChests(), Forager(),
+                Longhouse(), Eating(), NewcomersCome(), Repair(), Deaths(), HallLost(),
+            };
+            foreach (IEnumerator step in steps)
+            {
+                if (_stopped) break;
+                yield return step;
+            }
+            yield return Closing();
+        }
+
+        /// <summary>
         /// A point ahead metres along forward and aside metres along right from origin, dropped
         /// onto the terrain; e.g. ahead 10, aside -5 gives origin + 10·forward − 5·right with y
         /// replaced by the ground height there, so origin's own height never matters.

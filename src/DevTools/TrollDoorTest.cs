@@ -258,7 +258,7 @@ internal static class TrollDoorTest
         {
             Log.Info($"vc_trolldoor: {what}: not judged, the Troll came {came:0.0} m");
             s_noChase = true;
-            DevHelpers.ClearMonsters(who.transform.position, 90f, info: true);
+            DevHelpers.ClearMonsters(who.transform.position, 90f);
             BackAndHeld(held, at);
             yield return new WaitForSeconds(17f);
             yield return Calm(who, held);
@@ -278,7 +278,7 @@ internal static class TrollDoorTest
               $"nearest {nearest:0.0} m; the Troll came {came:0.0} m" +
               (chased ? "" : ": it didn't chase, nothing judged") +
               (startedIn ? "" : "; not in the hut at the start, nothing judged") + ")", ok);
-        DevHelpers.ClearMonsters(who.transform.position, 90f, info: true); // the next case starts out cold
+        DevHelpers.ClearMonsters(who.transform.position, 90f); // the next case starts out cold
         // The 17 s hold matches the wait below, so Calm releases the worker only after they have
         // stood back on the spot.
         BackAndHeld(held, at);
@@ -423,7 +423,7 @@ internal static class TrollDoorTest
         try
         {
             ColonyConfig.NewcomersWalkIn.Value = false;
-            DevHelpers.ClearMonsters(origin, 90f, info: true);
+            DevHelpers.ClearMonsters(origin, 90f);
             ColonyBuilding? town = DevHelpers.Place(BuildingTypes.TownHall.PrefabName, origin + fwd * 8f, towardFwd, player.GetPlayerID());
             if (town != null) made.Add(town.gameObject);
             DevHelpers.KeepNothing(town);
@@ -505,7 +505,7 @@ internal static class TrollDoorTest
             CitizenPatches.BlowsNotedForTest = null;
             if (lumber != null && trait != null)
                 lumber.Record.Trait = trait;
-            DevHelpers.ClearMonsters(origin, 90f, info: true);
+            DevHelpers.ClearMonsters(origin, 90f);
             // Citizens that came in during the test go too.
             foreach (Citizen item in Citizen.All.Where(c => c != null && !before.Contains(c.Id)).ToList())
                 Remove(item.gameObject);

@@ -162,7 +162,7 @@ namespace VikingColonies.DevTools
             try
             {
                 ColonyConfig.NewcomersWalkIn.Value = false;
-                DevHelpers.ClearMonsters(origin, CaseSeconds, clearScale: true);
+                DevHelpers.ClearMonsters(origin, CaseSeconds);
 
                 ColonyBuilding hall = DevHelpers.Place(BuildingTypes.TownHall.PrefabName,
                     origin + forward * 8,
@@ -369,7 +369,7 @@ namespace VikingColonies.DevTools
                     from.y = 0;
                     from = from.sqrMagnitude > 0.25f ? from.normalized : forward;
 
-                    DevHelpers.ClearMonsters(at, 60, clearScale: true);
+                    DevHelpers.ClearMonsters(at, 60);
 
                     Vector3 spot = at + from * 7;
                     spot.y = ZoneSystem.instance.GetGroundHeight(spot);

@@ -376,7 +376,7 @@ namespace VikingColonies.DevTools
                 var ai = c.GetComponent<AI.CitizenAI>();
                 var pose = c.GetComponent<SettlerPose>();
                 // Any pose other than Standing counts as resting.
-                var resting = pose != null && pose.Current != SettlerPose.Kind.Standing;
+                var resting = pose != null && pose.Current != SettlerPose.Kind.None;
                 var mid = c.Body.GetCenterPoint();
                 // Ground and InsideSolid are guarded by Finite, giving NaN and false for a settler
                 // whose position isn't a real point.
