@@ -55,7 +55,7 @@ internal sealed partial class SelfTest
         yield return new WaitForSeconds(0.5f);
         // The prefix match lets a spawned object whose name adds a suffix to its prefab name still
         // match an entry in the clear list.
-        var clearsTrees = doorBeech != null && site.ThingsToClear().Any(thing => doorBeech.name.StartsWith(thing.ZNetView.m_prefab.Name));
+        var clearsTrees = doorBeech != null && site.ThingsToClear().Any(thing => doorBeech.name.StartsWith(Utils.GetPrefabName(thing.Root)));
         // The equality below assumes FinishNow returns only the pieces it raised, so with 40 valid
         // pieces and 12 already standing it must report 28.
         var raised = site.FinishNow();
@@ -156,7 +156,7 @@ internal sealed partial class SelfTest
 
             // He is first walked out to a point six metres beyond the door, so that the inward
             // pass starts from outside.
-            walker.TestWalk(far, health: 65f);
+            walker.TestWalk(far, 65f);
             for (float passed = 0; !walker.TestWalkDone && passed < 60f; passed += 0.5f) yield return new WaitForSeconds(0.5f);
             yield return new WaitForSeconds(2);
 
@@ -331,7 +331,7 @@ internal sealed partial class SelfTest
             var far = door.transform.position + away.normalized * 6f;
             // He is first walked six metres out from the door, so the blocking objects are placed
             // with him outside the hut.
-            walker.TestWalk(far, health: 65f);
+            walker.TestWalk(far, 65f);
             for (float passed = 0; !walker.TestWalkDone && passed < 60f; passed += 0.5f) yield return new WaitForSeconds(0.5f);
             walker.TestWalk(far, 0f);
             // The blocking objects are kept in a list so they can be destroyed after the check.

@@ -88,7 +88,7 @@ internal static class StorehouseTest
                 yield return new WaitForSeconds(0.5f);
             }
             var withHut = DevHelpers.Judge(BuildingTypes.Storehouse, store, facing);
-            var storehouse = DevHelpers.Place(BuildingTypes.Storehouse.PrefabName, store, facing, player.GetPlayerID(), PlacementOffset.StartFor(BuildingTypes.Storehouse.PrefabName));
+            var storehouse = DevHelpers.Place(BuildingTypes.Storehouse.PrefabName, store, facing, player.GetPlayerID(), PlacementOffset.StartFor(BuildingTypes.Storehouse.PrefabName, 0f));
             for (float t = 0f; storehouse != null && storehouse.ColonyId != hall.ColonyId && t < 15f; t += 0.5f)
             {
                 yield return new WaitForSeconds(0.5f);

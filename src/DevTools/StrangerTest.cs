@@ -229,12 +229,12 @@ namespace VikingColonies.DevTools
                     // row counts as changed. A row with no keys reads "" both times and counts as
                     // unchanged.
                     var after = target != null && target.IsValid() ? Keys(target, row.Keys) : "(gone)";
-                    var outcome = StrangerVerdict.Judge(row, got, changed: after != before2);
+                    var outcome = StrangerVerdict.Judge(row, got, keysMoved: after != before2);
                     tally.Add(outcome);
                     var said = row.Answer == "" ? "silent: its keys " + row.Keys + " " + (after == before2 ? "stayed" : "moved from " + before2 + " to " + after)
                         : "answer '" + (got ?? "(none)") + "', a stranger's '" + row.Refusal + "'";
                     var verdict = outcome == StrangerOutcome.NotReached ? "not reached" :
-                                  outcome == StrangerOutcome.Pass ? "PASS" : "FAIL";
+                                  outcome == StrangerOutcome.Refused ? "PASS" : "FAIL";
                     Log.Event("vc_peertest: row " + row.Component + "." + row.Name + " " + verdict + " A stranger's request is refused (" + string.Join(", ", args.Select(Show)) + " to " + name + "; " + said + ")");
 
                     // The no-build-cost key is removed after vc_Creative only when the world did

@@ -74,8 +74,8 @@ namespace VikingColonies.DevTools {
                 // Any word but "in" counts as out.
                 bool into = string.Equals(args[1], "in", System.StringComparison.OrdinalIgnoreCase);
                 // The floor spot depends on the settler's id, so different settlers get different
-                // spots in the same hut.
-                var floor = CitizenAI.ShelterSpot(refuges[idx].Chest, refuges[idx].Door, refuges[idx].Inward, citizen.Id, spot.y);
+                // spots in the same hut; with none free, they go to the chest.
+                var floor = CitizenAI.ShelterSpot(refuges[idx].Chest, refuges[idx].Door, refuges[idx].Inward, citizen.Id, spot.y, citizen.Record.ColonyId) ?? refuges[idx].Chest;
                 // The spot inside keeps the building's height rather than the ground's, so it
                 // stays on the hut floor.
                 target = into ? new Vector3(floor.X, spot.y, floor.Z) : OnGround(door.transform.position + herd * 5f);

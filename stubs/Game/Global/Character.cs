@@ -505,4 +505,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         if (!force && !IsOnGround()) return;
         m_currentVel.y = m_jumpForce;
     }
+
+    /// <summary>Nothing here plays a dodge roll, so no character is ever in one.</summary>
+    public virtual bool InDodge() => false;
 }

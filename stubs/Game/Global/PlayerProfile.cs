@@ -21,4 +21,10 @@ public class PlayerProfile
 
     /// <summary>Profiles live for the run only: nothing is written.</summary>
     public bool Save() => true;
+
+    /// <summary>Nothing here logs out of a world, so no profile holds a logout point.</summary>
+    public bool HaveLogoutPoint() => false;
+
+    /// <summary>No bed here is slept in, so no profile holds a custom spawn point.</summary>
+    public bool HaveCustomSpawnPoint() => false;
 }

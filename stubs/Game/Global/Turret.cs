@@ -20,7 +20,7 @@ public class Turret : MonoBehaviour, Hoverable, Interactable
     public bool m_targetPlayers = true;
     public bool m_targetTamed = true;
     public int m_maxAmmo = 40;
-    public string m_defaultAmmo = "";
+    public ItemDrop m_defaultAmmo;
     public List<AmmoType> m_allowedAmmo = new List<AmmoType>();
 
     private ZNetView m_nview;
@@ -35,7 +35,9 @@ public class Turret : MonoBehaviour, Hoverable, Interactable
 
     public int GetAmmo() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetInt(ZDOVars.s_ammo) : 0;
 
-    public string GetAmmoType() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetString(ZDOVars.s_ammoType, m_defaultAmmo) : m_defaultAmmo;
+    public string GetAmmoType() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetString(ZDOVars.s_ammoType, DefaultAmmoName()) : DefaultAmmoName();
+
+    private string DefaultAmmoName() => m_defaultAmmo != null ? m_defaultAmmo.name : "";
 
     /// <summary>Loads one bolt of that item, when it is an allowed ammo and there is room.</summary>
     private void RPC_AddAmmo(long sender, string name)

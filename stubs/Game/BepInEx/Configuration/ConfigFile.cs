@@ -159,5 +159,8 @@ namespace BepInEx.Configuration
         }
 
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+
+        public bool TryGetEntry<T>(string section, string key, out ConfigEntry<T> entry)
+            => TryGetEntry(new ConfigDefinition(section, key), out entry);
     }
 }
