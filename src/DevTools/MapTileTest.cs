@@ -457,6 +457,119 @@ namespace VikingColonies.DevTools
             }
         }
 
+        /// <summary>
+        /// Founds a colony behind a level-5 Forager's Hut put up 15 m ahead (with 'mid', in the
+        /// middle of the walking map's tile there), then watches the ways by it for Seconds while
+        /// its door is used at each of DoorTimes: from inside out to behind its back wall, from
+        /// before its door and from just outside it round to behind it, and from its side in.
+        /// </summary>
+        public static IEnumerator ByDoor(Player player, bool mid)
+        {
+            Log.Event("vc_maptest: starting, a Forager's Hut's door" + (mid ? " in the middle of its tile" : ""));
+            if (!player.InGodMode())
+            {
+                player.SetGodMode(true);
+            }
+            Map map = TheMap();
+            if (map == null)
+            {
+                Log.Event("vc_maptest: done — the game's walking map has changed its parts; nothing measured");
+                yield break;
+            }
+            Vector3 forward = player.transform.forward;
+            forward.y = 0f;
+            forward = forward.sqrMagnitude > 0.01f ? forward.normalized : Vector3.forward;
+            Quaternion facing = Quaternion.LookRotation(forward);
+            Vector3 hutAt = player.transform.position + forward * 15f;
+            if (mid)
+            {
+                // Tile centres sit at index times size, as in Retile.
+                Vector3Int tile = TileAt(map, hutAt);
+                hutAt = new Vector3(tile.x * map.TileSize, 0f, tile.y * map.TileSize);
+            }
+            hutAt.y = ZoneSystem.instance.GetGroundHeight(hutAt);
+            Vector3 origin = hutAt - forward * 15f;
+            HashSet<string> before = new HashSet<string>(Citizen.All.Where(c => c != null).Select(c => c.Id));
+            EnvMan.instance.m_debugTimeOfDay = true;
+            EnvMan.instance.m_debugTime = 0.5f;
+            try
+            {
+                ColonyBuilding hall = DevHelpers.Place(BuildingTypes.TownHall.PrefabName, origin - forward * 27f, facing, player.GetPlayerID(), 0f, false, null);
+                TownHallModule townHall = hall != null ? hall.GetComponent<TownHallModule>() : null;
+                float t = 0f;
+                while (townHall != null && !townHall.Founded && t < 30f)
+                {
+                    yield return new WaitForSeconds(0.5f);
+                    t += 0.5f;
+                }
+                if (townHall == null || !townHall.Founded)
+                {
+                    Log.Event("vc_maptest: done — no Town Hall founded; nothing measured");
+                    yield break;
+                }
+                DevHelpers.KeepNothing(hall);
+                hall.SetLevel(5);
+                ColonyBuilding hut = DevHelpers.Place(BuildingTypes.ForagerHut.PrefabName, hutAt, facing, player.GetPlayerID(), 0f, false, null);
+                hut?.GetComponent<WorkerModule>()?.RequestSetAutoHire(false);
+                yield return BuildRun.AtOnceToLevel(hut, 5);
+                ConstructionModule site = hut != null ? hut.GetComponent<ConstructionModule>() : null;
+                Door door = site != null && site.IsBuilt ? DevHelpers.DoorOf(site) : null;
+                Footprint room = site != null ? site.RoomFootprint : null;
+                if (door == null || room == null)
+                {
+                    Log.Event("vc_maptest: done — the Forager's Hut not put up at level 5 with a door and walls; nothing measured");
+                    yield break;
+                }
+                if (DoorUser.IsOpen(door))
+                {
+                    DoorUser.CloseForTest(door);
+                }
+                yield return new WaitForSeconds(12f);
+                // Outward and across are flat unit directions from the middle of the walls, as in
+                // ByHut; the back wall stands RoomBehindSite behind the site.
+                Vector3 walls = CoreVectors.U(room.Grow(-0.5f).Centre);
+                Vector3 doorAt = door.transform.position;
+                Vector3 outward = doorAt - walls;
+                outward.y = 0f;
+                outward = outward.normalized;
+                Vector3 across = Vector3.Cross(Vector3.up, outward);
+                Vector3 behind = hutAt - outward * (RoomBehindSite + 4f);
+                List<Way> ways = new List<Way>
+                {
+                    MakeWay("inside out to behind its back wall", walls, behind, true),
+                    MakeWay("from before its door round to behind it", doorAt + outward * 5f, behind, true),
+                    MakeWay("from just outside it round to behind it", doorAt + outward * 1.5f, behind, true),
+                    MakeWay("from its side in", walls + across * 8f, walls, true),
+                };
+                Vector3Int here = TileAt(map, doorAt);
+                Vector3Int west = new Vector3Int(here.x - 1, here.y, here.z);
+                Log.Event($"vc_maptest: its door at ({doorAt.x:0.0}, {doorAt.z:0.0}) facing ({outward.x:0.00}, {outward.z:0.00}) in the tile {Tile(map, doorAt)}");
+                int used = 0;
+                int builds = 0;
+                // The door is used once at each of DoorTimes, and every note says whether it
+                // stands open.
+                yield return Measure(map, ways, here, west, now =>
+                {
+                    if (used < DoorTimes.Length && now >= DoorTimes[used])
+                    {
+                        used++;
+                        Use(door);
+                    }
+                    return DoorUser.IsOpen(door) ? "the door open" : "the door shut";
+                }, n => builds = n);
+                Log.Event($"vc_maptest: done — {builds} tiles built in {Seconds:0} s, the door used {used} times");
+            }
+            finally
+            {
+                EnvMan.instance.m_debugTimeOfDay = false;
+            }
+            Log.Event("vc_maptest: cleaned up (" + DevHelpers.WipeColonies(origin, 60f) + ")");
+            foreach (Citizen added in Citizen.All.Where(c => c != null && !before.Contains(c.Id)).ToList())
+            {
+                ZNetScene.instance.Destroy(added.gameObject);
+            }
+        }
+
         public static IEnumerator ByWall(Player player)
         {
             Log.Event("vc_maptest: starting, a wall past a tile edge");

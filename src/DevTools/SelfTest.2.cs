@@ -126,7 +126,7 @@ namespace VikingColonies.DevTools
             var eater = Citizen.All.FirstOrDefault(c =>
                 c != null && c.Record.ColonyId == colony && c.IsOwner);
             larder = townHall != null ? townHall.GetComponent<Container>() : null;
-            if (eater == null || larder == null || townHall.Storage == null)
+            if (eater == null || larder == null || townHall.GetComponent<ColonyBuilding>().Storage == null)
             {
                 Check("A settler and the Town Hall's chest for the meal checks", false);
                 yield break;
@@ -155,7 +155,7 @@ namespace VikingColonies.DevTools
             }
             // Counts are read through the Town Hall's storage, not the raw inventory. A food that
             // is missing from the contents counts as 0.
-            var chest = townHall.Storage.Contents();
+            var chest = townHall.GetComponent<ColonyBuilding>().Storage.Contents();
             var leftRaspberry = chest.TryGetValue("Raspberry", out var raspberry) ? raspberry : 0;
             var leftMeat = chest.TryGetValue("CookedMeat", out var meat) ? meat : 0;
             // Passes only if he ate today, is not hungry, his last meal was a raspberry and both
@@ -304,7 +304,7 @@ namespace VikingColonies.DevTools
             }
             Check($"Destroying the hut made its worker jobless ({lateBy:0.0} s past the {36f:0} s wait)",
                 rehired != null && !rehired.Record.IsEmployed);
-            Check("Town Hall still standing", townHall != null && townHall.IsValid);
+            Check("Town Hall still standing", townHall != null && townHall.GetComponent<ColonyBuilding>().IsValid);
         }
 
         private IEnumerator HallLost()
@@ -450,7 +450,7 @@ namespace VikingColonies.DevTools
                 membersAfter == membersBefore && builderHut != null && builderHut.GraceDaysLeft == 0);
             // Stores the new hall in townHall for any later use; the old reference is kept if
             // placement failed.
-            if (newHall != null) { townHall = newHall; }
+            if (newHall != null) { townHall = newHall.GetComponent<TownHallModule>(); }
             ColonyConfig.TownHallGraceDays.Value = graceDays;
         }
     }

@@ -258,7 +258,7 @@ namespace VikingColonies.DevTools
                         Construction.BuildCommand.Print("vc_ui: open the Town Hall window first (vc_ui window townhall)");
                         return;
                     }
-                    Gui.Windows.TownHall.PressReport();
+                    Gui.Windows.TownHall.PressReport(true);
                 }
                 else
                 {
@@ -273,10 +273,10 @@ namespace VikingColonies.DevTools
                         return;
                     }
                     // Maps the word onto a report way: discord to a Discord message, folder to the
-                    // folder, and github, the only word left after the check above, to a GitHub
-                    // issue. The second argument, true, is passed to Press as it stands.
-                    Gui.Windows.Report.Press(way == "discord" ? ReportProblem.Way.DiscordMessage
-                        : way == "folder" ? ReportProblem.Way.Folder : ReportProblem.Way.GitHubIssue, true);
+                    // folder, and github, the only word left after the check above, to the GitHub
+                    // issue form. The second argument, true, is passed to Press as it stands.
+                    Gui.Windows.Report.Press(way == "discord" ? ReportProblem.Way.Discord
+                        : way == "folder" ? ReportProblem.Way.Folder : ReportProblem.Way.Form, true);
                     // ReplyForTest is read right after the press, so it shows the window's reply
                     // before the one-second LogSoon pass logs the window as a whole.
                     Construction.BuildCommand.Print("vc_ui: the Report window says: "
@@ -1193,7 +1193,7 @@ namespace VikingColonies.DevTools
                     + Jobs.ForagerJob.IsHis(pickable, new HashSet<string>(), forager, marks) + " (on the list, ticked or not; "
                     + (forager != null ? forager.Id + "'s, " + Utils.DistanceXZ(at,
                         forager.transform.position).ToString("0") + " m away" : "no Forager's Hut")
-                    + ", its ground " + Core.AreaGround.Whose(Construction.CoreVectors.V(at), marks) + ") "
+                    + ", its ground " + Core.AreaGround.Whose(Construction.CoreVectors.V(at), marks, null, null) + ") "
                     + "(grows back " + (pickable.m_respawnTimeMinutes > 0f)
                     + ", ready " + pickable.CanBePicked()
                     + ", on cultivated ground " + (height != null && height.IsCultivated(at))
