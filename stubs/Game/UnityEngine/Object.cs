@@ -13,6 +13,23 @@ namespace UnityEngine
 
         internal bool destroyed;
 
+        /// <summary>Loaded objects that are neither GameObjects nor components (meshes, materials, textures...).</summary>
+        private static readonly List<WeakReference<Object>> assets = new List<WeakReference<Object>>();
+
+        public Object()
+        {
+            if (!(this is GameObject) && !(this is Component)) assets.Add(new WeakReference<Object>(this));
+        }
+
+        internal static List<Object> LiveAssets()
+        {
+            var result = new List<Object>();
+            assets.RemoveAll(w => !w.TryGetTarget(out var o) || o.destroyed);
+            foreach (var w in assets)
+                if (w.TryGetTarget(out var o)) result.Add(o);
+            return result;
+        }
+
         public virtual string name
         {
             get => objectName;
@@ -118,7 +135,7 @@ namespace UnityEngine
                 t.position = position.Value;
                 t.rotation = rotation.Value;
             }
-            else if (parent != null && worldPositionStays)
+            else if (parent == null || worldPositionStays)
             {
                 t.SetParentRaw(parent);
                 t.position = st.position;
@@ -139,6 +156,7 @@ namespace UnityEngine
             var copy = (Object)MemberwiseClone();
             typeof(Object).GetField("instanceId", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
                 .SetValue(copy, --nextInstanceId);
+            assets.Add(new WeakReference<Object>(copy));
             return copy;
         }
 
@@ -196,7 +214,7 @@ namespace UnityEngine
             var result = new List<Object>();
             foreach (var go in GameObject.LiveObjects())
             {
-                if (!includeInactive && !go.activeInHierarchy) continue;
+                if (go.building || (!includeInactive && !go.activeInHierarchy)) continue;
                 if (type.IsInstanceOfType(go)) result.Add(go);
                 foreach (var c in go.components)
                     if (!c.destroyed && type.IsInstanceOfType(c)) result.Add(c);
