@@ -310,6 +310,8 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         if (m_dead) return;
         m_dead = true;
         m_moveDir = Vector3.zero;
+        // A player who dies comes back at the spawn point.
+        if (IsPlayer() && Game.instance != null) Game.instance.RequestRespawn(10f, true);
         if (m_nview != null && m_nview.IsValid() && ZNetScene.instance != null) ZNetScene.instance.Destroy(gameObject);
         else Destroy(gameObject);
     }

@@ -69,6 +69,7 @@ public class Game : MonoBehaviour
         if (!FindSpawnPoint(out Vector3 point, out bool usedLogoutPoint, dt)) return;
         m_requestRespawn = false;
         if (Player.m_localPlayer != null) Player.m_localPlayer.transform.position = point;
+        else WorldLoader.SpawnPlayer(point, m_playerProfile != null && !string.IsNullOrEmpty(m_playerProfile.GetName()) ? m_playerProfile.GetName() : "Player");
     }
 
     public bool FindSpawnPoint(out Vector3 point, out bool usedLogoutPoint, float dt)
