@@ -33,6 +33,15 @@ public static class WorldLoader
         Root.AddComponent<TextInput>();
         Root.AddComponent<TextViewer>();
         Root.AddComponent<Tutorial>();
+        Root.AddComponent<Console>();
+        Root.AddComponent<Chat>();
+        Root.AddComponent<Hud>();
+        Root.AddComponent<InventoryGui>();
+        Root.AddComponent<EnemyHud>();
+        var camera = new GameObject("GameCamera");
+        camera.transform.SetParent(Root.transform);
+        camera.AddComponent<Camera>();
+        camera.AddComponent<GameCamera>();
 
         ZoneSystem zones = Root.AddComponent<ZoneSystem>();
         string start = Game.instance != null && !string.IsNullOrEmpty(Game.instance.m_StartLocation) ? Game.instance.m_StartLocation : "StartTemple";
