@@ -73,7 +73,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         m_zanim = GetComponent<ZSyncAnimation>();
         m_animator = GetComponentInChildren<Animator>();
         if (m_visual == null) m_visual = gameObject;
-        if (m_seman == null) m_seman = new SEMan(this);
+        m_seman = new SEMan(this);
         m_lookDir = transform.forward;
         m_lookYaw = Quaternion.LookRotation(new Vector3(m_lookDir.x, 0f, m_lookDir.z).normalized);
     }

@@ -59,6 +59,8 @@ public class Humanoid : Character
     protected override void Awake()
     {
         base.Awake();
+        // Each humanoid has its own bag (a copy made by Instantiate would share its original's).
+        m_inventory = new Inventory("Inventory", null, 8, 4);
         if (m_visEquipment == null) m_visEquipment = GetComponent<VisEquipment>();
     }
 

@@ -253,6 +253,8 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
     {
         if (!s_instances.Contains(this)) s_instances.Add(this);
         m_nview = GetComponent<ZNetView>();
+        // Each drop has its own item (a copy made by Instantiate would share its original's); the shared data stays shared.
+        m_itemData = m_itemData.Clone();
         if (m_itemData.m_dropPrefab == null) m_itemData.m_dropPrefab = PrefabOf(gameObject);
         Load();
     }
