@@ -1115,7 +1115,7 @@ public class TownHallModule : MonoBehaviour
         // it walks in rather than appearing at the hall
         if (edge.HasValue) citizen.MarkArriving(true);
         var record = citizen.Record;
-        NewcomerMessages.Send(record.Name + "|" + CallingWord(record.Calling) + "|" + record.Origin, at);
+        VikingColonies.Citizens.NewcomerMessages.Send(record.Name + "|" + CallingWord(record.Calling) + "|" + record.Origin, at);
         RecordCame(record);
         return citizen;
     }
