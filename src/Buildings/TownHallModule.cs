@@ -524,6 +524,9 @@ public class TownHallModule : MonoBehaviour
     /// <summary>The date a test world keeps Yule by (set by vc_yule); a test world without one has no Yule.</summary>
     internal static System.DateTime? YuleTestDate;
 
+    /// <summary>Tests: while set, a boss's fall starts no victory (no party, no victory screen).</summary>
+    internal static bool VictoryOffForTest;
+
     /// <summary>Raised to have every hall decide its Yule again now, not only when the day changes.</summary>
     internal static int YuleDecideAgain;
     private int _yuleDecidedFor = -1;
@@ -1043,7 +1046,7 @@ public class TownHallModule : MonoBehaviour
         Record("bossfell", fell);
         // The colony waits for the one who beat it to come home; a hall that has no victory yet
         // (a new camp) starts no party for a boss beaten before it.
-        var waiting = Victory.News(VictoryNow, fell, EnvMan.instance != null ? EnvMan.instance.GetDay(Now) : 0);
+        var waiting = VictoryOffForTest ? null : Victory.News(VictoryNow, fell, EnvMan.instance != null ? EnvMan.instance.GetDay(Now) : 0);
         if (waiting != null) zdo.Set(VictoryKey, waiting.Encode());
         Log.Event($"Colony {_building.ColonyId}: word came that {fell} has fallen");
     }
