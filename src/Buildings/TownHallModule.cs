@@ -497,9 +497,9 @@ public class TownHallModule : MonoBehaviour
             Log.Info($"Colony {_building.ColonyId}: every hut is raised to level {list.Level}");
             return;
         }
-        // Only one order at a time: the next waits while one the list gave is still open.
+        // One order a pass; a hut that can't go up yet (its builder's hut too low, say) waits its turn.
         var wait = "";
-        var next = list.Huts.Any(h => h.Asked > 0 && Hut(h.Id) != null && Hut(h.Id).OpenOrder) ? "" : RaiseAll.Next(list, Hut, id =>
+        var next = RaiseAll.Next(list, Hut, id =>
         {
             var preview = sites[id].PreviewUpgrade();
             if (preview == null || preview.Site.Colour != SiteColour.Red) return false;
