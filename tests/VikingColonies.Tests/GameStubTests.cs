@@ -1,7 +1,6 @@
 using UnityEngine;
 using Xunit;
 
-
 namespace VikingColonies.Tests
 {
     /// <summary>
