@@ -77,14 +77,19 @@ public class CraftingStation : MonoBehaviour, Hoverable, Interactable
         return closest;
     }
 
-    // The station's level: 1 and one more for each extension attached to it.
+    // The station's level: 1 and one more for each kind of extension for it standing within the extension's reach.
     public int GetLevel(bool checkExtensions = true)
     {
         int level = 1;
-        if (checkExtensions)
+        if (!checkExtensions) return level;
+        m_attachedExtensions.Clear();
+        var kinds = new HashSet<string>();
+        foreach (StationExtension extension in FindObjectsByType<StationExtension>(FindObjectsSortMode.None))
         {
-            m_attachedExtensions.RemoveAll(e => e == null);
-            level += m_attachedExtensions.Count;
+            if (extension.m_craftingStation == null || extension.m_craftingStation.m_name != m_name) continue;
+            if (Vector3.Distance(extension.transform.position, transform.position) > extension.m_maxStationDistance) continue;
+            m_attachedExtensions.Add(extension);
+            if (kinds.Add(Utils.GetPrefabName(extension.gameObject))) level++;
         }
         return level;
     }
