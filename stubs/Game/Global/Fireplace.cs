@@ -7,7 +7,7 @@ public class Fireplace : MonoBehaviour, Hoverable, Interactable
     public string m_name = "Fire";
     public float m_startFuel = 3f;
     public float m_maxFuel = 10f;
-    public float m_secPerFuel = 3f;
+    public float m_secPerFuel = 5000f;
     public bool m_infiniteFuel;
     public bool m_canTurnOff;
     public ItemDrop m_fuelItem;
@@ -15,7 +15,10 @@ public class Fireplace : MonoBehaviour, Hoverable, Interactable
     public GameObject m_enabledObjectLow;
     public GameObject m_enabledObjectHigh;
 
+    public float m_burningRadius = 1f;
+
     public ZNetView m_nview;
+    private EffectArea m_fireArea;
     private float m_fuelValue = float.NaN;
     private double m_lastTime = -1.0;
 
@@ -25,6 +28,16 @@ public class Fireplace : MonoBehaviour, Hoverable, Interactable
         if (m_nview != null && m_nview.IsValid() && m_nview.IsOwner() && m_nview.GetZDO().GetFloat(ZDOVars.s_fuel, -1f) < 0f)
         {
             m_nview.GetZDO().Set(ZDOVars.s_fuel, m_startFuel);
+        }
+        // The flames: a burning, hot area over the fire while it burns (the fire's own, when it has one).
+        m_fireArea = GetComponentInChildren<EffectArea>(true);
+        if (m_fireArea == null)
+        {
+            var area = new GameObject("FireArea");
+            area.transform.SetParent(transform, false);
+            m_fireArea = area.AddComponent<EffectArea>();
+            m_fireArea.m_type = EffectArea.Type.Burning | EffectArea.Type.Fire | EffectArea.Type.Heat;
+            m_fireArea.m_radius = m_burningRadius;
         }
         InvokeRepeating(nameof(UpdateFireplace), 0f, 2f);
     }
@@ -63,6 +76,7 @@ public class Fireplace : MonoBehaviour, Hoverable, Interactable
             if (fuel > 0f) SetFuel(fuel - elapsed / m_secPerFuel);
         }
         bool burning = IsBurning();
+        if (m_fireArea != null && m_fireArea.transform.parent == transform && m_fireArea.gameObject != m_enabledObject) m_fireArea.gameObject.SetActive(burning);
         if (m_enabledObject != null) m_enabledObject.SetActive(burning);
         if (m_enabledObjectHigh != null && m_enabledObjectLow != null)
         {
