@@ -73,7 +73,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         m_zanim = GetComponent<ZSyncAnimation>();
         m_animator = GetComponentInChildren<Animator>();
         if (m_visual == null) m_visual = gameObject;
-        if (m_seman == null) m_seman = new SEMan(this);
+        m_seman = new SEMan(this);
         m_lookDir = transform.forward;
         m_lookYaw = Quaternion.LookRotation(new Vector3(m_lookDir.x, 0f, m_lookDir.z).normalized);
     }
@@ -310,6 +310,8 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         if (m_dead) return;
         m_dead = true;
         m_moveDir = Vector3.zero;
+        // A player who dies comes back at the spawn point.
+        if (IsPlayer() && Game.instance != null) Game.instance.RequestRespawn(10f, true);
         if (m_nview != null && m_nview.IsValid() && ZNetScene.instance != null) ZNetScene.instance.Destroy(gameObject);
         else Destroy(gameObject);
     }
