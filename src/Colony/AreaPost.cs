@@ -19,7 +19,7 @@ using VikingColonies.Citizens;
 using VikingColonies.Config;
 using VikingColonies.Construction;
 using VikingColonies.Core;
-using VikingColonies.Gui.Windows;
+using VikingColonies.Gui;
 using VikingColonies.Jobs;
 using Footprint = VikingColonies.Core.Footprint;
 

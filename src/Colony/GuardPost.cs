@@ -14,7 +14,6 @@ using VikingColonies.Core;
 using VikingColonies.Citizens;
 using VikingColonies.Config;
 using VikingColonies.Gui;
-using VikingColonies.Gui.Windows;
 
 namespace VikingColonies.Colony;
 
