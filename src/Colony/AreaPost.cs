@@ -19,7 +19,7 @@ using VikingColonies.Citizens;
 using VikingColonies.Config;
 using VikingColonies.Construction;
 using VikingColonies.Core;
-using VikingColonies.Gui;
+using static VikingColonies.Gui.Windows;
 using VikingColonies.Jobs;
 using Footprint = VikingColonies.Core.Footprint;
 

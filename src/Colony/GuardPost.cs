@@ -14,6 +14,7 @@ using VikingColonies.Core;
 using VikingColonies.Citizens;
 using VikingColonies.Config;
 using VikingColonies.Gui;
+using static VikingColonies.Gui.Windows;
 
 namespace VikingColonies.Colony;
 

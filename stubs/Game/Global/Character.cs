@@ -295,6 +295,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         if (damage <= 0f) return;
         if (InGodMode()) return;
         SetHealth(GetHealth() - damage);
+        m_onDamaged?.Invoke(damage, hit.GetAttacker());
         CheckDeath();
     }
 
@@ -309,6 +310,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     {
         if (m_dead) return;
         m_dead = true;
+        m_onDeath?.Invoke();
         m_moveDir = Vector3.zero;
         if (m_nview != null && m_nview.IsValid() && ZNetScene.instance != null) ZNetScene.instance.Destroy(gameObject);
         else Destroy(gameObject);
@@ -504,4 +506,10 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         if (!force && !IsOnGround()) return;
         m_currentVel.y = m_jumpForce;
     }
+
+    /// <summary>Called when the character dies.</summary>
+    public System.Action m_onDeath;
+
+    /// <summary>Called with the damage taken and the attacker (null when none).</summary>
+    public System.Action<float, Character> m_onDamaged;
 }

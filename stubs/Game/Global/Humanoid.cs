@@ -346,4 +346,7 @@ public class Humanoid : Character
     public void OnRagdollCreated(Ragdoll ragdoll)
     {
     }
+
+    /// <summary>Whether a dodge roll is under way; the stand-in never dodges.</summary>
+    public virtual bool InDodge() => false;
 }
