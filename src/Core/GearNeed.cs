@@ -4,6 +4,12 @@ namespace VikingColonies.Core
     public enum GearNeed
     {
         Missing,
-        DueGoing
+        DueGoing,
+        /// <summary>Broken, and on the way to a bench that mends it.</summary>
+        BrokenGoing,
+        /// <summary>Broken, and no bench in the camp mends it.</summary>
+        NoBench,
+        /// <summary>Broken, and the bench that would mend it is of too low a level.</summary>
+        BenchLevel
     }
 }
