@@ -77,7 +77,7 @@ namespace VikingColonies.Citizens
             // A new spell of standing hungry: count from now, with the settlers spread out so
             // they do not all reach for the stores on the same tick.
             if (r.Hungry && float.IsNegativeInfinity(_hungryLookedAt))
-                _hungryLookedAt = (float)(Time.time - (SmallTalk.Seed(r.Id ?? "") % 20));
+                _hungryLookedAt = (float)(Time.time - (SmallTalk.Seed(r.Id ?? "", 0) % 20));
             // Not hungry: there is no spell to count.
             if (!r.Hungry) _hungryLookedAt = float.NegativeInfinity;
 

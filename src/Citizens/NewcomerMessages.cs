@@ -42,7 +42,7 @@ namespace VikingColonies.Citizens
             if (me == null) return;
             var at = new GroundPoint(hall.x, hall.z);
             if (!DeathNotice.ShouldTell(new GroundPoint(me.transform.position.x, me.transform.position.z),
-                at, onColony: true, at, HallRules.RadiusAt(hall))) return;
+                at, hallKnown: true, at, HallRules.RadiusAt(hall))) return;
             // A name with three or more '|' parts is name|job|third, with the last two localized;
             // anything shorter is shown as an arrival with the raw name.
             var parts = (name ?? "").Split('|');

@@ -253,7 +253,7 @@ internal sealed class SettlerCairn : MonoBehaviour
         var items = new List<ItemDrop.ItemData>();
         foreach (var g in gear)
         {
-            var data = GearItems.ToItemData(g);
+            var data = GearItems.ToItemData(g, false);
             if (data is not null)
             {
                 items.Add(data);

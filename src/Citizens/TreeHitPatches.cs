@@ -29,7 +29,7 @@ internal static class TreeHitPatches
         if (SettlerSafety.IgnoresHit(ColonyConfig.SettlersSafeFromTrees.Value, tree,
                 hit.m_hitType == HitData.HitType.Impact, hit.HaveAttacker()))
         {
-            SettlerDeaths.CloseCall(citizen, hit.GetTotalDamage(), realFatal: true, __instance.GetHealth());
+            SettlerDeaths.CloseCall(citizen, hit.GetTotalDamage(), blocked: true, __instance.GetHealth());
             // Returning false skips RPC_Damage, so the settler takes none of the hit.
             return false;
         }
@@ -45,7 +45,7 @@ internal static class TreeHitPatches
         var citizen = __instance.GetComponent<Citizen>();
         float health = __instance.GetHealth();
         // Example: health 100 before and 70 after logs a 30-point loss.
-        if (citizen != null) SettlerDeaths.CloseCall(citizen, __state - health, realFatal: false, health);
+        if (citizen != null) SettlerDeaths.CloseCall(citizen, __state - health, blocked: false, health);
     }
 
 }

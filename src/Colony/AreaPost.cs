@@ -591,14 +591,14 @@ namespace VikingColonies.Colony
             bool here = far != null;
             bool settled = !here && GroundLoaded(FarCorner());
             bool gone = _partnerGone.Observe(
-                here ? Presence.Here : settled ? Presence.Gone : Presence.Unknown);
+                here ? Presence.Present : settled ? Presence.Gone : Presence.Unknown);
 
             // True when the corner itself reported being taken down. AreaKeeping.ForCorners
             // decides from this together with the confirmed gone-check.
             bool told = _toldGone == corner;
-            if (AreaKeeping.ForCorners(forFirst: true, paired: true, found: here,
-                    namesMe: here && far.HeadId == Id,
-                    ownGround: settled, goneChecked: gone, told: told) !=
+            if (AreaKeeping.ForCorners(isFirst: true, otherSet: true, otherThere: here,
+                    otherListsMe: here && far.HeadId == Id,
+                    otherGroundLoaded: settled, missingLongEnough: gone, toldGone: told) !=
                 CornerStep.CornerLost) {
                 return;
             }
@@ -625,15 +625,15 @@ namespace VikingColonies.Colony
             bool settled = !here && GroundLoaded(HeadPos);
 
             bool gone = _partnerGone.Observe(
-                here ? Presence.Here : settled ? Presence.Gone : Presence.Unknown);
+                here ? Presence.Present : settled ? Presence.Gone : Presence.Unknown);
             bool notListed = _notListed.Observe(
-                !here ? Presence.Unknown : listsMe ? Presence.Here : Presence.Gone);
+                !here ? Presence.Unknown : listsMe ? Presence.Present : Presence.Gone);
 
             bool told = _toldGone == head;
 
-            var step = AreaKeeping.ForCorners(forFirst: false, paired: true, found: here,
-                namesMe: listsMe, ownGround: settled,
-                goneChecked: here ? notListed : gone, told: told);
+            var step = AreaKeeping.ForCorners(isFirst: false, otherSet: true, otherThere: here,
+                otherListsMe: listsMe, otherGroundLoaded: settled,
+                missingLongEnough: here ? notListed : gone, toldGone: told);
             if (step == CornerStep.FirstLost || step == CornerStep.NotListed) {
                 BecomeFirst(step == CornerStep.FirstLost ? "its first post is gone"
                     : "its first post doesn't list it");
@@ -700,12 +700,12 @@ namespace VikingColonies.Colony
             bool listsMe = here && worker.GivenAreas.Contains(Id);
 
             bool notListed = _hutNotListed.Observe(
-                !here ? Presence.Unknown : listsMe ? Presence.Here : Presence.Gone);
+                !here ? Presence.Unknown : listsMe ? Presence.Present : Presence.Gone);
             // Judging a hut gone needs a remembered position. After a reload _hutSeenAt stays null
             // until the hut is seen, so an unseen hut is never judged gone.
             bool settled = !here && _hutSeenAt.HasValue && GroundLoaded(_hutSeenAt.Value);
             bool gone = _hutGone.Observe(
-                here ? Presence.Here : settled ? Presence.Gone : Presence.Unknown);
+                here ? Presence.Present : settled ? Presence.Gone : Presence.Unknown);
             var step = AreaKeeping.ForPost(true, here, listsMe, notListed, settled, gone);
             // While the step is Wait and the hut is present but does not list the area, the hut is
             // asked again at most every AskHutAgainSeconds.
@@ -956,7 +956,7 @@ namespace VikingColonies.Colony
                 : !NearEnough(hut) ? "$vc_area_refused_too_far"
                 // Re-handing an area the hut already holds takes no room.
                 : hutId != old && !AreaAssignment.HasRoom(hut.WorkLevel,
-                      worker.GivenAreas.Count, callerManages: true)
+                      worker.GivenAreas.Count, finished: true)
                 ? "$vc_area_refused_full" : null;
             if (refusal != null) {
                 Log.Info($"Work area {Id}: giving it to {hutId} refused ({refusal})");

@@ -332,7 +332,7 @@ namespace VikingColonies.Colony
             bool groundLoaded = farmId.Length > 0 && !farmLoaded && FarmGroundLoaded(hall);
             // With no Farm id nothing is observed and farmGone stays false.
             bool farmGone = farmId.Length > 0 && _farmGone.Observe(farmLoaded ? Presence.Present
-                : groundLoaded ? Presence.Absent : Presence.Unknown);
+                : groundLoaded ? Presence.Gone : Presence.Unknown);
             // A Farm keeps only as many fields as it has room for, taken in order of their ids.
             bool overCapacity = farmLoaded && !(s_all
                 .Where(m => m != null && m.IsValid && m.FarmId == farmId)

@@ -240,7 +240,7 @@ namespace VikingColonies.Colony
                 // are all written locally and nothing goes to the host.
                 module.Record("died", line.Name, line.Cause, line.CauseArg);
                 module.RecordFallen(line);
-                module.CountDeed("lost");
+                module.CountDeed("lost", 1);
                 return;
             }
             // The town hall isn't loaded here, so the death goes to the host.
@@ -314,7 +314,7 @@ namespace VikingColonies.Colony
             if (!CampMail.Fallen(camp, line)) { yield break; }
             // The camp's history and its deeds.
             CampMail.Saga(camp, "died", line.Name, line.Cause, line.CauseArg);
-            CampMail.Deed(camp, "lost");
+            CampMail.Deed(camp, "lost", 1);
             // The log line records whether the camp is run by someone or only kept in saved data.
             Log.Event("Colony " + colonyId + ": " + line.Name + "'s death told to the camp by the world's host ("
                 + (LeftBehindWatch.RunBySomeone(camp) ? "to the computer running it" : "written into its saved data") + ")");

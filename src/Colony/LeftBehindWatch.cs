@@ -829,7 +829,7 @@ namespace VikingColonies.Colony
                         if (s_toldStays.Add(r.Id))
                         {
                             StaysCount++;
-                            Log.Event("vc_leftbehind: " + r.Name + " stays (" + (plan.When == SetOutWhen.WhereToGo ? "nobody knows whose they are" : "no camp of their owner's") + ")");
+                            Log.Event("vc_leftbehind: " + r.Name + " stays (" + (plan.When == SetOutWhen.NoOwner ? "nobody knows whose they are" : "no camp of their owner's") + ")");
                         }
                         continue;
                 }

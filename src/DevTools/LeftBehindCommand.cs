@@ -11,6 +11,9 @@ namespace VikingColonies.DevTools
     /// <summary>Notes, for the left-behind checks, settlers taken over while on the way.</summary>
     internal static class LeftBehindCommand
     {
+        /// <summary>The dev command's take-over switch, cleared with the left-behind watch's state.</summary>
+        public static bool TakeOversOn;
+
         /// <summary>Called once a settler's record is loaded on the computer that took it over.</summary>
         public static void TakenOver(Citizen citizen, ZDO zdo)
         {

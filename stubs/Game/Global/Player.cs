@@ -262,4 +262,7 @@ public class Player : Humanoid
     }
 
     private bool TakeInput() => true;
+
+    /// <summary>The prefab of the tombstone a dead player leaves.</summary>
+    public GameObject m_tombstone;
 }
