@@ -671,6 +671,11 @@ namespace VikingColonies.Citizens
             Save();
         }
 
+        // The lumberjack's felling job while they hold one, else null (the area checks wait on it).
+        internal LumberjackJob CurrentJob => GetComponent<CitizenAI>()?.JobForTest as LumberjackJob;
+
+        internal LumberjackJob WouldFell() => CurrentJob;
+
         // Drops who they are, so the next load fills them in as a new one would.
         internal void ForgetIdentityForTest()
         {
