@@ -161,10 +161,10 @@ namespace VikingColonies.DevTools
             { Check("5", $"The wood's beech, the two walls and the trees by the hut stand ({mine.Count(x => x != null)} of 5 to fell, " +
                         $"walls {wall != null}/{wallEnd != null})", false); yield break; }
 
-            Chopper.AreaShape shape = wood.Shape;
+            Footprint shape = wood.Shape;
             // The tree past the wall's end is counted as inside the wood too, so leaving it tests
             // the wall rule and not the area edge.
-            bool allInside = shape != null && mine.Concat(new[] { atWallEnd }).All(x => shape.Inside(x.transform.position));
+            bool allInside = shape != null && mine.Concat(new[] { atWallEnd }).All(x => shape.Contains(Construction.CoreVectors.V(x.transform.position)));
             float nearestDistance = mine.Min(x => Utils.DistanceXZ(x.transform.position, h));
             Chopper job = chopper();
             // Each WouldFellForTest answer comes from the Chopper itself, before any felling
@@ -481,5 +481,9 @@ namespace VikingColonies.DevTools
             // The lumberjack's final status is logged after the last Check.
             Log.Event("vc_areatest: " + jack.CitizenName + " is '" + L(jack.Status) + "'");
         }
+
+        // How many logs lie within 6 m of a spot, the reach the log watch above uses.
+        private static int cct(Vector3 at) =>
+            Object.FindObjectsByType<TreeLog>(FindObjectsSortMode.None).Count(l => l != null && Utils.DistanceXZ(l.transform.position, at) <= 6f);
     }
 }

@@ -225,9 +225,9 @@ namespace VikingColonies.DevTools
                     && hall.Storage.Rows == rowsAtOne + ColonyConfig.RowsPerLevel.Value);
 
                 // 5) The lifted hut may now go to level 2 as far as the hall goes.
-                UpgradeLock liftedCode = site != null ? site.UpgradeCheck() : UpgradeLock.Materials;
+                UpgradeLock liftedCode = site != null ? site.UpgradeCheck() : UpgradeLock.None;
                 // NoBuilderHut means the town-hall cap no longer blocks the hut and the next
-                // missing requirement shows instead. A null site gives Materials, so the check
+                // missing requirement shows instead. A null site gives None, so the check
                 // fails.
                 Check("At hall level 2 the level-1 hut may go to level 2 as far as the hall goes (" + liftedCode + ")",
                     liftedCode == UpgradeLock.NoBuilderHut);
