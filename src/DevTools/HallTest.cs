@@ -186,7 +186,7 @@ namespace VikingColonies.DevTools
                 wait = 0f;
                 // Waits up to 5 s for the chest contents to register. After that the raise is
                 // requested anyway, and the level check decides.
-                while (townHall.RaiseCheck() != UpgradeLock.None && wait < 5f)
+                while (townHall.RaiseCheck() != RaiseLock.None && wait < 5f)
                 {
                     yield return new WaitForSeconds(0.5f);
                     wait += 0.5f;
@@ -225,9 +225,9 @@ namespace VikingColonies.DevTools
                     && hall.Storage.Rows == rowsAtOne + ColonyConfig.RowsPerLevel.Value);
 
                 // 5) The lifted hut may now go to level 2 as far as the hall goes.
-                UpgradeLock liftedCode = site != null ? site.UpgradeCheck() : UpgradeLock.Materials;
+                UpgradeLock liftedCode = site != null ? site.UpgradeCheck() : UpgradeLock.None;
                 // NoBuilderHut means the town-hall cap no longer blocks the hut and the next
-                // missing requirement shows instead. A null site gives Materials, so the check
+                // missing requirement shows instead. A null site gives None, so the check
                 // fails.
                 Check("At hall level 2 the level-1 hut may go to level 2 as far as the hall goes (" + liftedCode + ")",
                     liftedCode == UpgradeLock.NoBuilderHut);
