@@ -27,10 +27,6 @@ namespace VikingColonies.DevTools
     /// </summary>
     internal sealed class LeftBehindCommand : ConsoleCommand
     {
-<<<<<<< HEAD
-        /// <summary>The dev command's take-over switch, cleared with the left-behind watch's state.</summary>
-        public static bool TakeOversOn;
-=======
         /// <summary>While set, TakenOver logs the settlers this computer takes over on the way; cleared for each world.</summary>
         internal static bool TakeOversOn;
 
@@ -73,7 +69,6 @@ namespace VikingColonies.DevTools
                     break;
             }
         }
->>>>>>> devtools-al
 
         /// <summary>Called once a settler's record is loaded on the computer that took it over.</summary>
         public static void TakenOver(Citizen citizen, ZDO zdo)
