@@ -69,9 +69,6 @@ namespace VikingColonies.Config
         public static ConfigEntry<int> MemorialStoneCost;
         public static ConfigEntry<int> FarmerCarryCapacity;
         public static ConfigEntry<int> CookCarryCapacity;
-        public static ConfigEntry<int> GearWear;
-        public static ConfigEntry<int> AreaMaxSide;
-        public static ConfigEntry<int> AreaMaxDistance;
         public static ConfigEntry<int> CookReserveDays;
         public static ConfigEntry<float> ForagerWorkRadius;
         public static ConfigEntry<float> ForagerRadiusPerLevel;
@@ -292,9 +289,6 @@ namespace VikingColonies.Config
             FarmerCarryCapacity = config.BindConfig("Farmer", "CarryCapacity", 20, "How many items the farmer carries before walking back to deliver.", synced: true, acceptableValues: new AcceptableValueRange<int>(1, 200));
             CookCarryCapacity = config.BindConfig("Cook", "CarryCapacity", 20, "How many items the cook carries to and from the Mead Hall's stations at a time.", synced: true, acceptableValues: new AcceptableValueRange<int>(1, 200));
             CookReserveDays = config.BindConfig("Cook", "ReserveDays", 2, "Days of meals for every settler the cook keeps in the Mead Hall's stock (0 = none).", synced: true, acceptableValues: new AcceptableValueRange<int>(0, 10));
-            GearWear = config.BindConfig("Colony", "GearWear", 100, "How fast settlers' own tools wear, in percent of the game's wear (0: never; creative mode: never).", synced: true, acceptableValues: new AcceptableValueRange<int>(0, 200));
-            AreaMaxSide = config.BindConfig("Area", "MaxSide", 64, "The longest side (metres) of a work area marked out with posts (16 to 96).", synced: true, acceptableValues: new AcceptableValueRange<int>(16, 96));
-            AreaMaxDistance = config.BindConfig("Area", "MaxDistance", 100, "How far (metres) a work area may lie from its hut's own work area.", synced: true, acceptableValues: new AcceptableValueRange<int>(0, 500));
             ForagerHutWoodCost = config.BindConfig("Forager Hut", "WoodCost", 20, "Wood needed to place a Forager's Hut (on a server, the server's); the builder then puts up its building.", synced: true, acceptableValues: new AcceptableValueRange<int>(0, 500));
             ForagerWorkRadius = config.BindConfig("Forager", "WorkRadius", 40f, "How far from their hut (metres) the forager picks wild berries and mushrooms.", synced: true, acceptableValues: new AcceptableValueRange<float>(10f, 100f));
             ForagerRadiusPerLevel = config.BindConfig("Forager", "RadiusPerLevel", 10f, "Metres added to the forager's work area for each level of their hut above 1.", synced: true, acceptableValues: new AcceptableValueRange<float>(0f, 50f));
