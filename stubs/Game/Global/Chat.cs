@@ -43,7 +43,7 @@ public class Chat : Terminal
     public GameObject m_npcTextBase;
     public float m_hideDelay = 10f;
 
-    private readonly List<NpcText> m_npcTexts = new List<NpcText>();
+    private List<NpcText> m_npcTexts = new List<NpcText>();
     private float m_hideTimer = 9999f;
     private bool m_focus;
 

@@ -21,7 +21,7 @@ public class EnemyHud : MonoBehaviour
     public float m_maxShowDistance = 10f;
     public float m_maxShowDistanceBoss = 100f;
 
-    private readonly Dictionary<Character, HudData> m_huds = new Dictionary<Character, HudData>();
+    private Dictionary<Character, HudData> m_huds = new Dictionary<Character, HudData>();
 
     protected virtual void Awake()
     {

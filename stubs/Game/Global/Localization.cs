@@ -35,7 +35,7 @@ public class Localization
 
     private static Localization m_instance;
 
-    private readonly Dictionary<string, string> m_translations = new Dictionary<string, string>();
+    private Dictionary<string, string> m_translations = new Dictionary<string, string>();
     private readonly LocalizationCache m_cache = new LocalizationCache(5000);
     private readonly List<string> m_languages = new List<string> { "English" };
     private string m_language = "English";
