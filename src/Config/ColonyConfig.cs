@@ -69,6 +69,9 @@ namespace VikingColonies.Config
         public static ConfigEntry<int> MemorialStoneCost;
         public static ConfigEntry<int> FarmerCarryCapacity;
         public static ConfigEntry<int> CookCarryCapacity;
+        public static ConfigEntry<int> GearWear;
+        public static ConfigEntry<int> AreaMaxSide;
+        public static ConfigEntry<int> AreaMaxDistance;
         public static ConfigEntry<int> CookReserveDays;
         public static ConfigEntry<float> ForagerWorkRadius;
         public static ConfigEntry<float> ForagerRadiusPerLevel;
@@ -96,6 +99,12 @@ namespace VikingColonies.Config
         public static ConfigEntry<bool> SkipIntro;
         public static ConfigEntry<string> AutoStartCharacter;
         public static ConfigEntry<string> AutoStartWorld;
+        public static ConfigEntry<int> GearWear;
+        public static ConfigEntry<string> Language;
+        public static ConfigEntry<int> MeadHallWoodCost;
+        public static ConfigEntry<int> AreaWoodCost;
+        public static ConfigEntry<int> AreaMaxSide;
+        public static ConfigEntry<float> AreaMaxDistance;
 
         /// <summary>What raising the camp to a level costs, from its chest (empty: none).</summary>
         public static string HallLevelCost(int level)
@@ -257,6 +266,18 @@ namespace VikingColonies.Config
             // the defaults, a level-3 storehouse gives 50 + 2×25 = 100 items per trip.
             CourierCarry = config.BindConfig("Courier", "Carry", 50, "How many items a courier carries a trip at a level-1 storehouse (on a server, the server's).", synced: true, acceptableValues: new AcceptableValueRange<int>(1, 500));
             CourierCarryPerLevel = config.BindConfig("Courier", "CarryPerLevel", 25, "How many more a courier carries for each storehouse level above 1 (on a server, the server's).", synced: true, acceptableValues: new AcceptableValueRange<int>(0, 500));
+            // A percentage: 100 wears settlers' gear as a player's, 0 never wears it.
+            GearWear = config.BindConfig("Colony", "GearWear", 100,
+                "How fast settlers' tools and gear wear, in percent of a player's (0 = never).", synced: true,
+                acceptableValues: new AcceptableValueRange<int>(0, 200));
+            // "Game" (or empty) follows the game's language; LanguageSetting.Shown reads it.
+            Language = config.BindConfig("Messages", "Language", LanguageSetting.Game,
+                "The language of the mod's words: Game (the game's own) or a language name. Each player's own.", synced: false);
+            MeadHallWoodCost = config.BindConfig("Mead Hall", "WoodCost", 20, "Wood needed to place a Mead Hall (on a server, the server's); the builder then puts up its building.", synced: true, acceptableValues: new AcceptableValueRange<int>(0, 500));
+            AreaWoodCost = config.BindConfig("Area", "WoodCost", 4, "Wood needed to place an area post (on a server, the server's).", synced: true, acceptableValues: new AcceptableValueRange<int>(0, 500));
+            // AreaSizes.Cap keeps the side within 16..96 whatever is set here.
+            AreaMaxSide = config.BindConfig("Area", "MaxSide", 48, "The longest side (metres) of an area marked out with posts.", synced: true, acceptableValues: new AcceptableValueRange<int>(16, 96));
+            AreaMaxDistance = config.BindConfig("Area", "MaxDistance", 10f, "How far (metres) past its hut's work radius an area may lie and still be the hut's.", synced: true, acceptableValues: new AcceptableValueRange<float>(0f, 50f));
             FieldWoodCost = config.BindConfig("Field", "WoodCost", 4, "Wood needed to place a field marker (on a server, the server's).", synced: true, acceptableValues: new AcceptableValueRange<int>(0, 500));
             MemorialStoneCost = config.BindConfig("Memorial", "StoneCost", 20,
                 "Stone needed to raise a memorial stone, where a colony remembers its fallen (on a server, the server's).", synced: true, acceptableValues: new AcceptableValueRange<int>(0, 500));
@@ -271,6 +292,9 @@ namespace VikingColonies.Config
             FarmerCarryCapacity = config.BindConfig("Farmer", "CarryCapacity", 20, "How many items the farmer carries before walking back to deliver.", synced: true, acceptableValues: new AcceptableValueRange<int>(1, 200));
             CookCarryCapacity = config.BindConfig("Cook", "CarryCapacity", 20, "How many items the cook carries to and from the Mead Hall's stations at a time.", synced: true, acceptableValues: new AcceptableValueRange<int>(1, 200));
             CookReserveDays = config.BindConfig("Cook", "ReserveDays", 2, "Days of meals for every settler the cook keeps in the Mead Hall's stock (0 = none).", synced: true, acceptableValues: new AcceptableValueRange<int>(0, 10));
+            GearWear = config.BindConfig("Colony", "GearWear", 100, "How fast settlers' own tools wear, in percent of the game's wear (0: never; creative mode: never).", synced: true, acceptableValues: new AcceptableValueRange<int>(0, 200));
+            AreaMaxSide = config.BindConfig("Area", "MaxSide", 64, "The longest side (metres) of a work area marked out with posts (16 to 96).", synced: true, acceptableValues: new AcceptableValueRange<int>(16, 96));
+            AreaMaxDistance = config.BindConfig("Area", "MaxDistance", 100, "How far (metres) a work area may lie from its hut's own work area.", synced: true, acceptableValues: new AcceptableValueRange<int>(0, 500));
             ForagerHutWoodCost = config.BindConfig("Forager Hut", "WoodCost", 20, "Wood needed to place a Forager's Hut (on a server, the server's); the builder then puts up its building.", synced: true, acceptableValues: new AcceptableValueRange<int>(0, 500));
             ForagerWorkRadius = config.BindConfig("Forager", "WorkRadius", 40f, "How far from their hut (metres) the forager picks wild berries and mushrooms.", synced: true, acceptableValues: new AcceptableValueRange<float>(10f, 100f));
             ForagerRadiusPerLevel = config.BindConfig("Forager", "RadiusPerLevel", 10f, "Metres added to the forager's work area for each level of their hut above 1.", synced: true, acceptableValues: new AcceptableValueRange<float>(0f, 50f));

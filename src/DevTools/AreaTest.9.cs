@@ -153,18 +153,18 @@ namespace VikingColonies.DevTools
             // where[i] lines up with mine[i] only while all five stand; the check just after makes
             // sure of that before any index is used.
             List<Vector3> where = mine.Where(x => x != null).Select(x => x.transform.position).ToList();
-            foreach (GameObject planted in trees.Concat(outside).Concat(new[] { neighbour, atWallEnd, next, atEnd }))
-            { if (planted != null) made.Add(planted); }
+            foreach (GameObject tree in trees.Concat(outside).Concat(new[] { neighbour, atWallEnd, next, atEnd }))
+            { if (tree != null) made.Add(tree); }
             yield return new WaitForSeconds(1.5f);
             // Any tree or wall missing after 1.5 s fails the setup and stops the run.
             if (mine.Any(x => x == null) || atWallEnd == null || next == null || outside.Any(x => x == null))
             { Check("5", $"The wood's beech, the two walls and the trees by the hut stand ({mine.Count(x => x != null)} of 5 to fell, " +
                         $"walls {wall != null}/{wallEnd != null})", false); yield break; }
 
-            Chopper.AreaShape shape = wood.Shape;
+            Footprint shape = wood.Shape;
             // The tree past the wall's end is counted as inside the wood too, so leaving it tests
             // the wall rule and not the area edge.
-            bool allInside = shape != null && mine.Concat(new[] { atWallEnd }).All(x => shape.Inside(x.transform.position));
+            bool allInside = shape != null && mine.Concat(new[] { atWallEnd }).All(x => shape.Contains(Construction.CoreVectors.V(x.transform.position)));
             float nearestDistance = mine.Min(x => Utils.DistanceXZ(x.transform.position, h));
             Chopper job = chopper();
             // Each WouldFellForTest answer comes from the Chopper itself, before any felling
@@ -481,5 +481,9 @@ namespace VikingColonies.DevTools
             // The lumberjack's final status is logged after the last Check.
             Log.Event("vc_areatest: " + jack.CitizenName + " is '" + L(jack.Status) + "'");
         }
+
+        // How many logs lie within 6 m of a spot, the reach the log watch above uses.
+        private static int cct(Vector3 at) =>
+            Object.FindObjectsByType<TreeLog>(FindObjectsSortMode.None).Count(l => l != null && Utils.DistanceXZ(l.transform.position, at) <= 6f);
     }
 }

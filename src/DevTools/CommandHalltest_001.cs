@@ -17,7 +17,7 @@ using VikingColonies.Citizens;
 using VikingColonies.Config;
 using VikingColonies.Construction;
 using VikingColonies.Core;
-using VikingColonies.Gui.Windows;
+using static VikingColonies.Gui.Windows;
 using static VikingColonies.DevTools.DevHelpers;
 
 namespace VikingColonies.DevTools

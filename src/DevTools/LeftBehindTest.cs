@@ -17,7 +17,7 @@ using VikingColonies.Citizens;
 using VikingColonies.Colony;
 using VikingColonies.Config;
 using VikingColonies.Core;
-using VikingColonies.Gui.Windows;
+using static VikingColonies.Gui.Windows;
 
 namespace VikingColonies.DevTools
 {
@@ -644,7 +644,7 @@ namespace VikingColonies.DevTools
         /// </summary>
         private static IEnumerator Found(Player player, Vector3 at, long builder, Action<ColonyBuilding> got, Quaternion? turn = null)
         {
-            DevHelpers.ClearMonsters(at, 60, quiet: true);
+            DevHelpers.ClearMonsters(at, 60);
             Quaternion rot = turn ?? Quaternion.LookRotation(-Forward(player));
             ColonyBuilding camp = DevHelpers.Place(BuildingTypes.TownHall.PrefabName, at, rot, builder);
             if (camp != null) DevHelpers.KeepNothing(camp);
