@@ -263,4 +263,7 @@ public class Player : Humanoid
     }
 
     private bool TakeInput() => true;
+
+    /// <summary>The prefab of the tombstone a dead player leaves.</summary>
+    public GameObject m_tombstone;
 }
