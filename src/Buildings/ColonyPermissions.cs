@@ -88,7 +88,7 @@ internal static class ColonyPermissions
     public static bool SenderMayManage(ColonyBuilding building, long sender) =>
         MayManage(building, PlayerOf(sender));
 
-    private static long PlayerOf(long sender)
+    internal static long PlayerOf(long sender)
     {
         // The sender is this machine itself: it maps to the local player.
         if (ZNet.instance != null && sender == ZNet.GetUID())
@@ -96,7 +96,7 @@ internal static class ColonyPermissions
             return Player.m_localPlayer != null ? Player.m_localPlayer.GetPlayerID() : 0;
         }
         // Other senders are matched through the client that owns a player's ZDO; a sender with no
-        // loaded player maps to 0.
+        // loaded player maps to the player the host's list has at that computer, or 0.
         foreach (var player in Player.GetAllPlayers())
         {
             var znv = player != null ? player.GetComponent<ZNetView>() : null;
@@ -105,7 +105,7 @@ internal static class ColonyPermissions
                 return player.GetPlayerID();
             }
         }
-        return 0;
+        return ComputerPlayerMap.Asker(0, sender, Colony.ComputerPlayers.Known);
     }
 
     private static bool OnOwnersWard(UnityEngine.Vector3 at, long owner, long player)
