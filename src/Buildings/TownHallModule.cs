@@ -497,9 +497,9 @@ public class TownHallModule : MonoBehaviour
             Log.Info($"Colony {_building.ColonyId}: every hut is raised to level {list.Level}");
             return;
         }
-        // Only one order at a time: the next waits while one the list gave is still open.
+        // One order a pass; a hut that can't go up yet (its builder's hut too low, say) waits its turn.
         var wait = "";
-        var next = list.Huts.Any(h => h.Asked > 0 && Hut(h.Id) != null && Hut(h.Id).OpenOrder) ? "" : RaiseAll.Next(list, Hut, id =>
+        var next = RaiseAll.Next(list, Hut, id =>
         {
             var preview = sites[id].PreviewUpgrade();
             if (preview == null || preview.Site.Colour != SiteColour.Red) return false;
@@ -524,6 +524,9 @@ public class TownHallModule : MonoBehaviour
     /// <summary>The date a test world keeps Yule by (set by vc_yule); a test world without one has no Yule.</summary>
     internal static System.DateTime? YuleTestDate;
 
+    /// <summary>Tests: while set, a boss's fall starts no victory (no party, no victory screen).</summary>
+    internal static bool VictoryOffForTest;
+
     /// <summary>Raised to have every hall decide its Yule again now, not only when the day changes.</summary>
     internal static int YuleDecideAgain;
     private int _yuleDecidedFor = -1;
@@ -546,6 +549,21 @@ public class TownHallModule : MonoBehaviour
     {
         var hall = string.IsNullOrEmpty(colonyId) ? null : ColonyBuilding.FindTownHall(colonyId);
         return hall != null ? hall.GetComponent<TownHallModule>() : null;
+    }
+
+    /// <summary>Who is on the way to each camp, as the host last answered for the Town Hall page (null: a camp
+    /// the host doesn't know).</summary>
+    private static readonly Dictionary<ZDOID, List<string>> s_coming = new();
+
+    /// <summary>The host's answer to who is on the way to a camp.</summary>
+    public static void ComingAnswered(ZDOID camp, List<string> names) => s_coming[camp] = names;
+
+    /// <summary>The name a fallen one named at the Yule goes by; empty when the hall no longer lists the key.</summary>
+    public static string YuleLabel(string colonyId, string key)
+    {
+        var hall = HallOf(colonyId);
+        var line = hall != null ? hall.Fallen.Lines.FirstOrDefault(l => YuleState.CleanKey(l.Key) == key) : null;
+        return line != null ? line.Name : "";
     }
 
     /// <summary>The player a victory's homecoming names, while he is in the world.</summary>
@@ -818,6 +836,7 @@ public class TownHallModule : MonoBehaviour
         if (Founded) TrackBoss();
         if (Founded) CheckFallen();
         if (Founded) DecideFeasts();
+        if (Founded) WatchFirstDays();
         // The roster is refreshed even before founding, so it always reflects the citizens loaded
         // now.
         RefreshRoster();
@@ -900,6 +919,9 @@ public class TownHallModule : MonoBehaviour
     /// seen while its last area is loaded is marked missing; long-missing entries are pruned.
     /// The roster is written when it changed, and re-checked at least every RosterRewriteSeconds.
     /// </summary>
+    /// <summary>Tests: the roster counted again now.</summary>
+    internal void RefreshRosterForTest() => RefreshRoster();
+
     private void RefreshRoster()
     {
         var zdo = _nview.GetZDO();
@@ -1024,7 +1046,7 @@ public class TownHallModule : MonoBehaviour
         Record("bossfell", fell);
         // The colony waits for the one who beat it to come home; a hall that has no victory yet
         // (a new camp) starts no party for a boss beaten before it.
-        var waiting = Victory.News(VictoryNow, fell, EnvMan.instance != null ? EnvMan.instance.GetDay(Now) : 0);
+        var waiting = VictoryOffForTest ? null : Victory.News(VictoryNow, fell, EnvMan.instance != null ? EnvMan.instance.GetDay(Now) : 0);
         if (waiting != null) zdo.Set(VictoryKey, waiting.Encode());
         Log.Event($"Colony {_building.ColonyId}: word came that {fell} has fallen");
     }
@@ -1096,7 +1118,7 @@ public class TownHallModule : MonoBehaviour
         // it walks in rather than appearing at the hall
         if (edge.HasValue) citizen.MarkArriving(true);
         var record = citizen.Record;
-        NewcomerMessages.Send(record.Name + "|" + CallingWord(record.Calling) + "|" + record.Origin, at);
+        VikingColonies.Citizens.NewcomerMessages.Send(record.Name + "|" + CallingWord(record.Calling) + "|" + record.Origin, at);
         RecordCame(record);
         return citizen;
     }
@@ -1133,6 +1155,34 @@ public class TownHallModule : MonoBehaviour
     /// Town Hall. A spot must be loaded, dry and have a path towards the hall; one no player sees is taken at once.
     /// Otherwise the best spot over both rings is taken even if seen; null when there is none, or the world isn't ready.
     /// </summary>
+    private const string FirstDaysOverKey = "vc_first_days_over";
+
+    /// <summary>The colony's first days end for good once a built longhouse of it is seen (KnockOutHooks reads the
+    /// key: until then a settler's fall knocks him out).</summary>
+    private void WatchFirstDays()
+    {
+        var over = _nview.GetZDO().GetLong(FirstDaysOverKey, 0L) > 0L;
+        if (over) return;
+        var longhouse = ColonyBuilding.All.Any(b => b != null && b.IsValid && b.ColonyId == _building.ColonyId
+            && b.TypeId == BuildingTypes.LonghouseId && (b.GetComponent<ConstructionModule>()?.IsBuilt ?? true));
+        if (FirstDays.EndsNow(over, longhouse)) EndFirstDays("a built longhouse");
+    }
+
+    /// <summary>Ends the colony's first days now: from here a settler's fall is a death.</summary>
+    public void EndFirstDays(string why)
+    {
+        if (_nview == null || !_nview.IsValid() || !_nview.IsOwner() || _building == null) return;
+        if (_nview.GetZDO().GetLong(FirstDaysOverKey, 0L) > 0L) return;
+        _nview.GetZDO().Set(FirstDaysOverKey, System.Math.Max(1L, (long)Now));
+        Log.Event($"Colony {_building.ColonyId}: its first days are over ({why})");
+    }
+
+    /// <summary>Tests: the edge spot the hall would use for its next newcomer.</summary>
+    internal Vector3? EdgeSpotForTest() => EdgeSpot(false);
+
+    /// <summary>Tests: a spot set on the walkable ground, as a newcomer's is.</summary>
+    internal static Vector3 OnTheWalkableGroundForTest(Vector3 spot) => OnTheWalkableGround(spot);
+
     private Vector3? EdgeSpot(bool founding)
     {
         if (ZoneSystem.instance == null || Pathfinding.instance == null || ZNetScene.instance == null) return null;
@@ -1420,6 +1470,14 @@ public class TownHallModule : MonoBehaviour
         if (!list.Add(line2)) return;
         SaveFallen(list);
         Log.Event($"Colony {_building.ColonyId}: {line2.Name} is remembered among the fallen (day {line2.Day}" + (line2.Record.Length > 0 ? ", to return" : "") + ")");
+    }
+
+    /// <summary>Tests: a fallen line kept on the owner's copy as it is, without the check against a known death.</summary>
+    internal void FallenForTest(FallenLine line)
+    {
+        if (_nview == null || !_nview.IsValid() || !_nview.IsOwner() || line == null) return;
+        var list = FallenOrSaga();
+        if (list.Add(line)) SaveFallen(list);
     }
 
     /// <summary>The saved list of the fallen, or, before one is saved, the list drawn from the saga.</summary>

@@ -10,13 +10,14 @@
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using Jotunn.Entities;
 using UnityEngine;
 using VikingColonies.Buildings;
 using VikingColonies.Citizens;
 using VikingColonies.Config;
 using VikingColonies.Construction;
 using VikingColonies.Core;
-using VikingColonies.Gui.Windows;
+using static VikingColonies.Gui.Windows;
 using static VikingColonies.DevTools.DevHelpers;
 
 namespace VikingColonies.DevTools

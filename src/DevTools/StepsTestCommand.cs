@@ -10,11 +10,12 @@
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using Jotunn.Entities;
 using UnityEngine;
 using VikingColonies.Buildings;
 using VikingColonies.Construction;
 using VikingColonies.Gui;
-using VikingColonies.Gui.Windows;
+using static VikingColonies.Gui.Windows;
 
 namespace VikingColonies.DevTools
 {

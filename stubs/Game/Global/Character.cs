@@ -1,6 +1,6 @@
 // Stand-in for the game's Character: a living creature with health, faction and level that moves straight where it is sent, takes damage and dies.
-using System.Runtime.CompilerServices;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public class Character : MonoBehaviour, IDestructible, Hoverable
@@ -73,7 +73,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         m_zanim = GetComponent<ZSyncAnimation>();
         m_animator = GetComponentInChildren<Animator>();
         if (m_visual == null) m_visual = gameObject;
-        if (m_seman == null) m_seman = new SEMan(this);
+        m_seman = new SEMan(this);
         m_lookDir = transform.forward;
         m_lookYaw = Quaternion.LookRotation(new Vector3(m_lookDir.x, 0f, m_lookDir.z).normalized);
     }
@@ -295,6 +295,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         if (damage <= 0f) return;
         if (InGodMode()) return;
         SetHealth(GetHealth() - damage);
+        m_onDamaged?.Invoke(damage, hit.GetAttacker());
         CheckDeath();
     }
 
@@ -309,7 +310,10 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     {
         if (m_dead) return;
         m_dead = true;
+        m_onDeath?.Invoke();
         m_moveDir = Vector3.zero;
+        // A player who dies comes back at the spawn point.
+        if (IsPlayer() && Game.instance != null) Game.instance.RequestRespawn(10f, true);
         if (m_nview != null && m_nview.IsValid() && ZNetScene.instance != null) ZNetScene.instance.Destroy(gameObject);
         else Destroy(gameObject);
     }
@@ -469,8 +473,9 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     [MethodImpl(MethodImplOptions.NoInlining)]
     public float GetRandomSkillFactor(Skills.SkillType skill)
     {
-        float factor = GetSkillFactor(skill);
-        return Mathf.Lerp(0.5f + factor * 0.5f, 1f, Random.value * (1f - factor * 0.5f) + factor * 0.5f);
+        // A roll from a low end that rises with the skill, up to 1.
+        float low = Mathf.Lerp(0.5f, 1f, Mathf.Clamp01(GetSkillFactor(skill)));
+        return Random.Range(low, 1f);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -504,4 +509,10 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         if (!force && !IsOnGround()) return;
         m_currentVel.y = m_jumpForce;
     }
+
+    /// <summary>Called when the character dies.</summary>
+    public System.Action m_onDeath;
+
+    /// <summary>Called with the damage taken and the attacker (null when none).</summary>
+    public System.Action<float, Character> m_onDamaged;
 }

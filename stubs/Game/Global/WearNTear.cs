@@ -45,7 +45,7 @@ public class WearNTear : MonoBehaviour, IDestructible
     public Renderer m_snowWorn;
     public Renderer m_snowBroken;
     public GameObject[] m_fragmentRoots;
-    public Renderer[] m_nonSolidRenderers;
+    public List<Renderer> m_nonSolidRenderers;
     public EffectList m_destroyedEffect = new EffectList();
     public EffectList m_hitEffect = new EffectList();
     public Action m_onDestroyed;

@@ -37,7 +37,7 @@ namespace BepInEx.Configuration
             }
             catch (Exception e) when (e is FormatException || e is ArgumentException || e is InvalidCastException || e is OverflowException)
             {
-                System.Console.WriteLine("[Warning:   BepInEx] Config value of setting \"" + Definition + "\" could not be parsed and will be ignored. Reason: " + e.Message + "; Value: " + value);
+                System.Console.WriteLine("[Warning: BepInEx] Config value of setting \"" + Definition + "\" could not be parsed and will be ignored. Reason: " + e.Message + "; Value: " + value);
                 return;
             }
             BoxedValue = parsed;
@@ -47,10 +47,10 @@ namespace BepInEx.Configuration
         protected object ClampValue(object value) =>
             Description.AcceptableValues != null ? Description.AcceptableValues.Clamp(value) : value;
 
-        /// <summary>Tells the setting's and the file's listeners, and writes the file when it saves on set.</summary>
-        protected void OnSettingChanged(object sender)
+        /// <summary>Writes the file when it saves on set.</summary>
+        protected void OnSettingChanged()
         {
-            ConfigFile.OnSettingChanged(sender, this);
+            ConfigFile.OnSettingChanged();
         }
 
         /// <summary>The lines this setting takes in the settings file.</summary>

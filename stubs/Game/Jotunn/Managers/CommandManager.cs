@@ -14,9 +14,6 @@ namespace Jotunn.Managers
 
         private readonly List<ConsoleCommand> _commands = new List<ConsoleCommand>();
 
-        /// <summary>The commands added so far, in the order they were added.</summary>
-        public IReadOnlyList<ConsoleCommand> CustomCommands => _commands.AsReadOnly();
-
         public void AddConsoleCommand(ConsoleCommand cmd)
         {
             if (cmd == null) throw new ArgumentNullException(nameof(cmd));
@@ -31,11 +28,9 @@ namespace Jotunn.Managers
                 return;
             }
             _commands.Add(cmd);
-            // The game console (Terminal) runs it too, the words after the name as its arguments.
-            new Terminal.ConsoleCommand(cmd.Name, cmd.Help, args => cmd.Run(args.Args.Skip(1).ToArray()), cmd.IsCheat);
         }
 
-        // ---- The host's part: the game console hands a typed line over. ----
+        // ---- The host's part, and the game console's (Terminal.TryRunCommand): a typed line is handed over. ----
 
         /// <summary>
         /// Runs a typed console line as the game console would: the first word names the command, the
@@ -47,7 +42,7 @@ namespace Jotunn.Managers
             if (words.Length == 0) return false;
             if (words[0] == "help")
             {
-                foreach (var cmd in _commands.Where(c => !c.IsSecret).OrderBy(c => c.Name, StringComparer.Ordinal))
+                foreach (var cmd in _commands.OrderBy(c => c.Name, StringComparer.Ordinal))
                     System.Console.WriteLine(cmd.Name + " - " + cmd.Help);
                 return true;
             }
