@@ -63,13 +63,12 @@ namespace VikingColonies.DevTools
                     "chests instead (a lumberjack with a bronze axe: " + (lumberjack != null) + ")", false);
                 yield break;
             }
-            // A station counts as the colony's when ManagedColony, given the town hall and hall
-            // radius, returns this colony's id by ordinal comparison; all such stations go, of any
-            // kind.
+            // A station counts as the colony's when ColonyAreas.ColonyAt returns this colony's id
+            // by ordinal comparison; all such stations go, of any kind.
             ColonyBuilding townHall = ColonyBuilding.FindTownHall(colony);
             float radius = HallRules.RadiusOf(colony);
             foreach (CraftingStation stand in UnityEngine.Object.FindObjectsByType<CraftingStation>(FindObjectsSortMode.None)
-                .Where(s => string.Equals(ManagedColony(s.transform.position, townHall, radius), colony, StringComparison.Ordinal)).ToList())
+                .Where(s => string.Equals(ColonyAreas.ColonyAt(s.transform.position), colony, StringComparison.Ordinal)).ToList())
                 Remove(stand.gameObject);
             yield return new WaitForSeconds(1f);
             // After a one-second pause, the colony's axes are cleared again and a single Axe is
@@ -212,7 +211,7 @@ namespace VikingColonies.DevTools
             while (cairn == null && waited < 5)
             {
                 yield return new WaitForSeconds(0.5f);
-                cairn = SettlerCairn.All.FirstOrDefault(c => string.Equals(ManagedColony(c.transform.position),
+                cairn = SettlerCairn.All.FirstOrDefault(c => string.Equals(ColonyAreas.ColonyAt(c.transform.position),
                     colony, StringComparison.Ordinal));
                 waited += 0.5f;
             }
@@ -236,7 +235,7 @@ namespace VikingColonies.DevTools
                 && Mathf.Abs(grave.m_durability - bronzeAt) <= 0.01f && !grave.m_customData.ContainsKey("vc_gear"));
             // Sums Marked items over the inventories of every colony building the colony manages;
             // the check also needs none in the cairn and a cairn to exist.
-            int found = ColonyBuilding.All.Where(h => string.Equals(ManagedColony(
+            int found = ColonyBuilding.All.Where(h => string.Equals(ColonyAreas.ColonyAt(
                 h.transform.position), colony, StringComparison.Ordinal))
                 .Select(h => h.GetComponent<Container>()?.GetInventory()).Where(i => i != null)
                 .Sum(i => i.GetAllItems().Count(Marked));

@@ -31,7 +31,7 @@ namespace VikingColonies.DevTools
             // The tower is looked up before WithAnAxe runs; the first Watchtower whose resolved
             // colony matches is used.
             ColonyBuilding tower = ColonyBuilding.All
-                .FirstOrDefault(b => ColonyRegistry.Resolve(b.ColonyName) == colony && b is Watchtower);
+                .FirstOrDefault(b => b.ColonyId == colony && b.TypeId == BuildingTypes.Watchtower.Id);
             Citizen lumberjack = null;
             // The lambda writes the local, so lumberjack holds whatever citizen the nested routine
             // hands back once it finishes.
@@ -84,7 +84,7 @@ namespace VikingColonies.DevTools
             Citizen lumberjack = WorkerOf(hutA);
             // Workers of every FarmHut in the colony; huts with no worker are dropped.
             List<Citizen> farmers = ColonyBuilding.All
-                .Where(b => ColonyRegistry.Resolve(b.ColonyName) == colony && b is FarmHut)
+                .Where(b => b.ColonyId == colony && b.TypeId == BuildingTypes.Farm.Id)
                 .Select(WorkerOf).Where(c => c != null).ToList();
             Inventory chest = hall != null ? hall.GetComponent<Container>()?.GetInventory() : null;
             // All five update-day results are reported as failed, so the numbered set stays
@@ -295,7 +295,7 @@ namespace VikingColonies.DevTools
             // none or the colony has no town hall.
             float elsewhereM = ColonyBuilding.FindTownHall(colony) != null
                 ? UnityEngine.Object.FindObjectsByType<CraftingStation>(FindObjectsSortMode.None)
-                    .Where(b => ColonyRegistry.Resolve(b) == colony
+                    .Where(b => ColonyAreas.ColonyAt(b.transform.position) == colony
                         && (walledBench == null || b.gameObject != walledBench)
                         && (openBench == null || b.gameObject != openBench))
                     .Select(b => Utils.DistanceXZ(lumberjack.transform.position, b.transform.position))

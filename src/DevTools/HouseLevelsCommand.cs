@@ -129,7 +129,7 @@ namespace VikingColonies.DevTools
                     int took = 0;
                     // Nothing is taken unless there is an open order and a storage whose claim is
                     // allowed; otherwise took stays 0.
-                    if (order != null && storage != null && storage.Claim() == AccessResult.Allowed)
+                    if (order != null && storage != null && storage.Claim() == StorageModule.Access.Ready)
                     {
                         var held = storage.Contents();
                         var given = new Dictionary<string, int>();

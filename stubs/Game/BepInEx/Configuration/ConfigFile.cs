@@ -55,6 +55,9 @@ namespace BepInEx.Configuration
             }
         }
 
+        public bool TryGetEntry<T>(string section, string key, out ConfigEntry<T> entry) =>
+            TryGetEntry(new ConfigDefinition(section, key), out entry);
+
         public ConfigEntry<T> Bind<T>(ConfigDefinition configDefinition, T defaultValue, ConfigDescription configDescription = null)
         {
             if (!TomlTypeConverter.CanConvert(typeof(T)))
