@@ -34,6 +34,8 @@ public class ColonyBuilding : MonoBehaviour
     private const string VersionKey = "vc_data_version";
 
     private static readonly List<ColonyBuilding> s_all = new List<ColonyBuilding>();
+    /// <summary>The player a test places a building for, set only for the span of its Instantiate.</summary>
+    internal static long PlacingFor;
 
     /// <summary>Which kind of structure this is, by id.</summary>
     public string TypeId = "";

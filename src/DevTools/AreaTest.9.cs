@@ -81,7 +81,7 @@ namespace VikingColonies.DevTools
             for (float t = 0.5f; jack == null && t < 60f; t += 0.5f) { yield return new WaitForSeconds(0.5f); jack = WorkerOf(hut); }
             // Re-reads jack.Job on every call, so the polls below see the job change once it
             // becomes a Chopper.
-            Chopper chopper() => jack != null ? jack.Job as Chopper : null;
+            LumberjackJob chopper() => jack != null ? jack.CurrentJob : null;
             // A second wait of up to 60 s, this time for the worker's job to turn into a Chopper.
             for (float t = 0; jack != null && chopper() == null && t < 60f; t += 0.5f) yield return new WaitForSeconds(0.5f);
             // Without both huts and a working chopper the run records one failing Check and stops.
@@ -166,7 +166,7 @@ namespace VikingColonies.DevTools
             // the wall rule and not the area edge.
             bool allInside = shape != null && mine.Concat(new[] { atWallEnd }).All(x => shape.Contains(Construction.CoreVectors.V(x.transform.position)));
             float nearestDistance = mine.Min(x => Utils.DistanceXZ(x.transform.position, h));
-            Chopper job = chopper();
+            LumberjackJob job = chopper();
             // Each WouldFellForTest answer comes from the Chopper itself, before any felling
             // starts.
             bool allMine = mine.All(job.WouldFellForTest);
