@@ -134,7 +134,8 @@ internal static partial class AreaTest
         if (field != null)
             made.Add(field.gameObject);
         yield return new WaitForSeconds(1f);
-        List<Vector3> cornersA = gardenA.Shape;
+        Core.Footprint cornersA = gardenA.Shape;
+        bool Fits(Vector3 plot) => cornersA != null && cornersA.Contains(Construction.CoreVectors.V(plot));
         // Vector3.zero stands for no plot: FirstOrDefault returns it when no plot passes Fits.
         // Otherwise the plot nearest garden A's post is used.
         Vector3 plotBush = field != null
@@ -157,16 +158,16 @@ internal static partial class AreaTest
         yield return new WaitForSeconds(1f);
         // All the rule probes read this one snapshot of the areas, taken after the plants have had
         // a second to settle.
-        List<AreaPost> areas = AreaPost.Areas();
+        var areas = AreaPost.Areas();
         HashSet<string> none = new HashSet<string>();
 
-        bool aGot = srA.All(p => Taken(p, none, hutA, areas));
-        bool farGot = srFar.All(p => Taken(p, none, hutA, areas));
-        bool bGotFromA = srB.All(p => Taken(p, none, hutA, areas));
+        bool aGot = srA.All(p => ForagerJob.IsHis(p, none, hutA, areas));
+        bool farGot = srFar.All(p => ForagerJob.IsHis(p, none, hutA, areas));
+        bool bGotFromA = srB.All(p => ForagerJob.IsHis(p, none, hutA, areas));
         // The crop counts as left only if it exists and IsHis rejects it for hut A.
         bool mineStands = myCrop != null && !ForagerJob.IsHis(myCrop, none, hutA, areas);
         bool theirStands = theirBush != null && !ForagerJob.IsHis(theirBush, none, hutA, areas);
-        bool bFromB = srA.All(p => Taken(p, none, hutB, areas));
+        bool bFromB = srA.All(p => ForagerJob.IsHis(p, none, hutB, areas));
         // If f and r are unit length and at right angles, hut A at -20r-10f and this point at
         // 6r-12f are about 26 m apart, beyond the 20 m radius.
         float dA = Utils.DistanceXZ(hutA.transform.position, o + 6f * r + (-12f) * f);
@@ -213,5 +214,12 @@ internal static partial class AreaTest
             Count(hutB, "Thistle") == 0 && Count(hutB, "Raspberry") <= srB.Count(Picked) * mullein);
         // a and b are never null here, because the early exit above covers that case.
         Log.Event($"vc_areatest: {a.CitizenName} is '{L(a.Status)}', {b.CitizenName} '{L(b.Status)}'");
+    }
+
+    // A plant a player put down, as the test's own are (PlantMine gives each its creator); the wild ones have none.
+    private static bool Spawned(Pickable plant)
+    {
+        var piece = plant != null ? plant.GetComponent<Piece>() : null;
+        return piece != null && piece.GetCreator() != 0;
     }
 }
