@@ -59,8 +59,8 @@ namespace VikingColonies.DevTools
             chest?.AddItem(ObjectDB.instance.GetItemPrefab("Cultivator"), 1);
             chest?.AddItem(ObjectDB.instance.GetItemPrefab("BeechSeeds"), 20);
 
-            ZombieWorker jack = null;
-            LumberjackController Jack() => LumberjackController.Of(jack);
+            Citizen jack = null;
+            LumberjackJob Jack() => jack != null ? jack.CurrentJob : null;
             // The worker is polled every 0.5 s for up to 60 s. The next loop then waits up to
             // another 60 s for its controller, and it is skipped if no worker turned up.
             for (float t = 0f; jack == null && t < 60f; t += 0.5f) { yield return new WaitForSeconds(0.5f); jack = WorkerOf(hall7); }
@@ -182,7 +182,7 @@ namespace VikingColonies.DevTools
                     .Select(x => $"{x.name} {Utils.DistanceXZ(x.transform.position, wall.transform.position):0.0} m, moving {x.GetComponent<UnityEngine.Rigidbody>()?.linearVelocity.magnitude ?? 0f:0.0}"));
                     Log.Event($"vc_areatest: the wall took damage: {wallHp0:P1} -> {wallHp:P1} at {watched:0} s; near it: {(near5.Length > 0 ? near5 : "nothing")}; " +
                     $"{jack?.CitizenName} {(jack != null ? Utils.DistanceXZ(jack.transform.position, wall.transform.position) : 0f):0.0} m from it, " +
-                    $"aiming at {LumberjackController.Of(jack)?.TargetForTest?.name ?? "nothing"} {(LumberjackController.Of(jack)?.TargetForTest != null ? Utils.DistanceXZ(LumberjackController.Of(jack).TargetForTest.transform.position, wall.transform.position) : 0f):0.0} m from it"); wallHp0 = wallHp; } }
+                    $"aiming at {jack?.CurrentJob?.TargetForTest?.name ?? "nothing"} {(jack?.CurrentJob?.TargetForTest != null ? Utils.DistanceXZ(jack.CurrentJob.TargetForTest.transform.position, wall.transform.position) : 0f):0.0} m from it"); wallHp0 = wallHp; } }
                 yield return new WaitForSeconds(0.5f);
             }
             // If the watch timed out, trees still holds the last count, so both conditions are
