@@ -497,9 +497,9 @@ public class TownHallModule : MonoBehaviour
             Log.Info($"Colony {_building.ColonyId}: every hut is raised to level {list.Level}");
             return;
         }
-        // Only one order at a time: the next waits while one the list gave is still open.
+        // One order a pass; a hut that can't go up yet (its builder's hut too low, say) waits its turn.
         var wait = "";
-        var next = list.Huts.Any(h => h.Asked > 0 && Hut(h.Id) != null && Hut(h.Id).OpenOrder) ? "" : RaiseAll.Next(list, Hut, id =>
+        var next = RaiseAll.Next(list, Hut, id =>
         {
             var preview = sites[id].PreviewUpgrade();
             if (preview == null || preview.Site.Colour != SiteColour.Red) return false;
@@ -523,6 +523,9 @@ public class TownHallModule : MonoBehaviour
 
     /// <summary>The date a test world keeps Yule by (set by vc_yule); a test world without one has no Yule.</summary>
     internal static System.DateTime? YuleTestDate;
+
+    /// <summary>Tests: while set, a boss's fall starts no victory (no party, no victory screen).</summary>
+    internal static bool VictoryOffForTest;
 
     /// <summary>Raised to have every hall decide its Yule again now, not only when the day changes.</summary>
     internal static int YuleDecideAgain;
@@ -1043,7 +1046,7 @@ public class TownHallModule : MonoBehaviour
         Record("bossfell", fell);
         // The colony waits for the one who beat it to come home; a hall that has no victory yet
         // (a new camp) starts no party for a boss beaten before it.
-        var waiting = Victory.News(VictoryNow, fell, EnvMan.instance != null ? EnvMan.instance.GetDay(Now) : 0);
+        var waiting = VictoryOffForTest ? null : Victory.News(VictoryNow, fell, EnvMan.instance != null ? EnvMan.instance.GetDay(Now) : 0);
         if (waiting != null) zdo.Set(VictoryKey, waiting.Encode());
         Log.Event($"Colony {_building.ColonyId}: word came that {fell} has fallen");
     }
@@ -1115,7 +1118,7 @@ public class TownHallModule : MonoBehaviour
         // it walks in rather than appearing at the hall
         if (edge.HasValue) citizen.MarkArriving(true);
         var record = citizen.Record;
-        NewcomerMessages.Send(record.Name + "|" + CallingWord(record.Calling) + "|" + record.Origin, at);
+        VikingColonies.Citizens.NewcomerMessages.Send(record.Name + "|" + CallingWord(record.Calling) + "|" + record.Origin, at);
         RecordCame(record);
         return citizen;
     }

@@ -59,6 +59,8 @@ public class Humanoid : Character
     protected override void Awake()
     {
         base.Awake();
+        // Each humanoid has its own bag (a copy made by Instantiate would share its original's).
+        m_inventory = new Inventory("Inventory", null, 8, 4);
         if (m_visEquipment == null) m_visEquipment = GetComponent<VisEquipment>();
     }
 
@@ -348,5 +350,18 @@ public class Humanoid : Character
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnRagdollCreated(Ragdoll ragdoll)
     {
+    }
+
+    /// <summary>Whether a dodge roll is under way; the stand-in never dodges.</summary>
+    public virtual bool InDodge() => false;
+    // The armour of the worn pieces (chest, legs, helmet, shoulders) added up.
+    public float GetBodyArmor()
+    {
+        float armor = 0f;
+        if (m_chestItem != null) armor += m_chestItem.GetArmor();
+        if (m_legItem != null) armor += m_legItem.GetArmor();
+        if (m_helmetItem != null) armor += m_helmetItem.GetArmor();
+        if (m_shoulderItem != null) armor += m_shoulderItem.GetArmor();
+        return armor;
     }
 }
