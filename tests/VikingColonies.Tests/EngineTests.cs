@@ -2,8 +2,6 @@ using System.Collections;
 using UnityEngine;
 using Xunit;
 
-// The engine stand-in is one world per process (live objects, scripts, time), so test classes must not run at once.
-
 namespace VikingColonies.Tests
 {
     /// <summary>The engine behaviour the mod's rules rest on: rotations, the transform hierarchy, the frame loop's
