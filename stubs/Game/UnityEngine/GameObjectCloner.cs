@@ -87,7 +87,7 @@ namespace UnityEngine
                 {
                     if (f.IsLiteral || f.IsInitOnly && f.FieldType.IsValueType) continue;
                     if (typeof(Delegate).IsAssignableFrom(f.FieldType)) continue;
-                    if (!standIn && (!f.IsPublic || f.IsNotSerialized || f.IsInitOnly)) continue;
+                    if (!standIn && (!f.IsPublic || f.IsDefined(typeof(NonSerializedAttribute), false) || f.IsInitOnly)) continue;
                     list.Add(f);
                 }
             }
