@@ -162,8 +162,5 @@ namespace BepInEx.Configuration
         }
 
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-
-        public bool TryGetEntry<T>(string section, string key, out ConfigEntry<T> entry)
-            => TryGetEntry(new ConfigDefinition(section, key), out entry);
     }
 }
