@@ -1,0 +1,73 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection.Metadata;
+using System.Reflection.Metadata.Ecma335;
+using System.Reflection.PortableExecutable;
+using System.Text.RegularExpressions;
+using Jotunn.Managers;
+using VikingColonies.Buildings;
+using VikingColonies.Config;
+using VikingColonies.Construction;
+using VikingColonies.Core;
+using VikingColonies.Visuals;
+using Xunit;
+
+namespace VikingColonies.Tests
+{
+    /// <summary>What ships inside the mod's DLL: its English texts, its built-in designs and its art.</summary>
+    public class ResourcesTests
+    {
+        [Fact]
+        public void TextsRegisterAndCoverEveryKeyTheCodeUses()
+        {
+            Translations.Register();
+            Assert.True(LocalizationManager.Instance.TryTranslate("$vc_hut_lumberjack", out string hut));
+            Assert.Equal("Lumberjack's Hut", hut);
+
+            // Every $vc_ key written in the mod's code (its string literals), and every key its lists of lines build.
+            var keys = new HashSet<string>();
+            string dll = typeof(Translations).Assembly.Location;
+            using (var pe = new PEReader(File.OpenRead(dll)))
+            {
+                MetadataReader md = pe.GetMetadataReader();
+                var handle = MetadataTokens.UserStringHandle(1);
+                while (!handle.IsNil)
+                {
+                    foreach (Match m in Regex.Matches(md.GetUserString(handle), @"\$(vc_[A-Za-z0-9_]+)"))
+                        if (!m.Groups[1].Value.EndsWith("_")) keys.Add(m.Groups[1].Value);
+                    handle = md.GetNextHandle(handle);
+                }
+            }
+            foreach (string token in SmallTalk.AllTokens().Concat(Conversations.AllTokens()).Concat(Bynames.AllTokens()))
+                keys.Add(token.TrimStart('$'));
+
+            Dictionary<string, string> english = Translations.EnglishTexts;
+            Assert.Contains("vc_town_hall", keys);
+            Assert.Empty(keys.Where(k => !english.ContainsKey(k)).OrderBy(k => k));
+        }
+
+        [Fact]
+        public void EveryBuildingHasABuiltInDesignThatPlaces()
+        {
+            foreach (BuildingType type in BuildingTypes.All)
+            {
+                BlueprintFile design = BlueprintLibrary.For(type, out string source);
+
+                Assert.NotNull(design);
+                Assert.Equal("built-in", source);
+                Assert.True(BlueprintPlan.TryPlace(design, type.PrefabName, new Vec3(10, 0, 10), new Quat(0, 0, 0, 1), out List<PlannedPiece> plan, out string problem), problem);
+                Assert.Contains(plan, p => p.Prefab == "wood_door");
+                Assert.Contains(plan, p => p.Prefab == "wood_roof");
+            }
+        }
+
+        [Fact]
+        public void MissingArtIsABlankOfTheNameAsked()
+        {
+            Assert.NotNull(ModAssets.Bundle);
+            Assert.Equal("scarecrow", ModAssets.Prefab("scarecrow").name);
+            Assert.NotNull(ModAssets.Icon("scarecrow"));
+        }
+    }
+}
