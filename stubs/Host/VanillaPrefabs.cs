@@ -62,6 +62,8 @@ namespace Host
             BuildPiece("wood_roof", "$piece_woodroof", hammer, new Vector3(2f, 0.2f, 2f), Piece.PieceCategory.BuildingWorkbench, ("Wood", 2));
             BuildPiece("wood_door", "$piece_wooddoor", hammer, new Vector3(2f, 2f, 0.2f), Piece.PieceCategory.BuildingWorkbench, ("Wood", 4))
                 .gameObject.AddComponent<Door>();
+            BuildPiece("bed", "$piece_bed", hammer, new Vector3(1f, 0.5f, 2f), Piece.PieceCategory.Furniture, ("Wood", 8))
+                .gameObject.AddComponent<Bed>();
             BuildPiece("wood_pole2", "$piece_woodpole", hammer, new Vector3(0.2f, 2f, 0.2f), Piece.PieceCategory.BuildingWorkbench, ("Wood", 1));
             BuildPiece("wood_pole_log_4", "$piece_woodpole", hammer, new Vector3(0.4f, 4f, 0.4f), Piece.PieceCategory.BuildingWorkbench, ("Wood", 2));
             BuildPiece("stone_floor_2x2", "$piece_stonefloor", hammer, new Vector3(2f, 0.2f, 2f), Piece.PieceCategory.BuildingStonecutter, ("Stone", 6));
