@@ -55,7 +55,7 @@ internal sealed partial class SelfTest
         yield return new WaitForSeconds(0.5f);
         // The prefix match lets a spawned object whose name adds a suffix to its prefab name still
         // match an entry in the clear list.
-        var clearsTrees = doorBeech != null && site.ThingsToClear().Any(thing => doorBeech.name.StartsWith(thing.ZNetView.m_prefab.Name));
+        var clearsTrees = doorBeech != null && site.ThingsToClear().Any(thing => doorBeech.name.StartsWith(Utils.GetPrefabName(thing.Root)));
         // The equality below assumes FinishNow returns only the pieces it raised, so with 40 valid
         // pieces and 12 already standing it must report 28.
         var raised = site.FinishNow();
@@ -156,7 +156,7 @@ internal sealed partial class SelfTest
 
             // He is first walked out to a point six metres beyond the door, so that the inward
             // pass starts from outside.
-            walker.TestWalk(far, health: 65f);
+            walker.TestWalk(far, 65f);
             for (float passed = 0; !walker.TestWalkDone && passed < 60f; passed += 0.5f) yield return new WaitForSeconds(0.5f);
             yield return new WaitForSeconds(2);
 
@@ -268,7 +268,7 @@ internal sealed partial class SelfTest
                 delivered && heWasIn && closedForWork && !IndoorRules.IsNightStatus(rehired.Status));
 
             // And when something attacks him, he shelters in his hut and comes out once it's calm.
-            DevHelpers.ClearMonsters(origin, 60f, deep: true);
+            DevHelpers.ClearMonsters(origin, 60f);
             rehired.NoteMonsterHitForTest();
             // The loop waits until he is sheltering and inside, up to WalkingMapSeconds, since he
             // may have to walk back to the hut first.
@@ -279,14 +279,14 @@ internal sealed partial class SelfTest
             {
                 // Steps are exact halves, so Mathf.Repeat hits zero at 0, 5, 10 seconds and so on,
                 // clearing monsters every five seconds while he waits for calm.
-                if (Mathf.Repeat(passed, 5f) < 0.01f) DevHelpers.ClearMonsters(origin, 60f, deep: true);
+                if (Mathf.Repeat(passed, 5f) < 0.01f) DevHelpers.ClearMonsters(origin, 60f);
                 yield return new WaitForSeconds(0.5f);
             }
             Check($"When attacked he shelters in his hut and comes out once it's calm (sheltered: {sheltered}, after: '{Localization.instance.Localize(rehired.Status)}')",
                 sheltered && !StatusIs("$vc_status_sheltering"));
 
             // and the same during a raid
-            DevHelpers.ClearMonsters(origin, 60f, deep: true);
+            DevHelpers.ClearMonsters(origin, 60f);
             // The raid flag is kept on only until he is sheltering inside; clearing it is what
             // should end the shelter.
             CitizenAI.RaidForTest = true;
@@ -296,7 +296,7 @@ internal sealed partial class SelfTest
             CitizenAI.RaidForTest = false;
             for (float passed = 0; StatusIs("$vc_status_sheltering") && passed < 50f; passed += 0.5f)
             {
-                if (Mathf.Repeat(passed, 5f) < 0.01f) DevHelpers.ClearMonsters(origin, 60f, deep: true);
+                if (Mathf.Repeat(passed, 5f) < 0.01f) DevHelpers.ClearMonsters(origin, 60f);
                 yield return new WaitForSeconds(0.5f);
             }
             Check($"During a raid he shelters in his hut and comes out when it ends (sheltered: {atWork}, after: '{Localization.instance.Localize(rehired.Status)}')",
@@ -331,7 +331,7 @@ internal sealed partial class SelfTest
             var far = door.transform.position + away.normalized * 6f;
             // He is first walked six metres out from the door, so the blocking objects are placed
             // with him outside the hut.
-            walker.TestWalk(far, health: 65f);
+            walker.TestWalk(far, 65f);
             for (float passed = 0; !walker.TestWalkDone && passed < 60f; passed += 0.5f) yield return new WaitForSeconds(0.5f);
             walker.TestWalk(far, 0f);
             // The blocking objects are kept in a list so they can be destroyed after the check.
