@@ -84,6 +84,27 @@ namespace Host
             BuildPiece("piece_beehive", "$piece_beehive", hammer, new Vector3(1f, 1f, 1f), Piece.PieceCategory.Misc, ("Wood", 10))
                 .gameObject.AddComponent<Beehive>();
 
+            // The kitchen's stations and table, which the Mead Hall's designs hold from level 2 up.
+            Item("Tin", ItemDrop.ItemData.ItemType.Material, 50);
+            var cauldron = BuildPiece("piece_cauldron", "$piece_cauldron", hammer, new Vector3(1f, 0.8f, 1f), Piece.PieceCategory.Crafting, ("Tin", 10))
+                .gameObject.AddComponent<CraftingStation>();
+            cauldron.m_name = "$piece_cauldron";
+            var preptable = BuildPiece("piece_preptable", "$piece_preptable", hammer, new Vector3(2f, 1f, 1f), Piece.PieceCategory.Crafting, ("Wood", 10), ("Tin", 4))
+                .gameObject.AddComponent<CraftingStation>();
+            preptable.m_name = "$piece_preptable";
+            preptable.m_craftRequireFire = false;
+            BuildPiece("piece_cookingstation", "$piece_cookingstation", hammer, new Vector3(2f, 1f, 0.5f), Piece.PieceCategory.Food, ("Wood", 2))
+                .gameObject.AddComponent<CookingStation>().m_name = "$piece_cookingstation";
+            BuildPiece("piece_cookingstation_iron", "$piece_cookingstation_iron", hammer, new Vector3(2f, 1f, 0.5f), Piece.PieceCategory.Food, ("Iron", 2))
+                .gameObject.AddComponent<CookingStation>().m_name = "$piece_cookingstation_iron";
+            var oven = BuildPiece("piece_oven", "$piece_oven", hammer, new Vector3(2f, 2f, 2f), Piece.PieceCategory.Food, ("Stone", 15), ("Iron", 4))
+                .gameObject.AddComponent<CookingStation>();
+            oven.m_name = "$piece_oven";
+            oven.m_requireFire = false;
+            oven.m_useFuel = true;
+            oven.m_fuelItem = s_db.GetItemPrefab("Wood")?.GetComponent<ItemDrop>();
+            BuildPiece("piece_table", "$piece_table", hammer, new Vector3(2f, 1f, 1f), Piece.PieceCategory.Furniture, ("Wood", 4));
+
             // Plants the cultivator places.
             BuildPiece("sapling_carrot", "$piece_sapling_carrot", cultivator, new Vector3(0.5f, 0.5f, 0.5f), Piece.PieceCategory.Misc, ("CarrotSeeds", 1))
                 .gameObject.AddComponent<Plant>();

@@ -48,17 +48,32 @@ namespace VikingColonies.Tests
         }
 
         [Fact]
-        public void EveryBuildingHasABuiltInDesignThatPlaces()
+        public void EveryBuildingHasABuiltInDesignThatPlacesAtEveryLevel()
         {
             foreach (BuildingType type in BuildingTypes.All)
             {
-                BlueprintFile design = BlueprintLibrary.For(type, out string source);
+                int floorBelow = 0;
+                for (int level = 1; level <= HutLevels.MaxLevel; level++)
+                {
+                    BlueprintFile design = BlueprintLibrary.For(type, level, out string source);
 
-                Assert.NotNull(design);
-                Assert.Equal("built-in", source);
-                Assert.True(BlueprintPlan.TryPlace(design, type.PrefabName, new Vec3(10, 0, 10), new Quat(0, 0, 0, 1), out List<PlannedPiece> plan, out string problem), problem);
-                Assert.Contains(plan, p => p.Prefab == "wood_door");
-                Assert.Contains(plan, p => p.Prefab == "wood_roof");
+                    Assert.True(design != null, type.Id + " has no design for level " + level);
+                    Assert.Equal("built-in", source);
+                    Assert.True(BlueprintPlan.TryPlace(design, type.PrefabName, new Vec3(10, 0, 10), new Quat(0, 0, 0, 1), out List<PlannedPiece> plan, out string problem), problem);
+                    Assert.Contains(plan, p => p.Prefab == "wood_door");
+                    Assert.Contains(plan, p => p.Prefab == "wood_roof");
+                    // Each level stands bigger than the one below it, and holds what a room of its level asks for.
+                    int floor = plan.Count(p => p.Prefab == "wood_floor");
+                    Assert.True(floor > floorBelow, type.Id + " level " + level + " is no bigger than the level below");
+                    floorBelow = floor;
+                    HouseLevelRow row = HouseLevels.RowsOf(type.Id)?[level - 1];
+                    if (row == null || level == 1)
+                        continue;
+                    Assert.True(plan.Count(p => p.Prefab == "bed") >= row.Beds, type.Id + " level " + level + " lacks beds");
+                    Assert.True(plan.Count(p => p.Prefab == "piece_chest_wood") >= row.Chests, type.Id + " level " + level + " lacks chests");
+                    Assert.All(row.Stations, s => Assert.Contains(plan, p => p.Prefab == s));
+                    Assert.True(!row.Table || plan.Any(p => p.Prefab == "piece_table"), type.Id + " level " + level + " lacks a table");
+                }
             }
         }
 
