@@ -64,5 +64,13 @@ namespace VikingColonies.Core
             return bare && ownWood && roomToGrow && toPieceButPost >= minToPiece
                 && !inFieldLaneOrOrder && clearFall;
         }
+
+        // How far a spot lies from a piece's box on the ground, 0 inside it: the toPieceButPost a spot is judged by.
+        public static float DistanceTo(Vec3 spot, GroundBox box)
+        {
+            float dx = Math.Max(Math.Max(box.MinX - spot.X, 0f), spot.X - box.MaxX);
+            float dz = Math.Max(Math.Max(box.MinZ - spot.Z, 0f), spot.Z - box.MaxZ);
+            return (float)Math.Sqrt(dx * dx + dz * dz);
+        }
     }
 }

@@ -59,7 +59,7 @@ namespace VikingColonies.DevTools
             chest?.AddItem(ObjectDB.instance.GetItemPrefab("Cultivator"), 1);
             chest?.AddItem(ObjectDB.instance.GetItemPrefab("BeechSeeds"), 20);
 
-            Citizen jack = null;
+            Citizens.Citizen jack = null;
             LumberjackJob Jack() => jack != null ? jack.CurrentJob : null;
             // The worker is polled every 0.5 s for up to 60 s. The next loop then waits up to
             // another 60 s for its controller, and it is skipped if no worker turned up.
