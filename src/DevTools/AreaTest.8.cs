@@ -23,6 +23,10 @@ namespace VikingColonies.DevTools;
 
 internal static partial class AreaTest
 {
+    // The world's own trees now standing.
+    private static IEnumerable<TreeBase> ColonyVegetation() =>
+        UnityEngine.Object.FindObjectsByType<TreeBase>(FindObjectsSortMode.None).Where(t => t != null);
+
     /// <summary>
     /// A Lumberjack's Hut in the open beside the densest patch of the world's own trees, a pair
     /// of posts marking a square round that patch and given to the hut, and its lumberjack
@@ -35,14 +39,14 @@ internal static partial class AreaTest
         Vector3 h = hall.transform.position;
         ColonyBuilding hut = null;
         Citizen jack = null;
-        AreaShape shape = null;
+        Core.Footprint shape = null;
         List<GameObject> mine = null;
         // Inside, Felled and Job close over shape, mine and jack, which are filled in later.
         // Felled counts entries that compare equal to null, which is how Unity's overloaded ==
         // reports a destroyed GameObject, so each felled tree adds one.
-        bool Inside(Vector3 p) => shape != null && shape.Contains(p);
+        bool Inside(Vector3 p) => shape != null && shape.Contains(Construction.CoreVectors.V(p));
         int Felled() => mine.Count(x => x == null);
-        LumberjackWork Job() => jack != null ? jack.Work as LumberjackWork : null;
+        Jobs.LumberjackJob Job() => jack != null ? jack.CurrentJob : null;
         DevHelpers.SetUnsaved(ColonyConfig.WorkRadius, 30f);
         DevHelpers.ClearLogs(h, 90f);
         // The trees a stone axe would go for: 16 to 44 m out from the hall.
