@@ -223,5 +223,47 @@ namespace VikingColonies.DevTools
             Check("8b", $"In its wood the planted one is felled by the lumberjack: {SaysTree(tree != null ? tree.gameObject : null)} after {seconds:0} s, its target ({hit})", tree == null && hit);
             Log.Event($"vc_areatest: {post.jack.CitizenName} is '{L(post.jack.Status)}'");
         }
+
+        // The planted-trees scene: the camp's axes r and f from the hall h, the player me, the wild sapling's spot,
+        // and the lumberjack of the hut put down there.
+        private sealed class TreeScene
+        {
+            public Vector3 r, f, h, wildAt;
+            public long me;
+            public Citizens.Citizen jack;
+
+            // A spot x along r and z along f from the hall, on the ground.
+            public Vector3 At(float x, float z) => OnGround(h + r * x + f * z);
+
+            // A beech sapling at a spot, put down by this player when planted, or wild (no creator).
+            public void Crowding(Vector3 spot, bool planted)
+            {
+                GameObject sapling = DevHelpers.Spawn("Beech_Sapling", spot);
+                if (sapling != null && planted) sapling.GetComponent<Piece>()?.SetCreator(me, default(Splatform.PlatformUserID));
+            }
+
+            // The lumberjack's job, once he has one.
+            public LumberjackJob Hut() => jack != null ? jack.CurrentJob : null;
+        }
+
+        // The tree standing nearest a spot, within 2 m of it.
+        private static TreeBase Grown(Vector3 spot) =>
+            Object.FindObjectsByType<TreeBase>(FindObjectsSortMode.None)
+                .Where(t => t != null && Utils.DistanceXZ(t.transform.position, spot) < 2f)
+                .OrderBy(t => Utils.DistanceXZ(t.transform.position, spot)).FirstOrDefault();
+
+        // Who planted a tree, as its save keeps it; 0 for a wild one or none.
+        private static long InstigatorOf(TreeBase tree)
+        {
+            var view = tree != null ? tree.GetComponent<ZNetView>() : null;
+            return view != null && view.IsValid() ? view.GetZDO().GetLong("vc_planted_by") : 0L;
+        }
+
+        // What hovering over a planted tree says; empty for a tree with no such text.
+        private static string Hover(TreeBase tree)
+        {
+            var planted = tree != null ? tree.GetComponent<PlantedTree>() : null;
+            return planted != null ? planted.GetHoverText() ?? "" : "";
+        }
     }
 }
