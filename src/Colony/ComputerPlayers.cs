@@ -2,7 +2,7 @@
  * The world's host keeps a list of which player is at which computer: itself and every peer that
  * has said who plays there. Each time the list changes it is sent to every computer, so a far
  * player's computer can tell whose a request is though that player's character isn't loaded
- * there. Computers other than the host take the list from the host only. A Harmony postfix on
+ * there. Computers other than the host take the list from the host's computer only. A Harmony postfix on
  * Game.Start clears the list and registers the handler on that world's routed calls.
  */
 using System.Collections.Generic;
@@ -84,7 +84,9 @@ namespace VikingColonies.Colony
         // A computer other than the host takes the list from the host only; the host keeps its own.
         private static void OnList(long sender, ZPackage package)
         {
-            if (ZNet.instance == null || ZNet.instance.IsServer() || !LeftBehindWatch.FromHost(sender)) return;
+            if (ZNet.instance == null || ZNet.instance.IsServer()) return;
+            ZNetPeer host = ZNet.instance.GetServerPeer();
+            if (host == null || host.m_uid != sender) return;
             try { Read(package, Known); }
             catch (System.Exception e) { Log.Warn("vc_ComputerPlayers: the host's list couldn't be read (" + e.GetType().Name + ": " + e.Message + ")"); }
         }
