@@ -510,6 +510,8 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         m_currentVel.y = m_jumpForce;
     }
 
+    /// <summary>Nothing here plays a dodge roll, so no character is ever in one.</summary>
+    public virtual bool InDodge() => false;
     /// <summary>Called when the character dies.</summary>
     public System.Action m_onDeath;
 
