@@ -212,7 +212,7 @@ namespace VikingColonies
                 for (Type nestType = type; nestType != null; nestType = nestType.DeclaringType)
                     System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(nestType.TypeHandle);
             }
-            // Processed through the shared instance, so OnDestroy's UnpatchSelf removes these
+            // Processed through the shared instance, so OnDestroy's UnpatchAll removes these
             // patches too.
             _harmony.CreateClassProcessor(type).Patch();
         }
@@ -233,6 +233,6 @@ namespace VikingColonies
         /// The null check covers the plugin being destroyed before Awake has created the Harmony
         /// instance.
         /// </summary>
-        private void OnDestroy() => _harmony?.UnpatchSelf();
+        private void OnDestroy() => _harmony?.UnpatchAll(PluginGuid);
     }
 }
