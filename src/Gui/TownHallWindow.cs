@@ -53,6 +53,8 @@ namespace VikingColonies.Gui
         private Button _campStock;
         private StockTab _stock;
         private HallTab _hall;
+        // The player's own settings, under the keep list on the Camp tab's stock part.
+        private YourSettingsBox _yours;
 
         private Text _deeds;
         private Text _header;
@@ -235,6 +237,8 @@ namespace VikingColonies.Gui
             // the Town Hall puts the next hall's stock on screen.
             _stock = new StockTab(() => Building, hall => { Close(); Windows.StockAdd.Open(hall); });
             _stock.Build(root, CampWindowLayout.Camp().Keep, true);
+            _yours = new YourSettingsBox(ScaleToSetting, () => Target, OpenOn);
+            _yours.Build(root, CampWindowLayout.Camp(), Width);
 
             // Its own levels, costs and upgrade, on a page of its own.
             _hall = new HallTab(() => Building);
@@ -349,6 +353,7 @@ namespace VikingColonies.Gui
             // StockTab and HallTab must already be built here; Show runs at the end of Build,
             // after both exist.
             foreach (GameObject control in _stock.Controls) control.SetActive(tab == Tab.Camp && _campPart == CampPart.Stock);
+            foreach (GameObject control in _yours.Controls) control.SetActive(tab == Tab.Camp && _campPart == CampPart.Stock);
             foreach (GameObject control in _hall.Controls) control.SetActive(tab == Tab.Camp && _campPart == CampPart.Levels);
 
             // The current tab's button is dimmed and unpressable, so the tabs
@@ -431,7 +436,7 @@ namespace VikingColonies.Gui
             if (_tab == Tab.Overview) RefreshOverview(townHall);
             else if (_tab == Tab.People) RefreshCitizens(townHall);
             else if (_tab == Tab.Saga) RefreshSaga(townHall);
-            else if (_tab == Tab.Camp && _campPart == CampPart.Stock) _stock.Refresh();
+            else if (_tab == Tab.Camp && _campPart == CampPart.Stock) { _stock.Refresh(); _yours.Refresh(); }
             else if (_tab == Tab.Camp) _hall.Refresh();
             else RefreshOrders();
         }
@@ -989,6 +994,108 @@ namespace VikingColonies.Gui
         internal void RecallForTest()
         {
             RecallChosen();
+        }
+
+        /// <summary>Tests: choose a settler by id without a mouse.</summary>
+        internal void ChooseIdForTest(string id)
+        {
+            _chosenId = id ?? "";
+            Refresh();
+        }
+
+        /// <summary>Tests: the People tab's button for the chosen settler (its Recall, the one
+        /// this window has for a settler's row).</summary>
+        internal void SendAwayForTest()
+        {
+            RecallChosen();
+        }
+
+        /// <summary>Tests: show the named settler ('first': the roster's first) on the People tab;
+        /// false when nobody by that name is on the roster.</summary>
+        internal bool ShowMeForTest(string name)
+        {
+            Show(Tab.People);
+            TownHallModule townHall = HallModule();
+            RosterEntry entry = name == "first"
+                ? townHall?.Roster.Entries.FirstOrDefault()
+                : townHall?.Roster.Entries.FirstOrDefault(e => e.Name == name);
+            if (entry == null) return false;
+            ChooseIdForTest(entry.CitizenId);
+            return true;
+        }
+
+        /// <summary>Tests: click the first row of the People ('people') or Work ('work') tab, as
+        /// a mouse would, and say what was clicked.</summary>
+        internal string RowClickForTest(string which)
+        {
+            bool work = which == "work" || which == "orders";
+            Show(work ? Tab.Work : Tab.People);
+            List<Button> rows = work ? _orderRows : _rows;
+            List<string> ids = work ? _orderIds : _rowIds;
+            if (rows.Count == 0 || ids[0].Length == 0) return "no row on the " + (work ? "work" : "people") + " tab";
+            rows[0].onClick.Invoke();
+            return "clicked " + ids[0] + " on the " + (work ? "work" : "people") + " tab";
+        }
+
+        /// <summary>Tests: the People tab's order. This window lists by name only (RosterPage.Rows'
+        /// order), so the press shows the People tab and says so.</summary>
+        internal string PressSortForTest()
+        {
+            Show(Tab.People);
+            return RosterOrder.Name.ToString().ToLowerInvariant();
+        }
+
+        /// <summary>Tests: the Quick start's main press: find spots while they are owed, place
+        /// them once they are all set; says what it did.</summary>
+        internal string PressQuickForTest()
+        {
+            if (Building == null) return "no camp";
+            if (QuickStartPlanner.StageFor(Building.ColonyId) != QuickStartPlanner.Stage.Ready)
+            {
+                QuickStartPlanner.Start(Building);
+                return "finding spots";
+            }
+            List<string[]> lines = QuickStartPlanner.PlaceAll(Player.m_localPlayer, Building);
+            return lines.Count == 0 ? "placed" : string.Join("; ", lines.Select(l => string.Join(" ", l)));
+        }
+
+        /// <summary>Tests: press a row of the Your settings box ('hugin', 'size+', ...).</summary>
+        internal string YoursForTest(string how)
+        {
+            ShowCampPart(CampPart.Stock);
+            return _yours.PressForTest(how);
+        }
+
+        /// <summary>Tests: choose the order of the given building on the Work tab and press its
+        /// Do first button; answers the button's words as they stood when pressed.</summary>
+        internal string PressFirstForTest(string buildingId)
+        {
+            Show(Tab.Work);
+            _chosenOrder = buildingId ?? "";
+            Refresh();
+            string words = _orderFirst.GetComponentInChildren<Text>().text;
+            _orderFirst.onClick.Invoke();
+            return words;
+        }
+
+        /// <summary>Tests: the Camp tab's raise-every-hut control (this window has one, on the
+        /// levels part, for 'hall' and 'work' alike).</summary>
+        internal RaiseAllControl RaiseAllForTest(string where)
+        {
+            ShowCampPart(CampPart.Levels);
+            return _hall.RaiseAllForTest;
+        }
+
+        /// <summary>Tests: the line the raise-every-hut control's replies land on.</summary>
+        internal string RaiseAllLineForTest(string where) => _hall.MessageForTest;
+
+        /// <summary>Tests: that line, and whether it fits its box on one line.</summary>
+        internal string RaiseAllLineFitForTest(string where, out bool fits)
+        {
+            Text line = _hall.MessageTextForTest;
+            float wide = line.cachedTextGeneratorForLayout.GetPreferredWidth(line.text, line.GetGenerationSettings(Vector2.zero)) / line.pixelsPerUnit;
+            fits = wide <= line.rectTransform.rect.width;
+            return "width " + wide.ToString("0") + " of " + line.rectTransform.rect.width.ToString("0");
         }
 
         private readonly List<Button> _rows = new List<Button>();
