@@ -107,6 +107,61 @@ public class TownHallModule : MonoBehaviour
         _nview.InvokeRPC(RpcBringBack, citizenId ?? "");
     }
 
+    // --- sending a settler away ---
+
+    private const string RpcSendAway = "vc_SendAway";
+    private const string RpcSentAway = "vc_SentAway";
+
+    /// <summary>Asks the hall's owner to send a settler of this colony away; the answer comes as a bring-back result.</summary>
+    public void RequestSendAway(string citizenId)
+    {
+        _nview.InvokeRPC(RpcSendAway, citizenId ?? "");
+    }
+
+    // The hall's owner checks the asker and the roster, then the host lets the settler go (LeftBehindWatch).
+    private void RPC_SendAway(long sender, string citizenId)
+    {
+        if (_nview == null || !_nview.IsValid() || !_nview.IsOwner() || _building == null) return;
+        var entry = Roster.Get(citizenId);
+        var name = entry?.Name ?? "?";
+        var why = SendAwayRules.Check(ColonyPermissions.SenderMayManage(_building, sender), entry);
+        if (why != SendAwayRefusal.None) { _nview.InvokeRPC(sender, RpcBringBackResult, SendAwayRules.Token(why), name); return; }
+        var pkg = new ZPackage();
+        pkg.Write(_nview.GetZDO().m_uid);
+        pkg.Write(_building.ColonyId);
+        pkg.Write(citizenId);
+        pkg.Write(sender);
+        ZRoutedRpc.instance.InvokeRoutedRPC(LeftBehindWatch.RpcSendAwayHost, pkg);
+    }
+
+    // From the host once the settler is gone: what they carried and their own tools go into the hall's
+    // chest, what doesn't fit into a cairn beside it; the asker hears how it went.
+    private void RPC_SentAway(long sender, ZPackage pkg)
+    {
+        if (!LeftBehindWatch.FromHost(sender) || _nview == null || !_nview.IsValid() || !_nview.IsOwner() || _building == null) return;
+        string citizenId = pkg.ReadString(), name = pkg.ReadString(), load = pkg.ReadString();
+        long asker = pkg.ReadLong();
+        pkg.ReadString(); // the colony, checked by the host
+        var tools = GearKit.Decode(pkg.ReadString());
+        var carried = CarryLoad.Deserialize(load ?? "");
+        int total = carried.Total + tools.Count;
+        var rest = new List<GearItem>();
+        if (_building.Storage != null && carried.Total > 0) _building.Storage.TryDeposit(carried);
+        foreach (var tool in tools)
+        {
+            var item = GearItems.ToItemData(tool, false);
+            if (item == null || _building.Storage == null || !_building.Storage.PutGear(item, out _)) rest.Add(tool);
+        }
+        int beside = carried.Total + rest.Count;
+        if (beside > 0) SettlerCairn.RaiseSentAway(transform.position + transform.forward * 5f, name, carried, rest);
+        var roster = Roster;
+        roster.Remove(citizenId);
+        _nview.GetZDO().Set(RosterKey, roster.Encode());
+        Record("sentaway", name);
+        Log.Event($"Colony {_building.ColonyId}: {name} was sent away ({total - beside} things into the chest, {beside} beside it)");
+        if (asker != 0) _nview.InvokeRPC(asker, RpcBringBackResult, SendAwayRules.DoneToken(total, beside), name);
+    }
+
     // The colony's saga: what happened, written by the hall's owner
     private VikingColonies.Core.SagaLog _saga;
     private uint _sagaRevision;
@@ -226,6 +281,10 @@ public class TownHallModule : MonoBehaviour
             _nview.Register<bool>(RpcRaiseAll, RPC_RaiseAll);
             _nview.Register<string, string>(RpcRaiseAllResult, RPC_RaiseResult);
             _nview.Register<string>(RpcFallen, RPC_Fallen);
+            _nview.Register<string>(RpcSendAway, RPC_SendAway);
+            _nview.Register<ZPackage>(RpcSentAway, RPC_SentAway);
+            _nview.Register<string, string>(RpcHomeWithTrophy, RPC_HomeWithTrophy);
+            _nview.Register<string>(RpcVictoryHeard, RPC_VictoryHeard);
 
             var wear = GetComponent<WearNTear>();
             // When the hall is destroyed, the fallen who were still due to return are logged as
@@ -526,6 +585,48 @@ public class TownHallModule : MonoBehaviour
 
     /// <summary>Tests: while set, a boss's fall starts no victory (no party, no victory screen).</summary>
     internal static bool VictoryOffForTest;
+
+    /// <summary>Tests: how many homecoming messages this computer has had.</summary>
+    internal static int VictoryHeardForTest;
+
+    private const string RpcHomeWithTrophy = "vc_HomeWithTrophy";
+    private const string RpcVictoryHeard = "vc_VictoryHeard";
+
+    /// <summary>The one who beat the boss is home: the hall's owner names him, once for the boss waited on.</summary>
+    public void HomeWithTrophy(string boss, string name) => _nview.InvokeRPC(RpcHomeWithTrophy, boss ?? "", name ?? "");
+
+    private void RPC_HomeWithTrophy(long sender, string boss, string name)
+    {
+        if (_nview == null || !_nview.IsValid() || !_nview.IsOwner() || EnvMan.instance == null) return;
+        var home = Victory.Home(VictoryNow, boss, name, Now, EnvMan.instance.GetDay(Now), EnvMan.instance.GetDayFraction());
+        // Null: not waiting on this boss, so a second homecoming changes nothing.
+        if (home == null) return;
+        _nview.GetZDO().Set(VictoryKey, home.Encode());
+        Record("victory", home.Name, boss);
+        _nview.InvokeRPC(ZNetView.Everybody, RpcVictoryHeard, home.Name);
+    }
+
+    private void RPC_VictoryHeard(long sender, string name)
+    {
+        VictoryHeardForTest++;
+        Log.Event($"Colony {(_building != null ? _building.ColonyId : "?")}: {name} is home with the trophy");
+    }
+
+    /// <summary>Tests: the boss waited on comes home with this player again.</summary>
+    internal void HomeAgainForTest(string boss) => HomeWithTrophy(boss, Player.m_localPlayer != null ? Player.m_localPlayer.GetPlayerName() : "");
+
+    /// <summary>Tests (vc_victory): "home" brings this player home with the boss waited on now; "toast" sets the feast for tonight.</summary>
+    internal void VictoryForTest(string mode)
+    {
+        if (_nview == null || !_nview.IsValid() || EnvMan.instance == null) return;
+        var now = VictoryNow;
+        if (mode == "home" && now != null) HomeAgainForTest(now.Boss);
+        if (mode != "toast" || now == null || now.Phase != VictoryPhase.Home || !_nview.IsOwner()) return;
+        var tonight = now.Copy();
+        tonight.ToastDay = EnvMan.instance.GetDay(Now);
+        tonight.Raiser = "";
+        _nview.GetZDO().Set(VictoryKey, tonight.Encode());
+    }
 
     /// <summary>Raised to have every hall decide its Yule again now, not only when the day changes.</summary>
     internal static int YuleDecideAgain;
@@ -1179,6 +1280,9 @@ public class TownHallModule : MonoBehaviour
 
     /// <summary>Tests: the edge spot the hall would use for its next newcomer.</summary>
     internal Vector3? EdgeSpotForTest() => EdgeSpot(false);
+
+    /// <summary>Tests: where a newcomer given this spot would stand: the walkable ground there, clear of what stands on it.</summary>
+    internal static Vector3? StandingSpotForTest(Vector3 spot) => Pathfinding.instance != null ? OnTheWalkableGround(spot) : null;
 
     /// <summary>Tests: a spot set on the walkable ground, as a newcomer's is.</summary>
     internal static Vector3 OnTheWalkableGroundForTest(Vector3 spot) => OnTheWalkableGround(spot);

@@ -272,6 +272,23 @@ namespace VikingColonies.Citizens
             _statusSaves.Forget();
         }
 
+        /// <summary>The record may have changed elsewhere: it is read again before the next change.</summary>
+        public void Touch() => MarkStale();
+
+        /// <summary>A settler with a record, of a colony, and not on the way out.</summary>
+        public bool IsUsable => Zdo != null && Record.HasColony && !Record.Leaving;
+
+        /// <summary>He stands at his home's sleeping spot, near enough to lie down in his bed.</summary>
+        public bool CanSleepInHome
+        {
+            get
+            {
+                var record = Record;
+                var spot = record.HasHome ? ResidenceModule.SleepSpotOf(record.Home, GetComponent<CitizenAI>()) : null;
+                return spot.HasValue && Utils.DistanceXZ(transform.position, spot.Value) <= 1.2f;
+            }
+        }
+
         void OnDestroy() => s_all.Remove(this);
 
         internal string Status

@@ -209,6 +209,9 @@ namespace VikingColonies.Core
         /// <summary>Whether this one has been given a bed (issue #57).</summary>
         public bool HasHome { get { return !string.IsNullOrEmpty(Home); } }
 
+        /// <summary>Whether this one goes to bed at home at night: a bed, and neither arriving nor leaving.</summary>
+        public bool Sleep { get { return HasHome && !Arriving && !Leaving; } }
+
         /// <summary>
         /// Name and position are cleared together so a position never remains for a home that is
         /// gone.
