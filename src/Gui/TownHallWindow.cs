@@ -1189,6 +1189,35 @@ namespace VikingColonies.Gui
             }
         }
 
+        /// <summary>The Danger line: the monsters that count near the colony (DangerBox), nearest
+        /// kind first with how far and which way the nearest is, and the rule while the colony's
+        /// first days last; empty when nothing counts.</summary>
+        internal static string DangerLine(ColonyBuilding hall, string colony)
+        {
+            if (hall == null) return "";
+            Vector3 at = hall.transform.position;
+            float radius = HallRules.RadiusOf(colony);
+            bool passive = ZoneSystem.instance != null && ZoneSystem.instance.GetGlobalKey(GlobalKeys.PassiveMobs);
+            List<DangerSighting> seen = new List<DangerSighting>();
+            foreach (Character c in Character.GetAllCharacters())
+            {
+                if (c == null || c.IsDead() || c.IsPlayer() || c.GetComponent<Citizen>() != null) continue;
+                float dx = c.transform.position.x - at.x, dz = c.transform.position.z - at.z;
+                BaseAI ai = c.GetBaseAI();
+                bool monster = c.GetFaction() != Character.Faction.AnimalsVeg && c.GetFaction() != Character.Faction.Players;
+                if (DangerBox.Counts(Mathf.Sqrt(dx * dx + dz * dz), radius)
+                    && DangerBox.IsDanger(monster, c.IsTamed(), ai != null && ai.IsSleeping(), ai != null && ai.IsAlerted(),
+                        ai != null && ai.GetTargetCreature() != null, passive))
+                    seen.Add(new DangerSighting(c.m_name, dx, dz));
+            }
+            ZNetView view = hall.GetComponent<ZNetView>();
+            bool firstDays = view != null && view.IsValid() && view.GetZDO().GetLong("vc_first_days_over", 0L) == 0L;
+            DangerSummary summary = DangerBox.Summarize(seen, null, null, firstDays, null);
+            if (!summary.Shows) return "";
+            string kinds = string.Join(", ", summary.Kinds.Select(k => L(k.Key) + (k.Value > 1 ? " x" + k.Value : "")));
+            return kinds + " — " + summary.NearestMetres + " m " + L(summary.NearestWay) + (summary.Rule ? "  " + L("$vc_danger_rule") : "");
+        }
+
         private static string WorkplaceName(string buildingId)
         {
             if (string.IsNullOrEmpty(buildingId)) return "";
