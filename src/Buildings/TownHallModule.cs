@@ -612,6 +612,24 @@ public class TownHallModule : MonoBehaviour
         Log.Event($"Colony {(_building != null ? _building.ColonyId : "?")}: {name} is home with the trophy");
     }
 
+    private float _heroCheck = Victory.CheckSeconds;
+
+    /// <summary>This computer's player, by day near the camp or a settler of it with the trophy of the boss the colony
+    /// waits on (or alone on the server), comes home as the hero.</summary>
+    private void WatchHero()
+    {
+        var player = Player.m_localPlayer;
+        var victory = VictoryNow;
+        if (player == null || victory == null || victory.Phase != VictoryPhase.Waiting || EnvMan.instance == null || _building == null) return;
+        var trophy = TownHallLevels.Trophies.FirstOrDefault(t => TownHallLevels.BossToken(t) == victory.Boss);
+        var carries = trophy != null && player.GetInventory().GetItem(trophy, isPrefabName: true) != null;
+        var at = player.transform.position;
+        var near = Utils.DistanceXZ(at, transform.position) <= Victory.HeroMetres
+            || Citizen.All.Any(c => c != null && c.ColonyId == _building.ColonyId && Utils.DistanceXZ(at, c.transform.position) <= Victory.HeroMetres);
+        if (Victory.IsHero(carries, Player.GetAllPlayers().Count, near, EnvMan.instance.GetDayFraction()))
+            HomeWithTrophy(victory.Boss, player.GetPlayerName());
+    }
+
     /// <summary>Tests: the boss waited on comes home with this player again.</summary>
     internal void HomeAgainForTest(string boss) => HomeWithTrophy(boss, Player.m_localPlayer != null ? Player.m_localPlayer.GetPlayerName() : "");
 
@@ -903,6 +921,9 @@ public class TownHallModule : MonoBehaviour
         }
         // the alarm is told on every copy, not only the owner's
         if (_nview != null && _nview.IsValid() && _building != null && !string.IsNullOrEmpty(_building.ColonyId)) TellAlarm();
+        // the hero's own computer tells the hall that he is home
+        _heroCheck -= Time.deltaTime;
+        if (_heroCheck <= 0f) { _heroCheck = Victory.CheckSeconds; WatchHero(); }
 
         // Everything below runs only on the hall's owner, the one copy that writes the zdo.
         // Becoming owner again restarts the raid watch, so a raid that was going on before the
