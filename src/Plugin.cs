@@ -202,6 +202,9 @@ namespace VikingColonies
         /// </summary>
         private void Hook(Type type)
         {
+            // A type with no Harmony attribute has no patches; Harmony would otherwise take its own
+            // Prepare or Cleanup methods for a patch class's.
+            if (!type.IsDefined(typeof(HarmonyAttribute), false)) return;
             // For a patch class, run its static constructor and those of the
             // classes it is nested in before Harmony processes it.
             if (type.IsDefined(typeof(HarmonyPatch), false))

@@ -5,38 +5,11 @@ using System.Text;
 
 public class Localization
 {
-    // What Localize has already worked out, line by line; emptied whenever a text changes.
-    public class LocalizationCache
-    {
-        private readonly Dictionary<string, string> m_entries = new Dictionary<string, string>();
-        private readonly int m_capacity;
-
-        public LocalizationCache(int capacity)
-        {
-            m_capacity = capacity;
-        }
-
-        public bool TryGetValue(string key, out string value)
-        {
-            return m_entries.TryGetValue(key, out value);
-        }
-
-        public void Put(string key, string value)
-        {
-            if (m_entries.Count >= m_capacity) m_entries.Clear();
-            m_entries[key] = value;
-        }
-
-        public void EvictAll()
-        {
-            m_entries.Clear();
-        }
-    }
-
     private static Localization m_instance;
 
     private Dictionary<string, string> m_translations = new Dictionary<string, string>();
-    private readonly LocalizationCache m_cache = new LocalizationCache(5000);
+    // What Localize has already worked out, line by line; emptied whenever a text changes.
+    private readonly LRUCache<string> m_cache = new LRUCache<string>(5000);
     private readonly List<string> m_languages = new List<string> { "English" };
     private string m_language = "English";
 
