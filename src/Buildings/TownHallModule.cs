@@ -1113,7 +1113,7 @@ public class TownHallModule : MonoBehaviour
     // --- newcomers arriving while the colony is going well ---
 
     public NewcomerRules NewcomerRules => new(
-        ColonyConfig.NewcomersPerDay.Value, ColonyConfig.NewcomerFood.Value, ColonyConfig.MaxSettlers.Value,
+        ColonyConfig.NewcomersPerDay.Value, Newcomers.FoodEach(ColonyConfig.NewcomerFood.Value, _building == null || Creative.SettlersEat(_building.ColonyId)), ColonyConfig.MaxSettlers.Value,
         HallRules.PerksAt(_building != null ? _building.Level : 1).Settlers);
     /// <summary>The colony's standing for newcomers: settlers, beds, food, the last welcome day, today, night and mood.</summary>
     public VikingColonies.Core.ColonyNeeds Needs()
