@@ -283,7 +283,7 @@ public class TownHallModule : MonoBehaviour
             _nview.Register<string>(RpcFallen, RPC_Fallen);
             _nview.Register<string>(RpcSendAway, RPC_SendAway);
             _nview.Register<ZPackage>(RpcSentAway, RPC_SentAway);
-            _nview.Register<string, string>(RpcHomeWithTrophy, RPC_HomeWithTrophy);
+            _nview.Register<string>(RpcHomeWithTrophy, RPC_HomeWithTrophy);
             _nview.Register<string>(RpcVictoryHeard, RPC_VictoryHeard);
 
             var wear = GetComponent<WearNTear>();
@@ -592,13 +592,16 @@ public class TownHallModule : MonoBehaviour
     private const string RpcHomeWithTrophy = "vc_HomeWithTrophy";
     private const string RpcVictoryHeard = "vc_VictoryHeard";
 
-    /// <summary>The one who beat the boss is home: the hall's owner names him, once for the boss waited on.</summary>
-    public void HomeWithTrophy(string boss, string name) => _nview.InvokeRPC(RpcHomeWithTrophy, boss ?? "", name ?? "");
+    /// <summary>This computer's player is home with the boss's trophy: the hall's owner names him, once for the boss waited on.</summary>
+    public void HomeWithTrophy(string boss) => _nview.InvokeRPC(RpcHomeWithTrophy, boss ?? "");
 
-    private void RPC_HomeWithTrophy(long sender, string boss, string name)
+    private void RPC_HomeWithTrophy(long sender, string boss)
     {
-        if (_nview == null || !_nview.IsValid() || !_nview.IsOwner() || EnvMan.instance == null) return;
-        var home = Victory.Home(VictoryNow, boss, name, Now, EnvMan.instance.GetDay(Now), EnvMan.instance.GetDayFraction());
+        if (_nview == null || !_nview.IsValid() || !_nview.IsOwner() || EnvMan.instance == null || _building == null) return;
+        // The sender's character must stand in the colony.
+        var hero = Player.GetPlayer(ColonyPermissions.PlayerOf(sender));
+        if (hero == null || ColonyAreas.ColonyAt(hero.transform.position) != _building.ColonyId) return;
+        var home = Victory.Home(VictoryNow, boss, hero.GetPlayerName(), Now, EnvMan.instance.GetDay(Now), EnvMan.instance.GetDayFraction());
         // Null: not waiting on this boss, so a second homecoming changes nothing.
         if (home == null) return;
         _nview.GetZDO().Set(VictoryKey, home.Encode());
@@ -627,11 +630,11 @@ public class TownHallModule : MonoBehaviour
         var near = Utils.DistanceXZ(at, transform.position) <= Victory.HeroMetres
             || Citizen.All.Any(c => c != null && c.ColonyId == _building.ColonyId && Utils.DistanceXZ(at, c.transform.position) <= Victory.HeroMetres);
         if (Victory.IsHero(carries, Player.GetAllPlayers().Count, near, EnvMan.instance.GetDayFraction()))
-            HomeWithTrophy(victory.Boss, player.GetPlayerName());
+            HomeWithTrophy(victory.Boss);
     }
 
     /// <summary>Tests: the boss waited on comes home with this player again.</summary>
-    internal void HomeAgainForTest(string boss) => HomeWithTrophy(boss, Player.m_localPlayer != null ? Player.m_localPlayer.GetPlayerName() : "");
+    internal void HomeAgainForTest(string boss) => HomeWithTrophy(boss);
 
     /// <summary>Tests (vc_victory): "home" brings this player home with the boss waited on now; "toast" sets the feast for tonight.</summary>
     internal void VictoryForTest(string mode)
