@@ -143,5 +143,43 @@ namespace VikingColonies.Tests
             Assert.False(SwingTracker.ShouldHitAtTrigger(true, hitTarget: true));
             Assert.False(SwingTracker.ShouldHitAtTrigger(false, false));
         }
+
+        [Fact]
+        public void TheColonyWaitsForTheHeroOfTheBossAndFeastsOnce()
+        {
+            var waiting = Victory.News(Victory.FirstTick(), "$enemy_eikthyr", 10);
+            Assert.Equal(VictoryPhase.Waiting, waiting.Phase);
+
+            // Only the boss waited on brings the hero home; home in the evening, the feast is the next day's.
+            Assert.Null(Victory.Home(waiting, "$enemy_gdking", "Ragnar", 100, 11, 0.5));
+            var home = Victory.Home(waiting, "$enemy_eikthyr", "Rag|nar", 100, 11, 0.8);
+            Assert.Equal(VictoryPhase.Home, home.Phase);
+            Assert.Equal("Ragnar", home.Name);
+            Assert.Equal(12, home.ToastDay);
+            Assert.Equal(home.Encode(), VictoryState.Decode(home.Encode()).Encode());
+            // A second homecoming changes nothing.
+            Assert.Null(Victory.Home(home, "$enemy_eikthyr", "Ragnar", 200, 11, 0.9));
+
+            // Nobody home by the end of the wait: the colony feasts without a hero.
+            Assert.Same(waiting, Victory.Tick(waiting, 13, 0.5));
+            var alone = Victory.Tick(waiting, 14, 0.5);
+            Assert.Equal(VictoryPhase.Home, alone.Phase);
+            Assert.Equal("", alone.Name);
+        }
+
+        [Fact]
+        public void OnlyAManagerSendsAwayASettlerOnTheRoll()
+        {
+            var entry = new RosterEntry { CitizenId = "c1", Name = "Ragnar" };
+            Assert.Equal(SendAwayRefusal.NotYours, SendAwayRules.Check(false, entry));
+            Assert.Equal(SendAwayRefusal.NotOnRoster, SendAwayRules.Check(true, null));
+            Assert.Equal(SendAwayRefusal.None, SendAwayRules.Check(true, entry));
+            entry.MissingSinceDay = 3;
+            Assert.Equal(SendAwayRefusal.Missing, SendAwayRules.Check(true, entry));
+            // The answer says whether what they carried all went into the chest.
+            Assert.Equal("$vc_send_away_done_nothing", SendAwayRules.DoneToken(0, 0));
+            Assert.Equal("$vc_send_away_done_beside", SendAwayRules.DoneToken(5, 2));
+            Assert.Equal("$vc_send_away_done", SendAwayRules.DoneToken(5, 0));
+        }
     }
 }
