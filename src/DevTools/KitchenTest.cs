@@ -190,8 +190,6 @@ namespace VikingColonies.DevTools
         {
             var camp = Chest(k.Camp);
             camp.AddItem(ObjectDB.instance.GetItemPrefab("RawMeat"), 16);
-            // What the camp's keep list leaves free of the raw meat, before the cook takes any.
-            int spare = k.Camp.Storage.SpareContents(false).TryGetValue("RawMeat", out var s) ? s : 0;
             k.Module.SetAmountAsForTest(ZNet.GetUID(), "CookedMeat", 2);
             yield return TestKit.WaitUntil(() => k.Module.CountOf("CookedMeat") >= 2, 180f, "2 cooked meat", Tag);
             // A while longer, for a cook who would go on past the amount.
@@ -211,6 +209,8 @@ namespace VikingColonies.DevTools
 
             // The list raised past what the spare raw meat makes: the camp's kept meat stays.
             int rawBefore = In(k.Camp, "RawMeat");
+            // What the camp's keep list leaves free of the raw meat, before the cook takes more.
+            int spare = k.Camp.Storage.SpareContents(false).TryGetValue("RawMeat", out var s) ? s : 0;
             k.Module.SetAmountAsForTest(ZNet.GetUID(), "CookedMeat", 30);
             yield return TestKit.WaitUntil(() => In(k.Camp, "RawMeat") <= rawBefore - spare, 240f, "the spare raw meat taken", Tag);
             yield return new WaitForSeconds(20f);
@@ -298,12 +298,15 @@ namespace VikingColonies.DevTools
             int servings = laid[0].GetStack();
             var settlers = Citizen.All.Where(c => c != null && c.Record.ColonyId == k.Colony).ToList();
             string id = MeadHallModule.FeastId(laid[0]);
-            yield return TestKit.WaitUntil(() => !laid[0] || laid[0].GetStack() <= FeastRules.PlayersShare
-                || settlers.All(c => c == null || FeastRules.HadIt(c.Record.LastFeast.Feast, id)), 600f, "a serving each", Tag);
+            // As many settlers as the servings allow once the players' share is kept back.
+            int eaters = Mathf.Min(settlers.Count, Mathf.Max(0, servings - FeastRules.PlayersShare));
+            yield return TestKit.WaitUntil(() => !laid[0] || laid[0].GetStack() <= servings - eaters, 600f, "a serving each", Tag);
+            // A while longer, for a settler who would take a second serving.
+            yield return new WaitForSeconds(10f);
             int left = laid[0] ? laid[0].GetStack() : 0;
             int had = settlers.Count(c => c != null && FeastRules.HadIt(c.Record.LastFeast.Feast, id));
             Check(7, $"A serving each that evening with {FeastRules.PlayersShare} left ({had} of {settlers.Count} settlers ate, "
-                     + $"{servings} servings then {left})", had == settlers.Count && left == FeastRules.PlayersShare);
+                     + $"{servings} servings then {left})", had == eaters && left == servings - had && left >= FeastRules.PlayersShare);
         }
 
         /// <summary>Checks 8-12, through the kitchen's own rules over the hall as it stands.</summary>
@@ -321,7 +324,7 @@ namespace VikingColonies.DevTools
             {
                 var raw = RawOf(bread, all, levels);
                 var lacks = KitchenRules.Lacks(bread, 1, all, levels, raw);
-                Check(8, $"Bread through the preparation table and the oven (from {Say(raw)}; lacking {(lacks.Count == 0 ? "nothing" : string.Join(", ", lacks))})",
+                Check(8, $"Bread through the preparation table and the oven (at the {bread.Station}, from {Say(raw)}; lacking {(lacks.Count == 0 ? "nothing" : string.Join(", ", lacks))})",
                     lacks.Count == 0 && bread.Ingredients.Any(i => KitchenRules.RecipeFor(i.Item, all, levels) != null));
             }
 
@@ -396,14 +399,15 @@ namespace VikingColonies.DevTools
                     k.Module.FeastOnTable() == his && after == before - 1 && FeastRules.Gathers(true, after + 1));
             }
 
-            // Both players change the list in the same frame.
+            // Both players change the list in the same frame, each a dish of their own.
+            string his_dish = k.Module.Dishes().FirstOrDefault(d => d != "CookedMeat") ?? "CookedFish";
             k.Module.SetAmountAsForTest(ZNet.GetUID(), "CookedMeat", 3);
-            if (!silent) k.Module.SetAmountAsForTest(bjorn.Uid, "CookedFish", 2);
+            if (!silent) k.Module.SetAmountAsForTest(bjorn.Uid, his_dish, 2);
             yield return new WaitForSeconds(1f);
             var list = k.Module.List;
-            Check(14, $"Both players change the list at once (cooked meat {list.Amount("CookedMeat")} of 3, Bjorn's cooked fish "
-                      + $"{list.Amount("CookedFish")} of 2{(silent ? "; Bjorn silent" : "")}{(stranger ? "; Bjorn a stranger" : "")})",
-                list.Amount("CookedMeat") == 3 && list.Amount("CookedFish") == 2);
+            Check(14, $"Both players change the list at once (cooked meat {list.Amount("CookedMeat")} of 3, Bjorn's {his_dish} "
+                      + $"{list.Amount(his_dish)} of 2{(silent ? "; Bjorn silent" : "")}{(stranger ? "; Bjorn a stranger" : "")})",
+                list.Amount("CookedMeat") == 3 && list.Amount(his_dish) == 2);
         }
 
         /// <summary>Checks 17-18: after the feast's evening nobody stands in the hall's doorway, and a settler walking
@@ -488,18 +492,23 @@ namespace VikingColonies.DevTools
         }
 
         /// <summary>The raw food a recipe comes from: each ingredient the kitchen makes stands as its own recipe's
-        /// ingredients, one level down.</summary>
+        /// ingredients, as deep as KitchenRules.Lacks follows them.</summary>
         private static Dictionary<string, int> RawOf(KitchenRecipe r, IEnumerable<KitchenRecipe> all, IReadOnlyDictionary<string, int> levels)
         {
             var raw = new Dictionary<string, int>(System.StringComparer.Ordinal);
-            foreach (var i in r.Ingredients)
+            void Add(string item, int n, int depth)
             {
-                var sub = KitchenRules.RecipeFor(i.Item, all, levels);
-                if (sub == null) { raw[i.Item] = (raw.TryGetValue(i.Item, out var n) ? n : 0) + i.Amount; continue; }
+                var sub = depth < KitchenRules.LacksDepth ? KitchenRules.RecipeFor(item, all, levels) : null;
+                if (sub == null || sub.Product == r.Product)
+                {
+                    raw[item] = (raw.TryGetValue(item, out var m) ? m : 0) + n;
+                    return;
+                }
                 // Enough runs of the sub-recipe for the amount asked.
-                int runs = (i.Amount + System.Math.Max(1, sub.Makes) - 1) / System.Math.Max(1, sub.Makes);
-                foreach (var j in sub.Ingredients) raw[j.Item] = (raw.TryGetValue(j.Item, out var m) ? m : 0) + j.Amount * runs;
+                int runs = (n + System.Math.Max(1, sub.Makes) - 1) / System.Math.Max(1, sub.Makes);
+                foreach (var j in sub.Ingredients) Add(j.Item, j.Amount * runs, depth + 1);
             }
+            foreach (var i in r.Ingredients) Add(i.Item, i.Amount, 0);
             return raw;
         }
 
