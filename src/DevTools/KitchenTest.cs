@@ -48,7 +48,7 @@ namespace VikingColonies.DevTools
             // Zeroed before anything can fail, so an early exit reports this run's checks alone.
             s_pass = s_fail = 0;
             Log.Event($"{Tag}: starting" + (two ? " (two players" + (silent ? ", silent: check 14 must fail" : "")
-                + (stranger ? ", stranger: checks 13-14 must fail" : "") + ")" : "")
+                + (stranger ? ", stranger: check 14 must fail" : "") + ")" : "")
                 + (corner ? " (corner)" : "") + (eatoff ? " (settlers eat off)" : ""));
             if (!player.InGodMode()) player.SetGodMode(true);
             Vector3 base0 = player.transform.position;
@@ -355,7 +355,7 @@ namespace VikingColonies.DevTools
 
         /// <summary>Checks 13-14 with Bjorn, the virtual second player: a feast laid by his own piece feeds the
         /// settlers, and both players set the list at once. 'silent' keeps Bjorn's change from arriving;
-        /// 'stranger' leaves him off the colony's ward. Either must fail.</summary>
+        /// 'stranger' leaves him off the colony's ward. Either must fail check 14.</summary>
         private static IEnumerator TwoPlayers(Kitchen k, VirtualPeer bjorn, string why, bool silent, bool stranger)
         {
             if (bjorn == null)
@@ -400,14 +400,14 @@ namespace VikingColonies.DevTools
             }
 
             // Both players change the list in the same frame, each a dish of their own.
-            string his_dish = k.Module.Dishes().FirstOrDefault(d => d != "CookedMeat") ?? "CookedFish";
+            string hisDish = k.Module.Dishes().FirstOrDefault(d => d != "CookedMeat") ?? "CookedFish";
             k.Module.SetAmountAsForTest(ZNet.GetUID(), "CookedMeat", 3);
-            if (!silent) k.Module.SetAmountAsForTest(bjorn.Uid, his_dish, 2);
+            if (!silent) k.Module.SetAmountAsForTest(bjorn.Uid, hisDish, 2);
             yield return new WaitForSeconds(1f);
             var list = k.Module.List;
-            Check(14, $"Both players change the list at once (cooked meat {list.Amount("CookedMeat")} of 3, Bjorn's {his_dish} "
-                      + $"{list.Amount(his_dish)} of 2{(silent ? "; Bjorn silent" : "")}{(stranger ? "; Bjorn a stranger" : "")})",
-                list.Amount("CookedMeat") == 3 && list.Amount(his_dish) == 2);
+            Check(14, $"Both players change the list at once (cooked meat {list.Amount("CookedMeat")} of 3, Bjorn's {hisDish} "
+                      + $"{list.Amount(hisDish)} of 2{(silent ? "; Bjorn silent" : "")}{(stranger ? "; Bjorn a stranger" : "")})",
+                list.Amount("CookedMeat") == 3 && list.Amount(hisDish) == 2);
         }
 
         /// <summary>Checks 17-18: after the feast's evening nobody stands in the hall's doorway, and a settler walking
