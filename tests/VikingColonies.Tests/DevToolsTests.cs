@@ -1,6 +1,8 @@
 using System.Collections.Generic;
+using VikingColonies.Buildings;
 using VikingColonies.Colony;
 using VikingColonies.Core;
+using VikingColonies.DevTools;
 using Xunit;
 
 namespace VikingColonies.Tests
@@ -28,6 +30,19 @@ namespace VikingColonies.Tests
             Assert.Equal(202, far.PlayerOf(22));
             // What the far computer held before is replaced, not added to.
             Assert.Equal(0, far.PlayerOf(99));
+        }
+
+        [Fact]
+        public void ATypedBuildingWordNamesItsTypeAndAnyOtherWordIsAnId()
+        {
+            // Trimmed and lower-cased, the short words and aliases the dev commands take.
+            Assert.Same(BuildingTypes.TownHall, DevHelpers.TypeByWord(" Hall "));
+            Assert.Same(BuildingTypes.SmelterHut, DevHelpers.TypeByWord("stoker"));
+            Assert.Same(BuildingTypes.MinerHut, DevHelpers.TypeByWord("MINE"));
+            // Any other word goes on as a building id; one that names nothing gives null.
+            Assert.Same(BuildingTypes.Storehouse, DevHelpers.TypeByWord("storehouse"));
+            Assert.Null(DevHelpers.TypeByWord("castle"));
+            Assert.Null(DevHelpers.TypeByWord(null));
         }
     }
 }
