@@ -59,11 +59,14 @@ public static class WorldLoader
         return SpawnPlayer(spawn, playerName);
     }
 
-    /// <summary>The player prefab: kept inactive, so it wakes (and gets its ZDO) only in its copies.</summary>
+    /// <summary>The player prefab: active itself (as a prefab asset is, so its copies wake) but kept under an inactive holder, so it wakes (and gets its ZDO) only in its copies.</summary>
     private static GameObject MakePlayerPrefab()
     {
+        var holder = new GameObject("PlayerPrefabHolder");
+        holder.SetActive(false);
+        Object.DontDestroyOnLoad(holder);
         var prefab = new GameObject("Player");
-        prefab.SetActive(false);
+        prefab.transform.SetParent(holder.transform, false);
         prefab.AddComponent<ZNetView>().m_persistent = true;
         prefab.AddComponent<Player>();
         prefab.AddComponent<VisEquipment>().m_isPlayer = true;
