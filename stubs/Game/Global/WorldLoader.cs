@@ -48,7 +48,10 @@ public static class WorldLoader
 
         ZoneSystem zones = Root.AddComponent<ZoneSystem>();
         string start = Game.instance != null && !string.IsNullOrEmpty(Game.instance.m_StartLocation) ? Game.instance.m_StartLocation : "StartTemple";
-        zones.m_locations.Add(new ZoneSystem.ZoneLocation { m_prefabName = start, m_iconAlways = true });
+        // The start location's prefab: a blank placeholder (no art).
+        var startPrefab = new GameObject(start);
+        startPrefab.SetActive(false);
+        zones.m_locations.Add(new ZoneSystem.ZoneLocation { m_prefabName = start, m_prefab = new SoftReferenceableAssets.SoftReference<GameObject>(startPrefab), m_iconAlways = true });
         zones.GenerateLocationsIfNeeded();
 
         PlayerPrefab = MakePlayerPrefab();
@@ -65,8 +68,16 @@ public static class WorldLoader
         var prefab = new GameObject("Player");
         prefab.SetActive(false);
         prefab.AddComponent<ZNetView>().m_persistent = true;
-        prefab.AddComponent<Player>();
+        Player body = prefab.AddComponent<Player>();
         prefab.AddComponent<VisEquipment>().m_isPlayer = true;
+        // The grave a dead player leaves: a networked chest with the game's TombStone on it.
+        var tombstone = new GameObject("Player_tombstone");
+        tombstone.SetActive(false);
+        tombstone.AddComponent<ZNetView>().m_persistent = true;
+        tombstone.AddComponent<Container>().m_name = "$piece_tombstone";
+        tombstone.AddComponent<TombStone>();
+        ZNetScene.instance?.m_prefabs.Add(tombstone);
+        body.m_tombstone = tombstone;
         prefab.AddComponent<ZSyncAnimation>();
         prefab.AddComponent<Skills>();
         return prefab;
