@@ -13,8 +13,12 @@ namespace VikingColonies.Tests
     /// <summary>One started world for the job runs (the stand-ins keep it in static singletons).</summary>
     public class StartedWorld
     {
+        private static bool s_started; // one world for every test class that uses it
+
         public StartedWorld()
         {
+            if (s_started) return;
+            s_started = true;
             System.IO.Directory.CreateDirectory(BepInEx.Paths.ConfigPath);
             System.IO.Directory.CreateDirectory(BepInEx.Paths.PluginPath);
             var go = new GameObject(VikingColonies.Plugin.PluginGuid);
