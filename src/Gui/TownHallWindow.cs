@@ -1003,12 +1003,15 @@ namespace VikingColonies.Gui
             Refresh();
         }
 
-        /// <summary>Tests: the People tab's button for the chosen settler (its Recall, the one
-        /// this window has for a settler's row).</summary>
+        /// <summary>Tests: Send away for the chosen settler, pressed as a player does: the first
+        /// press asks again, the second sends them away.</summary>
         internal void SendAwayForTest()
         {
-            RecallChosen();
+            _sendAwayAsked = !_sendAwayAsked;
+            if (!_sendAwayAsked) HallModule()?.RequestSendAway(_chosenId);
         }
+
+        private bool _sendAwayAsked;
 
         /// <summary>Tests: show the named settler ('first': the roster's first) on the People tab;
         /// false when nobody by that name is on the roster.</summary>
