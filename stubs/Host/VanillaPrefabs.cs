@@ -33,9 +33,11 @@ namespace Host
             foreach (var name in new[] { "ArrowWood", "BoltBone" })
                 Item(name, ItemDrop.ItemData.ItemType.Ammo, 100);
             Item("Club", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1);
-            Item("AxeFlint", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1).m_itemData.m_shared.m_toolTier = 1;
-            Item("AxeStone", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1);
-            Item("PickaxeAntler", ItemDrop.ItemData.ItemType.TwoHandedWeapon, 1);
+            var axeFlint = Item("AxeFlint", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1).m_itemData.m_shared;
+            axeFlint.m_toolTier = 1;
+            axeFlint.m_skillType = Skills.SkillType.Axes;
+            Item("AxeStone", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1).m_itemData.m_shared.m_skillType = Skills.SkillType.Axes;
+            Item("PickaxeAntler", ItemDrop.ItemData.ItemType.TwoHandedWeapon, 1).m_itemData.m_shared.m_skillType = Skills.SkillType.Pickaxes;
             Item("Bow", ItemDrop.ItemData.ItemType.Bow, 1);
             Item("CrossbowArbalest", ItemDrop.ItemData.ItemType.Bow, 1);
             Item("ShieldWood", ItemDrop.ItemData.ItemType.Shield, 1);
