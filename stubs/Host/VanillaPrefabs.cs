@@ -107,9 +107,18 @@ namespace Host
             oven.m_fuelItem = s_db.GetItemPrefab("Wood")?.GetComponent<ItemDrop>();
             BuildPiece("piece_table", "$piece_table", hammer, new Vector3(2f, 1f, 1f), Piece.PieceCategory.Furniture, ("Wood", 4));
 
-            // Plants the cultivator places.
-            BuildPiece("sapling_carrot", "$piece_sapling_carrot", cultivator, new Vector3(0.5f, 0.5f, 0.5f), Piece.PieceCategory.Misc, ("CarrotSeeds", 1))
+            // Plants the cultivator places, and what each grows into.
+            var carrot = Item("Carrot", ItemDrop.ItemData.ItemType.Consumable, 50);
+            carrot.m_itemData.m_shared.m_food = 10f;
+            var pickableCarrot = Networked("Pickable_Carrot", new Vector3(0.3f, 0.3f, 0.3f)).AddComponent<Pickable>();
+            pickableCarrot.m_itemPrefab = carrot.gameObject;
+            var carrotPlant = BuildPiece("sapling_carrot", "$piece_sapling_carrot", cultivator, new Vector3(0.5f, 0.5f, 0.5f), Piece.PieceCategory.Misc, ("CarrotSeeds", 1))
                 .gameObject.AddComponent<Plant>();
+            carrotPlant.m_name = "$piece_sapling_carrot";
+            carrotPlant.m_growTime = 4000f;
+            carrotPlant.m_growTimeMax = 5000f;
+            carrotPlant.m_needCultivatedGround = true;
+            carrotPlant.m_grownPrefabs = new[] { pickableCarrot.gameObject };
 
             // The wild: trees, logs and pickables.
             var logHalf = Networked("beech_log_half", new Vector3(0.5f, 0.5f, 2f));
