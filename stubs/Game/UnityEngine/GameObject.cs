@@ -237,9 +237,11 @@ namespace UnityEngine
             return list.ToArray();
         }
 
-        private static bool CollectInChildren<T>(Transform t, bool includeInactive, List<T> results, bool firstOnly)
+        // The object asked is searched even while it is itself switched off (a hidden button's face text is
+        // found); below it, switched-off children are skipped unless includeInactive.
+        private static bool CollectInChildren<T>(Transform t, bool includeInactive, List<T> results, bool firstOnly, bool root = true)
         {
-            if (!includeInactive && !t.gameObject.active) return false;
+            if (!includeInactive && !root && !t.gameObject.active) return false;
             foreach (var c in t.gameObject.components)
             {
                 if (c.destroyed || !(c is T found)) continue;
@@ -247,7 +249,7 @@ namespace UnityEngine
                 if (firstOnly) return true;
             }
             foreach (var child in t.children)
-                if (!child.gameObject.destroyed && CollectInChildren(child, includeInactive, results, firstOnly)) return true;
+                if (!child.gameObject.destroyed && CollectInChildren(child, includeInactive, results, firstOnly, false)) return true;
             return false;
         }
 
