@@ -47,7 +47,7 @@ namespace Host
             // The build tools and their piece tables.
             var hammer = Tool("Hammer");
             var cultivator = Tool("Cultivator");
-            Tool("Hoe");
+            var hoe = Tool("Hoe");
 
             // Stations and pieces the hammer builds.
             var workbench = BuildPiece("piece_workbench", "$piece_workbench", hammer, new Vector3(2f, 1f, 1f), Piece.PieceCategory.Crafting, ("Wood", 10));
@@ -142,9 +142,12 @@ namespace Host
             var effect = new GameObject("fx_GP_Activation");
             effect.transform.SetParent(s_container.transform, false);
             s_scene.m_nonNetViewPrefabs.Add(effect);
+
+            // The looks the mod's pieces are dressed from, and the ground tools' pieces.
+            VanillaLooks.AddTo(s_scene, s_db, hammer, cultivator, hoe);
         }
 
-        private static GameObject Networked(string name, Vector3 size)
+        internal static GameObject Networked(string name, Vector3 size)
         {
             var go = new GameObject(name);
             go.transform.SetParent(s_container.transform, false);
@@ -154,7 +157,7 @@ namespace Host
             return go;
         }
 
-        private static ItemDrop Item(string name, ItemDrop.ItemData.ItemType type, int maxStack)
+        internal static ItemDrop Item(string name, ItemDrop.ItemData.ItemType type, int maxStack)
         {
             var go = Networked(name, new Vector3(0.3f, 0.3f, 0.3f));
             var drop = go.AddComponent<ItemDrop>();
@@ -177,7 +180,7 @@ namespace Host
             return pieces;
         }
 
-        private static Piece BuildPiece(string name, string displayName, PieceTable table, Vector3 size, Piece.PieceCategory category,
+        internal static Piece BuildPiece(string name, string displayName, PieceTable table, Vector3 size, Piece.PieceCategory category,
             params (string item, int amount)[] costs)
         {
             var go = Networked(name, size);
