@@ -7,7 +7,8 @@ using Xunit;
 
 namespace VikingColonies.Tests
 {
-    public class FoundingTests : IClassFixture<StartedWorld>
+    [Collection("World")]
+    public class FoundingTests
     {
         private readonly StartedWorld _world;
 

@@ -53,6 +53,11 @@ namespace VikingColonies.Tests
         [Fact]
         public void DayAndNightFollowTheGameTime()
         {
+            // The world's own singletons (when a world is loaded) come back after this test's.
+            ZNet wasNet = ZNet.instance;
+            EnvMan wasEnv = EnvMan.instance;
+            ZRoutedRpc wasRpc = ZRoutedRpc.instance;
+            ZDOMan wasZdos = ZDOMan.instance;
             var root = new GameObject("world");
             ZNet net = root.AddComponent<ZNet>();
             EnvMan env = root.AddComponent<EnvMan>();
@@ -73,17 +78,26 @@ namespace VikingColonies.Tests
             {
                 Object.DestroyImmediate(env);
                 Object.DestroyImmediate(net);
+                Object.DestroyImmediate(root);
+                ZNet.instance = wasNet;
+                EnvMan.instance = wasEnv;
+                ZRoutedRpc.instance = wasRpc;
+                ZDOMan.instance = wasZdos;
             }
         }
 
         [Fact]
         public void BrainWalksItsCharacterStraightToThePointAtItsSpeed()
         {
+            // Away from the started world's buildings (when a world is loaded), on its ground.
+            var start = new Vector3(-400f, 0f, 0f);
+            start.y = ZoneSystem.instance != null ? ZoneSystem.instance.GetGroundHeight(start) : 0f;
             var go = new GameObject("walker");
+            go.transform.position = start;
             var body = go.AddComponent<Character>();
             body.m_speed = 4f;
             var brain = go.AddComponent<BaseAI>();
-            var target = new Vector3(0f, 0f, 20f);
+            var target = start + new Vector3(0f, 0f, 20f);
 
             // 20 m at 4 m/s: on the way after 3 s, there after 6 s.
             bool there = false;
@@ -94,7 +108,7 @@ namespace VikingColonies.Tests
             }
             Assert.False(there);
             Assert.InRange(go.transform.position.z, 11f, 13f);
-            Assert.Equal(0f, go.transform.position.x, 3);
+            Assert.Equal(start.x, go.transform.position.x, 3);
             for (float t = 0f; t < 3f && !there; t += HostLoop.FrameStep)
             {
                 there = brain.MoveTo(HostLoop.FrameStep, target, 0.5f, false);

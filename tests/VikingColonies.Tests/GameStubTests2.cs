@@ -57,6 +57,11 @@ namespace VikingColonies.Tests
         [Fact]
         public void RoutedCallReachesTheObjectsHandler()
         {
+            // The world's own singletons (when a world is loaded) come back after this test's.
+            ZNet wasNet = ZNet.instance;
+            ZNetScene wasScene = ZNetScene.instance;
+            ZRoutedRpc wasRpc = ZRoutedRpc.instance;
+            ZDOMan wasZdos = ZDOMan.instance;
             var root = new GameObject("net");
             root.AddComponent<ZNet>();
             root.AddComponent<ZNetScene>();
@@ -75,6 +80,10 @@ namespace VikingColonies.Tests
             Assert.Equal(ZNet.GetUID(), from);
             Object.DestroyImmediate(thing);
             Object.DestroyImmediate(root);
+            ZNet.instance = wasNet;
+            ZNetScene.instance = wasScene;
+            ZRoutedRpc.instance = wasRpc;
+            ZDOMan.instance = wasZdos;
         }
     }
 }

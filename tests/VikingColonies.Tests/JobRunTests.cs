@@ -37,7 +37,17 @@ namespace VikingColonies.Tests
         }
     }
 
-    public class JobRunTests : IClassFixture<StartedWorld>
+    /// <summary>
+    /// The tests that run in the started plug-in's world: one collection, so the world starts once and these tests
+    /// never run between tests that put their own singletons in its place.
+    /// </summary>
+    [CollectionDefinition("World")]
+    public class WorldCollection : ICollectionFixture<StartedWorld>
+    {
+    }
+
+    [Collection("World")]
+    public class JobRunTests
     {
         private readonly StartedWorld _world;
 
@@ -47,7 +57,8 @@ namespace VikingColonies.Tests
         public void BuildingATownHallFoundsTheColonyAndABuilderTakesTheBuildersHut()
         {
             _world.Run("vc_place townhall 0 0 30", 12f);
-            var hall = UnityEngine.Object.FindObjectsByType<TownHallModule>(FindObjectsSortMode.None).FirstOrDefault();
+            var hall = UnityEngine.Object.FindObjectsByType<TownHallModule>(FindObjectsSortMode.None)
+                .FirstOrDefault(h => Mathf.Abs(h.transform.position.x) < 100f);
             Assert.NotNull(hall);
             var colony = hall.GetComponent<ColonyBuilding>().ColonyId;
             Assert.True(Citizen.All.Count(c => c != null && c.Record.ColonyId == colony) >= 3, "first settlers arrived");

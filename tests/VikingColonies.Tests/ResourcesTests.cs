@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Reflection.Metadata;
 using System.Reflection.Metadata.Ecma335;
 using System.Reflection.PortableExecutable;
@@ -80,9 +81,24 @@ namespace VikingColonies.Tests
         [Fact]
         public void MissingArtIsABlankOfTheNameAsked()
         {
-            Assert.NotNull(ModAssets.Bundle);
-            Assert.Equal("scarecrow", ModAssets.Prefab("scarecrow").name);
-            Assert.NotNull(ModAssets.Icon("scarecrow"));
+            // A started plug-in releases the bundle once its pieces are swapped; the bundle is read anew here,
+            // and left as it was found.
+            var tried = typeof(ModAssets).GetField("s_tried", BindingFlags.NonPublic | BindingFlags.Static);
+            var bundle = typeof(ModAssets).GetField("s_bundle", BindingFlags.NonPublic | BindingFlags.Static);
+            object wasTried = tried.GetValue(null), wasBundle = bundle.GetValue(null);
+            tried.SetValue(null, false);
+            try
+            {
+                Assert.NotNull(ModAssets.Bundle);
+                Assert.Equal("scarecrow", ModAssets.Prefab("scarecrow").name);
+                Assert.NotNull(ModAssets.Icon("scarecrow"));
+            }
+            finally
+            {
+                if (bundle.GetValue(null) != wasBundle) ModAssets.Release();
+                tried.SetValue(null, wasTried);
+                bundle.SetValue(null, wasBundle);
+            }
         }
     }
 }

@@ -8,25 +8,28 @@ using Xunit;
 
 namespace VikingColonies.Tests
 {
+    [Collection("World")]
     public class WindowWordsTests
     {
-        // The plug-in started as the host starts it, a Town Hall placed in a test world, and its
+        public WindowWordsTests(StartedWorld world)
+        {
+        }
+
+        // The plug-in started as the host starts it (the started world), a Town Hall placed in it, and its
         // window opened as the mod opens it: every text it shows is English (no "$vc_" key, no
         // "[vc_" unknown key, no unfilled "{0}").
         [Fact]
         public void TownHallWindowShowsEnglishWords()
         {
-            Directory.CreateDirectory(Paths.ConfigPath);
-            var go = new GameObject(Plugin.PluginGuid);
+            // Placed away from the other tests' colonies in the started world, the player walked up to it.
+            Transform player = Player.m_localPlayer.transform;
+            Vector3 was = player.position;
             try
             {
-                go.AddComponent<Plugin>();
-                Host.GameStart.LoadWorld("VCTestFlat");
-                HostLoop.Run(2 * HostLoop.FrameStep);
-
-                Assert.True(CommandManager.Instance.TryRun("vc_place townhall"));
+                Assert.True(CommandManager.Instance.TryRun("vc_place townhall 0 -200 30"));
                 HostLoop.Frame();
-                var hall = ColonyBuilding.All.First(b => b != null && b.IsTownHall);
+                var hall = ColonyBuilding.All.First(b => b != null && b.IsTownHall && b.transform.position.x < -100f);
+                player.position = hall.transform.position + new Vector3(0f, 0f, -8f);
                 Gui.Windows.TownHall.Open(hall);
                 HostLoop.Frame();
 
@@ -39,7 +42,7 @@ namespace VikingColonies.Tests
             finally
             {
                 Gui.Windows.TownHall.Close();
-                UnityEngine.Object.DestroyImmediate(go);
+                player.position = was;
             }
         }
     }
