@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using BepInEx;
 using Jotunn.Managers;
 using UnityEngine;
@@ -38,8 +39,14 @@ namespace VikingColonies.Tests
             }
             finally
             {
-                Gui.Windows.TownHall.Close();
+                Gui.Windows.TownHall.Forget();
                 UnityEngine.Object.DestroyImmediate(go);
+                // The world goes too, so the tests after this one start from nothing.
+                foreach (var left in UnityEngine.Object.FindObjectsOfType<GameObject>(true))
+                    if (left && left.transform.parent == null) UnityEngine.Object.DestroyImmediate(left);
+                WorldLoader.Unload();
+                // Registering the pieces let go of the mod's art bundle for good; it may load again.
+                typeof(Visuals.ModAssets).GetField("s_tried", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
             }
         }
     }
