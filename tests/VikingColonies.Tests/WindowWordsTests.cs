@@ -1,36 +1,26 @@
-using System.IO;
 using System.Linq;
-using System.Reflection;
-using BepInEx;
-using Jotunn.Managers;
-using UnityEngine;
 using VikingColonies.Buildings;
 using Xunit;
 
 namespace VikingColonies.Tests
 {
-    public class WindowWordsTests
+    public class WindowWordsTests : IClassFixture<StartedWorld>
     {
-        // The plug-in started as the host starts it, a Town Hall placed in a test world, and its
+        private readonly StartedWorld _world;
+
+        public WindowWordsTests(StartedWorld world) => _world = world;
+
+        // The plug-in started as the host starts it, a Town Hall placed in the test world, and its
         // window opened as the mod opens it: every text it shows is English (no "$vc_" key, no
         // "[vc_" unknown key, no unfilled "{0}").
         [Fact]
         public void TownHallWindowShowsEnglishWords()
         {
-            Directory.CreateDirectory(Paths.ConfigPath);
-            var go = new GameObject(Plugin.PluginGuid);
+            _world.Run("vc_place townhall 0 -60 0", 1f);
+            var hall = ColonyBuilding.All.First(b => b != null && b.IsTownHall);
             try
             {
-                go.AddComponent<Plugin>();
-                Host.GameStart.LoadWorld("VCTestFlat");
-                HostLoop.Run(2 * HostLoop.FrameStep);
-
-                Assert.True(CommandManager.Instance.TryRun("vc_place townhall"));
-                HostLoop.Frame();
-                var hall = ColonyBuilding.All.First(b => b != null && b.IsTownHall);
                 Gui.Windows.TownHall.Open(hall);
-                HostLoop.Frame();
-
                 string shown = Gui.Windows.TownHall.TextForTest();
                 Assert.Contains("Chieftain's Camp", shown);
                 Assert.DoesNotContain("$vc_", shown);
@@ -39,14 +29,7 @@ namespace VikingColonies.Tests
             }
             finally
             {
-                Gui.Windows.TownHall.Forget();
-                UnityEngine.Object.DestroyImmediate(go);
-                // The world goes too, so the tests after this one start from nothing.
-                foreach (var left in UnityEngine.Object.FindObjectsOfType<GameObject>(true))
-                    if (left && left.transform.parent == null) UnityEngine.Object.DestroyImmediate(left);
-                WorldLoader.Unload();
-                // Registering the pieces let go of the mod's art bundle for good; it may load again.
-                typeof(Visuals.ModAssets).GetField("s_tried", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
+                Gui.Windows.TownHall.Close();
             }
         }
     }
