@@ -106,9 +106,9 @@ namespace VikingColonies.Citizens
         {
             if (item == null || item.m_shared == null) return GearKind.None;
             var shared = item.m_shared;
-            // The checks run in this order, so a tool with the woodcutting skill is an axe
+            // The checks run in this order, so a tool with the axe skill is an axe
             // whatever build pieces it carries, and the cultivator name is consulted last.
-            if (shared.m_skillType == Skills.SkillType.WoodCutting) return GearKind.Axe;
+            if (shared.m_skillType == Skills.SkillType.Axes) return GearKind.Axe;
             if (shared.m_skillType == Skills.SkillType.Pickaxes) return GearKind.Pickaxe;
             // What makes a hoe is its build pieces, not a prefab name.
             if (GroundShaper.IsGroundTable(shared.m_buildPieces)) return GearKind.Hoe;

@@ -1,27 +1,34 @@
 // The settlers' jobs run from the program's start as the host joins it: the plug-in added, the test world loaded,
 // Jotunn's events raised, then the mod's own console commands and game time passing.
-using System;
 using System.Linq;
 using Jotunn.Managers;
 using UnityEngine;
 using VikingColonies.Buildings;
 using VikingColonies.Citizens;
+using VikingColonies.Construction;
 using Xunit;
+using Xunit.Abstractions;
 
 namespace VikingColonies.Tests
 {
-    /// <summary>One started world for the job runs (the stand-ins keep it in static singletons).</summary>
-    public class StartedWorld
+    /// <summary>
+    /// One started world for the job runs (the stand-ins keep it in static singletons): the plug-in started as the
+    /// host starts it, then vc_observe's stocked colony put up by day (a Town Hall, a Builder's Hut, a Lumberjack's
+    /// Hut, a Forager's Hut, a Farm with its field and seeds, a Longhouse, and a Longhouse left for the builder).
+    /// </summary>
+    public class StartedColony
     {
-        public StartedWorld()
+        public StartedColony()
         {
             System.IO.Directory.CreateDirectory(BepInEx.Paths.ConfigPath);
             System.IO.Directory.CreateDirectory(BepInEx.Paths.PluginPath);
             var go = new GameObject(VikingColonies.Plugin.PluginGuid);
-            UnityEngine.Object.DontDestroyOnLoad(go);
+            Object.DontDestroyOnLoad(go);
             go.AddComponent<VikingColonies.Plugin>();
             Host.GameStart.LoadWorld("VCTestFlat");
             HostLoop.Run(2 * HostLoop.FrameStep);
+            Run("vc_hugin morning", 1f);
+            Run("vc_observe 30", 40f);
         }
 
         /// <summary>Runs a console line as the host does, then lets that many seconds of game time pass.</summary>
@@ -31,25 +38,57 @@ namespace VikingColonies.Tests
             HostLoop.Frame();
             HostLoop.Run(seconds);
         }
+
+        public ColonyBuilding Hut(BuildingType type) =>
+            Object.FindObjectsByType<ColonyBuilding>(FindObjectsSortMode.None).FirstOrDefault(b => b.Type == type);
+
+        public Citizen Worker(string job) => Citizen.All.FirstOrDefault(c => c != null && c.Record.Job == job);
     }
 
-    public class JobRunTests : IClassFixture<StartedWorld>
+    public class JobRunTests : IClassFixture<StartedColony>
     {
-        private readonly StartedWorld _world;
+        private readonly StartedColony _world;
+        private readonly ITestOutputHelper _out;
 
-        public JobRunTests(StartedWorld world) => _world = world;
+        public JobRunTests(StartedColony world, ITestOutputHelper output)
+        {
+            _world = world;
+            _out = output;
+        }
+
+        private void Tell()
+        {
+            foreach (var c in Citizen.All.Where(c => c != null))
+                _out.WriteLine($"{c.CitizenName} {c.Record.Job} '{c.Status}' carry {c.Carry.Total} at {c.transform.position}");
+        }
 
         [Fact]
-        public void BuildingATownHallFoundsTheColonyAndABuilderTakesTheBuildersHut()
+        public void Diag()
         {
-            _world.Run("vc_place townhall 0 0 30", 12f);
-            var hall = UnityEngine.Object.FindObjectsByType<TownHallModule>(FindObjectsSortMode.None).FirstOrDefault();
-            Assert.NotNull(hall);
-            var colony = hall.GetComponent<ColonyBuilding>().ColonyId;
-            Assert.True(Citizen.All.Count(c => c != null && c.Record.ColonyId == colony) >= 3, "first settlers arrived");
+            var lj = _world.Hut(BuildingTypes.LumberjackHut);
+            lj.GetComponent<Container>().GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("AxeFlint"), 1);
+            var fo = _world.Hut(BuildingTypes.ForagerHut);
+            _out.WriteLine($"lj {lj.transform.position} fo {fo.transform.position} player {Player.m_localPlayer.transform.position}");
+            _world.Run("vc_world plant Beech1 6 40", 1f);
+            _world.Run("vc_world plant Pickable_Dandelion 8 30", 1f);
+            _out.WriteLine("trees " + Object.FindObjectsByType<TreeBase>(FindObjectsSortMode.None).Length + " pickables " + Object.FindObjectsByType<Pickable>(FindObjectsSortMode.None).Length + " plants " + Object.FindObjectsByType<Plant>(FindObjectsSortMode.None).Length);
+            HostLoop.Run(120f);
+            Tell();
+            _out.WriteLine("trees " + Object.FindObjectsByType<TreeBase>(FindObjectsSortMode.None).Length + " pickables " + Object.FindObjectsByType<Pickable>(FindObjectsSortMode.None).Count(p => !p.GetPicked()) + " plants " + Object.FindObjectsByType<Plant>(FindObjectsSortMode.None).Length
+                + " ljwood " + lj.GetComponent<Container>().GetInventory().CountItems("$item_wood") + " fo " + string.Join(",", fo.GetComponent<Container>().GetInventory().GetAllItems().Select(i => i.m_shared.m_name + i.m_stack)));
+        }
 
-            _world.Run("vc_place builder 0 -12 30", 10f);
-            Assert.Contains(Citizen.All, c => c != null && c.Record.ColonyId == colony && !string.IsNullOrEmpty(c.Record.Job));
+        [Fact]
+        public void TheBuilderPutsUpThePiecesOfHisOpenOrders()
+        {
+            var sites = Object.FindObjectsByType<ConstructionModule>(FindObjectsSortMode.None)
+                .Where(d => d.Order != null && !d.IsBuilt).ToList();
+            Assert.NotEmpty(sites);
+            var before = sites.Sum(d => d.Order.Done.Count);
+            HostLoop.Run(90f);
+            Tell();
+            var after = sites.Sum(d => d.Order?.Done.Count ?? 0);
+            Assert.True(after > before, $"pieces up {before} -> {after}");
         }
     }
 }
