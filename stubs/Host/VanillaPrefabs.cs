@@ -36,8 +36,13 @@ namespace Host
             var axeFlint = Item("AxeFlint", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1).m_itemData.m_shared;
             axeFlint.m_toolTier = 1;
             axeFlint.m_skillType = Skills.SkillType.Axes;
-            Item("AxeStone", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1).m_itemData.m_shared.m_skillType = Skills.SkillType.Axes;
-            Item("PickaxeAntler", ItemDrop.ItemData.ItemType.TwoHandedWeapon, 1).m_itemData.m_shared.m_skillType = Skills.SkillType.Pickaxes;
+            axeFlint.m_damages.m_chop = 30f;
+            var axeStone = Item("AxeStone", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1).m_itemData.m_shared;
+            axeStone.m_skillType = Skills.SkillType.Axes;
+            axeStone.m_damages.m_chop = 20f;
+            var pickaxe = Item("PickaxeAntler", ItemDrop.ItemData.ItemType.TwoHandedWeapon, 1).m_itemData.m_shared;
+            pickaxe.m_skillType = Skills.SkillType.Pickaxes;
+            pickaxe.m_damages.m_pickaxe = 30f;
             Item("Bow", ItemDrop.ItemData.ItemType.Bow, 1);
             Item("CrossbowArbalest", ItemDrop.ItemData.ItemType.Bow, 1);
             Item("ShieldWood", ItemDrop.ItemData.ItemType.Shield, 1);

@@ -63,19 +63,18 @@ namespace VikingColonies.Tests
         }
 
         [Fact]
-        public void Diag()
+        public void TheLumberjackFellsTheTreesAndBringsTheirWoodToHisHut()
         {
-            var lj = _world.Hut(BuildingTypes.LumberjackHut);
-            lj.GetComponent<Container>().GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("AxeFlint"), 1);
-            var fo = _world.Hut(BuildingTypes.ForagerHut);
-            _out.WriteLine($"lj {lj.transform.position} fo {fo.transform.position} player {Player.m_localPlayer.transform.position}");
+            var hut = _world.Hut(BuildingTypes.LumberjackHut);
+            var chest = hut.GetComponent<Container>().GetInventory();
+            chest.AddItem(ObjectDB.instance.GetItemPrefab("AxeFlint"), 1);
             _world.Run("vc_world plant Beech1 6 40", 1f);
-            _world.Run("vc_world plant Pickable_Dandelion 8 30", 1f);
-            _out.WriteLine("trees " + Object.FindObjectsByType<TreeBase>(FindObjectsSortMode.None).Length + " pickables " + Object.FindObjectsByType<Pickable>(FindObjectsSortMode.None).Length + " plants " + Object.FindObjectsByType<Plant>(FindObjectsSortMode.None).Length);
+            var trees = Object.FindObjectsByType<TreeBase>(FindObjectsSortMode.None).Length;
+            var wood = chest.CountItems("$item_wood");
             HostLoop.Run(120f);
             Tell();
-            _out.WriteLine("trees " + Object.FindObjectsByType<TreeBase>(FindObjectsSortMode.None).Length + " pickables " + Object.FindObjectsByType<Pickable>(FindObjectsSortMode.None).Count(p => !p.GetPicked()) + " plants " + Object.FindObjectsByType<Plant>(FindObjectsSortMode.None).Length
-                + " ljwood " + lj.GetComponent<Container>().GetInventory().CountItems("$item_wood") + " fo " + string.Join(",", fo.GetComponent<Container>().GetInventory().GetAllItems().Select(i => i.m_shared.m_name + i.m_stack)));
+            Assert.True(Object.FindObjectsByType<TreeBase>(FindObjectsSortMode.None).Length < trees, "a tree felled");
+            Assert.True(chest.CountItems("$item_wood") > wood, "wood in the hut's chest");
         }
 
         [Fact]
