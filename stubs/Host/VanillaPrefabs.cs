@@ -27,7 +27,7 @@ namespace Host
             foreach (var name in new[] { "Wood", "Stone", "Resin", "Flint", "LeatherScraps", "Iron", "Bronze", "BeechSeeds", "CarrotSeeds" })
                 Item(name, ItemDrop.ItemData.ItemType.Material, 50);
             foreach (var name in new[] { "CookedMeat", "RawMeat", "Raspberry", "Mushroom" })
-                Item(name, ItemDrop.ItemData.ItemType.Consumable, 20);
+                Item(name, ItemDrop.ItemData.ItemType.Consumable, 20).m_itemData.m_shared.m_food = 10f;
             foreach (var name in new[] { "TrophyEikthyr", "TrophyBonemass", "TrophyBoar" })
                 Item(name, ItemDrop.ItemData.ItemType.Trophy, 20);
             foreach (var name in new[] { "ArrowWood", "BoltBone" })

@@ -78,6 +78,31 @@ namespace VikingColonies.Tests
         }
 
         [Fact]
+        public void TheForagerPicksTheWildBushesIntoHerHutsChest()
+        {
+            var chest = _world.Hut(BuildingTypes.ForagerHut).GetComponent<Container>().GetInventory();
+            _world.Run("vc_world plant Pickable_Dandelion 8 30", 1f);
+            var picked = chest.CountItems("$item_raspberry");
+            HostLoop.Run(90f);
+            Tell();
+            Assert.True(chest.CountItems("$item_raspberry") > picked, "what was picked is in the hut's chest");
+        }
+
+        [Fact]
+        public void Diag()
+        {
+            var hut = _world.Hut(BuildingTypes.Farm);
+            var chest = hut.GetComponent<Container>().GetInventory();
+            HostLoop.Run(60f);
+            _out.WriteLine("plants " + Object.FindObjectsByType<Plant>(FindObjectsSortMode.None).Length + " farm " + string.Join(",", chest.GetAllItems().Select(i => i.m_shared.m_name + i.m_stack)));
+            _world.Run("vc_world grow 60", 1f);
+            HostLoop.Run(60f);
+            Tell();
+            _out.WriteLine("plants " + Object.FindObjectsByType<Plant>(FindObjectsSortMode.None).Length + " carrots " + Object.FindObjectsByType<Pickable>(FindObjectsSortMode.None).Count(p => p.name.StartsWith("Pickable_Carrot") && !p.GetPicked())
+                + " farm " + string.Join(",", chest.GetAllItems().Select(i => i.m_shared.m_name + i.m_stack)));
+        }
+
+        [Fact]
         public void TheBuilderPutsUpThePiecesOfHisOpenOrders()
         {
             var sites = Object.FindObjectsByType<ConstructionModule>(FindObjectsSortMode.None)
