@@ -32,7 +32,7 @@ namespace Host
                 Item(name, ItemDrop.ItemData.ItemType.Trophy, 20);
             foreach (var name in new[] { "ArrowWood", "BoltBone" })
                 Item(name, ItemDrop.ItemData.ItemType.Ammo, 100);
-            Item("Club", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1);
+            Item("Club", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1).m_itemData.m_shared.m_damages.m_blunt = 12f;
             var axeFlint = Item("AxeFlint", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1).m_itemData.m_shared;
             axeFlint.m_toolTier = 1;
             axeFlint.m_skillType = Skills.SkillType.Axes;
@@ -138,6 +138,14 @@ namespace Host
             // Creatures and the player's body.
             Creature("Greydwarf", "$enemy_greydwarf", Character.Faction.ForestMonsters, 40f);
             Creature("Boar", "$enemy_boar", Character.Faction.AnimalsVeg, 10f);
+            Creature("Greyling", "$enemy_greyling", Character.Faction.ForestMonsters, 20f);
+            // The deer has an animal's brain, not a monster's.
+            Creature("Deer", "$enemy_deer", Character.Faction.AnimalsVeg, 10f);
+            var deer = s_scene.m_prefabs.Find(p => p.name == "Deer");
+            Object.DestroyImmediate(deer.GetComponent<MonsterAI>());
+            deer.AddComponent<AnimalAI>();
+            // The boar is an animal players can tame.
+            s_scene.m_prefabs.Find(p => p.name == "Boar").AddComponent<Tameable>();
             var player = Networked("Player", Vector3.zero);
             player.layer = LayerMask.NameToLayer("character");
             player.AddComponent<CapsuleCollider>();

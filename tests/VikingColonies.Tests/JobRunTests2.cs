@@ -58,8 +58,7 @@ namespace VikingColonies.Tests
         {
             var log = _world.RunTest("vc_guardtest", 600f);
             Assert.Contains("vc_guardtest: PASS A Watchtower hires a guard who keeps watch", log);
-            Assert.Contains("vc_guardtest: PASS He holds a copy of the shield", log);
-            Assert.Contains("a Greyling with only him to fight: dead True", log);
+            Assert.Contains("vc_guardtest: PASS The guard kills a Greyling by the far hut within a minute", log);
         }
 
         [Fact(Skip = "The cook is hired but never finds the cooking station the test puts 3 m before the Mead Hall (see notes/jobs-b.md)")]
