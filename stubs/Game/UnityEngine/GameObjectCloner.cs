@@ -101,6 +101,11 @@ namespace UnityEngine
                 f.SetValue(copy, CopyValue(f.GetValue(original), map));
         }
 
+        private static readonly MethodInfo MemberwiseCopy = typeof(object).GetMethod("MemberwiseClone", BindingFlags.NonPublic | BindingFlags.Instance);
+
+        private static bool IsSerializedClass(Type type) =>
+            type != null && type.IsClass && !typeof(Object).IsAssignableFrom(type) && type.IsDefined(typeof(SerializableAttribute), false);
+
         private static object CopyValue(object value, Dictionary<Object, Object> map)
         {
             switch (value)
@@ -114,19 +119,27 @@ namespace UnityEngine
                 case Array array:
                 {
                     var copy = (Array)array.Clone();
-                    if (typeof(Object).IsAssignableFrom(array.GetType().GetElementType()))
+                    if (typeof(Object).IsAssignableFrom(array.GetType().GetElementType()) || IsSerializedClass(array.GetType().GetElementType()))
                         for (var i = 0; i < copy.Length; i++) copy.SetValue(CopyValue(copy.GetValue(i), map), i);
                     return copy;
                 }
             }
             var type = value.GetType();
+            // A [Serializable] class held in a field is the engine's own copy in the clone, not shared with the original.
+            if (IsSerializedClass(type))
+            {
+                var copy = MemberwiseCopy.Invoke(value, null);
+                foreach (var f in type.GetFields(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance))
+                    if (!f.IsInitOnly) f.SetValue(copy, CopyValue(f.GetValue(value), map));
+                return copy;
+            }
             if (!type.IsGenericType) return value;
             var definition = type.GetGenericTypeDefinition();
             if (definition == typeof(List<>))
             {
                 var source = (IList)value;
                 var copy = (IList)Activator.CreateInstance(type, source.Count);
-                foreach (var item in source) copy.Add(item is Object o ? CopyValue(o, map) : item);
+                foreach (var item in source) copy.Add(CopyValue(item, map));
                 return copy;
             }
             if (definition == typeof(Dictionary<,>) || definition == typeof(HashSet<>))
