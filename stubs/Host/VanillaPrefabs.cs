@@ -27,17 +27,22 @@ namespace Host
             foreach (var name in new[] { "Wood", "Stone", "Resin", "Flint", "LeatherScraps", "Iron", "Bronze", "BeechSeeds", "CarrotSeeds" })
                 Item(name, ItemDrop.ItemData.ItemType.Material, 50);
             foreach (var name in new[] { "CookedMeat", "RawMeat", "Raspberry", "Mushroom" })
-                Item(name, ItemDrop.ItemData.ItemType.Consumable, 20);
+                Item(name, ItemDrop.ItemData.ItemType.Consumable, 20).m_itemData.m_shared.m_food = 10f;
             foreach (var name in new[] { "TrophyEikthyr", "TrophyBonemass", "TrophyBoar" })
                 Item(name, ItemDrop.ItemData.ItemType.Trophy, 20);
             foreach (var name in new[] { "ArrowWood", "BoltBone" })
                 Item(name, ItemDrop.ItemData.ItemType.Ammo, 100);
-            Item("Club", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1);
+            Item("Club", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1).m_itemData.m_shared.m_damages.m_blunt = 12f;
             var axeFlint = Item("AxeFlint", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1).m_itemData.m_shared;
             axeFlint.m_toolTier = 1;
             axeFlint.m_skillType = Skills.SkillType.Axes;
-            Item("AxeStone", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1).m_itemData.m_shared.m_skillType = Skills.SkillType.Axes;
-            Item("PickaxeAntler", ItemDrop.ItemData.ItemType.TwoHandedWeapon, 1).m_itemData.m_shared.m_skillType = Skills.SkillType.Pickaxes;
+            axeFlint.m_damages.m_chop = 30f;
+            var axeStone = Item("AxeStone", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1).m_itemData.m_shared;
+            axeStone.m_skillType = Skills.SkillType.Axes;
+            axeStone.m_damages.m_chop = 20f;
+            var pickaxe = Item("PickaxeAntler", ItemDrop.ItemData.ItemType.TwoHandedWeapon, 1).m_itemData.m_shared;
+            pickaxe.m_skillType = Skills.SkillType.Pickaxes;
+            pickaxe.m_damages.m_pickaxe = 30f;
             Item("Bow", ItemDrop.ItemData.ItemType.Bow, 1);
             Item("CrossbowArbalest", ItemDrop.ItemData.ItemType.Bow, 1);
             Item("ShieldWood", ItemDrop.ItemData.ItemType.Shield, 1);
@@ -138,6 +143,14 @@ namespace Host
             // Creatures and the player's body.
             Creature("Greydwarf", "$enemy_greydwarf", Character.Faction.ForestMonsters, 40f);
             Creature("Boar", "$enemy_boar", Character.Faction.AnimalsVeg, 10f);
+            Creature("Greyling", "$enemy_greyling", Character.Faction.ForestMonsters, 20f);
+            // The deer has an animal's brain, not a monster's.
+            Creature("Deer", "$enemy_deer", Character.Faction.AnimalsVeg, 10f);
+            var deer = s_scene.m_prefabs.Find(p => p.name == "Deer");
+            Object.DestroyImmediate(deer.GetComponent<MonsterAI>());
+            deer.AddComponent<AnimalAI>();
+            // The boar is an animal players can tame.
+            s_scene.m_prefabs.Find(p => p.name == "Boar").AddComponent<Tameable>();
             var player = Networked("Player", Vector3.zero);
             player.layer = LayerMask.NameToLayer("character");
             player.AddComponent<CapsuleCollider>();
