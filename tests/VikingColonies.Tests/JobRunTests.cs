@@ -60,15 +60,18 @@ namespace VikingColonies.Tests
         public StartedColony()
         {
             // Put up away from the other tests' colonies: vc_observe builds around the player.
-            var spot = new Vector3(-400f, 0f, -400f);
-            spot.y = ZoneSystem.instance.GetGroundHeight(spot);
-            Player.m_localPlayer.transform.position = spot;
+            Spot = new Vector3(-400f, 0f, -400f);
+            Spot.y = ZoneSystem.instance.GetGroundHeight(Spot);
+            Player.m_localPlayer.transform.position = Spot;
             _before = new System.Collections.Generic.HashSet<Object>(
                 Object.FindObjectsByType<ColonyBuilding>(FindObjectsSortMode.None).Cast<Object>()
                     .Concat(Object.FindObjectsByType<ConstructionModule>(FindObjectsSortMode.None)));
             Run("vc_hugin morning", 1f);
             Run("vc_observe 30", 40f);
         }
+
+        /// <summary>Where the player stood to put the colony up (the job runs plant around the player).</summary>
+        public readonly Vector3 Spot;
 
         /// <summary>True for what this colony's start put up.</summary>
         public bool Ours(Object thing) => thing != null && !_before.Contains(thing);
@@ -89,6 +92,8 @@ namespace VikingColonies.Tests
         {
             _world = world;
             _out = output;
+            // Back at the colony, wherever other tests of the started world took the player.
+            Player.m_localPlayer.transform.position = world.Spot;
         }
 
         private void Tell()
