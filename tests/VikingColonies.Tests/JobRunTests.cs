@@ -92,8 +92,10 @@ namespace VikingColonies.Tests
         {
             _world = world;
             _out = output;
-            // Back at the colony, wherever other tests of the started world took the player.
+            // Back at the colony, wherever other tests of the started world took the player, in the morning
+            // whatever time the job runs before left it at.
             Player.m_localPlayer.transform.position = world.Spot;
+            world.Run("vc_hugin morning", 1f);
         }
 
         private void Tell()
