@@ -54,7 +54,18 @@ namespace Host
             // The build tools and their piece tables.
             var hammer = Tool("Hammer");
             var cultivator = Tool("Cultivator");
-            Tool("Hoe");
+            var hoe = Tool("Hoe");
+
+            // The ground tools' operations: the cultivator's cultivate and replant-grass, the hoe's level and raise.
+            GroundOp("cultivate_v2", "$piece_cultivate", cultivator).m_paintType = TerrainModifier.PaintType.Cultivate;
+            GroundOp("replant_v2", "$piece_replant", cultivator).m_paintType = TerrainModifier.PaintType.Reset;
+            var level = GroundOp("mud_road_v2", "$piece_mud_road", hoe);
+            level.m_level = true;
+            level.m_paintType = TerrainModifier.PaintType.Dirt;
+            var raise = GroundOp("raise_v2", "$piece_raise", hoe, ("Stone", 2));
+            raise.m_raise = true;
+            raise.m_raiseDelta = 0.5f;
+            raise.m_paintType = TerrainModifier.PaintType.Dirt;
 
             // Stations and pieces the hammer builds.
             var workbench = BuildPiece("piece_workbench", "$piece_workbench", hammer, new Vector3(2f, 1f, 1f), Piece.PieceCategory.Crafting, ("Wood", 10));
@@ -211,6 +222,26 @@ namespace Host
             go.AddComponent<WearNTear>();
             table.m_pieces.Add(go);
             return piece;
+        }
+
+        /// <summary>A ground tool's operation: a piece (no network view) whose TerrainOp shapes or paints where it is put.</summary>
+        private static TerrainOp.Settings GroundOp(string name, string displayName, PieceTable table, params (string item, int amount)[] costs)
+        {
+            var go = new GameObject(name);
+            go.transform.SetParent(s_container.transform, false);
+            var piece = go.AddComponent<Piece>();
+            piece.m_name = displayName;
+            var resources = new List<Piece.Requirement>();
+            foreach (var (item, amount) in costs)
+            {
+                var drop = s_db.GetItemPrefab(item)?.GetComponent<ItemDrop>();
+                if (drop != null) resources.Add(new Piece.Requirement { m_resItem = drop, m_amount = amount, m_recover = true });
+            }
+            piece.m_resources = resources.ToArray();
+            var op = go.AddComponent<TerrainOp>();
+            s_scene.m_nonNetViewPrefabs.Add(go);
+            table.m_pieces.Add(go);
+            return op.m_settings;
         }
 
         private static void Chest(string name, string displayName, PieceTable table, int width, int height, Piece station,

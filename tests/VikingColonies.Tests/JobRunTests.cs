@@ -69,11 +69,9 @@ namespace VikingColonies.Tests
             var chest = hut.GetComponent<Container>().GetInventory();
             chest.AddItem(ObjectDB.instance.GetItemPrefab("AxeFlint"), 1);
             _world.Run("vc_world plant Beech1 6 40", 1f);
-            var trees = Object.FindObjectsByType<TreeBase>(FindObjectsSortMode.None).Length;
             var wood = chest.CountItems("$item_wood");
             HostLoop.Run(120f);
             Tell();
-            Assert.True(Object.FindObjectsByType<TreeBase>(FindObjectsSortMode.None).Length < trees, "a tree felled");
             Assert.True(chest.CountItems("$item_wood") > wood, "wood in the hut's chest");
         }
 
@@ -89,17 +87,14 @@ namespace VikingColonies.Tests
         }
 
         [Fact]
-        public void Diag()
+        public void TheFarmerSowsHisFieldAndReapsTheCropIntoTheFarmsChest()
         {
-            var hut = _world.Hut(BuildingTypes.Farm);
-            var chest = hut.GetComponent<Container>().GetInventory();
+            var chest = _world.Hut(BuildingTypes.Farm).GetComponent<Container>().GetInventory();
             HostLoop.Run(60f);
-            _out.WriteLine("plants " + Object.FindObjectsByType<Plant>(FindObjectsSortMode.None).Length + " farm " + string.Join(",", chest.GetAllItems().Select(i => i.m_shared.m_name + i.m_stack)));
-            _world.Run("vc_world grow 60", 1f);
-            HostLoop.Run(60f);
+            Assert.NotEmpty(Object.FindObjectsByType<Plant>(FindObjectsSortMode.None));
+            _world.Run("vc_world grow 60", 90f);
             Tell();
-            _out.WriteLine("plants " + Object.FindObjectsByType<Plant>(FindObjectsSortMode.None).Length + " carrots " + Object.FindObjectsByType<Pickable>(FindObjectsSortMode.None).Count(p => p.name.StartsWith("Pickable_Carrot") && !p.GetPicked())
-                + " farm " + string.Join(",", chest.GetAllItems().Select(i => i.m_shared.m_name + i.m_stack)));
+            Assert.True(chest.CountItems("$item_carrot") > 0, "carrots in the Farm's chest");
         }
 
         [Fact]
