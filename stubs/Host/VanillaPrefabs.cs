@@ -32,7 +32,7 @@ namespace Host
                 Item(name, ItemDrop.ItemData.ItemType.Trophy, 20);
             foreach (var name in new[] { "ArrowWood", "BoltBone" })
                 Item(name, ItemDrop.ItemData.ItemType.Ammo, 100);
-            Item("Club", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1);
+            Item("Club", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1).m_itemData.m_shared.m_damages.m_blunt = 12f;
             var axeFlint = Item("AxeFlint", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1).m_itemData.m_shared;
             axeFlint.m_toolTier = 1;
             axeFlint.m_skillType = Skills.SkillType.Axes;
@@ -154,6 +154,14 @@ namespace Host
             // Creatures and the player's body.
             Creature("Greydwarf", "$enemy_greydwarf", Character.Faction.ForestMonsters, 40f);
             Creature("Boar", "$enemy_boar", Character.Faction.AnimalsVeg, 10f);
+            Creature("Greyling", "$enemy_greyling", Character.Faction.ForestMonsters, 20f);
+            // The deer has an animal's brain, not a monster's.
+            Creature("Deer", "$enemy_deer", Character.Faction.AnimalsVeg, 10f);
+            var deer = s_scene.m_prefabs.Find(p => p.name == "Deer");
+            Object.DestroyImmediate(deer.GetComponent<MonsterAI>());
+            deer.AddComponent<AnimalAI>();
+            // The boar is an animal players can tame.
+            s_scene.m_prefabs.Find(p => p.name == "Boar").AddComponent<Tameable>();
             var player = Networked("Player", Vector3.zero);
             player.layer = LayerMask.NameToLayer("character");
             player.AddComponent<CapsuleCollider>();
@@ -169,9 +177,12 @@ namespace Host
             var effect = new GameObject("fx_GP_Activation");
             effect.transform.SetParent(s_container.transform, false);
             s_scene.m_nonNetViewPrefabs.Add(effect);
+
+            // The looks the mod's pieces are dressed from, and the ground tools' pieces.
+            VanillaLooks.AddTo(s_scene, s_db, hammer, cultivator, hoe);
         }
 
-        private static GameObject Networked(string name, Vector3 size)
+        internal static GameObject Networked(string name, Vector3 size)
         {
             var go = new GameObject(name);
             go.transform.SetParent(s_container.transform, false);
@@ -181,7 +192,7 @@ namespace Host
             return go;
         }
 
-        private static ItemDrop Item(string name, ItemDrop.ItemData.ItemType type, int maxStack)
+        internal static ItemDrop Item(string name, ItemDrop.ItemData.ItemType type, int maxStack)
         {
             var go = Networked(name, new Vector3(0.3f, 0.3f, 0.3f));
             var drop = go.AddComponent<ItemDrop>();
@@ -204,7 +215,7 @@ namespace Host
             return pieces;
         }
 
-        private static Piece BuildPiece(string name, string displayName, PieceTable table, Vector3 size, Piece.PieceCategory category,
+        internal static Piece BuildPiece(string name, string displayName, PieceTable table, Vector3 size, Piece.PieceCategory category,
             params (string item, int amount)[] costs)
         {
             var go = Networked(name, size);

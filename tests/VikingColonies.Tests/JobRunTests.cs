@@ -11,15 +11,15 @@ using Xunit.Abstractions;
 
 namespace VikingColonies.Tests
 {
-    /// <summary>
-    /// One started world for the job runs (the stand-ins keep it in static singletons): the plug-in started as the
-    /// host starts it, then vc_observe's stocked colony put up by day (a Town Hall, a Builder's Hut, a Lumberjack's
-    /// Hut, a Forager's Hut, a Farm with its field and seeds, a Longhouse, and a Longhouse left for the builder).
-    /// </summary>
-    public class StartedColony
+    /// <summary>One started world for every test class that uses it (the stand-ins keep it in static singletons).</summary>
+    public class StartedWorld
     {
-        public StartedColony()
+        private static bool s_started;
+
+        public StartedWorld()
         {
+            if (s_started) return;
+            s_started = true;
             System.IO.Directory.CreateDirectory(BepInEx.Paths.ConfigPath);
             System.IO.Directory.CreateDirectory(BepInEx.Paths.PluginPath);
             var go = new GameObject(VikingColonies.Plugin.PluginGuid);
@@ -27,8 +27,6 @@ namespace VikingColonies.Tests
             go.AddComponent<VikingColonies.Plugin>();
             Host.GameStart.LoadWorld("VCTestFlat");
             HostLoop.Run(2 * HostLoop.FrameStep);
-            Run("vc_hugin morning", 1f);
-            Run("vc_observe 30", 40f);
         }
 
         /// <summary>Runs a console line as the host does, then lets that many seconds of game time pass.</summary>
@@ -37,6 +35,20 @@ namespace VikingColonies.Tests
             Assert.True(CommandManager.Instance.TryRun(line), "command taken: " + line);
             HostLoop.Frame();
             HostLoop.Run(seconds);
+        }
+
+    }
+
+    /// <summary>
+    /// The started world with vc_observe's stocked colony put up by day (a Town Hall, a Builder's Hut, a Lumberjack's
+    /// Hut, a Forager's Hut, a Farm with its field and seeds, a Longhouse, and a Longhouse left for the builder).
+    /// </summary>
+    public class StartedColony : StartedWorld
+    {
+        public StartedColony()
+        {
+            Run("vc_hugin morning", 1f);
+            Run("vc_observe 30", 40f);
         }
 
         public ColonyBuilding Hut(BuildingType type) =>
