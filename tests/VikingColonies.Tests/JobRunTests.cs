@@ -47,6 +47,8 @@ namespace VikingColonies.Tests
     {
         public StartedColony()
         {
+            // What another class's tests left in this world goes first, so these huts and settlers are the only ones.
+            Run("vc_world wipe 100", 2f);
             Run("vc_hugin morning", 1f);
             Run("vc_observe 30", 40f);
         }
