@@ -72,12 +72,13 @@ namespace VikingColonies.Tests
         [Fact]
         public void NewcomersArriveAtTheTownHallAndADeathIsRemembered()
         {
-            var life = RunTest("vc_lifetest", 600f, "vc_lifetest: PASS Settlers came", "The first settlers walk in from the colony's edge");
-            Logged(life, "vc_lifetest: PASS Settlers came (4)");
-            Logged(life, "vc_lifetest: PASS The first settlers walk in from the colony's edge to the Town Hall");
+            // The memorial's run ends within minutes; the life run is let run to its end, so neither is left running.
             var memorial = RunTest("vc_memorialtest", 600f);
             Logged(memorial, "vc_memorialtest: PASS A settler's death goes on the camp's fallen list");
             Logged(memorial, "vc_memorialtest: PASS A memorial stone in the colony names the dead");
+            var life = RunTest("vc_lifetest", 3000f);
+            Logged(life, "vc_lifetest: PASS Settlers came (4)");
+            Logged(life, "vc_lifetest: PASS The first settlers walk in from the colony's edge to the Town Hall");
         }
     }
 }
