@@ -24,7 +24,7 @@ namespace Host
             }
 
             // Items, by type.
-            foreach (var name in new[] { "Wood", "Stone", "Resin", "Flint", "LeatherScraps", "Iron", "Bronze", "BeechSeeds", "CarrotSeeds" })
+            foreach (var name in new[] { "Wood", "Stone", "Resin", "Flint", "LeatherScraps", "Iron", "Bronze", "BeechSeeds", "CarrotSeeds", "Feathers" })
                 Item(name, ItemDrop.ItemData.ItemType.Material, 50);
             foreach (var name in new[] { "CookedMeat", "RawMeat", "Raspberry", "Mushroom" })
                 Item(name, ItemDrop.ItemData.ItemType.Consumable, 20);
@@ -33,6 +33,7 @@ namespace Host
             foreach (var name in new[] { "ArrowWood", "BoltBone" })
                 Item(name, ItemDrop.ItemData.ItemType.Ammo, 100);
             Item("Club", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1).m_itemData.m_shared.m_damages.m_blunt = 12f;
+            Item("SwordBronze", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1).m_itemData.m_shared.m_damages.m_slash = 35f;
             var axeFlint = Item("AxeFlint", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1).m_itemData.m_shared;
             axeFlint.m_toolTier = 1;
             axeFlint.m_skillType = Skills.SkillType.Axes;
