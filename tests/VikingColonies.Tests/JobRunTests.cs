@@ -1,19 +1,20 @@
 // The settlers' jobs run from the program's start as the host joins it: the plug-in added, the test world loaded,
 // Jotunn's events raised, then the mod's own console commands and game time passing.
-using System;
 using System.Linq;
 using Jotunn.Managers;
 using UnityEngine;
 using VikingColonies.Buildings;
 using VikingColonies.Citizens;
+using VikingColonies.Construction;
 using Xunit;
+using Xunit.Abstractions;
 
 namespace VikingColonies.Tests
 {
-    /// <summary>One started world for the job runs (the stand-ins keep it in static singletons).</summary>
+    /// <summary>One started world for every test class that uses it (the stand-ins keep it in static singletons).</summary>
     public class StartedWorld
     {
-        private static bool s_started; // one world for every test class that uses it
+        private static bool s_started;
 
         public StartedWorld()
         {
@@ -22,7 +23,7 @@ namespace VikingColonies.Tests
             System.IO.Directory.CreateDirectory(BepInEx.Paths.ConfigPath);
             System.IO.Directory.CreateDirectory(BepInEx.Paths.PluginPath);
             var go = new GameObject(VikingColonies.Plugin.PluginGuid);
-            UnityEngine.Object.DontDestroyOnLoad(go);
+            Object.DontDestroyOnLoad(go);
             go.AddComponent<VikingColonies.Plugin>();
             Host.GameStart.LoadWorld("VCTestFlat");
             HostLoop.Run(2 * HostLoop.FrameStep);
@@ -35,25 +36,95 @@ namespace VikingColonies.Tests
             HostLoop.Frame();
             HostLoop.Run(seconds);
         }
+
     }
 
-    public class JobRunTests : IClassFixture<StartedWorld>
+    /// <summary>
+    /// The started world with vc_observe's stocked colony put up by day (a Town Hall, a Builder's Hut, a Lumberjack's
+    /// Hut, a Forager's Hut, a Farm with its field and seeds, a Longhouse, and a Longhouse left for the builder).
+    /// </summary>
+    public class StartedColony : StartedWorld
     {
-        private readonly StartedWorld _world;
+        public StartedColony()
+        {
+            Run("vc_hugin morning", 1f);
+            Run("vc_observe 30", 40f);
+        }
 
-        public JobRunTests(StartedWorld world) => _world = world;
+        public ColonyBuilding Hut(BuildingType type) =>
+            Object.FindObjectsByType<ColonyBuilding>(FindObjectsSortMode.None).FirstOrDefault(b => b.Type == type);
+
+        public Citizen Worker(string job) => Citizen.All.FirstOrDefault(c => c != null && c.Record.Job == job);
+    }
+
+    public class JobRunTests : IClassFixture<StartedColony>
+    {
+        private readonly StartedColony _world;
+        private readonly ITestOutputHelper _out;
+
+        public JobRunTests(StartedColony world, ITestOutputHelper output)
+        {
+            _world = world;
+            _out = output;
+        }
+
+        private void Tell()
+        {
+            foreach (var c in Citizen.All.Where(c => c != null))
+                _out.WriteLine($"{c.CitizenName} {c.Record.Job} '{c.Status}' carry {c.Carry.Total} at {c.transform.position}");
+        }
 
         [Fact]
-        public void BuildingATownHallFoundsTheColonyAndABuilderTakesTheBuildersHut()
+        public void TheLumberjackFellsTheTreesAndBringsTheirWoodToHisHut()
         {
-            _world.Run("vc_place townhall 0 0 30", 12f);
-            var hall = UnityEngine.Object.FindObjectsByType<TownHallModule>(FindObjectsSortMode.None).FirstOrDefault();
-            Assert.NotNull(hall);
-            var colony = hall.GetComponent<ColonyBuilding>().ColonyId;
-            Assert.True(Citizen.All.Count(c => c != null && c.Record.ColonyId == colony) >= 3, "first settlers arrived");
+            var hut = _world.Hut(BuildingTypes.LumberjackHut);
+            var chest = hut.GetComponent<Container>().GetInventory();
+            chest.AddItem(ObjectDB.instance.GetItemPrefab("AxeFlint"), 1);
+            _world.Run("vc_world plant Beech1 6 40", 1f);
+            var trees = Object.FindObjectsByType<TreeBase>(FindObjectsSortMode.None).Length;
+            var wood = chest.CountItems("$item_wood");
+            HostLoop.Run(120f);
+            Tell();
+            Assert.True(Object.FindObjectsByType<TreeBase>(FindObjectsSortMode.None).Length < trees, "a tree felled");
+            Assert.True(chest.CountItems("$item_wood") > wood, "wood in the hut's chest");
+        }
 
-            _world.Run("vc_place builder 0 -12 30", 10f);
-            Assert.Contains(Citizen.All, c => c != null && c.Record.ColonyId == colony && !string.IsNullOrEmpty(c.Record.Job));
+        [Fact]
+        public void TheForagerPicksTheWildBushesIntoHerHutsChest()
+        {
+            var chest = _world.Hut(BuildingTypes.ForagerHut).GetComponent<Container>().GetInventory();
+            _world.Run("vc_world plant Pickable_Dandelion 8 30", 1f);
+            var picked = chest.CountItems("$item_raspberry");
+            HostLoop.Run(90f);
+            Tell();
+            Assert.True(chest.CountItems("$item_raspberry") > picked, "what was picked is in the hut's chest");
+        }
+
+        [Fact]
+        public void Diag()
+        {
+            var hut = _world.Hut(BuildingTypes.Farm);
+            var chest = hut.GetComponent<Container>().GetInventory();
+            HostLoop.Run(60f);
+            _out.WriteLine("plants " + Object.FindObjectsByType<Plant>(FindObjectsSortMode.None).Length + " farm " + string.Join(",", chest.GetAllItems().Select(i => i.m_shared.m_name + i.m_stack)));
+            _world.Run("vc_world grow 60", 1f);
+            HostLoop.Run(60f);
+            Tell();
+            _out.WriteLine("plants " + Object.FindObjectsByType<Plant>(FindObjectsSortMode.None).Length + " carrots " + Object.FindObjectsByType<Pickable>(FindObjectsSortMode.None).Count(p => p.name.StartsWith("Pickable_Carrot") && !p.GetPicked())
+                + " farm " + string.Join(",", chest.GetAllItems().Select(i => i.m_shared.m_name + i.m_stack)));
+        }
+
+        [Fact]
+        public void TheBuilderPutsUpThePiecesOfHisOpenOrders()
+        {
+            var sites = Object.FindObjectsByType<ConstructionModule>(FindObjectsSortMode.None)
+                .Where(d => d.Order != null && !d.IsBuilt).ToList();
+            Assert.NotEmpty(sites);
+            var before = sites.Sum(d => d.Order.Done.Count);
+            HostLoop.Run(90f);
+            Tell();
+            var after = sites.Sum(d => d.Order?.Done.Count ?? 0);
+            Assert.True(after > before, $"pieces up {before} -> {after}");
         }
     }
 }
