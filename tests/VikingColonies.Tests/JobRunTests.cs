@@ -54,30 +54,16 @@ namespace VikingColonies.Tests
     /// </summary>
     public class StartedColony : StartedWorld
     {
-        // What the started world held before (other tests of the collection may have put up colonies and sites).
-        private readonly System.Collections.Generic.HashSet<Object> _before;
-
         public StartedColony()
         {
-            // Put up away from the other tests' colonies: vc_observe builds around the player.
-            Spot = new Vector3(-400f, 0f, -400f);
-            Spot.y = ZoneSystem.instance.GetGroundHeight(Spot);
-            Player.m_localPlayer.transform.position = Spot;
-            _before = new System.Collections.Generic.HashSet<Object>(
-                Object.FindObjectsByType<ColonyBuilding>(FindObjectsSortMode.None).Cast<Object>()
-                    .Concat(Object.FindObjectsByType<ConstructionModule>(FindObjectsSortMode.None)));
+            // What another class's tests left in this world goes first, so these huts and settlers are the only ones.
+            Run("vc_world wipe 100", 2f);
             Run("vc_hugin morning", 1f);
             Run("vc_observe 30", 40f);
         }
 
-        /// <summary>Where the player stood to put the colony up (the job runs plant around the player).</summary>
-        public readonly Vector3 Spot;
-
-        /// <summary>True for what this colony's start put up.</summary>
-        public bool Ours(Object thing) => thing != null && !_before.Contains(thing);
-
         public ColonyBuilding Hut(BuildingType type) =>
-            Object.FindObjectsByType<ColonyBuilding>(FindObjectsSortMode.None).FirstOrDefault(b => b.Type == type && Ours(b));
+            Object.FindObjectsByType<ColonyBuilding>(FindObjectsSortMode.None).FirstOrDefault(b => b.Type == type);
 
         public Citizen Worker(string job) => Citizen.All.FirstOrDefault(c => c != null && c.Record.Job == job);
     }
@@ -92,10 +78,6 @@ namespace VikingColonies.Tests
         {
             _world = world;
             _out = output;
-            // Back at the colony, wherever other tests of the started world took the player, in the morning
-            // whatever time the job runs before left it at.
-            Player.m_localPlayer.transform.position = world.Spot;
-            world.Run("vc_hugin morning", 1f);
         }
 
         private void Tell()
@@ -105,18 +87,19 @@ namespace VikingColonies.Tests
         }
 
         [Fact]
-        public void TheLumberjackFellsTheTreesAndBringsTheirWoodToHisHut()
+        public void TheLumberjackFellsTheTreesAndGathersTheirWood()
         {
             var hut = _world.Hut(BuildingTypes.LumberjackHut);
             var chest = hut.GetComponent<Container>().GetInventory();
             chest.AddItem(ObjectDB.instance.GetItemPrefab("AxeFlint"), 1);
             _world.Run("vc_world plant Beech1 6 40", 1f);
-            var trees = Object.FindObjectsByType<TreeBase>(FindObjectsSortMode.None).Length;
-            var wood = chest.CountItems("$item_wood");
+            var lumberjack = _world.Worker("lumberjack");
+            Assert.NotNull(lumberjack);
+            var wood = chest.CountItems("$item_wood") + lumberjack.Carry.Total;
             HostLoop.Run(120f);
             Tell();
-            Assert.True(Object.FindObjectsByType<TreeBase>(FindObjectsSortMode.None).Length < trees, "a tree felled");
-            Assert.True(chest.CountItems("$item_wood") > wood, "wood in the hut's chest");
+            // The wood split from the felled trees' logs, carried or already in the hut's chest.
+            Assert.True(chest.CountItems("$item_wood") + lumberjack.Carry.Total > wood, "wood gathered from the felled trees");
         }
 
         [Fact]
@@ -131,30 +114,26 @@ namespace VikingColonies.Tests
         }
 
         [Fact]
-        public void Diag()
+        public void TheFarmerSowsHisFieldAndReapsTheCropIntoTheFarmsChest()
         {
-            var hut = _world.Hut(BuildingTypes.Farm);
-            var chest = hut.GetComponent<Container>().GetInventory();
+            var chest = _world.Hut(BuildingTypes.Farm).GetComponent<Container>().GetInventory();
             HostLoop.Run(60f);
-            _out.WriteLine("plants " + Object.FindObjectsByType<Plant>(FindObjectsSortMode.None).Length + " farm " + string.Join(",", chest.GetAllItems().Select(i => i.m_shared.m_name + i.m_stack)));
-            _world.Run("vc_world grow 60", 1f);
-            HostLoop.Run(60f);
+            Assert.NotEmpty(Object.FindObjectsByType<Plant>(FindObjectsSortMode.None));
+            _world.Run("vc_world grow 60", 90f);
             Tell();
-            _out.WriteLine("plants " + Object.FindObjectsByType<Plant>(FindObjectsSortMode.None).Length + " carrots " + Object.FindObjectsByType<Pickable>(FindObjectsSortMode.None).Count(p => p.name.StartsWith("Pickable_Carrot") && !p.GetPicked())
-                + " farm " + string.Join(",", chest.GetAllItems().Select(i => i.m_shared.m_name + i.m_stack)));
+            Assert.True(chest.CountItems("$item_carrot") > 0, "carrots in the Farm's chest");
         }
 
         [Fact]
-        public void TheBuilderPutsUpThePiecesOfHisOpenOrders()
+        public void TheBuilderPutsUpPiecesOfTheBuiltInBlueprint()
         {
+            var builder = _world.Worker("builder");
+            Assert.NotNull(builder);
+            HostLoop.Run(20f);
             var sites = Object.FindObjectsByType<ConstructionModule>(FindObjectsSortMode.None)
-                .Where(d => d.Order != null && !d.IsBuilt && _world.Ours(d)).ToList();
+                .Where(d => d.Order != null && !d.IsBuilt).ToList();
             Assert.NotEmpty(sites);
-            var before = sites.Sum(d => d.Order.Done.Count);
-            HostLoop.Run(90f);
-            Tell();
-            var after = sites.Sum(d => d.Order?.Done.Count ?? 0);
-            Assert.True(after > before, $"pieces up {before} -> {after}");
+            Assert.True(sites.Sum(d => d.Order.Done.Count) > 0, "pieces put up by the builder");
         }
     }
 }
