@@ -14,6 +14,8 @@ namespace VikingColonies.Tests
         // The started world (JobRunTests.cs), shared with the other job runs.
         public JobRunTests2(StartedWorld world)
         {
+            // What other tests left in this world goes first, as for the stocked colony (JobRunTests.cs).
+            world.Run("vc_world wipe 100", 2f);
         }
 
         /// <summary>
