@@ -43,8 +43,11 @@ namespace VikingColonies.Tests
     /// The started world with vc_observe's stocked colony put up by day (a Town Hall, a Builder's Hut, a Lumberjack's
     /// Hut, a Forager's Hut, a Farm with its field and seeds, a Longhouse, and a Longhouse left for the builder).
     /// </summary>
-    public class StartedColony : StartedWorld
+    public class StartedColony : StartedWorld, System.IDisposable
     {
+        /// <summary>The colony goes again, so the next class's tests have the world to themselves.</summary>
+        public void Dispose() => Run("vc_world wipe 100", 2f);
+
         public StartedColony()
         {
             // What another class's tests left in this world goes first, so these huts and settlers are the only ones.
@@ -119,7 +122,8 @@ namespace VikingColonies.Tests
         {
             var builder = _world.Worker("builder");
             Assert.NotNull(builder);
-            HostLoop.Run(20f);
+            HostLoop.Run(60f);
+            Tell();
             var sites = Object.FindObjectsByType<ConstructionModule>(FindObjectsSortMode.None)
                 .Where(d => d.Order != null && !d.IsBuilt).ToList();
             Assert.NotEmpty(sites);
