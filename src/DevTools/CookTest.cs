@@ -764,7 +764,7 @@ internal static class CookTest
         return item;
     }
 
-    private static GameObject Spawn(string prefab, Vector3 at, Quaternion facing, List<GameObject> made)
+    internal static GameObject Spawn(string prefab, Vector3 at, Quaternion facing, List<GameObject> made)
     {
         var pf = ZNetScene.instance.GetPrefab(prefab);
         // An unknown prefab name returns null, and nothing is added to made.
@@ -773,7 +773,7 @@ internal static class CookTest
         return go;
     }
 
-    private static Vector3 OnGround(Vector3 at)
+    internal static Vector3 OnGround(Vector3 at)
     {
         // Sets the height to the terrain at that point, so placed and spawned objects start on the
         // ground.
@@ -781,7 +781,7 @@ internal static class CookTest
         return at;
     }
 
-    private static void SetFuel(Fireplace fire, float fuel)
+    internal static void SetFuel(Fireplace fire, float fuel)
     {
         var zone = fire ? fire.GetComponent<ZNetView>() : null;
         if (zone == null || !zone.IsValid()) return;

@@ -531,26 +531,11 @@ namespace VikingColonies.DevTools
         /// <summary>A check the program has nothing to measure by: logged, counted neither way.</summary>
         private static void NotRun(int n, string why) => Log.Event($"{Tag}: check {n} not run: {why}");
 
-        private static GameObject Spawn(string prefab, Vector3 at, Quaternion facing, List<GameObject> made)
-        {
-            var pf = ZNetScene.instance.GetPrefab(prefab);
-            var go = pf != null ? Object.Instantiate(pf, at, facing) : null;
-            if (go != null) made.Add(go);
-            return go;
-        }
+        private static GameObject Spawn(string prefab, Vector3 at, Quaternion facing, List<GameObject> made) =>
+            CookTest.Spawn(prefab, at, facing, made);
 
-        private static Vector3 OnGround(Vector3 at)
-        {
-            at.y = ZoneSystem.instance.GetGroundHeight(at);
-            return at;
-        }
+        private static Vector3 OnGround(Vector3 at) => CookTest.OnGround(at);
 
-        private static void SetFuel(Fireplace fire, float fuel)
-        {
-            var zone = fire ? fire.GetComponent<ZNetView>() : null;
-            if (zone == null || !zone.IsValid()) return;
-            if (!zone.IsOwner()) zone.ClaimOwnership();
-            zone.GetZDO().Set(ZDOVars.s_fuel, fuel);
-        }
+        private static void SetFuel(Fireplace fire, float fuel) => CookTest.SetFuel(fire, fuel);
     }
 }
