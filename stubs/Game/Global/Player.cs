@@ -60,6 +60,13 @@ public class Player : Humanoid
     {
         base.Awake();
         s_players.Add(this);
+        // A player built from a ZDO that another computer made takes the id and name kept there.
+        ZDO zdo = m_nview != null ? m_nview.GetZDO() : null;
+        if (zdo != null)
+        {
+            m_playerID = zdo.GetLong(ZDOVars.s_playerID, m_playerID);
+            m_playerName = zdo.GetString(ZDOVars.s_playerName, m_playerName);
+        }
         if (m_playerID == 0L) m_playerID = Utils.GenerateUID();
     }
 

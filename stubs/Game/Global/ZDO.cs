@@ -41,8 +41,10 @@ public class ZDO
         m_position = position;
     }
 
-    /// <summary>The peer that owns the object (0: none).</summary>
-    public long Owner { get; private set; }
+    private long m_owner;
+
+    /// <summary>Whether this machine owns the object (what <see cref="IsOwner"/> reads); set whenever the owner is.</summary>
+    public bool Owner { get; internal set; }
 
     /// <summary>Counts every change of the stored values.</summary>
     public uint DataRevision { get; set; }
@@ -87,22 +89,24 @@ public class ZDO
 
     public void SetDistant(bool distant) => m_distant = distant;
 
-    public bool HasOwner() => Owner != 0L;
+    public bool HasOwner() => m_owner != 0L;
 
-    public long GetOwner() => Owner;
+    /// <summary>The peer that owns the object (0: none).</summary>
+    public long GetOwner() => m_owner;
 
-    public bool IsOwner() => ZDOMan.GetSessionID() == Owner;
+    public bool IsOwner() => Owner;
 
     public void SetOwner(long uid)
     {
-        if (Owner == uid) return;
+        if (m_owner == uid) return;
         SetOwnerInternal(uid);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     internal void SetOwnerInternal(long uid)
     {
-        Owner = uid;
+        m_owner = uid;
+        Owner = uid == ZDOMan.GetSessionID();
         OwnerRevision++;
     }
 
@@ -205,7 +209,7 @@ public class ZDO
         pkg.Write(m_position);
         pkg.Write(m_rotation);
         pkg.Write(m_prefab);
-        pkg.Write(Owner);
+        pkg.Write(m_owner);
         pkg.Write(m_floats.Count);
         foreach (var kv in m_floats) { pkg.Write(kv.Key); pkg.Write(kv.Value); }
         pkg.Write(m_ints.Count);
@@ -228,7 +232,8 @@ public class ZDO
         m_position = pkg.ReadVector3();
         m_rotation = pkg.ReadQuaternion();
         m_prefab = pkg.ReadInt();
-        Owner = pkg.ReadLong();
+        m_owner = pkg.ReadLong();
+        Owner = m_owner == ZDOMan.GetSessionID();
         for (int n = pkg.ReadInt(); n > 0; n--) m_floats[pkg.ReadInt()] = pkg.ReadSingle();
         for (int n = pkg.ReadInt(); n > 0; n--) m_ints[pkg.ReadInt()] = pkg.ReadInt();
         for (int n = pkg.ReadInt(); n > 0; n--) m_longs[pkg.ReadInt()] = pkg.ReadLong();

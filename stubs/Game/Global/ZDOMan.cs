@@ -58,6 +58,14 @@ public class ZDOMan
 
     public void AddPeer(ZNetPeer peer) => m_peers.Add(peer);
 
+    /// <summary>A computer that left: the objects it owned that aren't kept with the world (its character) go with it.</summary>
+    public void RemovePeer(ZNetPeer peer)
+    {
+        if (peer == null || !m_peers.Remove(peer)) return;
+        foreach (ZDO zdo in new List<ZDO>(m_objectsByID.Values))
+            if (!zdo.Persistent && zdo.GetOwner() == peer.m_uid) DestroyZDO(zdo);
+    }
+
     /// <summary>ZDOs go nowhere on one machine; a forced send is counted only.</summary>
     public void ForceSendZDO(long peerID, ZDOID id) => m_zdosSent++;
 

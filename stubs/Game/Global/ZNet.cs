@@ -64,6 +64,8 @@ public class ZNet : MonoBehaviour
     private void Update()
     {
         m_netTime += Time.deltaTime;
+        // What the connected computers sent comes in.
+        foreach (ZNetPeer peer in m_peers.ToArray()) peer.m_rpc?.Update(Time.deltaTime);
     }
 
     private void OnDestroy()
@@ -72,7 +74,8 @@ public class ZNet : MonoBehaviour
         s_connectionStatus = ConnectionStatus.None;
     }
 
-    public static long GetUID() => s_uid;
+    /// <summary>This computer's id: the session id its objects are owned under.</summary>
+    public static long GetUID() => ZDOMan.instance != null ? ZDOMan.GetSessionID() : s_uid;
 
     public static bool IsValid() => instance != null;
 
@@ -109,6 +112,7 @@ public class ZNet : MonoBehaviour
         if (peer == null) return;
         m_peers.Remove(peer);
         ZRoutedRpc.instance?.RemovePeer(peer);
+        ZDOMan.instance?.RemovePeer(peer);
         peer.m_socket?.Close();
     }
 

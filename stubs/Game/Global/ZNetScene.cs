@@ -27,6 +27,50 @@ public class ZNetScene : MonoBehaviour
         if (instance == this) instance = null;
     }
 
+    /// <summary>
+    /// Each frame: an object whose ZDO is gone is removed, and a ZDO near the player that has no object (one another
+    /// computer made, or one whose object was unloaded) gets its object built from its prefab.
+    /// </summary>
+    private void Update()
+    {
+        if (ZDOMan.instance == null) return;
+        List<ZDO> gone = null;
+        foreach (KeyValuePair<ZDO, ZNetView> pair in m_instances)
+            if (!pair.Key.IsValid()) (gone ??= new List<ZDO>()).Add(pair.Key);
+        if (gone != null)
+        {
+            foreach (ZDO zdo in gone)
+            {
+                ZNetView view = m_instances[zdo];
+                m_instances.Remove(zdo);
+                if (!view) continue;
+                view.ResetZDO();
+                Object.Destroy(view.gameObject);
+            }
+        }
+        Vector3 refPoint = Player.m_localPlayer != null ? Player.m_localPlayer.transform.position : Vector3.zero;
+        List<ZDO> unbuilt = null;
+        foreach (ZDO zdo in ZDOMan.instance.All)
+            if (!m_instances.ContainsKey(zdo) && InActiveArea(zdo.GetPosition(), refPoint)) (unbuilt ??= new List<ZDO>()).Add(zdo);
+        if (unbuilt != null)
+            foreach (ZDO zdo in unbuilt) CreateObject(zdo);
+    }
+
+    private void CreateObject(ZDO zdo)
+    {
+        GameObject prefab = GetPrefab(zdo.GetPrefab());
+        if (prefab == null || !prefab.activeSelf || prefab.GetComponent<ZNetView>() == null) return;
+        ZNetView.m_loadingZDO = zdo;
+        try
+        {
+            Instantiate(prefab, zdo.GetPosition(), zdo.GetRotation());
+        }
+        finally
+        {
+            ZNetView.m_loadingZDO = null;
+        }
+    }
+
     private void Name(GameObject prefab)
     {
         if (prefab != null) m_namedPrefabs[prefab.name.GetStableHashCode()] = prefab;
@@ -60,11 +104,6 @@ public class ZNetScene : MonoBehaviour
     public int GetPrefabHash(GameObject prefab) => prefab.name.GetStableHashCode();
 
     internal void AddInstance(ZDO zdo, ZNetView view) => m_instances[zdo] = view;
-
-    internal void RemoveInstance(ZDO zdo)
-    {
-        if (zdo != null) m_instances.Remove(zdo);
-    }
 
     public ZNetView FindInstance(ZDO zdo)
     {

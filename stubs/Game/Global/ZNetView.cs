@@ -9,6 +9,9 @@ public class ZNetView : MonoBehaviour
 
     public static bool m_forceDisableInit;
 
+    /// <summary>Set by <see cref="ZNetScene"/> while it builds an object from a ZDO it already has: the new view takes that one.</summary>
+    internal static ZDO m_loadingZDO;
+
     public bool m_persistent;
     public bool m_distant;
     public ZDO.ObjectType m_type;
@@ -21,6 +24,13 @@ public class ZNetView : MonoBehaviour
     {
         m_zdo = null;
         if (m_forceDisableInit || ZDOMan.instance == null) return;
+        if (m_loadingZDO != null)
+        {
+            m_zdo = m_loadingZDO;
+            m_loadingZDO = null;
+            ZNetScene.instance?.AddInstance(m_zdo, this);
+            return;
+        }
         m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, Utils.GetPrefabName(gameObject).GetStableHashCode());
         m_zdo.Persistent = m_persistent;
         m_zdo.SetRotation(transform.rotation);
@@ -36,10 +46,6 @@ public class ZNetView : MonoBehaviour
         if (m_zdo.GetRotation() != transform.rotation) m_zdo.SetRotation(transform.rotation);
     }
 
-    private void OnDestroy()
-    {
-        if (m_zdo != null) ZNetScene.instance?.RemoveInstance(m_zdo);
-    }
 
     public ZDO GetZDO() => m_zdo;
 
