@@ -262,6 +262,9 @@ namespace VikingColonies.Gui
                 () => PressReport(false));
             Button feedback = UiKit.Button(root, L("$vc_feedback"), CampWindowLayout.Feedback.X, 25f, CampWindowLayout.Feedback.Width, 30f,
                 PressFeedback);
+            UiKit.Tooltip(_alarm, ButtonHelp.Alarm); UiKit.Tooltip(_recall, ButtonHelp.RecallSettler);
+            UiKit.Tooltip(_ovHandOver, ButtonHelp.HandOver); UiKit.Tooltip(_orderHandOver, ButtonHelp.HandOver);
+            UiKit.Tooltip(_orderFirst, ButtonHelp.DoFirst); UiKit.Tooltip(_orderAside, ButtonHelp.SetAside);
             // Longer words shrink to fit these smaller buttons.
             foreach (Button small in new[] { _report, feedback })
             {

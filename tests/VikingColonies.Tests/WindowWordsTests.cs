@@ -33,5 +33,23 @@ namespace VikingColonies.Tests
                 Gui.Windows.TownHall.Close();
             }
         }
+
+        // The Town Hall window's buttons carry their hover texts through the game's tooltip, borrowed from the
+        // inventory grid's slot.
+        [Fact]
+        public void TownHallWindowButtonsShowTheirTooltips()
+        {
+            _world.Run("vc_place townhall 0 -60 0", 1f);
+            var hall = ColonyBuilding.All.First(b => b != null && b.IsTownHall);
+            try
+            {
+                Gui.Windows.TownHall.Open(hall);
+                Assert.Contains("Sound the alarm: Calls every settler to shelter", Gui.Windows.TownHall.TipsForTest());
+            }
+            finally
+            {
+                Gui.Windows.TownHall.Close();
+            }
+        }
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for the game's ItemStand: a stand an item hangs on; the hung item's prefab name is kept in its ZDO.
+// Stand-in for the game's ItemStand: a stand an item hangs on; the hash of the hung item's prefab name is kept in its ZDO (0: empty).
 using UnityEngine;
 
 public class ItemStand : MonoBehaviour, Hoverable, Interactable
@@ -17,24 +17,21 @@ public class ItemStand : MonoBehaviour, Hoverable, Interactable
     // The hash of the hung item's prefab name, 0 when empty.
     public int GetAttachedItem()
     {
-        if (m_nview == null || !m_nview.IsValid()) return 0;
-        string item = m_nview.GetZDO().GetString(ZDOVars.s_item, "");
-        return string.IsNullOrEmpty(item) ? 0 : item.GetStableHashCode();
+        return m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetInt(ZDOVars.s_item) : 0;
     }
 
     public bool HaveAttachment()
     {
-        return m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetString(ZDOVars.s_item, "") != "";
+        return GetAttachedItem() != 0;
     }
 
     // Takes the hung item down into the user's bag.
     public bool Interact(Humanoid user, bool hold, bool alt)
     {
         if (hold || !HaveAttachment() || !m_canBeRemoved || user == null) return false;
-        string name = m_nview.GetZDO().GetString(ZDOVars.s_item, "");
-        GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(name) : null;
+        GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(GetAttachedItem()) : null;
         if (prefab != null && !user.GetInventory().AddItem(prefab, 1)) return false;
-        m_nview.GetZDO().Set(ZDOVars.s_item, "");
+        m_nview.GetZDO().Set(ZDOVars.s_item, 0);
         return true;
     }
 
@@ -42,7 +39,7 @@ public class ItemStand : MonoBehaviour, Hoverable, Interactable
     public bool UseItem(Humanoid user, ItemDrop.ItemData item)
     {
         if (item == null || HaveAttachment() || m_nview == null || !m_nview.IsValid() || item.m_dropPrefab == null) return false;
-        m_nview.GetZDO().Set(ZDOVars.s_item, item.m_dropPrefab.name);
+        m_nview.GetZDO().Set(ZDOVars.s_item, item.m_dropPrefab.name.GetStableHashCode());
         user.GetInventory().RemoveItem(item, 1);
         return true;
     }

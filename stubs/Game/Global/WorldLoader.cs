@@ -39,7 +39,19 @@ public static class WorldLoader
         Root.AddComponent<Console>();
         Root.AddComponent<Chat>();
         Root.AddComponent<Hud>();
-        Root.AddComponent<InventoryGui>();
+        var inventory = Root.AddComponent<InventoryGui>();
+        // The inventory window's player grid: its slot prefab carries the game's tooltip, whose box prefab every tooltip shares.
+        var grid = new GameObject("PlayerGrid", typeof(RectTransform));
+        grid.transform.SetParent(Root.transform, false);
+        inventory.m_playerGrid = grid.AddComponent<InventoryGrid>();
+        var slot = new GameObject("InventoryElement", typeof(RectTransform));
+        slot.SetActive(false);
+        slot.transform.SetParent(grid.transform, false);
+        var box = new GameObject("InventoryTooltip", typeof(RectTransform));
+        box.SetActive(false);
+        box.transform.SetParent(slot.transform, false);
+        slot.AddComponent<UITooltip>().m_tooltipPrefab = box;
+        inventory.m_playerGrid.m_elementPrefab = slot;
         Root.AddComponent<EnemyHud>();
         var camera = new GameObject("GameCamera");
         camera.transform.SetParent(Root.transform);
