@@ -21,6 +21,8 @@ namespace VikingColonies.Buildings;
 public class TownHallModule : MonoBehaviour
 {
     private const string FoundedKey = "vc_founded";
+    /// <summary>When the camp was founded, in game seconds (the host's watch sends settlers lost since to it).</summary>
+    private const string FoundedAtKey = "vc_founded_at";
     private const string RosterKey = "vc_roster";
     private const float TickSeconds = 3f;
     private const float RosterRewriteSeconds = 15f;
@@ -952,10 +954,12 @@ public class TownHallModule : MonoBehaviour
         _timer = TickSeconds;
         _ticksSinceLoad++;
 
-        // Founding waits at least two ticks, about six seconds, and for the hall's area to be
-        // loaded. Settlers already here then exist and are counted, so the colony isn't given a
-        // second set of first settlers.
-        if (!Founded && _ticksSinceLoad >= 2 && ZNetScene.instance.IsAreaReady(transform.position)) Found();
+        // Founding waits at least two ticks, about six seconds, for the hall's area to be loaded
+        // and for the host's word on which settlers are the builder's already. Settlers already
+        // here then exist and are counted, so the colony isn't given a second set of first settlers.
+        var asked = s_coming.TryGetValue(_nview.GetZDO().m_uid, out var buildersSettlers);
+        if (!Founded && !asked) LeftBehindWatch.AskComing(_nview.GetZDO().m_uid);
+        if (!Founded && asked && _ticksSinceLoad >= 2 && ZNetScene.instance.IsAreaReady(transform.position)) Found(buildersSettlers);
         else if (Founded) AdoptNearby();
         if (Founded) TrackRaid();
         if (Founded) TrackBoss();
@@ -968,18 +972,19 @@ public class TownHallModule : MonoBehaviour
     }
 
     /// <summary>Spawns the colony's first settlers (once) and adopts everyone already nearby.</summary>
-    private void Found()
+    private void Found(List<string> buildersSettlers)
     {
         var colony = _building.ColonyId;
         if (string.IsNullOrEmpty(colony)) return;
         var at = transform.position;
         // Settlers already carrying this colony's id count against the starting number, as do the
-        // adopted ones. For example, 3 starting settlers with 1 already here spawn 2.
-        var alreadyHere = Citizen.All.Count(c => c != null && c.Record.ColonyId == colony);
+        // builder's settlers elsewhere and the adopted ones. For example, 3 starting settlers with
+        // 1 already here spawn 2.
+        var here = Citizen.All.Where(c => c != null && c.Record.ColonyId == colony).Select(c => c.Id).ToList();
         var adopted = AdoptNearby();
-        alreadyHere += adopted;
+        var alreadyHere = here.Count + adopted;
         // A hall that took over an existing colony spawns no one.
-        var spawn = _building.TookOver ? 0 : ColonyRules.CitizensToSpawn(ColonyConfig.StartingCitizens.Value, alreadyHere);
+        var spawn = _building.TookOver ? 0 : Mathf.Max(0, ColonyRules.FoundersFor(ColonyConfig.StartingCitizens.Value, buildersSettlers, here) - adopted);
 
         var rng = new System.Random();
         // the first settlers walk in from the colony's edge when walking in is enabled
@@ -1006,6 +1011,9 @@ public class TownHallModule : MonoBehaviour
 
         // The flag is set even if spawning stopped early, so founding never runs twice.
         _nview.GetZDO().Set(FoundedKey, true);
+        _nview.GetZDO().Set(FoundedAtKey, (float)ZNet.instance.GetTimeSeconds());
+        // the builder's settlers left behind elsewhere may set out for the new camp at once
+        LeftBehindWatch.LookSoon();
         if (!_building.TookOver) HuginTips.ShowNear(at, "vc_tip_colony");
         Log.Event(_building.TookOver
             ? $"Colony {colony} has a Town Hall again: {alreadyHere} settlers here, adopted {adopted}"

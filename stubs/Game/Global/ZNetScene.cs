@@ -12,7 +12,7 @@ public class ZNetScene : MonoBehaviour
     private readonly Dictionary<int, GameObject> m_namedPrefabs = new Dictionary<int, GameObject>();
     private readonly Dictionary<ZDO, ZNetView> m_instances = new Dictionary<ZDO, ZNetView>();
 
-    /// <summary>How far round a point (in zones) objects are kept live: all of them, on one machine.</summary>
+    /// <summary>How far round the player (five zones of 64 m) objects are kept loaded.</summary>
     private const float ActiveDistance = 64f * 5f;
 
     private void Awake()
@@ -28,27 +28,30 @@ public class ZNetScene : MonoBehaviour
     }
 
     /// <summary>
-    /// Each frame: an object whose ZDO is gone is removed, and a ZDO near the player that has no object (one another
-    /// computer made, or one whose object was unloaded) gets its object built from its prefab.
+    /// Each frame: an object whose ZDO is gone is removed; one that is now out of the player's active area is unloaded
+    /// (its ZDO stays, and this machine gives up owning it); and a ZDO in the active area that has no object (one another
+    /// computer made, or one whose object was unloaded) gets its object built from its prefab, this machine taking it
+    /// when nobody owns it.
     /// </summary>
     private void Update()
     {
         if (ZDOMan.instance == null) return;
+        Vector3 refPoint = RefPoint;
         List<ZDO> gone = null;
         foreach (KeyValuePair<ZDO, ZNetView> pair in m_instances)
-            if (!pair.Key.IsValid()) (gone ??= new List<ZDO>()).Add(pair.Key);
+            if (!pair.Key.IsValid() || !InActiveArea(pair.Key.GetPosition(), refPoint)) (gone ??= new List<ZDO>()).Add(pair.Key);
         if (gone != null)
         {
             foreach (ZDO zdo in gone)
             {
                 ZNetView view = m_instances[zdo];
                 m_instances.Remove(zdo);
+                if (zdo.IsValid() && zdo.IsOwner()) zdo.SetOwner(0L);
                 if (!view) continue;
                 view.ResetZDO();
                 Object.Destroy(view.gameObject);
             }
         }
-        Vector3 refPoint = Player.m_localPlayer != null ? Player.m_localPlayer.transform.position : Vector3.zero;
         List<ZDO> unbuilt = null;
         foreach (ZDO zdo in ZDOMan.instance.All)
             if (!m_instances.ContainsKey(zdo) && InActiveArea(zdo.GetPosition(), refPoint)) (unbuilt ??= new List<ZDO>()).Add(zdo);
@@ -56,10 +59,14 @@ public class ZNetScene : MonoBehaviour
             foreach (ZDO zdo in unbuilt) CreateObject(zdo);
     }
 
+    /// <summary>Where the area kept loaded is centred: the local player.</summary>
+    private static Vector3 RefPoint => Player.m_localPlayer != null ? Player.m_localPlayer.transform.position : Vector3.zero;
+
     private void CreateObject(ZDO zdo)
     {
         GameObject prefab = GetPrefab(zdo.GetPrefab());
         if (prefab == null || !prefab.activeSelf || prefab.GetComponent<ZNetView>() == null) return;
+        if (!zdo.HasOwner()) zdo.SetOwner(ZDOMan.GetSessionID());
         ZNetView.m_loadingZDO = zdo;
         try
         {
@@ -133,10 +140,10 @@ public class ZNetScene : MonoBehaviour
         Object.Destroy(go);
     }
 
-    /// <summary>Every zone is loaded on one machine.</summary>
-    public bool IsAreaReady(Vector3 point) => true;
+    /// <summary>Whether the objects at that point are loaded: it lies in the player's active area.</summary>
+    public bool IsAreaReady(Vector3 point) => InActiveArea(point, RefPoint);
 
-    public bool OutsideActiveArea(Vector3 point) => !InActiveArea(point, Player.m_localPlayer != null ? Player.m_localPlayer.transform.position : Vector3.zero);
+    public bool OutsideActiveArea(Vector3 point) => !InActiveArea(point, RefPoint);
 
     public static bool InActiveArea(Vector3 point, Vector3 refPoint)
     {
