@@ -364,13 +364,16 @@ public class ColonyBuilding : MonoBehaviour
             return null;
         }
         var now = ZNet.instance.GetTimeSeconds();
+        // Only a colony of the player raising this hall is taken over: the one a test places it
+        // for, else the local player, who places it.
+        long builder = PlacingFor != 0 ? PlacingFor : Player.m_localPlayer != null ? Player.m_localPlayer.GetPlayerID() : 0;
         var candidates = new List<OrphanHut>();
         foreach (var hut in All)
         {
             // Only colonies with no loaded hall count; a hall elsewhere that is merely unloaded is
             // not seen here.
             if (hut == null || hut == this || hut.IsTownHall || string.IsNullOrEmpty(hut.ColonyId)
-                || FindTownHall(hut.ColonyId) != null)
+                || FindTownHall(hut.ColonyId) != null || (builder != 0 && hut.ColonyOwner != 0 && hut.ColonyOwner != builder))
             {
                 continue;
             }
@@ -386,7 +389,7 @@ public class ColonyBuilding : MonoBehaviour
         }
         foreach (var citizen in Citizen.All)
         {
-            if (citizen == null || !citizen.Record.HasColony)
+            if (citizen == null || !citizen.Record.HasColony || (builder != 0 && citizen.Record.Owner != 0 && citizen.Record.Owner != builder))
             {
                 continue;
             }

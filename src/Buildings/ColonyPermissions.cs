@@ -108,6 +108,13 @@ internal static class ColonyPermissions
         return ComputerPlayerMap.Asker(0, sender, Colony.ComputerPlayers.Known);
     }
 
+    /// <summary>Whether a thing of <paramref name="thingsOwner"/> standing at <paramref name="at"/> may move into a
+    /// colony of <paramref name="colonyOwner"/>, as <see cref="ColonyManagers.MayTakeIn"/> decides; the colony's owner
+    /// permitted on a ward of the thing's owner there counts as that ward.</summary>
+    public static bool MayTakeIn(long thingsOwner, long colonyOwner, UnityEngine.Vector3 at) =>
+        ColonyManagers.MayTakeIn(thingsOwner, colonyOwner,
+            thingsOwner != 0 && colonyOwner != 0 && thingsOwner != colonyOwner && OnOwnersWard(at, thingsOwner, colonyOwner));
+
     private static bool OnOwnersWard(UnityEngine.Vector3 at, long owner, long player)
     {
         // Returns false, meaning not on a ward, when the reflected field was not found.

@@ -92,6 +92,8 @@ namespace VikingColonies.Buildings
             // Outside any colony area, or with no known hall position, the hut stays without a
             // colony.
             if (newColony == null || !hallPos.HasValue) return;
+            // A hut of another player's joins only as the take-in rule lets it.
+            if (!ColonyPermissions.MayTakeIn(_building.ColonyOwner, ColonyBuilding.OwnerOfColony(newColony), transform.position)) return;
             _building.SetColony(newColony, hallPos.Value);
             _building.SetColonyLevel(HallRules.LevelOf(newColony));
             Log.Info($"{_building.TypeId} {_building.Id} joined colony {newColony}");

@@ -127,6 +127,9 @@ public class TownHallModule : MonoBehaviour
         var entry = Roster.Get(citizenId);
         var name = entry?.Name ?? "?";
         var why = SendAwayRules.Check(ColonyPermissions.SenderMayManage(_building, sender), entry);
+        // what they carry goes into the camp's chest, so there must be room for all of it
+        var load = CarryLoad.Deserialize(LeftBehindWatch.RecordOf(LeftBehindWatch.SettlerZdo(citizenId))?.Carry ?? "");
+        if (why == SendAwayRefusal.None && load.Total > 0 && (_building.Storage == null || !_building.Storage.FitsAll(load))) why = SendAwayRefusal.NoRoom;
         if (why != SendAwayRefusal.None) { _nview.InvokeRPC(sender, RpcBringBackResult, SendAwayRules.Token(why), name); return; }
         var pkg = new ZPackage();
         pkg.Write(_nview.GetZDO().m_uid);
@@ -266,6 +269,25 @@ public class TownHallModule : MonoBehaviour
         _nview.GetZDO().Set("vc_colony_deeds", deeds.Encode());
     }
 
+    private const string RpcComing = "vc_Coming";
+
+    /// <summary>
+    /// The host's word (CampMail.Coming) that a settler is on the way to this camp, or no longer is: kept in the roster
+    /// by the hall's owner, as the host writes it where nobody runs the camp.
+    /// </summary>
+    private void RPC_Coming(long sender, ZPackage pkg)
+    {
+        if (!LeftBehindWatch.FromHost(sender) || _nview == null || !_nview.IsValid() || !_nview.IsOwner()) return;
+        var citizenId = pkg.ReadString();
+        var name = pkg.ReadString();
+        var from = pkg.ReadVector3();
+        var arrives = pkg.ReadDouble();
+        var roster = ColonyRoster.Decode(_nview.GetZDO().GetString(RosterKey, ""));
+        if (LeftBehind.OnTheWay(arrives)) roster.OnTheWay(citizenId, name, Citizen.ToFloats(from), EnvMan.instance != null ? EnvMan.instance.GetDay(LeftBehindWatch.Now) : 0, arrives);
+        else roster.Remove(citizenId);
+        _nview.GetZDO().Set(RosterKey, roster.Encode());
+    }
+
     private void Awake()
     {
         _building = GetComponent<ColonyBuilding>();
@@ -287,6 +309,7 @@ public class TownHallModule : MonoBehaviour
             _nview.Register<ZPackage>(RpcSentAway, RPC_SentAway);
             _nview.Register<string>(RpcHomeWithTrophy, RPC_HomeWithTrophy);
             _nview.Register<string>(RpcVictoryHeard, RPC_VictoryHeard);
+            _nview.Register<ZPackage>(RpcComing, RPC_Coming);
 
             var wear = GetComponent<WearNTear>();
             // When the hall is destroyed, the fallen who were still due to return are logged as
@@ -983,13 +1006,16 @@ public class TownHallModule : MonoBehaviour
         var here = Citizen.All.Where(c => c != null && c.Record.ColonyId == colony).Select(c => c.Id).ToList();
         var adopted = AdoptNearby();
         var alreadyHere = here.Count + adopted;
-        // A hall that took over an existing colony spawns no one.
-        var spawn = _building.TookOver ? 0 : Mathf.Max(0, ColonyRules.FoundersFor(ColonyConfig.StartingCitizens.Value, buildersSettlers, here) - adopted);
+        // A camp founded before and emptied since is founded anew, and the Saga tells it.
+        var again = _nview.GetZDO().GetFloat(FoundedAtKey, -1f) >= 0f;
+        // A hall that took over an existing colony spawns no one at first.
+        var spawn = _building.TookOver && !again ? 0 : Mathf.Max(0, ColonyRules.FoundersFor(ColonyConfig.StartingCitizens.Value, buildersSettlers, here) - adopted);
 
         var rng = new System.Random();
         // the first settlers walk in from the colony's edge when walking in is enabled
         var edge = spawn > 0 && ColonyConfig.NewcomersWalkIn.Value ? EdgeSpot(founding: true) : null;
         var callings = Callings.Founders(rng, spawn, JobDefinitions.Ids);
+        if (again && spawn > 0) Record("refounded");
         var names = new List<string>();
         for (var i = 0; i < spawn; i++)
         {
@@ -1040,6 +1066,8 @@ public class TownHallModule : MonoBehaviour
             // Adopt only when the colony is empty or free and the settler is inside the radius;
             // IsAdoptable decides this on the ground plane, not in full height.
             if (!ColonyRules.IsAdoptable(c.Record.ColonyId, Ground(c.transform.position), center, radius)) continue;
+            // another player's settler joins only as the take-in rule lets them
+            if (!ColonyPermissions.MayTakeIn(c.Record.Owner, ColonyBuilding.OwnerOfColony(colony), c.transform.position)) continue;
             c.RequestJoinColony(colony, here);
             adopted++;
         }
@@ -1145,6 +1173,8 @@ public class TownHallModule : MonoBehaviour
         return new VikingColonies.Core.ColonyNeeds(settlers, beds, food, day, now, EnvMan.IsNight(), mood);
     }
     private const string NewcomerDayKey = "vc_newcomerday";
+    /// <summary>The day the colony was found empty (Newcomers.EmptySince).</summary>
+    private const string EmptySinceKey = "vc_empty_since";
 
     /// <summary>The colony's mood right now, from the residents present in the roster.</summary>
     public int ColonyMoodValue() => VikingColonies.Core.ColonyMood.Of(
@@ -1198,6 +1228,18 @@ public class TownHallModule : MonoBehaviour
     private void WelcomeNewcomers()
     {
         if (EnvMan.instance == null || ZNet.instance == null || string.IsNullOrEmpty(_building.ColonyId)) return;
+        // An emptied colony is founded anew a day after it emptied, as a new one is (Found); after
+        // a try it waits another day.
+        var zdo = _nview.GetZDO();
+        var emptySince = Newcomers.EmptySince(Needs(), zdo.GetInt(EmptySinceKey, Newcomers.NotEmpty));
+        if (Newcomers.Refounds(Needs(), emptySince))
+        {
+            emptySince = Needs().Today;
+            zdo.Set(FoundedKey, false);
+            s_coming.Remove(zdo.m_uid);
+        }
+        if (emptySince != zdo.GetInt(EmptySinceKey, Newcomers.NotEmpty)) zdo.Set(EmptySinceKey, emptySince);
+        if (!Founded) return;
         if (_building.Storage == null) return;
         // The cheap count comes first, so no storage claim or spawn is tried on a tick where no
         // one is due.

@@ -127,14 +127,10 @@ public class EnvMan : MonoBehaviour
         return m_skipTime;
     }
 
-    // Moves the game time on to the next morning.
+    // Moves the game time on to the next day's morning.
     public void SkipToMorning()
     {
-        double now = Now();
-        int day = GetDay(now);
-        double morning = GetMorningStartSec(day);
-        if (now >= morning) morning = GetMorningStartSec(day + 1);
-        m_skipTarget = morning;
+        m_skipTarget = GetMorningStartSec(GetDay(Now()) + 1);
         m_skipTime = true;
     }
 }
