@@ -119,6 +119,13 @@ public class Player : Humanoid
 
     public bool InPlaceMode() => m_buildPieces != null;
 
+    // A tool in the right hand that builds (a hammer, a hoe...) is placing with its pieces; anything else isn't.
+    protected override void FixedUpdate()
+    {
+        base.FixedUpdate();
+        m_buildPieces = m_rightItem != null ? m_rightItem.m_shared.m_buildPieces : null;
+    }
+
     public GameObject GetHoverObject() => m_hovering;
 
     public Piece GetSelectedPiece() => m_selectedPiece;

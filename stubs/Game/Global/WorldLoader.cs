@@ -42,6 +42,7 @@ public static class WorldLoader
         Root.AddComponent<InventoryGui>();
         Root.AddComponent<EnemyHud>();
         var camera = new GameObject("GameCamera");
+        camera.tag = "MainCamera";
         camera.transform.SetParent(Root.transform);
         camera.AddComponent<Camera>();
         camera.AddComponent<GameCamera>();
@@ -70,7 +71,11 @@ public static class WorldLoader
         Object.DontDestroyOnLoad(holder);
         var prefab = new GameObject("Player");
         prefab.transform.SetParent(holder.transform, false);
+        prefab.layer = LayerMask.NameToLayer("character");
         prefab.AddComponent<ZNetView>().m_persistent = true;
+        // The body: a capsule standing on the feet, and a rigidbody.
+        prefab.AddComponent<CapsuleCollider>().center = new Vector3(0f, 1f, 0f);
+        prefab.AddComponent<Rigidbody>();
         Player body = prefab.AddComponent<Player>();
         prefab.AddComponent<VisEquipment>().m_isPlayer = true;
         // The grave a dead player leaves: a networked chest with the game's TombStone on it.

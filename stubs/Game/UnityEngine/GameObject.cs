@@ -108,6 +108,9 @@ namespace UnityEngine
                 if (!(ownTransform is RectTransform)) ReplaceTransform(new RectTransform());
                 return ownTransform;
             }
+            // A UI graphic requires a RectTransform: the object gets one with it.
+            if (typeof(UnityEngine.UI.Graphic).IsAssignableFrom(componentType) && !(ownTransform is RectTransform))
+                ReplaceTransform(new RectTransform());
             var component = (Component)Activator.CreateInstance(componentType, true);
             component.gameObject = this;
             components.Add(component);
