@@ -51,6 +51,7 @@ namespace Host
             foreach (var name in new[] { "ArmorBronzeChest", "ArmorTunic7", "ArmorTrollLeatherChest" })
                 Item(name, ItemDrop.ItemData.ItemType.Chest, 1);
             Item("CapeFeather", ItemDrop.ItemData.ItemType.Shoulder, 1);
+            VanillaItems.AddTo(s_db);
 
             // The build tools and their piece tables.
             var hammer = Tool("Hammer");
@@ -123,6 +124,7 @@ namespace Host
             oven.m_useFuel = true;
             oven.m_fuelItem = s_db.GetItemPrefab("Wood")?.GetComponent<ItemDrop>();
             BuildPiece("piece_table", "$piece_table", hammer, new Vector3(2f, 1f, 1f), Piece.PieceCategory.Furniture, ("Wood", 4));
+            VanillaPieces.AddTo(s_scene, hammer);
 
             // Plants the cultivator places, and what each grows into.
             var carrot = Item("Carrot", ItemDrop.ItemData.ItemType.Consumable, 50);
@@ -151,6 +153,7 @@ namespace Host
             var dandelion = Networked("Pickable_Dandelion", new Vector3(0.3f, 0.3f, 0.3f)).AddComponent<Pickable>();
             dandelion.m_itemPrefab = s_db.GetItemPrefab("Raspberry");
             dandelion.m_respawnTimeMinutes = 240f;
+            VanillaWild.AddTo(s_scene, s_db, cultivator);
 
             // Creatures and the player's body.
             Creature("Greydwarf", "$enemy_greydwarf", Character.Faction.ForestMonsters, 40f);
@@ -163,6 +166,7 @@ namespace Host
             deer.AddComponent<AnimalAI>();
             // The boar is an animal players can tame.
             s_scene.m_prefabs.Find(p => p.name == "Boar").AddComponent<Tameable>();
+            VanillaCreatures.AddTo(s_scene);
             var player = Networked("Player", Vector3.zero);
             player.layer = LayerMask.NameToLayer("character");
             player.AddComponent<CapsuleCollider>();
@@ -256,7 +260,7 @@ namespace Host
             return op.m_settings;
         }
 
-        private static void Chest(string name, string displayName, PieceTable table, int width, int height, Piece station,
+        internal static void Chest(string name, string displayName, PieceTable table, int width, int height, Piece station,
             params (string item, int amount)[] costs)
         {
             var piece = BuildPiece(name, displayName, table, new Vector3(1.5f, 1f, 1f), Piece.PieceCategory.Furniture, costs);
@@ -267,7 +271,7 @@ namespace Host
             container.m_height = height;
         }
 
-        private static void Creature(string name, string displayName, Character.Faction faction, float health)
+        internal static GameObject Creature(string name, string displayName, Character.Faction faction, float health)
         {
             var go = Networked(name, Vector3.zero);
             go.layer = LayerMask.NameToLayer("character");
@@ -279,6 +283,7 @@ namespace Host
             character.m_faction = faction;
             character.m_health = health;
             go.AddComponent<MonsterAI>();
+            return go;
         }
 
         private static DropTable Drops(string item, int amount)

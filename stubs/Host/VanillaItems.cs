@@ -1,0 +1,138 @@
+// The host's part of the game's start: the game's items the mod names (materials, seeds, food, trophies, tools and
+// weapons, armour and the clothes settlers are dressed in), as plain item prefabs with plain approximate values.
+using UnityEngine;
+
+namespace Host
+{
+    public static class VanillaItems
+    {
+        /// <summary>Adds the items not made yet to the object database (and the scene), by kind.</summary>
+        public static void AddTo(ObjectDB db)
+        {
+            // Materials: what pieces cost, what trees, rocks and creatures drop.
+            foreach (var name in new[]
+            {
+                "DeerHide", "Dandelion", "Thistle", "RoundLog", "FineWood", "ElderBark", "YggdrasilWood", "Blackwood", "Frostwood",
+                "Copper", "CopperOre", "CopperScrap", "TinOre", "BronzeNails", "IronOre", "IronScrap", "IronNails", "Chain",
+                "Silver", "SilverOre", "BlackMetal", "BlackMetalScrap", "Flametal", "FlametalNew", "FlametalOre", "FlametalOreNew",
+                "Gold", "Coal", "SurtlingCore", "GreydwarfEye", "TrollHide", "BoneFragments", "Guck", "Bloodbag", "Ooze",
+                "WitheredBone", "Entrails", "Obsidian", "Crystal", "WolfPelt", "WolfClaw", "WolfFang", "FreezeGland", "Tar",
+                "LinenThread", "Needle", "LoxPelt", "BlackMarble", "Eitr", "BlackCore", "ScaleHide", "Carapace", "JuteRed",
+                "JuteBlue", "MechanicalSpring", "Softtissue", "Sap", "RoyalJelly", "Grausten", "CharredBone", "AskHide",
+                "Charredskull", "CharcoalResin", "CelestialFeather", "MoltenCore", "NornThread", "MooseHide", "Ice", "FrostCore",
+                "Fiddleheadfern", "MushroomSmokePuff", "AsksvinMeat", "VoltureMeat", "VoltureEgg", "BugMeat",
+                "MooseMeat", "Poteitr", "SpiceForests", "SpiceOceans", "SpiceMountains", "SpicePlains", "SpiceMistlands",
+                "SpiceAshlands", "SpiceDeepNorth",
+            })
+                Material(db, name, 50, 1f);
+            // Seeds: what the cultivator plants, crops and saplings.
+            foreach (var name in new[] { "TurnipSeeds", "OnionSeeds", "Barley", "Flax", "FirCone", "PineCone", "BirchSeeds", "Acorn", "AncientSeed" })
+                Material(db, name, 100, 0.1f);
+
+            // Food: health, stamina and how long it lasts (seconds).
+            Food(db, "Blueberries", 8f, 25f, 600f);
+            Food(db, "Cloudberry", 13f, 40f, 900f);
+            Food(db, "Honey", 8f, 35f, 900f);
+            Food(db, "Turnip", 18f, 10f, 1200f);
+            Food(db, "Onion", 13f, 40f, 900f);
+            Food(db, "MushroomMagecap", 25f, 25f, 900f);
+            Food(db, "MushroomJotunPuffs", 25f, 25f, 900f);
+            Food(db, "Vineberry", 30f, 30f, 900f);
+            Food(db, "Bread", 23f, 70f, 1800f);
+            Food(db, "CookedFish", 45f, 15f, 1800f);
+            var fish = VanillaPrefabs.Item("Fish9", ItemDrop.ItemData.ItemType.Fish, 1);
+            fish.m_itemData.m_shared.m_weight = 5f;
+
+            // Trophies.
+            foreach (var name in new[] { "TrophyDeer", "TrophyTheElder", "TrophyDragonQueen", "TrophyGoblinKing", "TrophySeekerQueen", "TrophyFader", "TrophyTroll", "TrophyNeck" })
+                VanillaPrefabs.Item(name, ItemDrop.ItemData.ItemType.Trophy, 20).m_itemData.m_shared.m_weight = 2f;
+
+            // Tools and weapons: kind, skill, tool tier, damage, wear.
+            var axeBronze = Weapon("AxeBronze", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Axes, 175f);
+            axeBronze.m_toolTier = 2;
+            axeBronze.m_damages.m_chop = 40f;
+            axeBronze.m_damages.m_slash = 40f;
+            var axeIron = Weapon("AxeIron", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Axes, 200f);
+            axeIron.m_toolTier = 3;
+            axeIron.m_damages.m_chop = 60f;
+            axeIron.m_damages.m_slash = 60f;
+            var axeBlackMetal = Weapon("AxeBlackMetal", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Axes, 200f);
+            axeBlackMetal.m_toolTier = 4;
+            axeBlackMetal.m_damages.m_chop = 80f;
+            axeBlackMetal.m_damages.m_slash = 80f;
+            var pickIron = Weapon("PickaxeIron", ItemDrop.ItemData.ItemType.TwoHandedWeapon, Skills.SkillType.Pickaxes, 200f);
+            pickIron.m_toolTier = 3;
+            pickIron.m_damages.m_pickaxe = 35f;
+            pickIron.m_damages.m_pierce = 20f;
+            var torch = Weapon("Torch", ItemDrop.ItemData.ItemType.Torch, Skills.SkillType.Clubs, 20f);
+            torch.m_damages.m_blunt = 2f;
+            torch.m_damages.m_fire = 10f;
+
+            // Armour: helmets, chests, legs and capes, with their armour and wear.
+            Armour("HelmetLeather", ItemDrop.ItemData.ItemType.Helmet, 2f, 400f);
+            Armour("HelmetTrollLeather", ItemDrop.ItemData.ItemType.Helmet, 6f, 600f);
+            Armour("HelmetIron", ItemDrop.ItemData.ItemType.Helmet, 20f, 1000f);
+            Armour("ArmorRagsChest", ItemDrop.ItemData.ItemType.Chest, 1f, 200f);
+            Armour("ArmorLeatherChest", ItemDrop.ItemData.ItemType.Chest, 2f, 400f);
+            Armour("ArmorIronChest", ItemDrop.ItemData.ItemType.Chest, 20f, 1000f);
+            Armour("ArmorRagsLegs", ItemDrop.ItemData.ItemType.Legs, 1f, 200f);
+            Armour("ArmorLeatherLegs", ItemDrop.ItemData.ItemType.Legs, 2f, 400f);
+            Armour("ArmorTrollLeatherLegs", ItemDrop.ItemData.ItemType.Legs, 6f, 600f);
+            Armour("ArmorBronzeLegs", ItemDrop.ItemData.ItemType.Legs, 8f, 800f);
+            Armour("ArmorIronLegs", ItemDrop.ItemData.ItemType.Legs, 20f, 1000f);
+            foreach (var name in new[] { "CapeDeerHide", "CapeTrollHide", "CapeWolf", "CapeAsh" })
+                Armour(name, ItemDrop.ItemData.ItemType.Shoulder, 1f, 1000f);
+            // Clothes: hats and tunics, worn for their looks (one armour point).
+            foreach (var name in new[]
+            {
+                "HelmetStrawHat", "HelmetFishingHat", "HelmetSweatBand", "HelmetHat1", "HelmetHat2", "HelmetHat3", "HelmetHat4",
+                "HelmetHat5", "HelmetHat6", "HelmetHat7", "HelmetHat8", "HelmetHat9", "HelmetHat10",
+            })
+                Armour(name, ItemDrop.ItemData.ItemType.Helmet, 1f, 400f);
+            foreach (var name in new[] { "ArmorTunic1", "ArmorTunic2", "ArmorTunic4", "ArmorTunic5", "ArmorTunic8", "ArmorTunic10", "ArmorHarvester1", "ArmorHarvester2" })
+                Armour(name, ItemDrop.ItemData.ItemType.Chest, 1f, 400f);
+        }
+
+        private static ItemDrop Material(ObjectDB db, string name, int maxStack, float weight)
+        {
+            if (db.GetItemPrefab(name) != null) return db.GetItemPrefab(name).GetComponent<ItemDrop>();
+            var item = VanillaPrefabs.Item(name, ItemDrop.ItemData.ItemType.Material, maxStack);
+            item.m_itemData.m_shared.m_weight = weight;
+            return item;
+        }
+
+        private static void Food(ObjectDB db, string name, float health, float stamina, float seconds)
+        {
+            var shared = VanillaPrefabs.Item(name, ItemDrop.ItemData.ItemType.Consumable, 50).m_itemData.m_shared;
+            shared.m_food = health;
+            shared.m_foodStamina = stamina;
+            shared.m_foodBurnTime = seconds;
+            shared.m_foodRegen = 1f;
+            shared.m_weight = 0.1f;
+        }
+
+        private static ItemDrop.ItemData.SharedData Weapon(string name, ItemDrop.ItemData.ItemType type, Skills.SkillType skill, float durability)
+        {
+            var item = VanillaPrefabs.Item(name, type, 1);
+            var shared = item.m_itemData.m_shared;
+            shared.m_skillType = skill;
+            shared.m_weight = 2f;
+            shared.m_useDurability = true;
+            shared.m_maxDurability = durability;
+            item.m_itemData.m_durability = durability;
+            return shared;
+        }
+
+        internal static ItemDrop.ItemData.SharedData Armour(string name, ItemDrop.ItemData.ItemType type, float armour, float durability)
+        {
+            var item = VanillaPrefabs.Item(name, type, 1);
+            var shared = item.m_itemData.m_shared;
+            shared.m_armor = armour;
+            shared.m_weight = 1f;
+            shared.m_useDurability = true;
+            shared.m_maxDurability = durability;
+            item.m_itemData.m_durability = durability;
+            return shared;
+        }
+    }
+}
