@@ -30,7 +30,9 @@ public static class WorldLoader
         Root.AddComponent<Pathfinding>();
         Root.AddComponent<RandEventSystem>();
         Root.AddComponent<Game>();
-        Root.AddComponent<EnvMan>();
+        EnvMan env = Root.AddComponent<EnvMan>();
+        // A new world's days are counted from 1: its clock starts at the beginning of day 1.
+        net.SetNetTime(env.m_dayLengthSec);
         Root.AddComponent<MessageHud>();
         Root.AddComponent<Minimap>();
         Root.AddComponent<TextInput>();
