@@ -21,12 +21,15 @@ namespace Host
             ZoneManager.RaiseVanillaLocationsAvailable();
         }
 
-        /// <summary>A line no mod command took, run through the game's own console commands; false when none has that name.</summary>
+        /// <summary>
+        /// A line no mod command took, run through the game's own console commands as typed into the game's console (what
+        /// the command prints goes to the console); false when none has that name.
+        /// </summary>
         public static bool RunGameCommand(string line)
         {
             var name = line.Split(' ')[0].ToLowerInvariant();
             if (!Terminal.commands.TryGetValue(name, out var command)) return false;
-            command.RunAction(new Terminal.ConsoleEventArgs(line, null));
+            command.RunAction(new Terminal.ConsoleEventArgs(line, Console.instance));
             return true;
         }
     }
