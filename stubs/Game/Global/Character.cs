@@ -83,7 +83,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         s_characters.Remove(this);
     }
 
-    // Moves straight along the move direction at the speed of the gait, turning to face it.
+    // Moves straight along the move direction at the speed of the gait, turning to face it; standing, turns to face the look direction.
     protected virtual void FixedUpdate()
     {
         if (IsDead())
@@ -118,6 +118,8 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         else
         {
             m_currentVel = Vector3.zero;
+            // Standing, the body turns towards where it looks, at its turn speed.
+            if (!IsAttached()) transform.rotation = Quaternion.RotateTowards(transform.rotation, m_lookYaw, m_turnSpeed * dt);
         }
 
         if (m_staggerTimer > 0f) m_staggerTimer -= dt;
