@@ -4,6 +4,10 @@ using System.IO;
 using System.Linq;
 using Jotunn.Managers;
 using UnityEngine;
+using VikingColonies.Buildings;
+using VikingColonies.Citizens;
+using VikingColonies.Colony;
+using VikingColonies.DevTools;
 using Xunit;
 
 namespace VikingColonies.Tests
@@ -11,9 +15,12 @@ namespace VikingColonies.Tests
     [Collection("World")]
     public class ColonyRunTests
     {
+        private readonly StartedWorld _world;
+
         // The started world (JobRunTests.cs), shared with the job runs.
         public ColonyRunTests(StartedWorld world)
         {
+            _world = world;
             world.Run("vc_world wipe 100", 2f);
         }
 
@@ -48,6 +55,42 @@ namespace VikingColonies.Tests
             var log = RunTest("vc_peertest", 300f);
             Logged(log, "vc_peertest: check 1 PASS Bjorn joins as a remote character");
             Logged(log, "vc_peertest: check 5 PASS Bjorn leaves cleanly");
+        }
+        [Fact]
+        public void TheSettlersOfALostCampGoToTheBuildersNextCampWhichBringsNoNewFounders()
+        {
+            var player = Player.m_localPlayer;
+            var me = player.GetPlayerID();
+            var at = player.transform.position + player.transform.forward * 12f;
+            var a = DevHelpers.Place(BuildingTypes.TownHall.PrefabName, at, Quaternion.identity, me);
+            HostLoop.Run(12f);
+            var ids = Citizen.All.Where(c => c != null && c.Record.ColonyId == a.ColonyId).Select(c => c.Id).ToList();
+            Assert.NotEmpty(ids);
+            LeftBehindWatch.OnInTestWorlds = true;
+            LeftBehindWatch.OnlyForTest = new System.Collections.Generic.HashSet<string>(ids);
+            try
+            {
+                LeftBehindWatch.LookNow();
+                VikingColonies.DevTools.TestKit.Remove(a.gameObject);
+                HostLoop.Run(2f);
+                var b = DevHelpers.Place(BuildingTypes.TownHall.PrefabName, at + Vector3.right * 60f, Quaternion.identity, me);
+                HostLoop.Run(15f);
+                var ofB = Citizen.All.Where(c => c != null && c.Record.ColonyId == b.ColonyId).Select(c => c.Id).ToList();
+                Assert.Equal(ids.OrderBy(i => i), ofB.OrderBy(i => i));
+            }
+            finally
+            {
+                LeftBehindWatch.OnInTestWorlds = false;
+                LeftBehindWatch.OnlyForTest = null;
+                _world.Run("vc_world wipe 100", 2f);
+            }
+        }
+
+        [Fact]
+        public void AnEmptiedCampIsFoundedAnewTheNextMorning()
+        {
+            var log = RunTest("vc_emptycamptest", 600f);
+            Logged(log, "vc_emptycamptest: PASS The next morning new founders walk in to the empty camp");
         }
     }
 }
