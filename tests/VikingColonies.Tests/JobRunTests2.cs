@@ -82,6 +82,12 @@ namespace VikingColonies.Tests
             var life = RunTest("vc_lifetest", 3000f);
             Logged(life, "vc_lifetest: PASS Settlers came (4)");
             Logged(life, "vc_lifetest: PASS The first settlers walk in from the colony's edge to the Town Hall");
+            Logged(life, "vc_lifetest: PASS Settlers pass through each other and through you instead of shoving");
+            Logged(life, "vc_lifetest: PASS A settler greets the player by name");
+            Logged(life, "vc_lifetest: PASS Settlers make small talk above their heads");
+            Logged(life, "vc_lifetest: PASS With the hammer out the settlers' words still show");
+            Logged(life, "vc_lifetest: PASS Breakfast at the table");
+            Logged(life, "vc_lifetest: PASS Meals vary");
         }
     }
 }

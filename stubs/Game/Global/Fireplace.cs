@@ -39,7 +39,15 @@ public class Fireplace : MonoBehaviour, Hoverable, Interactable
             m_fireArea.m_type = EffectArea.Type.Burning | EffectArea.Type.Fire | EffectArea.Type.Heat;
             m_fireArea.m_radius = m_burningRadius;
         }
+        if (m_nview != null) m_nview.Register<float>("RPC_AddFuelAmount", RPC_AddFuelAmount);
         InvokeRepeating(nameof(UpdateFireplace), 0f, 2f);
+    }
+
+    // Fuel put in by someone else: the owner adds it, up to the fire's most.
+    private void RPC_AddFuelAmount(long sender, float amount)
+    {
+        if (m_nview == null || !m_nview.IsOwner()) return;
+        SetFuel(GetFuel() + amount);
     }
 
     private double Now()
