@@ -25,7 +25,7 @@ internal static class BuildingInteractPatches
     /// postfix after it, so its hover changes are already in the text when these lines are
     /// rewritten.
     /// </summary>
-    internal const string MyLittleUI = "modauthor.MyLittleUI";
+    internal const string MyLittleUI = "shudnal.MyLittleUI";
 
     /// <summary>
     /// The container of a crafting station that sits on a colony building, or
@@ -45,12 +45,12 @@ internal static class BuildingInteractPatches
     private static class PlayerInteractHook
     {
         /// <summary>
-        /// High priority plus HarmonyBefore let this prefix see the press before other prefixes
+        /// First priority plus HarmonyBefore let this prefix see the press before other prefixes
         /// that could consume it.
         /// </summary>
         [HarmonyPatch(typeof(Player), nameof(Player.Interact))]
         [HarmonyPrefix]
-        [HarmonyPriority(Priority.High)]
+        [HarmonyPriority(Priority.First)]
         [HarmonyBefore(MyLittleUI)]
         private static bool Interact(Player __instance, GameObject go, bool hold, bool alt)
         {
@@ -94,7 +94,7 @@ internal static class BuildingInteractPatches
         /// </summary>
         [HarmonyPatch(typeof(Container), nameof(Container.Interact))]
         [HarmonyPrefix]
-        [HarmonyPriority(Priority.High)]
+        [HarmonyPriority(Priority.First)]
         [HarmonyBefore(MyLittleUI)]
         private static bool Interact(Container __instance, Humanoid character, bool hold, bool alt, ref bool __result)
         {

@@ -670,6 +670,7 @@ namespace VikingColonies.Gui
             BuildOrderRecord order = chosen?.Order;
             _orderFirst.interactable = weCanEdit;
             _orderAside.interactable = weCanEdit;
+            UiKit.SetLabel(_orderFirst, L(order != null && order.First > 0d ? "$vc_order_not_first" : "$vc_order_do_first"));
             UiKit.SetLabel(_orderAside, L(order != null && order.Paused ? "$vc_order_resume" : "$vc_order_set_aside"));
             // Chosen is only dereferenced when weCanEdit is true, which already requires it to be
             // non-null.
@@ -700,7 +701,7 @@ namespace VikingColonies.Gui
                 : $"{order.DoneCount}/{order.Total}";
             // One line: how far the plan has got, then what stands between it and
             // the finish, or who is doing it.
-            return first + OrderTitle(site) + " — " + count + " — " + OrderStatus(site, order);
+            return first + OrderTitle(site) + " | " + count + " | " + OrderStatus(site, order);
         }
 
         private static string OrderStatus(ConstructionModule site, BuildOrderRecord order)
@@ -816,7 +817,9 @@ namespace VikingColonies.Gui
         {
             ConstructionModule site = ChosenOrder();
             if (site == null || !ColonyPermissions.LocalMayManage(site.Building)) return;
-            site.RequestFirst();
+            // On the order that is first already, the button takes the mark off.
+            if (site.Order != null && site.Order.First > 0d) site.RequestNotFirst();
+            else site.RequestFirst();
             SoonRecount();
         }
 

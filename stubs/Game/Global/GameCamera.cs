@@ -20,10 +20,15 @@ public class GameCamera : MonoBehaviour
         if (instance == this) instance = null;
     }
 
-    // Sits behind and above the local player, looking the way they look.
+    // Sits behind and above the local player, looking the way they look. The mouse is captured while the player plays,
+    // and free while a game window or a mod's window (Jotunn's input block) has it.
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void LateUpdate()
     {
+        bool free = Menu.IsVisible() || InventoryGui.IsVisible() || Minimap.IsOpen() || Console.IsVisible() || TextInput.IsVisible()
+            || UnifiedPopup.IsVisible() || StoreGui.IsVisible() || Hud.IsPieceSelectionVisible() || Jotunn.Managers.GUIManager.IsInputBlocked;
+        Cursor.lockState = free ? CursorLockMode.None : CursorLockMode.Locked;
+        Cursor.visible = free;
         if (m_freeFly || Player.m_localPlayer == null) return;
         Transform target = Player.m_localPlayer.transform;
         Vector3 look = Player.m_localPlayer.GetLookDir();
