@@ -60,6 +60,13 @@ public class Player : Humanoid
     {
         base.Awake();
         s_players.Add(this);
+        // A player built from a ZDO that another computer made takes the id and name kept there.
+        ZDO zdo = m_nview != null ? m_nview.GetZDO() : null;
+        if (zdo != null)
+        {
+            m_playerID = zdo.GetLong(ZDOVars.s_playerID, m_playerID);
+            m_playerName = zdo.GetString(ZDOVars.s_playerName, m_playerName);
+        }
         if (m_playerID == 0L) m_playerID = Utils.GenerateUID();
     }
 
@@ -118,6 +125,13 @@ public class Player : Humanoid
     public bool InCutscene() => false;
 
     public bool InPlaceMode() => m_buildPieces != null;
+
+    // A tool in the right hand that builds (a hammer, a hoe...) is placing with its pieces; anything else isn't.
+    protected override void FixedUpdate()
+    {
+        base.FixedUpdate();
+        m_buildPieces = m_rightItem != null ? m_rightItem.m_shared.m_buildPieces : null;
+    }
 
     public GameObject GetHoverObject() => m_hovering;
 
