@@ -26,5 +26,22 @@ namespace VikingColonies.Tests
             Assert.DoesNotContain(names, string.IsNullOrEmpty);
             Assert.Equal(names.Count, names.Distinct().Count());
         }
+
+        // With Eikthyr's trophy and the level-2 materials in its chest, the Town Hall rises when asked.
+        [Fact]
+        public void TheTownHallRisesWithTheTrophyAndTheMaterialsInItsChest()
+        {
+            _world.Run("vc_place townhall 0 -200 200", 12f);
+            var hall = UnityEngine.Object.FindObjectsByType<ColonyBuilding>(FindObjectsSortMode.None)
+                .First(b => b.IsTownHall && b.transform.position.x < -100f);
+            var chest = hall.GetComponent<Container>().GetInventory();
+            chest.AddItem(ObjectDB.instance.GetItemPrefab("TrophyEikthyr"), 1);
+            foreach (var need in HallRules.Cost(2)) chest.AddItem(ObjectDB.instance.GetItemPrefab(need.Key), need.Value);
+
+            hall.GetComponent<TownHallModule>().RequestRaise();
+            HostLoop.Run(2f);
+
+            Assert.Equal(2, hall.Level);
+        }
     }
 }
