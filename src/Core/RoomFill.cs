@@ -74,7 +74,7 @@ namespace VikingColonies.Core
             _caps = caps ?? new RoomCaps();
         }
 
-        public RoomStatus Status { get; private set; }
+        public RoomStatus Status { get; private set; } = RoomStatus.Searching;
 
         public RoomShape Shape { get; private set; }
 

@@ -47,6 +47,8 @@ public static class WorldLoader
         camera.AddComponent<GameCamera>();
 
         ZoneSystem zones = Root.AddComponent<ZoneSystem>();
+        // The physics' ground is the world's terrain, as the game's terrain colliders are.
+        Physics.GroundHeight = (x, z) => ZoneSystem.instance != null ? ZoneSystem.instance.GetGroundHeight(new Vector3(x, 0f, z)) : 0f;
         string start = Game.instance != null && !string.IsNullOrEmpty(Game.instance.m_StartLocation) ? Game.instance.m_StartLocation : "StartTemple";
         // The start location's prefab: a blank placeholder (no art).
         var startPrefab = new GameObject(start);
