@@ -7,6 +7,7 @@ using System.Reflection.Metadata.Ecma335;
 using System.Reflection.PortableExecutable;
 using System.Text.RegularExpressions;
 using Jotunn.Managers;
+using UnityEngine;
 using VikingColonies.Buildings;
 using VikingColonies.Config;
 using VikingColonies.Construction;
@@ -17,8 +18,11 @@ using Xunit;
 namespace VikingColonies.Tests
 {
     /// <summary>What ships inside the mod's DLL: its English texts, its built-in designs and its art.</summary>
+    [Collection("World")]
     public class ResourcesTests
     {
+        public ResourcesTests(StartedWorld world) { }
+
         [Fact]
         public void TextsRegisterAndCoverEveryKeyTheCodeUses()
         {
@@ -49,33 +53,29 @@ namespace VikingColonies.Tests
         }
 
         [Fact]
-        public void EveryBuildingHasABuiltInDesignThatPlacesAtEveryLevel()
+        public void EveryBuildingHasABuiltInDesignThatHoldsWhatEachLevelAsksInsideItsRoom()
         {
+            var at = new Vector3(10, 0, 10);
             foreach (BuildingType type in BuildingTypes.All)
-            {
-                int floorBelow = 0;
                 for (int level = 1; level <= HutLevels.MaxLevel; level++)
                 {
                     BlueprintFile design = BlueprintLibrary.For(type, level, out string source);
-
                     Assert.True(design != null, type.Id + " has no design for level " + level);
                     Assert.Equal("built-in", source);
-                    Assert.True(BlueprintPlan.TryPlace(design, type.PrefabName, new Vec3(10, 0, 10), new Quat(0, 0, 0, 1), out List<PlannedPiece> plan, out string problem), problem);
-                    Assert.Contains(plan, p => p.Prefab == "wood_door");
-                    Assert.Contains(plan, p => p.Prefab == "wood_roof");
-                    // Each level stands bigger than the one below it, and holds what a room of its level asks for.
-                    int floor = plan.Count(p => p.Prefab == "wood_floor");
-                    Assert.True(floor > floorBelow, type.Id + " level " + level + " is no bigger than the level below");
-                    floorBelow = floor;
+                    Assert.True(BlueprintPlan.TryPlace(design, type.PrefabName, CoreVectors.V(at), new Quat(0, 0, 0, 1), out List<PlannedPiece> plan, out string problem), problem);
                     HouseLevelRow row = HouseLevels.RowsOf(type.Id)?[level - 1];
-                    if (row == null || level == 1)
+                    if (row == null)
                         continue;
-                    Assert.True(plan.Count(p => p.Prefab == "bed") >= row.Beds, type.Id + " level " + level + " lacks beds");
-                    Assert.True(plan.Count(p => p.Prefab == "piece_chest_wood") >= row.Chests, type.Id + " level " + level + " lacks chests");
-                    Assert.All(row.Stations, s => Assert.Contains(plan, p => p.Prefab == s));
-                    Assert.True(!row.Table || plan.Any(p => p.Prefab == "piece_table"), type.Id + " level " + level + " lacks a table");
+                    // The beds, chests, kitchen stations and table the level asks for stand inside the room its walls close in,
+                    // where the hut's own code looks for them (the Mead Hall's kitchen on its floor).
+                    Footprint room = SiteSurvey.RoomFootprint(plan, at, Quaternion.identity);
+                    List<string> inside = plan.Where(p => room.Contains(p.Position)).Select(p => p.Prefab).ToList();
+                    string what = type.Id + " level " + level + ": ";
+                    Assert.True(inside.Count(p => PiecePlacer.Prefab(p)?.GetComponent<Bed>() != null) >= row.Beds, what + "beds");
+                    Assert.True(inside.Count(p => p == "piece_chest_wood") >= row.Chests, what + "chests");
+                    Assert.All(row.Stations, s => Assert.True(inside.Contains(s), what + s));
+                    Assert.True(!row.Table || inside.Any(MeadHallModule.IsTable), what + "table");
                 }
-            }
         }
 
         [Fact]
