@@ -30,7 +30,9 @@ public static class WorldLoader
         Root.AddComponent<Pathfinding>();
         Root.AddComponent<RandEventSystem>();
         Root.AddComponent<Game>();
-        Root.AddComponent<EnvMan>();
+        EnvMan env = Root.AddComponent<EnvMan>();
+        // A new world's days are counted from 1: its clock starts at the beginning of day 1.
+        net.SetNetTime(env.m_dayLengthSec);
         Root.AddComponent<MessageHud>();
         Root.AddComponent<Minimap>();
         Root.AddComponent<TextInput>();
@@ -54,6 +56,7 @@ public static class WorldLoader
         inventory.m_playerGrid.m_elementPrefab = slot;
         Root.AddComponent<EnemyHud>();
         var camera = new GameObject("GameCamera");
+        camera.tag = "MainCamera";
         camera.transform.SetParent(Root.transform);
         camera.AddComponent<Camera>();
         camera.AddComponent<GameCamera>();
@@ -84,7 +87,11 @@ public static class WorldLoader
         Object.DontDestroyOnLoad(holder);
         var prefab = new GameObject("Player");
         prefab.transform.SetParent(holder.transform, false);
+        prefab.layer = LayerMask.NameToLayer("character");
         prefab.AddComponent<ZNetView>().m_persistent = true;
+        // The body: a capsule standing on the feet, and a rigidbody.
+        prefab.AddComponent<CapsuleCollider>().center = new Vector3(0f, 1f, 0f);
+        prefab.AddComponent<Rigidbody>();
         Player body = prefab.AddComponent<Player>();
         prefab.AddComponent<VisEquipment>().m_isPlayer = true;
         // The grave a dead player leaves: a networked chest with the game's TombStone on it.
