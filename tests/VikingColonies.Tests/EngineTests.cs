@@ -112,20 +112,27 @@ namespace VikingColonies.Tests
         [Fact]
         public void RaysStopAtTheNearestColliderOrTheGround()
         {
-            var box = new GameObject("crate");
-            box.AddComponent<BoxCollider>().size = new Vector3(2f, 2f, 2f);
-            box.transform.position = new Vector3(100f, 1f, 100f);
+            // Flat ground at 0, not a started world's terrain.
+            var terrain = Physics.GroundHeight;
+            Physics.GroundHeight = null;
+            try
+            {
+                var box = new GameObject("crate");
+                box.AddComponent<BoxCollider>().size = new Vector3(2f, 2f, 2f);
+                box.transform.position = new Vector3(100f, 1f, 100f);
 
-            Assert.True(Physics.Raycast(new Vector3(100f, 10f, 100f), Vector3.down, out var hit, 50f));
-            Assert.Same(box.GetComponent<BoxCollider>(), hit.collider);
-            Assert.Equal(8f, hit.distance, 3);
-            Near(Vector3.up, hit.normal);
+                Assert.True(Physics.Raycast(new Vector3(100f, 10f, 100f), Vector3.down, out var hit, 50f));
+                Assert.Same(box.GetComponent<BoxCollider>(), hit.collider);
+                Assert.Equal(8f, hit.distance, 3);
+                Near(Vector3.up, hit.normal);
 
-            Assert.True(Physics.Raycast(new Vector3(110f, 10f, 100f), Vector3.down, out hit, 50f));
-            Assert.Equal(10f, hit.distance, 3);
-            Assert.Single(Physics.OverlapSphere(new Vector3(100f, 1f, 101.5f), 0.6f, LayerMask.GetMask("Default")));
-            Assert.Empty(Physics.OverlapSphere(new Vector3(100f, 1f, 101.7f), 0.6f, LayerMask.GetMask("Default")));
-            Object.DestroyImmediate(box);
+                Assert.True(Physics.Raycast(new Vector3(110f, 10f, 100f), Vector3.down, out hit, 50f));
+                Assert.Equal(10f, hit.distance, 3);
+                Assert.Single(Physics.OverlapSphere(new Vector3(100f, 1f, 101.5f), 0.6f, LayerMask.GetMask("Default")));
+                Assert.Empty(Physics.OverlapSphere(new Vector3(100f, 1f, 101.7f), 0.6f, LayerMask.GetMask("Default")));
+                Object.DestroyImmediate(box);
+            }
+            finally { Physics.GroundHeight = terrain; }
         }
     }
 }
