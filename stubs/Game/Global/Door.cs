@@ -15,6 +15,14 @@ public class Door : MonoBehaviour, Hoverable, Interactable
     protected virtual void Awake()
     {
         m_nview = GetComponent<ZNetView>();
+        if (m_nview != null) m_nview.Register<bool>("UseDoor", RPC_UseDoor);
+    }
+
+    // A shut door swings open forward (true) or back (false); an open one shuts.
+    private void RPC_UseDoor(long sender, bool forward)
+    {
+        if (!CanInteract()) return;
+        SetState(GetState() != 0 ? 0 : forward ? 1 : -1);
     }
 
     public int GetState()

@@ -1,5 +1,5 @@
-// Stand-in for the game's Pathfinding: walking paths; with no navigation mesh the path is the straight line from
-// start to goal, and every point on land is walkable.
+// Stand-in for the game's Pathfinding: walking paths for each agent type over the walking map (WalkingGrid): round
+// solid pieces, trees and rocks, through doorways whose doors stand open, on land.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -70,6 +70,8 @@ public class Pathfinding : MonoBehaviour
         if (!m_agentSettings.TryGetValue(agentType, out AgentSettings settings))
         {
             settings = new AgentSettings { m_agentType = agentType };
+            settings.m_build.agentTypeID = (int)agentType;
+            settings.m_build.agentRadius = WalkingGrid.RadiusOf(agentType);
             m_agentSettings[agentType] = settings;
         }
         return settings;
@@ -82,29 +84,21 @@ public class Pathfinding : MonoBehaviour
         return new Vector3Int(x, z, (int)agentType);
     }
 
-    /// <summary>Whether a point stands on land (above the water).</summary>
-    private static bool Walkable(Vector3 point)
-    {
-        return ZoneSystem.instance == null || ZoneSystem.instance.GetGroundHeight(point) >= ZoneSystem.instance.m_waterLevel;
-    }
-
-    /// <summary>The straight way from start to goal, on the ground: the two end points.</summary>
+    /// <summary>
+    /// The way from start to goal round what stands in it: its corners, from the start to the goal (or the walkable
+    /// point nearest it). When the goal can't be reached the way ends where it comes nearest, and the answer is false
+    /// only when a full path was required.
+    /// </summary>
     public bool GetPath(Vector3 from, Vector3 to, List<Vector3> path, AgentType agentType, bool requireFullPath = false, bool cleanup = true, bool havePath = false)
     {
-        path?.Clear();
-        if (!Walkable(to) && requireFullPath) return false;
-        path?.Add(from);
-        path?.Add(to);
-        return true;
+        return WalkingGrid.Path(from, to, GetSettings(agentType).m_build.agentRadius, requireFullPath, path);
     }
 
     public bool HavePath(Vector3 from, Vector3 to, AgentType agentType) => GetPath(from, to, null, agentType, true, true, true);
 
-    /// <summary>The nearest walkable point within the range of the centre (the centre itself when on land).</summary>
+    /// <summary>The nearest walkable point within the range of the centre (the centre itself, on its floor, when walkable).</summary>
     public bool FindValidPoint(out Vector3 point, Vector3 center, float range, AgentType agentType)
     {
-        point = center;
-        if (ZoneSystem.instance != null) point.y = ZoneSystem.instance.GetSolidHeight(center);
-        return Walkable(center);
+        return WalkingGrid.ValidPoint(center, range, GetSettings(agentType).m_build.agentRadius, out point);
     }
 }

@@ -49,6 +49,13 @@ namespace UnityEngine
 
         internal static void Register(Collider collider) => colliders.Add(collider);
 
+        /// <summary>The live colliders, for the walking map the game's Pathfinding builds from them.</summary>
+        internal static List<Collider> Registered()
+        {
+            colliders.RemoveAll(c => c.destroyed);
+            return colliders;
+        }
+
         public static void SyncTransforms() { }
 
         public static void Simulate(float step) { }
