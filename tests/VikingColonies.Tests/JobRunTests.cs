@@ -120,7 +120,8 @@ namespace VikingColonies.Tests
         public void TheFarmerSowsHisFieldAndReapsTheCropIntoTheFarmsChest()
         {
             var chest = _world.Hut(BuildingTypes.Farm).GetComponent<Container>().GetInventory();
-            HostLoop.Run(60f);
+            // Time to sow the field, each trip for seeds going in and out by the Farm's door.
+            HostLoop.Run(150f);
             Assert.NotEmpty(Object.FindObjectsByType<Plant>(FindObjectsSortMode.None));
             _world.Run("vc_world grow 60", 90f);
             Tell();

@@ -1,6 +1,6 @@
 // The stand-in's own walking map behind Pathfinding and NavMesh (no engine navmesh here): the ground in cells of a
 // quarter metre, where a cell is shut for an agent when a solid collider (a piece, a tree, a rock; not a creature, a
-// loose item or a trigger) stands within the agent's radius of it between a step over its floor and head height, or
+// loose item, a log, a crop, a pickable or a trigger) stands within the agent's radius of it between a step over its floor and head height, or
 // when a Door's collider does so while the door is shut; land under the water is shut too. Cells are read from the
 // colliders in chunks of 16 m, again once a second of game time has gone by; a door's state is read at each search.
 // Paths are a plain A* over the cells, pulled straight where the cells between are open.
@@ -22,7 +22,7 @@ internal static class WalkingGrid
     /// <summary>How far round the two ends a search looks for a way.</summary>
     private const float Margin = 12f;
     /// <summary>How far an end standing in a shut cell is moved to the nearest open one.</summary>
-    public const float SnapRange = 1f;
+    public const float SnapRange = 2f;
     private const float MaxRadius = 3f;
 
     private static readonly int s_walkLayers = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "vehicle", "pathblocker");
@@ -67,11 +67,11 @@ internal static class WalkingGrid
             case Pathfinding.AgentType.HorseSize:
             case Pathfinding.AgentType.GoblinBruteSize: return 0.8f;
             case Pathfinding.AgentType.HumanoidBig:
-            case Pathfinding.AgentType.HumanoidBigNoSwim: return 0.6f;
+            case Pathfinding.AgentType.HumanoidBigNoSwim: return 0.5f;
             case Pathfinding.AgentType.HugeSize:
             case Pathfinding.AgentType.Abomination: return 2f;
             case Pathfinding.AgentType.SeekerQueen: return MaxRadius;
-            default: return 0.4f;
+            default: return 0.3f;
         }
     }
 
@@ -91,7 +91,7 @@ internal static class WalkingGrid
             if (!c.enabled || c.isTrigger || c is GroundCollider) continue;
             GameObject go = c.gameObject;
             if (go == null || go.building || !go.activeInHierarchy || (s_walkLayers & (1 << go.layer)) == 0) continue;
-            if (c.attachedRigidbody != null || c.GetComponentInParent<Character>() != null || c.GetComponentInParent<ItemDrop>() != null) continue;
+            if (c.attachedRigidbody != null || Passable(c)) continue;
             if (!Shape(c, out Blocker b)) continue;
             int x0 = Mathf.FloorToInt((b.Min.x - MaxRadius) / ChunkSize), x1 = Mathf.FloorToInt((b.Max.x + MaxRadius) / ChunkSize);
             int z0 = Mathf.FloorToInt((b.Min.y - MaxRadius) / ChunkSize), z1 = Mathf.FloorToInt((b.Max.y + MaxRadius) / ChunkSize);
@@ -103,6 +103,13 @@ internal static class WalkingGrid
                     list.Add(b);
                 }
         }
+    }
+
+    /// <summary>What the game gives a moving body (creatures, loose items, felled logs) or lets walkers through (crops, pickables).</summary>
+    private static bool Passable(Collider c)
+    {
+        return c.GetComponentInParent<Character>() != null || c.GetComponentInParent<ItemDrop>() != null || c.GetComponentInParent<TreeLog>() != null
+            || c.GetComponentInParent<Pickable>() != null || c.GetComponentInParent<Plant>() != null;
     }
 
     private static bool Shape(Collider c, out Blocker b)
