@@ -33,7 +33,7 @@ namespace VikingColonies.Tests
                 System.Console.SetOut(before);
             }
             var checks = string.Join("\n", log.ToString().Split('\n').Where(l => l.Contains(": PASS") || l.Contains(": FAIL") || l.Contains(": done")));
-            Assert.True(log.ToString().Contains("vc_walktest: PASS builder_hut level 1, in to its chest from the back"), checks);
+            Assert.True(log.ToString().Contains("vc_walktest: PASS builder_hut level 1, running in to shelter from a back corner"), checks);
             Assert.True(log.ToString().Contains("vc_walktest: PASS builder_hut level 1, out to behind its back wall"), checks);
         }
     }
