@@ -421,7 +421,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         return m_lookDir;
     }
 
-    public void SetLookDir(Vector3 dir, float transitionTime = 0f)
+    public virtual void SetLookDir(Vector3 dir, float transitionTime = 0f)
     {
         if (dir.sqrMagnitude <= 0.0001f) return;
         m_lookDir = dir.normalized;
@@ -429,7 +429,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void UpdateEyeRotation()
+    public virtual void UpdateEyeRotation()
     {
         Vector3 flat = new Vector3(m_lookDir.x, 0f, m_lookDir.z);
         if (flat.sqrMagnitude > 0.0001f) m_lookYaw = Quaternion.LookRotation(flat.normalized);

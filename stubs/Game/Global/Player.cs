@@ -32,7 +32,7 @@ public class Player : Humanoid
 
     private static readonly List<Player> s_players = new List<Player>();
 
-    public float m_maxPlaceDistance = 5f;
+    public float m_maxPlaceDistance = 8f;
     public float m_maxInteractDistance = 5f;
     public float m_placeDelay = 0.4f;
     public Dictionary<string, string> m_customData = new Dictionary<string, string>();
@@ -68,6 +68,31 @@ public class Player : Humanoid
             m_playerName = zdo.GetString(ZDOVars.s_playerName, m_playerName);
         }
         if (m_playerID == 0L) m_playerID = Utils.GenerateUID();
+        m_placeRayMask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "piece_nonsolid", "terrain", "vehicle");
+    }
+
+    // The local player's placing: the outline of the chosen piece where they aim.
+    protected virtual void Update()
+    {
+        if (this == m_localPlayer) UpdatePlacementGhost(false);
+    }
+
+    /// <summary>The player looks by yaw and pitch (the mouse look): the eye is turned by both.</summary>
+    public override void UpdateEyeRotation()
+    {
+        m_lookDir = m_lookYaw * Quaternion.Euler(m_lookPitch, 0f, 0f) * Vector3.forward;
+        if (m_eye != null) m_eye.rotation = Quaternion.LookRotation(m_lookDir);
+    }
+
+    /// <summary>Looking a way sets the yaw and pitch that make it.</summary>
+    public override void SetLookDir(Vector3 dir, float transitionTime = 0f)
+    {
+        if (dir.sqrMagnitude <= 0.0001f) return;
+        dir = dir.normalized;
+        Vector3 flat = new Vector3(dir.x, 0f, dir.z);
+        if (flat.sqrMagnitude > 0.0001f) m_lookYaw = Quaternion.LookRotation(flat.normalized);
+        m_lookPitch = -Mathf.Atan2(dir.y, flat.magnitude) * Mathf.Rad2Deg;
+        UpdateEyeRotation();
     }
 
     protected override void OnDestroy()
@@ -255,6 +280,8 @@ public class Player : Humanoid
         usable?.Interact(this, hold, alt);
     }
 
+    // The outline of the chosen piece stands where the camera's ray meets the ground or a piece within reach of the
+    // eye, turned by the placing rotation; out of reach it is hidden.
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void UpdatePlacementGhost(bool flashGuardStone)
     {
@@ -264,7 +291,48 @@ public class Player : Humanoid
             m_placementGhost = null;
             return;
         }
+        if (m_placementGhost == null || m_placementGhost.name != m_selectedPiece.gameObject.name) SetupPlacementGhost();
+        if (PieceRayTest(out Vector3 point))
+        {
+            m_placementGhost.SetActive(true);
+            m_placementGhost.transform.position = point;
+            m_placementGhost.transform.rotation = Quaternion.Euler(0f, 22.5f * m_placeRotation, 0f);
+            m_placementStatus = PlacementStatus.Valid;
+        }
+        else
+        {
+            m_placementGhost.SetActive(false);
+            m_placementStatus = PlacementStatus.Invalid;
+        }
         SetPlacementGhostValid(m_placementStatus == PlacementStatus.Valid);
+    }
+
+    // A copy of the chosen piece with no ZDO of its own, on the ghost layer.
+    private void SetupPlacementGhost()
+    {
+        if (m_placementGhost != null) Object.Destroy(m_placementGhost);
+        ZNetView.m_forceDisableInit = true;
+        try
+        {
+            m_placementGhost = Object.Instantiate(m_selectedPiece.gameObject);
+        }
+        finally
+        {
+            ZNetView.m_forceDisableInit = false;
+        }
+        m_placementGhost.name = m_selectedPiece.gameObject.name;
+        int ghostLayer = LayerMask.NameToLayer("ghost");
+        foreach (Transform part in m_placementGhost.GetComponentsInChildren<Transform>(true)) part.gameObject.layer = ghostLayer;
+    }
+
+    private bool PieceRayTest(out Vector3 point)
+    {
+        point = Vector3.zero;
+        Transform camera = GameCamera.instance != null ? GameCamera.instance.transform : null;
+        if (camera == null || !Physics.Raycast(camera.position, camera.forward, out RaycastHit hit, 50f, m_placeRayMask)) return false;
+        if (Vector3.Distance(GetEyePoint(), hit.point) >= m_maxPlaceDistance) return false;
+        point = hit.point;
+        return true;
     }
 
     private void SetPlacementGhostValid(bool valid)
