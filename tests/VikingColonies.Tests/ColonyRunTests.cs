@@ -92,5 +92,12 @@ namespace VikingColonies.Tests
             var log = RunTest("vc_emptycamptest", 600f);
             Logged(log, "vc_emptycamptest: PASS The next morning new founders walk in to the empty camp");
         }
+        [Fact]
+        public void AWatchtowersOutlineByTheBorderShowsTheLandItAdds()
+        {
+            var log = RunTest("vc_bordertest", 300f);
+            Logged(log, "vc_bordertest: PASS by-the-border: the colony's rule says Full");
+            Logged(log, "vc_bordertest: PASS by-the-border: the land ring is the circle it adds");
+        }
     }
 }
