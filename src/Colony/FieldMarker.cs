@@ -340,15 +340,15 @@ namespace VikingColonies.Colony
                 .ToList()
                 .IndexOf(this) < FieldAssignment.Capacity(farm.Level));
 
-            // Carry and Wait leave the assignment alone; Release and ReleaseFull clear it along
+            // Keep and Wait leave the assignment alone; FarmGone and Leave clear it along
             // with the by-hand mark and go on to choose; any other step goes straight to choosing.
             switch (FieldKeeping.Next(farmId.Length > 0, farmLoaded, groundLoaded, farmGone, overCapacity, ByHand))
             {
-                case FieldFarmStep.Carry:
+                case FieldFarmStep.Keep:
                 case FieldFarmStep.Wait:
                     return;
-                case FieldFarmStep.Release:
-                case FieldFarmStep.ReleaseFull:
+                case FieldFarmStep.FarmGone:
+                case FieldFarmStep.Leave:
                     Log.Info("Field " + Id + ": its Farm " + farmId + " is " + (farmLoaded ? "full" : "gone") + "; it looks for another.");
                     Zdo.Set("vc_field_farm", "");
                     if (ByHand) { Zdo.Set("vc_field_by_hand", false); }

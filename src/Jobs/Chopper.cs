@@ -354,27 +354,33 @@ namespace VikingColonies.Jobs
             // Hits are peeked, not taken: the log still has to be finished by OnSwingFinished or
             // OnTargetBroken.
             bool hitTarget = hits != null && hits.Exists(h => ReferenceEquals(h.Target, _target));
+            // The chop the blow dealt: the game's hits on the target, or the direct hit below.
+            float chop = hitTarget ? hits.Where(h => ReferenceEquals(h.Target, _target) && !h.Stopped).Sum(h => h.Chop) : 0f;
             if (_alwaysDirect
                 || SwingTracker.ShouldHitAtTrigger(_directDamage, hitTarget, HitSomethingElse(hits)))
             {
-                ApplyDirectHit(_target);
+                chop = ApplyDirectHit(_target);
                 _directHitThisSwing = true;
                 // A direct hit counts as hitting the target, so _onHit fires even when the
                 // physical swing missed.
                 hitTarget = true;
             }
-            if (hitTarget) _onHit?.Invoke();
+            if (hitTarget)
+            {
+                SwingLog.NoteLanded(_citizen, chop);
+                _onHit?.Invoke();
+            }
         }
 
         private bool HitSomethingElse(List<SwingLog.Hit> hits)
             => hits != null && hits.Exists(h => !ReferenceEquals(h.Target, _target));
 
         // The direct (fallback) hit the axe deals on the target.
-        private void ApplyDirectHit(GameObject target)
+        private float ApplyDirectHit(GameObject target)
         {
             var damageable = target.GetComponent<IDestructible>();
             ItemDrop.ItemData weapon = _citizen.Body.GetCurrentWeapon();
-            if (damageable == null || weapon == null) return;
+            if (damageable == null || weapon == null) return 0f;
             var hit = new HitData();
             hit.m_damage.m_chop = DirectChop(weapon)
                 * SettlerSkill.DamageFactor(_citizen.Record.Woodcutting, UnityEngine.Random.value);
@@ -390,6 +396,7 @@ namespace VikingColonies.Jobs
             SwingLog.DirectHit = true;
             try { damageable.Damage(hit); }
             finally { SwingLog.DirectHit = false; }
+            return hit.m_damage.m_chop;
         }
 
         /// <summary>The chop of a direct hit with this tool before the settler's skill: its damage at its quality.</summary>

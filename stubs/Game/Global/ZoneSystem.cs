@@ -143,8 +143,11 @@ public class ZoneSystem : MonoBehaviour
 
     public List<string> GetGlobalKeys() => new List<string>(m_globalKeyValues.Keys);
 
-    /// <summary>World rates follow the keys when read; nothing to recompute.</summary>
-    public void UpdateWorldRates() { }
+    /// <summary>The game's world rates read again from their keys (a rate without its key is 1).</summary>
+    public void UpdateWorldRates()
+    {
+        Game.m_durabilityRate = GetGlobalKey(GlobalKeys.DurabilityRate, out float durability) ? durability : 1f;
+    }
 
     public bool GetLocationIcon(string name, out Vector3 pos)
     {
