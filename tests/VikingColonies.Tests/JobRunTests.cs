@@ -89,7 +89,7 @@ namespace VikingColonies.Tests
                 _out.WriteLine($"{c.CitizenName} {c.Record.Job} '{c.Status}' carry {c.Carry.Total} at {c.transform.position}");
         }
 
-        [Fact(Skip = "Open fault: the lumberjack sometimes stalls ('Felling trees' after splitting a log, or 'No trees nearby' right after planting).")]
+        [Fact]
         public void TheLumberjackFellsTheTreesAndGathersTheirWood()
         {
             var hut = _world.Hut(BuildingTypes.LumberjackHut);
@@ -105,11 +105,11 @@ namespace VikingColonies.Tests
             Assert.True(chest.CountItems("$item_wood") + lumberjack.Carry.Total > wood, "wood gathered from the felled trees");
         }
 
-        [Fact(Skip = "Open fault: passes alone, but in the whole suite the forager picks nothing within the run's time.")]
+        [Fact]
         public void TheForagerPicksTheWildBushesIntoHerHutsChest()
         {
             var chest = _world.Hut(BuildingTypes.ForagerHut).GetComponent<Container>().GetInventory();
-            _world.Run("vc_world plant Pickable_Dandelion 8 30", 1f);
+            _world.Run("vc_world plant RaspberryBush 8 30", 1f);
             var picked = chest.CountItems("$item_raspberry");
             HostLoop.Run(90f);
             Tell();
@@ -127,7 +127,7 @@ namespace VikingColonies.Tests
             Assert.True(chest.CountItems("$item_carrot") > 0, "carrots in the Farm's chest");
         }
 
-        [Fact(Skip = "Open fault: the builder puts up some pieces, then stands still carrying wood; in the whole suite often before the first piece.")]
+        [Fact]
         public void TheBuilderPutsUpPiecesOfTheBuiltInBlueprint()
         {
             var builder = _world.Worker("builder");
