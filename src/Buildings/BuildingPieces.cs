@@ -472,12 +472,12 @@ namespace VikingColonies.Buildings
         }
 
         /// <summary>
-        /// Sets the piece's usage flag to PlacementTool; it is null-safe for a missing piece.
+        /// Sets the piece's usage flag to Misc; it is null-safe for a missing piece.
         /// </summary>
         private static void InMiscTab(CustomPiece piece)
         {
             if (piece?.Piece != null)
-                piece.Piece.m_usage = Piece.UsageTagFlags.PlacementTool;
+                piece.Piece.m_usage = Piece.UsageTagFlags.Misc;
         }
 
         /// <summary>

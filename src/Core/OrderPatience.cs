@@ -34,12 +34,12 @@ namespace VikingColonies.Core
         }
 
         /// <summary>
-        /// Whether a settler may leave an order: one not at his own camp, not camp work,
+        /// Whether a settler may leave an order: one not at his own hut, not its first build,
         /// one that needs a hut level, a hopeless one, or when another is ready.
         /// </summary>
         public static bool MayLeave(bool ownSite, OrderKind kind, int needsLevel = 0, bool hopeless = false,
             bool otherReady = false)
-            => !ownSite || kind != OrderKind.CampWork || needsLevel > 0 || hopeless || otherReady;
+            => !ownSite || kind != OrderKind.Build || needsLevel > 0 || hopeless || otherReady;
 
         /// <summary>The highest hut level with someone building in it; 0 for none.</summary>
         public static int BestStaffedLevel(IEnumerable<KeyValuePair<int, bool>> builderHuts)

@@ -34,6 +34,34 @@ namespace VikingColonies.Tests
             }
         }
 
+        // On the Work tab, Do first marks an order first; on the order that is first the button reads "not first" and
+        // takes the mark off.
+        [Fact]
+        public void DoFirstOnTheWorkTabMarksTheOrderAndNotFirstTakesTheMarkOff()
+        {
+            _world.Run("vc_place townhall 0 -60 -60", 1f);
+            _world.Run("vc_place lumberjack 0 -60 -46", 3f);
+            var hall = ColonyBuilding.All.First(b => b != null && b.IsTownHall && b.transform.position.z < -50f);
+            var site = ColonyBuilding.All.First(b => b != null && b.TypeId == "lumberjack_hut" && b.transform.position.z < -40f)
+                .GetComponent<Construction.ConstructionModule>();
+            try
+            {
+                Gui.Windows.TownHall.Open(hall);
+                Assert.Equal("Do first", Gui.Windows.TownHall.PressFirstForTest(site.Building.Id));
+                UnityEngine.HostLoop.Run(1f);
+                Assert.True(site.Order.First > 0d);
+                Gui.Windows.TownHall.Close();
+                Gui.Windows.TownHall.Open(hall);
+                Assert.Equal("not first", Gui.Windows.TownHall.PressFirstForTest(site.Building.Id));
+                UnityEngine.HostLoop.Run(1f);
+                Assert.False(site.Order.First > 0d);
+            }
+            finally
+            {
+                Gui.Windows.TownHall.Close();
+            }
+        }
+
         // The Town Hall window's buttons carry their hover texts through the game's tooltip, borrowed from the
         // inventory grid's slot.
         [Fact]

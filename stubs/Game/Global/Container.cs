@@ -1,4 +1,4 @@
-// Stand-in for the game's Container: a chest holding an inventory that it saves into and loads from its ZDO.
+// Stand-in for the game's Container: a chest holding an inventory that it saves into and loads from its ZDO (as bytes), and drops when it breaks.
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -25,7 +25,7 @@ public class Container : MonoBehaviour, Hoverable, Interactable
     public Inventory m_inventory;
     private bool m_inUse;
     private bool m_loading;
-    private string m_lastLoaded = "";
+    private byte[] m_lastLoaded;
 
     protected virtual void Awake()
     {
@@ -35,14 +35,27 @@ public class Container : MonoBehaviour, Hoverable, Interactable
         m_inventory = new Inventory(m_name, m_bkg, m_width, m_height);
         m_inventory.m_onChanged = OnContainerChanged;
         Load();
+        WearNTear wear = GetComponent<WearNTear>();
+        if (wear != null) wear.m_onDestroyed += DropAllItems;
+    }
+
+    // A chest that breaks or is taken down drops what it holds by where it stood.
+    private void DropAllItems()
+    {
+        foreach (ItemDrop.ItemData item in new System.Collections.Generic.List<ItemDrop.ItemData>(m_inventory.GetAllItems()))
+            ItemDrop.DropItem(item, item.m_stack, transform.position + Vector3.up * 0.5f, Quaternion.identity);
+        m_inventory.RemoveAll();
     }
 
     // Keeps the ZDO's copy of the items up to date with the inventory.
     protected virtual void Update()
     {
         if (m_nview == null || !m_nview.IsValid()) return;
-        string items = m_nview.GetZDO().GetString(ZDOVars.s_items, "");
+        byte[] items = m_nview.GetZDO().GetByteArray(ZDOVars.s_items);
         if (items != m_lastLoaded) Load();
+        // One that goes once emptied goes when nobody has it open and nothing is left in it.
+        if (m_autoDestroyEmpty && m_nview.IsOwner() && !IsInUse() && m_inventory.NrOfItems() == 0 && ZNetScene.instance != null)
+            ZNetScene.instance.Destroy(gameObject);
     }
 
     public Inventory GetInventory()
@@ -61,7 +74,7 @@ public class Container : MonoBehaviour, Hoverable, Interactable
         if (m_nview == null || !m_nview.IsValid()) return;
         var pkg = new ZPackage();
         m_inventory.Save(pkg);
-        string items = pkg.GetBase64();
+        byte[] items = pkg.GetArray();
         m_lastLoaded = items;
         m_nview.GetZDO().Set(ZDOVars.s_items, items);
     }
@@ -71,9 +84,9 @@ public class Container : MonoBehaviour, Hoverable, Interactable
     public bool Load()
     {
         if (m_nview == null || !m_nview.IsValid()) return false;
-        string items = m_nview.GetZDO().GetString(ZDOVars.s_items, "");
+        byte[] items = m_nview.GetZDO().GetByteArray(ZDOVars.s_items);
         m_lastLoaded = items;
-        if (string.IsNullOrEmpty(items)) return false;
+        if (items == null || items.Length == 0) return false;
         m_loading = true;
         try
         {

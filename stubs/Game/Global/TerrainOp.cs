@@ -1,5 +1,5 @@
 // Stand-in for the game's TerrainOp: a terrain tool's placed marker that, when it wakes, applies its settings to the
-// zone's terrain edits (and paints the ground) and goes away.
+// terrain edits of every zone it reaches (and paints the ground) and goes away.
 using System;
 using UnityEngine;
 
@@ -42,9 +42,11 @@ public class TerrainOp : MonoBehaviour
     private void Awake()
     {
         if (ZNetView.m_forceDisableInit) return;
+        // Every zone the operation reaches takes it, not only the zone of its centre.
+        var reached = new System.Collections.Generic.List<Heightmap>();
+        Heightmap.FindHeightmap(transform.position, m_settings.GetRadius(), reached);
+        foreach (Heightmap zone in reached) zone.GetAndCreateTerrainCompiler().ApplyOperation(this);
         Heightmap heightmap = Heightmap.FindHeightmap(transform.position);
-        TerrainComp comp = heightmap != null ? heightmap.GetAndCreateTerrainCompiler() : TerrainComp.FindTerrainCompiler(transform.position);
-        comp?.ApplyOperation(this);
         if (heightmap != null && m_settings.m_paintCleared) heightmap.PaintCircle(transform.position, m_settings.m_paintRadius, m_settings.m_paintType);
         if (m_spawnOnPlaced != null) UnityEngine.Object.Instantiate(m_spawnOnPlaced, transform.position, Quaternion.identity);
         ZNetView view = GetComponent<ZNetView>();

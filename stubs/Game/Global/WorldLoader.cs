@@ -95,8 +95,9 @@ public static class WorldLoader
         Player body = prefab.AddComponent<Player>();
         prefab.AddComponent<VisEquipment>().m_isPlayer = true;
         // The grave a dead player leaves: a networked chest with the game's TombStone on it.
+        // Like the player prefab, it is active itself under the inactive holder, so only its copies wake.
         var tombstone = new GameObject("Player_tombstone");
-        tombstone.SetActive(false);
+        tombstone.transform.SetParent(holder.transform, false);
         tombstone.AddComponent<ZNetView>().m_persistent = true;
         tombstone.AddComponent<Container>().m_name = "$piece_tombstone";
         tombstone.AddComponent<TombStone>();
