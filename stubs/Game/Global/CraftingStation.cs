@@ -37,6 +37,12 @@ public class CraftingStation : MonoBehaviour, Hoverable, Interactable
         s_allStations.Remove(this);
     }
 
+    // Whether a fire burns under it, kept up to date for what reads it.
+    protected virtual void Update()
+    {
+        m_haveFire = EffectArea.IsPointInsideArea(transform.position, EffectArea.Type.Burning | EffectArea.Type.Heat, 2f) != null;
+    }
+
     public static List<CraftingStation> GetAllStations()
     {
         s_allStations.RemoveAll(s => s == null);
