@@ -20,7 +20,7 @@ namespace Host
                 "LinenThread", "Needle", "LoxPelt", "BlackMarble", "Eitr", "BlackCore", "ScaleHide", "Carapace", "JuteRed",
                 "JuteBlue", "MechanicalSpring", "Softtissue", "Sap", "RoyalJelly", "Grausten", "CharredBone", "AskHide",
                 "Charredskull", "CharcoalResin", "CelestialFeather", "MoltenCore", "NornThread", "MooseHide", "Ice", "FrostCore",
-                "Fiddleheadfern", "MushroomSmokePuff", "AsksvinMeat", "VoltureMeat", "VoltureEgg", "BugMeat",
+                "Fiddleheadfern", "MushroomSmokePuff", "BreadDough", "AsksvinMeat", "VoltureMeat", "VoltureEgg", "BugMeat",
                 "MooseMeat", "Poteitr", "SpiceForests", "SpiceOceans", "SpiceMountains", "SpicePlains", "SpiceMistlands",
                 "SpiceAshlands", "SpiceDeepNorth",
             })

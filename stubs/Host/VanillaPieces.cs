@@ -12,6 +12,31 @@ namespace Host
         {
             var workbench = scene.GetPrefab("piece_workbench").GetComponent<Piece>();
 
+            // The first pieces' comfort (a fire, a bed, a table), the hive's cover and spawn points and honey, and what the
+            // cooking stations cook.
+            Comfort(scene.GetPrefab("fire_pit"), Piece.ComfortGroup.Fire);
+            Comfort(scene.GetPrefab("bed"), Piece.ComfortGroup.Bed);
+            Comfort(scene.GetPrefab("piece_table"), Piece.ComfortGroup.Table);
+            var hive = scene.GetPrefab("piece_beehive").GetComponent<Beehive>();
+            hive.m_name = "$piece_beehive";
+            hive.m_honeyItem = ObjectDB.instance.GetItemPrefab("Honey")?.GetComponent<ItemDrop>();
+            hive.m_coverPoint = Point(hive.transform, "CoverPoint", new Vector3(0f, 1f, 0f));
+            hive.m_spawnPoint = Point(hive.transform, "SpawnPoint", new Vector3(0f, 0.5f, 0.6f));
+            foreach (var name in new[] { "piece_cookingstation", "piece_cookingstation_iron" })
+                Cooks(scene.GetPrefab(name), ("RawMeat", "CookedMeat", 25f), ("Fish9", "CookedFish", 25f));
+            Cooks(scene.GetPrefab("piece_oven"), ("BreadDough", "Bread", 50f));
+
+            // A bonfire: a big fire.
+            var bonfire = VanillaPrefabs.BuildPiece("bonfire", "$piece_bonfire", hammer, new Vector3(2.5f, 1f, 2.5f), Piece.PieceCategory.Misc,
+                ("Stone", 5), ("Wood", 5));
+            bonfire.m_craftingStation = workbench.GetComponent<CraftingStation>();
+            Comfort(bonfire.gameObject, Piece.ComfortGroup.Fire);
+            var bigFire = bonfire.gameObject.AddComponent<Fireplace>();
+            bigFire.m_name = "$piece_bonfire";
+            bigFire.m_maxFuel = 20f;
+            bigFire.m_burningRadius = 2f;
+            bigFire.m_fuelItem = ObjectDB.instance.GetItemPrefab("Wood")?.GetComponent<ItemDrop>();
+
             // The other crafting stations.
             var forge = Station("forge", "$piece_forge", hammer, new Vector3(2f, 1.5f, 1.5f), workbench, ("Stone", 4), ("Coal", 4), ("Wood", 10), ("Copper", 6));
             var stonecutter = Station("piece_stonecutter", "$piece_stonecutter", hammer, new Vector3(1.5f, 1.2f, 1.5f), workbench, ("Wood", 10), ("Iron", 2), ("Stone", 4));
@@ -27,6 +52,7 @@ namespace Host
             Wood("wood_stair", "$piece_woodstair", hammer, workbench, new Vector3(1.5f, 2f, 2f), ("Wood", 2));
             Wood("wood_roof_45", "$piece_woodroof45", hammer, workbench, new Vector3(2f, 0.2f, 2f), ("Wood", 2));
             Wood("wood_roof_top", "$piece_woodrooftop", hammer, workbench, new Vector3(2f, 0.2f, 2f), ("Wood", 2));
+            Wood("wood_wall_roof_a", "$piece_woodwallroof", hammer, workbench, new Vector3(2f, 1f, 0.2f), ("Wood", 2));
             Wood("wood_wall_log_4x0.5", "$piece_woodwalllog", hammer, workbench, new Vector3(4f, 0.5f, 0.5f), ("RoundLog", 2))
                 .GetComponent<WearNTear>().m_materialType = WearNTear.MaterialType.HardWood;
 
@@ -96,6 +122,34 @@ namespace Host
             load.m_name = "$tool_cart";
             load.m_width = 6;
             load.m_height = 3;
+        }
+
+        private static void Comfort(GameObject prefab, Piece.ComfortGroup group)
+        {
+            var piece = prefab.GetComponent<Piece>();
+            piece.m_comfortGroup = group;
+            piece.m_comfort = 1;
+        }
+
+        private static Transform Point(Transform parent, string name, Vector3 at)
+        {
+            var point = new GameObject(name);
+            point.transform.SetParent(parent, false);
+            point.transform.localPosition = at;
+            return point.transform;
+        }
+
+        /// <summary>What a cooking station turns into what, and how long it takes (seconds).</summary>
+        private static void Cooks(GameObject prefab, params (string from, string to, float seconds)[] conversions)
+        {
+            var station = prefab.GetComponent<CookingStation>();
+            foreach (var (from, to, seconds) in conversions)
+            {
+                var raw = ObjectDB.instance.GetItemPrefab(from)?.GetComponent<ItemDrop>();
+                var cooked = ObjectDB.instance.GetItemPrefab(to)?.GetComponent<ItemDrop>();
+                if (raw != null && cooked != null)
+                    station.m_conversion.Add(new CookingStation.ItemConversion { m_from = raw, m_to = cooked, m_cookTime = seconds });
+            }
         }
 
         private static Piece Station(string name, string displayName, PieceTable hammer, Vector3 size, Piece workbench,

@@ -185,6 +185,9 @@ namespace Host
 
             // The looks the mod's pieces are dressed from, and the ground tools' pieces.
             VanillaLooks.AddTo(s_scene, s_db, hammer, cultivator, hoe);
+
+            // What is crafted and worn out: recipes, wear, sets.
+            VanillaRecipes.AddTo(s_scene, s_db);
         }
 
         internal static GameObject Networked(string name, Vector3 size)

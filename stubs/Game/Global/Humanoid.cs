@@ -211,11 +211,32 @@ public class Humanoid : Character
         UnequipItem(m_ammoItem, false);
     }
 
-    // The status effects of worn gear: none are kept here, the pass only reads the slots.
+    // The status effects of worn gear: each worn piece's own effect, and a set's effect while all its pieces are worn; the
+    // effects of gear no longer worn come off.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateEquipmentStatusEffects()
     {
+        var wanted = new HashSet<int>();
+        var worn = new Dictionary<string, int>();
+        foreach (ItemDrop.ItemData item in new[] { m_rightItem, m_leftItem, m_chestItem, m_legItem, m_helmetItem, m_shoulderItem, m_utilityItem })
+        {
+            if (item == null) continue;
+            if (item.m_shared.m_equipStatusEffect != null) wanted.Add(item.m_shared.m_equipStatusEffect.NameHash());
+            if (string.IsNullOrEmpty(item.m_shared.m_setName) || item.m_shared.m_setStatusEffect == null) continue;
+            worn.TryGetValue(item.m_shared.m_setName, out int count);
+            worn[item.m_shared.m_setName] = ++count;
+            if (count >= item.m_shared.m_setSize) wanted.Add(item.m_shared.m_setStatusEffect.NameHash());
+        }
+        SEMan seman = GetSEMan();
+        if (seman == null) return;
+        foreach (int hash in m_equipmentEffects)
+            if (!wanted.Contains(hash)) seman.RemoveStatusEffect(hash, true);
+        foreach (int hash in wanted)
+            if (!m_equipmentEffects.Contains(hash)) seman.AddStatusEffect(hash);
+        m_equipmentEffects = wanted;
     }
+
+    private HashSet<int> m_equipmentEffects = new HashSet<int>();
 
     // Puts the hand items away (kept as hidden items) and tells whether anything was put away ...
     public bool HideHandItems(bool onlyRightHand = false, bool animation = true)
