@@ -228,6 +228,9 @@ namespace Host
         {
             var go = Networked(name, size);
             go.layer = LayerMask.NameToLayer("piece");
+            // A building part is centred on its pivot; anything else stands on it, as the game's furniture does.
+            if (category != Piece.PieceCategory.BuildingWorkbench && category != Piece.PieceCategory.BuildingStonecutter && size != Vector3.zero)
+                go.GetComponent<BoxCollider>().center = new Vector3(0f, size.y / 2f, 0f);
             var piece = go.AddComponent<Piece>();
             piece.m_name = displayName;
             piece.m_category = category;
