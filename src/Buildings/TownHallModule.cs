@@ -1069,7 +1069,7 @@ public class TownHallModule : MonoBehaviour
             if (r.ColonyId == colony)
             {
                 roster.Seen(r.Id, r.Name, r.Job, r.Workplace, r.Status, Citizen.ToFloats(c.transform.position), day,
-                    r.Home, r.Mood);
+                    r.Home, r.Mood, byname: r.Byname.Length > 0 ? Bynames.Ref(r.Byname, r.BynameDay) : "");
                 seenNow.Add(r.Id);
                 // a keepsake of each resident, so they can be brought back
                 keepsakesChanged |= keepsakes.Set(r.Id, Keepsake.Of(r));

@@ -67,7 +67,28 @@ public class Attack
         DoMeleeAttack();
     }
 
-    // Hits what stands within reach in front of the attacker: each thing that takes damage once, with the weapon's damage.
+    private static readonly int s_solidMask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "vehicle");
+
+    // Whether something solid other than the struck thing stands on the line from the swing to the point struck (a
+    // creature's middle).
+    private static bool Walled(Vector3 from, Vector3 point, IDestructible struck)
+    {
+        Vector3 line = point - from;
+        if (line.sqrMagnitude < 0.0001f) return false;
+        foreach (RaycastHit hit in Physics.RaycastAll(from, line, line.magnitude, s_solidMask, QueryTriggerInteraction.Ignore))
+        {
+            Collider c = hit.collider;
+            if (c == null || c.GetComponentInParent<IDestructible>() == struck || c.GetComponentInParent<Character>() != null
+                || c.GetComponentInParent<ItemDrop>() != null) continue;
+            Door door = c.GetComponentInParent<Door>();
+            if (door != null && door.GetState() != 0) continue;
+            return true;
+        }
+        return false;
+    }
+
+    // Hits what stands within reach in front of the attacker and in the open from it (not behind a wall): each thing that
+    // takes damage once, with the weapon's damage.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void DoMeleeAttack()
     {
@@ -76,13 +97,14 @@ public class Attack
         Vector3 center = body.position + Vector3.up * m_attackHeight + body.forward * (m_attackRange * 0.5f) + body.right * m_attackOffset;
         float radius = m_attackRange * 0.5f + Mathf.Max(m_attackRayWidth, 0.3f);
         var struck = new HashSet<IDestructible>();
-        foreach (Collider collider in Physics.OverlapSphere(center, radius))
+        foreach (Collider collider in Physics.OverlapSphere(center, radius, Physics.AllLayers, QueryTriggerInteraction.Ignore))
         {
             if (collider == null) continue;
             IDestructible destructible = collider.GetComponentInParent<IDestructible>();
             if (destructible == null || destructible == (IDestructible)m_character || !struck.Add(destructible)) continue;
             if (destructible is Character other && !BaseAI.IsEnemy(m_character, other)) continue;
             Vector3 point = collider.ClosestPoint(center);
+            if (Walled(body.position + Vector3.up * m_attackHeight, destructible is Character aimed ? aimed.GetCenterPoint() : point, destructible)) continue;
             HitData hit = new HitData();
             hit.m_damage = m_weapon != null ? m_weapon.GetDamage() : default(HitData.DamageTypes);
             hit.m_damage.Modify(m_damageMultiplier);

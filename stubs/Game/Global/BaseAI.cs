@@ -256,7 +256,8 @@ public class BaseAI : MonoBehaviour
             && faction != Character.Faction.TrainingDummy;
     }
 
-    // The nearest creature this one hears (within hearRange) or sees (within viewRange and viewAngle, any angle once alerted).
+    // The nearest creature this one hears (within hearRange) or sees (within viewRange and viewAngle, any angle once alerted);
+    // a player in ghost mode is neither.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static Character FindClosestCreature(Transform me, Vector3 eyePoint, float hearRange, float viewRange, float viewAngle,
         bool alerted, bool mistVision, bool passiveAggresive, bool includePlayers = true, bool includeTamed = true,
@@ -270,6 +271,7 @@ public class BaseAI : MonoBehaviour
             if (other == null || other == self || other.IsDead()) continue;
             if (onlyTargets != null && onlyTargets.Count > 0 && !onlyTargets.Contains(other)) continue;
             if (!includePlayers && other.IsPlayer()) continue;
+            if (other is Player ghost && ghost.InGhostMode()) continue;
             if (!includeTamed && other.IsTamed()) continue;
             if (self != null)
             {

@@ -1,4 +1,5 @@
-// Stand-in for the game's Character: a living creature with health, faction and level that moves straight where it is sent, takes damage and dies.
+// Stand-in for the game's Character: a living creature with health, faction and level that moves straight where it is sent
+// (solid things and shut doors stop it), takes damage and dies.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -83,7 +84,8 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         s_characters.Remove(this);
     }
 
-    // Moves straight along the move direction at the speed of the gait, turning to face it; standing, turns to face the look direction.
+    // Moves straight along the move direction at the speed of the gait, turning to face it (what the walking map holds solid
+    // for its size stops it); standing, turns to face the look direction.
     protected virtual void FixedUpdate()
     {
         if (IsDead())
@@ -103,10 +105,23 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
                 : m_walk ? m_walkSpeed
                 : m_speed;
             Vector3 step = dir.normalized * Mathf.Min(dir.magnitude, 1f) * speed;
-            Vector3 next = transform.position + step * dt;
+            Vector3 here = transform.position;
+            Vector3 next = here + step * dt;
+            if (!IsFlying() && !IsSwimming())
+            {
+                // Solid things and shut doors stop the body; it slides along them where it can.
+                float body = WalkingGrid.RadiusOf(m_baseAI != null ? m_baseAI.m_pathAgentType : Pathfinding.AgentType.Humanoid) - 0.1f;
+                if (WalkingGrid.Stops(here, next, body))
+                {
+                    Vector3 alongX = new Vector3(next.x, here.y, here.z), alongZ = new Vector3(here.x, here.y, next.z);
+                    next = !WalkingGrid.Stops(here, alongX, body) ? alongX : !WalkingGrid.Stops(here, alongZ, body) ? alongZ : here;
+                }
+            }
             if (!IsFlying()) next.y = StandingHeight(next);
             transform.position = next;
-            m_currentVel = step;
+            Vector3 moved = next - here;
+            if (!IsFlying()) moved.y = 0f;
+            m_currentVel = moved / dt;
             Vector3 flat = new Vector3(dir.x, 0f, dir.z);
             if (flat.sqrMagnitude > 0.0001f)
             {
@@ -126,13 +141,15 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         CheckDeath();
     }
 
-    // The height to stand at: the highest ground or floor under the point, up to a step's height above the feet.
+    // The height to stand at: the highest ground or floor under the feet (a foot's breadth round the point), up to a
+    // step's height above them.
     private float StandingHeight(Vector3 at)
     {
         float height = ZoneSystem.instance != null ? ZoneSystem.instance.GetGroundHeight(at) : 0f;
         const float step = 0.6f;
-        Vector3 from = new Vector3(at.x, transform.position.y + step, at.z);
-        foreach (RaycastHit hit in Physics.RaycastAll(from, Vector3.down, step + 3f))
+        const float foot = 0.2f;
+        Vector3 from = new Vector3(at.x, transform.position.y + step + foot, at.z);
+        foreach (RaycastHit hit in Physics.SphereCastAll(from, foot, Vector3.down, step + 3f))
         {
             if (hit.collider == null || hit.collider.isTrigger || hit.collider.GetComponentInParent<Character>() != null) continue;
             if (hit.point.y > height) height = hit.point.y;

@@ -1,5 +1,5 @@
 // Stand-in for the game's MonsterAI: a hostile creature's brain; it picks the nearest enemy in view range (or an
-// enemy's building) and moves straight towards it (BaseAI's walking) at its run speed.
+// enemy's building), walks to it at its run speed (BaseAI's walking) and strikes it with its weapon once within reach.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -25,6 +25,7 @@ public class MonsterAI : BaseAI
     private Vector3 m_patrolPoint;
     private bool m_patrol;
     private bool m_eventCreature;
+    private float m_lastAttackTime = -1000f;
 
     /// <summary>Thinks where this machine owns the creature: picks its target and walks straight to it.</summary>
     public override bool UpdateAI(float dt)
@@ -38,11 +39,34 @@ public class MonsterAI : BaseAI
         else return true;
         if (m_targetCreature != null || m_targetStatic != null) SetAlerted(true);
         m_lastKnownTargetPos = goal;
-        m_beenAtLastPos = MoveTo(dt, goal, m_attackRange, m_targetCreature != null || m_targetStatic != null);
+        Humanoid body = m_character as Humanoid;
+        if ((m_targetCreature != null || m_targetStatic != null) && body != null && Attacks(body, goal)) return true;
+        m_beenAtLastPos = MoveTo(dt, goal, Mathf.Min(m_attackRange, Reach(body)), m_targetCreature != null || m_targetStatic != null);
         return true;
     }
 
-    /// <summary>The nearest living enemy within view range, else the nearest piece of an enemy's.</summary>
+    /// <summary>How near it strikes from: its weapon's reach, or its own attack range without one.</summary>
+    private float Reach(Humanoid body)
+    {
+        ItemDrop.ItemData weapon = body != null ? body.GetCurrentWeapon() : null;
+        return weapon != null && weapon.m_shared.m_aiAttackRange > 0f ? weapon.m_shared.m_aiAttackRange : m_attackRange;
+    }
+
+    /// <summary>Within its weapon's reach of the target it stands, turns to it and strikes, once each attack interval.</summary>
+    private bool Attacks(Humanoid body, Vector3 goal)
+    {
+        ItemDrop.ItemData weapon = body.GetCurrentWeapon();
+        if (weapon == null) return false;
+        if (Utils.DistanceXZ(transform.position, goal) > Reach(body) && !body.InAttack()) return false;
+        StopMoving();
+        m_beenAtLastPos = true;
+        LookAt(m_targetCreature != null ? m_targetCreature.GetCenterPoint() : goal);
+        if (body.InAttack() || Time.time - m_lastAttackTime < weapon.m_shared.m_aiAttackInterval || !IsLookingAt(goal, 20f)) return true;
+        if (body.StartAttack(m_targetCreature, false)) m_lastAttackTime = Time.time;
+        return true;
+    }
+
+    /// <summary>The nearest living enemy within view range (a player in ghost mode unseen), else the nearest piece of an enemy's.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool UpdateTarget(Humanoid humanoid, float dt, out bool canHearTarget, out bool canSeeTarget)
     {
@@ -55,6 +79,8 @@ public class MonsterAI : BaseAI
         foreach (Character other in Character.GetAllCharacters())
         {
             if (other == null || other == m_character || other.IsDead() || !IsEnemy(m_character, other)) continue;
+            // A player in ghost mode goes unnoticed.
+            if (other is Player ghost && ghost.InGhostMode()) continue;
             float distance = Vector3.Distance(transform.position, other.transform.position);
             if (distance < bestDistance)
             {

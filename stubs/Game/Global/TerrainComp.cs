@@ -7,6 +7,9 @@ public class TerrainComp : MonoBehaviour
 {
     private static readonly List<TerrainComp> s_instances = new List<TerrainComp>();
 
+    /// <summary>How many operations have changed the terrain (the walking map reads the ground again after one).</summary>
+    internal static int s_edits;
+
     private int m_width = 64;
     private float[] m_levelDelta;
     private float[] m_smoothDelta;
@@ -57,6 +60,7 @@ public class TerrainComp : MonoBehaviour
     /// <summary>Levels, raises or smooths the vertices within the operation's radius.</summary>
     internal void ApplyOperation(TerrainOp op)
     {
+        s_edits++;
         TerrainOp.Settings s = op.m_settings;
         Vector3 centre = op.transform.position;
         float radius = s.GetRadius();

@@ -1,9 +1,12 @@
 // The stand-in's own walking map behind Pathfinding and NavMesh (no engine navmesh here): the ground in cells of a
 // quarter metre, where a cell is shut for an agent when a solid collider (a piece, a tree, a rock; not a creature, a
-// loose item, a log, a crop, a pickable or a trigger) stands within the agent's radius of it between a step over its floor and head height, or
-// when a Door's collider does so while the door is shut; land under the water is shut too. Cells are read from the
-// colliders in chunks of 16 m, again once a second of game time has gone by; a door's state is read at each search.
-// Paths are a plain A* over the cells, pulled straight where the cells between are open.
+// loose item, a log, a crop, a pickable or a trigger) stands within the agent's radius of it between a step over its
+// floor and head height, or when a Door's collider does so while the door is shut; land under the water is shut too.
+// A cell's floor is the ground or a slab's top (a floor piece, a step, a rug); a walker steps between cells whose floors
+// differ by a step at most. Cells are read from the colliders in chunks of 16 m, again once a second of game time has
+// gone by or from the frame after a collider is made or gone (a chunk whose pieces stand as they stood is kept); a
+// door's state is read at each search. Paths are a plain A* over the cells, pulled straight where the cells between
+// are open.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -13,8 +16,12 @@ internal static class WalkingGrid
     public const float Cell = 0.25f;
     private const int ChunkCells = 64;
     private const float ChunkSize = Cell * ChunkCells;
-    /// <summary>A floor or a step up to this far over the ground is walked onto.</summary>
-    private const float Step = 0.45f;
+    /// <summary>A step up or down this high is walked; what stands no higher over the floor is walked over.</summary>
+    private const float Step = 0.55f;
+    /// <summary>A piece this thin is a slab (a floor, a rug, a step): its top is walked on.</summary>
+    private const float Slab = 0.3f;
+    /// <summary>How high over the ground a slab's top is still a floor (raised floors; not roofs).</summary>
+    private const float MaxRaise = 1.5f;
     /// <summary>What stands higher than this over the floor is walked under.</summary>
     private const float Head = 1.7f;
     /// <summary>Seconds of game time the colliders read are kept before they are read again.</summary>
@@ -46,7 +53,9 @@ internal static class WalkingGrid
     private sealed class Chunk
     {
         public int Snapshot = -1;
+        public int Signature;
         public readonly bool[] Solid = new bool[ChunkCells * ChunkCells];
+        public readonly bool[] Water = new bool[ChunkCells * ChunkCells];
         public readonly Door[] Door = new Door[ChunkCells * ChunkCells];
         public readonly float[] Floor = new float[ChunkCells * ChunkCells];
     }
@@ -56,6 +65,7 @@ internal static class WalkingGrid
     private static readonly List<Blocker> s_none = new List<Blocker>();
     private static int s_snapshot;
     private static int s_read = -1;
+    private static int s_changedIn = -1;
     private static float s_readAt = float.NegativeInfinity;
 
     /// <summary>How near an agent of the type comes to a solid thing.</summary>
@@ -80,9 +90,13 @@ internal static class WalkingGrid
     private static void ReadColliders()
     {
         float now = Time.time;
-        List<Collider> colliders = Physics.Registered();
-        if (now - s_readAt < Refresh && now >= s_readAt && colliders.Count == s_read) return;
+        // A collider made or gone is read from the next frame on, once whoever made it has put it in its place.
+        if (Physics.RegisteredCount != s_read && s_changedIn < 0) s_changedIn = Time.frameCount;
+        bool changed = s_changedIn >= 0 && Time.frameCount > s_changedIn;
+        if (!changed && now - s_readAt < Refresh && now >= s_readAt) return;
         s_readAt = now;
+        s_changedIn = -1;
+        List<Collider> colliders = Physics.Registered();
         s_read = colliders.Count;
         s_snapshot++;
         foreach (List<Blocker> list in s_blockers.Values) list.Clear();
@@ -103,6 +117,25 @@ internal static class WalkingGrid
                     list.Add(b);
                 }
         }
+    }
+
+    /// <summary>What a chunk was read from: its blockers' shapes and the terrain's edits.</summary>
+    private static int Signature(List<Blocker> blockers)
+    {
+        var hash = new HashCode();
+        hash.Add(TerrainComp.s_edits);
+        foreach (Blocker b in blockers)
+        {
+            hash.Add(b.Center);
+            hash.Add(b.Right);
+            hash.Add(b.HalfX);
+            hash.Add(b.HalfZ);
+            hash.Add(b.Round);
+            hash.Add(b.Bottom);
+            hash.Add(b.Top);
+            hash.Add(b.Door != null ? b.Door.GetInstanceID() : 0);
+        }
+        return hash.ToHashCode();
     }
 
     /// <summary>What the game gives a moving body (creatures, loose items, felled logs) or lets walkers through (crops, pickables).</summary>
@@ -177,8 +210,12 @@ internal static class WalkingGrid
         ReadColliders();
         if (!s_chunks.TryGetValue((radiusKey, cx, cz), out Chunk chunk)) s_chunks[(radiusKey, cx, cz)] = chunk = new Chunk();
         if (chunk.Snapshot == s_snapshot) return chunk;
+        bool built = chunk.Snapshot >= 0;
         chunk.Snapshot = s_snapshot;
         if (!s_blockers.TryGetValue((cx, cz), out List<Blocker> blockers)) blockers = s_none;
+        int signature = Signature(blockers);
+        if (built && signature == chunk.Signature) return chunk;
+        chunk.Signature = signature;
         ZoneSystem zones = ZoneSystem.instance;
         float water = zones != null ? zones.m_waterLevel : float.NegativeInfinity;
         int baseX = cx * ChunkCells, baseZ = cz * ChunkCells;
@@ -191,22 +228,44 @@ internal static class WalkingGrid
             {
                 int at = k * ChunkCells + i;
                 ground[at] = floor[at] = zones != null ? zones.GetGroundHeight(new Vector3(CentreOf(baseX + i), 0f, CentreOf(baseZ + k))) : 0f;
-                solid[at] = ground[at] < water;
+                solid[at] = false;
+                chunk.Water[at] = ground[at] < water;
                 doors[at] = null;
             }
-        // Floors first: the tops of what stands no higher than a step over the ground are walked on.
-        foreach (Blocker b in blockers)
+        // Floors: on each cell the lowest of the ground and the tops of slabs (floors, rugs, steps) up to MaxRaise over the
+        // ground that has the room a body takes clear above it (a door's leaf left out).
+        List<int>[] cover = s_cover;
+        for (int n = 0; n < blockers.Count; n++)
         {
+            Blocker b = blockers[n];
             if (b.Door != null) continue;
             Range(b, 0f, baseX, baseZ, out int i0, out int i1, out int k0, out int k1);
             for (int k = k0; k <= k1; k++)
                 for (int i = i0; i <= i1; i++)
                 {
+                    if (Off(b, CentreOf(baseX + i), CentreOf(baseZ + k)) > 0f) continue;
                     int at = k * ChunkCells + i;
-                    if (b.Top > floor[at] && Mathf.Abs(b.Top - ground[at]) <= Step && Off(b, CentreOf(baseX + i), CentreOf(baseZ + k)) <= 0f)
-                        floor[at] = b.Top;
+                    if (cover[at] == null) cover[at] = new List<int>();
+                    if (cover[at].Count == 0) s_covered.Add(at);
+                    cover[at].Add(n);
                 }
         }
+        foreach (int at in s_covered)
+        {
+            List<int> over = cover[at];
+            float g = ground[at];
+            float best = Standable(blockers, over, g) ? g : float.NaN;
+            foreach (int n in over)
+            {
+                Blocker b = blockers[n];
+                if (b.Top - b.Bottom > Slab || b.Top <= g || b.Top > g + MaxRaise || b.Top >= best) continue;
+                if (Standable(blockers, over, b.Top)) best = b.Top;
+            }
+            floor[at] = float.IsNaN(best) ? g : best;
+            over.Clear();
+        }
+        s_covered.Clear();
+        // What stands in the room a body takes over its floor shuts the cells within the radius of it.
         foreach (Blocker b in blockers)
         {
             Range(b, radius, baseX, baseZ, out int i0, out int i1, out int k0, out int k1);
@@ -226,6 +285,19 @@ internal static class WalkingGrid
     }
 
     private static readonly float[] s_ground = new float[ChunkCells * ChunkCells];
+    private static readonly List<int>[] s_cover = new List<int>[ChunkCells * ChunkCells];
+    private static readonly List<int> s_covered = new List<int>();
+
+    /// <summary>Whether nothing over the cell stands in the room a body takes on that height.</summary>
+    private static bool Standable(List<Blocker> blockers, List<int> over, float height)
+    {
+        foreach (int n in over)
+        {
+            Blocker b = blockers[n];
+            if (b.Top > height + 0.02f && b.Bottom < height + Head) return false;
+        }
+        return true;
+    }
 
     /// <summary>The chunk's cells (from its corner) that the blocker grown by the radius may cover.</summary>
     private static void Range(in Blocker b, float radius, int baseX, int baseZ, out int i0, out int i1, out int k0, out int k1)
@@ -287,7 +359,7 @@ internal static class WalkingGrid
             Chunk chunk = ChunkAt(cx, cz, RadiusKey, Radius);
             int i = (z - cz * ChunkCells) * ChunkCells + (x - cx * ChunkCells);
             Door door = chunk.Door[i];
-            bool open = !chunk.Solid[i] && (door == null || door.GetState() != 0);
+            bool open = !chunk.Solid[i] && !chunk.Water[i] && (door == null || door.GetState() != 0);
             State[at] = (sbyte)(open ? 1 : -1);
             Floor[at] = chunk.Floor[i];
         }
@@ -340,9 +412,34 @@ internal static class WalkingGrid
         return true;
     }
 
+    /// <summary>Whether a walker steps from the one cell's floor onto the other's.</summary>
+    private static bool Steps(int ax, int az, int bx, int bz) => Mathf.Abs(s_window.FloorAt(ax, az) - s_window.FloorAt(bx, bz)) <= Step;
+
     private static Vector3 CellPoint(int x, int z) => new Vector3(CentreOf(x), s_window.FloorAt(x, z), CentreOf(z));
 
     // ---- the map's answers ----
+
+    /// <summary>
+    /// Whether a body of the radius standing at the one point is stopped going on to the other: a solid thing or a shut
+    /// door stands there, or its floor is more than a step above the feet. A body caught where it doesn't fit is never
+    /// stopped, so it can get out.
+    /// </summary>
+    public static bool Stops(Vector3 from, Vector3 to, float radius)
+    {
+        int ax = CellOf(from.x), az = CellOf(from.z), bx = CellOf(to.x), bz = CellOf(to.z);
+        if (ax == bx && az == bz) return false;
+        if (!Fits(ax, az, radius, from.y)) return false;
+        return !Fits(bx, bz, radius, from.y);
+    }
+
+    private static bool Fits(int x, int z, float radius, float feet)
+    {
+        int cx = FloorDiv(x, ChunkCells), cz = FloorDiv(z, ChunkCells);
+        Chunk chunk = ChunkAt(cx, cz, Mathf.RoundToInt(radius * 100f), radius);
+        int i = (z - cz * ChunkCells) * ChunkCells + (x - cx * ChunkCells);
+        Door door = chunk.Door[i];
+        return !chunk.Solid[i] && (door == null || door.GetState() != 0) && chunk.Floor[i] <= feet + Step;
+    }
 
     /// <summary>The open point nearest the centre within the range (the centre itself, on its floor, when open).</summary>
     public static bool ValidPoint(Vector3 center, float range, float radius, out Vector3 point)
@@ -378,11 +475,13 @@ internal static class WalkingGrid
         while ((x != ex || z != ez) && guard-- > 0)
         {
             float t;
+            int px = x, pz = z;
             if (Mathf.Abs(tx - tz) < 1e-6f)
             {
                 // Through a corner: both cells beside it must be open.
                 t = tx;
-                if (!s_window.IsOpen(x + sx, z) || !s_window.IsOpen(x, z + sz)) return Stopped(ax, az, dx, dz, t, out stop);
+                if (!s_window.IsOpen(x + sx, z) || !s_window.IsOpen(x, z + sz) || !Steps(x, z, x + sx, z) || !Steps(x, z, x, z + sz))
+                    return Stopped(ax, az, dx, dz, t, out stop);
                 x += sx;
                 z += sz;
                 tx += tdx;
@@ -400,7 +499,7 @@ internal static class WalkingGrid
                 z += sz;
                 tz += tdz;
             }
-            if (!s_window.IsOpen(x, z)) return Stopped(ax, az, dx, dz, t, out stop);
+            if (!s_window.IsOpen(x, z) || !Steps(px, pz, x, z)) return Stopped(ax, az, dx, dz, t, out stop);
         }
         stop = new Vector3(bx, s_window.FloorAt(ex, ez), bz);
         return true;
@@ -488,9 +587,10 @@ internal static class WalkingGrid
                 {
                     if (ddx == 0 && ddz == 0) continue;
                     int nx = x + ddx, nz = z + ddz;
-                    if (!s_window.IsOpen(nx, nz)) continue;
+                    if (!s_window.IsOpen(nx, nz) || !Steps(x, z, nx, nz)) continue;
                     bool diagonal = ddx != 0 && ddz != 0;
-                    if (diagonal && (!s_window.IsOpen(x + ddx, z) || !s_window.IsOpen(x, z + ddz))) continue;
+                    if (diagonal && (!s_window.IsOpen(x + ddx, z) || !s_window.IsOpen(x, z + ddz) || !Steps(x, z, x + ddx, z) || !Steps(x, z, x, z + ddz)))
+                        continue;
                     int next = (nz - Z0) * w + (nx - X0);
                     float cost = g + (diagonal ? 1.41421356f : 1f);
                     if (s_seen[next] == s_search && s_cost[next] <= cost) continue;

@@ -49,6 +49,9 @@ namespace UnityEngine
 
         internal static void Register(Collider collider) => colliders.Add(collider);
 
+        /// <summary>How many colliders are registered (the destroyed ones until a query drops them).</summary>
+        internal static int RegisteredCount => colliders.Count;
+
         /// <summary>The live colliders, for the walking map the game's Pathfinding builds from them.</summary>
         internal static List<Collider> Registered()
         {
