@@ -7,14 +7,16 @@ namespace Host
     public static class GameStart
     {
         /// <summary>
-        /// Loads the world of that name with the game's prefabs and locations, then raises Jotunn's events in the order
-        /// the game gets there: the game's prefabs, the items, the pieces, the texts of the game's language, the locations.
+        /// Loads the world of that name with the game's prefabs, locations and vegetation, then raises Jotunn's events in
+        /// the order the game gets there: the game's prefabs, the items, the pieces, the texts of the game's language, the
+        /// locations.
         /// </summary>
         public static void LoadWorld(string world)
         {
             WorldLoader.Load(world);
             VanillaPrefabs.AddTo(ZNetScene.instance, ObjectDB.instance);
             VanillaLocations.AddTo(ZoneSystem.instance);
+            VanillaWild.AddVegetation(ZoneSystem.instance, ZNetScene.instance);
             PrefabManager.RaiseVanillaPrefabsAvailable();
             ItemManager.RaiseItemsRegistered();
             PieceManager.RaisePiecesRegistered();

@@ -68,6 +68,30 @@ namespace Host
             torch.m_damages.m_blunt = 2f;
             torch.m_damages.m_fire = 10f;
 
+            // Bows and what they shoot: the ammunition kind they take, their shot; the ballista's bolts.
+            foreach (var (bow, ammo) in new[] { ("Bow", "$ammo_arrows"), ("CrossbowArbalest", "$ammo_bolts") })
+            {
+                var shared = db.GetItemPrefab(bow).GetComponent<ItemDrop>().m_itemData.m_shared;
+                shared.m_ammoType = ammo;
+                shared.m_attack.m_attackType = Attack.AttackType.Projectile;
+                shared.m_attack.m_attackRange = 40f;
+                shared.m_aiAttackRange = 30f;
+            }
+            foreach (var (arrow, ammo, pierce) in new[] { ("ArrowWood", "$ammo_arrows", 22f), ("BoltBone", "$ammo_bolts", 32f) })
+            {
+                var shared = db.GetItemPrefab(arrow).GetComponent<ItemDrop>().m_itemData.m_shared;
+                shared.m_ammoType = ammo;
+                shared.m_damages.m_pierce = pierce;
+                shared.m_weight = 0.1f;
+            }
+            foreach (var (bolt, pierce) in new[] { ("TurretBoltWood", 70f), ("TurretBolt", 120f) })
+            {
+                var shared = VanillaPrefabs.Item(bolt, ItemDrop.ItemData.ItemType.Ammo, 100).m_itemData.m_shared;
+                shared.m_ammoType = "$ammo_turretbolt";
+                shared.m_damages.m_pierce = pierce;
+                shared.m_weight = 0.1f;
+            }
+
             // Armour: helmets, chests, legs and capes, with their armour and wear.
             Armour("HelmetLeather", ItemDrop.ItemData.ItemType.Helmet, 2f, 400f);
             Armour("HelmetTrollLeather", ItemDrop.ItemData.ItemType.Helmet, 6f, 600f);
@@ -89,8 +113,25 @@ namespace Host
                 "HelmetHat5", "HelmetHat6", "HelmetHat7", "HelmetHat8", "HelmetHat9", "HelmetHat10",
             })
                 Armour(name, ItemDrop.ItemData.ItemType.Helmet, 1f, 400f);
-            foreach (var name in new[] { "ArmorTunic1", "ArmorTunic2", "ArmorTunic4", "ArmorTunic5", "ArmorTunic8", "ArmorTunic10", "ArmorHarvester1", "ArmorHarvester2" })
+            foreach (var name in new[] { "ArmorTunic1", "ArmorTunic2", "ArmorTunic4", "ArmorTunic5", "ArmorTunic8", "ArmorTunic10", "ArmorHarvester1" })
                 Armour(name, ItemDrop.ItemData.ItemType.Chest, 1f, 400f);
+            Armour("ArmorHarvester2", ItemDrop.ItemData.ItemType.Legs, 1f, 400f);
+            // The first chest pieces' look on the body, as the new ones have it.
+            foreach (var name in new[] { "ArmorBronzeChest", "ArmorTunic7", "ArmorTrollLeatherChest" })
+                Look(db.GetItemPrefab(name).GetComponent<ItemDrop>().m_itemData.m_shared, name);
+        }
+
+        /// <summary>
+        /// How a chest or leg piece looks on the body: its armour material carries the texture (blank, no art) the body
+        /// model's material takes in the chest or legs slot.
+        /// </summary>
+        private static void Look(ItemDrop.ItemData.SharedData shared, string name)
+        {
+            string slot = shared.m_itemType == ItemDrop.ItemData.ItemType.Chest ? "_ChestTex"
+                : shared.m_itemType == ItemDrop.ItemData.ItemType.Legs ? "_LegsTex" : null;
+            if (slot == null) return;
+            shared.m_armorMaterial = new UnityEngine.Material(Shader.Find("Custom/Player")) { name = name + "_mat" };
+            shared.m_armorMaterial.SetTexture(slot, new Texture2D(64, 64) { name = name + slot.ToLowerInvariant() });
         }
 
         private static ItemDrop Material(ObjectDB db, string name, int maxStack, float weight)
@@ -129,6 +170,7 @@ namespace Host
             var shared = item.m_itemData.m_shared;
             shared.m_armor = armour;
             shared.m_weight = 1f;
+            Look(shared, name);
             shared.m_useDurability = true;
             shared.m_maxDurability = durability;
             item.m_itemData.m_durability = durability;

@@ -26,6 +26,24 @@ namespace Host
                 Cooks(scene.GetPrefab(name), ("RawMeat", "CookedMeat", 25f), ("Fish9", "CookedFish", 25f));
             Cooks(scene.GetPrefab("piece_oven"), ("BreadDough", "Bread", 50f));
 
+            // The workbench's reach and the ring shown round it (a projector of blank segments), the ballista's ammunition.
+            var bench = workbench.GetComponent<CraftingStation>();
+            bench.m_rangeBuild = 20f;
+            var marker = new GameObject("AreaMarker");
+            marker.transform.SetParent(workbench.transform, false);
+            marker.SetActive(false);
+            var ring = marker.AddComponent<CircleProjector>();
+            ring.m_radius = bench.m_rangeBuild;
+            ring.m_prefab = Segment();
+            bench.m_areaMarker = marker;
+            var turret = scene.GetPrefab("piece_turret").GetComponent<Turret>();
+            turret.m_name = "$piece_turret";
+            foreach (var bolt in new[] { "TurretBoltWood", "TurretBolt" })
+            {
+                var ammo = ObjectDB.instance.GetItemPrefab(bolt)?.GetComponent<ItemDrop>();
+                if (ammo != null) turret.m_allowedAmmo.Add(new Turret.AmmoType { m_ammo = ammo });
+            }
+
             // A bonfire: a big fire.
             var bonfire = VanillaPrefabs.BuildPiece("bonfire", "$piece_bonfire", hammer, new Vector3(2.5f, 1f, 2.5f), Piece.PieceCategory.Misc,
                 ("Stone", 5), ("Wood", 5));
@@ -96,6 +114,7 @@ namespace Host
 
             // Chests: a personal one, a black metal one.
             VanillaPrefabs.Chest("piece_chest_private", "$piece_chestprivate", hammer, 3, 2, workbench, ("FineWood", 12), ("Iron", 1));
+            scene.GetPrefab("piece_chest_private").GetComponent<Container>().m_privacy = Container.PrivacySetting.Private;
             VanillaPrefabs.Chest("piece_chest_blackmetal", "$piece_chestblackmetal", hammer, 8, 4, forge, ("FineWood", 10), ("Tar", 2), ("BlackMetal", 6));
 
             // Pastime props: an archery target, a training dummy (a character that takes blows), a maypole, a map table.
@@ -129,6 +148,20 @@ namespace Host
             var piece = prefab.GetComponent<Piece>();
             piece.m_comfortGroup = group;
             piece.m_comfort = 1;
+        }
+
+        /// <summary>A segment of a ring drawn on the ground: a blank flat box (no art) on a plain material.</summary>
+        private static GameObject Segment()
+        {
+            var segment = new GameObject("AreaMarkerSegment");
+            segment.SetActive(false);
+            Object.DontDestroyOnLoad(segment);
+            var corners = new Vector3[8];
+            for (var k = 0; k < 8; k++)
+                corners[k] = new Vector3(((k & 1) - 0.5f) * 0.6f, ((k >> 1) & 1) * 0.05f, (((k >> 2) & 1) - 0.5f) * 0.1f);
+            segment.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = "segment", vertices = corners };
+            segment.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Sprites/Default")) { name = "segment_mat" };
+            return segment;
         }
 
         private static Transform Point(Transform parent, string name, Vector3 at)

@@ -63,11 +63,33 @@ namespace Host
             Pickable("CloudberryBush", "Cloudberry", 1, 300f, new Vector3(0.5f, 0.3f, 0.5f));
             Pickable("Pickable_Thistle", "Thistle", 1, 240f, new Vector3(0.3f, 0.5f, 0.3f));
             Pickable("Pickable_Mushroom", "Mushroom", 1, 240f, new Vector3(0.3f, 0.3f, 0.3f));
+            Pickable("Pickable_Flint", "Flint", 1, 240f, new Vector3(0.3f, 0.2f, 0.3f));
+            Pickable("Pickable_Branch", "Wood", 1, 240f, new Vector3(1f, 0.2f, 0.2f));
             scene.GetPrefab("Pickable_Dandelion").GetComponent<Pickable>().m_itemPrefab = db.GetItemPrefab("Dandelion");
 
             // Rocks the pickaxe breaks into stone.
             Rock("rock4_forest", new Vector3(4f, 3f, 4f), ("Stone", 6));
             Rock("rock4_coast", new Vector3(4f, 3f, 4f), ("Stone", 6));
+        }
+
+        /// <summary>The world's vegetation list: which of the wild's prefabs grow in which biomes.</summary>
+        public static void AddVegetation(ZoneSystem zones, ZNetScene scene)
+        {
+            if (zones == null || scene == null) return;
+            const Heightmap.Biome meadows = Heightmap.Biome.Meadows, forest = Heightmap.Biome.BlackForest;
+            foreach (var (name, biomes) in new[]
+            {
+                ("Beech1", meadows), ("Beech_small1", meadows), ("Birch1", meadows | Heightmap.Biome.Plains), ("Birch2", meadows | Heightmap.Biome.Plains),
+                ("Oak1", meadows), ("FirTree", forest | Heightmap.Biome.Mountain), ("Pinetree_01", forest), ("SwampTree1", Heightmap.Biome.Swamp),
+                ("YggaShoot1", Heightmap.Biome.Mistlands), ("RaspberryBush", meadows), ("BlueberryBush", forest),
+                ("CloudberryBush", Heightmap.Biome.Plains), ("Pickable_Dandelion", meadows), ("Pickable_Mushroom", meadows | forest),
+                ("Pickable_Thistle", forest), ("Pickable_Flint", meadows | forest), ("Pickable_Branch", meadows | forest),
+                ("Pickable_Stone", meadows | forest), ("rock4_forest", forest), ("rock4_coast", meadows),
+            })
+            {
+                var prefab = scene.GetPrefab(name);
+                if (prefab != null) zones.m_vegetation.Add(new ZoneSystem.ZoneVegetation { m_name = name, m_prefab = prefab, m_biome = biomes });
+            }
         }
 
         private static void Tree(string name, float health, int tier, string seed, string stump, string log, params (string item, int amount)[] wood)
