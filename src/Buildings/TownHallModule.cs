@@ -715,6 +715,48 @@ public class TownHallModule : MonoBehaviour
         if (text != zdo.GetString(YuleKey, "")) zdo.Set(YuleKey, text);
     }
 
+    /// <summary>The statuses of a settler at the evening's gathering: by the fire, at the feast or at the hall.</summary>
+    private static readonly string[] GatheredStatuses = { "$vc_status_evening_fire", "$vc_status_evening_feast", "$vc_status_evening_hall" };
+
+    /// <summary>The owner's look at tonight's cups: once the standing for them begins, one of those gathered is picked
+    /// to raise them (for the boss's homecoming, else for a Yule night whose cups are due, its fallen to name frozen
+    /// with him); once the standing is over, the camp has toasted, or Yule's cups are done and the Saga tells it.</summary>
+    private void KeepCups()
+    {
+        if (EnvMan.instance == null || ZNet.instance == null) return;
+        var zdo = _nview.GetZDO();
+        var day = EnvMan.instance.GetDay(Now);
+        double fraction = EnvMan.instance.GetDayFraction();
+        var roster = Roster.Entries;
+        var gathered = roster.Where(e => GatheredStatuses.Contains(e.Status)).ToList();
+        // The founders came on the founding day: the earliest arrival known.
+        var founding = roster.Where(e => e.Arrived >= 0).Select(e => e.Arrived).DefaultIfEmpty(day).Min();
+        var victory = VictoryNow;
+        var toastTonight = victory != null && victory.Phase == VictoryPhase.Home && victory.ToastDay == day;
+        if (toastTonight)
+        {
+            var next = victory.Copy();
+            if (victory.Raiser.Length == 0 && Cups.Moment(fraction) != CupMoment.None)
+                next.Raiser = Victory.CupRaiser(gathered, founding);
+            else if (victory.Raiser.Length > 0 && fraction >= Cups.At(Cups.StandUntilShare))
+                next.Phase = VictoryPhase.Toasted;
+            if (next.Encode() != victory.Encode()) zdo.Set(VictoryKey, next.Encode());
+        }
+        var yule = YuleNow;
+        if (!Yule.CupsDueTonight(yule, day, toastTonight)) return;
+        if (yule.Raiser.Length == 0)
+        {
+            if (Cups.YuleMoment(fraction, 1) == Cups.YuleCup.None) return;
+            var raiser = Victory.CupRaiser(gathered, founding);
+            if (raiser.Length > 0) zdo.Set(YuleKey, Yule.Picked(yule, raiser, Yule.Dead(Fallen, yule)).Encode());
+        }
+        else if (fraction >= Cups.At(Cups.YuleStandUntilShare))
+        {
+            zdo.Set(YuleKey, Yule.CupsDone(yule, day).Encode());
+            Record("yule");
+        }
+    }
+
     /// <summary>One creative change to the hall (the owner applies it).</summary>
     public void RequestCreative(HallCreativeAction action, int value)
     {
@@ -961,6 +1003,7 @@ public class TownHallModule : MonoBehaviour
         if (Founded) TrackBoss();
         if (Founded) CheckFallen();
         if (Founded) DecideFeasts();
+        if (Founded) KeepCups();
         if (Founded) WatchFirstDays();
         // The roster is refreshed even before founding, so it always reflects the citizens loaded
         // now.

@@ -73,6 +73,14 @@ namespace VikingColonies.Tests
         }
 
         [Fact]
+        public void AtYuleOneGatheredRaisesTheCupsAndTheSagaTellsIt()
+        {
+            var log = RunTest("vc_yuletest", 1200f);
+            Logged(log, "vc_yuletest: PASS The camp picks one at the gathering and freezes six names");
+            Logged(log, "vc_yuletest: PASS The cups are done and the Saga tells it");
+        }
+
+        [Fact]
         public void NewcomersArriveAtTheTownHallAndADeathIsRemembered()
         {
             // The memorial's run ends within minutes; the life run is let run to its end, so neither is left running.

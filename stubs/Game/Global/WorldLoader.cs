@@ -31,8 +31,8 @@ public static class WorldLoader
         Root.AddComponent<RandEventSystem>();
         Root.AddComponent<Game>();
         EnvMan env = Root.AddComponent<EnvMan>();
-        // A new world's days are counted from 1: its clock starts at the beginning of day 1.
-        net.SetNetTime(env.m_dayLengthSec);
+        // A new world's days are counted from 1: its clock starts on the morning of day 1.
+        net.SetNetTime(env.GetMorningStartSec(1));
         Root.AddComponent<MessageHud>();
         Root.AddComponent<Minimap>();
         Root.AddComponent<TextInput>();
