@@ -96,7 +96,7 @@ public static class WorldLoader
         prefab.AddComponent<VisEquipment>().m_isPlayer = true;
         // The grave a dead player leaves: a networked chest with the game's TombStone on it.
         var tombstone = new GameObject("Player_tombstone");
-        tombstone.SetActive(false);
+        tombstone.transform.SetParent(holder.transform, false);
         tombstone.AddComponent<ZNetView>().m_persistent = true;
         tombstone.AddComponent<Container>().m_name = "$piece_tombstone";
         tombstone.AddComponent<TombStone>();
