@@ -211,10 +211,37 @@ public class Humanoid : Character
         UnequipItem(m_ammoItem, false);
     }
 
-    // The status effects of worn gear: none are kept here, the pass only reads the slots.
+    // The status effects of worn gear: each worn item's own effect, and a set's effect while enough of the set is worn;
+    // those no longer given are taken off.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateEquipmentStatusEffects()
     {
+        var given = new HashSet<StatusEffect>();
+        foreach (ItemDrop.ItemData item in new[] { m_rightItem, m_leftItem, m_chestItem, m_legItem, m_helmetItem, m_shoulderItem, m_utilityItem })
+        {
+            if (item == null) continue;
+            if (item.m_shared.m_equipStatusEffect != null) given.Add(item.m_shared.m_equipStatusEffect);
+            if (item.m_shared.m_setStatusEffect != null && !string.IsNullOrEmpty(item.m_shared.m_setName)
+                && GetSetCount(item.m_shared.m_setName) >= item.m_shared.m_setSize)
+                given.Add(item.m_shared.m_setStatusEffect);
+        }
+        SEMan seman = GetSEMan();
+        foreach (StatusEffect effect in m_equipmentStatusEffects)
+            if (!given.Contains(effect)) seman?.RemoveStatusEffect(effect.NameHash(), true);
+        foreach (StatusEffect effect in given)
+            if (!m_equipmentStatusEffects.Contains(effect)) seman?.AddStatusEffect(effect.NameHash());
+        m_equipmentStatusEffects = given;
+    }
+
+    private HashSet<StatusEffect> m_equipmentStatusEffects = new HashSet<StatusEffect>();
+
+    // How many worn pieces belong to the set.
+    private int GetSetCount(string setName)
+    {
+        int count = 0;
+        foreach (ItemDrop.ItemData item in new[] { m_rightItem, m_leftItem, m_chestItem, m_legItem, m_helmetItem, m_shoulderItem, m_utilityItem })
+            if (item != null && item.m_shared.m_setName == setName) count++;
+        return count;
     }
 
     // Puts the hand items away (kept as hidden items) and tells whether anything was put away ...
