@@ -211,38 +211,32 @@ public class Humanoid : Character
         UnequipItem(m_ammoItem, false);
     }
 
-    // The status effects of worn gear: each worn item's own effect, and a set's effect while enough of the set is worn;
-    // those no longer given are taken off.
+    // The status effects of worn gear: each worn piece's own effect, and a set's effect while all its pieces are worn; the
+    // effects of gear no longer worn come off.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateEquipmentStatusEffects()
     {
-        var given = new HashSet<StatusEffect>();
+        var wanted = new HashSet<int>();
+        var worn = new Dictionary<string, int>();
         foreach (ItemDrop.ItemData item in new[] { m_rightItem, m_leftItem, m_chestItem, m_legItem, m_helmetItem, m_shoulderItem, m_utilityItem })
         {
             if (item == null) continue;
-            if (item.m_shared.m_equipStatusEffect != null) given.Add(item.m_shared.m_equipStatusEffect);
-            if (item.m_shared.m_setStatusEffect != null && !string.IsNullOrEmpty(item.m_shared.m_setName)
-                && GetSetCount(item.m_shared.m_setName) >= item.m_shared.m_setSize)
-                given.Add(item.m_shared.m_setStatusEffect);
+            if (item.m_shared.m_equipStatusEffect != null) wanted.Add(item.m_shared.m_equipStatusEffect.NameHash());
+            if (string.IsNullOrEmpty(item.m_shared.m_setName) || item.m_shared.m_setStatusEffect == null) continue;
+            worn.TryGetValue(item.m_shared.m_setName, out int count);
+            worn[item.m_shared.m_setName] = ++count;
+            if (count >= item.m_shared.m_setSize) wanted.Add(item.m_shared.m_setStatusEffect.NameHash());
         }
         SEMan seman = GetSEMan();
-        foreach (StatusEffect effect in m_equipmentStatusEffects)
-            if (!given.Contains(effect)) seman?.RemoveStatusEffect(effect.NameHash(), true);
-        foreach (StatusEffect effect in given)
-            if (!m_equipmentStatusEffects.Contains(effect)) seman?.AddStatusEffect(effect.NameHash());
-        m_equipmentStatusEffects = given;
+        if (seman == null) return;
+        foreach (int hash in m_equipmentEffects)
+            if (!wanted.Contains(hash)) seman.RemoveStatusEffect(hash, true);
+        foreach (int hash in wanted)
+            if (!m_equipmentEffects.Contains(hash)) seman.AddStatusEffect(hash);
+        m_equipmentEffects = wanted;
     }
 
-    private HashSet<StatusEffect> m_equipmentStatusEffects = new HashSet<StatusEffect>();
-
-    // How many worn pieces belong to the set.
-    private int GetSetCount(string setName)
-    {
-        int count = 0;
-        foreach (ItemDrop.ItemData item in new[] { m_rightItem, m_leftItem, m_chestItem, m_legItem, m_helmetItem, m_shoulderItem, m_utilityItem })
-            if (item != null && item.m_shared.m_setName == setName) count++;
-        return count;
-    }
+    private HashSet<int> m_equipmentEffects = new HashSet<int>();
 
     // Puts the hand items away (kept as hidden items) and tells whether anything was put away ...
     public bool HideHandItems(bool onlyRightHand = false, bool animation = true)
