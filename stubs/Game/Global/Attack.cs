@@ -1,4 +1,5 @@
-// Stand-in for the game's Attack: a weapon's attack, its kind, reach and the melee blow that hits what stands in front.
+// Stand-in for the game's Attack: a weapon's attack, its kind, reach, the melee blow that hits what stands in front and
+// the shot that strikes what it meets first.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -48,12 +49,24 @@ public class Attack
         return (Attack)MemberwiseClone();
     }
 
+    public ItemDrop.ItemData m_ammoItem;
+
+    // A shot needs ammunition of the kind its weapon takes: the one worn, else any in the bag.
     public bool Start(Humanoid character, ItemDrop.ItemData weapon, Character target = null)
     {
         if (character == null) return false;
         m_character = character;
         m_weapon = weapon;
         m_target = target;
+        m_ammoItem = null;
+        string ammoType = weapon != null ? weapon.m_shared.m_ammoType : "";
+        if (m_attackType == AttackType.Projectile && !string.IsNullOrEmpty(ammoType))
+        {
+            ItemDrop.ItemData worn = character.m_ammoItem;
+            m_ammoItem = worn != null && worn.m_shared.m_ammoType == ammoType && character.GetInventory().ContainsItem(worn) ? worn
+                : character.GetInventory().GetAllItems().Find(i => i.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Ammo && i.m_shared.m_ammoType == ammoType);
+            if (m_ammoItem == null) return false;
+        }
         return true;
     }
 
@@ -63,8 +76,70 @@ public class Attack
 
     public void OnAttackTrigger()
     {
-        if (m_attackType == AttackType.Projectile || m_attackType == AttackType.TriggerProjectile || m_attackType == AttackType.None) return;
+        if (m_attackType == AttackType.Projectile)
+        {
+            Shoot();
+            return;
+        }
+        if (m_attackType == AttackType.TriggerProjectile || m_attackType == AttackType.None) return;
         DoMeleeAttack();
+    }
+
+    // A shot flies straight from the eyes at the target (or ahead) over the attack's range and strikes the first solid
+    // thing or creature it meets, with the weapon's damage and its ammunition's; one of the ammunition is spent.
+    private void Shoot()
+    {
+        if (m_character == null) return;
+        if (m_ammoItem != null && !m_character.GetInventory().RemoveOneItem(m_ammoItem)) return;
+        Transform body = m_character.transform;
+        Vector3 from = m_character.GetEyePoint();
+        Vector3 dir = m_target != null ? m_target.GetCenterPoint() - from : body.forward;
+        if (dir.sqrMagnitude < 0.0001f) return;
+        foreach (RaycastHit hit in Physics.RaycastAll(from, dir.normalized, m_attackRange > 0f ? m_attackRange : 40f, Physics.AllLayers, QueryTriggerInteraction.Ignore))
+        {
+            Collider c = hit.collider;
+            if (c == null || c.GetComponentInParent<Character>() == m_character) continue;
+            IDestructible struck = c.GetComponentInParent<IDestructible>();
+            if (struck == null)
+            {
+                if (c.GetComponentInParent<ItemDrop>() != null) continue;
+                Door door = c.GetComponentInParent<Door>();
+                if (door != null && door.GetState() != 0) continue;
+                return;
+            }
+            if (struck is Character other && !BaseAI.IsEnemy(m_character, other)) continue;
+            HitData shot = new HitData();
+            shot.m_damage = m_weapon != null ? m_weapon.GetDamage() : default(HitData.DamageTypes);
+            if (m_ammoItem != null) shot.m_damage = Sum(shot.m_damage, m_ammoItem.GetDamage());
+            shot.m_damage.Modify(m_damageMultiplier);
+            shot.m_point = hit.point;
+            shot.m_dir = dir.normalized;
+            shot.m_hitCollider = c;
+            shot.m_blockable = true;
+            shot.m_dodgeable = true;
+            shot.m_ranged = true;
+            shot.m_skill = m_weapon != null ? m_weapon.m_shared.m_skillType : Skills.SkillType.None;
+            shot.m_hitType = m_character.IsPlayer() ? HitData.HitType.PlayerHit : HitData.HitType.EnemyHit;
+            shot.SetAttacker(m_character);
+            struck.Damage(shot);
+            return;
+        }
+    }
+
+    private static HitData.DamageTypes Sum(HitData.DamageTypes a, HitData.DamageTypes b)
+    {
+        a.m_damage += b.m_damage;
+        a.m_blunt += b.m_blunt;
+        a.m_slash += b.m_slash;
+        a.m_pierce += b.m_pierce;
+        a.m_chop += b.m_chop;
+        a.m_pickaxe += b.m_pickaxe;
+        a.m_fire += b.m_fire;
+        a.m_frost += b.m_frost;
+        a.m_lightning += b.m_lightning;
+        a.m_poison += b.m_poison;
+        a.m_spirit += b.m_spirit;
+        return a;
     }
 
     private static readonly int s_solidMask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "vehicle");

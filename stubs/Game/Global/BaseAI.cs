@@ -212,7 +212,8 @@ public class BaseAI : MonoBehaviour
         return Vector3.Angle(forward, dir) < minAngle;
     }
 
-    // The sides: monsters fight players, their creatures and animals; animals and players fight monsters; the Dverger fight only monsters unless angered.
+    // The sides: monsters fight players and their creatures (tamed ones too), not wild animals; wild animals and players
+    // are at odds; the Dverger fight only monsters unless angered.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static bool IsEnemy(Character a, Character b)
     {
@@ -242,6 +243,12 @@ public class BaseAI : MonoBehaviour
             if (IsMonster(other.GetFaction())) return true;
             BaseAI ai = dverger.GetBaseAI();
             return other.GetFaction() == Character.Faction.Players && ai != null && ai.IsAggravated();
+        }
+        // Wild animals and the monsters leave each other be; animals and players are at odds.
+        if (fa == Character.Faction.AnimalsVeg || fb == Character.Faction.AnimalsVeg)
+        {
+            Character.Faction other = fa == Character.Faction.AnimalsVeg ? fb : fa;
+            return other == Character.Faction.Players || other == Character.Faction.PlayerSpawned;
         }
         bool monsterA = IsMonster(fa);
         bool monsterB = IsMonster(fb);
