@@ -20,6 +20,8 @@ namespace Host
             troll.GetComponent<CapsuleCollider>().radius = 1f;
             troll.GetComponent<CapsuleCollider>().height = 5f;
             Arm(troll, AttackItem("Troll_punch", 3f, blunt: 70f));
+            // A troll is too big for a hut's door: it finds its way as a big one does.
+            troll.GetComponent<MonsterAI>().m_pathAgentType = Pathfinding.AgentType.TrollSize;
             Arm(VanillaPrefabs.Creature("Skeleton", "$enemy_skeleton", Character.Faction.Undead, 40f), AttackItem("skeleton_sword", 1.8f, slash: 20f));
             Arm(VanillaPrefabs.Creature("Skeleton_NoArcher", "$enemy_skeleton", Character.Faction.Undead, 40f), AttackItem("skeleton_sword2", 1.8f, slash: 20f));
             var wolf = VanillaPrefabs.Creature("Wolf", "$enemy_wolf", Character.Faction.MountainMonsters, 80f);
@@ -36,6 +38,11 @@ namespace Host
             Object.DestroyImmediate(hen.GetComponent<MonsterAI>());
             hen.AddComponent<AnimalAI>();
             hen.AddComponent<Tameable>();
+
+            // The player's fists (and so a settler's, whose body is the player's): a blow barehanded.
+            var fists = AttackItem("PlayerUnarmed", 1.5f, blunt: 6f);
+            foreach (var body in scene.m_prefabs.FindAll(p => p != null && p.name == "Player"))
+                body.GetComponent<Humanoid>().m_unarmedWeapon = fists.GetComponent<ItemDrop>();
 
             // A crow: a bird that flies about, no more.
             VanillaPrefabs.Networked("Crow", new Vector3(0.3f, 0.3f, 0.3f));

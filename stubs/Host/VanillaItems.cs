@@ -134,6 +134,20 @@ namespace Host
             shared.m_armorMaterial.SetTexture(slot, new Texture2D(64, 64) { name = name + slot.ToLowerInvariant() });
         }
 
+        /// <summary>Ores and metals don't go through a portal (once every item is made).</summary>
+        public static void NotThroughPortals(ObjectDB db)
+        {
+            foreach (var name in new[]
+            {
+                "Copper", "CopperOre", "CopperScrap", "Tin", "TinOre", "Bronze", "Iron", "IronOre", "IronScrap", "Silver", "SilverOre",
+                "BlackMetal", "BlackMetalScrap", "Flametal", "FlametalNew", "FlametalOre", "FlametalOreNew",
+            })
+            {
+                var metal = db.GetItemPrefab(name)?.GetComponent<ItemDrop>();
+                if (metal != null) metal.m_itemData.m_shared.m_teleportable = false;
+            }
+        }
+
         private static ItemDrop Material(ObjectDB db, string name, int maxStack, float weight)
         {
             if (db.GetItemPrefab(name) != null) return db.GetItemPrefab(name).GetComponent<ItemDrop>();

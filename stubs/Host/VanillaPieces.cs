@@ -25,6 +25,12 @@ namespace Host
             foreach (var name in new[] { "piece_cookingstation", "piece_cookingstation_iron" })
                 Cooks(scene.GetPrefab(name), ("RawMeat", "CookedMeat", 25f), ("Fish9", "CookedFish", 25f));
             Cooks(scene.GetPrefab("piece_oven"), ("BreadDough", "Bread", 50f));
+            Slots(scene.GetPrefab("piece_cookingstation"), 3, 1.5f);
+            Slots(scene.GetPrefab("piece_cookingstation_iron"), 5, 1.5f);
+            Slots(scene.GetPrefab("piece_oven"), 4, 1f);
+            // The beds: where one lies, on the bed's top.
+            Point(scene.GetPrefab("bed").transform, "spawnpoint", new Vector3(0f, 0.5f, 0f));
+            scene.GetPrefab("bed").GetComponent<Bed>().m_spawnPoint = scene.GetPrefab("bed").transform.Find("spawnpoint");
 
             // The workbench's reach and the ring shown round it (a projector of blank segments), the ballista's ammunition.
             var bench = workbench.GetComponent<CraftingStation>();
@@ -93,7 +99,7 @@ namespace Host
             // Beds, rugs, banners, a hanging door.
             var bed = Furniture("piece_bed02", "$piece_bed02", hammer, workbench, new Vector3(2f, 1f, 2.5f), Piece.ComfortGroup.Bed, ("FineWood", 40), ("Iron", 8), ("WolfPelt", 5), ("Feathers", 10));
             bed.m_comfort = 2;
-            bed.gameObject.AddComponent<Bed>();
+            bed.gameObject.AddComponent<Bed>().m_spawnPoint = Point(bed.transform, "spawnpoint", new Vector3(0f, 1f, 0f));
             Furniture("rug_deer", "$piece_rug_deer", hammer, workbench, new Vector3(2f, 0.05f, 3f), Piece.ComfortGroup.Carpet, ("DeerHide", 4));
             Furniture("rug_wolf", "$piece_rug_wolf", hammer, workbench, new Vector3(2f, 0.05f, 3f), Piece.ComfortGroup.Carpet, ("WolfPelt", 4));
             Furniture("piece_banner02", "$piece_banner", hammer, workbench, new Vector3(1f, 2f, 0.1f), Piece.ComfortGroup.Banner, ("FineWood", 2), ("LeatherScraps", 2));
@@ -170,6 +176,24 @@ namespace Host
             point.transform.SetParent(parent, false);
             point.transform.localPosition = at;
             return point.transform;
+        }
+
+        /// <summary>
+        /// A cooking station's slots, in a row along it on its top, the point what is done drops at, and what is left on too
+        /// long turns into (coal).
+        /// </summary>
+        private static void Slots(GameObject prefab, int count, float along)
+        {
+            var station = prefab.GetComponent<CookingStation>();
+            var height = prefab.GetComponent<BoxCollider>().size.y;
+            station.m_slots = new Transform[count];
+            for (var i = 0; i < count; i++)
+            {
+                var x = count > 1 ? -along / 2f + along * i / (count - 1) : 0f;
+                station.m_slots[i] = Point(prefab.transform, "slot" + i, new Vector3(x, height, 0f));
+            }
+            station.m_spawnPoint = Point(prefab.transform, "spawnpoint", new Vector3(0f, height, 0.6f));
+            station.m_overCookedItem = ObjectDB.instance.GetItemPrefab("Coal")?.GetComponent<ItemDrop>();
         }
 
         /// <summary>What a cooking station turns into what, and how long it takes (seconds).</summary>

@@ -166,7 +166,6 @@ namespace Host
             deer.AddComponent<AnimalAI>();
             // The boar is an animal players can tame.
             s_scene.m_prefabs.Find(p => p.name == "Boar").AddComponent<Tameable>();
-            VanillaCreatures.AddTo(s_scene);
             var player = Networked("Player", Vector3.zero);
             player.layer = LayerMask.NameToLayer("character");
             player.AddComponent<CapsuleCollider>();
@@ -177,6 +176,7 @@ namespace Host
             body.m_name = "Human";
             body.m_faction = Character.Faction.Players;
             body.m_health = 25f;
+            VanillaCreatures.AddTo(s_scene);
 
             // An effect without a network view.
             var effect = new GameObject("fx_GP_Activation");
@@ -188,6 +188,7 @@ namespace Host
 
             // What is crafted and worn out: recipes, wear, sets.
             VanillaRecipes.AddTo(s_scene, s_db);
+            VanillaItems.NotThroughPortals(s_db);
         }
 
         internal static GameObject Networked(string name, Vector3 size)
