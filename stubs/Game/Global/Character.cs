@@ -76,6 +76,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         m_seman = new SEMan(this);
         m_lookDir = transform.forward;
         m_lookYaw = Quaternion.LookRotation(new Vector3(m_lookDir.x, 0f, m_lookDir.z).normalized);
+        if (m_nview != null && m_nview.IsValid()) m_nview.Register<HitData>("RPC_Damage", RPC_Damage);
     }
 
     protected virtual void OnDestroy()
@@ -265,18 +266,23 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         return m_dead;
     }
 
-    // A hit on this character: it is dealt with at once, this machine being the owner.
+    // A hit on this character: dealt with at once where this machine owns it, else sent to the machine that does.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual void Damage(HitData hit)
     {
         if (hit == null || IsDead()) return;
+        if (!IsOwner())
+        {
+            m_nview.InvokeRPC("RPC_Damage", hit);
+            return;
+        }
         RPC_Damage(0L, hit);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_Damage(long sender, HitData hit)
     {
-        if (hit == null || IsDead()) return;
+        if (hit == null || IsDead() || !IsOwner()) return;
         m_lastHit = hit;
         if (this is Humanoid humanoid && humanoid.BlockAttack(hit, hit.GetAttacker())) return;
         m_damageModifiers.Apply(ref hit.m_damage);

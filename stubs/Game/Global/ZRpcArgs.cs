@@ -32,6 +32,7 @@ internal static class ZRpcArgs
                     pkg.Write(v.Length);
                     foreach (string s in v) pkg.Write(s);
                     break;
+                case HitData v: WriteHit(pkg, v); break;
                 case null: pkg.Write(""); break;
                 default: throw new ArgumentException("Can't send an argument of type " + arg.GetType().Name);
             }
@@ -63,7 +64,65 @@ internal static class ZRpcArgs
             for (int i = 0; i < list.Length; i++) list[i] = pkg.ReadString();
             return list;
         }
+        if (type == typeof(HitData)) return ReadHit(pkg);
         throw new ArgumentException("Can't read an argument of type " + type.Name);
+    }
+
+    // A hit as it goes over the network: its damage, flags and figures, the points and its attacker (not the collider).
+    private static void WriteHit(ZPackage pkg, HitData hit)
+    {
+        HitData.DamageTypes d = hit.m_damage;
+        foreach (float f in new[] { d.m_damage, d.m_blunt, d.m_slash, d.m_pierce, d.m_chop, d.m_pickaxe, d.m_fire, d.m_frost, d.m_lightning, d.m_poison, d.m_spirit })
+            pkg.Write(f);
+        pkg.Write(hit.m_dodgeable);
+        pkg.Write(hit.m_blockable);
+        pkg.Write(hit.m_ranged);
+        pkg.Write(hit.m_ignorePVP);
+        pkg.Write(hit.m_toolTier);
+        pkg.Write(hit.m_pushForce);
+        pkg.Write(hit.m_backstabBonus);
+        pkg.Write(hit.m_staggerMultiplier);
+        pkg.Write(hit.m_point);
+        pkg.Write(hit.m_dir);
+        pkg.Write(hit.m_statusEffect ?? "");
+        pkg.Write((int)hit.m_hitType);
+        pkg.Write((int)hit.m_skill);
+        pkg.Write(hit.m_skillRaiseAmount);
+        pkg.Write(hit.m_healthReturn);
+        pkg.Write(hit.m_attacker);
+    }
+
+    private static HitData ReadHit(ZPackage pkg)
+    {
+        var hit = new HitData();
+        hit.m_damage.m_damage = pkg.ReadSingle();
+        hit.m_damage.m_blunt = pkg.ReadSingle();
+        hit.m_damage.m_slash = pkg.ReadSingle();
+        hit.m_damage.m_pierce = pkg.ReadSingle();
+        hit.m_damage.m_chop = pkg.ReadSingle();
+        hit.m_damage.m_pickaxe = pkg.ReadSingle();
+        hit.m_damage.m_fire = pkg.ReadSingle();
+        hit.m_damage.m_frost = pkg.ReadSingle();
+        hit.m_damage.m_lightning = pkg.ReadSingle();
+        hit.m_damage.m_poison = pkg.ReadSingle();
+        hit.m_damage.m_spirit = pkg.ReadSingle();
+        hit.m_dodgeable = pkg.ReadBool();
+        hit.m_blockable = pkg.ReadBool();
+        hit.m_ranged = pkg.ReadBool();
+        hit.m_ignorePVP = pkg.ReadBool();
+        hit.m_toolTier = pkg.ReadShort();
+        hit.m_pushForce = pkg.ReadSingle();
+        hit.m_backstabBonus = pkg.ReadSingle();
+        hit.m_staggerMultiplier = pkg.ReadSingle();
+        hit.m_point = pkg.ReadVector3();
+        hit.m_dir = pkg.ReadVector3();
+        hit.m_statusEffect = pkg.ReadString();
+        hit.m_hitType = (HitData.HitType)pkg.ReadInt();
+        hit.m_skill = (Skills.SkillType)pkg.ReadInt();
+        hit.m_skillRaiseAmount = pkg.ReadSingle();
+        hit.m_healthReturn = pkg.ReadSingle();
+        hit.m_attacker = pkg.ReadZDOID();
+        return hit;
     }
 
     /// <summary>Calls a handler with the sender first (when it takes one) and the rest read from the package.</summary>
