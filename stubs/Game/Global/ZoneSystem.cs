@@ -88,12 +88,17 @@ public class ZoneSystem : MonoBehaviour
         return true;
     }
 
-    /// <summary>The highest solid surface under the point: what a ray from above hits first, or the ground.</summary>
+    private static int s_solidRayMask;
+
+    /// <summary>The highest solid surface under the point: what a ray from above hits first (of the solid layers, no
+    /// trigger), or the ground.</summary>
     public bool GetSolidHeight(Vector3 p, out float height, int heightMargin = 1000)
     {
         height = GetGroundHeight(p);
+        if (s_solidRayMask == 0) s_solidRayMask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "terrain", "vehicle");
         var from = new Vector3(p.x, p.y + heightMargin, p.z);
-        if (Physics.Raycast(from, Vector3.down, out RaycastHit hit, heightMargin * 2f) && hit.point.y > height)
+        if (Physics.Raycast(from, Vector3.down, out RaycastHit hit, heightMargin * 2f, s_solidRayMask, QueryTriggerInteraction.Ignore)
+            && hit.point.y > height)
             height = hit.point.y;
         return true;
     }
