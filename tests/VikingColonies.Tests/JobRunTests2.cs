@@ -81,6 +81,13 @@ namespace VikingColonies.Tests
         }
 
         [Fact]
+        public void AFallOnAnotherComputersSettlerInTheFirstDaysIsAKnockOutThere()
+        {
+            var log = RunTest("vc_firstdaystest", 1200f);
+            Logged(log, "vc_firstdaystest: PASS Two computers: down on theirs, seen down here");
+        }
+
+        [Fact]
         public void NewcomersArriveAtTheTownHallAndADeathIsRemembered()
         {
             // The memorial's run ends within minutes; the life run is let run to its end, so neither is left running.

@@ -69,6 +69,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     {
         if (!s_characters.Contains(this)) s_characters.Add(this);
         m_nview = GetComponent<ZNetView>();
+        if (m_nview != null) m_nview.Register<HitData>("Damage", RPC_Damage);
         m_baseAI = GetComponent<BaseAI>();
         m_zanim = GetComponent<ZSyncAnimation>();
         m_animator = GetComponentInChildren<Animator>();
@@ -123,7 +124,8 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         }
 
         if (m_staggerTimer > 0f) m_staggerTimer -= dt;
-        CheckDeath();
+        // Only the machine that owns the character finds it dead.
+        if (IsOwner()) CheckDeath();
     }
 
     // The height to stand at: the highest ground or floor under the point, up to a step's height above the feet.
@@ -265,18 +267,23 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         return m_dead;
     }
 
-    // A hit on this character: it is dealt with at once, this machine being the owner.
+    // A hit on this character: dealt with at once where this machine owns it, else sent to the machine that does.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual void Damage(HitData hit)
     {
         if (hit == null || IsDead()) return;
+        if (!IsOwner())
+        {
+            m_nview.InvokeRPC("Damage", hit);
+            return;
+        }
         RPC_Damage(0L, hit);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_Damage(long sender, HitData hit)
     {
-        if (hit == null || IsDead()) return;
+        if (hit == null || IsDead() || !IsOwner()) return;
         m_lastHit = hit;
         if (this is Humanoid humanoid && humanoid.BlockAttack(hit, hit.GetAttacker())) return;
         m_damageModifiers.Apply(ref hit.m_damage);

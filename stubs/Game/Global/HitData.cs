@@ -209,6 +209,61 @@ public class HitData
         return (HitData)MemberwiseClone();
     }
 
+    // Written for a hit sent to the machine that owns the character (all but the collider hit).
+    public void Serialize(ZPackage pkg)
+    {
+        foreach (float v in new[] { m_damage.m_damage, m_damage.m_blunt, m_damage.m_slash, m_damage.m_pierce, m_damage.m_chop, m_damage.m_pickaxe,
+                     m_damage.m_fire, m_damage.m_frost, m_damage.m_lightning, m_damage.m_poison, m_damage.m_spirit })
+            pkg.Write(v);
+        pkg.Write(m_dodgeable);
+        pkg.Write(m_blockable);
+        pkg.Write(m_ranged);
+        pkg.Write(m_ignorePVP);
+        pkg.Write(m_toolTier);
+        pkg.Write(m_pushForce);
+        pkg.Write(m_backstabBonus);
+        pkg.Write(m_staggerMultiplier);
+        pkg.Write(m_point);
+        pkg.Write(m_dir);
+        pkg.Write(m_statusEffect);
+        pkg.Write((int)m_hitType);
+        pkg.Write((int)m_skill);
+        pkg.Write(m_skillRaiseAmount);
+        pkg.Write(m_healthReturn);
+        pkg.Write(m_attacker);
+    }
+
+    public void Deserialize(ZPackage pkg)
+    {
+        m_damage.m_damage = pkg.ReadSingle();
+        m_damage.m_blunt = pkg.ReadSingle();
+        m_damage.m_slash = pkg.ReadSingle();
+        m_damage.m_pierce = pkg.ReadSingle();
+        m_damage.m_chop = pkg.ReadSingle();
+        m_damage.m_pickaxe = pkg.ReadSingle();
+        m_damage.m_fire = pkg.ReadSingle();
+        m_damage.m_frost = pkg.ReadSingle();
+        m_damage.m_lightning = pkg.ReadSingle();
+        m_damage.m_poison = pkg.ReadSingle();
+        m_damage.m_spirit = pkg.ReadSingle();
+        m_dodgeable = pkg.ReadBool();
+        m_blockable = pkg.ReadBool();
+        m_ranged = pkg.ReadBool();
+        m_ignorePVP = pkg.ReadBool();
+        m_toolTier = pkg.ReadShort();
+        m_pushForce = pkg.ReadSingle();
+        m_backstabBonus = pkg.ReadSingle();
+        m_staggerMultiplier = pkg.ReadSingle();
+        m_point = pkg.ReadVector3();
+        m_dir = pkg.ReadVector3();
+        m_statusEffect = pkg.ReadString();
+        m_hitType = (HitType)pkg.ReadInt();
+        m_skill = (Skills.SkillType)pkg.ReadInt();
+        m_skillRaiseAmount = pkg.ReadSingle();
+        m_healthReturn = pkg.ReadSingle();
+        m_attacker = pkg.ReadZDOID();
+    }
+
     public float GetTotalDamage()
     {
         return m_damage.GetTotalDamage();

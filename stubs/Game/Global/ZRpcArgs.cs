@@ -28,6 +28,7 @@ internal static class ZRpcArgs
                 case Vector3 v: pkg.Write(v); break;
                 case Quaternion v: pkg.Write(v); break;
                 case Vector2s v: pkg.Write(v); break;
+                case HitData v: v.Serialize(pkg); break;
                 case string[] v:
                     pkg.Write(v.Length);
                     foreach (string s in v) pkg.Write(s);
@@ -57,6 +58,12 @@ internal static class ZRpcArgs
         if (type == typeof(Vector3)) return pkg.ReadVector3();
         if (type == typeof(Quaternion)) return pkg.ReadQuaternion();
         if (type == typeof(Vector2s)) return pkg.ReadVector2s();
+        if (type == typeof(HitData))
+        {
+            var hit = new HitData();
+            hit.Deserialize(pkg);
+            return hit;
+        }
         if (type == typeof(string[]))
         {
             var list = new string[pkg.ReadInt()];
