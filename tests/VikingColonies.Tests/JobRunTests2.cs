@@ -67,7 +67,7 @@ namespace VikingColonies.Tests
         [Fact]
         public void WorkersAndTheCourierCarryLoadsIntoTheStorehouse()
         {
-            var log = RunTest("vc_storehousetest", 1200f, "A level-2 storehouse hires one courier");
+            var log = RunTest("vc_storehousetest", 1200f);
             Logged(log, "vc_storehousetest: PASS A full worker takes the load to the storehouse before the Town Hall");
             Logged(log, "vc_storehousetest: PASS A level-2 storehouse hires one courier");
         }
