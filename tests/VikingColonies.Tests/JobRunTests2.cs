@@ -67,7 +67,7 @@ namespace VikingColonies.Tests
         [Fact]
         public void WorkersAndTheCourierCarryLoadsIntoTheStorehouse()
         {
-            var log = RunTest("vc_storehousetest", 1200f, "A level-2 storehouse hires one courier");
+            var log = RunTest("vc_storehousetest", 1200f);
             Logged(log, "vc_storehousetest: PASS A full worker takes the load to the storehouse before the Town Hall");
             Logged(log, "vc_storehousetest: PASS A level-2 storehouse hires one courier");
         }
@@ -78,6 +78,13 @@ namespace VikingColonies.Tests
             var log = RunTest("vc_yuletest", 1200f);
             Logged(log, "vc_yuletest: PASS The camp picks one at the gathering and freezes six names");
             Logged(log, "vc_yuletest: PASS The cups are done and the Saga tells it");
+        }
+
+        [Fact]
+        public void AFallOnAnotherComputersSettlerInTheFirstDaysIsAKnockOutThere()
+        {
+            var log = RunTest("vc_firstdaystest", 1200f);
+            Logged(log, "vc_firstdaystest: PASS Two computers: down on theirs, seen down here");
         }
 
         [Fact]
