@@ -17,8 +17,15 @@ namespace Host
             s_db = db;
 
             // Tools and weapons: durability, quality levels, damage gained a quality level.
-            Wear("AxeStone", 100f).m_damagesPerLevel.m_chop = 4f;
-            Wear("AxeFlint", 150f).m_damagesPerLevel.m_chop = 5f;
+            // The first axes cut a creature too (it takes no chop).
+            var axeStone = Wear("AxeStone", 100f);
+            axeStone.m_damages.m_slash = 12f;
+            axeStone.m_damagesPerLevel.m_chop = 4f;
+            axeStone.m_damagesPerLevel.m_slash = 4f;
+            var axeFlint = Wear("AxeFlint", 150f);
+            axeFlint.m_damages.m_slash = 20f;
+            axeFlint.m_damagesPerLevel.m_chop = 5f;
+            axeFlint.m_damagesPerLevel.m_slash = 5f;
             Wear("AxeBronze", 175f).m_damagesPerLevel.m_chop = 6f;
             Wear("AxeIron", 200f).m_damagesPerLevel.m_chop = 6f;
             Wear("AxeBlackMetal", 200f).m_damagesPerLevel.m_chop = 8f;
