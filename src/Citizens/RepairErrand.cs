@@ -101,6 +101,11 @@ namespace VikingColonies.Citizens
         /// </summary>
         private bool _fetched;
         private GearKind _fetchedKind;
+        /// <summary>
+        /// The piece a chest piece is mended in place of, and the hut it goes back to once mended.
+        /// </summary>
+        private ItemDrop.ItemData _replaces;
+        private ColonyBuilding _replacesHut;
         private SettlerGear _gear;
 
         /// <summary>Two seconds: the soonest a requested look may follow the last one.</summary>
@@ -350,8 +355,9 @@ namespace VikingColonies.Citizens
             Vector3 at = citizen.transform.position;
             // A piece the settler owns is preferred over one from the chest. The predicate accepts
             // only pieces that some non-resting station can mend.
-            ItemDrop.ItemData item = gear.OwnToMend(held, it => StationFor(it, colonyId, at) != null)
-                ?? gear.TakeToMend(held, cap, hut, it => StationFor(it, colonyId, at) != null, out _);
+            ItemDrop.ItemData item = gear.OwnToMend(held, it => StationFor(it, colonyId, at) != null);
+            bool fromChest = item == null;
+            if (fromChest) item = gear.TakeToMend(held, cap, hut, it => StationFor(it, colonyId, at) != null, out _);
             if (item == null) return false;
             // The station is looked up again for the chosen item. If it is null, the colony's
             // fetch of this kind rests for ten minutes.
@@ -365,6 +371,9 @@ namespace VikingColonies.Citizens
             // Start always returns true, so _fetched records that this errand came from a fetch.
             _fetched = started;
             _fetchedKind = kind;
+            // A piece from the chest is mended in place of the one held, which goes back once it is.
+            _replaces = fromChest ? held : null;
+            _replacesHut = hut;
             return started;
         }
 
@@ -436,6 +445,7 @@ namespace VikingColonies.Citizens
             citizen.Gear.Repaired(_item);
             Log.Info(citizen.CitizenName + " repaired their " + Prefab(_item)
                    + " at the " + Localization.instance.Localize(_station.m_name));
+            if (_replaces != null) citizen.Gear.PutBack(_replaces, _replacesHut, out _);
             // End runs first and releases the mended piece, so the follow-up Look can start the
             // next errand at once. Its result is ignored and false is returned.
             End();
@@ -451,6 +461,8 @@ namespace VikingColonies.Citizens
             if (_gear != null && _gear.MendingId == _itemId) _gear.MendingId = "";
             _gear = null;
             _fetched = false;
+            _replaces = null;
+            _replacesHut = null;
             _item = null;
             _itemId = "";
             _station = null;

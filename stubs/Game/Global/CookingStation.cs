@@ -41,7 +41,31 @@ public class CookingStation : MonoBehaviour, Interactable, Hoverable
     protected virtual void Awake()
     {
         m_nview = GetComponent<ZNetView>();
+        if (HasZDO)
+        {
+            m_nview.Register<string, bool>("RPC_AddItem", RPC_AddItem);
+            m_nview.Register<Vector3, int>("RPC_RemoveDoneItem", RPC_RemoveDoneItem);
+        }
         InvokeRepeating(nameof(UpdateCooking), 0f, 1f);
+    }
+
+    // On the owner: puts an item of that prefab on a free slot, when the station cooks it.
+    private void RPC_AddItem(long sender, string itemName, bool single)
+    {
+        if (!m_nview.IsOwner() || GetItemConversion(itemName) == null) return;
+        int slot = GetFreeSlot();
+        if (slot < 0) return;
+        SetSlot(slot, itemName, 0f, Status.NotDone);
+    }
+
+    // On the owner: takes up to that many done (or burnt) items off, each dropped at the spawn point.
+    private void RPC_RemoveDoneItem(long sender, Vector3 userPoint, int amount)
+    {
+        if (!m_nview.IsOwner()) return;
+        for (int i = 0; i < amount; i++)
+        {
+            if (!RemoveDoneItem()) return;
+        }
     }
 
     private double Now()
