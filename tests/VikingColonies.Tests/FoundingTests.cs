@@ -17,9 +17,9 @@ namespace VikingColonies.Tests
         [Fact]
         public void TheFirstSettlersOfANewColonyEachHaveTheirOwnName()
         {
-            _world.Run("vc_place townhall 0 200 30", 12f);
+            _world.Run("vc_place townhall 0 80 -80", 12f);
             var hall = UnityEngine.Object.FindObjectsByType<TownHallModule>(FindObjectsSortMode.None)
-                .First(h => h.transform.position.x > 100f);
+                .First(h => h.transform.position.x > 70f);
             var colony = hall.GetComponent<ColonyBuilding>().ColonyId;
             var names = Citizen.All.Where(c => c != null && c.Record.ColonyId == colony).Select(c => c.Record.Name).ToList();
             Assert.NotEmpty(names);
@@ -31,9 +31,9 @@ namespace VikingColonies.Tests
         [Fact]
         public void TheTownHallRisesWithTheTrophyAndTheMaterialsInItsChest()
         {
-            _world.Run("vc_place townhall 0 -200 200", 12f);
+            _world.Run("vc_place townhall 0 -80 80", 12f);
             var hall = UnityEngine.Object.FindObjectsByType<ColonyBuilding>(FindObjectsSortMode.None)
-                .First(b => b.IsTownHall && b.transform.position.x < -100f);
+                .First(b => b.IsTownHall && b.transform.position.x < -70f);
             var chest = hall.GetComponent<Container>().GetInventory();
             chest.AddItem(ObjectDB.instance.GetItemPrefab("TrophyEikthyr"), 1);
             foreach (var need in HallRules.Cost(2)) chest.AddItem(ObjectDB.instance.GetItemPrefab(need.Key), need.Value);

@@ -12,8 +12,11 @@ public class ZNetScene : MonoBehaviour
     private readonly Dictionary<int, GameObject> m_namedPrefabs = new Dictionary<int, GameObject>();
     private readonly Dictionary<ZDO, ZNetView> m_instances = new Dictionary<ZDO, ZNetView>();
 
-    /// <summary>How far round the player (five zones of 64 m) objects are kept loaded.</summary>
-    private const float ActiveDistance = 64f * 5f;
+    /// <summary>How many zones round a player's own zone are run by his machine (his zone and the 8 round it).</summary>
+    private const int ActiveArea = 1;
+
+    /// <summary>How many zones round the player's own zone objects are kept loaded: the active area and a zone beyond it.</summary>
+    private const int LoadedArea = ActiveArea + 1;
 
     private void Awake()
     {
@@ -28,10 +31,10 @@ public class ZNetScene : MonoBehaviour
     }
 
     /// <summary>
-    /// Each frame: an object whose ZDO is gone is removed; one that is now out of the player's active area is unloaded
-    /// (its ZDO stays, and this machine gives up owning it); and a ZDO in the active area that has no object (one another
-    /// computer made, or one whose object was unloaded) gets its object built from its prefab, this machine taking it
-    /// when nobody owns it.
+    /// Each frame: an object whose ZDO is gone is removed; one that is now out of the player's loaded area is unloaded
+    /// (its ZDO stays, and this machine gives up owning it); a loaded one this machine owns outside every player's active
+    /// area is given up, and one nobody owns inside the player's active area is taken; and a ZDO in the loaded area that
+    /// has no object (one another computer made, or one whose object was unloaded) gets its object built from its prefab.
     /// </summary>
     private void Update()
     {
@@ -39,7 +42,7 @@ public class ZNetScene : MonoBehaviour
         Vector3 refPoint = RefPoint;
         List<ZDO> gone = null;
         foreach (KeyValuePair<ZDO, ZNetView> pair in m_instances)
-            if (!pair.Key.IsValid() || !InActiveArea(pair.Key.GetPosition(), refPoint)) (gone ??= new List<ZDO>()).Add(pair.Key);
+            if (!pair.Key.IsValid() || !InArea(pair.Key.GetPosition(), refPoint, LoadedArea)) (gone ??= new List<ZDO>()).Add(pair.Key);
         if (gone != null)
         {
             foreach (ZDO zdo in gone)
@@ -52,11 +55,26 @@ public class ZNetScene : MonoBehaviour
                 Object.Destroy(view.gameObject);
             }
         }
+        foreach (ZDO zdo in m_instances.Keys)
+        {
+            Vector3 at = zdo.GetPosition();
+            if (zdo.IsOwner()) { if (!InActiveArea(at, refPoint) && !InPeersArea(at)) zdo.SetOwner(0L); }
+            else if (!zdo.HasOwner() && InActiveArea(at, refPoint)) zdo.SetOwner(ZDOMan.GetSessionID());
+        }
         List<ZDO> unbuilt = null;
         foreach (ZDO zdo in ZDOMan.instance.All)
-            if (!m_instances.ContainsKey(zdo) && InActiveArea(zdo.GetPosition(), refPoint)) (unbuilt ??= new List<ZDO>()).Add(zdo);
+            if (!m_instances.ContainsKey(zdo) && InArea(zdo.GetPosition(), refPoint, LoadedArea)) (unbuilt ??= new List<ZDO>()).Add(zdo);
         if (unbuilt != null)
             foreach (ZDO zdo in unbuilt) CreateObject(zdo);
+    }
+
+    /// <summary>Whether the point lies in a connected peer's active area.</summary>
+    private static bool InPeersArea(Vector3 at)
+    {
+        if (ZNet.instance == null) return false;
+        foreach (ZNetPeer peer in ZNet.instance.GetPeers())
+            if (peer != null && peer.IsReady() && InActiveArea(at, peer.GetRefPos())) return true;
+        return false;
     }
 
     /// <summary>Where the area kept loaded is centred: the local player.</summary>
@@ -66,7 +84,7 @@ public class ZNetScene : MonoBehaviour
     {
         GameObject prefab = GetPrefab(zdo.GetPrefab());
         if (prefab == null || !prefab.activeSelf || prefab.GetComponent<ZNetView>() == null) return;
-        if (!zdo.HasOwner()) zdo.SetOwner(ZDOMan.GetSessionID());
+        if (!zdo.HasOwner() && InActiveArea(zdo.GetPosition(), RefPoint)) zdo.SetOwner(ZDOMan.GetSessionID());
         ZNetView.m_loadingZDO = zdo;
         try
         {
@@ -141,13 +159,17 @@ public class ZNetScene : MonoBehaviour
     }
 
     /// <summary>Whether the objects at that point are loaded: it lies in the player's active area.</summary>
-    public bool IsAreaReady(Vector3 point) => InActiveArea(point, RefPoint);
+    public bool IsAreaReady(Vector3 point) => InArea(point, RefPoint, LoadedArea);
 
     public bool OutsideActiveArea(Vector3 point) => !InActiveArea(point, RefPoint);
 
-    public static bool InActiveArea(Vector3 point, Vector3 refPoint)
+    /// <summary>Whether the point lies in the active area round refPoint: its zone and the 8 round it.</summary>
+    public static bool InActiveArea(Vector3 point, Vector3 refPoint) => InArea(point, refPoint, ActiveArea);
+
+    private static bool InArea(Vector3 point, Vector3 refPoint, int zones)
     {
-        return Mathf.Abs(point.x - refPoint.x) <= ActiveDistance && Mathf.Abs(point.z - refPoint.z) <= ActiveDistance;
+        Vector2s zone = ZoneSystem.GetZone(point), refZone = ZoneSystem.GetZone(refPoint);
+        return Mathf.Abs(zone.x - refZone.x) <= zones && Mathf.Abs(zone.y - refZone.y) <= zones;
     }
 
     internal IEnumerable<ZNetView> Instances => m_instances.Values;
