@@ -15,8 +15,8 @@ public class ZNetScene : MonoBehaviour
     /// <summary>How many zones round a player's own zone are run by his machine (his zone and the 8 round it).</summary>
     private const int ActiveArea = 1;
 
-    /// <summary>How many zones round the player's own zone objects are kept loaded: the active area and a zone beyond it.</summary>
-    private const int LoadedArea = ActiveArea + 1;
+    /// <summary>How many zones round the player's own zone objects are kept loaded: the active area and two zones beyond it.</summary>
+    private const int LoadedArea = ActiveArea + 2;
 
     private void Awake()
     {
