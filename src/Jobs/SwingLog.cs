@@ -138,8 +138,11 @@ namespace VikingColonies.Jobs
         [HarmonyPatch]
         private static class PieceHitHook
         {
+            // Ahead of the other prefixes on a piece's Damage (one that returns false skips those after it), so a
+            // stopped hit of an open swing is recorded whatever stops it.
             [HarmonyPatch(typeof(WearNTear), "Damage")]
             [HarmonyPrefix]
+            [HarmonyPriority(Priority.High)]
             private static bool PieceHit(WearNTear __instance, HitData hit)
             {
                 return Note(__instance, hit);
