@@ -11,11 +11,11 @@ namespace VikingColonies.Core
         public static bool Repeats(string tip) => Array.IndexOf(s_repeating, tip) >= 0;
 
         /// <summary>The need of a tool: missing when none is owned; going when a bench (or spare)
-        /// is found or the piece is still whole or can't be mended; else no bench, or too low a one.</summary>
+        /// is found or the piece can't be mended; else no bench, or too low a one.</summary>
         public static GearNeed Need(bool owned, bool broken, bool mendable, bool found, bool levelShort)
         {
             if (!owned) return GearNeed.Missing;
-            if (found || !broken || !mendable) return broken ? GearNeed.BrokenGoing : GearNeed.DueGoing;
+            if (found || !mendable) return broken ? GearNeed.BrokenGoing : GearNeed.DueGoing;
             return levelShort ? GearNeed.BenchLevel : GearNeed.NoBench;
         }
 
@@ -77,9 +77,10 @@ namespace VikingColonies.Core
         public static string[] HuginArgs(GearNeed need, string name, GearKind kind, string station, int level)
             => new[] { name ?? "", KindWord(kind), station ?? "", level.ToString() };
 
-        /// <summary>The status while a broken tool waits for a bench (with the level, when one is short).</summary>
+        /// <summary>The status while a broken tool waits for a bench (naming the bench, with its level when one is short).</summary>
         public static string StopStatus(string itemName, string station, int level)
-            => "$vc_status_tool_broken " + (itemName ?? "") + (level > 0 ? " (" + (station ?? "") + " " + level + ")" : "");
+            => "$vc_status_tool_broken " + (itemName ?? "")
+               + (string.IsNullOrEmpty(station) ? "" : " (" + station + (level > 0 ? " " + level : "") + ")");
 
         /// <summary>The status while a settler has their tool mended.</summary>
         public static string RepairingStatus(string itemName) => "$vc_status_repairing_their " + (itemName ?? "");
@@ -89,9 +90,9 @@ namespace VikingColonies.Core
         {
             switch (kind)
             {
-                case GearKind.Axe: return "$vc_tool_axe";
-                case GearKind.Pickaxe: return "$vc_tool_pickaxe";
-                case GearKind.Hoe: return "$vc_tool_hoe";
+                case GearKind.Axe: return "$vc_gear_axe";
+                case GearKind.Pickaxe: return "$vc_gear_pickaxe";
+                case GearKind.Hoe: return "$vc_gear_hoe";
                 case GearKind.Cultivator: return "$item_cultivator";
                 default: return "";
             }
