@@ -25,6 +25,30 @@ namespace Host
             foreach (var name in new[] { "piece_cookingstation", "piece_cookingstation_iron" })
                 Cooks(scene.GetPrefab(name), ("RawMeat", "CookedMeat", 25f), ("Fish9", "CookedFish", 25f));
             Cooks(scene.GetPrefab("piece_oven"), ("BreadDough", "Bread", 50f));
+            Slots(scene.GetPrefab("piece_cookingstation"), 3, 1.5f);
+            Slots(scene.GetPrefab("piece_cookingstation_iron"), 5, 1.5f);
+            Slots(scene.GetPrefab("piece_oven"), 4, 1f);
+            // The beds: where one lies, on the bed's top.
+            Point(scene.GetPrefab("bed").transform, "spawnpoint", new Vector3(0f, 0.5f, 0f));
+            scene.GetPrefab("bed").GetComponent<Bed>().m_spawnPoint = scene.GetPrefab("bed").transform.Find("spawnpoint");
+
+            // The workbench's reach and the ring shown round it (a projector of blank segments), the ballista's ammunition.
+            var bench = workbench.GetComponent<CraftingStation>();
+            bench.m_rangeBuild = 20f;
+            var marker = new GameObject("AreaMarker");
+            marker.transform.SetParent(workbench.transform, false);
+            marker.SetActive(false);
+            var ring = marker.AddComponent<CircleProjector>();
+            ring.m_radius = bench.m_rangeBuild;
+            ring.m_prefab = Segment();
+            bench.m_areaMarker = marker;
+            var turret = scene.GetPrefab("piece_turret").GetComponent<Turret>();
+            turret.m_name = "$piece_turret";
+            foreach (var bolt in new[] { "TurretBoltWood", "TurretBolt" })
+            {
+                var ammo = ObjectDB.instance.GetItemPrefab(bolt)?.GetComponent<ItemDrop>();
+                if (ammo != null) turret.m_allowedAmmo.Add(new Turret.AmmoType { m_ammo = ammo });
+            }
 
             // A bonfire: a big fire.
             var bonfire = VanillaPrefabs.BuildPiece("bonfire", "$piece_bonfire", hammer, new Vector3(2.5f, 1f, 2.5f), Piece.PieceCategory.Misc,
@@ -75,7 +99,7 @@ namespace Host
             // Beds, rugs, banners, a hanging door.
             var bed = Furniture("piece_bed02", "$piece_bed02", hammer, workbench, new Vector3(2f, 1f, 2.5f), Piece.ComfortGroup.Bed, ("FineWood", 40), ("Iron", 8), ("WolfPelt", 5), ("Feathers", 10));
             bed.m_comfort = 2;
-            bed.gameObject.AddComponent<Bed>();
+            bed.gameObject.AddComponent<Bed>().m_spawnPoint = Point(bed.transform, "spawnpoint", new Vector3(0f, 1f, 0f));
             Furniture("rug_deer", "$piece_rug_deer", hammer, workbench, new Vector3(2f, 0.05f, 3f), Piece.ComfortGroup.Carpet, ("DeerHide", 4));
             Furniture("rug_wolf", "$piece_rug_wolf", hammer, workbench, new Vector3(2f, 0.05f, 3f), Piece.ComfortGroup.Carpet, ("WolfPelt", 4));
             Furniture("piece_banner02", "$piece_banner", hammer, workbench, new Vector3(1f, 2f, 0.1f), Piece.ComfortGroup.Banner, ("FineWood", 2), ("LeatherScraps", 2));
@@ -96,6 +120,7 @@ namespace Host
 
             // Chests: a personal one, a black metal one.
             VanillaPrefabs.Chest("piece_chest_private", "$piece_chestprivate", hammer, 3, 2, workbench, ("FineWood", 12), ("Iron", 1));
+            scene.GetPrefab("piece_chest_private").GetComponent<Container>().m_privacy = Container.PrivacySetting.Private;
             VanillaPrefabs.Chest("piece_chest_blackmetal", "$piece_chestblackmetal", hammer, 8, 4, forge, ("FineWood", 10), ("Tar", 2), ("BlackMetal", 6));
 
             // Pastime props: an archery target, a training dummy (a character that takes blows), a maypole, a map table.
@@ -131,12 +156,44 @@ namespace Host
             piece.m_comfort = 1;
         }
 
+        /// <summary>A segment of a ring drawn on the ground: a blank flat box (no art) on a plain material.</summary>
+        private static GameObject Segment()
+        {
+            var segment = new GameObject("AreaMarkerSegment");
+            segment.SetActive(false);
+            Object.DontDestroyOnLoad(segment);
+            var corners = new Vector3[8];
+            for (var k = 0; k < 8; k++)
+                corners[k] = new Vector3(((k & 1) - 0.5f) * 0.6f, ((k >> 1) & 1) * 0.05f, (((k >> 2) & 1) - 0.5f) * 0.1f);
+            segment.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = "segment", vertices = corners };
+            segment.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Sprites/Default")) { name = "segment_mat" };
+            return segment;
+        }
+
         private static Transform Point(Transform parent, string name, Vector3 at)
         {
             var point = new GameObject(name);
             point.transform.SetParent(parent, false);
             point.transform.localPosition = at;
             return point.transform;
+        }
+
+        /// <summary>
+        /// A cooking station's slots, in a row along it on its top, the point what is done drops at, and what is left on too
+        /// long turns into (coal).
+        /// </summary>
+        private static void Slots(GameObject prefab, int count, float along)
+        {
+            var station = prefab.GetComponent<CookingStation>();
+            var height = prefab.GetComponent<BoxCollider>().size.y;
+            station.m_slots = new Transform[count];
+            for (var i = 0; i < count; i++)
+            {
+                var x = count > 1 ? -along / 2f + along * i / (count - 1) : 0f;
+                station.m_slots[i] = Point(prefab.transform, "slot" + i, new Vector3(x, height, 0f));
+            }
+            station.m_spawnPoint = Point(prefab.transform, "spawnpoint", new Vector3(0f, height, 0.6f));
+            station.m_overCookedItem = ObjectDB.instance.GetItemPrefab("Coal")?.GetComponent<ItemDrop>();
         }
 
         /// <summary>What a cooking station turns into what, and how long it takes (seconds).</summary>

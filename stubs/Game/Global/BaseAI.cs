@@ -212,7 +212,8 @@ public class BaseAI : MonoBehaviour
         return Vector3.Angle(forward, dir) < minAngle;
     }
 
-    // The sides: monsters fight players, their creatures and animals; animals and players fight monsters; the Dverger fight only monsters unless angered.
+    // The sides: monsters fight players and their creatures (tamed ones too), not wild animals; wild animals and players
+    // are at odds; the Dverger fight only monsters unless angered.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static bool IsEnemy(Character a, Character b)
     {
@@ -243,6 +244,12 @@ public class BaseAI : MonoBehaviour
             BaseAI ai = dverger.GetBaseAI();
             return other.GetFaction() == Character.Faction.Players && ai != null && ai.IsAggravated();
         }
+        // Wild animals and the monsters leave each other be; animals and players are at odds.
+        if (fa == Character.Faction.AnimalsVeg || fb == Character.Faction.AnimalsVeg)
+        {
+            Character.Faction other = fa == Character.Faction.AnimalsVeg ? fb : fa;
+            return other == Character.Faction.Players || other == Character.Faction.PlayerSpawned;
+        }
         bool monsterA = IsMonster(fa);
         bool monsterB = IsMonster(fb);
         if (monsterA && monsterB) return false;
@@ -256,7 +263,8 @@ public class BaseAI : MonoBehaviour
             && faction != Character.Faction.TrainingDummy;
     }
 
-    // The nearest creature this one hears (within hearRange) or sees (within viewRange and viewAngle, any angle once alerted).
+    // The nearest creature this one hears (within hearRange) or sees (within viewRange and viewAngle, any angle once alerted);
+    // a player in ghost mode is neither.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static Character FindClosestCreature(Transform me, Vector3 eyePoint, float hearRange, float viewRange, float viewAngle,
         bool alerted, bool mistVision, bool passiveAggresive, bool includePlayers = true, bool includeTamed = true,
@@ -270,6 +278,7 @@ public class BaseAI : MonoBehaviour
             if (other == null || other == self || other.IsDead()) continue;
             if (onlyTargets != null && onlyTargets.Count > 0 && !onlyTargets.Contains(other)) continue;
             if (!includePlayers && other.IsPlayer()) continue;
+            if (other is Player ghost && ghost.InGhostMode()) continue;
             if (!includeTamed && other.IsTamed()) continue;
             if (self != null)
             {
