@@ -239,10 +239,10 @@ public class GuardPost : MonoBehaviour, Hoverable, Interactable
         var taken = towerLive &&
                     !GuardPostLink.Keeps(s_all.Where(p => p != null && p.IsValid && p.TowerId == towerId).Select(p => p.Id), Id);
 
-        // Detach and Release clear the link and fall through to choosing a tower; Relate chooses
+        // FarmGone and Leave clear the link and fall through to choosing a tower; Choose chooses
         // without clearing; any other step leaves everything as it is.
         var step = FieldKeeping.Next(towerId.Length > 0, towerLive, towerLoaded, ensuredGone, taken, ByHand);
-        if (step == FieldFarmStep.Detach || step == FieldFarmStep.Release)
+        if (step == FieldFarmStep.FarmGone || step == FieldFarmStep.Leave)
         {
             Log.Info($"Guard post {Id}: its Watchtower {towerId} " +
                      (towerLive ? "has a post already" : "is gone") +
@@ -250,7 +250,7 @@ public class GuardPost : MonoBehaviour, Hoverable, Interactable
             Zdo.Set("vc_post_tower", "");
             _towerSeenAt = null;
         }
-        else if (step != FieldFarmStep.Relate)
+        else if (step != FieldFarmStep.Choose)
         {
             return;
         }
