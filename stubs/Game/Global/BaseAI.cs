@@ -186,6 +186,8 @@ public class BaseAI : MonoBehaviour
         dir.y = Body.IsFlying() ? dir.y : 0f;
         Body.SetRun(run);
         Body.SetMoveDir(dir.sqrMagnitude > 0.0001f ? dir.normalized : Vector3.zero);
+        // A walker looks along the way it goes.
+        if (dir.sqrMagnitude > 0.0001f) Body.SetLookDir(dir);
     }
 
     public void StopMoving()

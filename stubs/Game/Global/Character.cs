@@ -123,20 +123,13 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
             Vector3 moved = next - here;
             if (!IsFlying()) moved.y = 0f;
             m_currentVel = moved / dt;
-            Vector3 flat = new Vector3(dir.x, 0f, dir.z);
-            if (flat.sqrMagnitude > 0.0001f)
-            {
-                transform.rotation = Quaternion.LookRotation(flat.normalized);
-                m_lookDir = flat.normalized;
-                m_lookYaw = transform.rotation;
-            }
         }
         else
         {
             m_currentVel = Vector3.zero;
-            // Standing, the body turns towards where it looks, at its turn speed.
-            if (!IsAttached()) transform.rotation = Quaternion.RotateTowards(transform.rotation, m_lookYaw, m_turnSpeed * dt);
         }
+        // Standing or walking, the body turns towards where it looks, at its turn speed.
+        if (!IsAttached()) transform.rotation = Quaternion.RotateTowards(transform.rotation, m_lookYaw, (IsRunning() ? m_runTurnSpeed : m_turnSpeed) * dt);
 
         if (m_staggerTimer > 0f) m_staggerTimer -= dt;
         CheckDeath();
