@@ -40,9 +40,20 @@ namespace Host
             hen.AddComponent<Tameable>();
 
             // The player's fists (and so a settler's, whose body is the player's): a blow barehanded.
+            // The body's animator (on its "Visual" child) has a trigger for the fists' swing in its controller.
             var fists = AttackItem("PlayerUnarmed", 1.5f, blunt: 6f);
+            fists.GetComponent<ItemDrop>().m_itemData.m_shared.m_attack.m_attackAnimation = "unarmed_attack";
+            var controller = new RuntimeAnimatorController { name = "Player", parameters = new[]
+            {
+                new AnimatorControllerParameter { name = "unarmed_attack", type = AnimatorControllerParameterType.Trigger },
+            } };
             foreach (var body in scene.m_prefabs.FindAll(p => p != null && p.name == "Player"))
+            {
                 body.GetComponent<Humanoid>().m_unarmedWeapon = fists.GetComponent<ItemDrop>();
+                var visual = new GameObject("Visual");
+                visual.transform.SetParent(body.transform, false);
+                visual.AddComponent<Animator>().runtimeAnimatorController = controller;
+            }
 
             // A crow: a bird that flies about, no more.
             VanillaPrefabs.Networked("Crow", new Vector3(0.3f, 0.3f, 0.3f));

@@ -18,9 +18,20 @@ namespace UnityEngine
         public Avatar avatar { get; set; }
         public AnimatorCullingMode cullingMode { get; set; }
 
-        public AnimatorControllerParameter[] parameters => new List<AnimatorControllerParameter>(values.Values).ToArray();
+        /// <summary>The parameters set so far and those its controller has that aren't set yet.</summary>
+        public AnimatorControllerParameter[] parameters
+        {
+            get
+            {
+                var all = new List<AnimatorControllerParameter>(values.Values);
+                if (runtimeAnimatorController != null)
+                    foreach (var p in runtimeAnimatorController.parameters)
+                        if (p != null && !values.ContainsKey(p.name)) all.Add(p);
+                return all.ToArray();
+            }
+        }
 
-        public int parameterCount => values.Count;
+        public int parameterCount => parameters.Length;
 
         public static int StringToHash(string name) => name == null ? 0 : Shader.PropertyToID("anim:" + name);
 
