@@ -1,5 +1,5 @@
 // Stand-in for the game's TreeBase: a standing tree with health; chopping (a good enough axe) brings it down,
-// leaving its stump and a fallen log (or its drops).
+// leaving its stump, a fallen log and its drops (a tree's seeds).
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -45,7 +45,7 @@ public class TreeBase : MonoBehaviour, IDestructible
         Vector3 dir = hit.m_dir;
         DestructibleDrops.Spawn(m_stubPrefab, transform.position, transform.rotation);
         if (m_logPrefab != null) SpawnLog(dir);
-        else DestructibleDrops.Drop(m_dropWhenDestroyed, transform.position);
+        DestructibleDrops.Drop(m_dropWhenDestroyed, transform.position);
         DestructibleDrops.Remove(gameObject);
     }
 
