@@ -57,7 +57,7 @@ namespace VikingColonies.Tests
             Logged(log, "vc_guardtest: PASS The guard kills a Greyling by the far hut within a minute");
         }
 
-        [Fact(Skip = "The cook is hired but never finds the cooking station the test puts 3 m before the Mead Hall (see notes/jobs-b.md)")]
+        [Fact]
         public void TheCookRoastsTheCampsRawMeatIntoTheMeadHallsChest()
         {
             var log = RunTest("vc_cooktest", 600f);
