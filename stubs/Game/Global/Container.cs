@@ -54,7 +54,7 @@ public class Container : MonoBehaviour, Hoverable, Interactable
         byte[] items = m_nview.GetZDO().GetByteArray(ZDOVars.s_items);
         if (items != m_lastLoaded) Load();
         // One that goes once emptied goes when nobody has it open and nothing is left in it.
-        if (m_autoDestroyEmpty && m_nview.IsOwner() && !IsInUse() && m_inventory.NrOfItems() == 0 && ZNetScene.instance != null)
+        if (m_autoDestroyEmpty && m_nview.IsOwner() && m_nview.GetZDO().GetInt(ZDOVars.s_inUse, 0) == 0 && m_inventory.NrOfItems() == 0 && ZNetScene.instance != null)
             ZNetScene.instance.Destroy(gameObject);
     }
 
@@ -104,10 +104,8 @@ public class Container : MonoBehaviour, Hoverable, Interactable
         return m_nview == null || !m_nview.IsValid() || m_nview.IsOwner();
     }
 
-    public bool IsInUse()
-    {
-        return m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetInt(ZDOVars.s_inUse, 0) == 1 : m_inUse;
-    }
+    /// <summary>Whether it is open on this machine (the ZDO's in-use flag tells whether anyone has it open).</summary>
+    public bool IsInUse() => m_inUse;
 
     public void SetInUse(bool inUse)
     {

@@ -58,12 +58,19 @@ public class ZDOMan
 
     public void AddPeer(ZNetPeer peer) => m_peers.Add(peer);
 
-    /// <summary>A computer that left: the objects it owned that aren't kept with the world (its character) go with it.</summary>
+    /// <summary>
+    /// A computer that left: the objects it owned that aren't kept with the world (its character) go with it; the others
+    /// it owned are nobody's now (the scene takes them again where they lie in the player's area).
+    /// </summary>
     public void RemovePeer(ZNetPeer peer)
     {
         if (peer == null || !m_peers.Remove(peer)) return;
         foreach (ZDO zdo in new List<ZDO>(m_objectsByID.Values))
-            if (!zdo.Persistent && zdo.GetOwner() == peer.m_uid) DestroyZDO(zdo);
+        {
+            if (zdo.GetOwner() != peer.m_uid) continue;
+            if (zdo.Persistent) zdo.SetOwner(0L);
+            else DestroyZDO(zdo);
+        }
     }
 
     /// <summary>ZDOs go nowhere on one machine; a forced send is counted only.</summary>

@@ -31,7 +31,7 @@ public class ZNetScene : MonoBehaviour
     /// Each frame: an object whose ZDO is gone is removed; one that is now out of the player's active area is unloaded
     /// (its ZDO stays, and this machine gives up owning it); and a ZDO in the active area that has no object (one another
     /// computer made, or one whose object was unloaded) gets its object built from its prefab, this machine taking it
-    /// when nobody owns it.
+    /// when nobody owns it. A loaded object nobody owns (its owner left, or gave it up) is taken by this machine.
     /// </summary>
     private void Update()
     {
@@ -52,6 +52,8 @@ public class ZNetScene : MonoBehaviour
                 Object.Destroy(view.gameObject);
             }
         }
+        foreach (ZDO zdo in m_instances.Keys)
+            if (!zdo.HasOwner()) zdo.SetOwner(ZDOMan.GetSessionID());
         List<ZDO> unbuilt = null;
         foreach (ZDO zdo in ZDOMan.instance.All)
             if (!m_instances.ContainsKey(zdo) && InActiveArea(zdo.GetPosition(), refPoint)) (unbuilt ??= new List<ZDO>()).Add(zdo);
