@@ -33,7 +33,7 @@ public class ZNetScene : MonoBehaviour
     /// <summary>
     /// Each frame: an object whose ZDO is gone is removed; one that is now out of the player's loaded area is unloaded
     /// (its ZDO stays, and this machine gives up owning it); a loaded one this machine owns outside every player's active
-    /// area is given up, and one nobody owns inside the player's active area is taken; and a ZDO in the loaded area that
+    /// area is given up, and one nobody owns (its owner left, or gave it up) inside the player's active area is taken; and a ZDO in the loaded area that
     /// has no object (one another computer made, or one whose object was unloaded) gets its object built from its prefab.
     /// </summary>
     private void Update()
