@@ -7,7 +7,7 @@ namespace Host
     public static class GameStart
     {
         /// <summary>
-        /// Loads the world of that name with the game's prefabs, locations and vegetation, then raises Jotunn's events in
+        /// Loads the world of that name with the game's prefabs, locations, vegetation and texts, then raises Jotunn's events in
         /// the order the game gets there: the game's prefabs, the items, the pieces, the texts of the game's language, the
         /// locations.
         /// </summary>
@@ -17,6 +17,7 @@ namespace Host
             VanillaPrefabs.AddTo(ZNetScene.instance, ObjectDB.instance);
             VanillaLocations.AddTo(ZoneSystem.instance);
             VanillaWild.AddVegetation(ZoneSystem.instance, ZNetScene.instance);
+            VanillaTexts.AddTo(Localization.instance);
             PrefabManager.RaiseVanillaPrefabsAvailable();
             ItemManager.RaiseItemsRegistered();
             PieceManager.RaisePiecesRegistered();
