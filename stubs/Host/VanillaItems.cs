@@ -22,7 +22,7 @@ namespace Host
                 "Charredskull", "CharcoalResin", "CelestialFeather", "MoltenCore", "NornThread", "MooseHide", "Ice", "FrostCore",
                 "Fiddleheadfern", "MushroomSmokePuff", "BreadDough", "AsksvinMeat", "VoltureMeat", "VoltureEgg", "BugMeat",
                 "MooseMeat", "Poteitr", "SpiceForests", "SpiceOceans", "SpiceMountains", "SpicePlains", "SpiceMistlands",
-                "SpiceAshlands", "SpiceDeepNorth",
+                "SpiceAshlands", "SpiceDeepNorth", "BarleyFlour",
             })
                 Material(db, name, 50, 1f);
             // Seeds: what the cultivator plants, crops and saplings.
@@ -40,6 +40,8 @@ namespace Host
             Food(db, "Vineberry", 30f, 30f, 900f);
             Food(db, "Bread", 23f, 70f, 1800f);
             Food(db, "CookedFish", 45f, 15f, 1800f);
+            Food(db, "CarrotSoup", 15f, 45f, 1500f);
+            Food(db, "QueensJam", 14f, 40f, 1200f);
             var fish = VanillaPrefabs.Item("Fish9", ItemDrop.ItemData.ItemType.Fish, 1);
             fish.m_itemData.m_shared.m_weight = 5f;
 
