@@ -24,37 +24,12 @@ namespace VikingColonies.Tests
             world.Run("vc_world wipe 100", 2f);
         }
 
-        /// <summary>Runs a console line as the host does, then lets game time pass until the log says the run is done (or the limit); returns what was logged.</summary>
-        private static string RunTest(string command, float limit)
-        {
-            var before = System.Console.Out;
-            var log = new StringWriter();
-            System.Console.SetOut(log);
-            try
-            {
-                Assert.True(CommandManager.Instance.TryRun(command), "command taken: " + command);
-                HostLoop.Frame();
-                for (var t = 0f; t < limit && !log.ToString().Contains(command + ": done"); t += 10f) HostLoop.Run(10f);
-            }
-            finally
-            {
-                System.Console.SetOut(before);
-            }
-            return log.ToString();
-        }
-
-        private static void Logged(string log, string line)
-        {
-            var checks = string.Join("\n", log.Split('\n').Where(l => l.Contains("PASS") || l.Contains("FAIL") || l.Contains(": done")));
-            Assert.True(log.Contains(line), "not logged: " + line + "\n" + checks);
-        }
-
         [Fact]
         public void ASecondPlayerJoinsAsARemoteCharacterAndLeaves()
         {
-            var log = RunTest("vc_peertest", 300f);
-            Logged(log, "vc_peertest: check 1 PASS Bjorn joins as a remote character");
-            Logged(log, "vc_peertest: check 5 PASS Bjorn leaves cleanly");
+            var log = JobRunTests2.RunTest("vc_peertest", 300f);
+            JobRunTests2.Logged(log, "vc_peertest: check 1 PASS Bjorn joins as a remote character");
+            JobRunTests2.Logged(log, "vc_peertest: check 5 PASS Bjorn leaves cleanly");
         }
         [Fact]
         public void TheSettlersOfALostCampGoToTheBuildersNextCampWhichBringsNoNewFounders()
@@ -89,15 +64,15 @@ namespace VikingColonies.Tests
         [Fact]
         public void AnEmptiedCampIsFoundedAnewTheNextMorning()
         {
-            var log = RunTest("vc_emptycamptest", 600f);
-            Logged(log, "vc_emptycamptest: PASS The next morning new founders walk in to the empty camp");
+            var log = JobRunTests2.RunTest("vc_emptycamptest", 600f);
+            JobRunTests2.Logged(log, "vc_emptycamptest: PASS The next morning new founders walk in to the empty camp");
         }
         [Fact]
         public void AWatchtowersOutlineByTheBorderShowsTheLandItAdds()
         {
-            var log = RunTest("vc_bordertest", 300f);
-            Logged(log, "vc_bordertest: PASS by-the-border: the colony's rule says Full");
-            Logged(log, "vc_bordertest: PASS by-the-border: the land ring is the circle it adds");
+            var log = JobRunTests2.RunTest("vc_bordertest", 300f);
+            JobRunTests2.Logged(log, "vc_bordertest: PASS by-the-border: the colony's rule says Full");
+            JobRunTests2.Logged(log, "vc_bordertest: PASS by-the-border: the land ring is the circle it adds");
         }
     }
 }

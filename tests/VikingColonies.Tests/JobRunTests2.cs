@@ -22,7 +22,7 @@ namespace VikingColonies.Tests
         /// Runs a console line as the host does, then lets game time pass, ten seconds at a time, until the log says
         /// the command's run is done or holds every line looked for (or the limit is reached); returns what was logged.
         /// </summary>
-        private static string RunTest(string command, float limit, params string[] lookedFor)
+        internal static string RunTest(string command, float limit, params string[] lookedFor)
         {
             var before = System.Console.Out;
             var log = new StringWriter();
@@ -43,7 +43,7 @@ namespace VikingColonies.Tests
         }
 
         /// <summary>Asserts the run logged that line; on failure shows the run's PASS and FAIL lines.</summary>
-        private static void Logged(string log, string line)
+        internal static void Logged(string log, string line)
         {
             var checks = string.Join("\n", log.Split('\n').Where(l => l.Contains(": PASS") || l.Contains(": FAIL") || l.Contains(": done")));
             Assert.True(log.Contains(line), "not logged: " + line + "\n" + checks);
