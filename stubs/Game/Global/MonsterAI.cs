@@ -1,5 +1,6 @@
 // Stand-in for the game's MonsterAI: a hostile creature's brain; it picks the nearest enemy in view range (or an
-// enemy's building), walks to it at its run speed (BaseAI's walking) and strikes it with its weapon once within reach.
+// enemy's building), walks to it at its run speed (BaseAI's walking) and strikes it with its weapon once within reach
+// and, a creature, in its sight (nothing solid between its eyes and the target).
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -52,17 +53,38 @@ public class MonsterAI : BaseAI
         return weapon != null && weapon.m_shared.m_aiAttackRange > 0f ? weapon.m_shared.m_aiAttackRange : m_attackRange;
     }
 
-    /// <summary>Within its weapon's reach of the target it stands, turns to it and strikes, once each attack interval.</summary>
+    /// <summary>Within its weapon's reach of the target (a creature in its sight) it stands, turns to it and strikes, once
+    /// each attack interval.</summary>
     private bool Attacks(Humanoid body, Vector3 goal)
     {
         ItemDrop.ItemData weapon = body.GetCurrentWeapon();
         if (weapon == null) return false;
         if (Utils.DistanceXZ(transform.position, goal) > Reach(body) && !body.InAttack()) return false;
+        if (!body.InAttack() && m_targetCreature != null && !CanSee(body, m_targetCreature)) return false;
         StopMoving();
         m_beenAtLastPos = true;
         LookAt(m_targetCreature != null ? m_targetCreature.GetCenterPoint() : goal);
         if (body.InAttack() || Time.time - m_lastAttackTime < weapon.m_shared.m_aiAttackInterval || !IsLookingAt(goal, 20f)) return true;
         if (body.StartAttack(m_targetCreature, false)) m_lastAttackTime = Time.time;
+        return true;
+    }
+
+    private static readonly int s_viewBlockMask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "terrain", "vehicle");
+
+    /// <summary>Whether nothing solid (a wall, a roof, a shut door) stands between its eyes and the target's middle.</summary>
+    private static bool CanSee(Character self, Character target)
+    {
+        Vector3 from = self.GetEyePoint();
+        Vector3 line = target.GetCenterPoint() - from;
+        if (line.sqrMagnitude < 0.0001f) return true;
+        foreach (RaycastHit hit in Physics.RaycastAll(from, line, line.magnitude, s_viewBlockMask, QueryTriggerInteraction.Ignore))
+        {
+            Collider c = hit.collider;
+            if (c == null || c.GetComponentInParent<Character>() != null || c.GetComponentInParent<ItemDrop>() != null) continue;
+            Door door = c.GetComponentInParent<Door>();
+            if (door != null && door.GetState() != 0) continue;
+            return false;
+        }
         return true;
     }
 
