@@ -143,10 +143,11 @@ public class BaseAI : MonoBehaviour
         Vector3 next = m_path.Count > 0 ? m_path[0] : point;
         Vector3 dir = next - here;
         dir.y = 0f;
+        // Standing on the last corner of a way that ends short of the point: stopped there, but not there.
         if (dir.sqrMagnitude < 0.0001f)
         {
             StopMoving();
-            return true;
+            return false;
         }
         MoveTowards(dir.normalized, run);
         return false;

@@ -387,25 +387,44 @@ internal static class WalkingGrid
         s_window.Open(x0, z0, x1 - x0 + 1, z1 - z0 + 1, radius);
     }
 
-    /// <summary>The open cell nearest the point within the range, or false.</summary>
+    /// <summary>
+    /// The open cell nearest the point within the range, or false: one on the floor the point stands on (a step from
+    /// its height at most) before one on another floor, such as the ground outside a raised room's wall.
+    /// </summary>
     private static bool NearestOpen(Vector3 p, float range, out int cx, out int cz)
     {
         cx = CellOf(p.x);
         cz = CellOf(p.z);
         if (s_window.IsOpen(cx, cz)) return true;
         int reach = Mathf.CeilToInt(range / Cell);
-        float best = float.MaxValue;
-        int bx = 0, bz = 0;
+        float best = float.MaxValue, bestLevel = float.MaxValue;
+        int bx = 0, bz = 0, lx = 0, lz = 0;
         for (int dz = -reach; dz <= reach; dz++)
             for (int dx = -reach; dx <= reach; dx++)
             {
                 float ox = CentreOf(cx + dx) - p.x, oz = CentreOf(cz + dz) - p.z;
                 float d = ox * ox + oz * oz;
-                if (d >= best || d > range * range || !s_window.IsOpen(cx + dx, cz + dz)) continue;
-                best = d;
-                bx = cx + dx;
-                bz = cz + dz;
+                if (d >= best && d >= bestLevel || d > range * range || !s_window.IsOpen(cx + dx, cz + dz)) continue;
+                if (Mathf.Abs(s_window.FloorAt(cx + dx, cz + dz) - p.y) <= Step)
+                {
+                    if (d >= bestLevel) continue;
+                    bestLevel = d;
+                    lx = cx + dx;
+                    lz = cz + dz;
+                }
+                else if (d < best)
+                {
+                    best = d;
+                    bx = cx + dx;
+                    bz = cz + dz;
+                }
             }
+        if (bestLevel < float.MaxValue)
+        {
+            cx = lx;
+            cz = lz;
+            return true;
+        }
         if (best == float.MaxValue) return false;
         cx = bx;
         cz = bz;
