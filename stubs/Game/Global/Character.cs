@@ -247,6 +247,12 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         return float.IsNaN(m_maxHealthValue) ? GetMaxHealthBase() : m_maxHealthValue;
     }
 
+    // Body armour counts only what a player wears; other bodies have none of their own.
+    public virtual float GetBodyArmor()
+    {
+        return 0f;
+    }
+
     public virtual float GetMaxHealthBase()
     {
         return m_health;

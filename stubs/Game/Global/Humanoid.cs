@@ -375,14 +375,4 @@ public class Humanoid : Character
 
     /// <summary>Whether a dodge roll is under way; the stand-in never dodges.</summary>
     public virtual bool InDodge() => false;
-    // The armour of the worn pieces (chest, legs, helmet, shoulders) added up.
-    public float GetBodyArmor()
-    {
-        float armor = 0f;
-        if (m_chestItem != null) armor += m_chestItem.GetArmor();
-        if (m_legItem != null) armor += m_legItem.GetArmor();
-        if (m_helmetItem != null) armor += m_helmetItem.GetArmor();
-        if (m_shoulderItem != null) armor += m_shoulderItem.GetArmor();
-        return armor;
-    }
 }

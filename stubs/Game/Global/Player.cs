@@ -56,6 +56,17 @@ public class Player : Humanoid
     private readonly HashSet<string> m_shownTutorials = new HashSet<string>();
     private readonly HashSet<string> m_knownRecipes = new HashSet<string>();
 
+    // A player's body armour: the armour of the worn pieces (chest, legs, helmet, shoulders) added up.
+    public override float GetBodyArmor()
+    {
+        float armor = 0f;
+        if (m_chestItem != null) armor += m_chestItem.GetArmor();
+        if (m_legItem != null) armor += m_legItem.GetArmor();
+        if (m_helmetItem != null) armor += m_helmetItem.GetArmor();
+        if (m_shoulderItem != null) armor += m_shoulderItem.GetArmor();
+        return armor;
+    }
+
     protected override void Awake()
     {
         base.Awake();
