@@ -88,7 +88,8 @@ public class MonsterAI : BaseAI
         return true;
     }
 
-    /// <summary>The nearest living enemy within view range (a player in ghost mode unseen), else the nearest piece of an enemy's.</summary>
+    /// <summary>The one it is after, else the nearest living enemy within view range (a player in ghost mode unseen), else the
+    /// nearest piece of an enemy's.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool UpdateTarget(Humanoid humanoid, float dt, out bool canHearTarget, out bool canSeeTarget)
     {
@@ -96,6 +97,10 @@ public class MonsterAI : BaseAI
         canSeeTarget = false;
         if (m_character == null) return false;
         if (m_targetCreature != null && (m_targetCreature.IsDead() || !m_targetCreature)) m_targetCreature = null;
+        // It keeps the one it is after while that one is still an enemy in view range (a player in ghost mode unseen).
+        if (m_targetCreature != null && (!IsEnemy(m_character, m_targetCreature)
+            || m_targetCreature is Player hidden && hidden.InGhostMode()
+            || Vector3.Distance(transform.position, m_targetCreature.transform.position) > m_viewRange)) m_targetCreature = null;
         Character best = null;
         float bestDistance = m_viewRange;
         foreach (Character other in Character.GetAllCharacters())
@@ -110,7 +115,7 @@ public class MonsterAI : BaseAI
                 bestDistance = distance;
             }
         }
-        if (best != null) m_targetCreature = best;
+        if (m_targetCreature == null) m_targetCreature = best;
         canSeeTarget = m_targetCreature != null;
         canHearTarget = canSeeTarget;
         if (m_targetCreature == null && m_attackPlayerObjects)
