@@ -387,9 +387,39 @@ internal static class WalkingGrid
         s_window.Open(x0, z0, x1 - x0 + 1, z1 - z0 + 1, radius);
     }
 
+    /// <summary>The least floor a patch of open cells holds to be walked on (2 m²); a smaller island, such as a gap closed
+    /// in by chests and a wall, is no place to go to.</summary>
+    private const int MinPatchCells = 32;
+
+    private static readonly Queue<(int, int)> s_patch = new Queue<(int, int)>();
+    private static readonly HashSet<(int, int)> s_patchSeen = new HashSet<(int, int)>();
+
+    /// <summary>Whether the open cell lies in a patch of at least MinPatchCells open cells a walker steps between.</summary>
+    private static bool InPatch(int x, int z)
+    {
+        s_patch.Clear();
+        s_patchSeen.Clear();
+        s_patch.Enqueue((x, z));
+        s_patchSeen.Add((x, z));
+        while (s_patch.Count > 0)
+        {
+            (int px, int pz) = s_patch.Dequeue();
+            for (int n = 0; n < 4; n++)
+            {
+                int nx = px + (n == 0 ? 1 : n == 1 ? -1 : 0), nz = pz + (n == 2 ? 1 : n == 3 ? -1 : 0);
+                if (s_patchSeen.Contains((nx, nz)) || !s_window.IsOpen(nx, nz) || !Steps(px, pz, nx, nz)) continue;
+                s_patchSeen.Add((nx, nz));
+                if (s_patchSeen.Count >= MinPatchCells) return true;
+                s_patch.Enqueue((nx, nz));
+            }
+        }
+        return false;
+    }
+
     /// <summary>
     /// The open cell nearest the point within the range, or false: one on the floor the point stands on (a step from
-    /// its height at most) before one on another floor, such as the ground outside a raised room's wall.
+    /// its height at most) before one on another floor, such as the ground outside a raised room's wall; either in a
+    /// patch big enough to walk on.
     /// </summary>
     private static bool NearestOpen(Vector3 p, float range, out int cx, out int cz)
     {
@@ -405,14 +435,15 @@ internal static class WalkingGrid
                 float ox = CentreOf(cx + dx) - p.x, oz = CentreOf(cz + dz) - p.z;
                 float d = ox * ox + oz * oz;
                 if (d >= best && d >= bestLevel || d > range * range || !s_window.IsOpen(cx + dx, cz + dz)) continue;
-                if (Mathf.Abs(s_window.FloorAt(cx + dx, cz + dz) - p.y) <= Step)
+                bool level = Mathf.Abs(s_window.FloorAt(cx + dx, cz + dz) - p.y) <= Step;
+                if (d >= (level ? bestLevel : best) || !InPatch(cx + dx, cz + dz)) continue;
+                if (level)
                 {
-                    if (d >= bestLevel) continue;
                     bestLevel = d;
                     lx = cx + dx;
                     lz = cz + dz;
                 }
-                else if (d < best)
+                else
                 {
                     best = d;
                     bx = cx + dx;
@@ -464,7 +495,7 @@ internal static class WalkingGrid
     public static bool ValidPoint(Vector3 center, float range, float radius, out Vector3 point)
     {
         point = center;
-        OpenWindow(center, center, range + Cell, radius);
+        OpenWindow(center, center, range + 2f, radius);
         if (!NearestOpen(center, range, out int x, out int z)) return false;
         point = x == CellOf(center.x) && z == CellOf(center.z) ? new Vector3(center.x, s_window.FloorAt(x, z), center.z) : CellPoint(x, z);
         return true;
