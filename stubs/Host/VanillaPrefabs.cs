@@ -123,7 +123,7 @@ namespace Host
             oven.m_requireFire = false;
             oven.m_useFuel = true;
             oven.m_fuelItem = s_db.GetItemPrefab("Wood")?.GetComponent<ItemDrop>();
-            BuildPiece("piece_table", "$piece_table", hammer, new Vector3(2f, 1f, 1f), Piece.PieceCategory.Furniture, ("Wood", 4));
+            BuildPiece("piece_table", "$piece_table", hammer, new Vector3(1f, 1f, 1f), Piece.PieceCategory.Furniture, ("Wood", 4));
             VanillaPieces.AddTo(s_scene, hammer);
 
             // Plants the cultivator places, and what each grows into.
