@@ -233,17 +233,20 @@ namespace VikingColonies.Colony
         {
             if (string.IsNullOrEmpty(colonyId) || line == null) { return; }
             ColonyBuilding townHallNow = ColonyBuilding.FindTownHall(colonyId);
-            TownHallModule module = townHallNow != null && townHallNow.IsValid ? townHallNow.GetComponent<TownHallModule>() : null;
+            // The hall's owner keeps its zdo: a hall loaded here that nobody runs takes no RPC.
+            TownHallModule module = townHallNow != null && townHallNow.IsValid
+                && LeftBehindWatch.RunBySomeone(townHallNow.GetComponent<ZNetView>().GetZDO())
+                ? townHallNow.GetComponent<TownHallModule>() : null;
             if (module != null)
             {
-                // With the town hall loaded, the history line, the fallen list and a "lost" deed
-                // are all written locally and nothing goes to the host.
+                // With the town hall loaded and run, the history line, the fallen list and a
+                // "lost" deed go to it and nothing goes to the host.
                 module.Record("died", line.Name, line.Cause, line.CauseArg);
                 module.RecordFallen(line);
                 module.CountDeed("lost", 1);
                 return;
             }
-            // The town hall isn't loaded here, so the death goes to the host.
+            // The town hall isn't loaded here or nobody runs it, so the death goes to the host.
             FallenList list = new FallenList();
             // If the list will not take the line, or there is no routed RPC system, the death is
             // not recorded anywhere.
@@ -259,7 +262,7 @@ namespace VikingColonies.Colony
                 // The server keeps no waiting copy; only a client does.
                 s_waiting.Add(colonyId, line);
             }
-            Log.Info(line.Name + "'s death goes to their camp through the world's host (colony " + colonyId + "): it isn't loaded here");
+            Log.Info(line.Name + "'s death goes to their camp through the world's host (colony " + colonyId + "): it isn't loaded or run here");
         }
 
         // The deaths kept waiting for this colony, taken off the list.
