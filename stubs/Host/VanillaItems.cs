@@ -42,6 +42,7 @@ namespace Host
             Food(db, "CookedFish", 45f, 15f, 1800f);
             Food(db, "CarrotSoup", 15f, 45f, 1500f);
             Food(db, "QueensJam", 14f, 40f, 1200f);
+            Food(db, "FeastMeadows", 35f, 35f, 3000f);
             var fish = VanillaPrefabs.Item("Fish9", ItemDrop.ItemData.ItemType.Fish, 1);
             fish.m_itemData.m_shared.m_weight = 5f;
 

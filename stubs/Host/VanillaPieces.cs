@@ -28,6 +28,8 @@ namespace Host
             Slots(scene.GetPrefab("piece_cookingstation"), 3, 1.5f);
             Slots(scene.GetPrefab("piece_cookingstation_iron"), 5, 1.5f);
             Slots(scene.GetPrefab("piece_oven"), 4, 1f);
+            // The feast the preparation table makes, laid on a table as a piece of servings.
+            Feast("piece_FeastMeadows", "$piece_feastmeadows", "FeastMeadows");
             // The beds: where one lies, on the bed's top.
             Point(scene.GetPrefab("bed").transform, "spawnpoint", new Vector3(0f, 0.5f, 0f));
             scene.GetPrefab("bed").GetComponent<Bed>().m_spawnPoint = scene.GetPrefab("bed").transform.Find("spawnpoint");
@@ -194,6 +196,21 @@ namespace Host
             }
             station.m_spawnPoint = Point(prefab.transform, "spawnpoint", new Vector3(0f, height, 0.6f));
             station.m_overCookedItem = ObjectDB.instance.GetItemPrefab("Coal")?.GetComponent<ItemDrop>();
+        }
+
+        /// <summary>A laid feast (not on the hammer): a piece made of its feast item, whose servings are that item's.</summary>
+        private static void Feast(string name, string displayName, string item)
+        {
+            var go = VanillaPrefabs.Networked(name, new Vector3(1f, 0.3f, 1f));
+            go.layer = LayerMask.NameToLayer("piece");
+            go.GetComponent<BoxCollider>().center = new Vector3(0f, 0.15f, 0f);
+            var food = ObjectDB.instance.GetItemPrefab(item).GetComponent<ItemDrop>();
+            var piece = go.AddComponent<Piece>();
+            piece.m_name = displayName;
+            piece.m_category = Piece.PieceCategory.Feasts;
+            piece.m_resources = new[] { new Piece.Requirement { m_resItem = food, m_amount = 1, m_recover = true } };
+            go.AddComponent<WearNTear>();
+            go.AddComponent<global::Feast>().m_foodItem = food;
         }
 
         /// <summary>What a cooking station turns into what, and how long it takes (seconds).</summary>

@@ -95,10 +95,11 @@ namespace Host
             Recipe("CapeWolf", "piece_workbench", 4, ("WolfPelt", 6), ("Silver", 4), ("WolfFang", 4));
             Recipe("CapeFeather", "piece_workbench", 4, ("Feathers", 10), ("ScaleHide", 5), ("Eitr", 20));
             Recipe("CapeAsh", "piece_workbench", 4, ("AskHide", 6), ("CharcoalResin", 10));
-            // The kitchen's: dishes of the cauldron, the bread's dough at the preparation table.
+            // The kitchen's: dishes of the cauldron, the bread's dough and the feast at the preparation table.
             Recipe("CarrotSoup", "piece_cauldron", 1, ("Mushroom", 1), ("Carrot", 3));
             Recipe("QueensJam", "piece_cauldron", 1, ("Raspberry", 8), ("Blueberries", 6));
             Recipe("BreadDough", "piece_preptable", 1, ("BarleyFlour", 10));
+            Recipe("FeastMeadows", "piece_preptable", 1, ("CookedMeat", 5), ("Raspberry", 10));
         }
 
         private static ItemDrop.ItemData.SharedData Shared(string item) =>

@@ -161,6 +161,8 @@ namespace Host
             ("item_pickaxeiron", "Iron pickaxe"),
             ("item_pinecone", "Pine cone"),
             ("item_queensjam", "Queens jam"),
+            ("item_feastmeadows", "Whole roasted meadow boar"),
+            ("piece_feastmeadows", "Whole roasted meadow boar"),
             ("item_poteitr", "Eitr mead"),
             ("item_raspberry", "Raspberries"),
             ("item_rawmeat", "Boar meat"),
