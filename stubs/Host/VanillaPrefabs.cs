@@ -146,6 +146,7 @@ namespace Host
             var log = Networked("beech_log", new Vector3(0.5f, 0.5f, 4f));
             var logTree = log.AddComponent<TreeLog>();
             logTree.m_subLogPrefab = logHalf;
+            logTree.m_subLogPoints = Halves(log);
             logTree.m_dropWhenDestroyed = Drops("Wood", 10);
             var beech = Networked("Beech1", new Vector3(0.6f, 8f, 0.6f)).AddComponent<TreeBase>();
             beech.m_logPrefab = log;
@@ -199,6 +200,19 @@ namespace Host
             if (size != Vector3.zero) go.AddComponent<BoxCollider>().size = size;
             s_scene.m_prefabs.Add(go);
             return go;
+        }
+
+        /// <summary>Where a 4 m log's two halves lie when it splits: a point at the middle of each half.</summary>
+        internal static Transform[] Halves(GameObject log)
+        {
+            var points = new Transform[2];
+            for (var i = 0; i < 2; i++)
+            {
+                points[i] = new GameObject("half" + i).transform;
+                points[i].SetParent(log.transform, false);
+                points[i].localPosition = new Vector3(0f, 0f, i == 0 ? -1f : 1f);
+            }
+            return points;
         }
 
         internal static ItemDrop Item(string name, ItemDrop.ItemData.ItemType type, int maxStack)

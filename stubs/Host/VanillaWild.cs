@@ -109,6 +109,7 @@ namespace Host
             whole.m_health = health * 0.6f;
             whole.m_minToolTier = tier;
             whole.m_subLogPrefab = half.gameObject;
+            whole.m_subLogPoints = VanillaPrefabs.Halves(whole.gameObject);
             whole.m_dropWhenDestroyed = Table(wood);
             tree.m_logPrefab = whole.gameObject;
         }
