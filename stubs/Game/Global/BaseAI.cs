@@ -34,6 +34,7 @@ public class BaseAI : MonoBehaviour
     public float m_lastFindPathTime = -1000f;
     public Vector3 m_lastFindPathTarget = new Vector3(-999999f, -999999f, -999999f);
     public bool m_lastFindPathResult;
+    private bool m_pathReaches;
     public bool m_alerted;
     public bool m_aggravated;
     public float m_timeSinceHurt = 99999f;
@@ -143,11 +144,13 @@ public class BaseAI : MonoBehaviour
         Vector3 next = m_path.Count > 0 ? m_path[0] : point;
         Vector3 dir = next - here;
         dir.y = 0f;
-        // Standing on the last corner of a way that ends short of the point: stopped there, but not there.
-        if (dir.sqrMagnitude < 0.0001f)
+        // On the last corner of the way: done when the way reaches the point's walkable spot (the point itself may stand
+        // where nobody fits, as a chest does) or ends on the point's own floor as near as the ground lets one come; not
+        // there when it ends on another floor (the ground below a raised room's wall).
+        if (m_path.Count <= 1 && dir.sqrMagnitude < 0.01f)
         {
             StopMoving();
-            return false;
+            return m_pathReaches || Mathf.Abs(next.y - point.y) <= WalkingGrid.StepHeight;
         }
         MoveTowards(dir.normalized, run);
         return false;
@@ -166,12 +169,14 @@ public class BaseAI : MonoBehaviour
         if (Pathfinding.instance != null)
         {
             m_lastFindPathResult = Pathfinding.instance.GetPath(transform.position, target, m_path, m_pathAgentType, false, true, false);
+            m_pathReaches = m_lastFindPathResult && WalkingGrid.LastReached;
         }
         else
         {
             m_path.Clear();
             m_path.Add(target);
             m_lastFindPathResult = true;
+            m_pathReaches = true;
         }
         return m_lastFindPathResult;
     }

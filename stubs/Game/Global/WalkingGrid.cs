@@ -18,6 +18,7 @@ internal static class WalkingGrid
     private const float ChunkSize = Cell * ChunkCells;
     /// <summary>A step up or down this high is walked; what stands no higher over the floor is walked over.</summary>
     private const float Step = 0.55f;
+    public const float StepHeight = Step;
     /// <summary>A piece this thin is a slab (a floor, a rug, a step): its top is walked on.</summary>
     private const float Slab = 0.3f;
     /// <summary>How high over the ground a slab's top is still a floor (raised floors; not roofs).</summary>
@@ -563,6 +564,9 @@ internal static class WalkingGrid
         return false;
     }
 
+    /// <summary>Whether the last way searched reached its goal (or the open spot nearest it), not only came nearest it.</summary>
+    public static bool LastReached { get; private set; }
+
     // A* over the window's cells.
     private static float[] s_cost = new float[0];
     private static int[] s_from = new int[0];
@@ -579,6 +583,7 @@ internal static class WalkingGrid
     public static bool Path(Vector3 from, Vector3 to, float radius, bool requireFull, List<Vector3> path)
     {
         path?.Clear();
+        LastReached = false;
         OpenWindow(from, to, Margin, radius);
         if (!NearestOpen(from, SnapRange, out int sx, out int sz)) return false;
         bool goalOpen = NearestOpen(to, SnapRange, out int gx, out int gz);
@@ -650,6 +655,7 @@ internal static class WalkingGrid
                     s_open.Enqueue(next, cost + Guess(nx, nz));
                 }
         }
+        LastReached = reached;
         if (!reached && requireFull) return false;
         if (path == null) return true;
         s_chain.Clear();
