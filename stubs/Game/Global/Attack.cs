@@ -144,13 +144,13 @@ public class Attack
 
     private static readonly int s_solidMask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "vehicle");
 
-    // Whether something solid other than the struck thing stands on the line from the swing to the point struck (a
-    // creature's middle).
-    private static bool Walled(Vector3 from, Vector3 point, IDestructible struck)
+    // Whether something solid (of the mask's layers) other than the struck thing stands on the line from the swing (or
+    // the eyes) to the point struck (a creature's middle): creatures, dropped items and open doors don't count.
+    internal static bool Walled(Vector3 from, Vector3 point, IDestructible struck, int mask)
     {
         Vector3 line = point - from;
         if (line.sqrMagnitude < 0.0001f) return false;
-        foreach (RaycastHit hit in Physics.RaycastAll(from, line, line.magnitude, s_solidMask, QueryTriggerInteraction.Ignore))
+        foreach (RaycastHit hit in Physics.RaycastAll(from, line, line.magnitude, mask, QueryTriggerInteraction.Ignore))
         {
             Collider c = hit.collider;
             if (c == null || c.GetComponentInParent<IDestructible>() == struck || c.GetComponentInParent<Character>() != null
@@ -179,7 +179,7 @@ public class Attack
             if (destructible == null || destructible == (IDestructible)m_character || !struck.Add(destructible)) continue;
             if (destructible is Character other && !BaseAI.IsEnemy(m_character, other)) continue;
             Vector3 point = collider.ClosestPoint(center);
-            if (Walled(body.position + Vector3.up * m_attackHeight, destructible is Character aimed ? aimed.GetCenterPoint() : point, destructible)) continue;
+            if (Walled(body.position + Vector3.up * m_attackHeight, destructible is Character aimed ? aimed.GetCenterPoint() : point, destructible, s_solidMask)) continue;
             HitData hit = new HitData();
             hit.m_damage = m_weapon != null ? m_weapon.GetDamage() : default(HitData.DamageTypes);
             hit.m_damage.Modify(m_damageMultiplier);

@@ -60,7 +60,8 @@ public class MonsterAI : BaseAI
         ItemDrop.ItemData weapon = body.GetCurrentWeapon();
         if (weapon == null) return false;
         if (Utils.DistanceXZ(transform.position, goal) > Reach(body) && !body.InAttack()) return false;
-        if (!body.InAttack() && m_targetCreature != null && !CanSee(body, m_targetCreature)) return false;
+        if (!body.InAttack() && m_targetCreature != null
+            && Attack.Walled(body.GetEyePoint(), m_targetCreature.GetCenterPoint(), m_targetCreature, s_viewBlockMask)) return false;
         StopMoving();
         m_beenAtLastPos = true;
         LookAt(m_targetCreature != null ? m_targetCreature.GetCenterPoint() : goal);
@@ -69,24 +70,8 @@ public class MonsterAI : BaseAI
         return true;
     }
 
+    // What blocks its sight: the solid layers a blow can't pass, and the ground.
     private static readonly int s_viewBlockMask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "terrain", "vehicle");
-
-    /// <summary>Whether nothing solid (a wall, a roof, a shut door) stands between its eyes and the target's middle.</summary>
-    private static bool CanSee(Character self, Character target)
-    {
-        Vector3 from = self.GetEyePoint();
-        Vector3 line = target.GetCenterPoint() - from;
-        if (line.sqrMagnitude < 0.0001f) return true;
-        foreach (RaycastHit hit in Physics.RaycastAll(from, line, line.magnitude, s_viewBlockMask, QueryTriggerInteraction.Ignore))
-        {
-            Collider c = hit.collider;
-            if (c == null || c.GetComponentInParent<Character>() != null || c.GetComponentInParent<ItemDrop>() != null) continue;
-            Door door = c.GetComponentInParent<Door>();
-            if (door != null && door.GetState() != 0) continue;
-            return false;
-        }
-        return true;
-    }
 
     /// <summary>The one it is after, else the nearest living enemy within view range (a player in ghost mode unseen), else the
     /// nearest piece of an enemy's.</summary>
