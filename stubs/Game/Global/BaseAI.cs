@@ -150,7 +150,7 @@ public class BaseAI : MonoBehaviour
         if (m_path.Count <= 1 && dir.sqrMagnitude < 0.01f)
         {
             StopMoving();
-            return m_pathReaches || Mathf.Abs(next.y - point.y) <= WalkingGrid.StepHeight;
+            return m_pathReaches || Mathf.Abs(next.y - point.y) <= WalkingGrid.Step;
         }
         MoveTowards(dir.normalized, run);
         return false;

@@ -17,8 +17,7 @@ internal static class WalkingGrid
     private const int ChunkCells = 64;
     private const float ChunkSize = Cell * ChunkCells;
     /// <summary>A step up or down this high is walked; what stands no higher over the floor is walked over.</summary>
-    private const float Step = 0.55f;
-    public const float StepHeight = Step;
+    internal const float Step = 0.55f;
     /// <summary>A piece this thin is a slab (a floor, a rug, a step): its top is walked on.</summary>
     private const float Slab = 0.3f;
     /// <summary>How high over the ground a slab's top is still a floor (raised floors; not roofs).</summary>
