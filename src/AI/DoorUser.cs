@@ -448,7 +448,7 @@ namespace VikingColonies.AI
                     {
                         Log.Info(_citizen.CitizenName + " is through the " + Describe(_door) + " already: walked in behind someone holding it open (at " + At(me) + ")");
                         Passes++;
-                        Stop();
+                        Stop(passed: true);
                         return false;
                     }
 
@@ -698,7 +698,7 @@ namespace VikingColonies.AI
                     {
                         Log.Info(_citizen.CitizenName + " went through the " + Describe(_door) + "; now at " + At(me));
                         Passes++;
-                        Stop();
+                        Stop(passed: true);
                         return false;
                     }
                     if (crossing == DoorCrossing.Round)
@@ -1077,16 +1077,17 @@ namespace VikingColonies.AI
         /// is remembered and checked for looping. Either way the door is recorded for closing if
         /// they opened it, the shared list is left, and the path is dropped.
         /// </summary>
-        private void Stop(bool failed = false, string why = null)
+        private void Stop(bool failed = false, string why = null, bool passed = false)
         {
             // Any pending make-way wait ends with the door, so the next door starts without it.
             _makeWayUntil = 0f;
             if (_door != null)
             {
                 string key = Key(_door, _goal);
-                // Whether they ended on the far side, judged by where they stand, whether or not
-                // the stop was a failure.
-                bool through = SideOf(_door, _citizen.transform.position) == -_startSide;
+                // Whether they ended on the far side: a pass, or, from the doorway on, where they
+                // stand, whether or not the stop was a failure. Before the doorway the door's far
+                // side isn't through it: behind its hut they stand there from the start.
+                bool through = passed || _stage == Stage.Through && SideOf(_door, _citizen.transform.position) == -_startSide;
                 if (failed)
                 {
                     GiveUps++;
