@@ -26,7 +26,9 @@ namespace Host
             // Items, by type.
             foreach (var name in new[] { "Wood", "Stone", "Resin", "Flint", "LeatherScraps", "Iron", "Bronze", "BeechSeeds", "CarrotSeeds", "Feathers" })
                 Item(name, ItemDrop.ItemData.ItemType.Material, 50);
-            foreach (var name in new[] { "CookedMeat", "RawMeat", "Raspberry", "Mushroom" })
+            // Raw meat is no meal until it is cooked.
+            Item("RawMeat", ItemDrop.ItemData.ItemType.Material, 20);
+            foreach (var name in new[] { "CookedMeat", "Raspberry", "Mushroom" })
                 Item(name, ItemDrop.ItemData.ItemType.Consumable, 20).m_itemData.m_shared.m_food = 10f;
             foreach (var name in new[] { "TrophyEikthyr", "TrophyBonemass", "TrophyBoar" })
                 Item(name, ItemDrop.ItemData.ItemType.Trophy, 20);
