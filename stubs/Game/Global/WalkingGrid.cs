@@ -427,38 +427,25 @@ internal static class WalkingGrid
         cz = CellOf(p.z);
         if (s_window.IsOpen(cx, cz)) return true;
         int reach = Mathf.CeilToInt(range / Cell);
-        float best = float.MaxValue, bestLevel = float.MaxValue;
-        int bx = 0, bz = 0, lx = 0, lz = 0;
+        // The nearest found so far: [0] on the point's floor, [1] on another.
+        Span<float> best = stackalloc float[] { float.MaxValue, float.MaxValue };
+        Span<int> bx = stackalloc int[2], bz = stackalloc int[2];
         for (int dz = -reach; dz <= reach; dz++)
             for (int dx = -reach; dx <= reach; dx++)
             {
                 float ox = CentreOf(cx + dx) - p.x, oz = CentreOf(cz + dz) - p.z;
                 float d = ox * ox + oz * oz;
-                if (d >= best && d >= bestLevel || d > range * range || !s_window.IsOpen(cx + dx, cz + dz)) continue;
-                bool level = Mathf.Abs(s_window.FloorAt(cx + dx, cz + dz) - p.y) <= Step;
-                if (d >= (level ? bestLevel : best) || !InPatch(cx + dx, cz + dz)) continue;
-                if (level)
-                {
-                    bestLevel = d;
-                    lx = cx + dx;
-                    lz = cz + dz;
-                }
-                else
-                {
-                    best = d;
-                    bx = cx + dx;
-                    bz = cz + dz;
-                }
+                if (d >= best[0] && d >= best[1] || d > range * range || !s_window.IsOpen(cx + dx, cz + dz)) continue;
+                int k = Mathf.Abs(s_window.FloorAt(cx + dx, cz + dz) - p.y) <= Step ? 0 : 1;
+                if (d >= best[k] || !InPatch(cx + dx, cz + dz)) continue;
+                best[k] = d;
+                bx[k] = cx + dx;
+                bz[k] = cz + dz;
             }
-        if (bestLevel < float.MaxValue)
-        {
-            cx = lx;
-            cz = lz;
-            return true;
-        }
-        if (best == float.MaxValue) return false;
-        cx = bx;
-        cz = bz;
+        int pick = best[0] < float.MaxValue ? 0 : 1;
+        if (best[pick] == float.MaxValue) return false;
+        cx = bx[pick];
+        cz = bz[pick];
         return true;
     }
 
