@@ -85,8 +85,8 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         s_characters.Remove(this);
     }
 
-    // Moves straight along the move direction at the speed of the gait, turning to face it (what the walking map holds solid
-    // for its size stops it); standing, turns to face the look direction.
+    // Moves straight along the move direction at the speed of the gait, turning to face it (the body keeps its size's
+    // radius from solid things); standing, turns to face the look direction.
     protected virtual void FixedUpdate()
     {
         if (IsDead())
@@ -110,12 +110,13 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
             Vector3 next = here + step * dt;
             if (!IsFlying() && !IsSwimming())
             {
-                // Solid things and shut doors stop the body; it slides along them where it can.
-                float body = WalkingGrid.RadiusOf(m_baseAI != null ? m_baseAI.m_pathAgentType : Pathfinding.AgentType.Humanoid) - 0.1f;
+                // Solid things and shut doors stop the body its radius off them; it slides along them where it can.
+                float body = WalkingGrid.RadiusOf(m_baseAI != null ? m_baseAI.m_pathAgentType : Pathfinding.AgentType.Humanoid);
                 if (WalkingGrid.Stops(here, next, body))
                 {
+                    Vector3 slid = WalkingGrid.Slide(here, next, body);
                     Vector3 alongX = new Vector3(next.x, here.y, here.z), alongZ = new Vector3(here.x, here.y, next.z);
-                    next = !WalkingGrid.Stops(here, alongX, body) ? alongX : !WalkingGrid.Stops(here, alongZ, body) ? alongZ : here;
+                    next = slid != here ? slid : !WalkingGrid.Stops(here, alongX, body) ? alongX : !WalkingGrid.Stops(here, alongZ, body) ? alongZ : here;
                 }
             }
             if (!IsFlying()) next.y = StandingHeight(next);

@@ -458,24 +458,59 @@ internal static class WalkingGrid
 
     /// <summary>
     /// Whether a body of the radius standing at the one point is stopped going on to the other: a solid thing or a shut
-    /// door stands there, or its floor is more than a step above the feet. A body caught where it doesn't fit is never
-    /// stopped, so it can get out.
+    /// door stands within its radius there, or the floor there is more than a step above the feet. A body caught where
+    /// it doesn't fit is never stopped going further out, so it can get out.
     /// </summary>
     public static bool Stops(Vector3 from, Vector3 to, float radius)
     {
-        int ax = CellOf(from.x), az = CellOf(from.z), bx = CellOf(to.x), bz = CellOf(to.z);
-        if (ax == bx && az == bz) return false;
-        if (!Fits(ax, az, radius, from.y)) return false;
-        return !Fits(bx, bz, radius, from.y);
+        float there = Room(to, from.y, radius);
+        return there < radius && there < Room(from, from.y, radius);
     }
 
-    private static bool Fits(int x, int z, float radius, float feet)
+    /// <summary>
+    /// Where a body of the radius going from the one point towards the other comes to when that stops it: pushed back
+    /// out of what it would press into, so it slides along it; where it stands when that doesn't fit either.
+    /// </summary>
+    public static Vector3 Slide(Vector3 from, Vector3 to, float radius)
     {
+        for (int pass = 0; pass < 2; pass++)
+        {
+            float room = Room(to, from.y, radius, out Vector3 away);
+            if (room < 0f || away == Vector3.zero) break;
+            to += away * (radius - room + 0.001f);
+            if (!Stops(from, to, radius)) return to;
+        }
+        return from;
+    }
+
+    /// <summary>How far the point lies from the nearest solid thing or shut door standing in the room a body takes over
+    /// the floor there (the radius or more when nothing stands within it), and the flat way from that thing to the
+    /// point; below zero when that floor is more than a step above the feet.</summary>
+    private static float Room(Vector3 at, float feet, float radius) => Room(at, feet, radius, out _);
+
+    private static float Room(Vector3 at, float feet, float radius, out Vector3 away)
+    {
+        away = Vector3.zero;
+        int x = CellOf(at.x), z = CellOf(at.z);
         int cx = FloorDiv(x, ChunkCells), cz = FloorDiv(z, ChunkCells);
-        Chunk chunk = ChunkAt(cx, cz, Mathf.RoundToInt(radius * 100f), radius);
-        int i = (z - cz * ChunkCells) * ChunkCells + (x - cx * ChunkCells);
-        Door door = chunk.Door[i];
-        return !chunk.Solid[i] && (door == null || door.GetState() != 0) && chunk.Floor[i] <= feet + Step;
+        float floor = CellFloor(x, z, radius);
+        if (floor > feet + Step) return -1f;
+        float room = float.MaxValue;
+        if (!s_blockers.TryGetValue((cx, cz), out List<Blocker> blockers)) return room;
+        foreach (Blocker b in blockers)
+        {
+            if (b.Top <= floor + Step || b.Bottom >= floor + Head || (b.Door != null && b.Door.GetState() != 0)) continue;
+            if (at.x < b.Min.x - radius || at.x > b.Max.x + radius || at.z < b.Min.y - radius || at.z > b.Max.y + radius) continue;
+            float off = Off(b, at.x, at.z);
+            if (off >= room) continue;
+            room = off;
+            // From the nearest point of its outline.
+            float dx = at.x - b.Center.x, dz = at.z - b.Center.z;
+            float lx = Mathf.Clamp(dx * b.Right.x + dz * b.Right.z, -b.HalfX, b.HalfX);
+            float lz = Mathf.Clamp(dx * b.Forward.x + dz * b.Forward.z, -b.HalfZ, b.HalfZ);
+            away = new Vector3(dx - b.Right.x * lx - b.Forward.x * lz, 0f, dz - b.Right.z * lx - b.Forward.z * lz).normalized;
+        }
+        return room;
     }
 
     /// <summary>The open point nearest the centre within the range (the centre itself, on its floor, when open).</summary>
