@@ -257,10 +257,10 @@ namespace VikingColonies.AI
         {
             var c = _strongOne;
             if (c == null || c.IsDead()) return null;
-            // Reach and the race verdict are computed once per monster and recomputed only when
-            // the strong monster changes.
-            if (c != _reachFor) { _reachFor = c; _reach = ReachOf(c); _races = DoorRace.Races(BlowOf(c), _citizen.Body.GetMaxHealth()); }
-            if (!_races) return null;
+            // Reach and blow are computed once per monster and recomputed only when the strong
+            // monster changes; the race verdict weighs the blow against the health left now.
+            if (c != _reachFor) { _reachFor = c; _reach = ReachOf(c); _blow = BlowOf(c); }
+            if (!DoorRace.Races(_blow, _citizen.Body.GetHealth())) return null;
             // A flyer is measured at its fast flying speed, a walker at the faster of run and
             // walk. The citizen is measured at the slower of its own two speeds.
             var speed = c.IsFlying() ? c.m_flyFastSpeed : Mathf.Max(c.m_runSpeed, c.m_speed);

@@ -79,7 +79,7 @@ namespace VikingColonies.AI
         private Character _strongOne;
         private Character _reachFor;
         private float _reach;
-        private bool _races;
+        private float _blow;
         private ShelterKind _shelterKind;
         private Vector3 _shelterTarget;
         private Vector3 _shelterSpot;
