@@ -285,9 +285,9 @@ namespace VikingColonies.Core
 
         /// <summary>
         /// Nothing left to bring gives InHand. When every cost item is still wholly needed, the
-        /// form is OneToBring or SomeToBring by item count; when stores cover any part, it is
-        /// NoneInChests. Cost wood 10 and stone 4 with the same still to bring gives SomeToBring,
-        /// while only wood 3 still to bring gives NoneInChests.
+        /// form is NoneInChests; when stores cover any part, it is OneToBring or SomeToBring by
+        /// the count of items still to bring. Cost wood 10 and stone 4 with the same still to
+        /// bring gives NoneInChests, while only wood 3 still to bring gives OneToBring.
         /// </summary>
         public static RaiseAllCost CostForm(
             IReadOnlyDictionary<string, int> cost,
@@ -297,9 +297,8 @@ namespace VikingColonies.Core
             bool whole = cost != null && cost.Count == stillToBring.Count
                 && System.Linq.Enumerable.All(cost, kv =>
                     stillToBring.TryGetValue(kv.Key, out int need) && need == kv.Value);
-            if (whole) return stillToBring.Count == 1 ? RaiseAllCost.OneToBring
-                                                      : RaiseAllCost.SomeToBring;
-            return RaiseAllCost.NoneInChests;
+            if (whole) return RaiseAllCost.NoneInChests;
+            return stillToBring.Count == 1 ? RaiseAllCost.OneToBring : RaiseAllCost.SomeToBring;
         }
 
         /// <summary>

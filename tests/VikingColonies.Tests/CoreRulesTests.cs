@@ -168,6 +168,14 @@ namespace VikingColonies.Tests
         }
 
         [Fact]
+        public void TheRaiseEveryHutLineSaysNoneIsInTheChestsOnlyWhenTheStoresHoldNoneOfIt()
+        {
+            var cost = new System.Collections.Generic.Dictionary<string, int> { { "Wood", 10 }, { "Stone", 4 } };
+            Assert.Equal(RaiseAllCost.NoneInChests, RaiseAll.CostForm(cost, cost));
+            Assert.Equal(RaiseAllCost.OneToBring, RaiseAll.CostForm(cost, new System.Collections.Generic.Dictionary<string, int> { { "Wood", 3 } }));
+        }
+
+        [Fact]
         public void OnlyAManagerSendsAwayASettlerOnTheRoll()
         {
             var entry = new RosterEntry { CitizenId = "c1", Name = "Ragnar" };
