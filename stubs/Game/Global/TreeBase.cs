@@ -49,11 +49,23 @@ public class TreeBase : MonoBehaviour, IDestructible
         DestructibleDrops.Remove(gameObject);
     }
 
+    // The trunk comes down the way the blow pushed it: the log lies along that way, out from the stump's edge (with no
+    // way to go by, where the tree stood, as it stood).
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void SpawnLog(Vector3 hitDir)
     {
         Transform at = m_logSpawnPoint != null ? m_logSpawnPoint : transform;
-        DestructibleDrops.Spawn(m_logPrefab, at.position, at.rotation);
+        Vector3 way = new Vector3(hitDir.x, 0f, hitDir.z);
+        if (way.sqrMagnitude < 0.0001f)
+        {
+            DestructibleDrops.Spawn(m_logPrefab, at.position, at.rotation);
+            return;
+        }
+        way.Normalize();
+        float stump = m_stubPrefab != null && m_stubPrefab.GetComponent<BoxCollider>() is BoxCollider s ? Mathf.Max(s.size.x, s.size.z) * 0.5f : 0f;
+        float half = m_logPrefab.GetComponent<BoxCollider>() is BoxCollider b ? b.size.z * 0.5f : 0f;
+        Vector3 foot = transform.position;
+        DestructibleDrops.Spawn(m_logPrefab, new Vector3(foot.x, at.position.y, foot.z) + way * (stump + half), Quaternion.LookRotation(way));
     }
 
     public DestructibleType GetDestructibleType() => DestructibleType.Tree;
