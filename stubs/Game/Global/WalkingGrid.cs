@@ -3,10 +3,10 @@
 // loose item, a log, a crop, a pickable or a trigger) stands within the agent's radius of it between a step over its
 // floor and head height, or when a Door's collider does so while the door is shut; land under the water is shut too.
 // A cell's floor is the ground or a slab's top (a floor piece, a step, a rug); a walker steps between cells whose floors
-// differ by a step at most. Cells are read from the colliders in chunks of 16 m, again once a second of game time has
-// gone by or from the frame after a collider is made or gone (a chunk whose pieces stand as they stood is kept); a
-// door's state is read at each search. Paths are a plain A* over the cells, pulled straight where the cells between
-// are open.
+// differ by a step at most. Cells are read from the colliders in chunks of 16 m, again before the next answer once a
+// collider was made, gone, switched on or off or moved, and once a second of game time has gone by (a chunk whose
+// pieces stand as they stood is kept); a door's state is read at each search. Paths are a plain A* over the cells,
+// pulled straight where the cells between are open.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -65,7 +65,6 @@ internal static class WalkingGrid
     private static readonly List<Blocker> s_none = new List<Blocker>();
     private static int s_snapshot;
     private static int s_read = -1;
-    private static int s_changedIn = -1;
     private static float s_readAt = float.NegativeInfinity;
 
     /// <summary>How near an agent of the type comes to a solid thing.</summary>
@@ -90,14 +89,10 @@ internal static class WalkingGrid
     private static void ReadColliders()
     {
         float now = Time.time;
-        // A collider made or gone is read from the next frame on, once whoever made it has put it in its place.
-        if (Physics.RegisteredCount != s_read && s_changedIn < 0) s_changedIn = Time.frameCount;
-        bool changed = s_changedIn >= 0 && Time.frameCount > s_changedIn;
-        if (!changed && now - s_readAt < Refresh && now >= s_readAt) return;
+        if (Physics.Changes == s_read && now - s_readAt < Refresh && now >= s_readAt) return;
         s_readAt = now;
-        s_changedIn = -1;
+        s_read = Physics.Changes;
         List<Collider> colliders = Physics.Registered();
-        s_read = colliders.Count;
         s_snapshot++;
         foreach (List<Blocker> list in s_blockers.Values) list.Clear();
         foreach (Collider c in colliders)

@@ -5,7 +5,18 @@ namespace UnityEngine
 {
     public class Collider : Component
     {
-        public bool enabled { get; set; } = true;
+        public bool enabled
+        {
+            get => on;
+            set
+            {
+                if (on == value) return;
+                on = value;
+                Physics.Changed();
+            }
+        }
+
+        private bool on = true;
 
         public bool isTrigger { get; set; }
 

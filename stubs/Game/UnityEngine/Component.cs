@@ -79,6 +79,7 @@ namespace UnityEngine
                 mb.NotifyDestroyed();
             }
             destroyed = true;
+            if (this is Collider) Physics.Changed();
             gameObject?.components.Remove(this);
         }
     }

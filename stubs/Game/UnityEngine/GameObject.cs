@@ -77,6 +77,7 @@ namespace UnityEngine
         {
             if (active == value) return;
             active = value;
+            Physics.Touched(ownTransform);
             RefreshActive();
         }
 
@@ -388,6 +389,7 @@ namespace UnityEngine
         internal override void DestroyNow()
         {
             if (destroyed) return;
+            Physics.Touched(ownTransform);
             var all = new List<GameObject>();
             Collect(ownTransform, all);
             foreach (var go in all)

@@ -47,10 +47,33 @@ namespace UnityEngine
 
         public static bool autoSimulation { get; set; } = true;
 
-        internal static void Register(Collider collider) => colliders.Add(collider);
+        internal static void Register(Collider collider)
+        {
+            colliders.Add(collider);
+            Changes++;
+        }
 
-        /// <summary>How many colliders are registered (the destroyed ones until a query drops them).</summary>
-        internal static int RegisteredCount => colliders.Count;
+        /// <summary>Goes up each time a collider is made, gone, switched on or off, or moved (not one on a body that moves
+        /// on its own, under a Rigidbody): what is read from the colliders is read again after it.</summary>
+        internal static int Changes { get; private set; }
+
+        internal static void Changed() => Changes++;
+
+        /// <summary>The transform moved, or its object was switched on or off or is gone: a change when a collider stands
+        /// on it or below it and no Rigidbody above carries it.</summary>
+        internal static void Touched(Transform t)
+        {
+            if (colliders.Count > 0 && t.gameObject != null && Holds(t) && t.gameObject.GetComponentInParent<Rigidbody>(true) == null) Changes++;
+        }
+
+        private static bool Holds(Transform t)
+        {
+            foreach (var c in t.gameObject.components)
+                if (c is Collider) return true;
+            foreach (var child in t.children)
+                if (Holds(child)) return true;
+            return false;
+        }
 
         /// <summary>The live colliders, for the walking map the game's Pathfinding builds from them.</summary>
         internal static List<Collider> Registered()

@@ -50,19 +50,19 @@ namespace UnityEngine
         public Vector3 localPosition
         {
             get => localPos;
-            set { localPos = value; hasChanged = true; }
+            set { localPos = value; hasChanged = true; Physics.Touched(this); }
         }
 
         public Quaternion localRotation
         {
             get => localRot;
-            set { localRot = Quaternion.Normalize(value); hasChanged = true; }
+            set { localRot = Quaternion.Normalize(value); hasChanged = true; Physics.Touched(this); }
         }
 
         public Vector3 localScale
         {
             get => localScl;
-            set { localScl = value; hasChanged = true; }
+            set { localScl = value; hasChanged = true; Physics.Touched(this); }
         }
 
         public Vector3 localEulerAngles
