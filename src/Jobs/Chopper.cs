@@ -124,7 +124,9 @@ namespace VikingColonies.Jobs
             if (!LogStance.InPlace(surfaceGap, _reach))
             {
                 float gap = Utils.DistanceXZ(pos, _standSpot);
-                _ai.GoTo(_standSpot, 0.8f);
+                // The walk ends within its stop distance of the spot; from there the last steps
+                // go onto the spot itself.
+                if (LogStance.StepOntoSpot(_ai.GoTo(_standSpot, 0.8f), gap)) _ai.StepTowards(_standSpot);
                 // Walking is reported until the stuck detector sees less than 0.5 m of progress
                 // toward the stand spot for 10 s. Then the target is reported unreachable.
                 if (!_stuck.Update(gap, Time.time)) return ChopStep.Walking;
