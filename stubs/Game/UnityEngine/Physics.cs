@@ -63,7 +63,7 @@ namespace UnityEngine
         /// on it or below it and no Rigidbody above carries it.</summary>
         internal static void Touched(Transform t)
         {
-            if (colliders.Count > 0 && t.gameObject != null && Holds(t) && t.gameObject.GetComponentInParent<Rigidbody>(true) == null) Changes++;
+            if (colliders.Count > 0 && t.gameObject != null && t.gameObject.GetComponentInParent<Rigidbody>(true) == null && Holds(t)) Changes++;
         }
 
         private static bool Holds(Transform t)
