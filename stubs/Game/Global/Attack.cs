@@ -163,7 +163,8 @@ public class Attack
     }
 
     // Hits what stands within reach in front of the attacker and in the open from it (not behind a wall): each thing that
-    // takes damage once, with the weapon's damage.
+    // takes damage once, with the weapon's damage; a blow on a tree, its log or its stump is a chop, as strong as the
+    // attacker's roll at woodcutting.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void DoMeleeAttack()
     {
@@ -183,6 +184,7 @@ public class Attack
             HitData hit = new HitData();
             hit.m_damage = m_weapon != null ? m_weapon.GetDamage() : default(HitData.DamageTypes);
             hit.m_damage.Modify(m_damageMultiplier);
+            if (destructible.GetDestructibleType() == DestructibleType.Tree) hit.m_damage.Modify(m_character.GetRandomSkillFactor(Skills.SkillType.WoodCutting));
             hit.m_toolTier = (short)(m_weapon != null ? m_weapon.m_shared.m_toolTier : 0);
             hit.m_pushForce = m_weapon != null ? m_weapon.m_shared.m_attackForce * m_forceMultiplier : 0f;
             hit.m_point = point;
