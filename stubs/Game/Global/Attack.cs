@@ -86,7 +86,8 @@ public class Attack
     }
 
     // A shot flies straight from the eyes at the target (or ahead) over the attack's range and strikes the first solid
-    // thing or creature it meets, with the weapon's damage and its ammunition's; one of the ammunition is spent.
+    // thing or creature it meets, with the weapon's damage and its ammunition's scaled by the attacker's roll at the
+    // weapon's skill; one of the ammunition is spent.
     private void Shoot()
     {
         if (m_character == null) return;
@@ -111,7 +112,7 @@ public class Attack
             HitData shot = new HitData();
             shot.m_damage = m_weapon != null ? m_weapon.GetDamage() : default(HitData.DamageTypes);
             if (m_ammoItem != null) shot.m_damage = Sum(shot.m_damage, m_ammoItem.GetDamage());
-            shot.m_damage.Modify(m_damageMultiplier);
+            shot.m_damage.Modify(m_damageMultiplier * m_character.GetRandomSkillFactor(m_weapon != null ? m_weapon.m_shared.m_skillType : Skills.SkillType.None));
             shot.m_point = hit.point;
             shot.m_dir = dir.normalized;
             shot.m_hitCollider = c;
@@ -163,8 +164,8 @@ public class Attack
     }
 
     // Hits what stands within reach in front of the attacker and in the open from it (not behind a wall): each thing that
-    // takes damage once, with the weapon's damage; a blow on a tree, its log or its stump is a chop, as strong as the
-    // attacker's roll at woodcutting.
+    // takes damage once, with the weapon's damage scaled by the attacker's roll at the weapon's skill; a blow on a tree,
+    // its log or its stump is a chop, as strong as the attacker's roll at woodcutting.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void DoMeleeAttack()
     {
@@ -184,7 +185,7 @@ public class Attack
             HitData hit = new HitData();
             hit.m_damage = m_weapon != null ? m_weapon.GetDamage() : default(HitData.DamageTypes);
             hit.m_damage.Modify(m_damageMultiplier);
-            if (destructible.GetDestructibleType() == DestructibleType.Tree) hit.m_damage.Modify(m_character.GetRandomSkillFactor(Skills.SkillType.WoodCutting));
+            hit.m_damage.Modify(m_character.GetRandomSkillFactor(destructible.GetDestructibleType() == DestructibleType.Tree ? Skills.SkillType.WoodCutting : m_weapon != null ? m_weapon.m_shared.m_skillType : Skills.SkillType.None));
             hit.m_toolTier = (short)(m_weapon != null ? m_weapon.m_shared.m_toolTier : 0);
             hit.m_pushForce = m_weapon != null ? m_weapon.m_shared.m_attackForce * m_forceMultiplier : 0f;
             hit.m_point = point;

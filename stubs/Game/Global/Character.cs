@@ -498,7 +498,8 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     [MethodImpl(MethodImplOptions.NoInlining)]
     public float GetRandomSkillFactor(Skills.SkillType skill)
     {
-        // A roll from a low end that rises with the skill, up to 1.
+        // A roll from a low end that rises with the skill, up to 1; one who has no skills (a creature) has none to roll.
+        if (GetComponent<Skills>() == null) return 1f;
         float low = Mathf.Lerp(0.5f, 1f, Mathf.Clamp01(GetSkillFactor(skill)));
         return Random.Range(low, 1f);
     }
