@@ -310,12 +310,16 @@ namespace VikingColonies.Buildings
             // building is the hut itself.
             var own = current.Building != null && current.Building != builderHut ? current.Building.Storage : null;
             var ownParts = own != null ? own.SpareContents(false, true) : new Dictionary<string, int>();
+            // What the order's builder already carries is on hand too, as the hall's order lines count it.
+            var inHand = HandOverFromBag.BuilderCarries(current) ?? new Dictionary<string, int>();
             foreach (var need in current.RemainingNeeds())
             {
                 var have = contents.TryGetValue(need.Key, out var h) ? h : 0;
                 var afloat = ownParts.TryGetValue(need.Key, out var a) ? a : 0;
-                // For example, 20 wanted with 5 in the hut and 8 at the site leaves 7 short.
-                var short0 = need.Value - have - afloat;
+                var carried = inHand.TryGetValue(need.Key, out var c) ? c : 0;
+                // For example, 20 wanted with 5 in the hut, 8 at the site and 4 in the builder's
+                // hands leaves 3 short.
+                var short0 = need.Value - have - afloat - carried;
                 if (short0 <= 0 || !StorageModule.Carried(need.Key)) continue;
                 // A shortage already listed from the stock page is kept as is, not added twice.
                 if (into.All(e => e.Item != need.Key)) into.Add(new KeepEntry { Item = need.Key, Amount = short0 });
