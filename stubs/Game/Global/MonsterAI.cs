@@ -1,6 +1,6 @@
 // Stand-in for the game's MonsterAI: a hostile creature's brain; it picks the nearest enemy in view range (or an
 // enemy's building), walks to it at its run speed (BaseAI's walking) and strikes it with its weapon once within reach
-// and, a creature, in its sight (nothing solid between its eyes and the target).
+// and, a creature, in its sight (nothing solid between its eyes and the target); struck by an enemy, it turns on it.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -126,6 +126,17 @@ public class MonsterAI : BaseAI
             m_targetStatic = null;
         }
         return m_targetCreature != null || m_targetStatic != null;
+    }
+
+    /// <summary>Struck by an enemy, it turns on the one who struck it.</summary>
+    public override void OnDamaged(float damage, Character attacker)
+    {
+        base.OnDamaged(damage, attacker);
+        if (attacker != null && m_character != null && !attacker.IsDead() && IsEnemy(m_character, attacker))
+        {
+            m_targetCreature = attacker;
+            m_targetStatic = null;
+        }
     }
 
     public override Character GetTargetCreature() => m_targetCreature;
