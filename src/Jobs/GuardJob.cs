@@ -1404,6 +1404,9 @@ namespace VikingColonies.Jobs
                 hits.Add(c);
             }
 
+            // One he is after that this sweep no longer takes up (a call that has ended) is held to
+            // the leash of his own watch again.
+            if (_target != null && !_targetInWatch) { _leashCentre = centre; _leashRadius = watchRadius; }
             int chosen = GuardRules.ChooseTarget(candidates);
             if (chosen < 0) return;   // nothing left to take up: stays on who he already has
 

@@ -1,4 +1,4 @@
-// Stand-in for the game's MonsterAI: a hostile creature's brain; it picks the nearest enemy in view range (or an
+// Stand-in for the game's MonsterAI: a hostile creature's brain; it picks the nearest enemy it sees (or an
 // enemy's building), walks to it at its run speed (BaseAI's walking) and strikes it with its weapon once within reach
 // and, a creature, in its sight (nothing solid between its eyes and the target); struck by an enemy, it turns on it.
 using System.Collections.Generic;
@@ -73,7 +73,7 @@ public class MonsterAI : BaseAI
     // What blocks its sight: the solid layers a blow can't pass, and the ground.
     private static readonly int s_viewBlockMask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "terrain", "vehicle");
 
-    /// <summary>The one it is after, else the nearest living enemy within view range (a player in ghost mode unseen), else the
+    /// <summary>The one it is after, else the nearest living enemy it sees within view range (a player in ghost mode unseen), else the
     /// nearest piece of an enemy's.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool UpdateTarget(Humanoid humanoid, float dt, out bool canHearTarget, out bool canSeeTarget)
@@ -94,7 +94,7 @@ public class MonsterAI : BaseAI
             // A player in ghost mode goes unnoticed.
             if (other is Player ghost && ghost.InGhostMode()) continue;
             float distance = Vector3.Distance(transform.position, other.transform.position);
-            if (distance < bestDistance)
+            if (distance < bestDistance && Sees(other))
             {
                 best = other;
                 bestDistance = distance;
@@ -126,6 +126,15 @@ public class MonsterAI : BaseAI
             m_targetStatic = null;
         }
         return m_targetCreature != null || m_targetStatic != null;
+    }
+
+    /// <summary>Whether it sees the other: within its view angle (all round once alerted), nothing solid between its eyes and
+    /// it. It hears nobody: no one makes a noise here.</summary>
+    private bool Sees(Character other)
+    {
+        Vector3 eye = m_character.GetEyePoint();
+        if (!IsAlerted() && Vector3.Angle(transform.forward, other.GetCenterPoint() - eye) > m_viewAngle / 2f) return false;
+        return !Attack.Walled(eye, other.GetCenterPoint(), other, s_viewBlockMask);
     }
 
     /// <summary>Struck by an enemy, it turns on the one who struck it.</summary>
