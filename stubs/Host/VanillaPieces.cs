@@ -25,7 +25,7 @@ namespace Host
             foreach (var name in new[] { "piece_cookingstation", "piece_cookingstation_iron" })
                 Cooks(scene.GetPrefab(name), ("RawMeat", "CookedMeat", 25f), ("Fish9", "CookedFish", 25f));
             Cooks(scene.GetPrefab("piece_oven"), ("BreadDough", "Bread", 50f));
-            Slots(scene.GetPrefab("piece_cookingstation"), 3, 1.5f);
+            Slots(scene.GetPrefab("piece_cookingstation"), 2, 1.5f);
             Slots(scene.GetPrefab("piece_cookingstation_iron"), 5, 1.5f);
             Slots(scene.GetPrefab("piece_oven"), 4, 1f);
             // The feast the preparation table makes, laid on a table as a piece of servings.
