@@ -48,7 +48,9 @@ namespace VikingColonies.Tests
                 LeftBehindWatch.LookNow();
                 VikingColonies.DevTools.TestKit.Remove(a.gameObject);
                 HostLoop.Run(2f);
-                var b = DevHelpers.Place(BuildingTypes.TownHall.PrefabName, at + Vector3.right * 60f, Quaternion.identity, me);
+                // 60 m from the lost camp, past the player: within his active area wherever he stands and faces (a camp two
+                // zones off has no owner to found it).
+                var b = DevHelpers.Place(BuildingTypes.TownHall.PrefabName, at + (player.transform.position - at).normalized * 60f, Quaternion.identity, me);
                 HostLoop.Run(15f);
                 var ofB = Citizen.All.Where(c => c != null && c.Record.ColonyId == b.ColonyId).Select(c => c.Id).ToList();
                 Assert.Equal(ids.OrderBy(i => i), ofB.OrderBy(i => i));
