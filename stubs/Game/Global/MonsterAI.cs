@@ -60,8 +60,7 @@ public class MonsterAI : BaseAI
         ItemDrop.ItemData weapon = body.GetCurrentWeapon();
         if (weapon == null) return false;
         if (Utils.DistanceXZ(transform.position, goal) > Reach(body) && !body.InAttack()) return false;
-        if (!body.InAttack() && m_targetCreature != null
-            && Attack.Walled(body.GetEyePoint(), m_targetCreature.GetCenterPoint(), m_targetCreature, s_viewBlockMask)) return false;
+        if (!body.InAttack() && m_targetCreature != null && !InSight(m_targetCreature)) return false;
         StopMoving();
         m_beenAtLastPos = true;
         LookAt(m_targetCreature != null ? m_targetCreature.GetCenterPoint() : goal);
@@ -132,10 +131,12 @@ public class MonsterAI : BaseAI
     /// it. It hears nobody: no one makes a noise here.</summary>
     private bool Sees(Character other)
     {
-        Vector3 eye = m_character.GetEyePoint();
-        if (!IsAlerted() && Vector3.Angle(transform.forward, other.GetCenterPoint() - eye) > m_viewAngle / 2f) return false;
-        return !Attack.Walled(eye, other.GetCenterPoint(), other, s_viewBlockMask);
+        if (!IsAlerted() && Vector3.Angle(transform.forward, other.GetCenterPoint() - m_character.GetEyePoint()) > m_viewAngle / 2f) return false;
+        return InSight(other);
     }
+
+    /// <summary>Nothing solid between its eyes and the other.</summary>
+    private bool InSight(Character other) => !Attack.Walled(m_character.GetEyePoint(), other.GetCenterPoint(), other, s_viewBlockMask);
 
     /// <summary>Struck by an enemy, it turns on the one who struck it.</summary>
     public override void OnDamaged(float damage, Character attacker)
