@@ -1,5 +1,5 @@
 // Stand-in for the game's MonsterAI: a hostile creature's brain; it picks the nearest enemy it sees (or an
-// enemy's building), walks to it at its run speed (BaseAI's walking) and strikes it with its weapon once within reach
+// enemy's building), looking round again every 2 s, walks to it at its run speed (BaseAI's walking) and strikes it with its weapon once within reach
 // and, a creature, in its sight (nothing solid between its eyes and the target); struck by an enemy, it turns on it.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -27,6 +27,7 @@ public class MonsterAI : BaseAI
     private bool m_patrol;
     private bool m_eventCreature;
     private float m_lastAttackTime = -1000f;
+    private float m_updateTargetTimer;
 
     /// <summary>Thinks where this machine owns the creature: picks its target and walks straight to it.</summary>
     public override bool UpdateAI(float dt)
@@ -73,7 +74,7 @@ public class MonsterAI : BaseAI
     private static readonly int s_viewBlockMask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "terrain", "vehicle");
 
     /// <summary>The one it is after, else the nearest living enemy it sees within view range (a player in ghost mode unseen), else the
-    /// nearest piece of an enemy's.</summary>
+    /// nearest piece of an enemy's; every 2 s (not mid-swing) it looks round again and goes for the nearest enemy it then sees.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool UpdateTarget(Humanoid humanoid, float dt, out bool canHearTarget, out bool canSeeTarget)
     {
@@ -99,7 +100,10 @@ public class MonsterAI : BaseAI
                 bestDistance = distance;
             }
         }
-        if (m_targetCreature == null) m_targetCreature = best;
+        m_updateTargetTimer -= dt;
+        bool lookAgain = m_updateTargetTimer <= 0f && !m_character.InAttack();
+        if (lookAgain) m_updateTargetTimer = 2f;
+        if (m_targetCreature == null || lookAgain && best != null) m_targetCreature = best;
         canSeeTarget = m_targetCreature != null;
         canHearTarget = canSeeTarget;
         if (m_targetCreature == null && m_attackPlayerObjects)
