@@ -1,4 +1,5 @@
-// Stand-in for the game's Door: a door whose state (0 shut, 1 or -1 open one way or the other) is kept in its ZDO and toggled by use.
+// Stand-in for the game's Door: a door whose state (0 shut, 1 or -1 open one way or the other) is kept in its ZDO and toggled by use;
+// an open door's leaf (its box) stands turned a quarter round on its hinge, at the doorway's side, out of the doorway.
 using UnityEngine;
 
 public class Door : MonoBehaviour, Hoverable, Interactable
@@ -34,6 +35,20 @@ public class Door : MonoBehaviour, Hoverable, Interactable
     {
         m_stateValue = state;
         if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_state, state);
+        Swing(state);
+    }
+
+    private (Vector3 center, Vector3 size)? m_shut;
+
+    // The hinge is the leaf's left edge; open, the leaf reaches from it to the side it opened to.
+    private void Swing(int state)
+    {
+        BoxCollider leaf = GetComponent<BoxCollider>();
+        if (leaf == null) return;
+        m_shut ??= (leaf.center, leaf.size);
+        (Vector3 c, Vector3 s) = m_shut.Value;
+        leaf.center = state == 0 ? c : new Vector3(c.x - s.x / 2f + s.z / 2f, c.y, c.z + state * s.x / 2f);
+        leaf.size = state == 0 ? s : new Vector3(s.z, s.y, s.x);
     }
 
     public bool CanInteract()
