@@ -86,7 +86,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     }
 
     // Moves straight along the move direction at the speed of the gait, turning to face it (the body keeps its size's
-    // radius from solid things); standing, turns to face the look direction.
+    // radius from solid things); standing, turns to face the look direction. Only the machine that owns it moves it.
     protected virtual void FixedUpdate()
     {
         if (IsDead())
@@ -96,7 +96,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         }
 
         float dt = Time.fixedDeltaTime;
-        Vector3 dir = m_moveDir;
+        Vector3 dir = m_nview == null || !m_nview.IsValid() || m_nview.IsOwner() ? m_moveDir : Vector3.zero;
         if (!IsFlying()) dir.y = 0f;
         if (dir.sqrMagnitude > 0.0001f)
         {
