@@ -1596,9 +1596,9 @@ namespace VikingColonies.Jobs
         }
 
         /// <summary>
-        /// A new target resets shot tally, leash, give-up time, attack time, health and the stale
-        /// flag. Every call, even with the same target, clears _cornered and the back-off detector.
-        /// LookRound calls it each sweep, so both clear once a second.
+        /// A new target resets shot tally, leash, give-up time, attack time, health, the stale
+        /// flag, _cornered and the back-off detector. LookRound calls it each sweep with the same
+        /// target, which leaves those as they are.
         /// </summary>
         private void SetTarget(Character target)
         {
@@ -1613,11 +1613,11 @@ namespace VikingColonies.Jobs
                 _targetHealth = target.GetHealth();
                 _harmedAt = UnityEngine.Time.time;
                 _staleTold = false;
+                _cornered = false;
+                _backStuck.Reset();
             }
             _target = target;
             if (FactsOf(Citizen.Body, target).AttackingColony) _targetAttackedAt = UnityEngine.Time.time;
-            _cornered = false;
-            _backStuck.Reset();
         }
 
         // True once no blow has landed on the target and it has hurt nobody for a while.
