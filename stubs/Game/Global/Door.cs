@@ -1,5 +1,6 @@
 // Stand-in for the game's Door: a door whose state (0 shut, 1 or -1 open one way or the other) is kept in its ZDO and toggled by use;
-// an open door's leaf (its box) stands turned a quarter round on its hinge, at the doorway's side, out of the doorway.
+// an open door's leaf (its box) stands turned a quarter round on its hinge, at the doorway's side, out of the doorway;
+// each frame the leaf follows the state its ZDO holds (a door loaded open, or set by another machine).
 using UnityEngine;
 
 public class Door : MonoBehaviour, Hoverable, Interactable
@@ -39,10 +40,17 @@ public class Door : MonoBehaviour, Hoverable, Interactable
     }
 
     private (Vector3 center, Vector3 size)? m_shut;
+    private int m_swung;
+
+    private void Update()
+    {
+        if (GetState() != m_swung) Swing(GetState());
+    }
 
     // The hinge is the leaf's left edge; open, the leaf reaches from it to the side it opened to.
     private void Swing(int state)
     {
+        m_swung = state;
         BoxCollider leaf = GetComponent<BoxCollider>();
         if (leaf == null) return;
         m_shut ??= (leaf.center, leaf.size);
