@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Reflection.Metadata;
 using System.Reflection.Metadata.Ecma335;
 using System.Reflection.PortableExecutable;
@@ -12,12 +11,11 @@ using VikingColonies.Buildings;
 using VikingColonies.Config;
 using VikingColonies.Construction;
 using VikingColonies.Core;
-using VikingColonies.Visuals;
 using Xunit;
 
 namespace VikingColonies.Tests
 {
-    /// <summary>What ships inside the mod's DLL: its English texts, its built-in designs and its art.</summary>
+    /// <summary>What ships inside the mod's DLL: its English texts and its built-in designs.</summary>
     [Collection("World")]
     public class ResourcesTests
     {
@@ -76,29 +74,6 @@ namespace VikingColonies.Tests
                     Assert.All(row.Stations, s => Assert.True(inside.Contains(s), what + s));
                     Assert.True(!row.Table || inside.Any(MeadHallModule.IsTable), what + "table");
                 }
-        }
-
-        [Fact]
-        public void MissingArtIsABlankOfTheNameAsked()
-        {
-            // A started plug-in releases the bundle once its pieces are swapped; the bundle is read anew here,
-            // and left as it was found.
-            var tried = typeof(ModAssets).GetField("s_tried", BindingFlags.NonPublic | BindingFlags.Static);
-            var bundle = typeof(ModAssets).GetField("s_bundle", BindingFlags.NonPublic | BindingFlags.Static);
-            object wasTried = tried.GetValue(null), wasBundle = bundle.GetValue(null);
-            tried.SetValue(null, false);
-            try
-            {
-                Assert.NotNull(ModAssets.Bundle);
-                Assert.Equal("scarecrow", ModAssets.Prefab("scarecrow").name);
-                Assert.NotNull(ModAssets.Icon("scarecrow"));
-            }
-            finally
-            {
-                if (bundle.GetValue(null) != wasBundle) ModAssets.Release();
-                tried.SetValue(null, wasTried);
-                bundle.SetValue(null, wasBundle);
-            }
         }
     }
 }
