@@ -1,5 +1,5 @@
 // The host's part of the game's start: the game's own English texts of its items, pieces and creatures (the words
-// their $item_/$piece_/$enemy_ names stand for), put into the game's Localization.
+// their $item_/$piece_/$enemy_ names stand for), handed to the game's Localization as its own words.
 namespace Host
 {
     public static class VanillaTexts
@@ -302,11 +302,11 @@ namespace Host
             ("tool_cart", "Cart"),
         };
 
-        /// <summary>Registers the game's texts of its items, pieces and creatures with the game's localization.</summary>
+        /// <summary>Hands the game's texts of its items, pieces and creatures to the game's localization as its own words.</summary>
         public static void AddTo(Localization localization)
         {
             foreach (var (key, text) in s_texts)
-                localization.AddWord(key, text);
+                localization.AddGameWord(key, text);
         }
     }
 }

@@ -1,4 +1,6 @@
-// Stand-in for the game's Localization: the texts registered for the selected language; Localize turns each "$key" in a line into its text.
+// Stand-in for the game's Localization: the texts of the selected language, the game's own words and those added since;
+// Localize turns each "$key" in a line into its text.
+using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using System.Text;
@@ -8,10 +10,18 @@ public class Localization
     private static Localization m_instance;
 
     private Dictionary<string, string> m_translations = new Dictionary<string, string>();
+    // The game's own words the stand-in holds (the host hands in its English ones); each language set-up starts from them.
+    private readonly Dictionary<string, string> m_gameWords = new Dictionary<string, string>();
     // What Localize has already worked out, line by line; emptied whenever a text changes.
     private readonly LRUCache<string> m_cache = new LRUCache<string>(5000);
     private readonly List<string> m_languages = new List<string> { "English" };
     private string m_language = "English";
+
+    /// <summary>
+    /// The stand-in's hook in place of Jotunn's patch on <see cref="SetupLanguage"/>: raised once the game's own words of
+    /// the language are in, for the stand-in Jotunn to add the mods' texts.
+    /// </summary>
+    internal static event Action OnLanguageSetUp;
 
     public static Localization instance
     {
@@ -32,14 +42,18 @@ public class Localization
         return m_languages;
     }
 
-    // Selects the language; the texts for it are those registered with AddWord (the game ships none here).
+    // Selects the language and loads its words afresh: the game's own words the stand-in holds (English, standing for
+    // every language), in place of all the texts before; then the stand-in Jotunn adds the mods' texts.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool SetupLanguage(string language)
     {
         if (string.IsNullOrEmpty(language)) return false;
         m_language = language;
         if (!m_languages.Contains(language)) m_languages.Add(language);
+        m_translations.Clear();
+        foreach (var word in m_gameWords) m_translations[word.Key] = word.Value;
         m_cache.EvictAll();
+        OnLanguageSetUp?.Invoke();
         return true;
     }
 
@@ -48,6 +62,14 @@ public class Localization
         if (string.IsNullOrEmpty(key)) return;
         m_translations[key.StartsWith("$") ? key.Substring(1) : key] = text ?? "";
         m_cache.EvictAll();
+    }
+
+    /// <summary>The host's part: one of the game's own words, in now and again at each language set-up.</summary>
+    public void AddGameWord(string key, string text)
+    {
+        if (string.IsNullOrEmpty(key)) return;
+        m_gameWords[key.StartsWith("$") ? key.Substring(1) : key] = text ?? "";
+        AddWord(key, text);
     }
 
     public bool TryTranslate(string word, out string translated)

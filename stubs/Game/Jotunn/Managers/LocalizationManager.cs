@@ -16,6 +16,13 @@ namespace Jotunn.Managers
 
         private readonly CustomLocalization _localization = new CustomLocalization();
 
+        // Hooks the game's language set-up, as Jotunn's patch on Localization.SetupLanguage does: each set-up gets the
+        // mods' texts of that language, English beneath.
+        private LocalizationManager()
+        {
+            Localization.OnLanguageSetUp += LoadAndSetupModLanguages;
+        }
+
         /// <summary>The texts the mods add (one table for all mods here).</summary>
         public CustomLocalization GetLocalization() => _localization;
 
