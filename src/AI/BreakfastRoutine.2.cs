@@ -283,6 +283,7 @@ namespace VikingColonies.AI
         public void ResetForNewOwner()
         {
             _plate.Clear();
+            if (_seat != null) FreeTimeClaims.Release(_seat.Id, _citizen.Id);
             _seat = null;
             _step = Step.None;
             // Null rather than an empty string, so the next SaveDoing call writes even the empty
