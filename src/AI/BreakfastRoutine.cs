@@ -153,7 +153,7 @@ namespace VikingColonies.AI
             // An empty plate ends the meal. With food in hand, a settler still walking to a seat
             // eats on the spot, and one already eating carries on.
             if (_plate.Total == 0) _step = Step.None;
-            else if (_step == Step.ToSeat) _step = Step.Eating;
+            else if (_step == Step.ToSeat) StartEating(Time.time);
             SaveDoing("");
         }
 
@@ -533,6 +533,7 @@ namespace VikingColonies.AI
         {
             ReleasePlace();
             _plate.Clear();
+            if (_seat != null) FreeTimeClaims.Release(_seat.Id, _citizen.Id);
             _seat = null;
             _step = Step.None;
             // Null never equals a token, so the next SaveDoing call writes even an empty one.
