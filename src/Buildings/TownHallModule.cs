@@ -818,6 +818,7 @@ public class TownHallModule : MonoBehaviour
                 var room = CreativeRules.SettlersToAdd(System.Math.Max(1, value), Needs().Settlers, cap);
                 if (room == 0) { Answer(sender, "$vc_creative_cap"); break; }
                 var rng = new System.Random();
+                var added = 0;
                 for (var i = 0; i < room; i++)
                 {
                     // Settlers are spread evenly around the hall. Their distance cycles through 3,
@@ -827,9 +828,10 @@ public class TownHallModule : MonoBehaviour
                     var citizen = CitizenPrefab.Spawn(pos, Quaternion.identity);
                     if (citizen == null) break;
                     citizen.InitNew(_building.ColonyId, transform.position, rng);
+                    added++;
                 }
                 // When fewer than asked were added, the cap is named as the reason.
-                Answer(sender, room < value ? "$vc_creative_added_cap" : "$vc_creative_added", room.ToString());
+                Answer(sender, room < value ? "$vc_creative_added_cap" : "$vc_creative_added", added.ToString());
                 break;
             case HallCreativeAction.EatOff:
                 _nview.GetZDO().Set("vc_colony_eat_off", value == 1 ? 1 : 0);
