@@ -54,7 +54,8 @@ namespace VikingColonies.Citizens
             }
             if (ZNet.instance.IsServer())
             {
-                then(Citizen.BodyKnown(citizenId) ? Answer.Found : Answer.NotFound);
+                then(Citizen.BodyKnown(citizenId) || ColonyDeaths.IsDead(citizenId)
+                    ? Answer.Found : Answer.NotFound);
                 return;
             }
             // A second Ask for the same id before an answer arrives replaces the callback that was
@@ -66,12 +67,14 @@ namespace VikingColonies.Citizens
 
         private static IEnumerator GiveUp(string citizenId)
         {
+            // The callback parked by the Ask that started this timer.
+            s_waiting.TryGetValue(citizenId, out Action<Answer> mine);
             // WaitForSecondsRealtime counts unscaled time, so a paused or slowed game does not
             // stretch the wait.
             yield return new WaitForSecondsRealtime(AnswerSeconds);
             // If an answer has already arrived it removed the entry, and the timeout then does
-            // nothing.
-            if (!s_waiting.TryGetValue(citizenId, out Action<Answer> a)) yield break;
+            // nothing. A callback parked by a later Ask is left to that Ask's own timer.
+            if (!s_waiting.TryGetValue(citizenId, out Action<Answer> a) || !ReferenceEquals(a, mine)) yield break;
             s_waiting.Remove(citizenId);
             a(Answer.NoAnswer);
         }
