@@ -170,6 +170,7 @@ internal sealed class SettlerCairn : MonoBehaviour
         if (Prefab == null)
         {
             DropBeside(at, goods);
+            DropLoad(at, carry);
             return null;
         }
 
@@ -178,7 +179,9 @@ internal sealed class SettlerCairn : MonoBehaviour
         var cairn = go.GetComponent<SettlerCairn>();
         if (cairn == null || !cairn.Valid)
         {
+            Object.Destroy(go);
             DropBeside(at, goods);
+            DropLoad(at, carry);
             return null;
         }
 
@@ -296,6 +299,20 @@ internal sealed class SettlerCairn : MonoBehaviour
         {
             var part = Object.Instantiate(prefab, at + Vector3.up + ModRandom.InsideUnitSphere("cosmetic", item) * 0.5f, Quaternion.identity);
             part.GetComponent<ItemDrop>()?.SetStack(Mathf.Min(left, max));
+        }
+    }
+
+    /// <summary>Her whole load dropped beside her, by name in full stacks.</summary>
+    private static void DropLoad(Vector3 at, CarryLoad carry)
+    {
+        if (carry == null)
+        {
+            return;
+        }
+
+        foreach (string item in carry.ItemNames)
+        {
+            DropBeside(at, item, carry.Count(item));
         }
     }
 
