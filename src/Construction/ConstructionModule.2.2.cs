@@ -185,6 +185,10 @@ namespace VikingColonies.Construction
             {
                 // Answering false right away lets callers such as OnRaise clear their own flags.
                 if (done != null) done(false);
+                // Callbacks queued for a follow-up scan that can't run here get false too.
+                var waiting = new List<Action<bool>>(_rescanWaiting);
+                _rescanWaiting.Clear();
+                foreach (var w in waiting) { try { w(false); } catch (Exception e) { Log.Warn($"vc_house: rescan: an answer failed ({e.GetType().Name}: {e.Message})"); } }
                 return;
             }
             // The callback is queued even while a scan runs. The running scan has already taken
