@@ -195,6 +195,8 @@ namespace VikingColonies.Construction
             }) : null;
             if (original == null) return false;
 
+            TakeUnownedGround(at, original.GetComponent<TerrainOp>());
+
             // The copy is made under an inactive holder so that its components do not wake while
             // parented. Detaching it with its world position kept activates it at the spot.
             // Destroying the holder in finally leaves the detached copy alive.
