@@ -139,7 +139,7 @@ namespace VikingColonies.Construction
 					var piece = collider != null ? collider.GetComponentInParent<WearNTear>() : null;
 
 					lines.Add(FormattableString.Invariant(
-						$"the game has it held by {(piece != null ? Utils.GetPrefabName(piece.gameObject) + " at " + Local(hut, piece.transform.position) : collider != null ? collider.name : "?")}{(i < values.Count ? ", " + values[i] : "")}"));
+						$"the game has it held by {(piece != null ? Utils.GetPrefabName(piece.gameObject) + " at " + Local(hut, piece.transform.position) : collider != null ? collider.name : "?")}{(i < values.Count ? FormattableString.Invariant($", {values[i]}") : "")}"));
 				}
 			}
 
