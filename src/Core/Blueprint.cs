@@ -107,9 +107,9 @@ namespace VikingColonies.Core
         private static bool TryParsePiece(string line, out BlueprintPiece piece, out string why)
         {
             piece = null;
-            // Every comma in the line becomes a dot before the split on ';', so a number written
-            // as 1,5 is read as 1.5; commas elsewhere in the line are changed the same way.
-            string[] fields = (line.IndexOf(',') >= 0 ? line.Replace(',', '.') : line).Split(';');
+            // Commas in the number fields become dots, so a number written as 1,5 is read as 1.5;
+            // the text fields keep their commas.
+            string[] fields = SplitFields(line);
             // Nine fields is the minimum: name, category and the seven position and rotation
             // numbers; info and scale are optional.
             if (fields.Length < 9) { why = "a piece line needs at least 9 fields"; return false; }
@@ -119,7 +119,7 @@ namespace VikingColonies.Core
             var numbers = new float[7];
             for (int i = 0; i < 7; i++)
             {
-                if (!RecordCodec.TryParseFinite(fields[i + 2], out numbers[i])) { why = $"'{fields[i + 2]}' is not a number"; return false; }
+                if (!RecordCodec.TryParseFinite(fields[i + 2].Replace(',', '.'), out numbers[i])) { why = $"'{fields[i + 2]}' is not a number"; return false; }
             }
             // Info is unquoted only when it is wrapped in double quotes; otherwise it is kept as
             // written.
@@ -129,8 +129,8 @@ namespace VikingColonies.Core
             Vec3 scale = new Vec3(1f, 1f, 1f);
             // The scale is used only when all three fields exist and read as numbers; otherwise
             // the piece keeps 1, 1, 1.
-            if (fields.Length > 12 && RecordCodec.TryParseFinite(fields[10], out var sx)
-                && RecordCodec.TryParseFinite(fields[11], out var sy) && RecordCodec.TryParseFinite(fields[12], out var sz))
+            if (fields.Length > 12 && RecordCodec.TryParseFinite(fields[10].Replace(',', '.'), out var sx)
+                && RecordCodec.TryParseFinite(fields[11].Replace(',', '.'), out var sy) && RecordCodec.TryParseFinite(fields[12].Replace(',', '.'), out var sz))
             {
                 scale = new Vec3(sx, sy, sz);
             }
@@ -150,6 +150,24 @@ namespace VikingColonies.Core
         /// is written "2" and 0.1234567f "0.123457".
         /// </summary>
         private static string F(float value) => value.ToString("0.######", CultureInfo.InvariantCulture);
+
+        // Splits on ';', except inside a field that starts with a double quote, where ';' is kept
+        // until the closing unescaped quote.
+        private static string[] SplitFields(string line)
+        {
+            var fields = new List<string>();
+            int start = 0;
+            bool quoted = false;
+            for (int i = 0; i < line.Length; i++)
+            {
+                char ch = line[i];
+                if (quoted) { if (ch == '\\') i++; else if (ch == '"') quoted = false; }
+                else if (ch == '"' && i == start) quoted = true;
+                else if (ch == ';') { fields.Add(line.Substring(start, i - start)); start = i + 1; }
+            }
+            fields.Add(line.Substring(start));
+            return fields.ToArray();
+        }
 
         private static string Quote(string text)
         {
