@@ -163,8 +163,8 @@ namespace VikingColonies.Core
         private static bool TryParsePiece(string line, out BlueprintPiece piece, out string why)
         {
             piece = null;
-            // Comma decimals: every comma in the line becomes a point.
-            string[] p = (line.IndexOf(',') >= 0 ? line.Replace(',', '.') : line).Split(';');
+            // Comma decimals: a comma in a number field is read as a point.
+            string[] p = SplitFields(line);
             // Nine fields cover the name, the category and the seven pose numbers; info and scale
             // are optional.
             if (p.Length < 9)
@@ -184,7 +184,7 @@ namespace VikingColonies.Core
             {
                 // The pose numbers start at field 2, after the name and category; a non-finite
                 // value fails the line as well.
-                if (!RecordCodec.TryParseFinite(p[i + 2], out floats[i]))
+                if (!RecordCodec.TryParseFinite(p[i + 2].Replace(',', '.'), out floats[i]))
                 {
                     why = "'" + p[i + 2] + "' is not a number";
                     return false;
@@ -196,8 +196,8 @@ namespace VikingColonies.Core
             var scale = new Vec3(1, 1, 1);
             // The scale is used only when all three fields read as finite numbers; otherwise it
             // stays 1,1,1 rather than being applied in part.
-            if (p.Length > 12 && RecordCodec.TryParseFinite(p[10], out float sx)
-                && RecordCodec.TryParseFinite(p[11], out float sy) && RecordCodec.TryParseFinite(p[12], out float sz))
+            if (p.Length > 12 && RecordCodec.TryParseFinite(p[10].Replace(',', '.'), out float sx)
+                && RecordCodec.TryParseFinite(p[11].Replace(',', '.'), out float sy) && RecordCodec.TryParseFinite(p[12].Replace(',', '.'), out float sz))
             {
                 scale = new Vec3(sx, sy, sz);
             }
@@ -206,6 +206,36 @@ namespace VikingColonies.Core
                 new Quat(floats[3], floats[4], floats[5], floats[6]).Normalized, scale, info);
             why = null;
             return true;
+        }
+
+        // Splits a piece line on ';', keeping a ';' inside a quoted field as part of that field.
+        private static string[] SplitFields(string line)
+        {
+            var fields = new List<string>();
+            var sb = new StringBuilder();
+            bool quoted = false;
+            for (int i = 0; i < line.Length; i++)
+            {
+                char c = line[i];
+                if (quoted && c == '\\' && i + 1 < line.Length)
+                {
+                    sb.Append(c).Append(line[++i]);
+                    continue;
+                }
+                if (c == '"' && (quoted || sb.Length == 0))
+                {
+                    quoted = !quoted;
+                }
+                else if (c == ';' && !quoted)
+                {
+                    fields.Add(sb.ToString());
+                    sb.Clear();
+                    continue;
+                }
+                sb.Append(c);
+            }
+            fields.Add(sb.ToString());
+            return fields.ToArray();
         }
 
         // The number as text that reads back to the same number.
