@@ -202,7 +202,7 @@ namespace VikingColonies.Core
         /// left to be looked for, so this only says no where something was found and it is not along the way.
         /// </summary>
         public static bool LeadsTowards(float gapFromHere, float gapFromBeyond, bool reachesFromBeyond)
-            => reachesFromBeyond || gapFromBeyond <= gapFromHere - CloserBy;
+            => reachesFromBeyond || !(gapFromBeyond > gapFromHere - CloserBy);
 
         /// <summary>
         /// Which side of the wall to take the door from: the inside if only that side of him can reach it,
