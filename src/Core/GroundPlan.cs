@@ -178,6 +178,7 @@ namespace VikingColonies.Core
                     float localZ = -site.HalfZ + 2f * site.HalfZ * (row + 0.5f) / rows;
                     Vec3 at = site.ToWorld(localX, localZ);
                     float ground = groundAt(at.X, at.Z);
+                    if (float.IsNaN(ground)) continue;
                     lowest = System.Math.Min(lowest, ground);
                     highest = System.Math.Max(highest, ground);
                 }
