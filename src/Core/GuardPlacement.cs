@@ -132,7 +132,7 @@ namespace VikingColonies.Core
             {
                 // Near ties (within 0.0001) go to the lower id by ordinal order, so the choice
                 // doesn't depend on list order.
-                if (s_best == null || c.Value < s_distance
+                if (s_best == null || c.Value <= s_distance - 0.0001f
                     || (Math.Abs(c.Value - s_distance) < 0.0001f && string.CompareOrdinal(c.Key, s_best) < 0))
                 {
                     s_best = c.Key;
