@@ -216,13 +216,13 @@ namespace VikingColonies.Core
                                        bool sunwise, bool half, string camp)
         {
             int all = outline.Count;
-            // A half round takes the first (all + 1) / 2 stops of the walking order, so 5 stops
-            // give 3 and 4 stops give 2.
+            // A half round takes every second stop of the walking order, (all + 1) / 2 of them, so
+            // 5 stops give 3 and 4 stops give 2.
             int count = half ? (all + 1) / 2 : all;
             var stops = new List<string>(count + 1);
             for (int i = 0; i < count; i++)
             {
-                int step = sunwise ? i : -i;
+                int step = (half ? 2 : 1) * (sunwise ? i : -i);
                 // C# % keeps the sign of the left side, so adding all and taking % again folds a
                 // negative step back. Starting at 0 the other way reads (-1 % 5 + 5) % 5 = 4, then
                 // 3.
