@@ -125,7 +125,10 @@ namespace VikingColonies.Core
 
         public override bool OnInnerSide(Vec3 door, Vec3 forward, Vec3 point)
         {
-            return InnerSide(door, forward) != 0;
+            int side = InnerSide(door, forward);
+            return side != 0
+                && Vec3.Distance(point.Flat, DoorRules.OnSide(door, forward, side, 1f).Flat)
+                    < Vec3.Distance(point.Flat, DoorRules.OnSide(door, forward, -side, 1f).Flat);
         }
 
         public bool LeadsOutAt(Vec3 doorway)
