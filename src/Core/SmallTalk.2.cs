@@ -206,7 +206,7 @@ public static class SmallTalk
 
             // Entries with no name argument stop here, after the repelled and boss checks that do
             // not need one.
-            string name = entry.Args.Count > 0 ? entry.Args[0] : "";
+            string name = entry.Args.Count > 0 ? (entry.Args[0] ?? "") : "";
             if (name.Length == 0)
             {
                 continue;
