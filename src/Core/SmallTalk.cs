@@ -254,7 +254,7 @@ namespace VikingColonies.Core
                 if (e.Kind == "bossfell" && e.Args.Count > 0 && none.BossToken.Length == 0 && today - e.Day >= 0 && today - e.Day <= MournDays)
                     none.BossToken = e.Args[0] ?? "";
 
-                string name = e.Args.Count > 0 ? e.Args[0] : "";
+                string name = e.Args.Count > 0 ? e.Args[0] ?? "" : "";
                 if (name.Length == 0)
                     continue;
 
