@@ -222,7 +222,7 @@ namespace VikingColonies.DevTools
             // so i = 4 lands at (8, 8).
             for (int i = 0; ctr != null && i < 6; i++) DevHelpers.Spawn("RaspberryBush",
                 AreaTools.CornerSpot(ctr, 4f + 4f * (i % 3), 4f + 4f * (i / 3)));
-            ctr?.RequestGive(hut.Id);
+            if (hut != null) ctr?.RequestGive(hut.Id);
             yield return new WaitForSeconds(1.5f);
             // Passes when both posts exist, they are paired, and the place's HutId equals the
             // hut's Id.
