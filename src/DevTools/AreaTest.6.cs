@@ -153,7 +153,7 @@ namespace VikingColonies.DevTools
             // records whether the planted tree was ever the hut's target.
             for (; seconds < 400f && (wild != null || !Object.FindObjectsByType<Plant>(FindObjectsSortMode.None).Any(p => p.m_seed == "Yggdrasil_tree_seed")); seconds++)
             {
-                ownedTree |= post.Hut()?.TargetForTest == tree.gameObject;
+                ownedTree |= tree != null && post.Hut()?.TargetForTest == tree.gameObject;
                 yield return new WaitForSeconds(1f);
             }
             var regrown = Object.FindObjectsByType<Plant>(FindObjectsSortMode.None).FirstOrDefault(p => p.m_seed == "Yggdrasil_tree_seed");
@@ -165,7 +165,7 @@ namespace VikingColonies.DevTools
             // remain. This loop polls its status once a second for up to 180 s.
             for (float t = 0f; t < 180; t++)
             {
-                ownedTree |= post.Hut()?.TargetForTest == tree.gameObject;
+                ownedTree |= tree != null && post.Hut()?.TargetForTest == tree.gameObject;
                 cry = post.jack.Status;
                 if (cry == "$vc_status_only_planted_trees") break;
                 yield return new WaitForSeconds(1f);
@@ -188,6 +188,8 @@ namespace VikingColonies.DevTools
                       replant != null && InstigatorOf(replant) == 0 && replant.GetComponent<PlantedTree>() == null);
             }
 
+            // Every later phase reads the planted tree, so the test stops here if it was felled.
+            if (tree == null) yield break;
             string why;
             // The first stake sits 4 back along both r and f from treeSpot, and the second at
             // CornerSpot(area, 8, 8). The planted tree is meant to fall inside that shape, which
