@@ -253,9 +253,9 @@ namespace VikingColonies.DevTools
             AreaTest.Check("1", string.Format("Given to the Forager's Hut: the first post's hut '{0}' and " +
                 "use {1}, the hut lists it ", first.HutId, first.Use) +
                 "(" + string.Join(",", fHut.GivenAreas) + "); the boards read '" + first.Board() +
-                "' and '" + cornerOf.Board() + "'",
+                "' and '" + cornerOf?.Board() + "'",
                 first.HutId == forager.Id && first.Use == AreaUse.Garden && fHut.GivenAreas.Contains(first.Id)
-                    && first.Board() == plotWords && cornerOf.Board() == plotWords);
+                    && first.Board() == plotWords && cornerOf != null && cornerOf.Board() == plotWords);
 
             // Pointing the outline at the corner for 2 s makes FieldOutline draw the area as if
             // the player looked at it; the 0.4 s wait lets it draw before LastAreaCorners and
@@ -275,7 +275,8 @@ namespace VikingColonies.DevTools
                     c => string.Format("({0:0.0}, {1:0.0})", c.x, c.z))) + " are the area's, " +
                 string.Format("two at its posts; {0} marks", FieldOutline.LastAreaMarks),
                 loop.Length == 4
-                    && AreaTest.Near(loop, first.transform.position) && AreaTest.Near(loop, cornerOf.transform.position)
+                    && AreaTest.Near(loop, first.transform.position) && cornerOf != null
+                    && AreaTest.Near(loop, cornerOf.transform.position)
                     && AreaTest.Near(loop, AreaTools.CornerSpot(first, 24f, 0f))
                     && AreaTest.Near(loop, AreaTools.CornerSpot(first, 0f, 16f))
                     && FieldOutline.LastAreaMarks > 20 && FieldOutline.LastAreaMarks <= 120);
@@ -316,7 +317,8 @@ namespace VikingColonies.DevTools
                         FieldOutline.LastAreaWhat, hutLoop.Length) +
                     string.Format("{0} marks)", FieldOutline.LastAreaMarks),
                 FieldOutline.LastAreaWhat == "a hut's areas, its window open" && hutLoop.Length == 4 &&
-                    AreaTest.Near(hutLoop, first.transform.position) && AreaTest.Near(hutLoop, cornerOf.transform.position));
+                    AreaTest.Near(hutLoop, first.transform.position) && cornerOf != null &&
+                    AreaTest.Near(hutLoop, cornerOf.transform.position));
 
             // 1f. Its Work areas tab reads its count, the tick not set, and
             //     one row for the area with its take back.
