@@ -50,7 +50,7 @@ namespace VikingColonies.DevTools
                 .Where(h => h != null && h.Building != null && Vector3.Distance(h.transform.position, around) < Range)
                 .ToList();
 
-            foreach (ResidenceModule house in houses)
+            foreach (ResidenceModule house in houses.Where(h => h != null))
                 yield return SelfTest.DoorsMoved(house, house.GetComponent<ConstructionModule>(), "vc_beds settle");
 
             // The null filter drops houses destroyed while the coroutine was waiting, because
