@@ -451,11 +451,19 @@ internal static class BuildRun
         }
 
         // A hut whose upgrade request didn't take is asked again every 60 game seconds.
-        if (subject.Name != "camp" && order != null
-            && order.State == BuildState.Done && level < subject.Level && GameNow - subject.LastAsk > 60f)
+        if (subject.Name != "camp" && (order == null || order.State == BuildState.Done)
+            && level < subject.Level && GameNow - subject.LastAsk > 60f)
         {
             subject.LastAsk = GameNow;
             site.RequestUpgrade();
+        }
+
+        // A hut whose level never gets under way is given up after the level's timeout.
+        if (subject.Name != "camp" && GameNow - subject.StartedGame > LevelTimeout)
+        {
+            subject.Failed = true;
+            subject.Rows.Add($"{subject.Name} level {subject.Level}: GAVE UP after {LevelTimeout / 60:0} game minutes: the upgrade never began");
+            Log.Event("vc_buildrun: " + subject.Rows[subject.Rows.Count - 1]);
         }
     }
 
