@@ -116,6 +116,7 @@ namespace VikingColonies.DevTools
             ColonyBuilding hall2 = null;
             string colony = "";
             string colony2 = "";
+            HashSet<string> colonies = new HashSet<string>();
             try
             {
                 DevHelpers.ClearMonsters(origin, 60f, true);
@@ -157,6 +158,7 @@ namespace VikingColonies.DevTools
                     if (hall != null)
                     {
                         colony = hall.ColonyId;
+                        colonies.Add(colony);
                     }
 
                     // FinishNow's count of pieces put up is logged, and -1 marks a camp that never
@@ -313,7 +315,7 @@ namespace VikingColonies.DevTools
                 }
                 // Citizens are matched by either camp's colony id and copied to a list before any
                 // is removed.
-                foreach (Citizen citizen in Citizen.All.Where(c => c != null && (c.Record.ColonyId == colony || c.Record.ColonyId == colony2)).ToList())
+                foreach (Citizen citizen in Citizen.All.Where(c => c != null && (colonies.Contains(c.Record.ColonyId) || c.Record.ColonyId == colony2)).ToList())
                 {
                     Remove(citizen.gameObject);
                 }
