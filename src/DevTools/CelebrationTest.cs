@@ -33,7 +33,8 @@ namespace VikingColonies.DevTools
         {
             s_pass = s_fail = 0;
             Log.Event("vc_celebrationtest: starting (" + part + ")");
-            if (!player.InGodMode()) player.SetGodMode(true);
+            bool godWas = player.InGodMode();
+            if (!godWas) player.SetGodMode(true);
             EnvMan.instance.m_debugTimeOfDay = true;
             EnvMan.instance.m_debugTime = 0.4f;
 
@@ -103,7 +104,7 @@ namespace VikingColonies.DevTools
                 Config.ColonyConfig.HallLevels.Value = levelsWas;
                 Config.ColonyConfig.NewcomersWalkIn.Value = walkInWas;
                 Player p = Player.m_localPlayer;
-                if (p != null && !p.InGodMode()) p.SetGodMode(true);
+                if (p != null && p.InGodMode() != godWas) p.SetGodMode(godWas);
                 Log.Event("vc_celebrationtest: done " + s_pass + " passed, " + s_fail + " failed");
                 // The pictures part gets no centre message, only the log line above.
                 if (part != "pictures" && p != null)
