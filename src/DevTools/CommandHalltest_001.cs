@@ -70,7 +70,8 @@ namespace VikingColonies.DevTools
         {
             s_pass = s_fail = 0;
             Log.Event("vc_halltest: starting");
-            if (!player.InGodMode())
+            bool godWas = player.InGodMode();
+            if (!godWas)
             {
                 player.SetGodMode(true);
             }
@@ -370,9 +371,9 @@ namespace VikingColonies.DevTools
 
                 // Reads the local player again, since the one passed in may be gone by now.
                 Player p = Player.m_localPlayer;
-                if (p != null && !p.InGodMode())
+                if (p != null && p.InGodMode() != godWas)
                 {
-                    p.SetGodMode(true);
+                    p.SetGodMode(godWas);
                 }
 
                 Log.Event($"vc_halltest: done — {s_pass} passed, {s_fail} failed");
