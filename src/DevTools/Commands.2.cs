@@ -428,8 +428,9 @@ namespace VikingColonies.DevTools
                 return;
             }
             float seconds = 120;
-            if (args != null && args.Length > 0)
-                float.TryParse(args[0], NumberStyles.Float, CultureInfo.InvariantCulture, out seconds);
+            if (args != null && args.Length > 0 &&
+                !float.TryParse(args[0], NumberStyles.Float, CultureInfo.InvariantCulture, out seconds))
+                seconds = 120;
             // The second argument must be exactly "builder" to choose the on-site scenario.
             bool onSite = args != null && args.Length > 1 && args[1] == "builder";
             // The seconds are clamped to 20–300, so 600 runs for 300 and 5 runs for 20. The
