@@ -307,6 +307,11 @@ internal static class CookTest
             // Restored as soon as check 5 is done. The finally block restores it again in case of
             // an early exit.
             ColonyConfig.TendFires.Value = tendWas;
+            if (cook == null)
+            {
+                Check(5, "The Mead Hall hires a cook again", false);
+                yield break;
+            }
 
             // Breakfast
             cook.GetComponent<ColonyAI>()?.PauseForTest(600f);
