@@ -238,7 +238,8 @@ namespace VikingColonies.DevTools
                 }
                 Log.Event("Command file: " + string.Join(" | ", resultLines));
                 // The output file is appended to, never cleared here, so earlier echoes stay.
-                File.AppendAllText(OutputPath, string.Join("\n", resultLines) + "\n");
+                try { File.AppendAllText(OutputPath, string.Join("\n", resultLines) + "\n"); }
+                catch (IOException error) { Log.Warn("Command file output: " + error.Message); }
             }
         }
 
