@@ -78,6 +78,7 @@ namespace VikingColonies.DevTools
                 player.SetGodMode(true);
             }
             // Pins the time of day at 0.4 of the day cycle for the whole test.
+            bool debugTimeWas = EnvMan.instance.m_debugTimeOfDay;
             EnvMan.instance.m_debugTimeOfDay = true;
             EnvMan.instance.m_debugTime = 0.4f;
 
@@ -251,6 +252,10 @@ namespace VikingColonies.DevTools
                 // Runs on normal completion and after each yield break above, so every early
                 // failure still cleans up.
                 Config.ColonyConfig.NewcomersWalkIn.Value = walkInWas;
+                if (EnvMan.instance != null)
+                {
+                    EnvMan.instance.m_debugTimeOfDay = debugTimeWas;
+                }
                 // The new citizens are copied to a list before any is removed, so the removals do
                 // not change the sequence being enumerated.
                 foreach (Citizen citizen in Citizen.All.Where(c => c != null && before.Contains(c.Id) == false)
