@@ -291,14 +291,13 @@ namespace VikingColonies.DevTools
             float walledM = Utils.DistanceXZ(stand, walled);
             float openM = Utils.DistanceXZ(stand, open);
             // Nearest colony crafting station other than the two spawned benches, measured from
-            // where the lumberjack stands before being moved. It is float.MaxValue if there are
-            // none or the colony has no town hall.
+            // stand. It is float.MaxValue if there are none or the colony has no town hall.
             float elsewhereM = ColonyBuilding.FindTownHall(colony) != null
                 ? UnityEngine.Object.FindObjectsByType<CraftingStation>(FindObjectsSortMode.None)
                     .Where(b => ColonyAreas.ColonyAt(b.transform.position) == colony
                         && (walledBench == null || b.gameObject != walledBench)
                         && (openBench == null || b.gameObject != openBench))
-                    .Select(b => Utils.DistanceXZ(lumberjack.transform.position, b.transform.position))
+                    .Select(b => Utils.DistanceXZ(stand, b.transform.position))
                     .DefaultIfEmpty(float.MaxValue).Min()
                 : float.MaxValue;
 
