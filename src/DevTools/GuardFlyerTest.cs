@@ -84,6 +84,8 @@ namespace VikingColonies.DevTools
             Log.Event("vc_guardflyer: starting");
             if (!player.InGodMode()) player.SetGodMode(true);
             // Pins the time of day to a fixed debug value for the whole run.
+            bool debugTimeWas = EnvMan.instance.m_debugTimeOfDay;
+            float debugTimeValueWas = EnvMan.instance.m_debugTime;
             EnvMan.instance.m_debugTimeOfDay = true;
             EnvMan.instance.m_debugTime = 0.4f;
 
@@ -230,6 +232,8 @@ namespace VikingColonies.DevTools
             finally
             {
                 ColonyConfig.NewcomersWalkIn.Value = walkInWas;
+                EnvMan.instance.m_debugTimeOfDay = debugTimeWas;
+                EnvMan.instance.m_debugTime = debugTimeValueWas;
                 // Only citizens whose Id was absent before the run are removed.
                 foreach (var c in Citizen.All.Where(c => c != null && !before.Contains(c.Id)).ToList()) Remove(c.gameObject);
                 foreach (var go in spawned.Where(g => g != null)) Remove(go);
