@@ -74,6 +74,9 @@ namespace VikingColonies.DevTools
             Log.Event("vc_guardgiveup: starting");
 
             // God mode keeps the player from dying while monsters are spawned nearby.
+            bool godWas = player.InGodMode();
+            bool dayWas = EnvMan.instance.m_debugTimeOfDay;
+            float timeWas = EnvMan.instance.m_debugTime;
             if (!player.InGodMode()) player.SetGodMode(true);
             EnvMan.instance.m_debugTimeOfDay = true;   // hold daytime through the test
             EnvMan.instance.m_debugTime = 0.4f;
@@ -316,6 +319,9 @@ namespace VikingColonies.DevTools
             finally
             {
                 ColonyConfig.NewcomersWalkIn.Value = walkInWas;
+                if (!godWas && player != null) player.SetGodMode(false);
+                EnvMan.instance.m_debugTimeOfDay = dayWas;
+                EnvMan.instance.m_debugTime = timeWas;
                 // ToList copies the matching citizens first, so Citizen.All is not walked while
                 // removals change it.
                 foreach (Citizen made in System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(Citizen.All, c => c != null && !before.Contains(c.Id))))
