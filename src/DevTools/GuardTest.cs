@@ -372,8 +372,9 @@ internal static class GuardTest
         // Tallies are reset here, so running the command twice gives separate counts.
         s_pass = s_fail = 0;
         Log.Event("vc_guardtest: starting");
-        // God mode keeps the player alive beside the fights. The finally block turns it on again
-        // for whichever local player is left.
+        // God mode keeps the player alive beside the fights. The finally block puts back the
+        // setting the run began with for whichever local player is left.
+        bool wasGod = player.InGodMode();
         if (!player.InGodMode()) player.SetGodMode(true);
         // Time of day is fixed at 0.4. The night scene moves it to 0.95 and back, and the finally
         // block releases the override.
@@ -1465,10 +1466,10 @@ internal static class GuardTest
             ColonyConfig.NewcomersWalkIn.Value = walkIn;
             ColonyConfig.ColonyRadius.Value = reach;
             ColonyConfig.MaxReach.Value = maxReach;
-            // Whoever is the local player now gets god mode back, which may not be the same object
-            // that started the run.
+            // Whoever is the local player now gets back the god mode setting the run began with,
+            // though it may not be the same object that started the run.
             Player? keep = Player.m_localPlayer;
-            if (keep != null && !keep.InGodMode()) keep.SetGodMode(true);
+            if (keep != null && keep.InGodMode() != wasGod) keep.SetGodMode(wasGod);
             // Unity's overloaded == makes a destroyed player equal null. That case is logged as
             // one more failure in the final count.
             if (player == null) Log.Event("vc_guardtest: FAIL the player died during the test (it stopped there)");
