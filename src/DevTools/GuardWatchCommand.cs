@@ -362,16 +362,17 @@ namespace VikingColonies.DevTools
             Dictionary<Citizen, float> watchedFor = guards.ToDictionary(
                 delegate (KeyValuePair<Citizen, GuardJob> g) { return g.Key; },
                 delegate (KeyValuePair<Citizen, GuardJob> g) { return 0f; });
-            // A guard counts toward ending the loop once in glancesSeen or timedOut. facedIt is
-            // only read for the aim check.
+            // A guard counts toward ending the loop once in glancesSeen or timedOut; one in
+            // glancesSeen keeps it going until in facedIt or its glance has held 4 s.
             HashSet<Citizen> glancesSeen = new HashSet<Citizen>();
             HashSet<Citizen> timedOut = new HashSet<Citizen>();
             HashSet<Citizen> facedIt = new HashSet<Citizen>();
             int leftWatch = 0;
             float worstAim = 0f;
             // Samples every half second for up to 120 s, ending early once every guard has glanced
-            // or been marked timed out.
-            for (float elapsed = 0f; elapsed < 120f && glancesSeen.Count + timedOut.Count < guards.Count; elapsed += 0.5f)
+            // or been marked timed out, and every guard that glanced has held it 4 s or faced it.
+            for (float elapsed = 0f; elapsed < 120f && (glancesSeen.Count + timedOut.Count < guards.Count
+                || guards.Any(delegate (KeyValuePair<Citizen, GuardJob> g) { return g.Key != null && glancesSeen.Contains(g.Key) && !facedIt.Contains(g.Key) && heldFor[g.Key] < 4f; })); elapsed += 0.5f)
             {
                 yield return new WaitForSeconds(0.5f);
                 foreach (KeyValuePair<Citizen, GuardJob> g in guards)
