@@ -38,7 +38,8 @@ namespace VikingColonies.DevTools
             s_pass = 0;
             s_fail = 0;
             Log.Event("vc_halltest: starting");
-            if (!player.InGodMode())
+            bool godWas = player.InGodMode();
+            if (!godWas)
             {
                 player.SetGodMode(true);
             }
@@ -367,9 +368,9 @@ namespace VikingColonies.DevTools
                     ZoneSystem.instance.RemoveGlobalKey("defeated_goblinking");
                 }
                 Player pl = Player.m_localPlayer;
-                if (pl != null && !pl.InGodMode())
+                if (pl != null && pl.InGodMode() != godWas)
                 {
-                    pl.SetGodMode(true);
+                    pl.SetGodMode(godWas);
                 }
 
                 Log.Event("vc_halltest: done — " + s_pass + " passed, " + s_fail + " failed");
