@@ -132,8 +132,8 @@ namespace VikingColonies.DevTools
                     {
                         // The clock moves on by one and a half honey periods.
                         var period = hives[0].m_secPerUnit;
-                        // Read before the clock jump, summed over every hive found.
-                        var before = hives.Sum(Honey);
+                        // Read before the clock jump, for each hive found.
+                        var before = hives.ToDictionary(h => h, h => Honey(h));
                         ZNet.instance.SetNetTime(ZNet.instance.GetTimeSeconds() + period * 1.5 + 5.0);
                         yield return new WaitForSeconds(12f);
                         foreach (var h in hives)
@@ -147,8 +147,8 @@ namespace VikingColonies.DevTools
                             var there = h.transform.position - hutAt;
                             Check($"{type.Id} level {level}: its beehive {Utils.DistanceXZ(h.transform.position, hutAt):0.0} m from the chest " +
                                   $"({there.x:0.0}, {there.y:0.0}, {there.z:0.0}) has cover {cover:0.00} (the limit {h.m_maxCover:0.00}, under a roof {place}), " +
-                                  $"room for its bees {free}, its biome {biome}; honey {before} -> {now} after {period * 1.5 + 5.0:0} s",
-                                fail: !(free && biome && now > before));
+                                  $"room for its bees {free}, its biome {biome}; honey {before[h]} -> {now} after {period * 1.5 + 5.0:0} s",
+                                fail: !(free && biome && now > before[h]));
                         }
                         // Only index 1 (forager hut, level 3) and index 6 (farm, level 5) get the
                         // older-save test. The farm at level 5 skips its level-up part.
