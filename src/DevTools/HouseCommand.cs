@@ -657,7 +657,7 @@ internal sealed class HouseCommand : ConsoleCommand
             // The entry is removed only on a placement, so a refused or unaimed piece can be tried
             // again.
             if (result == "placed")
-                s_handTaken.RemoveAt(s_handTaken.Count - 1);
+                s_handTaken.Remove(item);
         }
         finally
         {
