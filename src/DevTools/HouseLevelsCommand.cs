@@ -75,10 +75,10 @@ namespace VikingColonies.DevTools
             // 'off', turns it on, e.g. 'trace OFF' turns it off.
             if (verb == "trace")
             { TraceOn = args.Length < 2 || args[1].ToLowerInvariant() != "off"; BuildCommand.Print("vc_houselevels: trace " + (TraceOn ? "on" : "off")); return; }
-            // Coordinates are read from the two words after the verb; Near prints its own reason
-            // and returns null when no hut is in reach, and every later verb, 'putback' included,
-            // needs one.
-            var site = Near(args, 1);
+            // Coordinates are read from the two words after the verb, or after the prefab and count
+            // for 'take'; Near prints its own reason and returns null when no hut is in reach, and
+            // every later verb, 'putback' included, needs one.
+            var site = Near(args, verb == "take" ? 3 : 1);
             if (site == null)
                 return;
             var building = site.GetComponent<ColonyBuilding>();
