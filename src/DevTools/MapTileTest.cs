@@ -763,15 +763,15 @@ namespace VikingColonies.DevTools
             List<string> crossings = new List<string>();
             List<Vector3> before = new List<Vector3>();
             List<Vector3> after = new List<Vector3>();
-            // The loop stops before the last point, so points[i + 1] always exists, and it lists
+            // The loop runs to the last point, whose next point is taken as itself, and it lists
             // at most six crossings.
-            for (int i = 1; i < points.Count - 1 && crossings.Count < 6; i++)
+            for (int i = 1; i < points.Count && crossings.Count < 6; i++)
             {
                 if (TileAt(map, points[i]) == TileAt(map, points[i - 1])) continue;
                 // A point 0.5 m past the crossing along the next segment, or at the next point if
                 // that segment is shorter; for a crossing at (96, 10) heading to (100, 10), this
                 // gives (96.5, 10).
-                Vector3 past = points[i] + (points[i + 1] - points[i]).normalized * Mathf.Min(0.5f, Utils.DistanceXZ(points[i], points[i + 1]));
+                Vector3 past = points[i] + (points[Mathf.Min(i + 1, points.Count - 1)] - points[i]).normalized * Mathf.Min(0.5f, Utils.DistanceXZ(points[i], points[Mathf.Min(i + 1, points.Count - 1)]));
                 past.y = ZoneSystem.instance.GetGroundHeight(past);
                 // A leg counts only when the game's way ends within 0.5 m of the point it was
                 // asked for; otherwise it is printed as none.
