@@ -134,7 +134,7 @@ namespace VikingColonies.DevTools
         /// 12 wood", is removed. "Carrying (3/10)" and "Carrying (7/10)" both become "Carrying". A
         /// null status gives an empty kind.
         /// </summary>
-        private static string StatusKind(string status) => Regex.Replace(status ?? "", @"\s*\(?\d+(/\d+)?\)?|\s+\d+\s+\w+", "").Trim();
+        private static string StatusKind(string status) => Regex.Replace(status ?? "", @"\s+\d+\s+\w+|\s*\(?\d+(/\d+)?\)?", "").Trim();
 
         private static ColonyBuilding PlaceNear(BuildingType type, Vector3 centre, float startAngle, List<Vector3> used, Player player)
         {
