@@ -88,6 +88,7 @@ internal static class OutfitTest
         // God mode keeps the player alive while monsters and hits are about, and the fixed debug
         // time of day keeps the light the same for the whole run.
         if (!player.InGodMode()) player.SetGodMode(true);
+        bool debugTimeWas = EnvMan.instance.m_debugTimeOfDay;
         EnvMan.instance.m_debugTimeOfDay = true;
         EnvMan.instance.m_debugTime = 0.4f;
 
@@ -539,6 +540,7 @@ internal static class OutfitTest
             // Restores the walk-in setting and clears the older-clothes flag, so a run that stops
             // early leaves neither changed.
             ColonyConfig.NewcomersWalkIn.Value = walkInWas;
+            EnvMan.instance.m_debugTimeOfDay = debugTimeWas;
             Citizen.OldClothesForTest = false;
             // ToList first, because removing settlers can change Citizen.All while it is being
             // enumerated.
