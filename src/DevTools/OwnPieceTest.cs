@@ -198,6 +198,7 @@ namespace VikingColonies.DevTools
             Log.Event("vc_ownpiecetest: starting");
             // God mode and a fixed time of day keep monsters, damage and darkness from affecting
             // the builder during the long wait.
+            bool godMode = player.InGodMode();
             if (!player.InGodMode()) player.SetGodMode(true);
             EnvMan.instance.m_debugTimeOfDay = true;
             EnvMan.instance.m_debugTime = 0.4f;
@@ -510,9 +511,10 @@ namespace VikingColonies.DevTools
             }
             finally
             {
-                // Restores the walk-in setting and the time of day, removes every made object and
+                // Restores god mode, the walk-in setting and the time of day, removes every made object and
                 // wipes colonies within 60 units. It then logs the totals and shows them on
                 // screen, on every early stop as well as at the end.
+                if (!godMode && player != null) player.SetGodMode(false);
                 ColonyConfig.NewcomersWalkIn.Value = walkIn;
                 EnvMan.instance.m_debugTimeOfDay = false;
                 foreach (var go in made.Where(g => g != null)) Remove(go);
