@@ -38,9 +38,6 @@ namespace VikingColonies.DevTools
                 var state = new ayk();
                 DevHelpers.ClearMonsters(farm.transform.position, 40f);
                 bool settlersEat = ColonyConfig.SettlersEat.Value;
-                // The original value, saved just above, is written back only if the coroutine runs
-                // through to its final steps.
-                ColonyConfig.SettlersEat.Value = false;
                 // ToList takes a snapshot before pausing; filtered lazily, the sites would drop
                 // out once Paused became true. The resume loop at the end then unpauses exactly
                 // these sites and leaves those that were already paused alone.
@@ -48,6 +45,11 @@ namespace VikingColonies.DevTools
                                                           && s.IsValid
                                                           && s != farmSite
                                                           && s.Order is { State: not BuildState.Done, Paused: false }));
+                // The original value, saved at the start, is written back in the finally block,
+                // even if a step below throws.
+                try
+                {
+                ColonyConfig.SettlersEat.Value = false;
                 foreach (var site in pausedSites) site.RequestPause(paused: true);
                 builder.RequestRecallToHut();
                 yield return new WaitForSeconds(2f);
@@ -170,9 +172,13 @@ namespace VikingColonies.DevTools
                 farmSite.CheckForRepair();
                 Check($"A piece taken away with a hammer is left out, not put back ({state.topPrefab}; order {farmSite.Order?.State}, {farmSite.Order?.SkippedCount} left out)", removed && farmSite.Order?.State == BuildState.Done && farmSite.Order.SkippedCount >= 1);
 
+                }
+                finally
+                {
                 // Resumes only the sites paused at the start that are still valid.
                 ColonyConfig.SettlersEat.Value = settlersEat;
                 foreach (var site in pausedSites) if (site != null && site.IsValid) site.RequestPause(paused: false);
+                }
             }
         }
 
