@@ -121,7 +121,7 @@ internal sealed class StampCommand : ConsoleCommand
         });
         ConstructionModule.PlanReach(plan, vector, quaternion, out var startX, out var startZ);
         string text3 = BuildCommand.CostChestAt(vector, quaternion, startX, startZ, ConstructionModule.LevelCost(type, level, plan, vector, quaternion), text2, "vc_stamp costchest");
-        return string.Format(CultureInfo.InvariantCulture, "vc_stamp: {0}: {1} of {2} pieces put up round ({3:0.#}, {4:0.#}), its earth painted at {5} spots (-1: its ground not loaded)\n{6}", text2, num, plan.Count, x, z, num2, text3);
+        return string.Format(CultureInfo.InvariantCulture, "vc_stamp: {0}: {1} of {2} pieces put up round ({3:0.#}, {4:0.#}), its earth painted at {5} spots (-1: its ground not loaded)\n{6}", text2, num, plan.Count((PlannedPiece p) => p.IsValid), x, z, num2, text3);
     }
 
     private static void Lay(GameObject prefab, PlannedPiece piece)
