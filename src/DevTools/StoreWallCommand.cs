@@ -364,6 +364,7 @@ namespace VikingColonies.DevTools
                     yield return Idle(courier, ai, 8);
                     lumber.Storage.GetComponent<Container>().GetInventory().RemoveAll();
                     foreach (var course in store.Stores) course.GetComponent<Container>().GetInventory().RemoveAll();
+                    dropOff.RemoveAll();
                     StockTab.SetForTest(lumber, "Resin", 5);
                     yield return new WaitForSeconds(2f);
                     ai.ForgetExplainedForTest();
