@@ -525,7 +525,7 @@ internal static class StorehouseTest
         storehouse.Chests.First().GetComponent<Container>().GetInventory().AddItem(ItemPrefab("Stone"), 40);
         // Waits until the courier both has this hut as its target and holds stone, so the hut is
         // removed mid-delivery and not before pickup.
-        for (float t = 0f; t < 120f; t += 0.25f)
+        for (float t = 0f; lumber != null && t < 120f; t += 0.25f)
         {
             if (CourierJobOf()?.TaskForTest?.To == lumber.Id && courier.Carry.Count("Stone") > 0)
             {
