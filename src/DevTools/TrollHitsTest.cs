@@ -129,7 +129,11 @@ namespace VikingColonies.DevTools
             s_fail = 0;
             Log.Event("vc_trollhits: starting");
 
-            if (!player.InGodMode())
+            bool godWas = player.InGodMode();
+            bool debugTimeOfDayWas = EnvMan.instance.m_debugTimeOfDay;
+            float debugTimeWas = EnvMan.instance.m_debugTime;
+
+            if (!godWas)
             {
                 player.SetGodMode(true);
             }
@@ -496,6 +500,17 @@ namespace VikingColonies.DevTools
                 }
 
                 ColonyConfig.NewcomersWalkIn.Value = walkInWas;
+
+                if (EnvMan.instance != null)
+                {
+                    EnvMan.instance.m_debugTimeOfDay = debugTimeOfDayWas;
+                    EnvMan.instance.m_debugTime = debugTimeWas;
+                }
+
+                if (!godWas && player != null)
+                {
+                    player.SetGodMode(false);
+                }
 
                 foreach (Citizen made in Citizen.All.Where(c => c != null && !before.Contains(c.Id)).ToList())
                 {
