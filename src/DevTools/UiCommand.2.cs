@@ -956,9 +956,8 @@ namespace VikingColonies.DevTools
         private static void LogWindows()
         {
             int shown = 0;
-            // The Field and FieldCrop windows are not in this list, so their text is never logged
-            // here.
-            foreach (var window in new WindowBase[] { Windows.Hut, Windows.TownHall, Windows.Trees, Windows.Pick, Windows.Grow, Windows.Feedback })
+            // The FieldCrop window is not in this list, so its text is never logged here.
+            foreach (var window in new WindowBase[] { Windows.Hut, Windows.TownHall, Windows.Trees, Windows.Pick, Windows.Grow, Windows.Field, Windows.Feedback })
                 if (window.IsOpen)
                 {
                     shown++;
