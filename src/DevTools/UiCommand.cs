@@ -1146,7 +1146,7 @@ namespace VikingColonies.DevTools
             var hut = Nearest(p, args.Length > 3 ? args[3] : null, 12f);
             var chest = hut != null ? hut.GetComponent<Container>() : null;
             var prefab = ZNetScene.instance.GetPrefab(item);
-            if (chest == null || prefab == null)
+            if (chest == null || prefab == null || prefab.GetComponent<ItemDrop>() == null)
             {
                 Construction.BuildCommand.Print("vc_ui: no colony chest within 12 m, or no item called '" + item + "'");
                 return;
@@ -1615,6 +1615,8 @@ namespace VikingColonies.DevTools
         {
             // An empty word searches all building types.
             var type = string.IsNullOrEmpty(word) ? null : DevHelpers.TypeByWord(word);
+            // A word that names no type finds nothing.
+            if (!string.IsNullOrEmpty(word) && type == null) return null;
             var here = p.transform.position;
             // Filtered to valid buildings of the type within range, then sorted by distance, so
             // the first is the nearest; null when none qualify.
