@@ -86,7 +86,7 @@ namespace VikingColonies.DevTools
                 if (townHall == null || !townHall.Founded)
                 {
                     Check("A Town Hall founded for the walks", false);
-                    yield break;
+                    goto cleanup;
                 }
                 // The hall is raised to level 5 after KeepNothing.
                 KeepNothing(hall);
@@ -109,7 +109,7 @@ namespace VikingColonies.DevTools
                 if (walker == null)
                 {
                     Check("A settler of the test's colony to walk", false);
-                    yield break;
+                    goto cleanup;
                 }
                 walker.PlaceForTest(walking.transform.position);
                 walker.PauseForTest(RestBetween);
@@ -219,6 +219,7 @@ namespace VikingColonies.DevTools
                     walker.PauseForTest(0f);
                 }
             }
+            cleanup:
             if (hut != null)
             {
                 yield return RemoveHut(hut, hutAt);
