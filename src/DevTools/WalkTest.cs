@@ -266,7 +266,7 @@ internal static class WalkTest
             if (townHall == null || !townHall.Founded)
             {
                 Check("A Town Hall founded for the walks", false);
-                yield break;
+                goto cleanup;
             }
             DevHelpers.KeepNothing(hall);
             hall.SetLevel(5);
@@ -286,7 +286,7 @@ internal static class WalkTest
             if (walker == null)
             {
                 Check("A settler of the test's colony to walk", false);
-                yield break;
+                goto cleanup;
             }
             // Placing the walker where it stands and pausing it freezes it there until a scenario
             // releases it.
@@ -407,6 +407,7 @@ internal static class WalkTest
         }
         // Removes the hut left over from an interrupted loop, restores the ground and removes
         // every settler added since the run began, those born during it included.
+        cleanup:
         if (hut != null)
             yield return RemoveHut(hut, hutAt);
         yield return LevelGround(hutAt, ok => { });
@@ -952,7 +953,7 @@ internal static class WalkTest
             if (townHall == null || !townHall.Founded)
             {
                 Check("A Town Hall founded for the crowd", false);
-                yield break;
+                goto cleanup;
             }
             DevHelpers.KeepNothing(hall);
             hall.SetLevel(5);
@@ -967,7 +968,7 @@ internal static class WalkTest
             if (nearDoor == null)
             {
                 Check("The near hut (a Builder's Hut, level 1) put up with a door for the crowd", false);
-                yield break;
+                goto cleanup;
             }
             Vector3 outward = nearDoor.transform.position - near.transform.position;
             outward.y = 0f;
@@ -989,7 +990,7 @@ internal static class WalkTest
             if (built.Count < 2)
             {
                 Check($"The next and far huts put up for the crowd ({built.Count} of 2)", false);
-                yield break;
+                goto cleanup;
             }
             ColonyBuilding next = built[0];
             ColonyBuilding far = built[1];
@@ -1024,7 +1025,7 @@ internal static class WalkTest
             if (crowd.Count < CrowdSize)
             {
                 Check($"{CrowdSize} settlers for the crowd ({crowd.Count})", false);
-                yield break;
+                goto cleanup;
             }
             foreach (Citizen member in crowd.Select(a => a.GetComponent<Citizen>()))
                 Log.Event("vc_walktest: " + member.CitizenName + " in the crowd, work '" + member.Record.Workplace + "', home '" + member.Record.Home + "'");
@@ -1079,6 +1080,7 @@ internal static class WalkTest
                 ai.PauseForTest(0f);
             }
         }
+        cleanup:
         foreach (ColonyBuilding hut in huts.Where(h => h != null).ToList())
             yield return RemoveHut(hut, hut.transform.position);
         foreach (Vector3 spot in spots)
