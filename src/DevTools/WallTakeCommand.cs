@@ -215,6 +215,7 @@ namespace VikingColonies.DevTools
                 yield return new WaitForSeconds(0.25f);
                 if (farmer == null)
                 {
+                    Clear(pieces);
                     Done("the farmer is gone");
                     yield break;
                 }
