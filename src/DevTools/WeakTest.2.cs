@@ -495,7 +495,8 @@ namespace VikingColonies.DevTools
             Log.Event("vc_weaktest: starting");
 
             // God mode is switched on so the spawned monsters cannot hurt the player.
-            if (!player.InGodMode())
+            bool godWas = player.InGodMode();
+            if (!godWas)
             {
                 player.SetGodMode(true);
             }
@@ -1217,9 +1218,9 @@ namespace VikingColonies.DevTools
                 }
                 // Reads the current local player rather than the argument Run was given.
                 Player p = Player.m_localPlayer;
-                if (p != null && !p.InGodMode())
+                if (p != null && p.InGodMode() != godWas)
                 {
-                    p.SetGodMode(true);
+                    p.SetGodMode(godWas);
                 }
                 // The totals go both to the log and to a centre-screen message for the player.
                 Log.Event("vc_weaktest: done — " + s_pass + " passed, " + s_fail + " failed");
