@@ -440,9 +440,9 @@ namespace VikingColonies.DevTools
                 if (status.StartsWith("$vc_status_fighting_off"))
                 {
                     seen.Fought = true;
-                    // This is set when the settler is still fighting below 40% health. The
+                    // This is set when the settler is still fighting below half health. The
                     // two-Neck check fails if it is ever set.
-                    if (who.Body.GetHealthPercentage() < 0.4f) { seen.FoughtBelowHalf = true; }
+                    if (who.Body.GetHealthPercentage() < 0.5f) { seen.FoughtBelowHalf = true; }
                 }
                 if (status == "$vc_status_fleeing" || status == "$vc_status_sheltering")
                 {
