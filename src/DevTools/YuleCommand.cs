@@ -128,6 +128,7 @@ namespace VikingColonies.DevTools
         {
             s_pass = s_fail = 0;
             Log.Event("vc_yuletest: starting");
+            bool godWas = player.InGodMode();
             if (!player.InGodMode())
             {
                 player.SetGodMode(true);
@@ -352,9 +353,9 @@ namespace VikingColonies.DevTools
                 TownHallModule.YuleTestDate = dateWas;
                 TownHallModule.VictoryOffForTest = false;
                 Player me = Player.m_localPlayer;
-                if (me != null && !me.InGodMode())
+                if (me != null && me.InGodMode() != godWas)
                 {
-                    me.SetGodMode(true);
+                    me.SetGodMode(godWas);
                 }
                 // The count goes to the log and, when there is a local player, to the centre of
                 // the screen.
