@@ -339,9 +339,9 @@ internal static class GameCheck
         }
         // At least one feature part is missing. For example, with 3 feature misses and 5 test-tool
         // misses, the line reads "3 of <table size> game parts missing; see the lines above (and 5
-        // of the test tools')".
+        // of the test tools')", followed by the start-up suffix.
         Log.Warn($"Game check: {Missing.Count} of {s_parts.Length} game parts missing; see the lines above"
-                 + (MissingForTests.Count > 0 ? $" (and {MissingForTests.Count} of the test tools')" : ""));
+                 + (MissingForTests.Count > 0 ? $" (and {MissingForTests.Count} of the test tools')" : "") + crashes);
     }
 
     /// <summary>
