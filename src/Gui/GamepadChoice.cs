@@ -311,8 +311,9 @@ namespace VikingColonies.Gui
 
         private static bool Same(UiBox a, UiBox b)
         {
-            // Uses a half-unit tolerance; height is not compared.
-            return Mathf.Abs(a.X - b.X) < 0.5f && Mathf.Abs(a.Top - b.Top) < 0.5f && Mathf.Abs(a.Width - b.Width) < 0.5f;
+            // Uses a half-unit tolerance.
+            return Mathf.Abs(a.X - b.X) < 0.5f && Mathf.Abs(a.Top - b.Top) < 0.5f && Mathf.Abs(a.Width - b.Width) < 0.5f &&
+                   Mathf.Abs(a.Height - b.Height) < 0.5f;
         }
     }
 }
