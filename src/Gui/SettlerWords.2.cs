@@ -76,6 +76,10 @@ namespace VikingColonies.Gui
         readonly Dictionary<Citizens.Citizen, string> _talkLine =
             new Dictionary<Citizens.Citizen, string>();
 
+        // Chat lines said this refresh, counted once they are put above a head.
+        readonly Dictionary<Citizens.Citizen, (string Name, string Partner, string Said)> _talkPending =
+            new Dictionary<Citizens.Citizen, (string Name, string Partner, string Said)>();
+
         readonly Dictionary<string, SagaLog> _sagas = new Dictionary<string, SagaLog>();
 
         void Update()
@@ -286,6 +290,19 @@ namespace VikingColonies.Gui
             // Pending greetings only last from the Talk call to this check within one refresh.
             _greetPending.Clear();
 
+            // A chat line counts once: when it made it above a head and was not already there.
+            foreach (KeyValuePair<Citizens.Citizen, (string Name, string Partner, string Said)> talked in _talkPending)
+            {
+                if (talked.Key != null && now.TryGetValue(talked.Key, out string put) && put == talked.Value.Said
+                    && !(_shown.TryGetValue(talked.Key, out string before) && before == put))
+                {
+                    TalkShown++;
+                    LastSpeaker = talked.Key;
+                    LogForPictures("talk", talked.Value.Name, talked.Value.Partner, put);
+                }
+            }
+            _talkPending.Clear();
+
             // Gone, or no longer worth their words.
             foreach (KeyValuePair<Citizens.Citizen, string> shown in _shown
                 .Where(s => s.Key != null && !now.ContainsKey(s.Key)).ToList())
@@ -399,10 +416,8 @@ namespace VikingColonies.Gui
                     return "";
                 }
 
-                TalkShown++;
-                LastSpeaker = c;
                 LastTalk = Say(context, SmallTalk.Seed(c.Id, beat));
-                LogForPictures("talk", record.Name, line, LastTalk);
+                _talkPending[c] = (record.Name, line, LastTalk);
                 return LastTalk;
             }
 
