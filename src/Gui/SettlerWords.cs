@@ -454,8 +454,8 @@ internal sealed class SettlerWords : MonoBehaviour {
             }
         }
         foreach (KeyValuePair<Citizen, string> showing in now) {
-            // A missing kind means a talk line, including toasts and exchange lines.
-            bool talk = !kinds.TryGetValue(showing.Key, out BubbleKind kind);
+            // A missing kind or a Talk kind means a talk line, including toasts and exchange lines.
+            bool talk = !kinds.TryGetValue(showing.Key, out BubbleKind kind) || kind == BubbleKind.Talk;
             if (talk) {
                 kind = BubbleKind.Talk;
             }
