@@ -38,7 +38,7 @@ namespace VikingColonies.Gui
                 // A building with an empty colony id matches no other building, so unowned
                 // buildings never pool their stores.
                 if (other == null || !other.IsValid || other.Storage == null
-                    || building.ColonyId.Length == 0 || other.ColonyId != building.ColonyId) continue;
+                    || (other != building && (building.ColonyId.Length == 0 || other.ColonyId != building.ColonyId))) continue;
                 foreach (StorageModule store in other.Stores)
                     carried.UnionWith(store.Contents().Keys.Where(StorageModule.Carried));
             }
