@@ -403,7 +403,7 @@ internal abstract class WindowBase
         _pad.Forget();
         // Target is set only while the window is open, because Close clears it. So this releases
         // input only when the panel vanished while open.
-        if (Target != null) Jotunn.Managers.GUIManager.BlockInput(false);
+        if ((object)Target != null) Jotunn.Managers.GUIManager.BlockInput(false);
         Target = null;
     }
 }
