@@ -1329,7 +1329,8 @@ namespace VikingColonies.Jobs
             Vector3 at = crop.transform.position;
             string id = IdOf(crop.gameObject);
             // Claims the crop on each pass so other farmers keep off it.
-            s_claims.TryClaim(id, Ground(at), Citizen.Id, Time.time);
+            if (!s_claims.TryClaim(id, Ground(at), Citizen.Id, Time.time))
+            { _ripe = null; _rescanTimer = 0f; return; }
             // Stuck on the way: the crop is marked unreachable, its claim released, and it is
             // forgotten.
             if (!Ai.GoTo(at, WorkReach))
