@@ -46,7 +46,7 @@ public abstract class Job
             _waitingForRoom = waiting;
             Log.Info(waiting
                 ? $"{Citizen.CitizenName} waits: the {hut.TypeId} {hut.Id} works as level {hut.WorkLevel} of {hut.Level}"
-                : $"{Citizen.CitizenName} works again at the {hut.TypeId} {hut.Id}");
+                : $"{Citizen.CitizenName} works again at the {hut?.TypeId} {hut?.Id}");
         }
         if (!waiting) return false;
 
