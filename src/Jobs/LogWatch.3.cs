@@ -183,7 +183,7 @@ namespace VikingColonies.Jobs {
                 _now[log] = ends;
                 // A log that is new and not afloat sets the speed to MaxValue, so the wait can't
                 // settle on the sample where it appears.
-                if (!_seen.TryGetValue(log, out var prev)) { if (!Afloat(log)) fastest = float.MaxValue; continue; }
+                if (!_seen.TryGetValue(log, out var prev)) { if (!Afloat(log)) { fastest = float.MaxValue; _fastestLog = null; } continue; }
 
                 var speed = Mathf.Max(
                     Vector3.Distance(a, prev.A),
