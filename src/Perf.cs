@@ -26,7 +26,7 @@ namespace VikingColonies
             long got; s_total.TryGetValue(part, out got); s_total[part] = got + elapsed;
             int times; s_count.TryGetValue(part, out times); s_count[part] = times + 1;
             long worst; s_worst.TryGetValue(part, out worst);
-            if (elapsed > worst) s_worst[part] = elapsed;
+            if (elapsed > worst || times == 0) s_worst[part] = elapsed;
         }
 
         public static void Clear()
