@@ -334,7 +334,7 @@ namespace VikingColonies.Visuals
         private void Ring(Vector3 center, float radius, Color? tint = null, RingKind? kind = null)
         {
             // Example: a watch radius of 17.3 becomes round(34.6) / 2 = 17.5.
-            if (kind != null) radius = Mathf.Round(radius * 2f) / 2f; // rings of a kind are pooled per half unit
+            radius = kind != null ? Mathf.Round(radius * 2f) / 2f : Mathf.Round(radius); // rings of a kind are pooled per half unit, others per whole unit
             // Watch (kind 1) at 17.5 gives 100000 × 2 + 35 = 200035, and land at 10 gives 100020.
             // Rings with no kind use the whole-unit radius, so 12.4 gives 12. Keeping kinds apart
             // means a blue-tinted projector is never handed out as a land ring.
