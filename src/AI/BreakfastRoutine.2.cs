@@ -113,7 +113,7 @@ namespace VikingColonies.AI
             // Once the plate is in their hand, the meal is finished in hand
             // rather than restarted, so no second plate is taken later.
             if (_plate.Total == 0) _step = Step.None;
-            else if (_step == Step.ToSeat) _step = Step.Eating;
+            else if (_step == Step.ToSeat) StartEating(Time.time);
             SaveDoing("");
         }
 
