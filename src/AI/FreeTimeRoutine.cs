@@ -621,6 +621,7 @@ namespace VikingColonies.AI
                 s_active.Remove(this);
             }
             _partner = null;
+            if (_seat != null) FreeTimeClaims.Release(_seat.Id, _citizen.Id);
             _seat = null;
             _fire = null;
             ClearPastime();
