@@ -147,10 +147,10 @@ namespace VikingColonies.Core
             float bestDist = float.MaxValue;
             foreach (KeyValuePair<string, float> c in candidates)
             {
-                // The first candidate is always taken. After that a strictly nearer one wins, and
-                // one within 0.0001 m of the best wins only with an ordinally smaller id. Empty
-                // input returns null.
-                if (bestId == null || c.Value < bestDist ||
+                // The first candidate is always taken. After that one nearer by 0.0001 m or more
+                // wins, and one within 0.0001 m of the best wins only with an ordinally smaller id.
+                // Empty input returns null.
+                if (bestId == null || c.Value <= bestDist - 0.0001f ||
                     (Math.Abs(c.Value - bestDist) < 0.0001f && string.CompareOrdinal(c.Key, bestId) < 0))
                 {
                     bestId = c.Key;
