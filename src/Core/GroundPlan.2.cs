@@ -137,6 +137,7 @@ namespace VikingColonies.Core
                 Vec3 s_p = site.ToWorld(-site.HalfX + 2 * site.HalfX * (s_i + 0.5f) / s_nx,
                                         -site.HalfZ + 2 * site.HalfZ * (s_j + 0.5f) / s_nz);
                 float s_y = groundAt(s_p.X, s_p.Z);
+                if (float.IsNaN(s_y)) continue;
                 lowest = Math.Min(lowest, s_y);
                 highest = Math.Max(highest, s_y);
             }
