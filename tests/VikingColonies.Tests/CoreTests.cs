@@ -148,5 +148,19 @@ namespace VikingColonies.Tests
             Assert.True(Graves.HasGrave(new CarryLoad(), 2));
             Assert.False(Graves.HasGrave(null));
         }
+
+        [Fact]
+        public void AGuardsShortRoundSkipsEverySecondHut()
+        {
+            var outline = new List<RoundHut>
+            {
+                new RoundHut("a", 0f, 10f), new RoundHut("b", 10f, 0f), new RoundHut("c", 0f, -10f),
+                new RoundHut("d", -10f, 0f), new RoundHut("e", -5f, 5f),
+            };
+            // Draws of 0: the nearest start, sunwise, and a short round ending at the camp.
+            var plan = GuardRounds.Plan(outline, 0, () => 0, null, "camp");
+            Assert.Equal(RoundShape.AlternateHuts, plan.Shape);
+            Assert.Equal(new List<string> { "a", "c", "e", "camp" }, plan.Stops);
+        }
     }
 }
