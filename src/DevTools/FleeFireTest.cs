@@ -111,6 +111,7 @@ namespace VikingColonies.DevTools
         public static IEnumerator Run(Player player)
         {
             Log.Event("vc_fleefiretest: starting");
+            bool godWas = player.InGodMode();
             if (player.InGodMode() == false)
                 player.SetGodMode(true);
             // Time of day is pinned at 0.4 so every run sees the same light; the finally block
@@ -335,8 +336,8 @@ namespace VikingColonies.DevTools
                 if (EnvMan.instance != null)
                     EnvMan.instance.m_debugTimeOfDay = false;
                 var lp = Player.m_localPlayer;
-                if (lp != null && lp.InGodMode() == false)
-                    lp.SetGodMode(true);
+                if (lp != null && lp.InGodMode() != godWas)
+                    lp.SetGodMode(godWas);
                 Log.Event("vc_fleefiretest: done");
             }
         }

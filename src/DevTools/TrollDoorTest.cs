@@ -398,6 +398,7 @@ internal static class TrollDoorTest
         // Zeroed so each Run reports only its own cases.
         s_fail = s_pass = 0;
         Log.Event("vc_trolldoor: starting");
+        bool wasGod = player.InGodMode();
         if (!player.InGodMode()) player.SetGodMode(true);
         bool wasGhost = player.InGhostMode();
         player.SetGhostMode(true);
@@ -515,8 +516,8 @@ internal static class TrollDoorTest
             // Puts back the setting that was saved before the test began.
             ColonyConfig.NewcomersWalkIn.Value = walkIn;
             Player localPlayer = Player.m_localPlayer;
-            if (localPlayer != null && !localPlayer.InGodMode())
-                localPlayer.SetGodMode(true);
+            if (localPlayer != null && localPlayer.InGodMode() != wasGod)
+                localPlayer.SetGodMode(wasGod);
             if (localPlayer != null)
                 localPlayer.SetGhostMode(wasGhost);
             Log.Event($"vc_trolldoor: done — {s_pass} passed, {s_fail} failed");
