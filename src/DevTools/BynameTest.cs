@@ -122,8 +122,8 @@ namespace VikingColonies.DevTools
         {
             s_pass = s_fail = 0;
             Log.Event("vc_bynametest: starting");
-            // God mode and the debug time of day are set for the run; only the newcomers setting
-            // is put back in finally.
+            // God mode and the debug time of day are set for the run; the newcomers setting is put
+            // back in finally and the time override switched off.
             if (!player.InGodMode()) player.SetGodMode(true);
             EnvMan.instance.m_debugTimeOfDay = true;
             EnvMan.instance.m_debugTime = 0.4f;
@@ -249,6 +249,7 @@ namespace VikingColonies.DevTools
                 // Cleanup runs on success, early exit or exception: citizens not in the starting
                 // set first, then spawned creatures, then buildings.
                 ColonyConfig.NewcomersWalkIn.Value = walkIn;
+                EnvMan.instance.m_debugTimeOfDay = false;
                 foreach (var c in Citizen.All.Where(c => c != null && !before.Contains(c.Id)).ToList()) Remove(c.gameObject);
                 foreach (var go in spawned.Where(g => g != null)) Remove(go);
                 foreach (var b in buildings.Where(b => b != null)) Remove(b.gameObject);

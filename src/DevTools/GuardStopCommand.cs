@@ -252,6 +252,7 @@ namespace VikingColonies.DevTools
             finally
             {
                 ColonyConfig.NewcomersWalkIn.Value = walkInWas;
+                EnvMan.instance.m_debugTimeOfDay = false;
                 // ToList takes the selection first, so removals do not happen while Citizen.All is
                 // being enumerated.
                 foreach (Citizen c in Citizen.All.Where(c => c != null && !before.Contains(c.Id)).ToList())
