@@ -114,7 +114,7 @@ namespace VikingColonies.DevTools
             return string.Format(CultureInfo.InvariantCulture,
                 "vc_stamp: {0}: {1} of {2} pieces put up round ({3:0.#}, {4:0.#}), its earth painted at {5} spots " +
                 "(-1: its ground not loaded)\n{6}",
-                builtLabel, placed, pieces.Count, x, z, shaped, chest);
+                builtLabel, placed, pieces.Count(p => p.IsValid), x, z, shaped, chest);
         }
 
         /// <summary>Places one piece, hands it to <see cref="BuildCommand.MarkCostChest"/>, and fills a fire's
