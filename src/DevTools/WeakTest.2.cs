@@ -182,7 +182,7 @@ namespace VikingColonies.DevTools
             public bool Fought;
             public bool Fled;
             /// <summary>
-            /// Set only while the citizen is fighting with health below 40 percent of max.
+            /// Set only while the citizen is fighting with health below half of max.
             /// </summary>
             public bool FoughtBelowHalf;
             /// <summary>
@@ -221,7 +221,7 @@ namespace VikingColonies.DevTools
                 if (status.StartsWith("$vc_status_fighting_off"))
                 {
                     seen.Fought = true;
-                    if (who.Body.GetHealthPercentage() < 0.4f)
+                    if (who.Body.GetHealthPercentage() < 0.5f)
                     {
                         seen.FoughtBelowHalf = true;
                     }
@@ -1084,7 +1084,7 @@ namespace VikingColonies.DevTools
                 float nextNip = 0f;
                 // Once the settler is fighting, every half second the nearest living Neck deals 3
                 // percent of max health as blunt damage. From 56 percent, if none is absorbed, the
-                // sixth hit takes them to 38, below 40, and FoughtBelowHalf latches if they are
+                // third hit takes them to 47, below half, and FoughtBelowHalf latches if they are
                 // still fighting then.
                 yield return Watch(lumber, pair, 30f, seen, null, delegate (float t)
                 {
