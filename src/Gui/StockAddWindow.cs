@@ -70,9 +70,8 @@ namespace VikingColonies.Gui
             foreach (var other in ColonyBuilding.All)
             {
                 if (other == null || !other.IsValid || other.Storage == null) { continue; }
-                // When this building has an empty ColonyId, no building's stores are read, its own
-                // included.
-                if (building.ColonyId.Length == 0 || other.ColonyId != building.ColonyId) { continue; }
+                // When this building has an empty ColonyId, only its own stores are read.
+                if (other != building && (building.ColonyId.Length == 0 || other.ColonyId != building.ColonyId)) { continue; }
 
                 foreach (var store in other.Stores)
                 {
