@@ -307,7 +307,10 @@ namespace VikingColonies.Jobs
                 {
                     // A log first seen on dry land keeps the wait going; one first seen afloat doesn't.
                     if (!Afloat(l))
+                    {
                         fastest = float.MaxValue;
+                        _fastestLog = null;
+                    }
                     continue;
                 }
 
