@@ -175,7 +175,7 @@ namespace VikingColonies
             s_count.TryGetValue(part, out int count);
             s_count[part] = count + 1;
             s_worst.TryGetValue(part, out long worst);
-            if (ticks > worst) s_worst[part] = ticks;
+            if (ticks > worst || count == 0) s_worst[part] = ticks;
         }
 
         public static void Clear()
