@@ -28,31 +28,31 @@ namespace VikingColonies.Citizens
     /// </summary>
     internal static class CitizenPatches
     {
-        /// <summary>A guard's blows that reached one of the colony's own, this run (#92).</summary>
+        /// <summary>A guard's blows that reached one of the colony's own, this run.</summary>
         internal static int FriendlyHitsForTest;
 
-        /// <summary>A settler's blows that fell on something other than its marked target (#188).</summary>
+        /// <summary>A settler's blows that fell on something other than its marked target.</summary>
         internal static int StrayFightHitsForTest;
 
-        /// <summary>Killing blows refused for a player, this run (#107).</summary>
+        /// <summary>Killing blows refused for a player, this run.</summary>
         internal static int CheatKillsSparedForTest;
 
-        /// <summary>The one settler <see cref="CheatKillHook"/> is noting blows for right now, or null (#205).</summary>
+        /// <summary>The one settler <see cref="CheatKillHook"/> is noting blows for right now, or null.</summary>
         internal static Citizen BlowsNotedForTest;
 
-        /// <summary>Blows a monster dealt <see cref="BlowsNotedForTest"/>, this run (#205).</summary>
+        /// <summary>Blows a monster dealt <see cref="BlowsNotedForTest"/>, this run.</summary>
         internal static int BlowsTakenForTest;
 
-        /// <summary>Of <see cref="BlowsTakenForTest"/>, those that were ranged (#205).</summary>
+        /// <summary>Of <see cref="BlowsTakenForTest"/>, those that were ranged.</summary>
         internal static int BlowsFromFarForTest;
 
-        /// <summary>Game turret searches where settlers were passed over this run (#102).</summary>
+        /// <summary>Game turret searches where settlers were passed over this run.</summary>
         internal static int SparedForTest;
 
-        /// <summary>Game turret searches where a player was passed over this run, colony only (#204).</summary>
+        /// <summary>Game turret searches where a player was passed over this run, colony only.</summary>
         internal static int SparedPlayersForTest;
 
-        /// <summary>The settler's tool and how good it must be, for what it says when you look, in words (#49).</summary>
+        /// <summary>The settler's tool and how good it must be, for what it says when you look, in words.</summary>
         private static string ToolLine(Citizen citizen)
         {
             // An unreadable gear note, or a need the hover does not show for the settler's current
@@ -76,7 +76,7 @@ namespace VikingColonies.Citizens
             return need != GearNeed.DueGoing ? "<color=orange>" + line + "</color>" : "<color=#c8c8c8>" + line + "</color>";
         }
 
-        /// <summary>What the settler of this note is off to do, or "" (#127).</summary>
+        /// <summary>What the settler of this note is off to do, or "".</summary>
         private static string AwayLine(Citizen citizen)
         {
             // Only builders have this line, and it needs the network clock, a readable errand note
@@ -144,8 +144,8 @@ namespace VikingColonies.Citizens
         }
 
         /// <summary>
-        /// The last time each creature hurt one of the colony's people - a player or a settler
-        /// (#62). Set on every such hit, so a later look finds the creature still dangerous.
+        /// The last time each creature hurt one of the colony's people - a player or a settler.
+        /// Set on every such hit, so a later look finds the creature still dangerous.
         /// </summary>
         internal static class ColonyHurts
         {
@@ -190,7 +190,7 @@ namespace VikingColonies.Citizens
 
             /// <summary>
             /// How long it has been since <paramref name="c"/> last hurt one of the colony's people
-            /// here, or infinite if never; past a recent hurt, its last bite counts too (#210).
+            /// here, or infinite if never; past a recent hurt, its last bite counts too.
             /// </summary>
             internal static double SinceHurt(Character c)
             {
@@ -208,7 +208,7 @@ namespace VikingColonies.Citizens
             }
         }
 
-        /// <summary>Notes which creature hurt a player or a settler (#62).</summary>
+        /// <summary>Notes which creature hurt a player or a settler.</summary>
         [HarmonyPatch]
         private static class ColonyHurtHook
         {
@@ -287,7 +287,7 @@ namespace VikingColonies.Citizens
                     status = ActivityWords.Hover(status, SafeText.Format(Localization.instance.Localize(how),
                         Localization.instance.Localize(what), Localization.instance.Localize(where)));
                 }
-                // A settler with a byname shows its trade before its status (#34).
+                // A settler with a byname shows its trade before its status.
                 if (citizen.Record.Byname.Length > 0)
                 {
                     string trade = JobDefinitions.TitleOf(citizen.Record.Job);
@@ -303,7 +303,7 @@ namespace VikingColonies.Citizens
                 __result = string.IsNullOrEmpty(status) ? citizen.DisplayName : citizen.DisplayName + "\n" + status;
 
                 // The settler as a person, under its name: what sort of person, and what it is
-                // good at (#171).
+                // good at.
                 CitizenRecord r = citizen.Record;
                 string nature = Localization.instance.Localize(Traits.Token(citizen.TraitKind));
                 if (nature.Length > 0)
@@ -322,26 +322,26 @@ namespace VikingColonies.Citizens
                 // colony.
                 if (ColonyConfig.Mood.Value && r.HasColony)
                 {
-                    // Its mood (#126), in orange where the level calls for it.
+                    // Its mood, in orange where the level calls for it.
                     MoodLevel level = citizen.MoodLevel;
                     string word = Localization.instance.Localize(MoodLevels.Token(level));
                     nature += " · " + (MoodLevels.ShowsWords(level) ? "<color=orange>" + word + "</color>" : word);
                 }
                 __result = __result + "\n<color=#c8c8c8>" + nature + "</color>";
 
-                // The tool it needs, and how good, in words (#49).
+                // The tool it needs, and how good, in words.
                 string tool = ToolLine(citizen);
                 if (tool.Length > 0)
                 {
                     __result = __result + "\n" + tool;
                 }
 
-                // Hunger (#54) - only where settlers eat.
+                // Hunger - only where settlers eat.
                 if (citizen.Record.Hungry && Creative.SettlersEat(citizen.Record.ColonyId))
                 {
                     __result = __result + "\n<color=orange>" + Localization.instance.Localize("$vc_hungry") + "</color>";
                 }
-                // The help up is offered by name, on the prompt that actually works (#142).
+                // The help up is offered by name, on the prompt that actually works.
                 if (citizen.Downed)
                 {
                     // The whole prompt, key placeholder included, goes through Localize so the use
@@ -349,7 +349,7 @@ namespace VikingColonies.Citizens
                     __result = __result + Localization.instance.Localize(
                         "\n[<color=yellow><b>$KEY_Use</b></color>] $vc_help_up");
                 }
-                // And where it has gone off to, when that is where it is (#117).
+                // And where it has gone off to, when that is where it is.
                 string away = AwayLine(citizen);
                 if (away.Length > 0)
                 {
@@ -409,7 +409,7 @@ namespace VikingColonies.Citizens
         }
 
         /// <summary>
-        /// Fighting practice (#92): a settler's blow counts only on the creature it marked (#188);
+        /// Fighting practice: a settler's blow counts only on the creature it marked;
         /// a guard's blow on what is no longer its target does nothing, and is warned of when it
         /// reached one of the colony's own.
         /// </summary>
@@ -427,7 +427,7 @@ namespace VikingColonies.Citizens
                 {
                     return true;
                 }
-                // A settler that is not a guard: its blow counts only on the target its swing marked (#202).
+                // A settler that is not a guard: its blow counts only on the target its swing marked.
                 if (citizen.Record.Job != "guard")
                 {
                     CitizenAI standing = citizen.GetComponent<CitizenAI>();
@@ -446,7 +446,7 @@ namespace VikingColonies.Citizens
                         return false;
                     }
                     citizen.Practise(WorkSkill.Fighting);
-                    // A blow on the mark, with the fight still going (#215).
+                    // A blow on the mark, with the fight still going.
                     if (standing.FightTarget != null)
                     {
                         // The landed blow is reported only while the AI still has a fight target.
@@ -480,7 +480,7 @@ namespace VikingColonies.Citizens
             }
         }
 
-        /// <summary>A guard notes each blow its shield blocks (#92).</summary>
+        /// <summary>A guard notes each blow its shield blocks.</summary>
         [HarmonyPatch]
         private static class ShieldBlockHook
         {
@@ -516,7 +516,7 @@ namespace VikingColonies.Citizens
 
         /// <summary>
         /// The armour a guard is worth, applied to a blow as it arrives, before the game
-        /// takes the damage (#55).
+        /// takes the damage.
         /// </summary>
         [HarmonyPatch]
         private static class GuardArmourHook
@@ -608,7 +608,7 @@ namespace VikingColonies.Citizens
 
         /// <summary>
         /// A game turret passes over settlers, and over players inside a colony, when it picks
-        /// a target (#102, #204). The search is run again with them hidden, and that calls back
+        /// a target. The search is run again with them hidden, and that calls back
         /// in, hence the guard.
         /// </summary>
         [HarmonyPatch]
@@ -650,7 +650,7 @@ namespace VikingColonies.Citizens
                 {
                     return;
                 }
-                // A player is spared only where the turret stands inside a colony (#204).
+                // A player is spared only where the turret stands inside a colony.
                 bool inColony = ColonyAreas.ColonyAt(turret.transform.position) != null;
                 // A player near a turret outside any colony stays a valid target.
                 if (asPlayer && !inColony)
@@ -715,8 +715,8 @@ namespace VikingColonies.Citizens
         }
 
         /// <summary>
-        /// A player's blow never kills a settler (#107), and a monster's blows on the settler
-        /// under watch are noted instead of dealt (#205).
+        /// A player's blow never kills a settler, and a monster's blows on the settler
+        /// under watch are noted instead of dealt.
         /// </summary>
         [HarmonyPatch]
         private static class CheatKillHook
@@ -733,12 +733,12 @@ namespace VikingColonies.Citizens
                 {
                     return true;
                 }
-                // A monster's blow on the settler under watch is noted, not dealt (#205).
+                // A monster's blow on the settler under watch is noted, not dealt.
                 if (ReferenceEquals(citizen, BlowsNotedForTest) && NoteBlowForTest(citizen, hit))
                 {
                     return false;
                 }
-                // A killing blow the rules in SettlerSafety refuse is not dealt (#107).
+                // A killing blow the rules in SettlerSafety refuse is not dealt.
                 if (SettlerSafety.CheatKill(hit.m_damage.m_damage, !hit.m_attacker.IsNone()))
                 {
                     CitizenPatches.CheatKillsSparedForTest++;
@@ -758,7 +758,7 @@ namespace VikingColonies.Citizens
                     return false;
                 }
                 CitizenPatches.BlowsTakenForTest++;
-                // How far the attacker stood, and whether the blow was ranged (#205).
+                // How far the attacker stood, and whether the blow was ranged.
                 float reach = Utils.DistanceXZ(attacker.transform.position,
                     citizen.transform.position);
                 // The ranged flag comes from the hit itself, not from the distance.

@@ -123,7 +123,7 @@ namespace VikingColonies.Citizens
 
         /// <summary>
         /// Reports that a settler should have come but the body is not there to spawn: once as a
-        /// clear log line, and to whoever is near each time it is called (#55).
+        /// clear log line, and to whoever is near each time it is called.
         /// </summary>
         public static void TellMissing(Vector3 near)
         {

@@ -15,7 +15,7 @@ using System.Linq;
 namespace VikingColonies.Core
 {
     /// <summary>
-    /// What a citizen is, for keeping (issue #70). Written when one is recruited, decoded
+    /// What a citizen is, for keeping. Written when one is recruited, decoded
     /// again when their colony is raised - so the founders and every newcomer keep the
     /// body they were given, plus what they can do, where they belong, and where they are
     /// living.
@@ -60,7 +60,7 @@ namespace VikingColonies.Core
         /// </summary>
         public string ColonyId = "";
 
-        /// <summary>Where the colony was, so recalling this one lands with the others (issue #16).</summary>
+        /// <summary>Where the colony was, so recalling this one lands with the others.</summary>
         public float[] ColonyPos;
 
         /// <summary>
@@ -70,7 +70,7 @@ namespace VikingColonies.Core
         public string Workplace = "";
         public float[] WorkplacePos;
 
-        /// <summary>What they do there - "lumberjack" (issue #63).</summary>
+        /// <summary>What they do there - "lumberjack".</summary>
         public string Job = "";
 
         /// <summary>
@@ -91,7 +91,7 @@ namespace VikingColonies.Core
         public float Cooking;
         public float CookingXp;
 
-        /// <summary>The world's day of their last meal - what tells them a settlement is not looking after them (issue #93).</summary>
+        /// <summary>The world's day of their last meal - what tells them a settlement is not looking after them.</summary>
         public int LastMealDay = -1;
 
         /// <summary>
@@ -101,7 +101,7 @@ namespace VikingColonies.Core
         public string Carry = "";
         public string Status = "";
 
-        /// <summary>Kills counted to their name (issue #71).</summary>
+        /// <summary>Kills counted to their name.</summary>
         public int Kills;
 
         /// <summary>
@@ -115,58 +115,58 @@ namespace VikingColonies.Core
         public string Home = "";
         public float[] HomePos;
 
-        /// <summary>When the colony was lost, -1 while it is not (issue #80).</summary>
+        /// <summary>When the colony was lost, -1 while it is not.</summary>
         public double HallLostAt = -1d;
 
-        /// <summary>Years lived, from having been OF the colony (issue #52).</summary>
+        /// <summary>Years lived, from having been OF the colony.</summary>
         public int Life;
 
-        /// <summary>What they came looking to do ("farming"), which biases which jobs they are minded to take (issue #56). Empty for founders.</summary>
+        /// <summary>What they came looking to do ("farming"), which biases which jobs they are minded to take. Empty for founders.</summary>
         public string Calling = "";
 
-        /// <summary>The trait they carry (<see cref="TraitRules"/>) - a quality of what they are, not a skill. Fixed at recruitment. See issue #55.</summary>
+        /// <summary>The trait they carry (<see cref="TraitRules"/>) - a quality of what they are, not a skill. Fixed at recruitment.</summary>
         public string Trait = "";
 
-        /// <summary>Where they came from ("a failed colony", "a wandering trader") - a line on their sheet (issue #57).</summary>
+        /// <summary>Where they came from ("a failed colony", "a wandering trader") - a line on their sheet.</summary>
         public string Origin = "";
 
-        /// <summary>When they finished settling in (<see cref="ArrivedUnknown"/> while not known) - so the period carries over a relog (issue #75).</summary>
+        /// <summary>When they finished settling in (<see cref="ArrivedUnknown"/> while not known) - so the period carries over a relog.</summary>
         public int Arrived = -1;
 
-        /// <summary>Still arriving when last seen (issue #81).</summary>
+        /// <summary>Still arriving when last seen.</summary>
         public bool Arriving;
 
-        /// <summary>Their mood (0..100, -1 = not set), so it carries over a relog and a raising (issue #72).</summary>
+        /// <summary>Their mood (0..100, -1 = not set), so it carries over a relog and a raising.</summary>
         public int Mood = -1;
 
-        /// <summary>What the mood column is showing, as a phrase rather than two numbers (issue #95).</summary>
+        /// <summary>What the mood column is showing, as a phrase rather than two numbers.</summary>
         public string WhyMood = "";
 
         /// <summary>What they most recently ate - carried over a relog. Empty until they eat in this colony.</summary>
         public List<string> LastMeals = new List<string>();
 
-        /// <summary>What they have done of an evening - carried over a relog (issue #83).</summary>
+        /// <summary>What they have done of an evening - carried over a relog.</summary>
         public List<string> LastPastimes = new List<string>();
 
-        /// <summary>The world's day of the last evening, -1 until they have had one - so the period carries over a relog and a new settler's first evening is their own (issue #83).</summary>
+        /// <summary>The world's day of the last evening, -1 until they have had one - so the period carries over a relog and a new settler's first evening is their own.</summary>
         public int EveningDay = -1;
 
-        /// <summary>Whether that evening was spent in company (issue #83) - carried over a relog.</summary>
+        /// <summary>Whether that evening was spent in company - carried over a relog.</summary>
         public bool EveningCompany;
 
-        /// <summary>The world's day they last stood beside a colonist who was struck, or fainted, and did not raise a hand for them - -1 until it has happened. What keeps them out of "proud" (issue #114).</summary>
+        /// <summary>The world's day they last stood beside a colonist who was struck, or fainted, and did not raise a hand for them - -1 until it has happened. What keeps them out of "proud".</summary>
         public int HitDay = -1;
 
-        /// <summary>The world's day they have been jobless since. An experienced settler waits for work to open up rather than dropping the tools they know (issue #118).</summary>
+        /// <summary>The world's day they have been jobless since. An experienced settler waits for work to open up rather than dropping the tools they know.</summary>
         public int JoblessSince = -1;
 
-        /// <summary>The last feast this settler sat down to - when, what and how much was on the board (issue #82).</summary>
+        /// <summary>The last feast this settler sat down to - when, what and how much was on the board.</summary>
         public FeastServing LastFeast = FeastServing.None;
 
-        /// <summary>0 = nobody. Otherwise the id of the one they belong to (issue #53).</summary>
+        /// <summary>0 = nobody. Otherwise the id of the one they belong to.</summary>
         public long Owner;
 
-        /// <summary>When they are due to arrive, -1 while they are not on the way (issue #75).</summary>
+        /// <summary>When they are due to arrive, -1 while they are not on the way.</summary>
         public double Arrives = -1d;
 
         /// <summary>
@@ -174,30 +174,30 @@ namespace VikingColonies.Core
         /// </summary>
         public bool Leaving;
 
-        /// <summary>Still arriving, from an abandoned old camp (issue #127).</summary>
+        /// <summary>Still arriving, from an abandoned old camp.</summary>
         public bool FromOldCamp;
 
-        /// <summary>The gear they carry (issue #108).</summary>
+        /// <summary>The gear they carry.</summary>
         public List<GearItem> Gear = new List<GearItem>();
 
-        /// <summary>The gear is their own (issue #156).</summary>
+        /// <summary>The gear is their own.</summary>
         public bool OwnGear;
 
         /// <summary>
-        /// The outfit level at the buy, not now (issue #155). 0 = an unknown level (a record from before), and 0 is not a level (issue #154).
+        /// The outfit level at the buy, not now. 0 = an unknown level (a record from before), and 0 is not a level.
         /// </summary>
         public int OutfitLevel;
 
-        /// <summary>Wears a name bestowed for something they did (issue #151). Kept beside <see cref="BynameDay"/> as a PAIR rather than one fused string - see <see cref="Bynames.Ref"/> for why the day matters.</summary>
+        /// <summary>Wears a name bestowed for something they did. Kept beside <see cref="BynameDay"/> as a PAIR rather than one fused string - see <see cref="Bynames.Ref"/> for why the day matters.</summary>
         public string Byname = "";
 
-        /// <summary>The world's day the byname was bestowed - only meaningful with <see cref="Byname"/> (issue #151).</summary>
+        /// <summary>The world's day the byname was bestowed - only meaningful with <see cref="Byname"/>.</summary>
         public int BynameDay;
 
-        /// <summary>What they have DONE, counted by day and for all time (issue #152).</summary>
+        /// <summary>What they have DONE, counted by day and for all time.</summary>
         public DeedCounts Deeds = new DeedCounts();
 
-        /// <summary>WHICH deed earned <see cref="Byname"/> (issue #159). Empty on a record from before this, which keeps its name: nobody's is taken away for not carrying a thing it could not have recorded.</summary>
+        /// <summary>WHICH deed earned <see cref="Byname"/>. Empty on a record from before this, which keeps its name: nobody's is taken away for not carrying a thing it could not have recorded.</summary>
         public string BynameNew = "";
 
         /// <summary>Whether a colony is being raised from this.</summary>
@@ -206,7 +206,7 @@ namespace VikingColonies.Core
         /// <summary>Whether this one has work to go to.</summary>
         public bool IsEmployed { get { return !string.IsNullOrEmpty(Workplace); } }
 
-        /// <summary>Whether this one has been given a bed (issue #57).</summary>
+        /// <summary>Whether this one has been given a bed.</summary>
         public bool HasHome { get { return !string.IsNullOrEmpty(Home); } }
 
         /// <summary>Whether this one goes to bed at home at night: a bed, and neither arriving nor leaving.</summary>
@@ -442,7 +442,7 @@ namespace VikingColonies.Core
                 Deeds = DeedCounts.Decode(RecordCodec.Get(f, "deeds")),
                 Byname = bynameWord,
                 BynameDay = bynameDay,
-                // Only one the soul could actually HAVE earned counts as a deed to be beaten (issue #159).
+                // Only one the soul could actually HAVE earned counts as a deed to be beaten.
                 BynameNew = bynameClean && IsDeed(RecordCodec.Get(f, "bynamenew"))
                     ? RecordCodec.Get(f, "bynamenew") : "",
             };
@@ -452,7 +452,7 @@ namespace VikingColonies.Core
             return knew;
         }
 
-        /// <summary>A word this build knows - "seeded", or one <see cref="Bynames"/> knows (issue #159).</summary>
+        /// <summary>A word this build knows - "seeded", or one <see cref="Bynames"/> knows.</summary>
         private static bool IsDeed(string deed)
         {
             // Accepts "seeded" as well as whatever Bynames.IsKnown accepts; any other word makes
@@ -476,7 +476,7 @@ namespace VikingColonies.Core
             }
         }
 
-        /// <summary>Records that a skill was used (issue #60). False for a skill this build does not know.</summary>
+        /// <summary>Records that a skill was used. False for a skill this build does not know.</summary>
         public bool Practise(WorkSkill skill, float amount)
         {
             // Passes the matching level and experience fields by reference to SettlerSkill.Raise,

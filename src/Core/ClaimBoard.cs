@@ -11,7 +11,7 @@ using System.Linq;
 namespace VikingColonies.Core
 {
     /// <summary>
-    /// Who is taking which target, this frame (issue #74).
+    /// Who is taking which target, this frame.
     ///
     /// A job's "is this target free" test was about the target's claim ALONE - it never
     /// asked whether the target was somebody else's to take, so two bodies could walk to
@@ -68,7 +68,7 @@ namespace VikingColonies.Core
             }
         }
 
-        /// <summary>A colony's own clearing and fields, held against its own and no one else's - by who it BELONGS to, not who its bodies call it (issue #125).</summary>
+        /// <summary>A colony's own clearing and fields, held against its own and no one else's - by who it BELONGS to, not who its bodies call it.</summary>
         public void ClaimArea(string owner, GroundPoint center, float radius, double now)
         {
             // Replaces any earlier area of the same owner and restarts its time.

@@ -13,29 +13,29 @@ using System.Text;
 namespace VikingColonies.Core
 {
     /// <summary>
-    /// The kinds of deed a colony's record counts (issue #152).
+    /// The kinds of deed a colony's record counts.
     /// </summary>
     public static class DeedKinds
     {
-        /// <summary>A tree cut (issue #63).</summary>
+        /// <summary>A tree cut.</summary>
         public const string Felled = "felled";
 
-        /// <summary>Taken off the ground (issue #67).</summary>
+        /// <summary>Taken off the ground.</summary>
         public const string Gathered = "gathered";
 
-        /// <summary>Carried and set down (issue #120).</summary>
+        /// <summary>Carried and set down.</summary>
         public const string Carried = "carried";
 
-        /// <summary>Mended to full (issue #69).</summary>
+        /// <summary>Mended to full.</summary>
         public const string Mended = "mended";
 
-        /// <summary>Built (issue #130).</summary>
+        /// <summary>Built.</summary>
         public const string Built = "built";
 
-        /// <summary>Beaten back (issue #68).</summary>
+        /// <summary>Beaten back.</summary>
         public const string Raids = "raids";
 
-        /// <summary>Fallen or died (issue #80).</summary>
+        /// <summary>Fallen or died.</summary>
         public const string Lost = "lost";
 
         /// <summary>
@@ -53,7 +53,7 @@ namespace VikingColonies.Core
     }
 
     /// <summary>
-    /// What the colony has done, by day and for all time (issue #152).
+    /// What the colony has done, by day and for all time.
     ///
     /// A day boundary comes from the count ARRIVING rather than from a timer, so a count that
     /// has been sitting while nobody was home starts its day fresh rather than carrying

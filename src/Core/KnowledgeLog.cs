@@ -7,7 +7,7 @@ using System.Collections.Generic;
 namespace VikingColonies.Core
 {
     /// <summary>
-    /// One row of the office's log (issue #106), one per biome.
+    /// One row of the office's log, one per biome.
     /// </summary>
     public sealed class BiomeRow
     {
@@ -26,19 +26,19 @@ namespace VikingColonies.Core
         /// <summary>The biome, as the sample names it.</summary>
         public string Biome { get; }
 
-        /// <summary>Who gave it its level - empty while nobody has (issue #108).</summary>
+        /// <summary>Who gave it its level - empty while nobody has.</summary>
         public string OpenedBy { get; }
 
         public int CampLevel { get; }
 
-        /// <summary>How dangerous it is tallied at (issue #111).</summary>
+        /// <summary>How dangerous it is tallied at.</summary>
         public int Danger { get; }
     }
 
     /// <summary>
     /// One finding the office hands back.
     ///
-    /// `Kind` is what this build knows it by, and decides how <see cref="Args"/> is said (issue #101).
+    /// `Kind` is what this build knows it by, and decides how <see cref="Args"/> is said.
     /// </summary>
     public sealed class KnowledgeNote
     {

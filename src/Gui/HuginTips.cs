@@ -75,7 +75,7 @@ namespace VikingColonies.Gui
         /// <summary>The set of tips this player has already seen — Player keeps it private.</summary>
         private static readonly AccessTools.FieldRef<Player, HashSet<string>> s_heard = HeardRef();
 
-        /// <summary>The words shown for repeating names, which change every day (#377).</summary>
+        /// <summary>The words shown for repeating names, which change every day.</summary>
         private static readonly Dictionary<string, string> s_words = new Dictionary<string, string>();
 
         /// <summary>The day each repeating name last spoke, for the colony it was about.</summary>
@@ -220,7 +220,7 @@ namespace VikingColonies.Gui
             var inColony = hall != null && ColonyPermissions.LocalMayManage(hall);
             var night = EnvMan.instance != null && EnvMan.IsNight();
             // If what the hint was about is no longer true, drop it; Stale/Sayable
-            // share one situation so this and the speak test below cannot disagree (#365).
+            // share one situation so this and the speak test below cannot disagree.
             VikingColonies.Core.PaceSituation SituationFor(string key)
             {
                 var hasPlace = s_where.TryGetValue(key, out var place);
@@ -296,7 +296,7 @@ namespace VikingColonies.Gui
             return 0;
         }
 
-        /// <summary>The run's day and time of day, for saying how far along a wait is (#322) — question marks with no world.</summary>
+        /// <summary>The run's day and time of day, for saying how far along a wait is — question marks with no world.</summary>
         private static string When()
         {
             if (EnvMan.instance == null || ZNet.instance == null)
@@ -309,7 +309,7 @@ namespace VikingColonies.Gui
                 + " " + EnvMan.instance.GetDayFraction().ToString("0.00", CultureInfo.InvariantCulture);
         }
 
-        /// <summary>One line per hint leaving or landing (#322).</summary>
+        /// <summary>One line per hint leaving or landing.</summary>
         internal static void LogPace(string what, string key)
         {
             if (string.IsNullOrEmpty(key))
@@ -420,7 +420,7 @@ namespace VikingColonies.Gui
 
         /// <summary>
         /// Hugin says a thing whose words change each time it is spoken — not once, but once an in-game day
-        /// for each colony and <see cref="GearWords"/> name (#377). The words given here are set on the
+        /// for each colony and <see cref="GearWords"/> name. The words given here are set on the
         /// tutorial text when Pace shows it.
         /// </summary>
         public static void ShowRepeating(string tip, string colonyId, string words)
@@ -477,7 +477,7 @@ namespace VikingColonies.Gui
         }
         /// <summary>
         /// Near a hall the player may manage, with a trophy for its next level in the bags: the trophy
-        /// hint, once per player (#282).
+        /// hint, once per player.
         /// </summary>
         public static void CheckTrophy()
         {
@@ -523,7 +523,7 @@ namespace VikingColonies.Gui
                 return;
             }
             var facts = StepFacts(hall);
-            // Drop the queued lines of steps already done (#326).
+            // Drop the queued lines of steps already done.
             foreach (var line in GuidedStart.StaleLines(facts))
             {
                 // Unqueue returns more than 0 only when something was actually held or with Hugin,
@@ -533,7 +533,7 @@ namespace VikingColonies.Gui
                     LogPace("vc_hugin: dropped (its step is done)", line.Substring(1));
                 }
             }
-            // The guide reads from where the colony is (#326): the first step not done, by its own test.
+            // The guide reads from where the colony is: the first step not done, by its own test.
             var step = GuidedStart.Next(facts);
             // The second argument is whether the Colony hint was already seen or is queued.
             // LineToken uses it to choose the token.
@@ -544,7 +544,7 @@ namespace VikingColonies.Gui
                 return; // no line for this step
             }
             var tip = next.Substring(1);
-            // With every step done, the line is said only to a player who already heard another step's line (#359).
+            // With every step done, the line is said only to a player who already heard another step's line.
             if (step == StartStep.None && !StepLines().Any(l => l != tip && player.HaveSeenTutorial(l)))
             {
                 return;
@@ -606,7 +606,7 @@ namespace VikingColonies.Gui
             }
             // Only if someone actually lives here — an empty hall's colony isn't worth a hint.
             var hasSettlers = Citizen.All.Any(c => c != null && c.Record.ColonyId == hall.ColonyId);
-            // The perk radius is a hall stat (#190).
+            // The perk radius is a hall stat.
             float perkRadius = HallRules.PerksAt(hall.Level).Radius;
             // The settler count is only ever passed as 1 or 0, which tells TipRules whether anyone
             // lives there.
@@ -642,7 +642,7 @@ namespace VikingColonies.Gui
             }
         }
 
-        /// <summary>When Hugin lands with a line — the wait the player feels runs to the landing (#322).</summary>
+        /// <summary>When Hugin lands with a line — the wait the player feels runs to the landing.</summary>
         [HarmonyPatch]
         private static class PaceLandsHook
         {
