@@ -24,7 +24,7 @@ namespace VikingColonies.DevTools
     internal sealed partial class SelfTest
     {
         /// <summary>
-        /// The newcomer economy (ADR-0071): a new settler arrives while food and a free
+        /// The newcomer economy: a new settler arrives while food and a free
         /// bed wait, at most one a day, the Town Hall says what it is waiting for,
         /// and a colony that is not content gets nobody.
         /// </summary>
@@ -145,8 +145,7 @@ namespace VikingColonies.DevTools
             // covers what a newcomer needs.
             int food = ColonyConfig.NewcomerFood.Value;
 
-            // Mood counts for what newcomers come: an unhappy colony gets nobody
-            // (ADR-0071).
+            // Mood counts for what newcomers come: an unhappy colony gets nobody.
             if (ColonyConfig.Mood.Value)
             {
                 // The settler list is copied once so the same citizens can be reset to mood 50
@@ -221,7 +220,7 @@ namespace VikingColonies.DevTools
                   $"{still} raspberries left, message '{Citizens.NewcomerMessages.LastShown}')",
                 newcomer != null && still == 0 && Citizens.NewcomerMessages.LastShown.Contains(newcomer.Record.Name));
 
-            // A newcomer writes into the Longhouse; his arrival joins the saga (ADR-0071).
+            // A newcomer writes into the Longhouse; his arrival joins the saga.
             float waitedBed = 0f;
             // Bed assignment is awaited separately from arrival, for up to 15 s, because HasHome
             // can come later than the settler himself.
