@@ -48,14 +48,14 @@ namespace VikingColonies.DevTools
             DevHelpers.ClearSaplings(h, 90f);
             DevHelpers.ClearUndergrowth(h, 90f);
 
-            var hall7 = DevHelpers.Place(BuildingTypes.LumberjackHut.PrefabName, At(0f, -14f), facing, pid, 0f, false, null);
-            if (hall7 != null) made.Add(hall7.gameObject);
+            var hut = DevHelpers.Place(BuildingTypes.LumberjackHut.PrefabName, At(0f, -14f), facing, pid, 0f, false, null);
+            if (hut != null) made.Add(hut.gameObject);
             // The hut is passed to Finish even when placing it failed, and the null case is caught
             // by the checks below.
-            yield return Finish(hall7);
+            yield return Finish(hut);
 
             // It is given the tools and the seeds the Cultivator is for.
-            var chest = hall7?.GetComponent<Container>()?.GetInventory();
+            var chest = hut?.GetComponent<Container>()?.GetInventory();
             chest?.AddItem(ObjectDB.instance.GetItemPrefab("Cultivator"), 1);
             chest?.AddItem(ObjectDB.instance.GetItemPrefab("BeechSeeds"), 20);
 
@@ -63,12 +63,12 @@ namespace VikingColonies.DevTools
             LumberjackJob Jack() => jack != null ? jack.CurrentJob : null;
             // The worker is polled every 0.5 s for up to 60 s. The next loop then waits up to
             // another 60 s for its controller, and it is skipped if no worker turned up.
-            for (float t = 0f; jack == null && t < 60f; t += 0.5f) { yield return new WaitForSeconds(0.5f); jack = WorkerOf(hall7); }
+            for (float t = 0f; jack == null && t < 60f; t += 0.5f) { yield return new WaitForSeconds(0.5f); jack = WorkerOf(hut); }
             for (float t = 0f; jack != null && Jack() == null && t < 60f; t += 0.5f) yield return new WaitForSeconds(0.5f);
 
             // Later steps rely on the hut, its chest and the controller, so one failing check ends
             // the run here.
-            if (hall7 == null || chest == null || Jack() == null)
+            if (hut == null || chest == null || Jack() == null)
             { Check("7", $"A built Lumberjack's Hut with its lumberjack at work, seeds and a Cultivator in its chest (lumberjack {jack?.CitizenName ?? "none"})", false); yield break; }
 
             // The wood's own pole, and the pole at its far corner.
@@ -96,10 +96,10 @@ namespace VikingColonies.DevTools
             var wall = Wall(OnGround(new Vector3(edge.X + outward.X * 3.5f, 0f, edge.Z + outward.Z * 3.5f)), pid, made);
             yield return new WaitForSeconds(0.5f);
 
-            wood.RequestGive(hall7.Id);
+            wood.RequestGive(hut.Id);
             // The hand-over is given 1.5 s before HutId must equal the hut's Id.
             yield return new WaitForSeconds(1.5f);
-            if (wood.HutId != hall7.Id)
+            if (wood.HutId != hut.Id)
             { Check("7", $"A bare 16 x 16 wood given to the Lumberjack's Hut ({Says(wood)}, its hut '{wood.HutId}')", false); yield break; }
 
             var wallBox = wall != null ? Jobs.Chopper.GroundBoxOf(wall.GetComponent<Piece>()) : default;

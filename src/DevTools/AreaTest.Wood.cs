@@ -268,7 +268,7 @@ namespace VikingColonies.DevTools
                     Log.Event($"vc_areatest: the wood's beech at ({where[i].x:0}, {where[i].z:0}) went down at {took:0} s: " +
                               (kind == KnockKind.Felled ? "its target, felled"
                                   : "never its target, knocked over " + (kind == KnockKind.Fall ? "by a felled trunk's fall" : "by a roll or a split") + " " +
-                                    $"({took - lastFelling:0} s after the last felling); logs round it: {cct(where[i])}"));
+                                    $"({took - lastFelling:0} s after the last felling); logs round it: {LogCountNear(where[i])}"));
                 }
 
                 // ToList takes a copy because items are removed from pending inside the loop.
@@ -293,7 +293,7 @@ namespace VikingColonies.DevTools
                 if (faceNow < faceHealth - 0.001f || endNow < endHealth - 0.001f)
                     Log.Event($"vc_areatest: a wall hit at {took:0} s: {faceNow:P0} and {endNow:P0}; {jack.CitizenName} is '{L(jack.Status)}'; " +
                               "logs round the " + (faceNow < faceHealth - 0.001f ? "face" : "end") + " wall: " +
-                              cct((faceNow < faceHealth - 0.001f ? wall : wallEnd).transform.position));
+                              LogCountNear((faceNow < faceHealth - 0.001f ? wall : wallEnd).transform.position));
                 faceHealth = faceNow;
                 endHealth = endNow;
                 // Post movement is checked every step, but only the first change is recorded.
@@ -483,7 +483,7 @@ namespace VikingColonies.DevTools
         }
 
         // How many logs lie within 6 m of a spot, the reach the log watch above uses.
-        private static int cct(Vector3 at) =>
+        private static int LogCountNear(Vector3 at) =>
             Object.FindObjectsByType<TreeLog>(FindObjectsSortMode.None).Count(l => l != null && Utils.DistanceXZ(l.transform.position, at) <= 6f);
     }
 }

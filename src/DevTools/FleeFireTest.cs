@@ -150,11 +150,11 @@ namespace VikingColonies.DevTools
                     placed.Add(townHall.gameObject);
                 DevHelpers.KeepNothing(townHall);
 
-                var thp = townHall != null ? townHall.GetComponent<TownHallModule>() : null;
+                var hallModule = townHall != null ? townHall.GetComponent<TownHallModule>() : null;
                 float wait = 0f;
 
                 // Gives the hall up to 20 s to found its colony before the build is finished.
-                while (thp != null && !thp.Founded && wait < 20f)
+                while (hallModule != null && !hallModule.Founded && wait < 20f)
                 {
                     yield return new WaitForSeconds(0.5f);
                     wait += 0.5f;
@@ -179,11 +179,11 @@ namespace VikingColonies.DevTools
                 List<Citizen> settlers = Citizen.All.Where(c => c != null && c.ColonyId == colony).ToList();
                 // Any missing piece ends the run with one FAIL line saying what was found; yield
                 // break still runs the finally block, so the hall is removed.
-                if (thp == null || thp.Founded == false || pit == null || settlers.Count == 0)
+                if (hallModule == null || hallModule.Founded == false || pit == null || settlers.Count == 0)
                 {
                     var site = townHall != null ? townHall.GetComponent<ConstructionModule>() : null;
                     Log.Event(
-                        $"vc_fleefiretest: FAIL setup (founded {thp != null && thp.Founded}, built {site != null && site.IsBuilt}, " +
+                        $"vc_fleefiretest: FAIL setup (founded {hallModule != null && hallModule.Founded}, built {site != null && site.IsBuilt}, " +
                         $"order {(site != null && site.Order != null ? "yes" : "no")}, the camp's fire {pit != null} of {ColonyPlaces.Fires(colony).Count} fires, {settlers.Count} settlers)");
                     yield break;
                 }

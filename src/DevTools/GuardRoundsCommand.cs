@@ -673,8 +673,8 @@ namespace VikingColonies.DevTools
                 var outward = at - fromTower;
                 outward.y = 0f;
                 // The Greyling is placed 6 m past the stop, on the side away from the tower.
-                var fpg = DevHelpers.Spawn("Greyling", at + outward.normalized * 6f);
-                fpair = fpg != null ? fpg.GetComponent<Character>() : null;
+                var spawnedGreyling = DevHelpers.Spawn("Greyling", at + outward.normalized * 6f);
+                fpair = spawnedGreyling != null ? spawnedGreyling.GetComponent<Character>() : null;
                 // The check needs this distance above watch+beyond+3, so the guard starts out of
                 // reach of the monster.
                 farFrom = Utils.DistanceXZ(b.transform.position, at);

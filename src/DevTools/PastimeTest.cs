@@ -226,7 +226,7 @@ namespace VikingColonies.DevTools
         /// Builds the log fragment for one expected piece: the label, then "missing", "holds N"
         /// with the capacity, or "as Kind" when the piece was found as another kind.
         /// </summary>
-        internal static string cdn(string what, PropPlace p, Prop kind)
+        internal static string PropLine(string what, PropPlace p, Prop kind)
             => what + " " + (p == null ? "missing" : p.Kind == kind ? $"holds {p.Capacity}" : $"as {p.Kind}");
         /// <summary>
         /// The coroutine is given the local player. facingSet optionally replaces the player's
@@ -334,7 +334,7 @@ namespace VikingColonies.DevTools
                 ColonyPlaces.Forget();
                 var props = ColonyPlaces.Props(colony);
                 // Matches a spawned object to the colony's prop by its piece's GameObject. Returns
-                // null for a null object or no match, and cdn then logs "missing".
+                // null for a null object or no match, and PropLine then logs "missing".
                 PropPlace PlaceOf(GameObject go)
                     => go != null ? props.FirstOrDefault(p => p.Piece != null && p.Piece.gameObject == go) : null;
                 var propTarget = PlaceOf(target);
@@ -343,10 +343,10 @@ namespace VikingColonies.DevTools
                 var propPole = PlaceOf(banner);
                 var propTrophy = PlaceOf(stand);
                 var propCartog = PlaceOf(table2);
-                Check(1, "The colony finds its pastimes' pieces: " + cdn("target", propTarget, Prop.Target)
-                    + ", " + cdn("dummy", propDummy, Prop.Dummy) + ", " + cdn("table", propTable, Prop.Table)
-                    + ", " + cdn("banner pole", propPole, Prop.Pole) + ", " + cdn("trophy", propTrophy, Prop.Trophy)
-                    + ", " + cdn("map table", propCartog, Prop.MapTable) + " (" + props.Count + " in all)",
+                Check(1, "The colony finds its pastimes' pieces: " + PropLine("target", propTarget, Prop.Target)
+                    + ", " + PropLine("dummy", propDummy, Prop.Dummy) + ", " + PropLine("table", propTable, Prop.Table)
+                    + ", " + PropLine("banner pole", propPole, Prop.Pole) + ", " + PropLine("trophy", propTrophy, Prop.Trophy)
+                    + ", " + PropLine("map table", propCartog, Prop.MapTable) + " (" + props.Count + " in all)",
                     Is(propTarget, Prop.Target, 2) && Is(propDummy, Prop.Dummy, 2) && Is(propTable, Prop.Table, 2)
                     && Is(propPole, Prop.Pole, 6) && Is(propTrophy, Prop.Trophy, 2) && Is(propCartog, Prop.MapTable, 1));
                 // Each prop's position, roof flag and spot coordinates are logged so a failed
