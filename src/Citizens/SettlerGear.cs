@@ -73,9 +73,9 @@ namespace VikingColonies.Citizens
             {
                 // The casts to UnityEngine.Object use Unity's equality, so a destroyed citizen or
                 // body counts as null here.
-                return (UnityEngine.Object)_citizen != (UnityEngine.Object)null && _citizen.IsOwner
-                    && (UnityEngine.Object)_citizen.Body != (UnityEngine.Object)null
-                    && (object)_citizen.Body.GetInventory() != null;
+                return _citizen != null && _citizen.IsOwner
+                    && _citizen.Body != null
+                    && _citizen.Body.GetInventory() != null;
             }
         }
 
@@ -132,7 +132,7 @@ namespace VikingColonies.Citizens
                 Broken = GearItems.IsBroken(item),
                 Tier = GearItems.TierOf(item),
                 Quality = item.m_quality,
-                InHand = (UnityEngine.Object)_citizen.Body != (UnityEngine.Object)null && _citizen.Body.IsItemEquiped(item),
+                InHand = _citizen.Body != null && _citizen.Body.IsItemEquiped(item),
                 Durability = item.m_durability
             };
         }
@@ -233,20 +233,20 @@ namespace VikingColonies.Citizens
             for (int s = 0; s < stores.Count; s++)
             {
                 StorageModule store = stores[s];
-                Container container = store != (UnityEngine.Object)null ? store.GetComponent<Container>() : null;
-                if ((UnityEngine.Object)container == (UnityEngine.Object)null || (object)container.GetInventory() == null)
+                Container container = store != null ? store.GetComponent<Container>() : null;
+                if (container == null || container.GetInventory() == null)
                 {
                     continue;
                 }
                 ColonyBuilding building = store.GetComponent<ColonyBuilding>();
                 // A watchtower's chest is skipped unless it belongs to the hut itself.
-                if ((UnityEngine.Object)building != (UnityEngine.Object)null && (UnityEngine.Object)building != (UnityEngine.Object)hut
+                if (building != null && building != hut
                     && building.TypeId == "watchtower")
                 {
                     continue;
                 }
-                bool servesHut = (UnityEngine.Object)hut != (UnityEngine.Object)null
-                    && (UnityEngine.Object)store.GetComponent<ColonyBuilding>() == (UnityEngine.Object)hut;
+                bool servesHut = hut != null
+                    && store.GetComponent<ColonyBuilding>() == hut;
                 // Spare count per prefab in this store, asked once per prefab. It isn't lowered as
                 // items are listed, so every matching item of a prefab with a positive count
                 // becomes a candidate.
@@ -256,7 +256,7 @@ namespace VikingColonies.Citizens
                     // An item needs a drop prefab, because its name keys spare counts and the
                     // later prefab lookup. It must also be of the wanted kind, match the wanted
                     // broken state and not be an outfit piece.
-                    if ((UnityEngine.Object)item.m_dropPrefab == (UnityEngine.Object)null
+                    if (item.m_dropPrefab == null
                         || GearItems.KindOf(item) != kind || GearItems.IsBroken(item) != broken
                         || GearLoss.IsOutfitPiece(item.m_customData))
                     {
@@ -301,16 +301,16 @@ namespace VikingColonies.Citizens
             Inventory bag = _citizen.Body.GetInventory();
             // Room in the bag is checked before anything leaves the store, so a full bag never
             // empties a chest.
-            GameObject prefabObject = (UnityEngine.Object)ObjectDB.instance != (UnityEngine.Object)null
+            GameObject prefabObject = ObjectDB.instance != null
                 ? ObjectDB.instance.GetItemPrefab(chosen.Prefab) : null;
-            if ((UnityEngine.Object)prefabObject == (UnityEngine.Object)null || !bag.CanAddItem(prefabObject, 1))
+            if (prefabObject == null || !bag.CanAddItem(prefabObject, 1))
             {
                 Log.Info(_citizen.CitizenName + " can't take the colony's " + chosen.Prefab + ": their bag is full");
                 return null;
             }
 
-            bool servesMajor = (UnityEngine.Object)hut != (UnityEngine.Object)null
-                && (UnityEngine.Object)source.GetComponent<ColonyBuilding>() == (UnityEngine.Object)hut;
+            bool servesMajor = hut != null
+                && source.GetComponent<ColonyBuilding>() == hut;
             // The mendable test goes to TakeGear as well, so for broken gear the store hands over
             // only an item passing the same rule.
             ItemDrop.ItemData taken = source.TakeGear(chosen.Prefab, servesMajor, out busy, broken,
@@ -430,19 +430,19 @@ namespace VikingColonies.Citizens
             // The try order is preferred, then the town hall, then the colony's other stores. Each
             // chest is listed once, so a hall that is also the workplace is tried only once.
             List<ColonyBuilding> wanted = new List<ColonyBuilding>();
-            if ((UnityEngine.Object)preferred != (UnityEngine.Object)null)
+            if (preferred != null)
             {
                 wanted.Add(preferred);
             }
             ColonyBuilding hall = ColonyBuilding.FindTownHall(cid);
-            if ((UnityEngine.Object)hall != (UnityEngine.Object)null && !wanted.Contains(hall))
+            if (hall != null && !wanted.Contains(hall))
             {
                 wanted.Add(hall);
             }
             List<StorageModule> tried = new List<StorageModule>();
             foreach (ColonyBuilding b in wanted)
             {
-                if ((UnityEngine.Object)b != (UnityEngine.Object)null && (UnityEngine.Object)b.Storage != (UnityEngine.Object)null
+                if (b != null && b.Storage != null
                     && !tried.Contains(b.Storage))
                 {
                     tried.Add(b.Storage);
@@ -452,7 +452,7 @@ namespace VikingColonies.Citizens
             {
                 foreach (StorageModule s in BuilderTools.ColonyStores(cid, preferred, _citizen.transform.position))
                 {
-                    if ((UnityEngine.Object)s != (UnityEngine.Object)null && !tried.Contains(s))
+                    if (s != null && !tried.Contains(s))
                     {
                         tried.Add(s);
                     }
@@ -492,7 +492,7 @@ namespace VikingColonies.Citizens
                 _unsaved = false;
                 ColonyBuilding building = s.GetComponent<ColonyBuilding>();
                 Log.Info(_citizen.CitizenName + " puts their " + gear.Prefab + " back in the "
-                    + (building != (UnityEngine.Object)null ? building.TypeId : s.name) + "'s chest");
+                    + (building != null ? building.TypeId : s.name) + "'s chest");
                 return true;
             }
             // When no store took it, busy reports whether any store was busy.
@@ -539,8 +539,8 @@ namespace VikingColonies.Citizens
         {
             // Due decides from OwnGear, employment and the flag passed in. Because OwnGear is set
             // true below, a record gets this only once.
-            CitizenRecord record = _citizen != (UnityEngine.Object)null ? _citizen.Record : null;
-            if (!Ready || record == null || (UnityEngine.Object)hut == (UnityEngine.Object)null
+            CitizenRecord record = _citizen != null ? _citizen.Record : null;
+            if (!Ready || record == null || hut == null
                 || !GearUpdateDay.Due(record.OwnGear, record.IsEmployed, true))
             {
                 return;
@@ -630,9 +630,9 @@ namespace VikingColonies.Citizens
             {
                 return best.Prefab;
             }
-            GameObject floor = (UnityEngine.Object)ObjectDB.instance != (UnityEngine.Object)null ? ObjectDB.instance.GetItemPrefab("AxeFlint") : null;
-            ItemDrop fc = (UnityEngine.Object)floor != (UnityEngine.Object)null ? floor.GetComponent<ItemDrop>() : null;
-            return GearUpdateDay.AxeLent(best.Prefab, best.Tier, (UnityEngine.Object)fc != (UnityEngine.Object)null ? fc.m_itemData.m_shared.m_toolTier : 0);
+            GameObject floor = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab("AxeFlint") : null;
+            ItemDrop fc = floor != null ? floor.GetComponent<ItemDrop>() : null;
+            return GearUpdateDay.AxeLent(best.Prefab, best.Tier, fc != null ? fc.m_itemData.m_shared.m_toolTier : 0);
         }
 
         // Puts the body's bag in line with the record: tagged items the record doesn't know (or
@@ -781,8 +781,8 @@ namespace VikingColonies.Citizens
         {
             // A remembered workplace takes precedence over the current one.
             ColonyBuilding hut = ColonyBuilding.FindById(_returnTo.Length > 0 ? _returnTo : _citizen.Record.Workplace);
-            return (UnityEngine.Object)hut != (UnityEngine.Object)null && hut.IsValid && hut.ColonyId == _citizen.ColonyId
-                && (UnityEngine.Object)hut.Storage != (UnityEngine.Object)null ? hut : null;
+            return hut != null && hut.IsValid && hut.ColonyId == _citizen.ColonyId
+                && hut.Storage != null ? hut : null;
         }
 
         // Everything they own leaves the bag and the record and is returned as copies with their
@@ -872,8 +872,8 @@ namespace VikingColonies.Citizens
         {
             // Only the owner writes, and only when the value differs, so an unchanged note never
             // touches the ZDO.
-            ZNetView view = _citizen != (UnityEngine.Object)null ? _citizen.GetComponent<ZNetView>() : null;
-            if (_citizen == (UnityEngine.Object)null || !_citizen.IsOwner || view == (UnityEngine.Object)null || !view.IsValid())
+            ZNetView view = _citizen != null ? _citizen.GetComponent<ZNetView>() : null;
+            if (_citizen == null || !_citizen.IsOwner || view == null || !view.IsValid())
             {
                 return;
             }

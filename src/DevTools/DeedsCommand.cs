@@ -36,7 +36,7 @@ namespace VikingColonies.DevTools
             {
                 // The casts make the null test use UnityEngine.Object's equality, which treats
                 // destroyed settlers as null; settlers without a Record are skipped.
-                foreach (Citizen c in System.Linq.Enumerable.OrderBy(System.Linq.Enumerable.Where(Citizen.All, c => (UnityEngine.Object)c != (UnityEngine.Object)null && c.Record != null), c => c.CitizenName, StringComparer.Ordinal))
+                foreach (Citizen c in System.Linq.Enumerable.OrderBy(System.Linq.Enumerable.Where(Citizen.All, c => c != null && c.Record != null), c => c.CitizenName, StringComparer.Ordinal))
                     BuildCommand.Print("vc_deeds: " + c.CitizenName + " " + c.Record.Job + ": " + c.Record.Deeds.Encode() + " name=" + c.Record.Byname);
                 return;
             }
@@ -45,7 +45,7 @@ namespace VikingColonies.DevTools
                 // Longest names come first, and rows are ordered by the label length they give a
                 // one-letter name, so the i-th longest name gets the i-th longest label; leftover
                 // settlers or rows are left unchanged.
-                Citizen[] odd = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.OrderByDescending(System.Linq.Enumerable.Where(Citizen.All, c => (UnityEngine.Object)c != (UnityEngine.Object)null && c.Record != null), c => c.CitizenName.Length));
+                Citizen[] odd = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.OrderByDescending(System.Linq.Enumerable.Where(Citizen.All, c => c != null && c.Record != null), c => c.CitizenName.Length));
                 BynameRow[] rows = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.OrderByDescending(Bynames.Table, r => Citizen.LabelFor("X", r.Id).Length));
                 for (int i = 0; i < odd.Length && i < rows.Length; i++)
                 {
@@ -62,11 +62,11 @@ namespace VikingColonies.DevTools
             // The name must match exactly; if two settlers share a name, the first one found is
             // used.
             Citizen who = args.Length == 3
-                ? System.Linq.Enumerable.FirstOrDefault(Citizen.All, c => (UnityEngine.Object)c != (UnityEngine.Object)null && c.CitizenName == args[0])
+                ? System.Linq.Enumerable.FirstOrDefault(Citizen.All, c => c != null && c.CitizenName == args[0])
                 : null;
             // Rejects an unknown settler, an unknown key, or a count that is not a non-negative
             // integer; the number is parsed with the invariant culture.
-            if ((UnityEngine.Object)who == (UnityEngine.Object)null || !Bynames.IsCountKey(args[1])
+            if (who == null || !Bynames.IsCountKey(args[1])
                 || !int.TryParse(args[2], System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out int n)
                 || n < 0)
             { BuildCommand.Print("vc_deeds: 'vc_deeds <name> <key> <n>', one of the settlers here, a known key and a number"); return; }

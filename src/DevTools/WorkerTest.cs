@@ -57,17 +57,17 @@ namespace VikingColonies.DevTools
         {
           // Colliders that cannot block a plot, or that are expected on a field, are skipped:
           // triggers, plants, pickables, characters, dropped items and terrain.
-          if (!((Object) collider == (Object) null) && !collider.isTrigger && !((Object) collider.GetComponentInParent<Plant>() != (Object) null) && !((Object) collider.GetComponentInParent<Pickable>() != (Object) null) && !((Object) collider.GetComponentInParent<Character>() != (Object) null) && !((Object) collider.GetComponentInParent<ItemDrop>() != (Object) null) && !((Object) collider.GetComponentInParent<Heightmap>() != (Object) null))
+          if (!(collider == null) && !collider.isTrigger && !(collider.GetComponentInParent<Plant>() != null) && !(collider.GetComponentInParent<Pickable>() != null) && !(collider.GetComponentInParent<Character>() != null) && !(collider.GetComponentInParent<ItemDrop>() != null) && !(collider.GetComponentInParent<Heightmap>() != null))
           {
             // For naming, the nearest Piece is preferred, then a TreeBase, then a Destructible.
-            Component component = (Component) collider.GetComponentInParent<Piece>();
-            if ((Object) component == (Object) null)
-              component = (Component) collider.GetComponentInParent<TreeBase>();
-            if ((Object) component == (Object) null)
-              component = (Component) collider.GetComponentInParent<Destructible>();
+            Component component = collider.GetComponentInParent<Piece>();
+            if (component == null)
+              component = collider.GetComponentInParent<TreeBase>();
+            if (component == null)
+              component = collider.GetComponentInParent<Destructible>();
             // A collider with none of those components is named only when it is on the
             // static_solid layer. Any other such collider gives null and is left out of the list.
-            string what = (Object) component != (Object) null ? Utils.GetPrefabName(component.gameObject) : (collider.gameObject.layer == LayerMask.NameToLayer("static_solid") ? ((Object) collider).name : (string) null);
+            string what = component != null ? Utils.GetPrefabName(component.gameObject) : (collider.gameObject.layer == LayerMask.NameToLayer("static_solid") ? collider.name : null);
             if (what != null)
               found.Add($"{what} at ({plot.x:0.0}, {plot.z:0.0})");
           }
@@ -105,13 +105,13 @@ namespace VikingColonies.DevTools
     /// Total stack size of Wood in an inventory. Items without a drop prefab are skipped. The
     /// hand-over check compares this before and after, for both the bag and the builder's chest.
     /// </summary>
-    internal static int WoodIn(Inventory inv) => ((IEnumerable<ItemDrop.ItemData>) inv.GetAllItems()).Where<ItemDrop.ItemData>(it => (Object) it.m_dropPrefab != (Object) null && ((Object) it.m_dropPrefab).name == "Wood").Sum<ItemDrop.ItemData>(it => it.m_stack);
+    internal static int WoodIn(Inventory inv) => inv.GetAllItems().Where<ItemDrop.ItemData>(it => it.m_dropPrefab != null && it.m_dropPrefab.name == "Wood").Sum<ItemDrop.ItemData>(it => it.m_stack);
 
     /// <summary>
     /// Same sum for Flint, used to see whether the forager hut's 5 Flint reach the Town Hall after
     /// take-down.
     /// </summary>
-    internal static int FlintIn(Inventory inv) => ((IEnumerable<ItemDrop.ItemData>) inv.GetAllItems()).Where<ItemDrop.ItemData>(it => (Object) it.m_dropPrefab != (Object) null && ((Object) it.m_dropPrefab).name == "Flint").Sum<ItemDrop.ItemData>(it => it.m_stack);
+    internal static int FlintIn(Inventory inv) => inv.GetAllItems().Where<ItemDrop.ItemData>(it => it.m_dropPrefab != null && it.m_dropPrefab.name == "Flint").Sum<ItemDrop.ItemData>(it => it.m_stack);
 
     public static IEnumerator Run(Player player, bool keep)
     {
