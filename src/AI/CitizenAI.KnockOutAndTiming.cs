@@ -67,7 +67,7 @@ public partial class CitizenAI : BaseAI
     /// </summary>
     internal void KnockOutNow()
     {
-        Character c = (Character)_citizen.Body;
+        Character c = _citizen.Body;
         // Never at 0 (the game kills a character that hits 0, however it
         // happened): the knock-out never drops it however hard the hit.
         c.SetHealth(1f);
@@ -157,7 +157,7 @@ public partial class CitizenAI : BaseAI
     private string KnockCause(out string attacker)
     {
         // The last hit taken by the body, or null when it has none.
-        HitData last = s_lastHit((Character)_citizen.Body);
+        HitData last = s_lastHit(_citizen.Body);
         Character who = last?.GetAttacker();
         // A player or a missing attacker both leave the attacker empty, and callers cannot tell
         // the two apart.
@@ -173,7 +173,7 @@ public partial class CitizenAI : BaseAI
     /// </summary>
     private bool InWaterOrFire(Vector3 at)
     {
-        if (((Character)_citizen.Body).InWater()) return true;
+        if (_citizen.Body.InWater()) return true;
         // Ground below the water level counts even when the body is not yet reported in water, for
         // example on a shallow seabed.
         if (ZoneSystem.instance != null && ZoneSystem.instance.GetGroundHeight(at) < ZoneSystem.instance.m_waterLevel) return true;
@@ -391,7 +391,7 @@ public partial class CitizenAI : BaseAI
             Log.Event($"{_citizen.CitizenName} is home and rests");
         }
         // Resting: back to work once its health allows (KnockOut.BackToWork).
-        float health = ((Character)_citizen.Body).GetHealthPercentage();
+        float health = _citizen.Body.GetHealthPercentage();
         // On false the caller's usual behaviour runs this same tick, with the job resumed.
         if (KnockOut.BackToWork(health))
         {
@@ -418,8 +418,8 @@ public partial class CitizenAI : BaseAI
         // Never lowers health. With a maximum of 100, a citizen at 10 goes to 25, while one at 40
         // stays at 40.
         Humanoid body = _citizen.Body;
-        if (((Character)body).GetHealthPercentage() < fraction)
-            ((Character)body).SetHealth(((Character)body).GetMaxHealth() * fraction);
+        if (body.GetHealthPercentage() < fraction)
+            body.SetHealth(body.GetMaxHealth() * fraction);
     }
 
     /// <summary>

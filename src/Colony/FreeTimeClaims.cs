@@ -299,7 +299,7 @@ namespace VikingColonies.Colony
             // Add returns false for an id already taken, so a duplicate stops here before a second
             // coroutine starts.
             if (!s_hostTook.Add(taken.Id)) { return; }
-            ((MonoBehaviour)Plugin.Instance).StartCoroutine(ToCamp(colonyId, taken));
+            Plugin.Instance.StartCoroutine(ToCamp(colonyId, taken));
         }
 
         private static System.Collections.IEnumerator ToCamp(string colonyId, FallenLine line)

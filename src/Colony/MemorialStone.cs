@@ -466,7 +466,7 @@ namespace VikingColonies.Colony
             // The queue exists before the search starts, so lines arriving during the search join
             // it instead of starting a second search.
             s_waiting[colonyId] = new List<string[]> { line };
-            ((MonoBehaviour)Plugin.Instance).StartCoroutine(ToCamp(colonyId));
+            Plugin.Instance.StartCoroutine(ToCamp(colonyId));
         }
 
         private static System.Collections.IEnumerator ToCamp(string colonyId)

@@ -156,7 +156,7 @@ namespace VikingColonies.Construction
             PutToolAway();
             var pieceAt = CoreVectors.U(putBack.Position);
             // Measured from about chest height to the piece.
-            var holdFrom = ((Component)Citizen).transform.position;
+            var holdFrom = Citizen.transform.position;
             var reach = ColonyConfig.BuilderReach.Value;
             // Distance runs from one unit above the builder's feet to the piece, and is compared
             // with both the work distance and the plain reach.
@@ -216,7 +216,7 @@ namespace VikingColonies.Construction
         {
             // One time value is taken for every site in this pass.
             var now = ConstructionModule.Now();
-            var me = ((Component)Citizen).transform.position;
+            var me = Citizen.transform.position;
             // Store contents are read lazily, once per call, and shared by every site tried, since
             // the stores do not depend on which house is looked at.
             List<IReadOnlyDictionary<string, int>> stocks = null;
@@ -224,9 +224,9 @@ namespace VikingColonies.Construction
             // sites lower down are not bounded. Sites are tried nearest first, so the first one
             // passing every check below is taken.
             foreach (var site in ConstructionModule.All.Where(site => site.IsValid && site.IsHouse &&
-                         ((Component)site).transform.position.y - Citizen.transform.position.y <= 96f &&
+                         site.transform.position.y - Citizen.transform.position.y <= 96f &&
                          site.House != null && site.House.Shape != null).OrderBy(
-                             site => Vector3.Distance(me, ((Component)site).transform.position)))
+                             site => Vector3.Distance(me, site.transform.position)))
             {
                 // Read here, never stored: the data loads on zone streaming, the
                 // builder stays.
@@ -234,8 +234,8 @@ namespace VikingColonies.Construction
                 // A site is skipped when none of its records is open or its room is not loaded.
                 if (!loaded.Any(r => r.Open) || !HouseGather.RoomLoaded(site.House.Shape)) continue;
                 // Each put-back's box in the house's frame, for picking the next one.
-                var origin = ((Component)site).transform.position;
-                var turn = ((Component)site).transform.rotation;
+                var origin = site.transform.position;
+                var turn = site.transform.rotation;
                 // One probe per record, in the same order as loaded, so the index HouseBreaks.Next
                 // returns points into loaded; a negative index means nothing to pick there.
                 var probes = loaded.Select(r => PiecePlacer.BoxIn(new PlannedPiece(0, r.Prefab, r.Position, r.Rotation), origin, turn)).ToList();
@@ -383,7 +383,7 @@ namespace VikingColonies.Construction
             Citizen.SaveCarry();
             site.ReportHouseBack(HouseReport(putBack, HouseBackResult.Back));
             Log.Info(Citizen.CitizenName + " puts back " + what + ": back");
-            LastHouseBackFromForTest = ((Component)Citizen).transform.position;
+            LastHouseBackFromForTest = Citizen.transform.position;
             LastHouseBackAtForTest = at;
             Progress();
             // No reason and no release: the Back report above already settles the record.
@@ -473,7 +473,7 @@ namespace VikingColonies.Construction
         /// <summary>Every store a builder fetches from, as the colony's stores rule
         /// orders them from where the builder stands.</summary>
         private List<StorageModule> HouseBackStores() =>
-            BuilderTools.ColonyStores(Citizen.ColonyId, _hut, ((Component)Citizen).transform.position);
+            BuilderTools.ColonyStores(Citizen.ColonyId, _hut, Citizen.transform.position);
 
         /// <summary>Those stores' contents, in that same order (the plan's steps count
         /// into this sequence): the hut's own store counts whole, the rest only what
@@ -501,15 +501,15 @@ namespace VikingColonies.Construction
             foreach (var drop in WorldScan.Drops())
             {
                 if (drop == null || drop.IsPiece()) continue;
-                var dist = Vector3.Distance(((Component)drop).transform.position, at);
+                var dist = Vector3.Distance(drop.transform.position, at);
                 // Only drops within 4 of the piece count.
                 if (dist > 4f) continue;                           // beside it, not across the colony
-                if (!DropRules.WithinReach(((Component)drop).transform.position.y, floor)) continue;
-                if (HouseBreakRules.NearSpill(CoreVectors.V(((Component)drop).transform.position), kept)) continue;
-                var item = Utils.GetPrefabName(((Component)drop).gameObject);
+                if (!DropRules.WithinReach(drop.transform.position.y, floor)) continue;
+                if (HouseBreakRules.NearSpill(CoreVectors.V(drop.transform.position), kept)) continue;
+                var item = Utils.GetPrefabName(drop.gameObject);
                 if (!cost.TryGetValue(item, out var wanted)) continue;
                 // Drops whose grab just failed are skipped while _badDrops still blocks their key.
-                if (_badDrops.IsBlocked(IdOf(((Component)drop).gameObject), Time.time)) continue;  // a just-failed grab
+                if (_badDrops.IsBlocked(IdOf(drop.gameObject), Time.time)) continue;  // a just-failed grab
                 by[item] = (by.TryGetValue(item, out var sofar) ? sofar : 0) + drop.m_itemData.m_stack;
                 // Nearest of the kinds still lacking.
                 if (Citizen.Carry.Count(item) >= wanted || dist >= spaceLeft) continue;
@@ -542,7 +542,7 @@ namespace VikingColonies.Construction
                 HouseDropsNear(_houseBackSite, putBack, cost, out _houseBackDrop);
                 if (_houseBackDrop == null) return false;
             }
-            var item = Utils.GetPrefabName(((Component)_houseBackDrop).gameObject);
+            var item = Utils.GetPrefabName(_houseBackDrop.gameObject);
             // neededEach is the cost's count for this kind, or 0 when the cost does not ask for
             // it.
             var mine = cost.TryGetValue(item, out var neededEach) ? neededEach : 0;
@@ -666,21 +666,21 @@ namespace VikingColonies.Construction
                 if (_mend == null) return false;
                 // Work points that failed for the previous piece are forgotten for the new one.
                 _badMendSpots.Clear();
-                _mendSpot = MendSpot(((Component)_mend).transform.position, site);
+                _mendSpot = MendSpot(_mend.transform.position, site);
                 _walkStuck.Reset();
-                Log.Info($"{Citizen.CitizenName} mends the {Utils.GetPrefabName(((Component)_mend).gameObject)} at {((Component)_mend).transform.position} " +
+                Log.Info($"{Citizen.CitizenName} mends the {Utils.GetPrefabName(_mend.gameObject)} at {_mend.transform.position} " +
                          $"({_mend.GetHealthPercentage() * 100f:0}% whole)");
             }
             PutToolAway();
             Citizen.Status = "$vc_status_mending " + _mendHut;
             // The walk goes to the work point (MendSpot); reach is measured to the piece.
-            var target = ((Component)_mend).transform.position;
-            var holdFrom = ((Component)Citizen).transform.position;
+            var target = _mend.transform.position;
+            var holdFrom = Citizen.transform.position;
             var reach = ColonyConfig.BuilderReach.Value;
             var dist = Vector3.Distance(holdFrom + Vector3.up, target);
             if (dist > BuildStance.WorkDistance(reach))
             {
-                if (((Character)Citizen.Body).InAttack()) return true;
+                if (Citizen.Body.InAttack()) return true;
                 var arrived = Ai.GoTo(_mendSpot, 0.8f, false);
                 if (Ai.UsingDoor) _walkStuck.Reset();
                 var legStuck = !arrived && _walkStuck.Update(
@@ -701,7 +701,7 @@ namespace VikingColonies.Construction
                     if (ChooseMendSpot(target, out var alt))
                     {
                         Log.Info($"{Citizen.CitizenName} can't get to {At(_mendSpot)} to mend the " +
-                                 $"{Utils.GetPrefabName(((Component)_mend).gameObject)}; they try {At(alt)}");
+                                 $"{Utils.GetPrefabName(_mend.gameObject)}; they try {At(alt)}");
                         _mendSpot = alt;
                         return true;
                     }
@@ -711,7 +711,7 @@ namespace VikingColonies.Construction
                 if ((arrived && dist > ColonyConfig.BuilderReach.Value) || legStuck)
                 {
                     Log.Info($"{Citizen.CitizenName} can't get near the " +
-                             $"{Utils.GetPrefabName(((Component)_mend).gameObject)} at {target}; they leave it for now");
+                             $"{Utils.GetPrefabName(_mend.gameObject)} at {target}; they leave it for now");
                     _badMends.Add(IdOf(_mend), Time.time);
                     _mend = null;
                     _walkStuck.Reset();
@@ -745,9 +745,9 @@ namespace VikingColonies.Construction
                 Citizen.CountDeed("mended", 1);
             }
             Deeds.Count(Citizen.ColonyId, "mended", 1);
-            Log.Info($"{Citizen.CitizenName} mended the {Utils.GetPrefabName(((Component)target).gameObject)} at {((Component)target).transform.position}");
-            LastMendFromForTest = ((Component)Citizen).transform.position;
-            LastMendAtForTest = ((Component)target).transform.position;
+            Log.Info($"{Citizen.CitizenName} mended the {Utils.GetPrefabName(target.gameObject)} at {target.transform.position}");
+            LastMendFromForTest = Citizen.transform.position;
+            LastMendAtForTest = target.transform.position;
             // The target is cleared only if it is still the one repaired, so Mend looks for the
             // next piece.
             if (_mend == target) _mend = null;     // mended — next look for more

@@ -604,7 +604,7 @@ namespace VikingColonies.Construction
                 return true;
             }
             // The walk isn't judged as stuck while the body is mid-attack.
-            if (((Character)Citizen.Body).InAttack())
+            if (Citizen.Body.InAttack())
             {
                 return false;
             }

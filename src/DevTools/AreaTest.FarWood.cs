@@ -29,8 +29,8 @@ namespace VikingColonies.DevTools
         {
             // The layout is looked over at a few bearings round the hall and turned onto the first one
             // whose ground lies above the water.
-            Vector3 h = ((Component)hall).transform.position;
-            Vector3 at = ((Component)player).transform.position;
+            Vector3 h = hall.transform.position;
+            Vector3 at = player.transform.position;
             long playerId = player.GetPlayerID();
             float waterY = ZoneSystem.instance.m_waterLevel;
             List<string> each = new List<string>();
@@ -131,7 +131,7 @@ namespace VikingColonies.DevTools
             }
             yield return new WaitForSeconds(1.5f);
             // far is used only in the messages.
-            float far = Utils.DistanceXZ(((Component)farJack).transform.position, Spot(0f, -46f));
+            float far = Utils.DistanceXZ(farJack.transform.position, Spot(0f, -46f));
             if (wood == null || second == null || wood.HutId != hutKey)
             {
                 Check("9",
@@ -172,12 +172,12 @@ namespace VikingColonies.DevTools
             Vector3 away = OnGround(at + r * 400f) + Vector3.up;
             int moveTries;
             // TeleportTo is retried every half second, up to 20 times, while it returns false.
-            for (moveTries = 0; !player.TeleportTo(away, ((Component)player).transform.rotation, true) && moveTries < 20; moveTries++)
+            for (moveTries = 0; !player.TeleportTo(away, player.transform.rotation, true) && moveTries < 20; moveTries++)
             {
                 yield return new WaitForSeconds(0.5f);
             }
             float wait = 0f;
-            while (((Character)player).IsTeleporting() && wait < 30f)
+            while (player.IsTeleporting() && wait < 30f)
             {
                 yield return new WaitForSeconds(0.5f);
                 wait += 0.5f;
@@ -194,14 +194,14 @@ namespace VikingColonies.DevTools
             bool unloadedAway = ColonyBuilding.FindById(hutKey) == null && !Citizen.All.Any(c => c.Id == jackId);
             // The player stays away 5 s more before going back.
             yield return new WaitForSeconds(5f);
-            for (moveTries = 0; !player.TeleportTo(at + Vector3.up * 0.5f, ((Component)player).transform.rotation, true) && moveTries < 20; moveTries++)
+            for (moveTries = 0; !player.TeleportTo(at + Vector3.up * 0.5f, player.transform.rotation, true) && moveTries < 20; moveTries++)
             {
                 yield return new WaitForSeconds(0.5f);
             }
             wait = 0f;
             // The return also waits, up to 30 s, for the town hall to be found again by its colony
             // id.
-            while ((((Character)player).IsTeleporting() || ColonyBuilding.FindTownHall(hutId) == null) && wait < 30f)
+            while ((player.IsTeleporting() || ColonyBuilding.FindTownHall(hutId) == null) && wait < 30f)
             {
                 yield return new WaitForSeconds(0.5f);
                 wait += 0.5f;

@@ -34,7 +34,7 @@ namespace VikingColonies.DevTools {
                 BuildCommand.Print("vc_cooktest: test worlds only");
                 return;
             }
-            ((MonoBehaviour)Plugin.Instance).StartCoroutine(args != null && args.Length > 0 && args[0] == "crowd" ? CookTest.Crowd(player) : CookTest.Run(player));
+            Plugin.Instance.StartCoroutine(args != null && args.Length > 0 && args[0] == "crowd" ? CookTest.Crowd(player) : CookTest.Run(player));
         }
     }
 }

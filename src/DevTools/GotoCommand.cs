@@ -39,8 +39,8 @@ namespace VikingColonies.DevTools {
                 Door door = DevHelpers.DoorOf(building.GetComponent<VikingColonies.Construction.ConstructionModule>());
                 // With no door, the player ends up 5 m from the building's centre on the side they
                 // came from.
-                Vector3 end = door != null ? door.transform.position : ((Component)building).transform.position;
-                Vector3 outward = door != null ? (door.transform.position - ((Component)building).transform.position) : (here - ((Component)building).transform.position);
+                Vector3 end = door != null ? door.transform.position : building.transform.position;
+                Vector3 outward = door != null ? (door.transform.position - building.transform.position) : (here - building.transform.position);
                 Go(me, end + Flat(outward) * (door != null ? 4f : 5f), end);
                 BuildCommand.Print($"vc_goto: at the {type.Id} {building.Id.Substring(0, System.Math.Min(8, building.Id.Length))}{(door != null ? ", outside its door" : "")}");
                 return;

@@ -143,7 +143,7 @@ namespace VikingColonies.DevTools
                 yield return new WaitForSeconds(15f);
                 DevHelpers.ClearMonsters(origin, 120f, true);
 
-                ((Character)guard.Body).SetHealth(((Character)guard.Body).GetMaxHealth() * 0.20f);
+                guard.Body.SetHealth(guard.Body.GetMaxHealth() * 0.20f);
                 // Logs the status right after the hit, as a baseline for the statuses collected
                 // below.
                 Log.Event("vc_guardnight: " + guard.CitizenName + " hurt to 20% at night, status '" + guard.Status + "'");
@@ -172,7 +172,7 @@ namespace VikingColonies.DevTools
                     // Statuses are stored localized, so the log reads as players see them; a null
                     // status is stored as empty.
                     statuses.Add(Localization.instance.Localize(guard.Status ?? ""));
-                    float hp = ((Character)guard.Body).GetHealthPercentage();
+                    float hp = guard.Body.GetHealthPercentage();
                     // The status is recorded before healedAt is set, so the poll that first reads
                     // 80% is not counted as a hurt status.
                     if (healedAt < 0f && hp < 0.8f) lastHurtStatus = guard.Status ?? "";

@@ -77,13 +77,13 @@ namespace VikingColonies.DevTools
             // returns at once.
             if (args.Length > 0 && args[0] == "test")
             {
-                ((MonoBehaviour)Plugin.Instance).StartCoroutine(Test(player));
+                Plugin.Instance.StartCoroutine(Test(player));
                 return;
             }
 
             if (args.Length > 0 && (args[0] == "pause" || args[0] == "post"))
             {
-                ((MonoBehaviour)Plugin.Instance).StartCoroutine(Picture(player, args[0] == "pause"));
+                Plugin.Instance.StartCoroutine(Picture(player, args[0] == "pause"));
                 return;
             }
 
@@ -465,7 +465,7 @@ namespace VikingColonies.DevTools
             // 2. The first guard's round, once due: huts of the outline in order. The second guard's round is planned to the outline's farthest hut from
             // the tower and the one after it.
             s_sampling = true;
-            ((MonoBehaviour)Plugin.Instance).StartCoroutine(Sample(guards));
+            Plugin.Instance.StartCoroutine(Sample(guards));
             // Sampling runs from here to just before the pair check. It covers the first guard's
             // round, the second guard's fight round and the skip round.
             bool began = false;
@@ -559,7 +559,7 @@ namespace VikingColonies.DevTools
                         monsterFromTower, monsterFromStop, b.CitizenName, Utils.DistanceXZ(b.transform.position, at)));
                 }, waitBack: false);
                 bool walkDone = false;
-                ((MonoBehaviour)Plugin.Instance).StartCoroutine(Run(rt, () => walkDone = true));
+                Plugin.Instance.StartCoroutine(Run(rt, () => walkDone = true));
                 for (float t = 0f; !walkDone && t < 480f; t += 0.25f)
                 {
                     if (spawned && greyling != null && !greyling.IsDead() && job2.Target == greyling)

@@ -47,10 +47,10 @@ namespace VikingColonies.DevTools
             // "stranger" takes precedence, and friend is passed to whichever test runs.
             if (words.Contains("stranger"))
             {
-                ((MonoBehaviour)Plugin.Instance).StartCoroutine(StrangerTest.Run(local, friend));
+                Plugin.Instance.StartCoroutine(StrangerTest.Run(local, friend));
                 return;
             }
-            ((MonoBehaviour)Plugin.Instance).StartCoroutine(PeerTest.Run(local, friend));
+            Plugin.Instance.StartCoroutine(PeerTest.Run(local, friend));
         }
     }
 

@@ -75,12 +75,12 @@ namespace VikingColonies.DevTools
             // settler, and pullbed picks its own, among those lying in a bed.
             if (args[at] == "approach")
             {
-                ((UnityEngine.MonoBehaviour)Plugin.Instance).StartCoroutine(Approach(p));
+                Plugin.Instance.StartCoroutine(Approach(p));
                 return;
             }
             if (args[at] == "toastbench")
             {
-                ((UnityEngine.MonoBehaviour)Plugin.Instance).StartCoroutine(ToastBench(p));
+                Plugin.Instance.StartCoroutine(ToastBench(p));
                 return;
             }
             if (args[at] == "pullbed")
@@ -167,7 +167,7 @@ namespace VikingColonies.DevTools
                         BuildCommand.Print("vc_pose: no seat within 15 m");
                         break;
                     }
-                    ((UnityEngine.MonoBehaviour)Plugin.Instance).StartCoroutine(SeatFromTop(c, pose, chair));
+                    Plugin.Instance.StartCoroutine(SeatFromTop(c, pose, chair));
                     // Returns so the closing report doesn't run; SeatFromTop logs its own lines.
                     return;
                 }
@@ -226,7 +226,7 @@ namespace VikingColonies.DevTools
                     // 17 more 5 s apart end 86 s in.
                     ai?.PauseForTest(95f);
                     Log.Event("vc_pose: " + c.CitizenName + "'s seat taken away");
-                    ((UnityEngine.MonoBehaviour)Plugin.Instance).StartCoroutine(Follow(c));
+                    Plugin.Instance.StartCoroutine(Follow(c));
                     // Returns so the usual report is left out; Follow logs in its place.
                     return;
                 }
@@ -249,7 +249,7 @@ namespace VikingColonies.DevTools
                     // above still reports false.
                     if (fire != null)
                     {
-                        ((UnityEngine.MonoBehaviour)Plugin.Instance).StartCoroutine(FollowFire(c, fire));
+                        Plugin.Instance.StartCoroutine(FollowFire(c, fire));
                     }
                     return;
                 }
@@ -261,7 +261,7 @@ namespace VikingColonies.DevTools
                     // Sends the player to a spot 3.5 m to the settler's right and 1.5 m ahead,
                     // looking at a point 0.8 m over their feet.
                     GotoCommand.Go(p, c.transform.position + c.transform.right * 3.5f + c.transform.forward * 1.5f, c.transform.position + UnityEngine.Vector3.up * 0.8f);
-                    ((UnityEngine.MonoBehaviour)Plugin.Instance).StartCoroutine(HoverOver(p, c.GetComponent<Character>(), 8f));
+                    Plugin.Instance.StartCoroutine(HoverOver(p, c.GetComponent<Character>(), 8f));
                     BuildCommand.Print("vc_pose: looking at " + c.CitizenName);
                     break;
                 case "tag":
@@ -287,7 +287,7 @@ namespace VikingColonies.DevTools
                     BuildCommand.Print("vc_pose: " + c.CitizenName + "'s " + arg + " set");
                     break;
             }
-            ((UnityEngine.MonoBehaviour)Plugin.Instance).StartCoroutine(Report(c, pose, verb == "list" ? "." : "emote|attach|eat|sit"));
+            Plugin.Instance.StartCoroutine(Report(c, pose, verb == "list" ? "." : "emote|attach|eat|sit"));
         }
 
         /// <summary>
@@ -572,7 +572,7 @@ namespace VikingColonies.DevTools
                 // height is NaN, and this is false.
                 bool under = !float.IsNaN(ground) && at.y < ground - 1f;
                 Log.Event($"vc_pose: {c.CitizenName} after the seat went: at {at}, ground {ground:0.00}, {(under ? "under the ground" : "on the ground")}, "
-                    + $"{(((Character)c.Body).IsAttached() ? "still held as seated" : "let go")}, gravity {(body != null && body.useGravity ? "on" : "off")}, status {c.Status}");
+                    + $"{(c.Body.IsAttached() ? "still held as seated" : "let go")}, gravity {(body != null && body.useGravity ? "on" : "off")}, status {c.Status}");
             }
         }
 
@@ -611,7 +611,7 @@ namespace VikingColonies.DevTools
             // what happens next.
             wnt.Remove(false);
             Log.Event($"vc_pose: {c.CitizenName}'s bed taken away (their home was {home})");
-            ((UnityEngine.MonoBehaviour)Plugin.Instance).StartCoroutine(FollowBed(c, gone));
+            Plugin.Instance.StartCoroutine(FollowBed(c, gone));
         }
 
         // A bonfire put up on a settler, followed for a minute and a half: where the settler stands
@@ -701,7 +701,7 @@ namespace VikingColonies.DevTools
             string held = point != null ? $"{UnityEngine.Vector3.Distance(c.transform.position, point.position):0.00} m from his point" : "not held";
             var body = c.GetComponent<UnityEngine.Rigidbody>();
             Log.Event($"vc_pose: {c.CitizenName} pose {pose.Current}, {held}, at {c.transform.position}, gravity {body != null && body.useGravity}, "
-                + $"attached {((Character)c.Body).IsAttached()} | {pose.DescribeAnimator(match)}");
+                + $"attached {c.Body.IsAttached()} | {pose.DescribeAnimator(match)}");
             yield return new UnityEngine.WaitForSeconds(9f);
             if (c == null) { yield break; }
             // The point is read again, since it may have changed or been let go during the wait.

@@ -272,7 +272,7 @@ namespace VikingColonies.DevTools
             // command never stops the caller.
             try
             {
-                ((Terminal) global::Console.instance).TryRunCommand(line, false, true);
+                global::Console.instance.TryRunCommand(line, false, true);
             }
             catch (Exception e)
             {

@@ -450,7 +450,7 @@ namespace VikingColonies.Jobs
             if (newest == null)
                 return "";
 
-            ChopShape.TryGet(((Component)newest).gameObject, out Vector3 a, out Vector3 b, out float r);
+            ChopShape.TryGet(newest.gameObject, out Vector3 a, out Vector3 b, out float r);
             Vector3 middle = (a + b) * 0.5f;
             // A log first seen after Begin's baseline has no start middle and is reported as new
             // in the wait.
