@@ -275,7 +275,7 @@ namespace VikingColonies.Gui
             var text = button.GetComponentInChildren<Text>();
             text.resizeTextForBestFit = true;
             text.resizeTextMinSize = 11;
-            text.resizeTextMaxSize = Math.Min((int)text.fontSize, 16);
+            text.resizeTextMaxSize = Math.Min(text.fontSize, 16);
             return button;
         }
 
@@ -667,7 +667,7 @@ namespace VikingColonies.Gui
             face.resizeTextMinSize = 11;
             // The face shrinks from the prefab's own font size down to 11 rather than clipping a
             // long label.
-            face.resizeTextMaxSize = (int)face.fontSize;
+            face.resizeTextMaxSize = face.fontSize;
             return button;
         }
         /// <summary>
@@ -722,7 +722,7 @@ namespace VikingColonies.Gui
             // Measured at the smallest size the best fit would render.
             var unwrapped = text.GetGenerationSettings(new Vector2(wrapped ? box.x : 0f, 0f));
             unwrapped.resizeTextForBestFit = false;
-            unwrapped.fontSize = text.resizeTextForBestFit ? text.resizeTextMinSize : (int)text.fontSize;
+            unwrapped.fontSize = text.resizeTextForBestFit ? text.resizeTextMinSize : text.fontSize;
             unwrapped.horizontalOverflow = wrapped ? HorizontalWrapMode.Wrap : HorizontalWrapMode.Overflow;
             unwrapped.verticalOverflow = VerticalWrapMode.Overflow;
             var generator = text.cachedTextGeneratorForLayout;
