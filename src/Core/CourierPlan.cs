@@ -484,8 +484,7 @@ namespace VikingColonies.Core
                 return chests;
             }
             // Set to null rather than removed, so every index stays in its place.
-            var open = chests.Select((c, i) => done.Contains(i) ? null : c).ToList();
-            return open;
+            return chests.Select((c, i) => done.Contains(i) ? null : c).ToList();
         }
 
         public static StoreChest SortFrom(IReadOnlyList<StoreChest> chests, string item)

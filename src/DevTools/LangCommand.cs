@@ -36,8 +36,7 @@ namespace VikingColonies.DevTools
 
         public override List<string> CommandOptionList()
         {
-            var options = new List<string>(Translations.Languages) { "pseudo", "reapply" };
-            return options;
+            return new List<string>(Translations.Languages) { "pseudo", "reapply" };
         }
 
         public override void Run(string[] args)
