@@ -105,7 +105,7 @@ namespace VikingColonies.AI
         /// Not readonly, because ForceSeatForTest swaps in a new blacklist to clear every earlier
         /// seat skip.
         /// </summary>
-        private TargetBlacklist _skippedSeats = new TargetBlacklist(300d);
+        private TargetBlacklist _skippedSeats = new TargetBlacklist(SkipSeatSeconds);
         private readonly TargetBlacklist _skippedFires = new TargetBlacklist(300d);
         /// <summary>
         /// The seat left last; Choose ranks it behind all others so a settler moves on to another

@@ -445,7 +445,7 @@ namespace VikingColonies.Gui {
       // top-left message, and its arming lasts five seconds.
       if (site.IsHouse) {
         if (Time.time >= _takeDownArmedUntil) {
-          _takeDownArmedUntil = Time.time + 5f;
+          _takeDownArmedUntil = Time.time + TakeDownConfirmSeconds;
           UiKit.SetLabel(_takeDown, L("$vc_house_stop_sure"));
         } else {
           _takeDownArmedUntil = 0f;
