@@ -868,7 +868,7 @@ namespace VikingColonies.Citizens
 
         private ZDO Zdo
         {
-            get { return _nview != null && _nview.IsValid() ? _nview.GetZDO() : (ZDO)null; }
+            get { return _nview != null && _nview.IsValid() ? _nview.GetZDO() : null; }
         }
 
         private bool IsOwner

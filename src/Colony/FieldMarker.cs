@@ -85,7 +85,7 @@ namespace VikingColonies.Colony
         /// <summary>
         /// Null when the view is not valid, so the getters below fall back to their defaults.
         /// </summary>
-        private ZDO Zdo { get { return IsValid ? _nview.GetZDO() : (ZDO)null; } }
+        private ZDO Zdo { get { return IsValid ? _nview.GetZDO() : null; } }
 
         // The marker's own ZDO id.
         public string Id { get { return Zdo == null ? "" : Zdo.m_uid.ToString(); } }

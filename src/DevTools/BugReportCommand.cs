@@ -82,7 +82,7 @@ namespace VikingColonies.DevTools
         // The versions of the game and the mod, the other mods loaded this run with their versions, sorted,
         // what the start-up check found missing or failing, and whether this is a server or a client.
         private static string Header() => BugReport.Header("1.9.0", Version.GetVersionString(false),
-            System.Linq.Enumerable.OrderBy(System.Linq.Enumerable.Select(System.Linq.Enumerable.Where(Chainloader.PluginInfos.Values, p => (object)p?.Metadata != null && p.Metadata.GUID != "welvobex.vikingcolonies"), p => p.Metadata.Name + " " + p.Metadata.Version), m => m, StringComparer.OrdinalIgnoreCase),
+            System.Linq.Enumerable.OrderBy(System.Linq.Enumerable.Select(System.Linq.Enumerable.Where(Chainloader.PluginInfos.Values, p => p?.Metadata != null && p.Metadata.GUID != "welvobex.vikingcolonies"), p => p.Metadata.Name + " " + p.Metadata.Version), m => m, StringComparer.OrdinalIgnoreCase),
             GameCheck.Missing, GameCheck.StartupFailures, Network());
 
         // The mod's own warnings and errors this session, with private paths scrubbed.

@@ -428,7 +428,7 @@ namespace VikingColonies.Gui
             Refresh();
             // A press that went through clears any earlier refusal, so Refresh leaves its line in
             // place.
-            _refused = wasUnderway ? (Nullable<ReportProblem.Way>)way : null;
+            _refused = wasUnderway ? way : null;
             _reply.text = line;
         }
     }

@@ -2384,7 +2384,7 @@ namespace VikingColonies.Jobs
         {
             return r.Station == "piece_cauldron" ? hall.Cauldron()
                  : r.Station == "piece_preptable" ? hall.PrepTable()
-                 : (CraftingStation)null;
+                 : null;
         }
 
         /// <summary>The least cover that counts as a roof.</summary>
