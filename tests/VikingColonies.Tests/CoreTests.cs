@@ -58,6 +58,23 @@ namespace VikingColonies.Tests
         }
 
         [Fact]
+        public void ARoomHoldsASettlerOnlyOnTheInnerSideOfItsDoor()
+        {
+            // A 4 by 4 room grown by half a metre, as a house's room is, with a door in the wall at z 3.5.
+            var cells = new List<int>();
+            for (int x = 0; x < 4; x++)
+                for (int z = 0; z < 4; z++)
+                    cells.Add(RoomShape.Key(x, z));
+            var huts = new List<Footprint> { new RoomOutline(new RoomShape(Vec3.Zero, 0f, cells), 0.5f) };
+            var door = new Vec3(1f, 0f, 3.5f);
+            var forward = new Vec3(0f, 0f, 1f);
+
+            Assert.True(DoorRules.InsideItsHut(door, forward, new Vec3(1f, 0f, 2.5f), huts));
+            // Just past the door, still within the grown outline, the settler is outside the room.
+            Assert.False(DoorRules.InsideItsHut(door, forward, new Vec3(1f, 0f, 3.8f), huts));
+        }
+
+        [Fact]
         public void FarmerWorksFieldsInOrderAndGoesHomeWithALoad()
         {
             var s = new FarmerSituation { HasHut = true, HasField = true, CarryCapacity = 10, RipeCrop = true, PlantablePlot = true, SeedToPlant = true };
