@@ -70,7 +70,7 @@ internal static partial class SelfTest
 
         public CitizenAI walker;
 
-        private pt doorway;
+        private DoorLine doorway;
 
         public DoorWalk result;
 
@@ -182,18 +182,18 @@ internal static partial class SelfTest
         }
     }
 
-    private struct pt
+    private struct DoorLine
     {
         public Vector3 middle;
         public Vector3 outward;
     }
 
-    private struct pz
+    private struct ChestSpot
     {
         public Vector3 chest;
     }
 
-    private struct qa
+    private struct BedAndSpot
     {
         public Vector3 spotAt;
 

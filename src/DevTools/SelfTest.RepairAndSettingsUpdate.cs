@@ -35,7 +35,7 @@ namespace VikingColonies.DevTools
         {
             if (farmSite != null && farmSite.IsBuilt && builder != null)
             {
-                var state = new ayk();
+                var state = new RepairState();
                 DevHelpers.ClearMonsters(farm.transform.position, 40f);
                 bool settlersEat = ColonyConfig.SettlersEat.Value;
                 // ToList takes a snapshot before pausing; filtered lazily, the sites would drop
@@ -189,7 +189,7 @@ namespace VikingColonies.DevTools
         /// </summary>
         private static IEnumerator WalkThroughDoor(CitizenAI walker, Door door, Vector3 outward, Vector3 to, DoorWalk result)
         {
-            var line = new axv();
+            var line = new DoorLine();
             line.outward = outward; line.middle = door.transform.position;
             // Flattening and normalizing makes outward a horizontal unit vector, so across, its
             // cross product with up, is a horizontal unit vector along the doorway, and a Dot with
@@ -231,19 +231,19 @@ namespace VikingColonies.DevTools
         /// <summary>
         /// Holds the door centre and the flattened outward direction passed to Beyond.
         /// </summary>
-        private struct axv
+        private struct DoorLine
         {
             public Vector3 middle;
             public Vector3 outward;
         }
 
-        private struct aya
+        private struct BedAndSpot
         {
             public Vector3 spotAt;
             public Vector3 bedAt;
         }
 
-        private struct aye
+        private struct ChestSpot
         {
             public Vector3 chest;
         }
@@ -252,7 +252,7 @@ namespace VikingColonies.DevTools
         /// The farm piece Repair damages and waits to see mended, shared with the filter that
         /// picks the pieces worn down after it.
         /// </summary>
-        private sealed class ayk
+        private sealed class RepairState
         {
             public WearNTear hurt;
             /// <summary>The prefab and spot of the top piece knocked out, to know it when it is back.</summary>
