@@ -91,9 +91,9 @@ namespace VikingColonies.DevTools
 
                 builder.RequestRecallToHut();
                 yield return new WaitForSeconds(11f);
-                // Takes at most ten farm pieces passing state.nyr; the next Check requires exactly
+                // Takes at most ten farm pieces passing state.CanWearDown; the next Check requires exactly
                 // ten.
-                var worn = Enumerable.Take(Enumerable.Where(farmPieces, state.nyr), 10).ToList();
+                var worn = Enumerable.Take(Enumerable.Where(farmPieces, state.CanWearDown), 10).ToList();
                 var hutPieces = new List<Piece>(); Piece.GetAllPiecesInRadius(builderHut.transform.position, 15f, hutPieces);
                 var hutPiece = Enumerable.FirstOrDefault(Enumerable.Select(Enumerable.Where(hutPieces, p => p != null && PiecePlacer.SiteOf(p.gameObject) == builderHut.Id), p => p.GetComponent<WearNTear>()), w => w != null);
                 // Farm pieces get SetHealthShare with 0.2 and one hut piece with 0.7. The builder was just
@@ -126,9 +126,9 @@ namespace VikingColonies.DevTools
                     hutPiece != null && worn.Count == 10 && first == "the Farm" && left == 0 && inSaga);
 
                 var clearRadius = 40f; DevHelpers.ClearMonsters(farm.transform.position, clearRadius);
-                // Takes the last piece passing state.nys; because farmPieces is sorted by height,
+                // Takes the last piece passing state.CanKnockOut; because farmPieces is sorted by height,
                 // this is the highest such piece.
-                var top = Enumerable.LastOrDefault(farmPieces, state.nys);
+                var top = Enumerable.LastOrDefault(farmPieces, state.CanKnockOut);
                 state.topPrefab = top != null ? Utils.GetPrefabName(top.gameObject) : "";
                 state.topAt = top != null ? top.transform.position : Vector3.zero;
                 if (top != null)
@@ -149,22 +149,22 @@ namespace VikingColonies.DevTools
                       (toPutBack >= 1 ? ")" : "; the check reopened nothing: " + (farmSite.RepairSkipForTest.Length > 0 ? farmSite.RepairSkipForTest : "see its log line") + ")"),
                     toPutBack >= 1 && order != null && order.Kind == OrderKind.Repair && order.State != BuildState.Done && order.TargetLevel == farm.Level && farmSite.IsBuilt);
 
-                // Loops until state.nyt() holds and the order is Done, or until 120 seconds pass.
+                // Loops until state.TopIsBack() holds and the order is Done, or until 120 seconds pass.
                 // Mathf.Repeat(t, 5) is near zero at 0, 5, 10 and so on, so monsters are cleared
                 // every fifth second.
-                float putBackWait = 0f; while ((!state.nyt() || farmSite.Order?.State != BuildState.Done) && putBackWait < 120f)
+                float putBackWait = 0f; while ((!state.TopIsBack() || farmSite.Order?.State != BuildState.Done) && putBackWait < 120f)
                 {
                     if (UnityEngine.Mathf.Repeat(putBackWait, 5f) < 0.01f) DevHelpers.ClearMonsters(farm.transform.position, clearRadius);
                     yield return new WaitForSeconds(1f);
                     putBackWait += 1f;
                 }
-                Check($"The builder puts the piece back and the repair is done (back: {state.nyt()}, order {farmSite.Order?.State}; '{Localization.instance.Localize(builder.Status)}')", state.nyt() && farmSite.Order?.State == BuildState.Done);
+                Check($"The builder puts the piece back and the repair is done (back: {state.TopIsBack()}, order {farmSite.Order?.State}; '{Localization.instance.Localize(builder.Status)}')", state.TopIsBack() && farmSite.Order?.State == BuildState.Done);
 
                 // Looks within 0.5 units of the removed piece's saved position for a piece passing
-                // state.nyv and removes it with WearNTear.Remove. The Check then expects the order
+                // state.IsTopPrefab and removes it with WearNTear.Remove. The Check then expects the order
                 // to stay Done with at least one piece skipped.
                 var atTop = new List<Piece>(); Piece.GetAllPiecesInRadius(state.topAt, 0.5f, atTop);
-                var piece = Enumerable.FirstOrDefault(Enumerable.Select(Enumerable.Where(atTop, state.nyv), p => p.GetComponent<WearNTear>()), w => w != null);
+                var piece = Enumerable.FirstOrDefault(Enumerable.Select(Enumerable.Where(atTop, state.IsTopPrefab), p => p.GetComponent<WearNTear>()), w => w != null);
                 var removed = piece != null; if (removed) piece.Remove();
                 yield return new WaitForSeconds(2f);
 
@@ -260,20 +260,20 @@ namespace VikingColonies.DevTools
             public Vector3 topAt;
 
             // The pieces worn down next are the farm's others, never the one already mended.
-            public bool nyr(WearNTear w) => w != hurt;
+            public bool CanWearDown(WearNTear w) => w != hurt;
 
             // The piece knocked out is one of the same others.
-            public bool nys(WearNTear w) => w != hurt;
+            public bool CanKnockOut(WearNTear w) => w != hurt;
 
             // Whether a piece of the knocked-out prefab stands again where it was.
-            public bool nyt()
+            public bool TopIsBack()
             {
                 var near = new List<Piece>(); Piece.GetAllPiecesInRadius(topAt, 0.5f, near);
-                return near.Any(nyv);
+                return near.Any(IsTopPrefab);
             }
 
             // A piece of the knocked-out prefab.
-            public bool nyv(Piece p) => p != null && Utils.GetPrefabName(p.gameObject) == topPrefab;
+            public bool IsTopPrefab(Piece p) => p != null && Utils.GetPrefabName(p.gameObject) == topPrefab;
         }
     }
 
