@@ -214,25 +214,25 @@ namespace VikingColonies.DevTools
             while (who == null && dt < 40f) { yield return new WaitForSeconds(0.5f); who = WorkerOf(hut); dt += 0.5f; }
 
             // The first post sits 14 along r and 2 along f; the far corner is 16 by 12 from it.
-            AreaPost ctr = AreaTools.Place(h + r * 14f + f * 2f, facing, id, out string why);
-            AreaPost pair = ctr != null
-                ? AreaTools.Place(AreaTools.CornerSpot(ctr, 16f, 12f), facing, id, out why) : null;
+            AreaPost firstPost = AreaTools.Place(h + r * 14f + f * 2f, facing, id, out string why);
+            AreaPost pair = firstPost != null
+                ? AreaTools.Place(AreaTools.CornerSpot(firstPost, 16f, 12f), facing, id, out why) : null;
             yield return new WaitForSeconds(1f);
             // Six bushes in a 3 by 2 grid: i % 3 gives 4, 8, 12 across and i / 3 gives 4, 8 deep,
             // so i = 4 lands at (8, 8).
-            for (int i = 0; ctr != null && i < 6; i++) DevHelpers.Spawn("RaspberryBush",
-                AreaTools.CornerSpot(ctr, 4f + 4f * (i % 3), 4f + 4f * (i / 3)));
-            if (hut != null) ctr?.RequestGive(hut.Id);
+            for (int i = 0; firstPost != null && i < 6; i++) DevHelpers.Spawn("RaspberryBush",
+                AreaTools.CornerSpot(firstPost, 4f + 4f * (i % 3), 4f + 4f * (i / 3)));
+            if (hut != null) firstPost?.RequestGive(hut.Id);
             yield return new WaitForSeconds(1.5f);
             // Passes when both posts exist, they are paired, and the place's HutId equals the
             // hut's Id.
             Check("p", "The pictures' garden is given to " + (who?.CitizenName ?? "nobody")
-                + "'s hut ('" + ctr?.Board() + "', " + Says(pair) + ")",
-                ctr != null && pair != null && ctr.Paired && ctr.HutId == hut?.Id);
+                + "'s hut ('" + firstPost?.Board() + "', " + Says(pair) + ")",
+                firstPost != null && pair != null && firstPost.Paired && firstPost.HutId == hut?.Id);
             // Only a missing first post ends the test here; a missing far post is skipped inside
             // the loop.
-            if (ctr == null) yield break;
-            var pair1 = new[] { ctr, pair };
+            if (firstPost == null) yield break;
+            var pair1 = new[] { firstPost, pair };
             foreach (var pair2 in pair1) {
                 if (pair2 == null) continue;
                 Transform pfor = pair2.transform;
@@ -240,7 +240,7 @@ namespace VikingColonies.DevTools
                 // The front aim point is 0.275 along the post's right and 1.1 up; the camera sits
                 // 3 m behind it along forward and 0.2 higher.
                 Vector3 front = o + fr * 0.275f + Vector3.up * 1.1f;
-                string fi = pair2 == ctr ? "first" : "far";
+                string fi = pair2 == firstPost ? "first" : "far";
                 yield return Shot("area-post-" + fi + "-front", front - pfor.forward * 3f + Vector3.up * 0.2f, front);
                 // The side shot looks from 3 m against the post's right, 1.3 up, at 1.1 up on the
                 // post.
@@ -255,11 +255,11 @@ namespace VikingColonies.DevTools
             }
             CamCommand.Off();
             // the player before the first post, facing it
-            Vector3 stand = OnGround(ctr.transform.position - ctr.transform.forward * 2.5f) + Vector3.up;
+            Vector3 stand = OnGround(firstPost.transform.position - firstPost.transform.forward * 2.5f) + Vector3.up;
             int tries = 0;
             // Retries the teleport every half second, at most 20 further times, until TeleportTo
             // accepts it.
-            while (!player.TeleportTo(stand, Quaternion.LookRotation(ctr.transform.position - stand), false) && tries < 20)
+            while (!player.TeleportTo(stand, Quaternion.LookRotation(firstPost.transform.position - stand), false) && tries < 20)
             {
                 yield return new WaitForSeconds(0.5f); tries++;
             }
