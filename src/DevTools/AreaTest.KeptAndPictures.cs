@@ -235,22 +235,22 @@ namespace VikingColonies.DevTools
             var pair1 = new[] { firstPost, pair };
             foreach (var pair2 in pair1) {
                 if (pair2 == null) continue;
-                Transform pfor = pair2.transform;
-                Vector3 o = pfor.position, fr = pfor.right;
+                Transform postTransform = pair2.transform;
+                Vector3 o = postTransform.position, fr = postTransform.right;
                 // The front aim point is 0.275 along the post's right and 1.1 up; the camera sits
                 // 3 m behind it along forward and 0.2 higher.
                 Vector3 front = o + fr * 0.275f + Vector3.up * 1.1f;
                 string fi = pair2 == firstPost ? "first" : "far";
-                yield return Shot("area-post-" + fi + "-front", front - pfor.forward * 3f + Vector3.up * 0.2f, front);
+                yield return Shot("area-post-" + fi + "-front", front - postTransform.forward * 3f + Vector3.up * 0.2f, front);
                 // The side shot looks from 3 m against the post's right, 1.3 up, at 1.1 up on the
                 // post.
                 yield return Shot("area-post-" + fi + "-side", o - fr * 3f + Vector3.up * 1.3f, o + Vector3.up * 1.1f);
                 // Looks down from 5 m above, 0.3 back, at the post's base.
-                yield return Shot("area-post-" + fi + "-above", o + Vector3.up * 5f - pfor.forward * 0.3f, o);
+                yield return Shot("area-post-" + fi + "-above", o + Vector3.up * 5f - postTransform.forward * 0.3f, o);
                 // The close shot aims 0.3025 along right and 1.23 up, from 1.1 m back along
                 // forward.
                 Vector3 o2 = o + fr * 0.3025f + Vector3.up * 1.23f;
-                yield return Shot("area-post-" + fi + "-close", o2 - pfor.forward * 1.1f, o2);
+                yield return Shot("area-post-" + fi + "-close", o2 - postTransform.forward * 1.1f, o2);
                 Log.Info("vc_areatest: the " + fi + " post's cloth: " + pair2.ClothHangs(out _));
             }
             CamCommand.Off();
