@@ -56,7 +56,7 @@ internal static partial class SelfTest
     /// Walks a villager to a point and records whether it crossed the door's plane within the
     /// doorway's width. It yields once per frame, for up to 60 seconds.
     /// </summary>
-    private sealed class ql : IEnumerator<object>, IDisposable, IEnumerator
+    private sealed class WalkThroughDoorIterator : IEnumerator<object>, IDisposable, IEnumerator
     {
         private int state;
 
@@ -83,7 +83,7 @@ internal static partial class SelfTest
         private float waited;
 
         [DebuggerHidden]
-        public ql(int initialState)
+        public WalkThroughDoorIterator(int initialState)
         {
             state = initialState;
         }
