@@ -15,14 +15,14 @@ namespace VikingColonies.DevTools;
 
 internal static partial class SelfTest
 {
-    private sealed partial class qk : IEnumerator<object>, IDisposable, IEnumerator
+    private sealed partial class LevelsAndChestsIterator : IEnumerator<object>, IDisposable, IEnumerator
     {
         object IEnumerator<object>.Current
         {
             [DebuggerHidden]
             get
             {
-                return dqv;
+                return current;
             }
         }
 
@@ -31,7 +31,7 @@ internal static partial class SelfTest
             [DebuggerHidden]
             get
             {
-                return dqv;
+                return current;
             }
         }
 
@@ -45,10 +45,10 @@ internal static partial class SelfTest
         /// Ends the iterator and puts the hall level setting back to the value it held before, so a
         /// test leaves the setting as it found it.
         /// </summary>
-        private void duz()
+        private void RestoreHallLevels()
         {
-            dqu = -1;
-            ColonyConfig.HallLevels.Value = drx;
+            state = -1;
+            ColonyConfig.HallLevels.Value = hallLevelsWas;
         }
     }
 
