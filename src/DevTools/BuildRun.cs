@@ -462,8 +462,9 @@ internal static class BuildRun
         if (subject.Name != "camp" && GameNow - subject.StartedGame > LevelTimeout)
         {
             subject.Failed = true;
-            subject.Rows.Add($"{subject.Name} level {subject.Level}: GAVE UP after {LevelTimeout / 60:0} game minutes: the upgrade never began");
-            Log.Event("vc_buildrun: " + subject.Rows[subject.Rows.Count - 1]);
+            string row = $"{subject.Name} level {subject.Level}: GAVE UP after {LevelTimeout / 60:0} game minutes: the upgrade never began";
+            subject.Rows.Add(row);
+            Log.Event("vc_buildrun: " + row);
         }
     }
 
