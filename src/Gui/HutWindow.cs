@@ -766,9 +766,9 @@ namespace VikingColonies.Gui {
     private void Place(bool workers, bool job, Button[] jobButtons) {
       void At(Button button, UiBox box) =>
           UiKit.Put(button.GetComponent<RectTransform>(), box);
-      // The key joins the three inputs, for example "True True 2". An unchanged key skips all the
-      // moves, which run only when the shape changes.
-      var shape = $"{workers} {job} {jobButtons.Length}";
+      // The key joins the two flags and the job buttons' ids, for example "True True -41,-57", so
+      // another hut's as many buttons still move. An unchanged key skips all the moves.
+      var shape = $"{workers} {job} {string.Join(",", jobButtons.Select(b => b.GetInstanceID()))}";
       if (shape == _placedFor) return;
       _placedFor = shape;
       _at = HutWindowLayout.Hut(workers, job, jobButtons.Length);

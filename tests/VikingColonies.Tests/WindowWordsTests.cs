@@ -62,6 +62,31 @@ namespace VikingColonies.Tests
             }
         }
 
+        // A Forager's Hut's window, then a Farm's: the farm's one job button moves to its slot, though the forager's
+        // had as many.
+        [Fact]
+        public void FarmWindowAfterAForagersPutsItsJobButtonInItsSlot()
+        {
+            _world.Run("vc_place townhall 0 60 0", 1f);
+            _world.Run("vc_place forager 0 60 16", 3f);
+            _world.Run("vc_place farm 0 76 0", 3f);
+            try
+            {
+                Gui.Windows.Hut.Open(ColonyBuilding.All.First(b => b != null && b.TypeId == "forager_hut"));
+                Gui.Windows.Hut.Close();
+                Gui.Windows.Hut.Open(ColonyBuilding.All.First(b => b != null && b.TypeId == "farm"));
+                var grow = Gui.Windows.Hut.PanelForTest.GetComponentsInChildren<UnityEngine.UI.Button>(false)
+                    .First(b => b.GetComponentInChildren<UnityEngine.UI.Text>().text == "What to grow…");
+                var slot = Core.HutWindowLayout.Hut(true, true, 1).JobButtons[0];
+                Assert.Equal(new UnityEngine.Vector2(slot.X, slot.Top),
+                    grow.GetComponent<UnityEngine.RectTransform>().anchoredPosition);
+            }
+            finally
+            {
+                Gui.Windows.Hut.Close();
+            }
+        }
+
         // The Town Hall window's buttons carry their hover texts through the game's tooltip, borrowed from the
         // inventory grid's slot.
         [Fact]
