@@ -104,5 +104,19 @@ namespace VikingColonies.Tests
                 Gui.Windows.TownHall.Close();
             }
         }
+
+        // A site's orange line agrees with how much stands above the level: one tree "needs" it, two
+        // rocks "need" it and are cleared as "them".
+        [Fact]
+        public void SiteLineAgreesWithHowMuchStandsAboveTheLevel()
+        {
+            Core.SiteVerdict Above(Core.ClearKind kind, int count) => new Core.SiteVerdict
+            {
+                AboveLevel = new[] { new System.Collections.Generic.KeyValuePair<Core.ClearKind, int>(kind, count) },
+                NeedsLevel = 2
+            };
+            Assert.Contains("needs a level 2 Builder's Hut — or clear it yourself", Construction.SiteText.AboveLevel(Above(Core.ClearKind.Tree, 1)));
+            Assert.Contains("need a level 2 Builder's Hut — or clear them yourself", Construction.SiteText.AboveLevel(Above(Core.ClearKind.Rock, 2)));
+        }
     }
 }
