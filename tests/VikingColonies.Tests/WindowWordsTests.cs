@@ -105,8 +105,8 @@ namespace VikingColonies.Tests
             }
         }
 
-        // A site's orange line agrees with how much stands above the level: one tree "needs" it, two
-        // rocks "need" it and are cleared as "them".
+        // A site's orange line agrees with how much stands above the level: "1 tree needs" it, "2 rocks
+        // need" it and are cleared as "them".
         [Fact]
         public void SiteLineAgreesWithHowMuchStandsAboveTheLevel()
         {
@@ -115,8 +115,8 @@ namespace VikingColonies.Tests
                 AboveLevel = new[] { new System.Collections.Generic.KeyValuePair<Core.ClearKind, int>(kind, count) },
                 NeedsLevel = 2
             };
-            Assert.Contains("needs a level 2 Builder's Hut — or clear it yourself", Construction.SiteText.AboveLevel(Above(Core.ClearKind.Tree, 1)));
-            Assert.Contains("need a level 2 Builder's Hut — or clear them yourself", Construction.SiteText.AboveLevel(Above(Core.ClearKind.Rock, 2)));
+            Assert.Contains("1 tree needs a level 2 Builder's Hut — or clear it yourself", Construction.SiteText.AboveLevel(Above(Core.ClearKind.Tree, 1)));
+            Assert.Contains("2 rocks need a level 2 Builder's Hut — or clear them yourself", Construction.SiteText.AboveLevel(Above(Core.ClearKind.Rock, 2)));
         }
     }
 }
