@@ -323,6 +323,7 @@ namespace VikingColonies.Construction
 					return "$vc_site_red_colony";
 				case RedReason.NotYourColony:
 					return "$vc_site_red_not_yours";
+				case RedReason.Blocked:
 				case RedReason.OtherBuilding:
 					return "$vc_site_red_building";
 				case RedReason.OtherSite:
@@ -375,6 +376,7 @@ namespace VikingColonies.Construction
 					return "$vc_site_red_no_chest";
 				case RedReason.Scanning:
 					return "$vc_site_red_scanning";
+				case RedReason.BlockedByHouse:
 				case RedReason.HouseInTheWay:
 					return "$vc_site_red_house_in_way";
 				case RedReason.RoomStacked:

@@ -118,5 +118,25 @@ namespace VikingColonies.Tests
             Assert.Contains("1 tree needs a level 2 Builder's Hut — or clear it yourself", Construction.SiteText.AboveLevel(Above(Core.ClearKind.Tree, 1)));
             Assert.Contains("2 rocks need a level 2 Builder's Hut — or clear them yourself", Construction.SiteText.AboveLevel(Above(Core.ClearKind.Rock, 2)));
         }
+
+        // A player's wall standing where a hut would go: the site is red, and its words say a building is in the way.
+        [Fact]
+        public void WallWhereAHutGoesSaysABuildingIsInTheWay()
+        {
+            var at = new UnityEngine.Vector3(-60f, 0f, 60f);
+            at.y = ZoneSystem.instance.GetGroundHeight(at);
+            var wall = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("woodwall"), at + UnityEngine.Vector3.up, UnityEngine.Quaternion.identity);
+            try
+            {
+                UnityEngine.HostLoop.Run(1f);
+                var verdict = DevTools.DevHelpers.Judge(BuildingTypes.LumberjackHut, at, UnityEngine.Quaternion.identity);
+                Assert.Equal(Core.SiteColour.Red, verdict.Colour);
+                Assert.Contains("Another building is in the way", Construction.SiteText.Describe(verdict));
+            }
+            finally
+            {
+                ZNetScene.instance.Destroy(wall);
+            }
+        }
     }
 }
