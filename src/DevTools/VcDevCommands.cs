@@ -143,9 +143,9 @@ namespace VikingColonies.DevTools
                     || judged.Red == RedReason.SmeltersHutNeedsCamp2;
                 if (judged.Colour == SiteColour.Red && !(anyway && anywayOk))
                 {
-                    // The blockers are named only for an OtherBuilding refusal, and only when the
-                    // survey has some listed; otherwise the reason is empty.
-                    string reason = judged.Red == RedReason.OtherBuilding && SiteSurvey.LastBlockersForTest.Length > 0
+                    // The blockers are named only for a refusal for pieces in the way, and only when
+                    // the survey has some listed; otherwise the reason is empty.
+                    string reason = (judged.Red == RedReason.Blocked || judged.Red == RedReason.BlockedByHouse || judged.Red == RedReason.OtherBuilding) && SiteSurvey.LastBlockersForTest.Length > 0
                         ? " (in the way: " + SiteSurvey.LastBlockersForTest + ")" : "";
                     BuildCommand.Print("vc_place: not placed" + verdict + reason);
                     return;
